@@ -1,0 +1,23 @@
+using System;
+using System.Data.SqlClient;
+using System.Data.Common;
+using Teltaza.DBSql;
+using log4net;
+using Eu.Teltaza.MilleCommons.Beans.Constants;
+namespace MilleBridge.DBModel
+	{
+	///<summary>
+	///CROSSAGE
+	///</summary>
+	public class  crossage
+	{
+		/// <summary>
+		/// Agenda cross-reference row. It has no codice, unlike the patient cart_* records.
+		/// </summary>
+		public string agenda_id{get; set;}
+		public string userid{get; set;}
+		public string rowid{get; set;}
+		public System.DateTime data_upd{get; set;}
+		public System.DateTime time_last{get; set;}
+	}
+}

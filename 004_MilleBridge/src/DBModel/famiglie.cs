@@ -1,0 +1,23 @@
+using System;
+using System.Data.SqlClient;
+using System.Data.Common;
+using Teltaza.DBSql;
+using log4net;
+using Eu.Teltaza.MilleCommons.Beans.Constants;
+namespace MilleBridge.DBModel
+	{
+	///<summary>
+	///FAMIGLIE
+	///</summary>
+	public class  famiglie
+	{
+		/// <summary>
+		/// Family grouping keyed by cod_fam, with a free-text note.
+		/// </summary>
+		public string cod_fam{get; set;}
+		public string notafam{get; set;}
+		public System.DateTime data_upd{get; set;}
+		public System.DateTime time_last{get; set;}
+		public string userid{get; set;}
+	}
+}

@@ -1,0 +1,13 @@
+namespace MilleBridge.DBModel
+{
+    /// <summary>
+    /// Questo bean ha lo scopo di solo renderizzare il json
+    /// </summary>
+    public class mn_v_unipos_cap_gram_upd : mn_v_unipos_cap_gram, IUpdater
+    {
+        /// <summary>
+        /// Operation id carried with each row alongside the inherited view columns.
+        /// </summary>
+        public string id_operazione { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using log4net;
+using MilleBridge.Extensions ;
+using Elvetia ;
+
+namespace MilleBridge.DBModel
+{ 
+    /// <summary>
+    /// Record for one row of tab_atc. Deletion is marked by the cancellato string rather than by
+    /// removing the row.
+    /// </summary>
+    public class tab_atc
+    { 
+		 public string atc_cod {get;set;}
+		 public string atc_des {get;set;}
+		 public System.DateTime data_upd {get;set;}
+		 public string cancellato {get;set;}
+	}
+}

@@ -1,0 +1,19 @@
+using System;
+using log4net;
+using MilleBridge.Extensions ;
+using Elvetia ;
+
+namespace MilleBridge.DBModel
+{ 
+    /// <summary>
+    /// Record for one user option as a userid, option and value triple, all strings.
+    /// </summary>
+    public class user_opzioni
+    { 
+		 public string userid {get;set;}
+		 public string opzione {get;set;}
+		 public string valore {get;set;}
+		 public System.DateTime data_upd {get;set;}
+		 public System.DateTime time_last {get;set;}
+	}
+}

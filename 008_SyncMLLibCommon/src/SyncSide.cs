@@ -1,0 +1,4 @@
+namespace SyncMLLibCommon
+{
+    public enum SyncSide { CLIENT, CLIENT_REFRESH_ONLY, SERVER, SERVER_REFRESH_ONLY, SERVER_ALERT };
+}
