@@ -1,9 +1,9 @@
 namespace MilleBridge
 {
     using DBModel;
-    using Eu.Dedalus.MilleCommons.Beans;
-    using Eu.Dedalus.MilleCommons.Beans.Beans;
-    using Eu.Dedalus.MilleCommons.Utility;
+    using Eu.Teltaza.MilleCommons.Beans;
+    using Eu.Teltaza.MilleCommons.Beans.Beans;
+    using Eu.Teltaza.MilleCommons.Utility;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -10,7 +10,6 @@ using Eu.Teltaza.MilleCommons.Utility;
 using log4net;
 using MilleBridge.DBModel;
 using Npgsql;
-using Elvetia.SqlFilter.Converter;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;

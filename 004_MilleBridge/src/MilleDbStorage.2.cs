@@ -8,7 +8,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Reflection;
 using static MilleBridge.MilleBridgeUtility;
-using static Utility.TypeUtil2_0;
 
 namespace MilleBridge
 {

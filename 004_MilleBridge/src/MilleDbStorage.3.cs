@@ -10,7 +10,7 @@ using System.Text;
 
 namespace MilleBridge
 {
-    public partial class MilleDbStorage : Elvetia.SqlFilter.Hibernate.Dao.BaseDao, IDisposable
+    public partial class MilleDbStorage : BaseDao, IDisposable
     {
         /// <summary>
         /// Everyone user on network load: only published user, guest doctors and user active
@@ -234,7 +234,7 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
                         // Returns every figure of the given doctor except those whose role maps to
                         // Undefined.
                         string sql = @"SELECT * FROM figure WHERE fi_funz != @fi_funz AND fi_medi = @fi_medi";
-                        AddParameter(command, "@fi_funz", DbType.String, Utils.TipoUtenteToString(Eu.Dedalus.MilleCommons.Beans.TipoUtente.Undefined));
+                        AddParameter(command, "@fi_funz", DbType.String, Utils.TipoUtenteToString(Eu.Teltaza.MilleCommons.Beans.TipoUtente.Undefined));
                         AddParameter(command, "@fi_medi", DbType.String, codiceMedico.IdStr);
                         command.CommandType = CommandType.Text;
                         command.CommandText = sql;
@@ -502,23 +502,23 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
                 ret.CodiceMedico = IdMwUser.GetIdMw((string)reader["fi_medi"]);
                 ret.CodiceUtente = IdMwUser.GetIdMw((string)reader["ut_code"]);
                 if (reader["fi_funz"] is int)
-                    ret.TipoUtente = (Eu.Dedalus.MilleCommons.Beans.TipoUtente)reader["fi_funz"];
+                    ret.TipoUtente = (Eu.Teltaza.MilleCommons.Beans.TipoUtente)reader["fi_funz"];
                 else
                 {
                     switch (reader["fi_funz"].ToString())
                     {
                         case "T":
-                            ret.TipoUtente = Eu.Dedalus.MilleCommons.Beans.TipoUtente.Medico;
+                            ret.TipoUtente = Eu.Teltaza.MilleCommons.Beans.TipoUtente.Medico;
                             break;
                         case "S":
-                            ret.TipoUtente = Eu.Dedalus.MilleCommons.Beans.TipoUtente.Guardia;
+                            ret.TipoUtente = Eu.Teltaza.MilleCommons.Beans.TipoUtente.Guardia;
                             break;
                         case "C":
                         case "I":
-                            ret.TipoUtente = Eu.Dedalus.MilleCommons.Beans.TipoUtente.Collaboratore;
+                            ret.TipoUtente = Eu.Teltaza.MilleCommons.Beans.TipoUtente.Collaboratore;
                             break;
                         case "A":
-                            ret.TipoUtente = Eu.Dedalus.MilleCommons.Beans.TipoUtente.Undefined;
+                            ret.TipoUtente = Eu.Teltaza.MilleCommons.Beans.TipoUtente.Undefined;
                             break;
                         default:
                             break;
@@ -1042,7 +1042,7 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
                 List<pazienti> lista = null;
                 // Reads the pazienti row with the given code. The result is null when no row is
                 // found.
-                using (DbDataReader reader = base.reader(connection, "pazienti", codice))
+                using (DbDataReader reader = this.reader(connection, "pazienti", codice))
                 {
                     lista = MilleBridgeUtility.DataReaderMapToList<pazienti>(reader);
                 }

@@ -600,10 +600,10 @@ namespace MilleBridge
                 foreach (app_queue_light oapp_q in _app_queue_light)
                 {
                     string pazienti_id = oapp_q.patient_id.Length > 22 ?
-                        oapp_q.patient_id.esa2string() : oapp_q.patient_id;
+                        oapp_q.patient_id.HexToString() : oapp_q.patient_id;
 
                     string prest_id = oapp_q.prescription_id.Length > 7 ?
-                        oapp_q.prescription_id.esa2string() : oapp_q.prescription_id;
+                        oapp_q.prescription_id.HexToString() : oapp_q.prescription_id;
 
                     using (DbDataReader dr0 = reader(cnn, nameof(cart_impegnative), pazienti_id, prest_id))
                     {
@@ -769,10 +769,10 @@ namespace MilleBridge
                 foreach (app_queue oapp_q in _app_queue)
                 {
                     string pazienti_id = oapp_q.patient_id.Length > 22 ?
-                        oapp_q.patient_id.esa2string() : oapp_q.patient_id;
+                        oapp_q.patient_id.HexToString() : oapp_q.patient_id;
 
                     string prest_id = oapp_q.prescription_id.Length > 7 ?
-                        oapp_q.prescription_id.esa2string() : oapp_q.prescription_id;
+                        oapp_q.prescription_id.HexToString() : oapp_q.prescription_id;
 
                     using (DbDataReader dr0 = reader(cnn, nameof(cart_impegnative), pazienti_id, prest_id))
                     {

@@ -7,8 +7,8 @@ using System.Linq;
 using System.Text;
 using Npgsql;
 using log4net;
-using Eu.Dedalus.MilleCommons.Utility;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 
 namespace MilleBridge
 {
@@ -97,7 +97,7 @@ namespace MilleBridge
                     {
                         // AppQueue Update
                         string sqlAppQueueUpdateNewStatus = "update app_queue set status =  " + Quote(newStatus) + " where" + sCartPatientIds;
-                        base.ExecSqlCmd(cnn, sqlAppQueueUpdateNewStatus);
+                        ExecSqlCmd(cnn, sqlAppQueueUpdateNewStatus);
                     }
 
                     // Passing update = false reads the queue without marking it printed, so the
@@ -106,7 +106,7 @@ namespace MilleBridge
                     {
                         // Aggiorna printed
                         string sqlAppQueueUpdatePrinted = "update app_queue set printed = true where" + sCartPatientIds + " and printed = false";
-                        base.ExecSqlCmd(cnn, sqlAppQueueUpdatePrinted);
+                        ExecSqlCmd(cnn, sqlAppQueueUpdatePrinted);
                     }
                 }
 
@@ -118,10 +118,10 @@ namespace MilleBridge
                     if (r_app.status != 3)
                     {
                         // Patient ids longer than 22 characters and prescription ids longer than 7
-                        // go through esa2string before the lookup. Shorter ids are used as they
+                        // go through HexToString before the lookup. Shorter ids are used as they
                         // are.
-                        string patientcode = r_app.patient_id.Length > 22 ? GenericExtensionMethods.esa2string(r_app.patient_id) : r_app.patient_id;
-                        string prescriptioncode = r_app.prescription_id.Length > 7 ? GenericExtensionMethods.esa2string(r_app.prescription_id) : r_app.prescription_id;
+                        string patientcode = r_app.patient_id.Length > 22 ? GenericExtensionMethods.HexToString(r_app.patient_id) : r_app.patient_id;
+                        string prescriptioncode = r_app.prescription_id.Length > 7 ? GenericExtensionMethods.HexToString(r_app.prescription_id) : r_app.prescription_id;
 
                         // Get cart_impegnative
                         using (DbDataReader reader_cart_impegnative = reader(cnn, "cart_impegnative", patientcode, prescriptioncode))
@@ -590,7 +590,7 @@ namespace MilleBridge
                     {
                         // Update informations
                         string sqlAppQueueUpdatePrinted = "UPDATE user_opzioni SET valore = " + Quote(someResult) + ", data_upd = now(), time_last = now() WHERE opzione = 'PSSP_RRS_9' AND valore  ILIKE " + Quote(rrsUserName + "%");
-                        retVal = base.ExecSqlCmd(cnn, sqlAppQueueUpdatePrinted);
+                        retVal = ExecSqlCmd(cnn, sqlAppQueueUpdatePrinted);
                     }
                 }
             }

@@ -363,7 +363,7 @@ namespace MilleBridge
 			}
 
 			List<DataRow> elencoTableDataRowList = this.CastBeanToStore(elencoTabelleList);
-			int result = InsertSystemTableDataRows(elencoTableDataRowList);
+			int result = InsertSystemTableDataRows(elencoTableDataRowList, false, null);
 			// True only when exactly one row was written.
 			if (result == 1)
 			{

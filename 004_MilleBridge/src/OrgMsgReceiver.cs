@@ -1,9 +1,7 @@
 using MilleBridge.Adapter.Interface;
-using MilleBridge.Utility;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using MilleBridge.XmlExtractor.Interface;
 using Beans.Interface;
 using Beans;
 using Utility;
@@ -28,7 +26,11 @@ namespace MilleBridge
     public enum SyncLockType
     {
         Patient,
-        User
+        User,
+        /// <summary>
+        /// Same lock as Patient (BaseDao spells it in Italian).
+        /// </summary>
+        Paziente = Patient
     }
 }
 

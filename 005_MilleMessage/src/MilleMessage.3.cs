@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Linq;
 using System.Text;
-using Comune;
 
 namespace MilleMessage
 {
@@ -373,7 +372,7 @@ namespace MilleMessage
                     if (orderedTextBoxes?.Contains(thisControl) ?? false)
                     {
                         var sibling = orderedTextBoxes.ElementAt(orderedTextBoxes.IndexOf(thisControl) % 2 == 0 ? orderedTextBoxes.IndexOf(thisControl) + 1 : orderedTextBoxes.IndexOf(thisControl) - 1);
-                        if((sibling.Tag as List<string>).Count() != (thisControl.Tag as List<string>).Count()) AddOrUpdateWizardAction(actionType, optionName, string.Empty, "Credenziali " + idCredenziali, $"Confronta i valori inseriti");
+                        if((sibling.Tag as List<string>).Count() != (thisControl.Tag as List<string>).Count()) AddOrUpdateWizardAction(actionType, optionName, string.Empty, "Credenziali " + idCredenziali, $"Confronta i valori inseriti", execActionEvenIfFieldEmpty);
                     }
                 };
 
@@ -398,7 +397,7 @@ namespace MilleMessage
         {
             // Colour table entry 1 is pure blue; \cf1 selects it for headings and \cf0 returns to
             // the default.
-            System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(@"{\rtf1\ansi{\colortbl; \red0\green0\blue255;}");
+            System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(@"{\rtf1\ansi{\colortbl;\red0\green0\blue255;}");
 
             // Empty values show only when showEmptyFields is set, "false" only when
             // showUncheckedFields is set, and WZD_DONTEXEC markers only when showDontExecFields is
@@ -511,7 +510,7 @@ namespace MilleMessage
                                 this.btnCountDown = Int32.Parse(splittedCountDownOption[0]);
 
                                 Timer timer1 = new Timer();
-                                timer1.Tick += (sender1, e) => TimerEventProcessor(btn.btnLabel, btn.btnTag, splittedCountDownOption[1]);
+                                timer1.Tick += (sender1, e) => UpdateCountDownButton(btn.btnLabel, btn.btnTag, splittedCountDownOption[1]);
                                 timer1.Interval = splittedCountDownOption[1].Equals("S") ? 1000 : 60000;
                                 timer1.Start();
                                 // The timer lives as long as the button, so it stops when the
@@ -543,7 +542,7 @@ namespace MilleMessage
         {
             // The option must read exactly "true" to suppress the message; a missing option shows
             // it.
-            var hideTisMessage = DB_GetOpzione(Beans.TipoOpzione.desktop, _mwOptionHideThisMessage)?.Equals("true") ?? false;
+            var hideTisMessage = DB_GetOpzione(Beans.TipoOpzione.GENERICA, _mwOptionHideThisMessage)?.Equals("true") ?? false;
             if (!hideTisMessage) Opacity = 1;
             else Close();
         }

@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Utility;
-using static Utility.Consts;
 using static Utility.Tools;
 
 namespace MilleMessage
@@ -305,12 +304,12 @@ namespace MilleMessage
             // is_phone_number
             if (goNext)
             {
-                // errorLabel and errorMessage are filled by IsValid through ref and shared by all
+                // errorLabel and errorMessage are filled by IsValid through out and shared by all
                 // four loops below.
                 string errorLabel = null, errorMessage = null;
                 foreach (TextBox ctrl in GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_PHONE_NUMBER))
                 {
-                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !ContactAddressType.PhoneNumber.IsValid(ctrl.Text, ref errorLabel, ref errorMessage))
+                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !Tools.IsValid(ctrl.Text, ContactAddressType.TELEFONO, out errorLabel, out errorMessage))
                     {
                         goNext = false;
                         errMsg += Environment.NewLine + " - " + errorLabel.ToLower();
@@ -319,7 +318,7 @@ namespace MilleMessage
 
                 foreach (TextBox ctrl in GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_MOBILE_NUMBER))
                 {
-                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !ContactAddressType.MobileNumber.IsValid(ctrl.Text, ref errorLabel, ref errorMessage))
+                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !Tools.IsValid(ctrl.Text, ContactAddressType.TELEFONO_CELLULARE, out errorLabel, out errorMessage))
                     {
                         goNext = false;
                         errMsg += Environment.NewLine + " - " + errorLabel.ToLower();
@@ -328,7 +327,7 @@ namespace MilleMessage
 
                 foreach (TextBox ctrl in GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_EMAIL_ADDRESS))
                 {
-                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !ContactAddressType.EmailAddress.IsValid(ctrl.Text, ref errorLabel, ref errorMessage))
+                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !Tools.IsValid(ctrl.Text, ContactAddressType.EMAIL, out errorLabel, out errorMessage))
                     {
                         goNext = false;
                         errMsg += Environment.NewLine + " - " + errorLabel.ToLower();
@@ -337,7 +336,7 @@ namespace MilleMessage
 
                 foreach (TextBox ctrl in GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_PEC_ADDRESS))
                 {
-                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !ContactAddressType.PecAddress.IsValid(ctrl.Text, ref errorLabel, ref errorMessage))
+                    if (!string.IsNullOrWhiteSpace(ctrl.Text) && !Tools.IsValid(ctrl.Text, ContactAddressType.PEC, out errorLabel, out errorMessage))
                     {
                         goNext = false;
                         // ToLower also lowercases the acronym, so it is restored here.

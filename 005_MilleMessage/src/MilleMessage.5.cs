@@ -183,7 +183,7 @@ namespace MilleMessage
             }
             else
             {
-                string baseUrl = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
+                string baseUrl = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
                                  "mw_gate",
                                  "ASSO_url_anagrafica",
                                  millewin?.User?.CodiceRegione,
@@ -212,7 +212,7 @@ namespace MilleMessage
             }
             else
             {
-                string baseUrl = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
+                string baseUrl = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
                                  "mw_gate",
                                  "ASSO_url_lista_licenze",
                                  millewin?.User?.CodiceRegione,
@@ -268,7 +268,7 @@ namespace MilleMessage
         private string DB_GetCurrentAsl()
         {
             var asl = DB_GetUsersList()?
-                                       .Where(u => u.Tipo.Equals(Eu.Dedalus.MilleCommons.Beans.TipoUtente.Titolare)
+                                       .Where(u => u.Tipo.Equals(Eu.Teltaza.MilleCommons.Beans.TipoUtente.Titolare)
                                                         && !string.IsNullOrWhiteSpace(u.CodiceAsl)
                                                         && u.CodiceAsl.Trim().Length >= 3
                                                         && Utility.GenericUtils.IsNumeric(u.CodiceAsl))
@@ -303,21 +303,21 @@ namespace MilleMessage
                 {
                     // Missing or non-numeric property values fall back to 36 months for holders
                     // and substitutes, and 12 for collaborators.
-                    int monthLimitTitolari = int.TryParse(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
+                    int monthLimitTitolari = int.TryParse((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
                                              "mw_gate",
                                              "WIZARD_NEW_USER_filtra_titolari_associati_non_loggati_negli_ultimi_N_mesi",
                                              _dataManager?.User?.CodiceRegione,
                                              _dataManager?.User?.CodiceAsl),
                                              out int monthLimitTitolariRes) ? monthLimitTitolariRes : 36;
 
-                    int monthLimitSostituti = int.TryParse(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
+                    int monthLimitSostituti = int.TryParse((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
                                              "mw_gate",
                                              "WIZARD_NEW_USER_filtra_sostituti_associati_non_loggati_negli_ultimi_N_mesi",
                                              _dataManager?.User?.CodiceRegione,
                                              _dataManager?.User?.CodiceAsl),
                                              out int monthLimitSostitutiRes) ? monthLimitSostitutiRes : 36;
 
-                    int monthLimitCollaboratori = int.TryParse(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
+                    int monthLimitCollaboratori = int.TryParse((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForASL(
                                              "mw_gate",
                                              "WIZARD_NEW_USER_filtra_collaboratori_associati_non_loggati_negli_ultimi_N_mesi",
                                              _dataManager?.User?.CodiceRegione,
@@ -337,7 +337,7 @@ namespace MilleMessage
                     Select(r => r.Replace("\"", string.Empty).Replace("\r", string.Empty)).ToList();
 
                     listaUtenti = listaUtenti.Where(
-                                     u => recentlyLoggedUserids.Contains(((Eu.Dedalus.MilleCommons.Beans.IId)u.IdMw).IdStr)
+                                     u => recentlyLoggedUserids.Contains(((Eu.Teltaza.MilleCommons.Beans.IId)u.IdMw).IdStr)
                                      ).ToList(); ;
                 }
             }

@@ -614,7 +614,7 @@ namespace MilleMessage
                         // Built after the password box so that GetControl finds it. The password
                         // is written as the last \cf1 … \cf0 span, which is the shape the password
                         // callback above searches for.
-                        AddRichTextBox("{\\rtf1\\ansi{\\colortbl; \\red255\\green0\\blue0;} \\cf1\\b\\line \\tab\\tab\\tab\\tab \\cf1 IMPORTANTE! \\cf0 \\line \\line La password provvisoria da comunicare a " + fullName + " è: \\line \\line \\tab\\tab\\tab\\tab    \\cf1 " + GetControl(WizardAction.REMEMBER_CHOICE, "password_mw").Text + " \\cf0 \\line \\line Al primo accesso a Millewin verrà chiesto di sostituirla con la password definitiva. \\b0\\line\\line", AUTO_SCROLL_MARGIN_WIDTH, RichTextBoxScrollBars.None, 0);
+                        AddRichTextBox("{\\rtf1\\ansi{\\colortbl;\\red255\\green0\\blue0;} \\cf1\\b\\line \\tab\\tab\\tab\\tab \\cf1 IMPORTANTE! \\cf0 \\line \\line La password provvisoria da comunicare a " + fullName + " è: \\line \\line \\tab\\tab\\tab\\tab    \\cf1 " + GetControl(WizardAction.REMEMBER_CHOICE, "password_mw").Text + " \\cf0 \\line \\line Al primo accesso a Millewin verrà chiesto di sostituirla con la password definitiva. \\b0\\line\\line", AUTO_SCROLL_MARGIN_WIDTH, RichTextBoxScrollBars.None, 0);
                         AddWizardButtons();
                     }
                     break;

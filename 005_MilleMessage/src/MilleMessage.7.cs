@@ -4,9 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using Beans;
-using Beans.Wizard;
-using Eu.Teltaza.MilleBridge.MessageDistribution;
-using Eu.Teltaza.MilleBridge.Utility;
 using Utility;
 
 namespace MilleMessage

@@ -3,7 +3,6 @@ using MilleBridge;
 using Elvetia.Millewin.Contract;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Elvetia.Common.UtilityLibrary.Net;
 using Eu.Teltaza.MilleCommons.Beans;
 
 namespace MilleMessage

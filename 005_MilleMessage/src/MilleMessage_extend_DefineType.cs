@@ -7,8 +7,6 @@ using Microsoft.Win32;
 using System.Net.Mail;
 using System.Linq;
 using Utility;
-using SoapHttpClient.Utils;
-using Millewin.Varie;
 
 namespace MilleMessage
 {
@@ -401,7 +399,7 @@ namespace MilleMessage
                     // dayLeft is spliced into the RTF without escaping, so it must not contain
                     // backslashes or braces. A plain number such as "12" shows as "GIORNI
                     // RIMANENTI: 12" in bold. The colour table defines index 1 as blue.
-                    string msg = @"{\rtf1\ansi{\colortbl; \red0\green0\blue255;} \line \qj \b GIORNI RIMANENTI: " + dayLeft + @" \b0 \line \line ";
+                    string msg = @"{\rtf1\ansi{\colortbl;\red0\green0\blue255;} \line \qj \b GIORNI RIMANENTI: " + dayLeft + @" \b0 \line \line ";
                     if (aggiornaTutti)
                     {
                         // This literal is not verbatim, so "\\line" yields the RTF control word
@@ -439,7 +437,7 @@ namespace MilleMessage
                     // Days left are fixed at 0 here, unlike the case above, which takes them from
                     // a parameter. Only parameters[0] is read, and it is the RTF document for the
                     // second box.
-                    string msg_1 = @"{\rtf1\ansi{\colortbl; \red0\green0\blue255;} \line \qj \b GIORNI RIMANENTI: 0 \b0 \line \line ATTENZIONE: l'aggiornamento è indispensabile per il corretto utilizzo del programma. \line \line Millewin verrà chiuso automaticamente al termine del conto alla rovescia per eseguire l'installazione dell'aggiornamento. \line ";
+                    string msg_1 = @"{\rtf1\ansi{\colortbl;\red0\green0\blue255;} \line \qj \b GIORNI RIMANENTI: 0 \b0 \line \line ATTENZIONE: l'aggiornamento è indispensabile per il corretto utilizzo del programma. \line \line Millewin verrà chiuso automaticamente al termine del conto alla rovescia per eseguire l'installazione dell'aggiornamento. \line ";
 
                     this.Width = 670;
                     this.AddTitle("AGGIORNAMENTO IMPORTANTE", IconType.INFO);
@@ -482,7 +480,7 @@ namespace MilleMessage
                     // Types that reach this point are matched by the prefix of their enum name, so
                     // renaming an enum member changes which page builder runs. A type that matches
                     // no case and none of these prefixes adds no title or content at all.
-                    if (milleMessageType.ToString().StartsWith("WIZARD_DEMO_INFO_MULTIPLE___"))
+                    if (milleMessageType.ToString().StartsWith("MULTI_INFO_DEMO___"))
                     {
                         this.SetPageForMultiInfoDemo(milleMessageType);
                     }

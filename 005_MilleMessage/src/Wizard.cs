@@ -40,7 +40,7 @@ namespace MilleMessage
         SALVA_CREDENZIALI = 14
     }
     /// <summary>
-    /// Members are numbered 0 to 23 with no gaps. Any addition should take 24.
+    /// Members are numbered 0 to 25 with no gaps. Any addition should take 26.
     /// </summary>
     public enum WizardFieldRequirement
     {
@@ -67,7 +67,9 @@ namespace MilleMessage
         VERIFY_LENGHT_GREATER_THAN_3 = 20,
         VERIFY_LENGHT_LESS_THAN_11 = 21,
         VERIFY_NOT_WHITE_SPACES = 22,
-        VERIFY_NOT_ACCENTED = 23
+        VERIFY_NOT_ACCENTED = 23,
+        NONE = 24,
+        VERIFY_FISCAL_CODE_ON_ASSO = 25
     }
 
     public enum MilleWizardType

@@ -4,7 +4,7 @@ using System.Web;
 
 namespace DrariDor
 {
-    public class HttpRestHelper : Utility.BReq
+    public class HttpRestHelper : Eu.Teltaza.MilleCommons.Utility.BReq
     {
         private int _port = 10200;
         private string _ipaddress = "127.0.0.1";

@@ -46,6 +46,7 @@ namespace SyncMLLibCommon
             {
                 _dbStorage = new MilleDbStorage(vdb_cnn_params);
                 _dbStorage.NotifyRecordAffected += notifyHandler;
+                _connectionParams = vdb_cnn_params;
             }
             catch (Exception e)
             {
@@ -986,12 +987,12 @@ namespace SyncMLLibCommon
                 foreach (delstory s in delstory_accorpato_su)
                 {
                     string newGid = string.Empty;
-                    pa.ChangePatientCode(s.codice, ref newGid); // assegno un nuovo codice
+                    pa.ChangePatientCode(s.codice, out newGid); // assegno un nuovo codice
                     logger.Debug("ATTENZIONE (CheckOnMaster): cambiato codice del paziente " + s.codice + " in " + newGid);
                     if (sendBySyncQueue && !string.IsNullOrEmpty(newGid))
                     {
                         // accodo il paziente
-                        using (QueueAdapter.SyncQueueDao dao = new QueueAdapter.SyncQueueDao(_connectionParams))
+                        using (MilleBridge.QueueAdapter.SyncQueueDao dao = new MilleBridge.QueueAdapter.SyncQueueDao(_connectionParams))
                         {
                             tmpPaz = pa.GetPatientFromId(new IdMwPatient(newGid).IdStr);    // se non lo trovo vuol dire che lo slave mi ha ceduto ancora il paziente (come master)
                             if(tmpPaz != null)
@@ -1028,7 +1029,7 @@ namespace SyncMLLibCommon
                 try
                 {
                     // faccio il check solo se non ci sono altri SyncMlInprogress (altri clone o altri pc oltre quello inserito nel fast_data (che probabilmente sono io)
-                    if (((BaseDao)_dbStorage).SyncMLInProgressCheck(SyncLockType.SyncML_Processing, pz.codice))
+                    if (((BaseDao)_dbStorage).SyncMLInProgressCheck(SyncLockType.Patient, pz.codice))
                     {
                         // se ci sono ancora altri in sync lascio perdere (non dovrebbe succedere, pero in caso faccio il clean del fast_data
                         _dbStorage.DeleteGettoni(pz.codice);
@@ -1054,7 +1055,7 @@ namespace SyncMLLibCommon
                             if (_dbStorage.AccorpaPazienti(new IdMwPatient(pz.accorpato_su).IdEsa, new IdMwPatient(pz.codice).IdEsa, dtPostUpdate, null, false))
                             {
                                 // accodo il paziente
-                                using (QueueAdapter.SyncQueueDao dao = new QueueAdapter.SyncQueueDao(_connectionParams))
+                                using (MilleBridge.QueueAdapter.SyncQueueDao dao = new MilleBridge.QueueAdapter.SyncQueueDao(_connectionParams))
                                 {
                                     dao.Insert(new List<string> { pz.accorpato_su }, pz.userid, false, "ResendMasterPatient", DateTime.Now);
                                 }

@@ -1,6 +1,4 @@
-using SyncMLContract.Plugin;
 using SyncMLContract;
-using static SyncMLContract.Plugin.DLWatchDog;
 
 namespace SyncMLLibCommon
 {

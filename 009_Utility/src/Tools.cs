@@ -1,4 +1,4 @@
-using Eu.Dedalus.MilleCommons.Utility.MIME;
+using Eu.Teltaza.MilleCommons.Utility.MIME;
 using Utility.SMTPEmail;
 using System;
 using System.IO;
@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Xml.Xsl;
 using System.Xml;
 using System.Reflection;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Utility;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
@@ -20,8 +20,8 @@ using System.Net.Http;
 using Microsoft.Win32;
 using System.Windows.Automation;
 using System.Security;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 using Newtonsoft.Json;
 
 namespace Utility
@@ -606,7 +606,7 @@ namespace Utility
     /// <returns></returns>
     public static string ConvertToHexIfNeeded(string inputString, int lengthPreHex)
     {
-      return Equals(inputString.Length, lengthPreHex) ? Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(inputString) : inputString;
+      return Equals(inputString.Length, lengthPreHex) ? Eu.Teltaza.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(inputString) : inputString;
     }
 
     /// <summary>
@@ -882,14 +882,7 @@ namespace Utility
     /// <returns></returns>
     public static object GetParameter(Dictionary<string, object> parameters, string key)
     {
-      if (parameters.ContainsKey(key))
-      {
-        return parameters[key];
-      }
-      else
-      {
-        return null;
-      }
+      return parameters.GetParameter<object>(key);
     }
 
     public static void SetParameter(Dictionary<string, object> parameters, string key, object value)

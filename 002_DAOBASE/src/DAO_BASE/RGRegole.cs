@@ -131,9 +131,9 @@ namespace DAO_BASE
                             try
                             {
                                 var sqlSetLicenceOptions = string.Empty;
-                                string mwGatePath = Path.Combine(Tools.GetMillewinDir(), "mw_gate.ocx");
+                                string mwGatePath = Path.Combine(RegistryUtility.GetAppPath(), "mw_gate.ocx");
                                 var millewinGateVer = FileVersionInfo.GetVersionInfo(mwGatePath).FileVersion;
-                                var millewinVer = FileVersionInfo.GetVersionInfo(Path.Combine(Tools.GetMillewinDir(), "millewin.exe")).FileVersion;
+                                var millewinVer = FileVersionInfo.GetVersionInfo(Path.Combine(RegistryUtility.GetAppPath(), "millewin.exe")).FileVersion;
                                 // Reading these options can go back through GetRegValue into this
                                 // same library, and the session is already cached by now, so that
                                 // lookup reuses it.

@@ -9,18 +9,17 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Reflection;
 using System.IO;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 using DAO.Millewin;
 using System.Net;
 using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
-using Elvetia.Security;
 using System.Security.Cryptography;
 using System.Security.Permissions;
 using RestSharp.Authenticators;
 using RestSharp;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Utility;
 
 namespace DAO_BASE
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans;
 using Utility.SoapClient;
 
 namespace DAO_BASE

@@ -1094,7 +1094,7 @@ namespace MilleBridge.Adapter
                     ds.userid = userId.IdStr;
                 }
 
-                ritorno = Storage.UpdateData<Beans.cart_immagini>(criterioni, criterio, ds);
+                ritorno = Storage.UpdateData<DBModel.cart_immagini>(criterioni, criterio, ds);
 
             }
 

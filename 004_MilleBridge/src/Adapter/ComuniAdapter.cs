@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Eu.Dedalus.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans;
 using log4net;
 using Elvetia.SqlFilter.Criterion;
 using System.Data;

@@ -10,9 +10,7 @@ using Utility;
 using log4net;
 using Beans;
 using Beans.Beans;
-using MilleBridge.Connector;
 using Elvetia.SqlFilter.Criterion;
-using Elvetia.SqlFilter.Order;
 using System.Data;
 using Beans.Interface;
 

@@ -1,5 +1,4 @@
 using Beans;
-using Beans.Attributi;
 using Beans.Interface;
 using log4net;
 using MilleBridge.Adapter.Abstract;

@@ -1,7 +1,6 @@
 using Beans;
 using Elvetia.SqlFilter.Criterion;
 using MilleBridge.DBModel;
-using MilleBridge.Debug;
 using MilleBridge.Queue;
 using Utility;
 using Eu.Teltaza.MilleCommons.Beans;

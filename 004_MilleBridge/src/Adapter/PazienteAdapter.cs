@@ -11,8 +11,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Utility;
-using Eu.Dedalus.MilleCommons.Utility;
-using Eu.Dedalus.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Beans;
 
 namespace MilleBridge.Adapter
 {

@@ -221,7 +221,7 @@ namespace MilleBridge.Adapter
 
                 // Named arguments skip maxresult and the external-code list, leaving their
                 // defaults.
-                List<pazienti_nos02> patients = getFilter( null, userIdList, null, null, null, attiviAllaData, attiviAllaData, tipoConvenzione: tipoConvenzione, inseritiDopo: inseritiDopo);
+                List<pazienti_nos02> patients = getFilter( null, userIdList, null, null, null, attiviAllaData, attiviAllaData, soloConvenzione: tipoConvenzione, inseritiDopo: inseritiDopo);
 
                 return ProcessPatientList<Beans.Beans.PazienteBase>(patients, Storage);
 

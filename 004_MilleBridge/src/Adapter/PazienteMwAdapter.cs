@@ -2,8 +2,6 @@ using Beans;
 using log4net;
 using Elvetia.SqlFilter;
 using Elvetia.SqlFilter.Criterion;
-using Elvetia.SqlFilter.Order;
-using MilleBridge.Adapter.Database;
 using MilleBridge.Adapter.Interface;
 using Beans.Schede;
 using MilleBridge.DBModel;
@@ -717,7 +715,7 @@ namespace MilleBridge.Adapter
 
             // Reads Medico.IdMw without a null check, so a patient with no Medico throws here even
             // when checkTitolare is false.
-            famAdapter.GetDbModel(paziente.FamigliaPaziente, paziente.Medico.IdMw, paziente.IdMw, dizDbModel);
+            famAdapter.GetDbModel(paziente.FamigliaPaziente, paziente.Medico.IdMw, paziente.IdMw, dizDbModel, false);
 
             // Null sections are skipped; an empty list adds no rows either.
             if (paziente.Problemi != null)

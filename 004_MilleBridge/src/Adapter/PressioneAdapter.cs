@@ -4,7 +4,6 @@ using Elvetia.SqlFilter.Criterion;
 using MilleBridge.Adapter.Abstract;
 using MilleBridge.Adapter.Interface;
 using MilleBridge.DBModel;
-using MilleCommon.Utility.AdoNetUtil;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -2,19 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Beans.Medico;
-using Beans.NSIS;
-using Beans.Paziente;
-using classiDAOFactory.DAO;
 using Elvetia.SqlFilter.Criterion;
 using log4net;
 using MilleBridge.Adapter.Abstract;
-using MilleBridge.Beans;
-using MilleBridge.CostantiGlobali;
-using MilleBridge.DBAccess;
+using Beans;
 using MilleBridge.DBModel;
-using MilleBridge.FlowModel;
-using MilleBridge.Utility;
 using Npgsql;
 using Utility;
 
@@ -96,7 +88,7 @@ namespace MilleBridge.Adapter
         /// Stored codes carry a three-character "REG" prefix that is stripped to get the registry
         /// number: "REG12" gives "12". A code shorter than three characters makes Substring throw.
         /// </summary>
-        protected override void CompleteAbstractObject(string codice, MilleBridge.Beans.Abstract.AbstractAutorizzazione abAuth)
+        protected override void CompleteAbstractObject(string codice, Beans.Abstract.AbstractAutorizzazione abAuth)
         {
             ((Registro)abAuth).NumeroRegistro = codice.Substring(3);
         }

@@ -15,10 +15,8 @@ using MilleBridge.Adapter.Interface;
 using MilleBridge.DBModel;
 
 using Elvetia.SqlFilter.Criterion;
-using Elvetia.SqlFilter.Sql;
 
 using Utility;
-using Beans.Phisical;
 
 namespace MilleBridge.Adapter
 {

@@ -1,4 +1,3 @@
-using Elvetia.SqlFilter.Factory;
 using Elvetia.SqlFilter.Criterion;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.Collections;
 using MilleBridge.Exceptions;
 
 using MilleBridge.DBModel;
-using Beans.DipendentiAmm;
 using System.Data;
 using Beans.Interface;
 using Beans.Schede;

@@ -2,7 +2,6 @@ using Beans;
 using Beans.Interface;
 using Elvetia.SqlFilter.Criterion;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.Contract.Prescrizioni.ModificaPrescrizione;
 using MilleBridge.DBModel;
 using System;
 using System.Collections;
@@ -12,7 +11,6 @@ using System.Linq;
 using log4net;
 using Utility;
 using MilleBridge.Adapter.Abstract;
-using Beans.Utils;
 
 namespace MilleBridge.Adapter
 {

@@ -3,7 +3,6 @@ using Utility;
 using Beans;
 using MilleBridge.Adapter.Abstract;
 using Elvetia.SqlFilter.Criterion;
-using MilleBridge.Util;
 using System.Data;
 using MilleBridge.DBModel;
 using Newtonsoft.Json;

@@ -12,6 +12,7 @@ namespace MilleBridge.DBModel
         public string a_rilascio { get; set; }
         public bool fallimento_ammesso { get; set; }
         public string script { get; set; }
+        public string note { get; set; }
 
         /// <summary>
         /// Empty or null gives 0.0, so an unset start release sorts before any real one. Otherwise

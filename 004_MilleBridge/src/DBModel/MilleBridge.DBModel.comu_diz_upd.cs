@@ -1,4 +1,3 @@
-using Dati;
 
 namespace MilleBridge.DBModel
 {

@@ -1,4 +1,4 @@
-using Dati;
+using System.Collections.Generic;
 
 namespace MilleBridge.DBModel
 {
@@ -12,6 +12,11 @@ namespace MilleBridge.DBModel
 			get { return _custom_cloumns; }
 			set	{ _custom_cloumns = value; }
 		}
+		
+		/// <summary>
+		/// tab_inc has no custom columns to preserve, so no update condition is given.
+		/// </summary>
+		public Dictionary<string, string> PreserveCustomCondition { get { return null; } }
 		
 		public string delete_marker_cloumn
 		{

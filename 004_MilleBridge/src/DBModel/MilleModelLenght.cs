@@ -50,7 +50,7 @@ namespace MilleBridge.DBModel
         /// <param name="objToInsert"></param>
         /// <param name="extractSubstring"></param>
         /// <returns></returns>
-        public T GetInsertableObject<T>(T objToInsert, bool extractSubstring)
+        public T GetInsertableObject<T>(T objToInsert, bool extractSubstring = true)
         {
             Type ClassType = typeof(T);
             List<Beans.SchemaField> schema = null;

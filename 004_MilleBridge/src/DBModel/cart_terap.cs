@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 using System.Data.Common;
-using Teltaza.DBSql;
 using log4net;
 using Eu.Teltaza.MilleCommons.Beans.Constants;
 namespace MilleBridge.DBModel

@@ -1,5 +1,4 @@
 using log4net;
-using MilleBridge.Extensions ;
 using Elvetia ;
 
 namespace MilleBridge.DBModel

@@ -1,6 +1,5 @@
 using System;
 using log4net;
-using MilleBridge.Extensions ;
 using Elvetia ;
 
 namespace MilleBridge.DBModel

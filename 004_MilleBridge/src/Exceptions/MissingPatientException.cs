@@ -1,5 +1,4 @@
 using Beans.Interface;
-using Beans.Models;
 using System;
 
 namespace MilleBridge.Exceptions

@@ -549,9 +549,9 @@ namespace MilleBridge.Queue
                         if (!string.IsNullOrEmpty(patient_id))
                         {
                             // A 22-character patient_id is used as it is. Any other length goes
-                            // through esa2string. The hex form from ConvertToHexIfNeeded is also
+                            // through HexToString. The hex form from ConvertToHexIfNeeded is also
                             // matched, so rows stored in either form are found.
-                            string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.esa2string();
+                            string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.HexToString();
                             var patient_id_esa = patient_id.ConvertToHexIfNeeded(22);
 
                             if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
@@ -735,7 +735,7 @@ namespace MilleBridge.Queue
 
                         if (!string.IsNullOrEmpty(patient_id))
                         {
-                            string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.esa2string();
+                            string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.HexToString();
                             var patient_id_esa = patient_id.ConvertToHexIfNeeded(22);
 
                             if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
@@ -867,7 +867,7 @@ namespace MilleBridge.Queue
 
                         if (!string.IsNullOrEmpty(patient_id))
                         {
-                            string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.esa2string();
+                            string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.HexToString();
                             var patient_id_esa = patient_id.ConvertToHexIfNeeded(22);
 
                             // Matches either the 22-character form or the hex form of the patient
@@ -1069,7 +1069,7 @@ namespace MilleBridge.Queue
                         AddParameter(command, "@receiverId", DbType.String, receiverIdMw.IdStr);
                         if (!string.IsNullOrEmpty(patientId))
                         {
-                            string patient_id_string = patientId.Length == 22 ? patientId : patientId.esa2string();
+                            string patient_id_string = patientId.Length == 22 ? patientId : patientId.HexToString();
                             var patient_id_esa = patientId.ConvertToHexIfNeeded(22);
 
                             GET_WAITING_LIST_PRESCRIPTION += "  AND ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
@@ -1120,7 +1120,7 @@ namespace MilleBridge.Queue
                         AddParameter(command, "@receiverId", DbType.String, receiverIdMw.IdStr);
                         if (!string.IsNullOrEmpty(patientId))
                         {
-                            string patient_id_string = patientId.Length == 22 ? patientId : patientId.esa2string();
+                            string patient_id_string = patientId.Length == 22 ? patientId : patientId.HexToString();
                             var patient_id_esa = patientId.ConvertToHexIfNeeded(22);
 
                             GET_WAITING_LIST_PRESCRIPTION += "  AND ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";

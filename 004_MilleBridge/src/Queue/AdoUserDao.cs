@@ -1,7 +1,7 @@
 using Beans;
 using Beans.Interface;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

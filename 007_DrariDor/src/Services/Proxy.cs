@@ -1,9 +1,5 @@
-using LoggerManager;
-using MilleBridgeClient;
-using CommonsBean;
 using SyncMLLibCommon;
 using System.Windows;
-using MilleCommons.Helper;
 
 namespace DrariDor.Services
 {

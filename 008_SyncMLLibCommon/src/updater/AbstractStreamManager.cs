@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using System.IO;
 using Utility.IniFiles.Light;
+using SyncMLContract;
 using log4net;
 
 namespace SyncMLLibCommon.updater

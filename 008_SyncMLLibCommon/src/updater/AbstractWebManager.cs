@@ -31,7 +31,7 @@ namespace SyncMLLibCommon.updater
 
         private System.Net.WebProxy _proxy = null;
 
-        private Eu.Dedalus.MilleCommons.Utility.BReq client = new Eu.Dedalus.MilleCommons.Utility.BReq();
+        private Eu.Teltaza.MilleCommons.Utility.BReq client = new Eu.Teltaza.MilleCommons.Utility.BReq();
 
         private int HTTP_TIMEOUT = 60000;
 

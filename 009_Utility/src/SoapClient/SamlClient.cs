@@ -1,7 +1,7 @@
 using System;
 using System.Security.Cryptography;
-using Eu.Dedalus.MilleCommons.Beans;
-using Milletu = Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Beans;
+using Milletu = Eu.Teltaza.MilleCommons.Utility;
 using System.Web.Services.Protocols;
 using System.Globalization;
 using System.Text;

@@ -48,7 +48,7 @@ namespace Utility.SoapClient
         }
 
 
-        public static void SetPinForPrivateKey(X509Certificate2 certificate, string pin)
+        public static void SetPinForPrivateKey(this X509Certificate2 certificate, string pin)
         {
             try
             {

@@ -1,6 +1,6 @@
 using System;
 
-using Eu.Dedalus.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans;
 
 namespace DAO.Millewin
 {

@@ -7,16 +7,16 @@ using System.Xml;
 using System.Xml.Linq;
 using Beans;
 using Beans.Commons;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
 using log4net;
 using Microsoft.Win32;
 using MilleBridge;
 using Elvetia.Millewin.Contract;
 using Newtonsoft.Json;
 using Utility;
-using MilleCommons = Eu.Dedalus.MilleCommons.Utility.MilleUtils;
+using MilleCommons = Eu.Teltaza.MilleCommons.Utility.MilleUtils;
 
 namespace DAO.Millewin
 {
@@ -1806,7 +1806,7 @@ namespace DAO.Millewin
 
                 // A contact is listed only if its address is non-blank and valid for the type.
                 // Parents are dropped when the patient is an adult.
-                if (!string.IsNullOrWhiteSpace(contactAddress) && addressType.IsValid(contactAddress, out string messageError, out string htmlRichClass) &&
+                if (!string.IsNullOrWhiteSpace(contactAddress) && Utility.Tools.IsValid(contactAddress, addressType, out string messageError, out string htmlRichClass) &&
                     ((assistito.isUnderage ||
                         !new string[] { "padre", "madre" }.Contains(role)))) // caso 1: contatto con recapito valido; caso 2: genitori da escludere se l'assistito è maggiorenne
                 {
@@ -1897,7 +1897,7 @@ namespace DAO.Millewin
                     controlFailed = (validSelectedAddresses && selectedIndexFromElementBox == lastIndex && textBoxLength > 0);
                     if (controlFailed && string.IsNullOrWhiteSpace(typedText))
                         TopMostMessageBox.Show("Inserire un recapito valido", "ATTENZIONE", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    else if (controlFailed && !addressType.IsValid(typedText, out string messageError, out string htmlRichClass))
+                    else if (controlFailed && !Utility.Tools.IsValid(typedText, addressType, out string messageError, out string htmlRichClass))
                     {
                         TopMostMessageBox.Show(messageError, "ATTENZIONE", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         // se non va bene ripropongo il valore inserito
@@ -1921,7 +1921,7 @@ namespace DAO.Millewin
                 {
                     // Only e-mail, mobile and phone map to patient fields. Other types are logged
                     // and not saved.
-                    if (!addressType.Equals(Utility.Tools.ContactAddressType.EMAIL) && !addressType.Equals(Utility.Tools.ContactAddressType.CELLULARE) && !addressType.Equals(Utility.Tools.ContactAddressType.TELEFONO))
+                    if (!addressType.Equals(Utility.Tools.ContactAddressType.EMAIL) && !addressType.Equals(Utility.Tools.ContactAddressType.TELEFONO_CELLULARE) && !addressType.Equals(Utility.Tools.ContactAddressType.TELEFONO))
                         ManagerProxy.getInstance().DebugMessageManager.MsgDbg(string.Format("Non è consentito il salvataggio del contatto nel db: tipo recapito non gestito {0}", addressType), LogLevel.Warning);
                     else
                     {
@@ -1966,7 +1966,7 @@ namespace DAO.Millewin
 
                                             // impostazione recapito...
                                             if (addressType.Equals(Utility.Tools.ContactAddressType.EMAIL)) pz.Email = typedText;
-                                            else if (addressType.Equals(Utility.Tools.ContactAddressType.CELLULARE)) pz.Cellulare = typedText;
+                                            else if (addressType.Equals(Utility.Tools.ContactAddressType.TELEFONO_CELLULARE)) pz.Cellulare = typedText;
                                             else if (addressType.Equals(Utility.Tools.ContactAddressType.TELEFONO)) pz.Telefono = typedText;
                                             else ManagerProxy.getInstance().DebugMessageManager.MsgDbg(string.Format("Contatto non salvato nel db: tipo contatto non gestito ({0})", addressType), LogLevel.Warning);
                                             // This stores the whole patient record with only the
@@ -2000,7 +2000,7 @@ namespace DAO.Millewin
                     string emailAssistito = datiAssistito?.Descendants("PERSONA")?.Descendants("e-mail")?.FirstOrDefault()?.Value.Trim() ?? string.Empty;
                     string cellulareAssistito = datiAssistito?.Descendants("PERSONA")?.Descendants("telefono_cellulare")?.FirstOrDefault()?.Value.Trim() ?? string.Empty;
                     string telefonoAssistito = datiAssistito?.Descendants("PERSONA")?.Descendants("numero_telefono")?.FirstOrDefault()?.Value.Trim() ?? string.Empty;
-                    var contactAddresses = new Dictionary<Utility.Tools.ContactAddressType, string>() { { Utility.Tools.ContactAddressType.EMAIL, emailAssistito }, { Utility.Tools.ContactAddressType.CELLULARE, cellulareAssistito }, { Utility.Tools.ContactAddressType.TELEFONO, telefonoAssistito } };
+                    var contactAddresses = new Dictionary<Utility.Tools.ContactAddressType, string>() { { Utility.Tools.ContactAddressType.EMAIL, emailAssistito }, { Utility.Tools.ContactAddressType.TELEFONO_CELLULARE, cellulareAssistito }, { Utility.Tools.ContactAddressType.TELEFONO, telefonoAssistito } };
                     contacts.Add(new Contact()
                     {
                         fullName = MilleUtils.CapitalizeWords(datiAssistito?.Descendants("PERSONA")?.Descendants("nome_persona")?.FirstOrDefault()?.Value.Trim(), false) + " " + datiAssistito?.Descendants("PERSONA")?.Descendants("cognome")?.FirstOrDefault()?.Value?.Trim().ToUpper(),
@@ -2023,7 +2023,7 @@ namespace DAO.Millewin
                             var emailRif = element?.Descendants("PERSONA")?.Descendants("e-mail")?.FirstOrDefault()?.Value.Trim() ?? string.Empty;
                             var cellulareRif = element?.Descendants("PERSONA")?.Descendants("telefono_cellulare")?.FirstOrDefault()?.Value.Trim() ?? string.Empty;
                             var telefonoRif = element?.Descendants("PERSONA")?.Descendants("numero_telefono")?.FirstOrDefault()?.Value.Trim() ?? string.Empty;
-                            var cAddresses = new Dictionary<Utility.Tools.ContactAddressType, string>() { { Utility.Tools.ContactAddressType.EMAIL, emailRif }, { Utility.Tools.ContactAddressType.CELLULARE, cellulareRif }, { Utility.Tools.ContactAddressType.TELEFONO, telefonoRif } };
+                            var cAddresses = new Dictionary<Utility.Tools.ContactAddressType, string>() { { Utility.Tools.ContactAddressType.EMAIL, emailRif }, { Utility.Tools.ContactAddressType.TELEFONO_CELLULARE, cellulareRif }, { Utility.Tools.ContactAddressType.TELEFONO, telefonoRif } };
                             contacts.Add(new Contact()
                             {
                                 fullName = MilleUtils.CapitalizeWords(element?.Descendants("PERSONA")?.Descendants("nome_persona")?.FirstOrDefault()?.Value?.Trim(), false) + " " + element?.Descendants("PERSONA")?.Descendants("cognome")?.FirstOrDefault()?.Value?.Trim()?.ToUpper(),
@@ -2053,7 +2053,7 @@ namespace DAO.Millewin
             {
                 // 1 - Recupero recapiti e tipo 
                 string role = c.role?.Trim();
-                string cellulareAssistito = c.contactAddresses[Utility.Tools.ContactAddressType.CELLULARE];
+                string cellulareAssistito = c.contactAddresses[Utility.Tools.ContactAddressType.TELEFONO_CELLULARE];
                 string telefonoAssistito = c.contactAddresses[Utility.Tools.ContactAddressType.TELEFONO];
 
                 // 2 - cerco i contatti cellulari/telefono validi
@@ -2061,11 +2061,11 @@ namespace DAO.Millewin
                 {
                     // A contact qualifies with a valid mobile number, or failing that a valid
                     // landline.
-                    if (!string.IsNullOrWhiteSpace(cellulareAssistito) && Utility.Tools.ContactAddressType.CELLULARE.IsValid(cellulareAssistito, out string _, out string _))      // caso 1: Cellulare valido 
+                    if (!string.IsNullOrWhiteSpace(cellulareAssistito) && Utility.Tools.IsValid(cellulareAssistito, Utility.Tools.ContactAddressType.TELEFONO_CELLULARE, out string _, out string _))      // caso 1: Cellulare valido 
                     {
                         selectElementsValidContact.Add(c);
                     }
-                    else if (!string.IsNullOrWhiteSpace(telefonoAssistito) && Utility.Tools.ContactAddressType.TELEFONO.IsValid(telefonoAssistito, out string _, out string _)) // caso 2: Telefono valido 
+                    else if (!string.IsNullOrWhiteSpace(telefonoAssistito) && Utility.Tools.IsValid(telefonoAssistito, Utility.Tools.ContactAddressType.TELEFONO, out string _, out string _)) // caso 2: Telefono valido 
                     {
                         selectElementsValidContact.Add(c);
                     }
@@ -2088,7 +2088,7 @@ namespace DAO.Millewin
                 // 2 - cerco i contatti email validi
                 if (assistito.isUnderage || !new string[] { "padre", "madre" }.Contains(role)) // genitori da escludere se l'assistito è maggiorenne
                 {
-                    if (!string.IsNullOrWhiteSpace(emailAssistito) && Utility.Tools.ContactAddressType.EMAIL.IsValid(emailAssistito, out string _, out string _))      // Email valida 
+                    if (!string.IsNullOrWhiteSpace(emailAssistito) && Utility.Tools.IsValid(emailAssistito, Utility.Tools.ContactAddressType.EMAIL, out string _, out string _))      // Email valida 
                     {
                         selectElementsValidContact.Add(c);
                     }

@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
 using Beans;
-using DAO.Web;
 using MilleBridge;
 using MilleBridge.DBModel;
 using Elvetia.Security.SmartcardLibrary;
@@ -101,7 +100,7 @@ namespace DAO.Millewin
                         string serialNumber = MW_SessionParams.Get("SC_SERIAL_NUMBER");
                         if (!string.IsNullOrEmpty(pin) && !string.IsNullOrEmpty(serialNumber))
                         {
-                            authCert = CertificateManager.GetCertificateWithSerialNumber(serialNumber);
+                            authCert = ManagerProxy.getInstance().CertManager.getResourceFromStore(serialNumber);
                             // This assumes a certificate with that serial number exists. A null
                             // result would throw here instead of falling back.
                             authCert.SetPinForPrivateKey(pin);

@@ -1,5 +1,4 @@
 using Beans;
-using Beans.Base;
 using Beans.Interface;
 using Elvetia.SqlFilter.Criterion;
 using Eu.Teltaza.MilleCommons.Beans;

@@ -1,0 +1,20 @@
+using System;
+using Beans.Interface;
+
+namespace Beans
+{
+    /// <summary>Consiglio dato al paziente (cart_consig): codice, descrizione e testo.</summary>
+    public class Consiglio
+    {
+        public string Id { get; set; }
+        public IIdMw IdPazienteMw { get; set; }
+        public IIdMw IdMedico { get; set; }
+        public string IdProblema { get; set; }
+        public string Riferimento { get; set; }
+        public string Descrizione { get; set; }
+        public string Testo { get; set; }
+        public DateTime? DataInizio { get; set; }
+        public DateTime? DataAggiornamento { get; set; }
+        public bool? Stampato { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Beans
+{
+    /// <summary>Voce del catalogo delle prestazioni incentivanti (tab_inc).</summary>
+    public class PrestIncentBase
+    {
+        public string Id { get; set; }
+        public string Nome { get; set; }
+        public string Tipo { get; set; }
+        public decimal Prezzo { get; set; }
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using Beans.Abstract;
+
+namespace Beans
+{
+    /// <summary>
+    /// Una prova di carico della sincronizzazione: quanti utenti, quanti thread e da quale
+    /// postazione.
+    /// </summary>
+    public class SyncTuningTest : AbstractPropertyBean
+    {
+        public int Id { get; set; }
+        public DateTime? DateStart { get; set; }
+        public DateTime? DateEnd { get; set; }
+        public int TotalUsers { get; set; }
+        public int ConcurrentThreads { get; set; }
+        public string IpPostazioneTest { get; set; }
+    }
+
+    /// <summary>
+    /// Un utente coinvolto in una prova, con il backend su cui sincronizza.
+    /// </summary>
+    public class SyncTuningUser : AbstractPropertyBean
+    {
+        public string Id { get; set; }
+        public int Test_id { get; set; }
+        public string Userid { get; set; }
+        public string Nome { get; set; }
+        public string Cognome { get; set; }
+        public string Cf { get; set; }
+        public string Backend_ip_address { get; set; }
+        public string Backend_db_name { get; set; }
+        public string Backend_port_number { get; set; }
+        public int TotPazienti { get; set; }
+        public DateTime? DateStart { get; set; }
+        public DateTime? DateEnd { get; set; }
+    }
+
+    /// <summary>
+    /// I tempi misurati per un paziente in una prova (millisecondi).
+    /// </summary>
+    public class SyncTuningPatient
+    {
+        public string Id { get; set; }
+        public int Test_id { get; set; }
+        public string Userid { get; set; }
+        public string Patientid { get; set; }
+        public string Nome { get; set; }
+        public string Cognome { get; set; }
+        public string Cf { get; set; }
+        public long Get_token_db_time { get; set; }
+        public long Get_patient_db_time { get; set; }
+        public long Get_token_service_time { get; set; }
+        public long Get_patient_service_time { get; set; }
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Utility.IniFiles.Light
+{
+    /// <summary>
+    /// Lettura di un file INI: Sections[sezione][chiave] dà il valore. Sezioni e chiavi non
+    /// distinguono maiuscole e minuscole, come in Windows; una sezione o una chiave assente solleva
+    /// KeyNotFoundException. Le righe che iniziano con ';' o '#' sono commenti, le chiavi prima di
+    /// ogni sezione sono ignorate e una chiave ripetuta tiene l'ultimo valore.
+    /// </summary>
+    public class IniFileLight
+    {
+        public Dictionary<string, Dictionary<string, string>> Sections { get; private set; }
+
+        public IniFileLight(string fileName)
+        {
+            Sections = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+
+            Dictionary<string, string> current = null;
+            foreach (string rawLine in File.ReadAllLines(fileName))
+            {
+                string line = rawLine.Trim();
+                if (line.Length == 0 || line.StartsWith(";") || line.StartsWith("#"))
+                    continue;
+
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                {
+                    string name = line.Substring(1, line.Length - 2).Trim();
+                    if (!Sections.TryGetValue(name, out current))
+                    {
+                        current = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        Sections.Add(name, current);
+                    }
+                    continue;
+                }
+
+                int eq = line.IndexOf('=');
+                if (current == null || eq <= 0)
+                    continue;
+
+                string value = line.Substring(eq + 1).Trim();
+                if (value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\""))
+                    value = value.Substring(1, value.Length - 2);
+                current[line.Substring(0, eq).Trim()] = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Eu.Teltaza.MilleCommons.Utility
+{
+    /// <summary>
+    /// Cifratura simmetrica di testi con AES-256 (CBC, PKCS7). La chiave è ricavata dalla frase
+    /// segreta con PBKDF2 (Rfc2898, 10000 iterazioni) su un sale casuale; il risultato, in base64,
+    /// contiene nell'ordine sale (16 byte), IV (16 byte) e testo cifrato, così ogni cifratura dello
+    /// stesso testo è diversa e la decifratura ha bisogno solo della frase segreta.
+    /// </summary>
+    public static class Crypto
+    {
+        private const int SALT_SIZE = 16;
+        private const int IV_SIZE = 16;
+        private const int KEY_SIZE = 32;
+        private const int ITERATIONS = 10000;
+
+        public static string Encrypt(string plainText, string passPhrase)
+        {
+            if (plainText == null)
+                return null;
+
+            byte[] salt = new byte[SALT_SIZE];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(salt);
+            }
+
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = DeriveKey(passPhrase, salt);
+                aes.GenerateIV();
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
+
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    ms.Write(salt, 0, salt.Length);
+                    ms.Write(aes.IV, 0, aes.IV.Length);
+                    using (CryptoStream cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write))
+                    {
+                        byte[] data = Encoding.UTF8.GetBytes(plainText);
+                        cs.Write(data, 0, data.Length);
+                    }
+                    return Convert.ToBase64String(ms.ToArray());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Inverso di Encrypt. Se il testo non è un cifrato valido per quella frase segreta, solleva
+        /// l'eccezione con throwOnError, altrimenti restituisce null.
+        /// </summary>
+        public static string Decrypt(string cipherText, string passPhrase, bool throwOnError = true)
+        {
+            try
+            {
+                if (cipherText == null)
+                    return null;
+
+                byte[] all = Convert.FromBase64String(cipherText);
+                if (all.Length < SALT_SIZE + IV_SIZE + 16)
+                    throw new CryptographicException("Testo cifrato troppo corto");
+
+                byte[] salt = new byte[SALT_SIZE];
+                byte[] iv = new byte[IV_SIZE];
+                Buffer.BlockCopy(all, 0, salt, 0, SALT_SIZE);
+                Buffer.BlockCopy(all, SALT_SIZE, iv, 0, IV_SIZE);
+
+                using (Aes aes = Aes.Create())
+                {
+                    aes.Key = DeriveKey(passPhrase, salt);
+                    aes.IV = iv;
+                    aes.Mode = CipherMode.CBC;
+                    aes.Padding = PaddingMode.PKCS7;
+
+                    using (ICryptoTransform decryptor = aes.CreateDecryptor())
+                    {
+                        byte[] plain = decryptor.TransformFinalBlock(all, SALT_SIZE + IV_SIZE, all.Length - SALT_SIZE - IV_SIZE);
+                        return Encoding.UTF8.GetString(plain);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                if (throwOnError)
+                    throw;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Cifra un testo (es. una riga di log con dati personali) con la chiave dell'organizzazione.
+        /// </summary>
+        public static string EncryptText(string plainText)
+        {
+            return Encrypt(plainText, OID_Organization.ROOT.GetOid());
+        }
+
+        private static byte[] DeriveKey(string passPhrase, byte[] salt)
+        {
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(passPhrase ?? string.Empty, salt, ITERATIONS))
+            {
+                return pbkdf2.GetBytes(KEY_SIZE);
+            }
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System.Runtime.CompilerServices;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
+
+namespace Elvetia.Millewin.Contract
+{
+    /// <summary>
+    /// Messaggi di debug per lo sviluppatore e interruttori mw_gate che governano il debug.
+    /// </summary>
+    public interface IDebugMessageManager
+    {
+        void MsgDbg(string functionName, string message, LogLevel logLevel);
+
+        /// <summary>
+        /// Funzione, file sorgente e riga del chiamante sono riempiti dal compilatore quando non
+        /// vengono passati.
+        /// </summary>
+        void MsgDbg(string message, LogLevel logLevel, [CallerMemberName] string functionName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0);
+
+        bool ShowWarningAndAskConfirmationToExit(string messageHeader, string messageBody, string title, bool isDebugMessage);
+
+        string GetForcedExchangeFile(string projectId, string servizio, bool getResponseType = true, int filterIndex = 2);
+
+        bool IsMwDebugging();
+
+        bool IsGateDebugging();
+
+        bool IsGateDeveloping();
+
+        bool IsGateLogging();
+    }
+}

@@ -1,0 +1,14 @@
+namespace Elvetia.Millewin.Contract
+{
+    /// <summary>
+    /// Risorse testuali (es. fogli XSLT) lette per chiave.
+    /// </summary>
+    public interface IResourceManager
+    {
+        string getResource(string key);
+
+        bool remove(string key);
+
+        bool add(string key, string value, bool replace = false);
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Elvetia.Millewin.Contract
+{
+    /// <summary>
+    /// Cache dei token per nome del token e codice fiscale.
+    /// </summary>
+    public interface ITokenManager
+    {
+        T GetToken<T>(string tokenName, string cf) where T : class;
+
+        bool PutToken<T>(T token, string tokenName, string cf, DateTime Expires) where T : class;
+
+        bool RemoveToken(string tokenName, string cf);
+    }
+}

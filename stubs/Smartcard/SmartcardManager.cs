@@ -1,0 +1,40 @@
+// STAND-IN for the smart-card reader device (PC/SC readers and the CNS card), which is not on
+// these machines. It stands where the product's smart-card library (Elvetia.Security.SmartcardLibrary)
+// would be and reports what this machine has: no reader and no card.
+using System.Collections.Generic;
+
+namespace Elvetia.Security.SmartcardLibrary
+{
+    /// <summary>
+    /// Stand-in del gestore dei lettori di smart card: su questa macchina non ci sono lettori.
+    /// </summary>
+    public class SmartcardManager
+    {
+        private static readonly SmartcardManager _manager = new SmartcardManager();
+
+        private SmartcardManager()
+        {
+        }
+
+        public static SmartcardManager GetManager()
+        {
+            return _manager;
+        }
+
+        /// <summary>
+        /// Nomi dei lettori collegati: nessuno.
+        /// </summary>
+        public List<string> ListReaders()
+        {
+            return new List<string>();
+        }
+
+        /// <summary>
+        /// Senza lettori nessuna carta può essere inserita.
+        /// </summary>
+        public bool isAnySmartCardInserted()
+        {
+            return ListReaders().Count > 0;
+        }
+    }
+}
