@@ -1,45 +1,57 @@
 using System;
 using System.Configuration;
-using System.IO;
-using System.Xml.Serialization;
-using Beans.Schede;
+using System.Linq;
+using System.Reflection;
+using Utility;
 
 namespace BackEnd.Example
 {
+    /// <summary>Marca un metodo statico int M(string[] args) come job dell'esempio, col nome dato.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public class JobAttribute : Attribute
+    {
+        public string Name { get; }
+        public JobAttribute(string name) { Name = name; }
+    }
+
     /// <summary>
     /// L'esempio fa la parte del programma ospite: legge i parametri di connessione, crea le classi
     /// del progetto ed esegue il job indicato sulla riga di comando, stampando il risultato.
+    /// I job stanno nei file Jobs*.cs, uno per parte.
     /// </summary>
     public static class Program
     {
-        static string Setting(string key) =>
+        public static string Setting(string key) =>
             Environment.GetEnvironmentVariable("BACKEND_DB_" + key.ToUpperInvariant()) ?? ConfigurationManager.AppSettings[key];
+
+        /// <summary>I parametri di connessione dal config (o dall'ambiente); database diverso se dato.</summary>
+        public static DBConnectionParams Connection(string database = null) => new DBConnectionParams
+        {
+            HostName = Setting("host"),
+            PortNumber = int.Parse(Setting("port")),
+            DataBaseName = database ?? Setting("database"),
+            UserName = Setting("user"),
+            UserPassword = Setting("password"),
+            Provider = Setting("provider"),
+        };
 
         public static int Main(string[] args)
         {
-            if (args.Length == 0)
+            var jobs = typeof(Program).Assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Where(m => m.GetCustomAttribute<JobAttribute>() != null).ToDictionary(m => m.GetCustomAttribute<JobAttribute>().Name);
+            if (args.Length == 0 || !jobs.ContainsKey(args[0]))
             {
-                Console.Error.WriteLine("uso: BackEnd.Example.exe <job> [argomenti]   (vedi README)");
+                Console.Error.WriteLine("uso: BackEnd.Example.exe <job> [argomenti]; job: " + string.Join(", ", jobs.Keys.OrderBy(k => k)));
                 return 2;
             }
-            string job = args[0];
-            switch (job)
+            try
             {
-                case "scheda-diabetologica":
-                    {
-                        // legge la scheda dal file XML, ne stampa i campi e la riscrive (secondo argomento, o a video)
-                        var xs = new XmlSerializer(typeof(SchedaDiabetologica));
-                        SchedaDiabetologica s;
-                        using (var r = File.OpenRead(args[1])) s = (SchedaDiabetologica)xs.Deserialize(r);
-                        foreach (var p in typeof(SchedaDiabetologica).GetProperties())
-                            if (char.IsUpper(p.Name[0])) Console.WriteLine("{0} = {1}", p.Name, p.GetValue(s));
-                        using (var w = args.Length > 2 ? (TextWriter)new StreamWriter(args[2]) : Console.Out) xs.Serialize(w, s);
-                        Console.WriteLine();
-                        return 0;
-                    }
-                default:
-                    Console.Error.WriteLine("job sconosciuto: " + job);
-                    return 2;
+                return (int)jobs[args[0]].Invoke(null, new object[] { args.Skip(1).ToArray() });
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.Error.WriteLine(e.InnerException);
+                return 1;
             }
         }
     }

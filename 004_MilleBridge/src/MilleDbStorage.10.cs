@@ -4,8 +4,6 @@ using System.Data;
 using System.Data.Common;
 using System.Reflection.Emit;
 using Eu.Teltaza.MilleCommons.Beans;
-using Eu.Teltaza.MilleCommons.Durate;
-using Eu.Teltaza.MilleCommons.Extensions;
 using Eu.Teltaza.MilleCommons.Utility;
 using log4net;
 using MilleBridge.DBModel;

@@ -1,3 +1,4 @@
+using Beans;
 using Eu.Teltaza.MilleCommons.Beans;
 using Eu.Teltaza.MilleCommons.Utility;
 using log4net;

@@ -1,6 +1,5 @@
 using System.Xml;
 using Eu.Teltaza.MilleCommons.Beans;
-using Eu.Teltaza.MilleCommons.Utility;
 using Elvetia.Log;
 
 namespace Elvetia.Millewin.Contract

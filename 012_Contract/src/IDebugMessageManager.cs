@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Eu.Teltaza.MilleCommons.Beans;
-using Eu.Teltaza.MilleCommons.Utility;
 
 namespace Elvetia.Millewin.Contract
 {

@@ -179,7 +179,7 @@ namespace DAO_BASE
 
                     WebServiceConfig config = new WebServiceConfig();
                     config.WSUrl = regValues.Url;
-                    config.SecurityVersion = SoapVersion.Soap11;
+                    config.SecurityVersion = SoapVersion.SOAP11;
                     SamlClient client = new SamlClient(config, delegateLog, delegateLogFile);
                     // credentialsWithProxy must not be null; it also supplies the username and
                     // password for the request.
@@ -317,7 +317,7 @@ namespace DAO_BASE
                                           {
                                            WSUrl = url,
                                            SecurityUrl = url,
-                                           SecurityVersion = SoapVersion.Soap11
+                                           SecurityVersion = SoapVersion.SOAP11
                                           };
 
             SamlClient client = new SamlClient(config, delegateLog, delegateLogFile);

@@ -305,6 +305,19 @@ namespace MilleBridge.Adapter
             return ProcessPatientList<Beans.Beans.PazienteBase>(patients, Storage);
         }
 
+        public Beans.Interface.IPazienteBase GetPatientFromCF(string userid, string cf, bool includePatientsFromAssocianti, out string msgPatientNotFound)
+        {
+            return new PazienteAdapter(BackEnd).GetPatientFromCF(userid, cf, includePatientsFromAssocianti, out msgPatientNotFound);
+        }
+
+        /// <summary>
+        /// Salva i soli dati anagrafici, attraverso PazienteAdapter: il paziente deve essere un IPaziente.
+        /// </summary>
+        public int StorePatient(Beans.Interface.IPazienteBase paz, bool checkTitolare, bool forceInsert)
+        {
+            return new PazienteAdapter(BackEnd).StorePatient(paz as IPaziente, checkTitolare, forceInsert, true);
+        }
+
         public bool DeletePatient(string IdPaziente, bool idFamiglia)
         {
             // Defaults: no deletion-history entry and no doctor id.

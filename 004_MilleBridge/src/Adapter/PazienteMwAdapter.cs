@@ -537,35 +537,35 @@ namespace MilleBridge.Adapter
                 //recupero famiglia
                 pm.FamigliaPaziente = famAdapter.GetFamigliaByID(p3.cod_fam);
 
-                pm.Accertamenti = accAdapter.GetAccertamenti(pm.IdMw.IdStr);
-                pm.Allergie = allergAdapter.GetAllergieByPatient(pm.IdMw.IdStr);
-                pm.Certificati = certAdapter.GetCertificatiByPatient(pm.IdMw.IdStr);
-                pm.Esenzioni = eseAdapter.GetEsenzioniByPatient(pm.IdMw.IdStr);
-                pm.Intolleranze =intollAdapter.GetIntolleranzeByPatient(pm.IdMw.IdStr);
-                pm.PrestazioniIncentivanti = ppipAdapter.GetPpipByPatient(pm.IdMw.IdStr);
-                pm.Pressioni = pressAdapter.GetPressioneByPatient(pm.IdMw.IdStr);
+                pm.Accertamenti = accAdapter.GetAccertamenti(pm.IdMw.IdStr, null, null, null, false, false, true);
+                pm.Allergie = allergAdapter.GetAllergieByPatient(pm.IdMw.IdStr, null, false, true);
+                pm.Certificati = certAdapter.GetCertificatiByPatient(pm.IdMw.IdStr, null);
+                pm.Esenzioni = eseAdapter.GetEsenzioniByPatient(pm.IdMw.IdStr, null, false, false);
+                pm.Intolleranze =intollAdapter.GetIntolleranzeByPatient(pm.IdMw.IdStr, null, false, false);
+                pm.PrestazioniIncentivanti = ppipAdapter.GetPpipByPatient(pm.IdMw.IdStr, null, null, null, null, null);
+                pm.Pressioni = pressAdapter.GetPressioneByPatient(pm.IdMw.IdStr, null, false);
 
                 // Problems take extra positional flags; their meaning belongs to the problem
                 // adapter, so keep the order if editing.
                 pm.Problemi = probAdapter.GetProblemiByPatient(true, pm.IdMw.IdStr, null, false, false, false, false);
 
-                pm.Terapie = terapAdapter.GetTerapieByPatient(pm.IdMw.IdStr);
-                pm.Vaccini = vaccinoAdapter.GetVaccinoByPatient(pm.IdMw.IdStr);
+                pm.Terapie = terapAdapter.GetTerapieByPatient(pm.IdMw.IdStr, null, null, false, false);
+                pm.Vaccini = vaccinoAdapter.GetVaccinoByPatient(pm.IdMw.IdStr, null, TipoEstrazioneVaccino.Tutti);
                 // Visits are the only section filtered by both doctor and patient, which is why
                 // Medico.IdMw must be set before this line.
-                pm.Visite = visitaAdapter.GetVisiteByPatient(pm.Medico.IdMw.IdStr, pm.IdMw.IdStr);
-                pm.Descrizioni = descAdapter.GetDescrizioniByPatient(pm.IdMw.IdStr);
-                pm.Impegnative = impAdapter.GetImpegnativeByPatient(pm.IdMw.IdStr);
-                pm.Allegati = allAdapter.GetAllegatiByPatient(pm.IdMw.IdStr);
-                pm.Consigli = consiglioAdapter.GetConsigliByPatient(pm.IdMw.IdStr);
-                pm.Richieste = richAdapter.GetRiabilitazioniByPatient(pm.IdMw.IdStr);
-                pm.Concessioni = concAdapter.GetConcessioniByPatient(pm.IdMw.IdStr);
-                pm.RilevazioniAltezza = misureAdapter.GetAltezzeByPatient(pm.IdMw.IdStr);
-                pm.RilevazioniBMI = misureAdapter.GetBmiByPatient(pm.IdMw.IdStr);
-                pm.RilevazioniPeso = misureAdapter.GetMisurePesoByPatient(pm.IdMw.IdStr);
-                pm.RilevazioniGlicemia = misureAdapter.GetGlicemieByPatient(pm.IdMw.IdStr);
-                pm.PianiTerapeutici = pianoAdapter.GetPianiByPatient(pm.IdMw.IdStr);
-                pm.Registri = regAdapter.GetRegistriByPatient(pm.IdMw.IdStr);
+                pm.Visite = visitaAdapter.GetVisiteByPatient(pm.Medico.IdMw.IdStr, pm.IdMw.IdStr, null, null, null);
+                pm.Descrizioni = descAdapter.GetDescrizioniByPatient(pm.IdMw.IdStr, null, null);
+                pm.Impegnative = impAdapter.GetImpegnativeByPatient(pm.IdMw.IdStr, null);
+                pm.Allegati = allAdapter.GetAllegatiByPatient(pm.IdMw.IdStr, null, null);
+                pm.Consigli = consiglioAdapter.GetConsigliByPatient(pm.IdMw.IdStr, null);
+                pm.Richieste = richAdapter.GetRiabilitazioniByPatient(pm.IdMw.IdStr, null);
+                pm.Concessioni = concAdapter.GetConcessioniByPatient(pm.IdMw.IdStr, null);
+                pm.RilevazioniAltezza = misureAdapter.GetAltezzeByPatient(pm.IdMw.IdStr, null, false);
+                pm.RilevazioniBMI = misureAdapter.GetBmiByPatient(pm.IdMw.IdStr, null, false);
+                pm.RilevazioniPeso = misureAdapter.GetMisurePesoByPatient(pm.IdMw.IdStr, null, false);
+                pm.RilevazioniGlicemia = misureAdapter.GetGlicemieByPatient(pm.IdMw.IdStr, null, false);
+                pm.PianiTerapeutici = pianoAdapter.GetPianiByPatient(pm.IdMw.IdStr, null);
+                pm.Registri = regAdapter.GetRegistriByPatient(pm.IdMw.IdStr, null);
 
                 // The geriatric forms are loaded with the whole id object and two null filters,
                 // unlike the other sections that take the id string.

@@ -2,10 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Data.Common;
 using log4net;
-using Eu.Teltaza.MilleCommons.Beans.Constants;
-using Eu.Teltaza.MilleCommons.Beans.Enums;
 using Eu.Teltaza.MilleCommons.Utility;
-using Eu.Teltaza.MilleCommons.Beans.Common;
 namespace MilleBridge.DBModel
 	{
 	///<summary>

@@ -1,10 +1,7 @@
 using System.Data.SqlClient;
 using System.Data.Common;
 using log4net;
-using Eu.Teltaza.MilleCommons.Beans.Constants;
 using Eu.Teltaza.MilleCommons.Utility;
-using Eu.Teltaza.MilleCommons.Beans.Common;
-using Eu.Teltaza.MilleCommons.Beans.Enums;
 namespace MilleBridge.DBModel
 	{
 	///<summary>

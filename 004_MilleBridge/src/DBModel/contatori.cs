@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Data.Common;
 using log4net;
-using Eu.Teltaza.MilleCommons.Beans.Constants;
 namespace MilleBridge.DBModel
 	{
 	///<summary>

@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using System.Data.Common;
 using log4net;
-using Eu.Teltaza.MilleCommons.Beans.Constants;
 namespace MilleBridge.DBModel
 	{
 	///<summary>

@@ -23,6 +23,16 @@ namespace Eu.Teltaza.MilleCommons.Utility
             return GetValue(xd, null, xPath);
         }
 
+        /// <summary>
+        /// Come sopra, sul testo XML.
+        /// </summary>
+        public static string GetValue(string xml, string xPath)
+        {
+            XmlDocument xd = new XmlDocument();
+            xd.LoadXml(xml);
+            return GetValue(xd, null, xPath);
+        }
+
         public static string GetValue(XmlDocument xd, XmlNamespaceManager nsmgr, string xPath)
         {
             XmlNode node = nsmgr == null ? xd.SelectSingleNode(xPath) : xd.SelectSingleNode(xPath, nsmgr);
@@ -76,13 +86,14 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Applica il foglio XSLT (percorso o URI) al testo XML; il resolver serve per document() e
-        /// xsl:include del foglio.
+        /// Applica il foglio XSLT (il suo testo, come lo dà XsltManager) al testo XML; il resolver
+        /// serve per document() e xsl:include del foglio.
         /// </summary>
-        public static string TransformXml(string xml, string xsltUri, XmlResolver resolver)
+        public static string TransformXml(string xml, string xsltText, XmlResolver resolver)
         {
             XslCompiledTransform xslt = new XslCompiledTransform();
-            xslt.Load(xsltUri, new XsltSettings(true, false), resolver ?? new XmlUrlResolver());
+            using (XmlReader xsltReader = XmlReader.Create(new StringReader(xsltText)))
+                xslt.Load(xsltReader, new XsltSettings(true, false), resolver ?? new XmlUrlResolver());
 
             XmlDocument input = new XmlDocument();
             input.LoadXml(xml);

@@ -343,7 +343,7 @@ namespace DAO.Millewin
                     if (servizio == "SATPE")
                     {
                         // Temporary extra code only for Sicilia SATPE
-                        string code = MilleCommons.GetValue(xmlEndDoc, xmlEndDoc.DocumentElement + "/code/@code");
+                        string code = MilleCommons.GetValue(xmlEndDoc, xmlEndDoc.DocumentElement.Name + "/code/@code");
                         suffPrint = "_" + code + suffPrint;
                         suffView = "_" + code + suffView;
                     }

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace Utility.IO.FastDBF
+{
+    /// <summary>
+    /// Scrittura di un file DBF (dBASE III): si apre il file, si definiscono le colonne in Header,
+    /// si scrivono i record; Close aggiorna il numero dei record nell'intestazione e chiude il file
+    /// con il marcatore di fine (0x1A). I testi sono scritti nella codifica data (es. 1252).
+    /// </summary>
+    public class DbfFile
+    {
+        private readonly Encoding encoding;
+        private FileStream stream;
+        private bool headerWritten;
+
+        public DbfHeader Header { get; private set; }
+
+        public DbfFile(Encoding encoding)
+        {
+            this.encoding = encoding;
+            Header = new DbfHeader();
+        }
+
+        public void Open(string path, FileMode mode)
+        {
+            stream = new FileStream(path, mode, FileAccess.ReadWrite);
+            headerWritten = false;
+        }
+
+        /// <summary>
+        /// Accoda il record; con clearRecordAfterWrite ne svuota i valori per riusarlo.
+        /// </summary>
+        public void Write(DbfRecord record, bool clearRecordAfterWrite)
+        {
+            EnsureHeader();
+
+            byte[] data = new byte[Header.RecordLength];
+            for (int i = 0; i < data.Length; i++)
+                data[i] = (byte)' ';
+
+            int offset = 1;
+            for (int i = 0; i < Header.Columns.Count; i++)
+            {
+                DbfColumn column = Header.Columns[i];
+                string value = record.GetValue(i) ?? string.Empty;
+                byte[] bytes = encoding.GetBytes(value);
+                int count = Math.Min(bytes.Length, column.Length);
+                // numeri allineati a destra, il resto a sinistra; i testi troppo lunghi sono troncati
+                int start = column.ColumnType == DbfColumn.DbfColumnType.Number ? offset + column.Length - count : offset;
+                Array.Copy(bytes, 0, data, start, count);
+                offset += column.Length;
+            }
+
+            stream.Seek(0, SeekOrigin.End);
+            stream.Write(data, 0, data.Length);
+            Header.RecordCount++;
+
+            if (clearRecordAfterWrite)
+                record.Clear();
+        }
+
+        public void Close()
+        {
+            if (stream == null)
+                return;
+
+            try
+            {
+                EnsureHeader();
+                stream.Seek(0, SeekOrigin.End);
+                stream.WriteByte(0x1A);
+                // riscrive l'intestazione con il numero definitivo dei record
+                stream.Seek(0, SeekOrigin.Begin);
+                Header.Write(stream, encoding);
+                stream.Flush();
+            }
+            finally
+            {
+                stream.Dispose();
+                stream = null;
+            }
+        }
+
+        private void EnsureHeader()
+        {
+            if (stream == null)
+                throw new InvalidOperationException("File DBF non aperto");
+            if (headerWritten)
+                return;
+
+            Header.Locked = true;
+            stream.SetLength(0);
+            Header.Write(stream, encoding);
+            headerWritten = true;
+        }
+    }
+}

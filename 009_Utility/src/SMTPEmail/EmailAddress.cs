@@ -1,0 +1,41 @@
+using System;
+using System.Net.Mail;
+using System.Text.RegularExpressions;
+
+namespace Utility.SMTPEmail
+{
+    /// <summary>
+    /// Un indirizzo e-mail e la sua validità: forma locale@dominio, con un dominio che ha almeno
+    /// un punto e un suffisso di due o più lettere, senza spazi e senza nome visualizzato.
+    /// </summary>
+    public class EmailAddress
+    {
+        private static readonly Regex Pattern = new Regex(
+            @"^[A-Za-z0-9!#$%&'*+/=?^_`{|}~-]+(\.[A-Za-z0-9!#$%&'*+/=?^_`{|}~-]+)*@([A-Za-z0-9]([A-Za-z0-9-]*[A-Za-z0-9])?\.)+[A-Za-z]{2,}$",
+            RegexOptions.Compiled);
+
+        public string Address { get; private set; }
+
+        public EmailAddress(string address)
+        {
+            Address = address == null ? null : address.Trim();
+        }
+
+        public bool IsValid
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(Address) || !Pattern.IsMatch(Address))
+                    return false;
+                try
+                {
+                    return new MailAddress(Address).Address == Address;
+                }
+                catch (FormatException)
+                {
+                    return false;
+                }
+            }
+        }
+    }
+}

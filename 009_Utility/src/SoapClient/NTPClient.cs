@@ -1,0 +1,126 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+
+namespace Utility.SoapClient
+{
+    /// <summary>
+    /// Client SNTP (RFC 4330): interroga un server NTP via UDP e ne legge l'ora di trasmissione.
+    /// Il server può indicare la porta ("host:porta"); senza porta si usa la 123.
+    /// </summary>
+    public class NTPClient
+    {
+        private const int NTP_PORT = 123;
+        private const int PACKET_SIZE = 48;
+        private const int TIMEOUT_MS = 3000;
+        private static readonly DateTime NtpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        private readonly string host;
+        private readonly int port;
+
+        /// <summary>
+        /// Ora (locale) a cui il server ha spedito la risposta.
+        /// </summary>
+        public DateTime TransmitTimestamp { get; private set; }
+
+        public NTPClient(string host)
+        {
+            int colon = host.LastIndexOf(':');
+            int p;
+            if (colon > 0 && host.IndexOf(':') == colon && int.TryParse(host.Substring(colon + 1), out p))
+            {
+                this.host = host.Substring(0, colon);
+                this.port = p;
+            }
+            else
+            {
+                this.host = host;
+                this.port = NTP_PORT;
+            }
+        }
+
+        /// <summary>
+        /// Invia la richiesta (versione 3, modo client) e legge la risposta; con updateSystemTime
+        /// imposta anche l'orologio di sistema (serve il privilegio di Windows). Solleva eccezione se
+        /// il server non risponde entro 3 secondi o la risposta non è valida.
+        /// </summary>
+        public void Connect(bool updateSystemTime)
+        {
+            byte[] request = new byte[PACKET_SIZE];
+            request[0] = 0x1B; // LI = 0, VN = 3, Mode = 3 (client)
+
+            IPAddress address;
+            if (!IPAddress.TryParse(host, out address))
+                address = Dns.GetHostAddresses(host)[0];
+
+            byte[] response;
+            using (UdpClient udp = new UdpClient(address.AddressFamily))
+            {
+                udp.Client.ReceiveTimeout = TIMEOUT_MS;
+                udp.Client.SendTimeout = TIMEOUT_MS;
+                IPEndPoint server = new IPEndPoint(address, port);
+                udp.Connect(server);
+                udp.Send(request, request.Length);
+                IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
+                response = udp.Receive(ref remote);
+            }
+
+            if (response.Length < PACKET_SIZE)
+                throw new Exception("Risposta NTP troppo corta (" + response.Length + " byte)");
+
+            int mode = response[0] & 0x07;
+            if (mode != 4 && mode != 5)
+                throw new Exception("Risposta NTP non valida (modo " + mode + ")");
+
+            TransmitTimestamp = ReadTimestamp(response, 40).ToLocalTime();
+
+            if (updateSystemTime)
+                SetSystemTime(TransmitTimestamp.ToUniversalTime());
+        }
+
+        /// <summary>
+        /// Timestamp NTP a 64 bit (secondi e frazione dal 1900, big-endian) in ora UTC.
+        /// </summary>
+        private static DateTime ReadTimestamp(byte[] data, int offset)
+        {
+            ulong seconds = ((ulong)data[offset] << 24) | ((ulong)data[offset + 1] << 16) | ((ulong)data[offset + 2] << 8) | data[offset + 3];
+            ulong fraction = ((ulong)data[offset + 4] << 24) | ((ulong)data[offset + 5] << 16) | ((ulong)data[offset + 6] << 8) | data[offset + 7];
+            double milliseconds = seconds * 1000.0 + fraction * 1000.0 / 0x100000000L;
+            return NtpEpoch.AddMilliseconds(milliseconds);
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SYSTEMTIME
+        {
+            public short wYear;
+            public short wMonth;
+            public short wDayOfWeek;
+            public short wDay;
+            public short wHour;
+            public short wMinute;
+            public short wSecond;
+            public short wMilliseconds;
+        }
+
+        [DllImport("kernel32.dll", EntryPoint = "SetSystemTime", SetLastError = true)]
+        private static extern bool SetSystemTimeNative(ref SYSTEMTIME st);
+
+        private static void SetSystemTime(DateTime utc)
+        {
+            SYSTEMTIME st = new SYSTEMTIME
+            {
+                wYear = (short)utc.Year,
+                wMonth = (short)utc.Month,
+                wDayOfWeek = (short)utc.DayOfWeek,
+                wDay = (short)utc.Day,
+                wHour = (short)utc.Hour,
+                wMinute = (short)utc.Minute,
+                wSecond = (short)utc.Second,
+                wMilliseconds = (short)utc.Millisecond
+            };
+            if (!SetSystemTimeNative(ref st))
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        }
+    }
+}

@@ -1,0 +1,56 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Utility.SoapClient
+{
+    /// <summary>
+    /// Funzioni CryptoAPI (advapi32, crypt32) per impostare il PIN di una chiave privata su carta
+    /// e legare il provider al certificato. Solo Windows.
+    /// </summary>
+    internal static class SafeNativeMethods
+    {
+        /// <summary>
+        /// dwFlags di CryptAcquireContext.
+        /// </summary>
+        [Flags]
+        internal enum CryptContextFlags : uint
+        {
+            None = 0x00000000,
+            VerifyContext = 0xF0000000,   // CRYPT_VERIFYCONTEXT
+            NewKeyset = 0x00000008,       // CRYPT_NEWKEYSET
+            DeleteKeyset = 0x00000010,    // CRYPT_DELETEKEYSET
+            MachineKeyset = 0x00000020,   // CRYPT_MACHINE_KEYSET
+            Silent = 0x00000040           // CRYPT_SILENT
+        }
+
+        /// <summary>
+        /// dwParam di CryptSetProvParam.
+        /// </summary>
+        internal enum CryptParameter : uint
+        {
+            KeyExchangePin = 32,          // PP_KEYEXCHANGE_PIN
+            SignaturePin = 33             // PP_SIGNATURE_PIN
+        }
+
+        /// <summary>
+        /// dwPropId di CertSetCertificateContextProperty.
+        /// </summary>
+        internal enum CertificateProperty : uint
+        {
+            CryptoProviderHandle = 1,     // CERT_KEY_PROV_HANDLE_PROP_ID
+            KeyProviderInfo = 2           // CERT_KEY_PROV_INFO_PROP_ID
+        }
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CryptAcquireContextW")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool CryptAcquireContext(ref IntPtr hProv, string pszContainer, string pszProvider, int dwProvType, CryptContextFlags dwFlags);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool CryptSetProvParam(IntPtr hProv, CryptParameter dwParam, [In] byte[] pbData, uint dwFlags);
+
+        [DllImport("crypt32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool CertSetCertificateContextProperty(IntPtr pCertContext, CertificateProperty dwPropId, uint dwFlags, IntPtr pvData);
+    }
+}
