@@ -1,19 +1,48 @@
 using System;
 using Npgsql;
+using Utility;
+using Xunit;
+
+// Test classes share one database: they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BackEnd.Tests
 {
-    /// <summary>The test database that .ci/run creates; BACKEND_TEST_DB overrides the connection string.</summary>
+    /// <summary>
+    /// The test database that .ci/run creates (backend_test, and backend_test2 for a second side);
+    /// BACKEND_TEST_DB and BACKEND_TEST_DB2 name other databases on the same server.
+    /// </summary>
     public static class Db
     {
-        public static string ConnectionString =>
-            Environment.GetEnvironmentVariable("BACKEND_TEST_DB") ?? "Host=127.0.0.1;Port=5432;Database=backend_test;Username=backend;Password=backend";
+        public static string Name => Environment.GetEnvironmentVariable("BACKEND_TEST_DB") ?? "backend_test";
+        public static string Name2 => Environment.GetEnvironmentVariable("BACKEND_TEST_DB2") ?? "backend_test2";
 
-        public static NpgsqlConnection Open()
+        public static string ConnectionString => Params().ConnectionString();
+
+        /// <summary>Connection parameters as the example builds them, provider "Npgsql".</summary>
+        public static DBConnectionParams Params(string database = null) => new DBConnectionParams
         {
-            var c = new NpgsqlConnection(ConnectionString);
+            HostName = "127.0.0.1",
+            PortNumber = 5432,
+            DataBaseName = database ?? Name,
+            UserName = "backend",
+            UserPassword = "backend",
+            Provider = "Npgsql",
+        };
+
+        public static NpgsqlConnection Open(string database = null)
+        {
+            var c = new NpgsqlConnection(Params(database).ConnectionString());
             c.Open();
             return c;
+        }
+
+        /// <summary>Runs SQL (setup or cleanup) on the test database.</summary>
+        public static void Exec(string sql, string database = null)
+        {
+            using (var c = Open(database))
+            using (var cmd = new NpgsqlCommand(sql, c))
+                cmd.ExecuteNonQuery();
         }
     }
 }
