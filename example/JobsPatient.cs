@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Beans;
+using Beans.Abstract;
+using Beans.Beans;
+using Beans.Interface;
+using Eu.Teltaza.MilleCommons.Beans;
+using MilleBridge.Adapter;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BackEnd.Example
+{
+    /// <summary>
+    /// Paziente, cartella clinica e tabelle di riferimento (004, adapter). I bean si leggono da JSON:
+    /// gli id (IIdMw) sono stringhe (7 caratteri utente, 22 paziente, altrimenti generico),
+    /// indirizzi e comuni sono le classi Indirizzo e Comune.
+    /// </summary>
+    static class JobsPatient
+    {
+        static readonly JsonSerializerSettings Json = new JsonSerializerSettings
+        {
+            Converters = { new Newtonsoft.Json.Converters.StringEnumConverter(), new IdConverter(), new Concreto<IAddress, Indirizzo>(), new Concreto<ICity, Comune>(), new Concreto<IPazienteBase, PazienteBase>() },
+            NullValueHandling = NullValueHandling.Ignore,
+            Formatting = Formatting.Indented,
+        };
+
+        class IdConverter : JsonConverter
+        {
+            public override bool CanConvert(Type t) => typeof(IIdMw).IsAssignableFrom(t);
+            public override object ReadJson(JsonReader r, Type t, object v, JsonSerializer s)
+            {
+                var id = (string)r.Value;
+                return id == null ? null : id.Length == IdMwUser.IdLength ? new IdMwUser(id) : id.Length == IdMwPatient.IdLength ? (IIdMw)new IdMwPatient(id) : new IdMwGeneric(id);
+            }
+            public override void WriteJson(JsonWriter w, object v, JsonSerializer s) => w.WriteValue(((IIdMw)v).IdStr);
+        }
+
+        class Concreto<I, C> : JsonConverter where C : I
+        {
+            public override bool CanConvert(Type t) => t == typeof(I);
+            public override object ReadJson(JsonReader r, Type t, object v, JsonSerializer s) => s.Deserialize<C>(r);
+            public override bool CanWrite => false;
+            public override void WriteJson(JsonWriter w, object v, JsonSerializer s) => throw new NotSupportedException();
+        }
+
+        public static T Leggi<T>(string file) => JsonConvert.DeserializeObject<T>(File.ReadAllText(file), Json);
+
+        public static int Stampa(object o)
+        {
+            Console.WriteLine(o == null ? "nessun risultato" : o as string ?? JsonConvert.SerializeObject(o, Json));
+            return o == null ? 1 : 0;
+        }
+
+        // ---- Paziente ----
+
+        /// <summary>patient-put FILE.json: salva un nuovo paziente (PazienteAdapter.StorePatient), stampa il risultato.</summary>
+        [Job("patient-put")]
+        static int PatientPut(string[] args) =>
+            Stampa(new PazienteAdapter(Program.Connection()).StorePatient(Leggi<Paziente>(args[0]), false, true));
+
+        /// <summary>patient-get CODICE_FISCALE|ID: il paziente per codice fiscale (16 caratteri) o per id.</summary>
+        [Job("patient-get")]
+        static int PatientGet(string[] args)
+        {
+            var a = new PazienteAdapter(Program.Connection());
+            return Stampa(args[0].Length == 16 ? a.GetPatientFromCF(args[0]) : a.GetPatientFromId(args[0]));
+        }
+
+        /// <summary>patient-search COGNOME [NOME]: i pazienti il cui cognome (e nome) comincia così.</summary>
+        [Job("patient-search")]
+        static int PatientSearch(string[] args) =>
+            Stampa(new PazienteBaseAdapter(Program.Connection()).SearchPatient(args.Length > 1 ? args[1] : null, args[0]));
+
+        /// <summary>patient-del ID: cancella il paziente (e la famiglia).</summary>
+        [Job("patient-del")]
+        static int PatientDel(string[] args) =>
+            Stampa(new PazienteAdapter(Program.Connection()).DeletePatient(args[0], true) ? "cancellato" : null);
+
+        /// <summary>patient-full-put FILE.json: salva il paziente completo coi dati clinici (PazienteMwAdapter).</summary>
+        [Job("patient-full-put")]
+        static int PatientFullPut(string[] args) =>
+            Stampa(new PazienteMwAdapter(Program.Connection()).StorePatient(Leggi<PazienteMW>(args[0]), false, true));
+
+        /// <summary>patient-full ID: il paziente completo con tutti i dati clinici (PazienteMwAdapter).</summary>
+        [Job("patient-full")]
+        static int PatientFull(string[] args) =>
+            Stampa(new PazienteMwAdapter(Program.Connection()).GetPatientFromId(args[0]));
+
+        // ---- Cartella clinica: ogni job salva le voci del file, le rilegge per paziente e le cancella ----
+
+        static int Voci<T>(string file, Func<List<T>, bool> store, Func<string, object> leggi, Func<List<T>, IIdMw, int> cancella, Func<T, IIdMw> paziente)
+        {
+            var voci = Leggi<List<T>>(file);
+            Console.WriteLine("salvate: " + store(voci));
+            Stampa(leggi(paziente(voci[0]).IdStr));
+            Console.WriteLine("cancellate: " + cancella(voci, null));
+            return 0;
+        }
+
+        /// <summary>terapie FILE.json: terapie (TerapiaAdapter).</summary>
+        [Job("terapie")]
+        static int Terapie(string[] args)
+        {
+            var a = new TerapiaAdapter(Program.Connection());
+            return Voci<Terapia>(args[0], l => a.Store(l, true), p => a.GetTerapieByPatient(p, null, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+        }
+
+        /// <summary>accertamenti FILE.json: accertamenti (AccertamentoPrescrAdapter).</summary>
+        [Job("accertamenti")]
+        static int Accertamenti(string[] args)
+        {
+            var a = new AccertamentoPrescrAdapter(Program.Connection());
+            return Voci<Accertamento>(args[0], l => a.Store(l, true), p => a.GetAccertamenti(p, null, null, null, false, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+        }
+
+        /// <summary>misure FILE.json: altezza, peso, BMI e glicemia (MisureAdapter); il file ha le liste Altezza, Peso, BMI, Glicemia.</summary>
+        [Job("misure")]
+        static int Misure(string[] args)
+        {
+            var a = new MisureAdapter(Program.Connection());
+            var j = JObject.Parse(File.ReadAllText(args[0]));
+            Func<string, string> parte = k => { var f = Path.GetTempFileName(); File.WriteAllText(f, j[k].ToString()); return f; };
+            Voci<Altezza>(parte("Altezza"), l => a.Store(l, true), p => a.GetAltezzeByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            Voci<Peso>(parte("Peso"), l => a.Store(l, true), p => a.GetMisurePesoByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            Voci<BMI>(parte("BMI"), l => a.Store(l, true), p => a.GetBmiByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci<Glicemia>(parte("Glicemia"), l => a.Store(l, true), p => a.GetGlicemieByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+        }
+
+        /// <summary>pressione FILE.json: misure della pressione (PressioneAdapter).</summary>
+        [Job("pressione")]
+        static int Pressione(string[] args)
+        {
+            var a = new PressioneAdapter(Program.Connection());
+            return Voci<MisurePressione>(args[0], l => a.Store(l, true), p => a.GetPressioneByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+        }
+
+        /// <summary>problemi FILE.json: problemi (ProblemaPrescrAdapter).</summary>
+        [Job("problemi")]
+        static int Problemi(string[] args)
+        {
+            var a = new ProblemaPrescrAdapter(Program.Connection());
+            return Voci<Problema>(args[0], l => a.Store(l, true), p => a.GetProblemiByPatient(false, new List<IIdMw> { new IdMwPatient(p) }, null, false, false, false, false, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+        }
+
+        /// <summary>esenzioni FILE.json: esenzioni del paziente (EsenzioniPrescrAdapter).</summary>
+        [Job("esenzioni")]
+        static int Esenzioni(string[] args)
+        {
+            var a = new EsenzioniPrescrAdapter(Program.Connection());
+            return Voci<Esenzione>(args[0], l => a.Store(l, true), p => a.GetEsenzioniByPatient(p, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+        }
+
+        /// <summary>vaccini FILE.json: vaccinazioni (VaccinoAdapter).</summary>
+        [Job("vaccini")]
+        static int Vaccini(string[] args)
+        {
+            var a = new VaccinoAdapter(Program.Connection());
+            return Voci<Vaccino>(args[0], l => a.Insert(l, true), p => a.GetVaccinoByPatient(p, null, TipoEstrazioneVaccino.Tutti), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+        }
+
+        /// <summary>visite FILE.json: visite (VisitaAdapter); il paziente dev'essere in archivio.</summary>
+        [Job("visite")]
+        static int Visite(string[] args)
+        {
+            var a = new VisitaAdapter(Program.Connection());
+            return Voci<Visita>(args[0], l => a.Store(l, true), p => a.GetVisiteByPatient(null, p, null, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPaziente);
+        }
+
+        // ---- Tabelle di riferimento (dati di prova: example/input/patient-riferimenti.sql) ----
+
+        /// <summary>comuni ISTAT|CATASTALE|PROVINCIA|NOME: comuni per codice ISTAT (6 cifre), catastale (4), sigla della provincia (2) o nome (ComuniAdapter).</summary>
+        [Job("comuni")]
+        static int Comuni(string[] args)
+        {
+            var a = new ComuniAdapter(Program.Connection());
+            var x = args[0];
+            return Stampa(x.Length == 6 && x.All(char.IsDigit) ? a.GetComuneFromCodiceIstat(x) : x.Length == 4 && char.IsDigit(x[3]) ? a.GetComuneFromCodiceCatastale(x)
+                : x.Length == 2 ? (object)a.GetComuniFromProvincia(x) : a.GetComuniFromDescrizione(x, false));
+        }
+
+        /// <summary>comune-istat ISTAT [PROVINCIA]: comune con codici catastale e regione, e regione della provincia (AddressUtils).</summary>
+        [Job("comune-istat")]
+        static int ComuneIstat(string[] args)
+        {
+            var storage = new MilleBridge.MilleDbStorage(Program.Connection());
+            Stampa(AddressUtils.GetComune(args[0], null, storage));
+            Console.WriteLine("catastale: " + AddressUtils.GetCodiceCatastale(args[0], storage));
+            return args.Length > 1 ? Stampa("regione: " + AddressUtils.GetCodiceRegione(args[1], storage)) : 0;
+        }
+
+        /// <summary>farmaci MINSAN|NOME: farmaco per codice ministeriale o nome, base (FarmacoBaseAdapter) ed esteso (FarmacoAdapter).</summary>
+        [Job("farmaci")]
+        static int Farmaci(string[] args)
+        {
+            var b = new FarmacoBaseAdapter(Program.Connection());
+            var a = new FarmacoAdapter(Program.Connection());
+            var minsan = args[0].All(char.IsDigit);
+            Stampa(minsan ? b.GetFarmacoByMinsan(args[0]) : (object)b.GetFarmacoByName(args[0], false));
+            return Stampa(minsan ? a.GetFarmacoByMinsan(args[0]) : (object)a.GetFarmacoByName(args[0], false));
+        }
+
+        /// <summary>problemi-base ICD9|NOME: problemi della tabella cprobl per codice ICD9 o parte del nome (ProblemaBaseAdapter).</summary>
+        [Job("problemi-base")]
+        static int ProblemiBase(string[] args)
+        {
+            var a = new ProblemaBaseAdapter(Program.Connection());
+            return Stampa(char.IsDigit(args[0][0]) ? a.GetProblemByICD9(args[0]) : a.GetProblemByName(args[0], false, false));
+        }
+
+        /// <summary>accertamenti-base NOME: accertamenti della tabella tab_acc per parte del nome (AccertamentoAdapter).</summary>
+        [Job("accertamenti-base")]
+        static int AccertamentiBase(string[] args) =>
+            Stampa(new AccertamentoAdapter(Program.Connection()).GetAccertamentoByName(args[0], false, false));
+
+        /// <summary>esenzioni-base CODICE|DESCRIZIONE: esenzioni della tabella mot_ese per codice o parte della descrizione (EsenzioniAdapter).</summary>
+        [Job("esenzioni-base")]
+        static int EsenzioniBase(string[] args)
+        {
+            var a = new EsenzioniAdapter(Program.Connection());
+            return Stampa(char.IsDigit(args[0][0]) ? a.GetEsenzioneFromCodice(args[0]) : a.GetEsenzioneFromDescrizione(args[0], false));
+        }
+
+        /// <summary>cap COMUNE [CAP]: i CAP del comune e, se dato, se il CAP vale per il comune (CapManager).</summary>
+        [Job("cap")]
+        static int CapJob(string[] args)
+        {
+            var m = new MilleBridge.CapManager(Program.Connection());
+            Stampa(m.GetCapList(args[0]));
+            return args.Length > 1 ? Stampa("valido: " + m.CapIsValid(args[0], args[1])) : 0;
+        }
+
+        /// <summary>cap-put FILE.json: carica una lista di CAP (Id, Comune, Provincia, IdCap) nella tabella tab_cap (CapManager.Create).</summary>
+        [Job("cap-put")]
+        static int CapPut(string[] args) =>
+            Stampa("inseriti: " + new MilleBridge.CapManager(Program.Connection()).Create(Leggi<List<Cap>>(args[0])));
+    }
+}

@@ -1,0 +1,305 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Beans;
+using MilleBridge;
+using MilleBridge.Adapter;
+using MilleBridge.DBModel;
+using MilleBridge.Queue;
+using MilleBridge.QueueAdapter;
+using Newtonsoft.Json;
+
+namespace BackEnd.Example
+{
+    /// <summary>Utenti, figure, opzioni, credenziali, code e dati INAIL (issue 10).</summary>
+    static class JobsQueue
+    {
+        static int Print(object o)
+        {
+            Console.WriteLine(o is string s ? s : JsonConvert.SerializeObject(o, Formatting.Indented));
+            return 0;
+        }
+
+        static T Read<T>(string file) => JsonConvert.DeserializeObject<T>(File.ReadAllText(file));
+
+        static MilleDbStorage Storage() => new MilleDbStorage(Program.Connection());
+
+        // ---- utenti e figure ----
+
+        /// <summary>user-put FILE.json: salva le righe users del file (SaveMillewinBeans).</summary>
+        [Job("user-put")]
+        static int UserPut(string[] args)
+        {
+            using (var db = Storage()) return Print(db.SaveMillewinBeans(new List<object> { Read<List<users>>(args[0]) }, DateTime.Now, DateTime.Now, false, false, true));
+        }
+
+        /// <summary>user-get USERID | user-get --cf CODICEFISCALE: la riga users (LoadUserInfo / LoadUserInfoByCF).</summary>
+        [Job("user-get")]
+        static int UserGet(string[] args)
+        {
+            using (var db = Storage()) return Print(args[0] == "--cf" ? db.LoadUserInfoByCF(args[1]) : db.LoadUserInfo(args[0]));
+        }
+
+        /// <summary>user-network USERID: gli utenti della stessa rete (GetMyNetwork).</summary>
+        [Job("user-network")]
+        static int UserNetwork(string[] args)
+        {
+            using (var db = Storage()) return Print(db.GetMyNetwork(args[0]).ConvertAll(u => u.userid));
+        }
+
+        /// <summary>user-update USERID CAMPO VALORE: aggiorna un campo di users (UpdateUser), stampa le righe toccate.</summary>
+        [Job("user-update")]
+        static int UserUpdate(string[] args)
+        {
+            var u = new users { userid = args[0] };
+            typeof(users).GetProperty(args[1])?.SetValue(u, args[2]);
+            using (var db = Storage()) return Print(db.UpdateUser(u, false, args[1]));
+        }
+
+        /// <summary>figura-put FILE.json: inserisce la riga figure del file (SetFigura).</summary>
+        [Job("figura-put")]
+        static int FiguraPut(string[] args)
+        {
+            using (var db = Storage()) return Print(db.SetFigura(Read<figure>(args[0])));
+        }
+
+        /// <summary>figure USERID: le figure del medico, da MilleDbStorage.GetFigureFromMedico e da AdoFiguraDao.</summary>
+        [Job("figure")]
+        static int Figure(string[] args)
+        {
+            using (var db = Storage()) Print(db.GetFigureFromMedico(new IdMwUser(args[0])));
+            using (var dao = new AdoFiguraDao(Program.Connection())) return Print(dao.getFigureFromMedico(new IdMwUser(args[0])));
+        }
+
+        /// <summary>figura-get MEDICO UTENTE: la figura della coppia (AdoFiguraDao.FindById).</summary>
+        [Job("figura-get")]
+        static int FiguraGet(string[] args)
+        {
+            using (var dao = new AdoFiguraDao(Program.Connection())) return Print(dao.FindById(new IdMwUser(args[1]), new IdMwUser(args[0])));
+        }
+
+        /// <summary>user-adapter USERID: l'utente, i suoi associati e i titolari (UserAdapter).</summary>
+        [Job("user-adapter")]
+        static int UserAdapterJob(string[] args)
+        {
+            var a = new UserAdapter(Program.Connection());
+            var id = new IdMwUser(args[0]);
+            return Print(new { utente = a.GetUserFromId(args[0]), associati = a.GetAssociati(id), titolari = a.GetTitolariACuiSonoAssociato(id) });
+        }
+
+        /// <summary>utenza-mw USERID: l'utenza Millewin dell'utente (UtenzaMwAdapter).</summary>
+        [Job("utenza-mw")]
+        static int UtenzaMw(string[] args) => Print(new UtenzaMwAdapter(Program.Connection()).GetUtenzeMillewin(args[0]));
+
+        /// <summary>user-dao USERID [STAMPANTE]: l'utente da AdoUserDao; con STAMPANTE la salva in ut_ini (SaveOrUpdateFromMW).</summary>
+        [Job("user-dao")]
+        static int UserDao(string[] args)
+        {
+            using (var dao = new AdoUserDao(Program.Connection()))
+            {
+                var u = dao.FindById(new IdMwUser(args[0]));
+                if (u != null && args.Length > 1) { u.DefaultPrinter = args[1]; dao.SaveOrUpdateFromMW(u); }
+                return Print(dao.FindById(new IdMwUser(args[0])));
+            }
+        }
+
+        // ---- opzioni e credenziali ----
+
+        /// <summary>opzione-set USERID NOME VALORE: salva un'opzione utente (SetUserOpzioni_WithRes).</summary>
+        [Job("opzione-set")]
+        static int OpzioneSet(string[] args)
+        {
+            using (var db = Storage()) return Print(db.SetUserOpzioni_WithRes(args[0], args[2], args[1]));
+        }
+
+        /// <summary>opzioni USERID: le opzioni dell'utente (GetGenericUserOpzioni).</summary>
+        [Job("opzioni")]
+        static int Opzioni(string[] args)
+        {
+            using (var db = Storage()) return Print(db.GetGenericUserOpzioni(args[0], null));
+        }
+
+        /// <summary>sync-enabled USERID: l'opzione syncenabled (IsSyncEnabled; se manca la salva a False).</summary>
+        [Job("sync-enabled")]
+        static int SyncEnabled(string[] args)
+        {
+            using (var db = Storage()) return Print(db.IsSyncEnabled(args[0]).ToString());
+        }
+
+        /// <summary>rrs-cred USERID [NOME PASSWORD]: salva (se dati) e rilegge le credenziali RRSNet.</summary>
+        [Job("rrs-cred")]
+        static int RrsCred(string[] args)
+        {
+            using (var db = Storage())
+            {
+                if (args.Length > 2) Print(db.SetCredenzialiRRSNet(args[0], args[1], args[2]).ToString());
+                db.GetCredenzialiRRSNet(args[0], out string nome, out string password);
+                return Print(new { salvato = db.GetCredenzialiRRSNet(args[0]), nome, password });
+            }
+        }
+
+        /// <summary>credenziali USERID ID [NOME PASSWORD PIN]: salva (se date) cifrate e rilegge le credenziali (EncryptedCredentialsManager).</summary>
+        [Job("credenziali")]
+        static int CredenzialiJob(string[] args)
+        {
+            var user = new User { IdMw = new IdMwUser(args[0]) };
+            if (args.Length > 4)
+                EncryptedCredentialsManager.SetCredenziali(args[1], true, null, user, true, new Credenziali { Username = args[2], Password = args[3], Pincode = args[4] }, Program.Connection());
+            return Print(EncryptedCredentialsManager.GetCredenziali(args[1], true, null, user, true, Program.Connection()));
+        }
+
+        // ---- coda delle prescrizioni (app_queue) ----
+
+        /// <summary>queue-push FILE.json: inserisce (o aggiorna) la riga di app_queue del file (AdoQueueDao.Push).</summary>
+        [Job("queue-push")]
+        static int QueuePush(string[] args)
+        {
+            using (var dao = new AdoQueueDao(Program.Connection())) return Print(dao.Push(Read<QueueRow>(args[0])).Id);
+        }
+
+        /// <summary>queue-list STATO DESTINATARIO: le righe con lo stato (Waiting, Accepted, Processed, Deleted) per il destinatario.</summary>
+        [Job("queue-list")]
+        static int QueueList(string[] args)
+        {
+            using (var dao = new AdoQueueDao(Program.Connection()))
+                return Print(dao.GetList((PrescriptionStatus)Enum.Parse(typeof(PrescriptionStatus), args[0]), new IdMwUser(args[1])));
+        }
+
+        /// <summary>queue-status ID STATO: cambia lo stato della riga (Update di "Status") e stampa lo stato letto.</summary>
+        [Job("queue-status")]
+        static int QueueStatus(string[] args)
+        {
+            using (var dao = new AdoQueueDao(Program.Connection()))
+            {
+                dao.Update(new QueueRow { Id = args[0], Status = (PrescriptionStatus)Enum.Parse(typeof(PrescriptionStatus), args[1]) }, "Status");
+                return Print(dao.GetPrescriptionStatus(args[0]).ToString());
+            }
+        }
+
+        /// <summary>queue-printed ID: segna la riga come stampata (Update di "Printed") e stampa il flag letto.</summary>
+        [Job("queue-printed")]
+        static int QueuePrinted(string[] args)
+        {
+            using (var dao = new AdoQueueDao(Program.Connection()))
+            {
+                dao.Update(new QueueRow { Id = args[0], Printed = true }, "Printed");
+                return Print(dao.GetPrescriptionPrintedStatus(args[0]).ToString());
+            }
+        }
+
+        // ---- coda in uscita (app_queue_c, response_history) ----
+
+        /// <summary>queue-checkdb: crea le tabelle delle code che mancano (QueueConsumerDao.CheckDb) e i messaggi (MwMessagesManager.CreateIfNotExists).</summary>
+        [Job("queue-checkdb")]
+        static int QueueCheckDb(string[] args)
+        {
+            using (var dao = new QueueConsumerDao(Program.Connection())) dao.CheckDb();
+            using (var m = new MwMessagesManager(Program.Connection())) m.CreateIfNotExists();
+            return Print("ok");
+        }
+
+        /// <summary>outqueue-put FILE.json USERID: accoda un messaggio in uscita (QueueConsumerDao.Create), stampa l'id.</summary>
+        [Job("outqueue-put")]
+        static int OutQueuePut(string[] args)
+        {
+            var e = Read<QueueEntry>(args[0]);
+            e.UserIdMw = new IdMwUser(args[1]);
+            using (var dao = new QueueConsumerDao(Program.Connection())) return Print(dao.Create(e).Id);
+        }
+
+        /// <summary>outqueue-next USERID [STATO]: i messaggi dell'utente nello stato (N di default) da inviare, in ordine di inserimento.</summary>
+        [Job("outqueue-next")]
+        static int OutQueueNext(string[] args)
+        {
+            using (var dao = new QueueConsumerDao(Program.Connection()))
+                return Print(dao.Get(null, new List<string> { args.Length > 1 ? args[1] : "N" }, null, new List<IdMwUser> { new IdMwUser(args[0]) }, null, new List<string> { "date_ins" }, null, null));
+        }
+
+        /// <summary>outqueue-response ID STATO RISPOSTA: registra la risposta (Update e UpdateHistory), stampa lo storico.</summary>
+        [Job("outqueue-response")]
+        static int OutQueueResponse(string[] args)
+        {
+            using (var dao = new QueueConsumerDao(Program.Connection()))
+            {
+                var e = dao.Get(args[0]);
+                e.Status = args[1]; e.Response = args[2]; e.DateUpd = e.DateSend = DateTime.Now;
+                dao.Update(e);
+                dao.UpdateHistory(e);
+                return Print(dao.GetRHEntry(args[0]));
+            }
+        }
+
+        // ---- coda di sincronizzazione (sync_queue) ----
+
+        /// <summary>sync-put FILE.json: inserisce o aggiorna la riga di sync_queue (SyncQueueDao.Put).</summary>
+        [Job("sync-put")]
+        static int SyncPut(string[] args)
+        {
+            using (var dao = new SyncQueueDao(Program.Connection())) return Print(dao.Put(Read<SyncQueue>(args[0])).Id);
+        }
+
+        /// <summary>sync-pop USERID: prende (e blocca, stato P) la prossima riga libera del paziente per l'utente (SyncQueueDao.Pop).</summary>
+        [Job("sync-pop")]
+        static int SyncPop(string[] args)
+        {
+            using (var dao = new SyncQueueDao(Program.Connection())) return Print(dao.Pop(new IdMwUser(args[0])));
+        }
+
+        /// <summary>sync-list USERID: le righe di sync_queue dell'utente.</summary>
+        [Job("sync-list")]
+        static int SyncList(string[] args)
+        {
+            using (var dao = new SyncQueueDao(Program.Connection())) return Print(dao.GetList(new IdMwUser(args[0])));
+        }
+
+        // ---- MilleBook e messaggi ----
+
+        /// <summary>millebook USERID PAZIENTE TIPO [DATI]: salva (se dati) e rilegge i dati del paziente e il loro MD5 (MilleBookDao).</summary>
+        [Job("millebook")]
+        static int MilleBook(string[] args)
+        {
+            // Il programma ospite registra il repository di log "MilleHealthBook" che MilleBookDao usa.
+            Elvetia.Log.LoggerManager.AddToLogger("MilleHealthBook", new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
+            using (var dao = new MilleBookDao(Program.Connection()))
+            {
+                if (args.Length > 3) dao.StoreData(args[0], args[1], args[3], args[2]);
+                return Print(new { dati = dao.GetPatientData(args[0], args[1], args[2]), md5 = dao.GetPatientMD5Data(args[0], args[1], args[2]) });
+            }
+        }
+
+        /// <summary>mw-messages TIPO [REGIONE]: i messaggi attivi del tipo per la regione (MwMessagesManager; crea la tabella se manca).</summary>
+        [Job("mw-messages")]
+        static int MwMessages(string[] args)
+        {
+            using (var m = new MwMessagesManager(Program.Connection()))
+            {
+                m.CreateIfNotExists();
+                return Print(m.GetActiveMessage((MwMessagesManager.MsgType)Enum.Parse(typeof(MwMessagesManager.MsgType), args[0]), args.Length > 1 ? args[1] : null));
+            }
+        }
+
+        // ---- INAIL e MilleNet ----
+
+        /// <summary>inail [BELFIORE | --asl ISTAT | --nazione NOME]: le nazioni INAIL, o quella del codice, o le ASL del comune (InailDataManager).</summary>
+        [Job("inail")]
+        static int Inail(string[] args)
+        {
+            var m = new InailDataManager(Program.Connection());
+            if (args.Length == 0) return Print(m.GetListNazioni());
+            if (args[0] == "--asl") return Print(m.GetAslFromIstat(args[1]));
+            if (args[0] == "--nazione") return Print(new { nazione = m.GetNazioneFromDescrizione(args[1]), cittadinanza = m.GetCittadinanzaFromDescrizione(args[1]) });
+            return Print(m.GetNazioneFromBelfiore(args[0]));
+        }
+
+        /// <summary>backend UTENTE [--userid]: il back end dell'utente (codice fiscale o userid) dal registro MilleNet del database configurato.</summary>
+        [Job("backend")]
+        static int BackEnd(string[] args)
+        {
+            var c = Program.Connection();
+            string millenet = $"Server={c.HostName};Port={c.PortNumber};Database={c.DataBaseName};User Id={c.UserName};Password={c.UserPassword}";
+            var cf = args.Length > 1 && args[1] == "--userid" ? false : true;
+            Print(MilleBridgeUtility.GetBackEndParametersFromCf(args[0], cf, millenet));
+            return Print(MilleBridgeUtility.GetBackEndParameters(JsonConvert.SerializeObject(new { FindOnMillenet = true, UserName = args[0], CodiceFiscale = cf ? args[0] : "" }), millenet));
+        }
+    }
+}

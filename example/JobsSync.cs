@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Beans;
+using MilleBridge;
+using MilleBridge.DBModel;
+using Newtonsoft.Json;
+using SyncMLContract;
+using SyncMLLibCommon;
+
+namespace BackEnd.Example
+{
+    /// <summary>
+    /// La parte del servizio di sincronizzazione: chiama SyncEngine su due database (Program.Connection(db))
+    /// e passa da uno all'altro i flussi JSON compressi in Base64 che SyncEngine legge e scrive.
+    /// </summary>
+    static class JobsSync
+    {
+        static readonly DateTime Inizio = new DateTime(1900, 1, 1);
+
+        /// <summary>sync-patient-put CODICE FILE.json [DB]: PatientDo PUT del paziente (JSON come lo dà PatientLoad) nel database.</summary>
+        [Job("sync-patient-put")]
+        static int PatientPut(string[] args)
+        {
+            var engine = new SyncEngine(Program.Connection(args.ElementAtOrDefault(2)));
+            Console.WriteLine("righe salvate: " + engine.PatientDo(SyncMethod.PUT, args[0], Inizio, DateTime.Now, File.ReadAllText(args[1]).CompressedBase64String(), true));
+            return 0;
+        }
+
+        /// <summary>sync-patient CODICE DB1 DB2: PatientDo GET dal primo database, PUT nel secondo, e i dati riletti dal secondo.</summary>
+        [Job("sync-patient")]
+        static int Patient(string[] args)
+        {
+            string stream = new SyncEngine(Program.Connection(args[1])).PatientDo(SyncMethod.GET, args[0], Inizio, Inizio, null, false);
+            var to = new SyncEngine(Program.Connection(args[2]));
+            Console.WriteLine("righe salvate: " + to.PatientDo(SyncMethod.PUT, args[0], Inizio, DateTime.Now, stream, true));
+            Console.WriteLine(to.DbStorege.PatientLoad(args[0], Inizio));
+            return 0;
+        }
+
+        /// <summary>sync-user USERID DB1 DB2: UserDo GET dal primo database e PUT nel secondo.</summary>
+        [Job("sync-user")]
+        static int User(string[] args)
+        {
+            string stream = new SyncEngine(Program.Connection(args[1])).UserDo(SyncMethod.GET, args[0], Inizio, Inizio, null, false);
+            var to = new SyncEngine(Program.Connection(args[2]));
+            Console.WriteLine("righe salvate: " + to.UserDo(SyncMethod.PUT, args[0], DateTime.Now, Inizio, stream, true));
+            Console.WriteLine(JsonConvert.SerializeObject(to.UserInfoGetFromId(args[0])));
+            return 0;
+        }
+
+        /// <summary>sync-user-put USERID FILE.json [DB]: UserDo PUT dell'utente (JSON come lo dà UserLoad) nel database.</summary>
+        [Job("sync-user-put")]
+        static int UserPut(string[] args)
+        {
+            var engine = new SyncEngine(Program.Connection(args.ElementAtOrDefault(2)));
+            Console.WriteLine("righe salvate: " + engine.UserDo(SyncMethod.PUT, args[0], DateTime.Now, Inizio, File.ReadAllText(args[1]).CompressedBase64String(), true));
+            return 0;
+        }
+
+        /// <summary>sync-lock P|U CHIAVE MINUTI: prende il lock di sincronizzazione, rifiutato se un altro è ancora valido.</summary>
+        [Job("sync-lock")]
+        static int Lock(string[] args)
+        {
+            var db = new MilleDbStorage(Program.Connection());
+            var tipo = args[0] == "P" ? SyncLockType.Patient : SyncLockType.User;
+            if (db.SyncMLInProgressCheck(tipo, args[1])) { Console.WriteLine("rifiutato: sincronizzazione già in corso per " + args[1]); return 1; }
+            db.SyncMLInProgressSet(tipo, args[1], double.Parse(args[2]));
+            Console.WriteLine("lock preso per " + args[2] + " minuti");
+            return 0;
+        }
+
+        /// <summary>sync-unlock P|U CHIAVE: rilascia il lock.</summary>
+        [Job("sync-unlock")]
+        static int Unlock(string[] args)
+        {
+            new MilleDbStorage(Program.Connection()).SyncMLInProgressReset(args[0] == "P" ? SyncLockType.Patient : SyncLockType.User, args[1]);
+            return 0;
+        }
+
+        /// <summary>sync-merge CODICE USERID: cerca un doppione del paziente fra quelli del medico e, se c'è, lo accorpa (il doppione trovato resta).</summary>
+        [Job("sync-merge")]
+        static int Merge(string[] args)
+        {
+            var db = new MilleDbStorage(Program.Connection());
+            string slave = new IdMwPatient(args[0]).IdEsa;
+            if (!db.cerca_paziente_duplicati(slave, null, new IdMwUser(args[1]), out string esistente)) { Console.WriteLine("nessun doppione"); return 1; }
+            Console.WriteLine("doppione " + esistente + ", accorpato: " + db.AccorpaPazienti(new IdMwPatient(esistente).IdEsa, slave, DateTime.Now, null));
+            Console.WriteLine(db.load_cart_patient(esistente));
+            return 0;
+        }
+
+        /// <summary>sync-delstory CODICE TABELLA RIGA USERID DB1 DB2: cancella la riga nel primo database (delstory), poi DelStoryDo GET/PUT la toglie dal secondo.</summary>
+        [Job("sync-delstory")]
+        static int DelStory(string[] args)
+        {
+            var from = new SyncEngine(Program.Connection(args[4]));
+            var del = new delstory { ds_id = Guid.NewGuid().ToString("N"), codice = args[0], tabella = args[1], riga_id = args[2], userid = args[3], data_upd = DateTime.Now, time_last = DateTime.Now };
+            Console.WriteLine("cancellate in " + args[4] + ": " + from.DbStorege.ProcessDelStoryBeans(new List<delstory> { del }));
+            Console.WriteLine("applicate in " + args[5] + ": " + new SyncEngine(Program.Connection(args[5])).DelStoryDo(SyncMethod.PUT, args[0], Inizio, from.DelStoryDo(SyncMethod.GET, args[0], Inizio, null)));
+            return 0;
+        }
+
+        /// <summary>sync-system-sql TABELLA FILE.sql [DB]: SystemTableDo PUT nella forma "sql: " (script in Base64).</summary>
+        [Job("sync-system-sql")]
+        static int SystemSql(string[] args)
+        {
+            var tables = new List<OptionSync> { new OptionSync { TableName = args[0], Base64Data = "sql: " + Convert.ToBase64String(Encoding.UTF8.GetBytes(File.ReadAllText(args[1]))) } };
+            Console.WriteLine("risultato: " + new SyncEngine(Program.Connection(args.ElementAtOrDefault(2))).SystemTableDo(SyncMethod.PUT, tables));
+            return 0;
+        }
+
+        /// <summary>sync-system-table TABELLA DB1 DB2 [WHERE]: SystemTableDo GET dal primo database (un record JSON per riga) e PUT nel secondo.</summary>
+        [Job("sync-system-table")]
+        static int SystemTable(string[] args)
+        {
+            var tables = new List<OptionSync> { new OptionSync { TableName = args[0], WhereCondition = args.ElementAtOrDefault(3) } };
+            new SyncEngine(Program.Connection(args[1])).SystemTableDo(SyncMethod.GET, tables);
+            Console.WriteLine("righe salvate: " + new SyncEngine(Program.Connection(args[2])).SystemTableDo(SyncMethod.PUT, tables));
+            return 0;
+        }
+
+        /// <summary>sync-tokens CODICE: tokens_set di un gettone nuovo (origine R, entrante), poi tokens_get e DetectLastSync.</summary>
+        [Job("sync-tokens")]
+        static int Tokens(string[] args)
+        {
+            var engine = new SyncEngine(Program.Connection());
+            var gettone = MilleDbStorage.GetNewToken(args[0], "R", TipoGettone.Entrante);
+            Console.WriteLine("tokens_set: " + engine.tokens_set(gettone));
+            var gettoni = engine.tokens_get(args[0], "R", TipoGettone.Entrante);
+            Console.WriteLine(JsonConvert.SerializeObject(gettoni));
+            Console.WriteLine("ultima sincronizzazione: " + engine.DetectLastSync(new List<gettoni> { gettone }, args[0], "R", TipoGettone.Entrante)?.gettone_id);
+            return 0;
+        }
+
+        /// <summary>sync-info CODICE USERID [COLLABORATORE FUNZ]: PatientInfoGetFromId, UserInfoGetFromId, AddFigure (se data), GetFigureFromMedico, GetSchemaVersion.</summary>
+        [Job("sync-info")]
+        static int Info(string[] args)
+        {
+            var engine = new SyncEngine(Program.Connection());
+            Console.WriteLine("paziente: " + JsonConvert.SerializeObject(engine.PatientInfoGetFromId(args[0])));
+            Console.WriteLine("utente: " + JsonConvert.SerializeObject(engine.UserInfoGetFromId(args[1])));
+            if (args.Length > 3)
+                Console.WriteLine("AddFigure: " + engine.AddFigure(new figure { ut_code = args[2], fi_medi = args[1], fi_funz = args[3], data_upd = DateTime.Now, time_last = DateTime.Now }));
+            foreach (var f in engine.GetFigureFromMedico(args[1])) Console.WriteLine("figura: " + f.CodiceUtente + " " + f.TipoUtente);
+            Console.WriteLine("schema: " + engine.GetSchemaVersion());
+            return 0;
+        }
+
+        /// <summary>
+        /// sync-schema-update FILE.zip MAJOR MINOR [DB]: InsertSchemaUpdate dello zip, poi UpdateSchema con gli aggiornamenti
+        /// (file JSON di AggiornamentoSchema negli zip più nuovi della versione attuale) in ordine di versione.
+        /// </summary>
+        [Job("sync-schema-update")]
+        static int SchemaUpdate(string[] args)
+        {
+            var db = new MilleDbStorage(Program.Connection(args.ElementAtOrDefault(3)));
+            if (!db.InsertSchemaUpdate(args[0], int.Parse(args[1]), int.Parse(args[2]))) { Console.WriteLine(db.LastError); return 1; }
+            Console.WriteLine("schema " + db.GetSchemaVersionLight() + " -> " + ApplicaAggiornamenti(db) + " (GetSchemaVersion " + db.GetSchemaVersion() + ")");
+            return 0;
+        }
+
+        /// <summary>Quello che il chiamante di UpdateSchema fa: legge gli zip salvati più nuovi della versione attuale e li applica.</summary>
+        public static Version ApplicaAggiornamenti(MilleDbStorage db)
+        {
+            var attuale = new Version(db.GetSchemaVersionLight());
+            var aggiornamenti = new List<AggiornamentoSchema>();
+            foreach (var upd in db.readDataBaseSchema(attuale.Major, attuale.Minor, false, "major, minor"))
+                using (var zip = new ZipArchive(new MemoryStream(upd.blob_schema)))
+                    foreach (var entry in zip.Entries)
+                        using (var r = new StreamReader(entry.Open()))
+                            aggiornamenti.AddRange(JsonConvert.DeserializeObject<List<AggiornamentoSchema>>(r.ReadToEnd()));
+            return db.UpdateSchema(aggiornamenti.OrderBy(a => a.DaRilascio).ToList(), attuale);
+        }
+    }
+}

@@ -1,0 +1,157 @@
+// STAND-IN for the remote account and cloud services, which these machines cannot reach: one small
+// replacement on 127.0.0.1 keeping its accounts in memory. It answers the REST calls of
+// SSOAccountManager (user/emailvalidate, user/checkauthcode, POST and PUT user, user/getaccountbyfc,
+// user/checkfc; HTTP Basic service credentials required), the cloud look-ups of Utility.Tools
+// (anagrafica.json, anagrafica2.json, listalicenze.json) and the JWT exchange of SyncTokenJWT
+// (POST token: a JWT signed HS256 with a key it makes, for a known tax code). Control codes it
+// "mails" are kept in Outbox. Sign-in itself is not rebuilt: any non-empty SSO token is taken.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using DAO_BASE;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BackEnd.Stubs
+{
+    public class AccountService : LocalHttpServer
+    {
+        private readonly string _basic;
+        private readonly byte[] _jwtKey = Guid.NewGuid().ToByteArray();
+        private readonly Dictionary<string, UserAccount> _accounts = new Dictionary<string, UserAccount>(StringComparer.OrdinalIgnoreCase); // per codice fiscale
+        private readonly Dictionary<string, List<JObject>> _addons = new Dictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);
+        private readonly Random _random = new Random();
+
+        /// <summary>Codici di controllo "spediti" per indirizzo e-mail (l'ultimo vale).</summary>
+        public Dictionary<string, string> Outbox { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Chiamata a ogni codice "spedito" (indirizzo, codice).</summary>
+        public Action<string, string> OnMail { get; set; }
+
+        /// <summary>serviceUser/servicePassword: le credenziali di servizio (Basic) che le chiamate user/* devono portare.</summary>
+        public AccountService(string serviceUser, string servicePassword, int port = 0) : base(port)
+        {
+            _basic = "Basic " + Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(serviceUser + ":" + servicePassword));
+        }
+
+        /// <summary>Aggiunge una licenza (addon) al codice fiscale, con un codice di attivazione nuovo.</summary>
+        public void AddAddon(string fiscalCode, string addon, string description, string integration, DateTime expiry)
+        {
+            lock (_addons)
+            {
+                if (!_addons.ContainsKey(fiscalCode)) _addons[fiscalCode] = new List<JObject>();
+                _addons[fiscalCode].Add(new JObject { ["addon"] = addon, ["descrizione"] = description, ["integrazione"] = integration,
+                    ["codiceAttivazione"] = Guid.NewGuid().ToString("N").Substring(0, 12).ToUpperInvariant(), ["datascadenza"] = expiry.ToString("yyyy-MM-ddTHH:mm:ss") });
+            }
+        }
+
+        protected override void Handle(HttpListenerContext context)
+        {
+            HttpListenerRequest req = context.Request;
+            string path = req.Url.AbsolutePath.Trim('/').ToLowerInvariant();
+            var q = req.QueryString;
+            string body = Encoding.UTF8.GetString(ReadBody(req));
+            lock (_accounts)
+            {
+                if (path.StartsWith("user"))
+                {
+                    if (req.Headers["Authorization"] != _basic) { Answer(context, 401, "text/plain; charset=utf-8", "credenziali di servizio non valide"); return; }
+                    Reply(context, User(req.HttpMethod, path, q, body));
+                }
+                else if (path.EndsWith("anagrafica.json") || path.EndsWith("anagrafica2.json"))
+                    Reply(context, (200, Anagrafica(q["codicefiscale"], q["codmg"]).ToString(Formatting.None)));
+                else if (path.EndsWith("listalicenze.json"))
+                    lock (_addons) Reply(context, (200, new JArray(_addons.TryGetValue(q["codicefiscale"] ?? "", out var l) ? l : new List<JObject>()).ToString(Formatting.None)));
+                else if (path.EndsWith("token") && req.HttpMethod == "POST")
+                    Reply(context, (200, Token(req.Headers["Authorization"], body).ToString(Formatting.None)));
+                else
+                    Reply(context, (404, "risorsa sconosciuta: " + path));
+            }
+        }
+
+        private (int, string) User(string method, string path, System.Collections.Specialized.NameValueCollection q, string body)
+        {
+            switch (method + " " + path)
+            {
+                case "GET user/emailvalidate":
+                    if (string.IsNullOrWhiteSpace(q["email"]) || !q["email"].Contains("@")) return (400, "indirizzo e-mail non valido");
+                    Outbox[q["email"]] = _random.Next(100000, 1000000).ToString();
+                    OnMail?.Invoke(q["email"], Outbox[q["email"]]);
+                    return (200, "codice di controllo inviato a " + q["email"]);
+                case "GET user/checkauthcode":
+                    return Outbox.TryGetValue(q["email"] ?? "", out string code) && code == q["code"] ? (200, "codice valido") : (400, "codice di controllo non valido");
+                case "POST user":
+                    UserAccount nuovo = JsonConvert.DeserializeObject<UserAccount>(body);
+                    if (string.IsNullOrWhiteSpace(nuovo?.FiscalCode) || string.IsNullOrWhiteSpace(nuovo.Username) || string.IsNullOrEmpty(nuovo.Password))
+                        return (400, "dati dell'account incompleti");
+                    if (_accounts.ContainsKey(nuovo.FiscalCode)) return (409, "Esiste già un account per il codice fiscale " + nuovo.FiscalCode);
+                    _accounts[nuovo.FiscalCode] = nuovo;
+                    return (200, "account creato");
+                case "GET user/getaccountbyfc":
+                    return _accounts.TryGetValue(q["fc"] ?? "", out UserAccount a)
+                        ? (200, JsonConvert.SerializeObject(new UserAccount(a.FirstName, a.FiscalCode, a.LastName, null, a.Username)))
+                        : (404, "nessun account per il codice fiscale");
+                case "GET user/checkfc":
+                    return _accounts.ContainsKey(q["fc"] ?? "") ? (409, "Esiste già un account per il codice fiscale " + q["fc"]) : (200, "nessun account");
+                case "PUT user":
+                    JObject p = JObject.Parse(body);
+                    string username = (string)p["username"];
+                    UserAccount acc = _accounts.Values.FirstOrDefault(x => string.Equals(x.Username, username, StringComparison.OrdinalIgnoreCase));
+                    if (acc == null) return (404, "account sconosciuto: " + username);
+                    if (!Outbox.TryGetValue(username, out string c) || c != (string)p["controlCode"]) return (400, "codice di controllo non valido");
+                    if (string.IsNullOrEmpty((string)p["password"])) return (400, "password vuota");
+                    _accounts[acc.FiscalCode] = new UserAccount(acc.FirstName, acc.FiscalCode, acc.LastName, (string)p["password"], acc.Username);
+                    Outbox.Remove(username);
+                    return (200, "password cambiata");
+                default:
+                    return (404, "risorsa sconosciuta: " + method + " " + path);
+            }
+        }
+
+        /// <summary>Anagrafica del medico dall'account: la data di nascita si legge dal codice fiscale.</summary>
+        private JObject Anagrafica(string cf, string codMg)
+        {
+            if (!_accounts.TryGetValue(cf ?? "", out UserAccount a))
+                return new JObject { ["codiceFiscale"] = cf, ["errore"] = "codice fiscale sconosciuto" };
+            return new JObject
+            {
+                ["codiceFiscale"] = a.FiscalCode, ["codMG"] = codMg, ["nome"] = a.FirstName, ["cognome"] = a.LastName,
+                ["dataNascita"] = BirthDate(a.FiscalCode), ["errore"] = "",
+            };
+        }
+
+        private static string BirthDate(string cf)
+        {
+            const string mesi = "ABCDEHLMPRST";
+            if (cf == null || cf.Length < 11 || !int.TryParse(cf.Substring(6, 2), out int aa) || mesi.IndexOf(char.ToUpperInvariant(cf[8])) < 0 || !int.TryParse(cf.Substring(9, 2), out int gg))
+                return "";
+            int anno = aa + (aa > DateTime.Now.Year % 100 ? 1900 : 2000);
+            return new DateTime(anno, mesi.IndexOf(char.ToUpperInvariant(cf[8])) + 1, gg > 40 ? gg - 40 : gg).ToString("yyyy-MM-dd");
+        }
+
+        /// <summary>Scambio token SSO -> JWT: il Bearer deve coincidere con la credenziale dell'intestazione; il codice fiscale deve avere un account.</summary>
+        private JObject Token(string authorization, string body)
+        {
+            JObject request = JObject.Parse(body);
+            string sso = (string)request.SelectToken("Header.Credential.Data");
+            if (string.IsNullOrEmpty(sso) || authorization != "Bearer " + sso)
+                return new JObject { ["ErrorCode"] = "3", ["ErrorMessage"] = "token SSO assente o diverso dalla credenziale" };
+            JObject conn = JObject.Parse((string)request["JsonConnectionParameters"] ?? "{}");
+            string cf = (string)conn["CodiceFiscale"];
+            if (!_accounts.TryGetValue(cf ?? "", out UserAccount a))
+                return new JObject { ["ErrorCode"] = "1", ["ErrorMessage"] = "nessun utente per il codice fiscale " + cf };
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string header = B64(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
+            string payload = B64(Encoding.UTF8.GetBytes(new JObject { ["iss"] = BaseUrl, ["sub"] = a.FiscalCode, ["name"] = (string)conn["UserName"] ?? a.Username, ["iat"] = now, ["exp"] = now + 3600 }.ToString(Formatting.None)));
+            using (HMACSHA256 h = new HMACSHA256(_jwtKey))
+                return new JObject { ["TokenJwt"] = header + "." + payload + "." + B64(h.ComputeHash(Encoding.ASCII.GetBytes(header + "." + payload))) };
+        }
+
+        private static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        private static void Reply(HttpListenerContext context, (int status, string body) r) =>
+            Answer(context, r.status, r.body.StartsWith("{") || r.body.StartsWith("[") ? "application/json; charset=utf-8" : "text/plain; charset=utf-8", r.body);
+    }
+}

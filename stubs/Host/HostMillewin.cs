@@ -1,0 +1,147 @@
+// STAND-IN for the host program (Millewin), which is not part of this project. The host hands the
+// back end an IMillewin (Globals.Millewin, the dataManager of the MilleMessage form); this plain
+// stand-in answers from the local PostgreSQL database: the logged-in user and the user list from
+// users, options from user_opzioni, selects run as given. It does only what the form calls; the
+// other members of the contract say so and throw.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Beans;
+using Elvetia.Millewin.Contract;
+using Eu.Teltaza.MilleCommons.Beans;
+using Npgsql;
+using Utility;
+
+namespace Elvetia.Millewin.Host
+{
+    /// <summary>
+    /// Stand-in dell'ospite: l'utente collegato è quello con lo userid dato; ogni tipo di opzione è
+    /// un'opzione dell'utente collegato (user_opzioni.userid, opzione, valore).
+    /// </summary>
+    public class HostMillewin : IMillewin
+    {
+        private readonly DBConnectionParams _db;
+        private readonly string _userid;
+
+        /// <summary>
+        /// Richieste di apertura di una finestra dell'ospite (AddMessaggioAzioneVisualModal): lo
+        /// stand-in non ha finestre e le registra qui.
+        /// </summary>
+        public List<string> Richieste { get; } = new List<string>();
+
+        /// <summary>
+        /// Vero dopo Disconnetti.
+        /// </summary>
+        public bool Disconnesso { get; private set; }
+
+        public HostMillewin(DBConnectionParams db, string userid)
+        {
+            _db = db;
+            _userid = userid;
+        }
+
+        /// <summary>
+        /// L'utente collegato, riletto da users; null se lo userid non c'è.
+        /// </summary>
+        public IUser User => Utenti("where userid = @p", _userid).FirstOrDefault();
+
+        public string GetOpzione(TipoOpzione tipo, string nome)
+        {
+            return Righe("select valore from user_opzioni where userid = @u and opzione = @n", r => r.IsDBNull(0) ? null : r.GetString(0),
+                ("u", _userid), ("n", nome)).FirstOrDefault();
+        }
+
+        public void SetOpzione(TipoOpzione tipo, string nome, string valore)
+        {
+            using (var c = Apri())
+            using (var cmd = new NpgsqlCommand("insert into user_opzioni (userid, opzione, valore, data_upd, time_last) values (@u, @n, @v, now(), now()) " +
+                                               "on conflict (userid, opzione) do update set valore = excluded.valore, data_upd = now(), time_last = now()", c))
+            {
+                cmd.Parameters.AddWithValue("u", _userid);
+                cmd.Parameters.AddWithValue("n", nome);
+                cmd.Parameters.AddWithValue("v", (object)valore ?? DBNull.Value);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Una stringa per riga: i campi tra virgolette, separati da ';'.
+        /// </summary>
+        public List<string> ExecuteSelect(string sql)
+        {
+            return Righe(sql, r => string.Join(";", Enumerable.Range(0, r.FieldCount).Select(i => "\"" + (r.IsDBNull(i) ? "" : Convert.ToString(r.GetValue(i))) + "\"")));
+        }
+
+        public List<User> GetListaUtenti()
+        {
+            return Utenti("", null);
+        }
+
+        public void Disconnetti()
+        {
+            Disconnesso = true;
+        }
+
+        public void AddMessaggioAzioneVisualModal(string messaggioOAzione, string idPerMittente, string subIdPerMittente)
+        {
+            lock (Richieste) Richieste.Add(messaggioOAzione + "|" + idPerMittente + "|" + subIdPerMittente);
+        }
+
+        public string GetOpzionePerAssociante(string codiceFiscale, string nome) => throw Assente();
+
+        public User GetProfessionista(IdMwUser idMw) => throw Assente();
+
+        public string LeggiAttributo(string nomeAttributo) => throw Assente();
+
+        public void SelectSingleLight(IdMwPatient idMw) => throw Assente();
+
+        public string GeneraPublImpegnativaString(string idAssistitoMw, string idImpegnativaMw) => throw Assente();
+
+        private static Exception Assente() => new NotSupportedException("HostMillewin (stand-in dell'ospite) fa solo ciò che chiama la maschera MilleMessage");
+
+        /// <summary>
+        /// Utenti da users con la codifica dell'ospite per tipo_utente (T titolare, S sostituto,
+        /// C collaboratore); la regione è quella dell'archivio (elenco_tabelle 'opzioni\regione').
+        /// </summary>
+        private List<User> Utenti(string where, string p)
+        {
+            string regione = Righe("select chiave1 from elenco_tabelle where tabella = 'opzioni\\regione'", r => r.IsDBNull(0) ? null : r.GetString(0)).FirstOrDefault();
+            return Righe("select userid, nomepass, nomeuser, cognomeuser, ut_cf, codice_regionale, ut_usl, tipo_utente from users " + where + " order by userid",
+                r => new User
+                {
+                    IdMw = new IdMwUser(r.GetString(0)),
+                    Username = Testo(r, 1),
+                    Nome = Testo(r, 2),
+                    Cognome = Testo(r, 3),
+                    CodiceFiscale = Testo(r, 4),
+                    CodiceRegionale = Testo(r, 5),
+                    CodiceAsl = Testo(r, 6),
+                    CodiceRegione = regione,
+                    Tipo = Testo(r, 7) == "T" ? TipoUtente.Titolare : Testo(r, 7) == "S" ? TipoUtente.Sostituto : Testo(r, 7) == "C" ? TipoUtente.Collaboratore : TipoUtente.Undefined,
+                }, ("p", p));
+        }
+
+        private static string Testo(NpgsqlDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
+
+        private NpgsqlConnection Apri()
+        {
+            var c = new NpgsqlConnection(_db.ConnectionString());
+            c.Open();
+            return c;
+        }
+
+        private List<T> Righe<T>(string sql, Func<NpgsqlDataReader, T> riga, params (string nome, string valore)[] parametri)
+        {
+            var res = new List<T>();
+            using (var c = Apri())
+            using (var cmd = new NpgsqlCommand(sql, c))
+            {
+                foreach (var p in parametri.Where(p => sql.Contains("@" + p.nome)))
+                    cmd.Parameters.AddWithValue(p.nome, (object)p.valore ?? DBNull.Value);
+                using (var r = cmd.ExecuteReader())
+                    while (r.Read()) res.Add(riga(r));
+            }
+            return res;
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Elvetia.Millewin.Host;
+using MilleMessage;
+using Xunit;
+using MM = MilleMessage.MilleMessage;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The MilleMessage form (005) as the example opens it: non-modal, with the stand-in host
+    /// (stubs/Host) on the test database; run under xvfb-run. Each test closes its own forms.
+    /// </summary>
+    public class FormTests : IDisposable
+    {
+        const string Cleanup = "DELETE FROM users WHERE userid = 'FORMT01'; DELETE FROM user_opzioni WHERE userid = 'FORMT01'; " +
+                               "DELETE FROM log_accessi WHERE userid = 'FORMT01'; DELETE FROM elenco_tabelle WHERE tabella = 'opzioni\\regione';";
+        readonly HostMillewin host = new HostMillewin(Db.Params(), "FORMT01");
+
+        public FormTests()
+        {
+            Db.Exec(Cleanup + "INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni\\regione', '120'); " +
+                    "INSERT INTO users (userid, nomepass, nomeuser, cognomeuser, tipo_utente, ut_cf, ut_usl) VALUES ('FORMT01', 'mrossi', 'MARIO', 'Rossi', 'T', 'RSSMRA80A01H501U', '120201'); " +
+                    "INSERT INTO log_accessi VALUES ('FORMT01', now());");
+        }
+
+        public void Dispose()
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+            Db.Exec(Cleanup);
+        }
+
+        static MM Open(MM f)
+        {
+            f.Show();
+            Application.DoEvents();
+            return f.IsDisposed ? null : f;
+        }
+
+        static T Find<T>(Control f, string name) where T : Control => (T)f.Controls.Find(name, true).Single();
+
+        /// <summary>The texts on the page, blanks collapsed (labels are justified with extra spaces).</summary>
+        static string Body(MM f) => Regex.Replace(string.Join(" ", Find<Panel>(f, "pnlBody").Controls.Cast<Control>().Select(c => c.Text)), @"\s+", " ");
+
+        /// <summary>Clicks Next; returns the text of the warning box the form opens (closed by a timer), null if none.</summary>
+        static string Next(MM f)
+        {
+            string warning = null;
+            using (var t = new Timer { Interval = 50 })
+            {
+                t.Tick += (s, e) =>
+                {
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(o => !(o is MM)).ToList())
+                    {
+                        warning = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                        box.Close();
+                    }
+                };
+                t.Start();
+                Find<Button>(f, "btnNext").PerformClick();
+            }
+            Application.DoEvents();
+            return warning;
+        }
+
+        [Fact]
+        public void TipInfoAndPromo_DontShowAgainKeptForNextOpening()
+        {
+            var messages = new (MilleMessageType type, string[] p, string title, string text)[]
+            {
+                (MilleMessageType.MILLE_IMPORTER_NEW_ICON, new[] { "TO_VIEW" }, "MILLEWIN SUGGERIMENTI - Icona 'Dati scaricati'", "aggiornare le vaccinazioni"),
+                (MilleMessageType.AOSTA_NUOVI_SERVIZI_ANAGRAFICI, new string[0], "MILLEWIN INFO - Servizi anagrafici regionali", "video tutorial"),
+                (MilleMessageType.PROMO_WIZARD_NEW_USER, new[] { "C" }, "MILLEWIN SUGGERIMENTI - Creazione Nuovo utente", "menu Utente -> Nuovo Utente"),
+            };
+            foreach (var m in messages)
+            {
+                var f = Open(new MM(m.type, host, m.p));
+                Assert.Equal(m.title, f.Text);
+                Assert.Contains(m.text, Body(f));
+                Assert.False(f.IsRequestedToHideThisMessage());
+                f.Close();
+                // closed without the choice: it shows again; with it, it closes itself at the next opening
+                f = Open(new MM(m.type, host, m.p));
+                Find<CheckBox>(f, "chkHideThisMessage").Checked = true;
+                Assert.True(f.IsRequestedToHideThisMessage());
+                f.Close();
+                Assert.Null(Open(new MM(m.type, host, m.p)));
+            }
+        }
+
+        [Theory]
+        [InlineData("MULTI_INFO_DEMO___", "", "DEMO info a pagine multiple", "Clicca sul tasto ''Avanti'' (2)")]
+        [InlineData("MULTI_INFO_CERTIFICATE_SELECTION___", "SARDEGNA_FIRMA", "SARDEGNA: scelta del certificato di firma", "NOME e")]
+        [InlineData("MULTI_INFO_CERTIFICATE_SELECTION___", "NSIS", "NSIS: scelta del certificato di autenticazione", "CODICE FISCALE")]
+        public void MultiInfoPages_InTurn(string prefix, string param, string title, string page2)
+        {
+            var pages = Enum.GetValues(typeof(MilleMessageType)).Cast<MilleMessageType>().Where(t => t.ToString().StartsWith(prefix)).ToList();
+            var actions = new Dictionary<string, string>();
+            var reports = new Dictionary<string, KeyValuePair<string, string>>();
+            Assert.Equal(3, pages.Count);
+            for (int i = 1; i <= 3; i++)
+            {
+                var f = Open(new MM(pages[i - 1], host, i, 3, ref actions, ref reports, param));
+                Assert.Equal($"MILLEWIN INFO - {title} ({i} di 3)", f.Text);
+                if (i == 2) Assert.Contains(page2, Body(f));
+                Assert.Equal(i > 1, Find<Button>(f, "btnPrevious").Visible);
+                Assert.Equal(i == 3 ? "Fine" : "Avanti >", Find<Button>(f, "btnNext").Text);
+                if (i == 2)
+                {
+                    Find<Button>(f, "btnPrevious").PerformClick();
+                    Assert.Equal(DialogResult.No, f.DialogResult);
+                    f = Open(new MM(pages[i - 1], host, i, 3, ref actions, ref reports, param));
+                }
+                Assert.Null(Next(f));
+                Assert.True(f.IsDisposed);
+                Assert.Equal(DialogResult.Yes, f.DialogResult);
+            }
+        }
+
+        [Fact]
+        public void NewUserWizard_PagesRequirementsActionsAndReport()
+        {
+            var values = new Dictionary<string, string[]>
+            {
+                ["TIPO_UTENTE"] = new[] { "SET_ATTRIBUTO_UTENTE -> tipo_utente", "Sostituto" },
+                ["DATI_IDENTIFICATIVI"] = new[] { "SET_ATTRIBUTO_UTENTE -> ut_cf", "BNCLRA85B41F205X" },
+                ["DATI_ANAGRAFICI"] = new[] { "SET_ATTRIBUTO_UTENTE -> nomeuser", "laura", "SET_ATTRIBUTO_UTENTE -> cognomeuser", "bianchi" },
+                ["RECAPITI"] = new[] { "SET_ATTRIBUTO_UTENTE -> email", "l.bianchi@example.org" },
+                ["CREDENZIALI_MILLEWIN"] = new[] { "CREA_UTENTE_MILLEWIN -> Millewin", "lbianchi" },
+            };
+            var pages = Enum.GetValues(typeof(MilleMessageType)).Cast<MilleMessageType>().Where(t => t.ToString().StartsWith("WIZARD_NEW_USER___")).ToList();
+            var actions = new Dictionary<string, string>();
+            var reports = new Dictionary<string, KeyValuePair<string, string>>();
+            Assert.Equal(9, pages.Count);
+            for (int i = 0; i < pages.Count; i++)
+            {
+                var page = pages[i].ToString().Substring("WIZARD_NEW_USER___".Length);
+                var f = Open(new MM(pages[i], host, i + 1, pages.Count, ref actions, ref reports));
+                Assert.Equal($"MILLEWIN PROCEDURA GUIDATA - Configurazione nuovo utente ({i + 1} di 9)", f.Text);
+                if (page == "DATI_ANAGRAFICI")
+                {
+                    Assert.Equal("Valorizzare tutti i campi obbligatori:" + Environment.NewLine + Environment.NewLine + " - Nome" + Environment.NewLine + " - Cognome", Next(f));
+                    Assert.False(f.IsDisposed);
+                }
+                if (page == "RECAPITI")
+                {
+                    Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> email").Text = "l.bianchi@";
+                    Assert.Equal("Correggere i seguenti errori:" + Environment.NewLine + Environment.NewLine + " - indirizzo email non valido", Next(f));
+                    Assert.False(f.IsDisposed);
+                }
+                if (page == "DATI_PERSONALI") Assert.Equal("201", Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> ut_usl").Text);
+                if (page == "ASSOCIATI") Assert.Contains("Mario ROSSI (Titolare)", Body(f));
+                if (page == "FINE")
+                {
+                    Assert.Equal("Fine", Find<Button>(f, "btnNext").Text);
+                    Assert.Contains("Nome utente = lbianchi", Body(f));
+                }
+                if (values.TryGetValue(page, out var v))
+                    for (int j = 0; j < v.Length; j += 2)
+                    {
+                        var c = f.Controls.Find(v[j], true).Single();
+                        if (c is ComboBox cb) cb.SelectedItem = v[j + 1]; else c.Text = v[j + 1];
+                    }
+                Assert.Null(Next(f));
+                Assert.True(f.IsDisposed, page);
+            }
+            Assert.Equal("S", actions["SET_ATTRIBUTO_UTENTE -> tipo_utente"]);
+            Assert.Equal("bianchi", actions["SET_ATTRIBUTO_UTENTE -> cognomeuser"]);
+            Assert.Equal("LAZIO", actions["REMEMBER_CHOICE -> regione"]);
+            Assert.Equal("lbianchi", actions["CREA_UTENTE_MILLEWIN -> Millewin"]);
+            Assert.Equal("0", actions["SET_OPZIONE_DI_UTENTE -> con_ricettario"]);
+            Assert.False(actions.ContainsKey("SET_ATTRIBUTO_UTENTE -> ut_pi"));
+            Assert.Equal(new KeyValuePair<string, string>("E-mail", "l.bianchi@example.org"), reports["SET_ATTRIBUTO_UTENTE -> email"]);
+            Assert.Equal("WZD_DONTEXEC_EMPTY_CRED", reports["SALVA_CREDENZIALI -> BNCLRA85B41F205X#sogei"].Value);
+        }
+    }
+}

@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Beans;
+using MilleBridge;
+using MilleBridge.Adapter;
+using MilleBridge.DBModel;
+using MilleBridge.Queue;
+using MilleBridge.QueueAdapter;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>Users, figures, options, credentials, the queues, INAIL data and MilleNet (issue 10).</summary>
+    public class QueueTests : IDisposable
+    {
+        const string Med = "QTMED01", Inf = "QTINF01", Row = "0c9e1b2a-3d4f-4a5b-8c6d-7e8f9a0b1c2d";
+        static MilleDbStorage Storage() => new MilleDbStorage(Db.Params());
+
+        public QueueTests()
+        {
+            Dispose();
+            using (var db = Storage())
+                Assert.Equal(2, db.SaveMillewinBeans(new List<object> { JsonConvert.DeserializeObject<List<users>>(File.ReadAllText("data/queue/users.json")) }, DateTime.Now, DateTime.Now, false, false, true));
+        }
+
+        public void Dispose()
+        {
+            Db.Exec("DELETE FROM users WHERE userid LIKE 'QT%'; DELETE FROM figure WHERE fi_medi LIKE 'QT%'; DELETE FROM user_opzioni WHERE userid LIKE 'QT%';" +
+                    "DELETE FROM users_accessi_pubblici WHERE userid LIKE 'QT%'; DELETE FROM app_queue WHERE receiver_id LIKE 'QT%';" +
+                    "DELETE FROM inail_nazionicittadinanze WHERE sigla = 'QT'; DELETE FROM inail_istatasl WHERE istat = 'QT'; DELETE FROM millenet_utenti WHERE userid LIKE 'QT%'");
+        }
+
+        [Fact]
+        public void UserIsLoadedByIdAndCfAndUpdated()
+        {
+            using (var db = Storage())
+            {
+                Assert.Equal(Inf, db.LoadUserInfoByCF("QTBNNA70A41H501X").userid);
+                Assert.Equal(1, db.UpdateUser(new users { userid = Med, email = "m@r.it" }, false, "email"));
+                Assert.Equal("m@r.it", db.LoadUserInfo(Med).email);
+                Assert.Null(db.LoadUserInfo("QTNONE1"));
+            }
+        }
+
+        [Fact]
+        public void NetworkIsTheOtherUsersOfMyAccessGroups()
+        {
+            Db.Exec("INSERT INTO users_accessi_pubblici VALUES ('QTMED01', 'QTAFT'), ('QTINF01', 'QTAFT')");
+            using (var db = Storage())
+                Assert.Equal(new[] { Inf }, db.GetMyNetwork(Med).Select(u => u.userid));
+        }
+
+        [Fact]
+        public void FiguraLinksAssociateToTitolare()
+        {
+            using (var db = Storage())
+            {
+                Assert.Equal(1, db.SetFigura(new figure { fi_medi = Med, ut_code = Inf, fi_funz = "S", data_upd = DateTime.Now, time_last = DateTime.Now }));
+                Assert.Equal(Inf, db.GetFigureFromMedico(new IdMwUser(Med)).Single().CodiceUtente.IdStr);
+            }
+            using (var dao = new AdoFiguraDao(Db.Params()))
+            {
+                Assert.Single(dao.getFigureFromMedico(new IdMwUser(Med)));
+                Assert.Equal(Eu.Teltaza.MilleCommons.Beans.TipoUtente.Specialista, dao.FindById(new IdMwUser(Inf), new IdMwUser(Med)).TipoUtente);
+                Assert.Null(dao.FindById(new IdMwUser(Med), new IdMwUser(Inf)));
+            }
+            var adapter = new UserAdapter(Db.Params());
+            Assert.Equal(Inf, adapter.GetAssociati(new IdMwUser(Med)).Single().IdMw.IdStr);
+            Assert.Equal(new[] { Inf, Med }, adapter.GetTitolariACuiSonoAssociato(new IdMwUser(Inf)).Select(u => u.IdMw.IdStr));
+        }
+
+        [Fact]
+        public void UtenzaMillewinReadsExtraInfoAndRejectsUnknownUser()
+        {
+            var adapter = new UtenzaMwAdapter(Db.Params());
+            Assert.Equal("PDF", adapter.GetUtenzeMillewin(Med).ExtraInfo.defaultprinter);
+            Assert.ThrowsAny<Exception>(() => adapter.GetUtenzeMillewin("QTNONE1"));
+        }
+
+        [Fact]
+        public void UserDaoSavesPrinterInUtIniOnlyForExistingUsers()
+        {
+            using (var dao = new AdoUserDao(Db.Params()))
+            {
+                var u = dao.FindById(new IdMwUser(Med));
+                Assert.Equal("Rossi Mario", u.Nome);
+                u.DefaultPrinter = "LASER";
+                dao.SaveOrUpdateFromMW(u);
+                Assert.Equal("LASER", dao.FindById(new IdMwUser(Med)).DefaultPrinter);
+                Assert.ThrowsAny<Exception>(() => dao.SaveOrUpdateFromMW(new User { IdMw = new IdMwUser("QTNONE1") }));
+            }
+        }
+
+        [Fact]
+        public void OptionsSyncEnabledAndRrsCredentials()
+        {
+            using (var db = Storage())
+            {
+                Assert.Equal(1, db.SetUserOpzioni_WithRes(Med, "LASER", "stampante"));
+                Assert.False(db.IsSyncEnabled(Med));
+                Assert.Equal("False", db.GetGenericUserOpzioni(Med, " opzione = 'syncenabled'").Single().valore);
+                // name|encrypted password| is longer than 60 characters: the tail goes to PSSP_RRS_9_2
+                Assert.True(db.SetCredenzialiRRSNet(Med, "rossi", "segreto123"));
+                Assert.Single(db.GetGenericUserOpzioni(Med, " opzione = 'PSSP_RRS_9_2'"));
+                db.GetCredenzialiRRSNet(Med, out string nome, out string password);
+                Assert.Equal(("rossi", "segreto123"), (nome, password));
+            }
+        }
+
+        [Fact]
+        public void CredentialsAreStoredEncryptedAndReadBack()
+        {
+            var user = new User { IdMw = new IdMwUser(Med) };
+            EncryptedCredentialsManager.SetCredenziali("SAR", true, null, user, true, new Credenziali { Username = "rossi", Password = "pw123", Pincode = "9876" }, Db.Params());
+            using (var db = Storage())
+                Assert.NotEqual("pw123", db.GetGenericUserOpzioni(Med, " opzione = 'SAR_pwd_c'").Single().valore);
+            var c = EncryptedCredentialsManager.GetCredenziali("SAR", true, null, user, true, Db.Params());
+            Assert.Equal(("rossi", "pw123", "9876"), (c.Username, c.Password, c.Pincode));
+        }
+
+        [Fact]
+        public void PrescriptionQueueStatusAndPrintedFlag()
+        {
+            using (var dao = new AdoQueueDao(Db.Params()))
+            {
+                dao.Push(new QueueRow { Id = Row, SenderId = Inf, ReceiverId = Med, PatientId = "QTPAZ00000000000000001", PrescriptionId = "RX", DataExt = "{}", DataInt = "{}" });
+                Assert.Equal(Row, dao.GetList(PrescriptionStatus.Waiting, new IdMwUser(Med)).Single().Id);
+                dao.Update(new QueueRow { Id = Row, Status = PrescriptionStatus.Accepted }, "Status");
+                dao.Update(new QueueRow { Id = Row, Printed = true }, "Printed");
+                Assert.Equal(PrescriptionStatus.Accepted, dao.GetPrescriptionStatus(Row));
+                Assert.True(dao.GetPrescriptionPrintedStatus(Row));
+                Assert.Empty(dao.GetList(PrescriptionStatus.Waiting, new IdMwUser(Med)));
+                Assert.Equal(PrescriptionStatus.Error, dao.GetPrescriptionStatus(Guid.NewGuid().ToString()));
+            }
+        }
+
+        [Fact]
+        public void OutgoingQueueTakesNextAndRecordsResponse()
+        {
+            using (var dao = new QueueConsumerDao(Db.Params()))
+            {
+                dao.CheckDb();
+                var user = new IdMwUser(Med);
+                string id = dao.Create(new QueueEntry { Data = "x", Status = "N", RecordType = "M", UserIdMw = user, ProjectName = "QT" }).Id;
+                var next = dao.Get(null, new List<string> { "N" }, null, new List<IdMwUser> { user }, null, new List<string> { "date_ins" }, null, null).Single();
+                next.Status = "S"; next.Response = "250 OK"; next.DateUpd = DateTime.Now;
+                dao.Update(next);
+                dao.UpdateHistory(next);
+                Assert.Equal("250 OK", dao.GetRHEntry(id).Single().Response);
+                Assert.Equal("S", dao.Get(id).Status);
+                Assert.Null(dao.Get(Guid.NewGuid().ToString()));
+                dao.DeleteAllPrescriptionByProjectName("QT");
+                Db.Exec("DELETE FROM response_history WHERE parent = '" + id + "'");
+            }
+        }
+
+        [Fact]
+        public void SyncQueuePopLocksTheRow()
+        {
+            using (var c = new QueueConsumerDao(Db.Params())) c.CheckDb();
+            using (var dao = new SyncQueueDao(Db.Params()))
+            {
+                var user = new IdMwUser(Med);
+                Db.Exec("DELETE FROM sync_queue WHERE user_id = '" + user.IdEsa + "'");
+                dao.Put(new SyncQueue { Id = Guid.NewGuid().ToString(), UserId = user.IdEsa, PatientId = "QTPAZ00000000000000001", Direction = "S", Type = "P", Status = "N", DateUpd = DateTime.Now, TimeLast = DateTime.Now });
+                Assert.Equal("QTPAZ00000000000000001", dao.Pop(user).PatientId);
+                Assert.Null(dao.Pop(user));
+                Assert.Equal("P", dao.GetList(user).Single().Status);
+                Db.Exec("DELETE FROM sync_queue WHERE user_id = '" + user.IdEsa + "'");
+            }
+        }
+
+        [Fact]
+        public void MilleBookStoresOnceAndMessagesHaveDefaults()
+        {
+            Elvetia.Log.LoggerManager.AddToLogger("MilleHealthBook", new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
+            using (var c = new QueueConsumerDao(Db.Params())) c.CheckDb();
+            using (var dao = new MilleBookDao(Db.Params()))
+            {
+                Db.Exec("DELETE FROM app_millebook_patients WHERE userid = 'QTMED01'");
+                dao.StoreData(Med, "QTPAZ00000000000000001", "a", "A");
+                dao.StoreData(Med, "QTPAZ00000000000000001", "b", "A");
+                Assert.Equal("b", dao.GetPatientData(Med, "QTPAZ00000000000000001", "A"));
+                Assert.Equal("", dao.GetPatientMD5Data(Med, "QTPAZ00000000000000002", "A"));
+                dao.Delete(Med, "QTPAZ00000000000000001");
+            }
+            using (var m = new MwMessagesManager(Db.Params()))
+            {
+                m.CreateIfNotExists();
+                m.CreateIfNotExists();
+                Assert.Equal(2, m.GetActiveMessage(MwMessagesManager.MsgType.MilleBookPwdScad, "120").Count);
+            }
+        }
+
+        [Fact]
+        public void InailDataComesFromThePostgresTables()
+        {
+            Db.Exec("INSERT INTO inail_nazionicittadinanze VALUES ('QT', 'QTLANDIA', 'QTESE', 'Z999'); INSERT INTO inail_istatasl VALUES ('QT', '999')");
+            var m = new InailDataManager(Db.Params());
+            Assert.Equal("QTESE", m.GetNazioneFromBelfiore("Z999").Single().Cittadinanza);
+            Assert.Equal(new[] { "999" }, m.GetAslFromIstat("QT"));
+            Assert.Empty(m.GetNazioneFromBelfiore("Z000"));
+        }
+
+        [Fact]
+        public void BackEndIsLookedUpInMilleNet()
+        {
+            Db.Exec("INSERT INTO millenet_utenti VALUES ('QTMED01', 'qtrmra60a01h501u', '127.0.0.1', 'qt_db', 5433, 'u', 'p', '120')");
+            var p = Db.Params();
+            string cnn = $"Server={p.HostName};Port={p.PortNumber};Database={p.DataBaseName};User Id={p.UserName};Password={p.UserPassword}";
+            var b = MilleBridgeUtility.GetBackEndParameters("{\"FindOnMillenet\":true,\"UserName\":\"QTRMRA60A01H501U\",\"CodiceFiscale\":\"QTRMRA60A01H501U\"}", cnn);
+            Assert.Equal(("qt_db", 5433, "120"), (b.DataBaseName, b.PortNumber, b.Region));
+            Assert.Equal("qt_db", MilleBridgeUtility.GetBackEndParametersFromCf(Med, false, cnn).DataBaseName);
+            Assert.Null(MilleBridgeUtility.GetBackEndParametersFromCf("QTNONE1", false, cnn).HostName);
+        }
+    }
+}
