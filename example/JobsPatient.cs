@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Beans;
-using Beans.Abstract;
 using Beans.Beans;
 using Beans.Interface;
 using Eu.Teltaza.MilleCommons.Beans;
@@ -91,9 +90,8 @@ namespace BackEnd.Example
 
         // ---- Cartella clinica: ogni job salva le voci del file, le rilegge per paziente e le cancella ----
 
-        static int Voci<T>(string file, Func<List<T>, bool> store, Func<string, object> leggi, Func<List<T>, IIdMw, int> cancella, Func<T, IIdMw> paziente)
+        static int Voci<T>(List<T> voci, Func<List<T>, bool> store, Func<string, object> leggi, Func<List<T>, IIdMw, int> cancella, Func<T, IIdMw> paziente)
         {
-            var voci = Leggi<List<T>>(file);
             Console.WriteLine("salvate: " + store(voci));
             Stampa(leggi(paziente(voci[0]).IdStr));
             Console.WriteLine("cancellate: " + cancella(voci, null));
@@ -105,7 +103,7 @@ namespace BackEnd.Example
         static int Terapie(string[] args)
         {
             var a = new TerapiaAdapter(Program.Connection());
-            return Voci<Terapia>(args[0], l => a.Store(l, true), p => a.GetTerapieByPatient(p, null, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci(Leggi<List<Terapia>>(args[0]), l => a.Store(l, true), p => a.GetTerapieByPatient(p, null, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
         /// <summary>accertamenti FILE.json: accertamenti (AccertamentoPrescrAdapter).</summary>
@@ -113,7 +111,7 @@ namespace BackEnd.Example
         static int Accertamenti(string[] args)
         {
             var a = new AccertamentoPrescrAdapter(Program.Connection());
-            return Voci<Accertamento>(args[0], l => a.Store(l, true), p => a.GetAccertamenti(p, null, null, null, false, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci(Leggi<List<Accertamento>>(args[0]), l => a.Store(l, true), p => a.GetAccertamenti(p, null, null, null, false, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
         /// <summary>misure FILE.json: altezza, peso, BMI e glicemia (MisureAdapter); il file ha le liste Altezza, Peso, BMI, Glicemia.</summary>
@@ -122,11 +120,10 @@ namespace BackEnd.Example
         {
             var a = new MisureAdapter(Program.Connection());
             var j = JObject.Parse(File.ReadAllText(args[0]));
-            Func<string, string> parte = k => { var f = Path.GetTempFileName(); File.WriteAllText(f, j[k].ToString()); return f; };
-            Voci<Altezza>(parte("Altezza"), l => a.Store(l, true), p => a.GetAltezzeByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
-            Voci<Peso>(parte("Peso"), l => a.Store(l, true), p => a.GetMisurePesoByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
-            Voci<BMI>(parte("BMI"), l => a.Store(l, true), p => a.GetBmiByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
-            return Voci<Glicemia>(parte("Glicemia"), l => a.Store(l, true), p => a.GetGlicemieByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            Voci(j["Altezza"].ToObject<List<Altezza>>(JsonSerializer.Create(Json)), l => a.Store(l, true), p => a.GetAltezzeByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            Voci(j["Peso"].ToObject<List<Peso>>(JsonSerializer.Create(Json)), l => a.Store(l, true), p => a.GetMisurePesoByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            Voci(j["BMI"].ToObject<List<BMI>>(JsonSerializer.Create(Json)), l => a.Store(l, true), p => a.GetBmiByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci(j["Glicemia"].ToObject<List<Glicemia>>(JsonSerializer.Create(Json)), l => a.Store(l, true), p => a.GetGlicemieByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
         /// <summary>pressione FILE.json: misure della pressione (PressioneAdapter).</summary>
@@ -134,7 +131,7 @@ namespace BackEnd.Example
         static int Pressione(string[] args)
         {
             var a = new PressioneAdapter(Program.Connection());
-            return Voci<MisurePressione>(args[0], l => a.Store(l, true), p => a.GetPressioneByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci(Leggi<List<MisurePressione>>(args[0]), l => a.Store(l, true), p => a.GetPressioneByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
         /// <summary>problemi FILE.json: problemi (ProblemaPrescrAdapter).</summary>
@@ -142,7 +139,7 @@ namespace BackEnd.Example
         static int Problemi(string[] args)
         {
             var a = new ProblemaPrescrAdapter(Program.Connection());
-            return Voci<Problema>(args[0], l => a.Store(l, true), p => a.GetProblemiByPatient(false, new List<IIdMw> { new IdMwPatient(p) }, null, false, false, false, false, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci(Leggi<List<Problema>>(args[0]), l => a.Store(l, true), p => a.GetProblemiByPatient(false, new List<IIdMw> { new IdMwPatient(p) }, null, false, false, false, false, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
         /// <summary>esenzioni FILE.json: esenzioni del paziente (EsenzioniPrescrAdapter).</summary>
@@ -150,7 +147,7 @@ namespace BackEnd.Example
         static int Esenzioni(string[] args)
         {
             var a = new EsenzioniPrescrAdapter(Program.Connection());
-            return Voci<Esenzione>(args[0], l => a.Store(l, true), p => a.GetEsenzioniByPatient(p, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci(Leggi<List<Esenzione>>(args[0]), l => a.Store(l, true), p => a.GetEsenzioniByPatient(p, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
         /// <summary>vaccini FILE.json: vaccinazioni (VaccinoAdapter).</summary>
@@ -158,7 +155,7 @@ namespace BackEnd.Example
         static int Vaccini(string[] args)
         {
             var a = new VaccinoAdapter(Program.Connection());
-            return Voci<Vaccino>(args[0], l => a.Insert(l, true), p => a.GetVaccinoByPatient(p, null, TipoEstrazioneVaccino.Tutti), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
+            return Voci(Leggi<List<Vaccino>>(args[0]), l => a.Insert(l, true), p => a.GetVaccinoByPatient(p, null, TipoEstrazioneVaccino.Tutti), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
         /// <summary>visite FILE.json: visite (VisitaAdapter); il paziente dev'essere in archivio.</summary>
@@ -166,7 +163,7 @@ namespace BackEnd.Example
         static int Visite(string[] args)
         {
             var a = new VisitaAdapter(Program.Connection());
-            return Voci<Visita>(args[0], l => a.Store(l, true), p => a.GetVisiteByPatient(null, p, null, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPaziente);
+            return Voci(Leggi<List<Visita>>(args[0]), l => a.Store(l, true), p => a.GetVisiteByPatient(null, p, null, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPaziente);
         }
 
         // ---- Tabelle di riferimento (dati di prova: example/input/patient-riferimenti.sql) ----

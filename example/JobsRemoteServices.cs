@@ -107,9 +107,13 @@ namespace BackEnd.Example
                 return Serve(saml, args[2], () => "asserzioni rilasciate: " + saml.Assertions);
         }
 
-        static SoapSecurityToken Assertion(string progetto, string cf, string utente, string password) =>
-            SoapConfigurationManager.GetSamlAssertion(progetto, "$Mmg$", null, cf, null, cf,
+        static SoapSecurityToken Assertion(string progetto, string cf, string utente, string password)
+        {
+            // l'archivio certificati personale dell'utente esiste, come su Windows (qui vuoto: nessun certificato client)
+            using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser)) my.Open(OpenFlags.ReadWrite);
+            return SoapConfigurationManager.GetSamlAssertion(progetto, "$Mmg$", null, cf, null, cf,
                 new Credentials { Username = utente, Password = password }, null, null);
+        }
 
         /// <summary>saml-assertion PROGETTO CF UTENTE PASSWORD: asserzione SAML (SoapConfigurationManager.GetSamlAssertion).</summary>
         [Job("saml-assertion")]

@@ -12,3 +12,33 @@ $$;
 -- string(coalesce(classe, ''), '', '') e left(string(coalesce(forma, ''), '00', ''), 2) (forma di due caratteri).
 CREATE OR REPLACE FUNCTION string(VARIADIC text[]) RETURNS text
     LANGUAGE sql IMMUTABLE AS $$ SELECT array_to_string($1, '') $$;
+
+-- data_open è la data (giorno) della voce e ora la sua ora "HH:mm": gli adapter scrivono data_open e ora dallo stesso istante
+-- e in lettura sommano ora a data_open (AbstractAccertamentoAdapter, VisitaAdapter, ...), e cercano per data_open = mezzanotte
+-- del giorno (MisureAdapter): nelle tabelle che hanno ora, data_open è di tipo date.
+ALTER TABLE cart_accert ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_certif ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_consig ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_descriz ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_gero_camp ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_immagini ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_immagini_con_fascicolo ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_incent ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_intoll ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_mlocal ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_paz_ese ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_pazpbl ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_press ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_problemi ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_profilo ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_registri ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_riabil ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_scadenze ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_terap ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_vaccini ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_virtual ALTER COLUMN data_open TYPE date;
+ALTER TABLE cart_visite ALTER COLUMN data_open TYPE date;
+ALTER TABLE nos_002 ALTER COLUMN data_open TYPE date;
+ALTER TABLE nos_0022 ALTER COLUMN data_open TYPE date;
+ALTER TABLE pazienti ALTER COLUMN data_open TYPE date;
+ALTER TABLE pazienti_nos021 ALTER COLUMN data_open TYPE date;

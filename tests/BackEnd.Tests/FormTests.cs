@@ -23,9 +23,14 @@ namespace BackEnd.Tests
 
         public FormTests()
         {
+            new MilleBridge.Queue.QueueConsumerDao(Db.Params()).CheckDb(); // crea log_accessi
+            // un valore assente sotto una chiave mw_gate esistente passerebbe da rgregole.dll (solo Windows)
+            foreach (var kv in new[] { "ASSO_auth_req_per_servizio_ANAGRAFICA=no", "WIZARD_NEW_USER_filtra_titolari_associati_non_loggati_negli_ultimi_N_mesi=36",
+                                       "WIZARD_NEW_USER_filtra_sostituti_associati_non_loggati_negli_ultimi_N_mesi=36", "WIZARD_NEW_USER_filtra_collaboratori_associati_non_loggati_negli_ultimi_N_mesi=12" })
+                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Elvetia-Dedalus\mw_gate", kv.Split('=')[0], kv.Split('=')[1]);
             Db.Exec(Cleanup + "INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni\\regione', '120'); " +
                     "INSERT INTO users (userid, nomepass, nomeuser, cognomeuser, tipo_utente, ut_cf, ut_usl) VALUES ('FORMT01', 'mrossi', 'MARIO', 'Rossi', 'T', 'RSSMRA80A01H501U', '120201'); " +
-                    "INSERT INTO log_accessi VALUES ('FORMT01', now());");
+                    "INSERT INTO log_accessi (userid, data_upd) VALUES ('FORMT01', now());");
         }
 
         public void Dispose()

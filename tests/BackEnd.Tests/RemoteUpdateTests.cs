@@ -43,7 +43,7 @@ namespace BackEnd.Tests
         static void Cleanup()
         {
             Db.Exec("DELETE FROM elenco_tabelle WHERE tabella IN ('opzioni_regione', 'mot_ese_versione', 'prontuario_versione', 'catalogo_versione_setup');" +
-                    "DELETE FROM tables WHERE tabella LIKE '%_lock_sync';" +
+                    "DELETE FROM tables WHERE tabella IN ('sys_table_lock_sync', 'catalogue_lock_sync', 'pharma_book_lock_sync');" +
                     "DELETE FROM mot_ese WHERE rowid = 'RU0001'; DELETE FROM tab_acc WHERE rowid = 'RU0001';" +
                     "DELETE FROM mn_v_prodotti WHERE codice_prodotto = 'RU0001'");
         }
