@@ -6,7 +6,7 @@ namespace Beans
 {
     /// <summary>
     /// Problema di un paziente. Oltre ai dati di cart_pazpbl porta codifica e livello presi dalla
-    /// storia clinica quando è letto da lì. ProblemiAggregati resta null finché non c'è una voce.
+    /// storia clinica quando è letto da lì. ProblemiAggregati parte vuota: il salvataggio la scorre senza controlli.
     /// </summary>
     public class Problema : IProblemaPrescritto
     {
@@ -40,6 +40,6 @@ namespace Beans
         public bool Stellato { get; set; }
         public bool PianoInInfo { get; set; }
 
-        public List<StoriaClinica> ProblemiAggregati { get; set; }
+        public List<StoriaClinica> ProblemiAggregati { get; set; } = new List<StoriaClinica>();
     }
 }
