@@ -25,56 +25,25 @@ namespace BackEnd.Stubs
     /// <summary>
     /// Servizio DrariDor locale: risponde dai file della sua cartella dati e vi salva ciò che riceve.
     /// </summary>
-    public class DrariDorService : IDisposable
+    public class DrariDorService : LocalHttpServer
     {
         private const string REG_KEY = "SOFTWARE\\Elvetia-Dedalus\\DrariDor";
         private readonly string _data;
-        private readonly HttpListener _listener = new HttpListener();
         private readonly Timer _lifetime;
         private readonly object _sync = new object();
 
-        public DrariDorService(string dataFolder, int port, TimeSpan lifetime)
+        public DrariDorService(string dataFolder, int port, TimeSpan lifetime) : base(port)
         {
             _data = Path.GetFullPath(dataFolder);
             Directory.CreateDirectory(_data);
-            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            _listener.Start();
             _lifetime = new Timer(_ => Dispose(), null, lifetime, Timeout.InfiniteTimeSpan);
-            new Thread(Loop) { IsBackground = true }.Start();
         }
 
-        private void Loop()
+        protected override void Handle(HttpListenerContext ctx)
         {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); }
-                catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
-        {
-            int status = 200;
-            string reply;
-            try
-            {
-                string body;
-                using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
-                reply = Answer(ctx.Request.Url.AbsolutePath, body, out status);
-            }
-            catch (Exception e)
-            {
-                status = 500;
-                reply = e.Message;
-            }
-            byte[] data = Encoding.UTF8.GetBytes(reply ?? string.Empty);
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json";
-            ctx.Response.ContentLength64 = data.Length;
-            ctx.Response.OutputStream.Write(data, 0, data.Length);
-            ctx.Response.Close();
+            string body = Encoding.UTF8.GetString(ReadBody(ctx.Request));
+            string reply = Answer(ctx.Request.Url.AbsolutePath, body, out int status);
+            Answer(ctx, status, "application/json", reply);
         }
 
         private string Answer(string path, string body, out int status)
@@ -122,11 +91,5 @@ namespace BackEnd.Stubs
             return conf;
         }
 
-        public void Dispose()
-        {
-            _lifetime?.Dispose();
-            try { if (_listener.IsListening) _listener.Stop(); } catch { }
-            try { _listener.Close(); } catch { }
-        }
     }
 }

@@ -1,5 +1,5 @@
 // STAND-IN helper for the local replacements of remote web services (SOAP echo endpoint, SAML
-// sign-in stand-in, account services): an HttpListener on http://127.0.0.1:PORT/ (0 = a free port)
+// sign-in stand-in, account services, DrariDor service): an HttpListener on http://127.0.0.1:PORT/ (0 = a free port)
 // that hands each request to the replacement and turns its errors into a 500 answer.
 using System;
 using System.IO;
