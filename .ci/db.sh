@@ -11,3 +11,9 @@ for db in backend_test backend_test2; do
     PGPASSWORD=backend psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U backend -d "$db" -f "$f" >/dev/null
   done
 done
+# il database a sé delle prove di carico (SyncTuningDao): solo lo schema di 004_MilleBridge/sql/tuning/
+psql_pg "-c 'DROP DATABASE IF EXISTS backend_tuning'"
+psql_pg "-c 'CREATE DATABASE backend_tuning OWNER backend'"
+for f in $(ls 004_MilleBridge/sql/tuning/*.sql | sort); do
+  PGPASSWORD=backend psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U backend -d backend_tuning -f "$f" >/dev/null
+done

@@ -19,7 +19,7 @@ namespace BackEnd.Example
     /// </summary>
     static class JobsPatient
     {
-        static readonly JsonSerializerSettings Json = new JsonSerializerSettings
+        internal static readonly JsonSerializerSettings Json = new JsonSerializerSettings
         {
             Converters = { new Newtonsoft.Json.Converters.StringEnumConverter(), new IdConverter(), new Concreto<IAddress, Indirizzo>(), new Concreto<ICity, Comune>(), new Concreto<IPazienteBase, PazienteBase>() },
             NullValueHandling = NullValueHandling.Ignore,
@@ -90,7 +90,7 @@ namespace BackEnd.Example
 
         // ---- Cartella clinica: ogni job salva le voci del file, le rilegge per paziente e le cancella ----
 
-        static int Voci<T>(List<T> voci, Func<List<T>, bool> store, Func<string, object> leggi, Func<List<T>, IIdMw, int> cancella, Func<T, IIdMw> paziente)
+        internal static int Voci<T>(List<T> voci, Func<List<T>, bool> store, Func<string, object> leggi, Func<List<T>, IIdMw, int> cancella, Func<T, IIdMw> paziente)
         {
             Console.WriteLine("salvate: " + store(voci));
             Stampa(leggi(paziente(voci[0]).IdStr));

@@ -252,6 +252,75 @@ namespace BackEnd.Example
             using (var dao = new SyncQueueDao(Program.Connection())) return Print(dao.GetList(new IdMwUser(args[0])));
         }
 
+        // ---- prove di carico della sincronizzazione (SyncTuningDao, database di tuning a sé) ----
+
+        /// <summary>Il database delle prove di carico: BACKEND_DB_TUNING (o l'impostazione "tuning"), altrimenti backend_tuning.</summary>
+        static SyncTuningDao Tuning() => new SyncTuningDao(Program.Connection(Program.Setting("tuning") ?? "backend_tuning"));
+
+        /// <summary>sync-tuning-start UTENTI THREAD IP: nuova sessione di prova (SyncTuningDao.Insert), stampa il test_id.</summary>
+        [Job("sync-tuning-start")]
+        static int SyncTuningStart(string[] args)
+        {
+            using (var dao = Tuning())
+                return Print(dao.Insert(new SyncTuningTest { DateStart = DateTime.Now, TotalUsers = int.Parse(args[0]), ConcurrentThreads = int.Parse(args[1]), IpPostazioneTest = args[2] }).ToString());
+        }
+
+        /// <summary>sync-tuning-user TEST_ID UTENTE.json PAZIENTI.json: l'utente della sessione e i tempi dei suoi pazienti (Insert), stampa i pazienti salvati.</summary>
+        [Job("sync-tuning-user")]
+        static int SyncTuningUserJob(string[] args)
+        {
+            int test = int.Parse(args[0]);
+            var u = Read<SyncTuningUser>(args[1]);
+            u.Test_id = test;
+            u.DateStart = DateTime.Now;
+            using (var dao = Tuning())
+            {
+                dao.Insert(u);
+                foreach (var p in Read<List<SyncTuningPatient>>(args[2])) { p.Test_id = test; dao.Insert(p); }
+                return Print(dao.GetPatientList(test, u.Userid));
+            }
+        }
+
+        /// <summary>sync-tuning-end TEST_ID [USERID]: chiude la prova dell'utente (UpdateUser_Date_end; utente sconosciuto = errore) o la sessione (UpdateTest DateEnd).</summary>
+        [Job("sync-tuning-end")]
+        static int SyncTuningEnd(string[] args)
+        {
+            using (var dao = Tuning())
+            {
+                if (args.Length > 1) { dao.UpdateUser_Date_end(int.Parse(args[0]), args[1], DateTime.Now); return Print(dao.GetUser(int.Parse(args[0]), args[1])); }
+                dao.UpdateTest(int.Parse(args[0]), "DateEnd", DateTime.Now);
+                return Print(dao.GetTest(int.Parse(args[0])));
+            }
+        }
+
+        /// <summary>sync-tuning-report [TEST_ID]: le sessioni (GetTestList) o, per ogni utente della sessione, tempi min/max/medi, scarti servizio-db, durata, somma ed errori.</summary>
+        [Job("sync-tuning-report")]
+        static int SyncTuningReport(string[] args)
+        {
+            using (var dao = Tuning())
+            {
+                if (args.Length == 0) return Print(dao.GetTestList());
+                int test = int.Parse(args[0]);
+                Print(dao.GetTest(test));
+                foreach (var u in dao.GetUserList(test))
+                {
+                    dao.GetTimeTestSession(test, u.Userid, out int minTkSrv, out int maxTkSrv, out int minTkDb, out int maxTkDb, out int minPtSrv, out int maxPtSrv, out int minPtDb, out int maxPtDb);
+                    dao.GetAvgTimeTestSession(test, u.Userid, out int avgTkSrv, out int avgTkDb, out int avgPtSrv, out int avgPtDb);
+                    dao.GetDiffTimeTestSession(test, u.Userid, out int minDiffTk, out int maxDiffTk, out int minDiffPt, out int maxDiffPt);
+                    dao.GetTotalTimeForUserInTestSession(test, u.Userid, out string durata);
+                    dao.GetSumOfTimeForUserInTestSession(test, u.Userid, out long somma);
+                    Print(new
+                    {
+                        u.Userid, durata, somma, errori = dao.GetErrorsTestSession(test, u.Userid),
+                        token_servizio = new { min = minTkSrv, max = maxTkSrv, media = avgTkSrv }, token_db = new { min = minTkDb, max = maxTkDb, media = avgTkDb },
+                        paziente_servizio = new { min = minPtSrv, max = maxPtSrv, media = avgPtSrv }, paziente_db = new { min = minPtDb, max = maxPtDb, media = avgPtDb },
+                        scarto_token = new { min = minDiffTk, max = maxDiffTk }, scarto_paziente = new { min = minDiffPt, max = maxDiffPt },
+                    });
+                }
+                return 0;
+            }
+        }
+
         // ---- MilleBook e messaggi ----
 
         /// <summary>millebook USERID PAZIENTE TIPO [DATI]: salva (se dati) e rilegge i dati del paziente e il loro MD5 (MilleBookDao).</summary>

@@ -104,7 +104,7 @@ namespace BackEnd.Example
             Settings.setResourceForNation(chiave, "application_id", "BackEnd.Example");
             Console.WriteLine("eco SOAP {0}, accesso SAML {1}, NTP 127.0.0.1:{2}", echo.BaseUrl, saml.BaseUrl, ntp.Port);
             using (echo) using (ntp)
-                return Serve(saml, args[2], () => "asserzioni rilasciate: " + saml.Assertions);
+                return Serve(saml, args[2], () => "asserzioni rilasciate: " + saml.Assertions + ", password cambiate: " + string.Join(", ", saml.NewPasswords.Keys));
         }
 
         static SoapSecurityToken Assertion(string progetto, string cf, string utente, string password)
@@ -121,6 +121,18 @@ namespace BackEnd.Example
         {
             SoapSecurityToken t = Assertion(args[0], args[1], args[2], args[3]);
             Console.WriteLine("utente = {0}\nvalida = {1:o} .. {2:o}\ncontesto = {3}\n{4}", t.Username, t.Created, t.Expires, t.RequestContext, t.Assertion);
+            return 0;
+        }
+
+        /// <summary>saml-update-password PROGETTO UTENTE VECCHIA NUOVA: cambio password sul servizio di accesso (SoapConfigurationManager.UpdatePassword,
+        /// url security_url e certificato cert_file del progetto; password_renew_url, se impostato, ha la precedenza).</summary>
+        [Job("saml-update-password")]
+        static int SamlUpdatePassword(string[] args)
+        {
+            using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser)) my.Open(OpenFlags.ReadWrite);
+            var conf = Settings.getResource(@"mw_gate\" + args[0], null, null);
+            SoapConfigurationManager.UpdatePassword(args[0], (string)conf["security_url"], (string)conf["cert_file"], args[1], args[2], args[3], null, null, null, null, null);
+            Console.WriteLine("password cambiata");
             return 0;
         }
 

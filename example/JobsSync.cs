@@ -27,6 +27,19 @@ namespace BackEnd.Example
         {
             var engine = new SyncEngine(Program.Connection(args.ElementAtOrDefault(2)));
             Console.WriteLine("righe salvate: " + engine.PatientDo(SyncMethod.PUT, args[0], Inizio, DateTime.Now, File.ReadAllText(args[1]).CompressedBase64String(), true));
+            if (engine.DbStorege.LastErrorCode != 0) Console.WriteLine("primo tentativo fallito (" + engine.DbStorege.LastErrorCode + "): " + engine.DbStorege.LastError);
+            return 0;
+        }
+
+        /// <summary>sync-patient-new CODICE NUOVO ADMIN DB1 DB2: PatientDo GET dal primo database, PatientDoNewPatient (codice nuovo, medico ADMIN), PUT nel secondo.</summary>
+        [Job("sync-patient-new")]
+        static int PatientNew(string[] args)
+        {
+            string stream = new SyncEngine(Program.Connection(args[3])).PatientDo(SyncMethod.GET, args[0], Inizio, Inizio, null, false), nuovo = null;
+            var to = new SyncEngine(Program.Connection(args[4]));
+            Console.WriteLine("PatientDoNewPatient: " + to.PatientDoNewPatient(args[1], args[2], Inizio, Inizio, stream, true, ref nuovo));
+            Console.WriteLine("righe salvate: " + to.PatientDo(SyncMethod.PUT, args[1], Inizio, DateTime.Now, nuovo, true));
+            Console.WriteLine(JsonConvert.SerializeObject(to.PatientInfoGetFromId(args[1])));
             return 0;
         }
 
@@ -58,6 +71,64 @@ namespace BackEnd.Example
         {
             var engine = new SyncEngine(Program.Connection(args.ElementAtOrDefault(2)));
             Console.WriteLine("righe salvate: " + engine.UserDo(SyncMethod.PUT, args[0], DateTime.Now, Inizio, File.ReadAllText(args[1]).CompressedBase64String(), true));
+            return 0;
+        }
+
+        /// <summary>sync-fulluser CF DB1 DB2 [ospite]: FullUserDo GET dal primo database (utente e opzioni dal codice fiscale) e PUT nel secondo.</summary>
+        [Job("sync-fulluser")]
+        static int FullUser(string[] args)
+        {
+            string stream = new SyncEngine(Program.Connection(args[1])).FullUserDo(SyncMethod.GET, args[0], null);
+            var to = new SyncEngine(Program.Connection(args[2]));
+            Console.WriteLine("righe salvate: " + to.FullUserDo(SyncMethod.PUT, args[0], stream, args.ElementAtOrDefault(3) == "ospite"));
+            Console.WriteLine(JsonConvert.SerializeObject(to.UserInfoGetFromCF(args[0])));
+            return 0;
+        }
+
+        /// <summary>sync-agendae USERID DB1 DB2: AgendaeDo GET (agende, crossage, appuntamenti dell'utente) dal primo database e PUT nel secondo.</summary>
+        [Job("sync-agendae")]
+        static int Agendae(string[] args)
+        {
+            string stream = new SyncEngine(Program.Connection(args[1])).AgendaeDo(SyncMethod.GET, args[0], Inizio, Inizio, null, false);
+            Console.WriteLine("righe salvate: " + new SyncEngine(Program.Connection(args[2])).AgendaeDo(SyncMethod.PUT, args[0], DateTime.Now, Inizio, stream, true));
+            return 0;
+        }
+
+        /// <summary>sync-prescriptions USERID DB1 DB2 [LIMITE]: PrescriptionDo GET (app_queue del destinatario) dal primo database e PUT nel secondo.</summary>
+        [Job("sync-prescriptions")]
+        static int Prescriptions(string[] args)
+        {
+            string stream = new SyncEngine(Program.Connection(args[1])).PrescriptionDo(SyncMethod.GET, args[0], Inizio, Inizio, null, int.Parse(args.ElementAtOrDefault(3) ?? "0"), null, false, out DateTime rilascio);
+            Console.WriteLine("rilascio: " + rilascio.ToString("s"));
+            Console.WriteLine("risultato: " + new SyncEngine(Program.Connection(args[2])).PrescriptionDo(SyncMethod.PUT, args[0], Inizio, Inizio, null, 0, stream, false, out _));
+            return 0;
+        }
+
+        /// <summary>sync-delstory-table USERID DB1 DB2 TABELLA...: DelStoryTable GET delle cancellazioni dell'utente nelle tabelle date (agenda, phone) e DelStoryDo PUT nel secondo.</summary>
+        [Job("sync-delstory-table")]
+        static int DelStoryTable(string[] args)
+        {
+            string stream = new SyncEngine(Program.Connection(args[1])).DelStoryTable(SyncMethod.GET, args[0], args.Skip(3).ToList(), Inizio);
+            Console.WriteLine("applicate in " + args[2] + ": " + new SyncEngine(Program.Connection(args[2])).DelStoryDo(SyncMethod.PUT, args[0], Inizio, stream));
+            return 0;
+        }
+
+        /// <summary>sync-regione [DB]: GetRecuperaNomeRegione (dal codice in elenco_tabelle, opzioni_regione).</summary>
+        [Job("sync-regione")]
+        static int Regione(string[] args)
+        {
+            Console.WriteLine("regione: " + new SyncEngine(Program.Connection(args.ElementAtOrDefault(0))).GetRecuperaNomeRegione());
+            return 0;
+        }
+
+        /// <summary>sync-check-master MASTER SLAVE [DB]: ChenkOnMaster; se il master non c'è più lo slave accorpato prende un codice nuovo.</summary>
+        [Job("sync-check-master")]
+        static int CheckMaster(string[] args)
+        {
+            var engine = new SyncEngine(Program.Connection(args.ElementAtOrDefault(2)));
+            var slave = new List<delstory> { new delstory { codice = args[1], accorpato_su = args[0] } };
+            Console.WriteLine("ChenkOnMaster: " + engine.ChenkOnMaster(slave, args[0], false));
+            Console.WriteLine("slave " + args[1] + (engine.PatientInfoGetFromCodice(args[1]) == null ? " ha cambiato codice" : " invariato"));
             return 0;
         }
 

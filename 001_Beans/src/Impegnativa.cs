@@ -10,35 +10,10 @@ namespace Beans
     /// Tiene traccia delle modifiche: solo un'impegnativa Modified viene riscritta. NRE, NRBE, PIN,
     /// protocollo, progetto e tipo di dematerializzazione viaggiano codificati dentro Commento.
     /// </summary>
-    public class Impegnativa
+    public class Impegnativa : Modificabile
     {
-        /// <summary>Quando è vero ogni modifica a un campo segna l'oggetto come Modified.</summary>
-        private bool registra;
-
-        public Impegnativa(bool registra)
+        public Impegnativa(bool registra) : base(registra)
         {
-            this.registra = registra;
-        }
-
-        /// <summary>
-        /// Avvia la registrazione delle modifiche: chi carica i dati dal database la chiama dopo
-        /// averli assegnati, così i valori letti non contano come modifiche.
-        /// </summary>
-        public void EnableRegister()
-        {
-            registra = true;
-        }
-
-        /// <summary>Vero se un campo è cambiato mentre la registrazione era attiva.</summary>
-        public bool Modified { get; private set; }
-
-        private void Imposta<T>(ref T campo, T valore)
-        {
-            if (registra && !EqualityComparer<T>.Default.Equals(campo, valore))
-            {
-                Modified = true;
-            }
-            campo = valore;
         }
 
         private string id;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace Beans
 {
@@ -7,35 +6,10 @@ namespace Beans
     /// Riga di un'impegnativa (cart_righe_impegnative): rimanda alla prescrizione (terapia,
     /// accertamento o riabilitazione) con IdPrescrizione. Come l'impegnativa registra le modifiche.
     /// </summary>
-    public class RigaImpegnativa
+    public class RigaImpegnativa : Modificabile
     {
-        /// <summary>Quando è vero ogni modifica a un campo segna l'oggetto come Modified.</summary>
-        private bool registra;
-
-        public RigaImpegnativa(bool registra)
+        public RigaImpegnativa(bool registra) : base(registra)
         {
-            this.registra = registra;
-        }
-
-        /// <summary>
-        /// Avvia la registrazione delle modifiche: chi carica i dati dal database la chiama dopo
-        /// averli assegnati, così i valori letti non contano come modifiche.
-        /// </summary>
-        public void EnableRegister()
-        {
-            registra = true;
-        }
-
-        /// <summary>Vero se un campo è cambiato mentre la registrazione era attiva.</summary>
-        public bool Modified { get; private set; }
-
-        private void Imposta<T>(ref T campo, T valore)
-        {
-            if (registra && !EqualityComparer<T>.Default.Equals(campo, valore))
-            {
-                Modified = true;
-            }
-            campo = valore;
         }
 
         private string id;

@@ -895,6 +895,7 @@ CREATE TABLE elenco_tabelle (
 CREATE TABLE famiglie (
   cod_fam text,
   notafam text,
+  code_capo text,
   data_upd timestamp,
   time_last timestamp,
   userid text,

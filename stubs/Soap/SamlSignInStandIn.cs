@@ -4,9 +4,10 @@
 // with): it reads the AuthnRequest, decrypts the password block and checks that it starts with the
 // Nonce and Created sent in clear, and answers a Success response with an unsigned assertion for the
 // requested user (NameID, Conditions and attributes taken from the request). It takes the
-// UpdatePassword request the same way and answers a new expiry date. Passwords are not checked
-// against any account.
+// UpdatePassword request the same way, records the new password of the user (NewPasswords) and
+// answers a new expiry date. It keeps no accounts: passwords are not checked against any.
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -28,6 +29,8 @@ namespace BackEnd.Stubs
         public X509Certificate2 EncryptionCertificate { get; }
         private readonly RSA _key;
         public int Assertions { get; private set; }
+        /// <summary>Le nuove password ricevute con UpdatePassword, per utente (l'ultima vale).</summary>
+        public ConcurrentDictionary<string, string> NewPasswords { get; } = new ConcurrentDictionary<string, string>();
 
         public SamlSignInStandIn(int port = 0) : base(port)
         {
@@ -67,9 +70,12 @@ namespace BackEnd.Stubs
                         "<soap:Detail><wsse:FailedAuthentication xmlns:wsse=\"" + Wsse + "\" xmlns:wsrf-bf=\"http://docs.oasis-open.org/wsrf/bf-2\"><wsrf-bf:Timestamp>" + DateTime.UtcNow.ToString("s") + "Z</wsrf-bf:Timestamp>" +
                         "<wsrf-bf:ErrorCode>ERR_00052</wsrf-bf:ErrorCode><wsrf-bf:Description>password cifrata non valida</wsrf-bf:Description></wsse:FailedAuthentication></soap:Detail></soap:Fault>"));
                 else
+                {
+                    NewPasswords[token.SelectSingleNode("wsse:Username", ns)?.InnerText ?? string.Empty] = newPassword;
                     Answer(context, 200, "application/soap+xml; charset=utf-8", Envelope(
                         "<rve-b:UpdatePasswordResponse xmlns:rve-b=\"urn:rve:2013:rve-body\"><rve-b:expirationDate>" +
                         DateTime.UtcNow.AddDays(90).ToString("yyyy-MM-dd") + "</rve-b:expirationDate></rve-b:UpdatePasswordResponse>"));
+                }
                 return;
             }
             Answer(context, 400, "text/plain; charset=utf-8", "richiesta sconosciuta");

@@ -2,8 +2,8 @@
 // machines cannot reach. Written from its callers (AbstractWebManager.callRest and the three
 // InstallWeb* classes): it answers the posts SyncML/{Resource}/List.do, VerifyVersion.do and Get.do
 // for the resources "Catalogo", "System" and "PharmaBook" from the update files it holds, and serves
-// the PharmaBook payload address it hands out (files/...). HttpListener on 127.0.0.1 only; it stops
-// by itself after the lifetime given.
+// the PharmaBook payload address it hands out (files/...). On the shared LocalHttpServer
+// (127.0.0.1 only); it stops by itself after the lifetime given.
 //
 // Update files: <root>/<Resource>/<table>@<version>.sql (an SQL script, sent as "sql: " + base64)
 // or <root>/<Resource>/<table>@<version>.jsonl (one JSON row per line, sent as base64 of raw
@@ -26,28 +26,31 @@ namespace BackEnd.Stubs
     /// <summary>
     /// Server di aggiornamento locale: risponde dai file di aggiornamento che tiene in una cartella.
     /// </summary>
-    public class UpdateServer : IDisposable
+    public class UpdateServer : LocalHttpServer
     {
         private const string SQL_PREFIX = "sql: ";
         private readonly string _root;
         private readonly string _baseUrl;
-        private readonly HttpListener _listener = new HttpListener();
         private readonly Timer _lifetime;
 
         /// <summary>
         /// Serve la cartella root all'indirizzo baseUrl (http://127.0.0.1:porta/...) per al massimo
         /// lifetime, poi si ferma da solo.
         /// </summary>
-        public UpdateServer(string root, string baseUrl, TimeSpan lifetime)
+        public UpdateServer(string root, string baseUrl, TimeSpan lifetime) : base(PortOf(baseUrl))
         {
             _root = Path.GetFullPath(root);
             _baseUrl = baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/";
-            if (new Uri(_baseUrl).Host != "127.0.0.1")
-                throw new ArgumentException("il server di aggiornamento ascolta solo su 127.0.0.1: " + baseUrl);
-            _listener.Prefixes.Add(_baseUrl);
-            _listener.Start();
             _lifetime = new Timer(_ => Dispose(), null, lifetime, Timeout.InfiniteTimeSpan);
-            new Thread(Loop) { IsBackground = true }.Start();
+        }
+
+        /// <summary>La porta di baseUrl, che deve essere su 127.0.0.1.</summary>
+        private static int PortOf(string baseUrl)
+        {
+            Uri uri = new Uri(baseUrl);
+            if (uri.Host != "127.0.0.1")
+                throw new ArgumentException("il server di aggiornamento ascolta solo su 127.0.0.1: " + baseUrl);
+            return uri.Port;
         }
 
         /// <summary>Una porta TCP libera su 127.0.0.1.</summary>
@@ -60,39 +63,29 @@ namespace BackEnd.Stubs
             return port;
         }
 
-        private void Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); }
-                catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             int status = 200;
             string reply;
             try
             {
-                string path = ctx.Request.Url.AbsolutePath.Substring(new Uri(_baseUrl).AbsolutePath.Length);
-                string body;
-                using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
-                reply = Answer(path, body, out status);
+                string prefix = new Uri(_baseUrl).AbsolutePath;
+                string path = ctx.Request.Url.AbsolutePath;
+                string body = Encoding.UTF8.GetString(ReadBody(ctx.Request));
+                if (!path.StartsWith(prefix))
+                {
+                    status = 404;
+                    reply = "percorso sconosciuto: " + path;
+                }
+                else
+                    reply = Answer(path.Substring(prefix.Length), body, out status);
             }
             catch (Exception e)
             {
                 status = 500;
                 reply = e.Message;
             }
-            byte[] data = Encoding.UTF8.GetBytes(reply ?? string.Empty);
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json";
-            ctx.Response.ContentLength64 = data.Length;
-            ctx.Response.OutputStream.Write(data, 0, data.Length);
-            ctx.Response.Close();
+            Answer(ctx, status, "application/json", reply);
         }
 
         private string Answer(string path, string body, out int status)
@@ -195,13 +188,6 @@ namespace BackEnd.Stubs
                     z.Write(content, 0, content.Length);
                 return Convert.ToBase64String(ms.ToArray());
             }
-        }
-
-        public void Dispose()
-        {
-            _lifetime?.Dispose();
-            try { if (_listener.IsListening) _listener.Stop(); } catch { }
-            try { _listener.Close(); } catch { }
         }
 
         /// <summary>Un file di aggiornamento: tabella@versione.(sql|jsonl).</summary>

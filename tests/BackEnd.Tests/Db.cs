@@ -16,6 +16,7 @@ namespace BackEnd.Tests
     {
         public static string Name => Environment.GetEnvironmentVariable("BACKEND_TEST_DB") ?? "backend_test";
         public static string Name2 => Environment.GetEnvironmentVariable("BACKEND_TEST_DB2") ?? "backend_test2";
+        public static string NameTuning => Environment.GetEnvironmentVariable("BACKEND_TEST_TUNING_DB") ?? "backend_tuning";
 
         public static string ConnectionString => Params().ConnectionString();
 

@@ -195,6 +195,38 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>The load-test tables live in their own database (Db.NameTuning), not in the clinical one.</summary>
+        [Fact]
+        public void SyncTuningStoresTimingsAndReportsPerUser()
+        {
+            using (var dao = new SyncTuningDao(Db.Params(Db.NameTuning)))
+            {
+                int test = dao.Insert(new SyncTuningTest { DateStart = DateTime.Now, TotalUsers = 1, ConcurrentThreads = 1, IpPostazioneTest = "127.0.0.1" });
+                try
+                {
+                    dao.Insert(new SyncTuningUser { Test_id = test, Userid = Med, TotPazienti = 3, DateStart = new DateTime(2026, 1, 1, 10, 0, 0) });
+                    foreach (var (tk, msg) in new[] { (120, ""), (80, ""), (0, "timeout") })
+                        dao.Insert(new SyncTuningPatient { Test_id = test, Userid = Med, Get_token_service_time = tk, Get_token_db_time = tk / 4, Get_patient_service_time = tk / 2, Message = msg });
+                    dao.UpdateUser_Date_end(test, Med, new DateTime(2026, 1, 1, 10, 2, 30));
+                    // failed calls and calls without a token are left out of the statistics
+                    dao.GetTimeTestSession(test, Med, out int min, out int max, out _, out _, out _, out _, out _, out _);
+                    dao.GetAvgTimeTestSession(test, Med, out int avg, out _, out _, out _);
+                    dao.GetDiffTimeTestSession(test, Med, out int minDiff, out int maxDiff, out _, out _);
+                    dao.GetTotalTimeForUserInTestSession(test, Med, out string durata);
+                    dao.GetSumOfTimeForUserInTestSession(test, Med, out long somma);
+                    Assert.Equal((80, 120, 100, 60, 90, "00:02:30", 300L), (min, max, avg, minDiff, maxDiff, durata, somma));
+                    Assert.Equal(Tuple.Create("timeout", 1), dao.GetErrorsTestSession(test, Med).Single());
+                    Assert.Equal(3, dao.GetPatientList(test, Med).Count);
+                    // nobody to close: exactly one row must change
+                    Assert.Throws<Exception>(() => dao.UpdateUser_Date_end(test, "QTNONE1", DateTime.Now));
+                }
+                finally
+                {
+                    Db.Exec($"DELETE FROM patients WHERE test_id = {test}; DELETE FROM users WHERE test_id = {test}; DELETE FROM test_session WHERE test_id = {test}", Db.NameTuning);
+                }
+            }
+        }
+
         [Fact]
         public void InailDataComesFromThePostgresTables()
         {

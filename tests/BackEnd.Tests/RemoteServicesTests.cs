@@ -108,6 +108,22 @@ namespace BackEnd.Tests
             }
         }
 
+        [Fact]
+        public void SamlPasswordUpdateGoesToTheRenewUrl()
+        {
+            var (echo, saml, ntp) = StartSoap("RSTEST3");
+            using (echo) using (saml) using (ntp)
+            {
+                // password_renew_url takes the place of the url the caller gives (here the echo, which has no expiry date)
+                Set(@"mw_gate\RSTEST3", "password_renew_url", saml.BaseUrl);
+                string cert = Path.Combine(Path.GetTempPath(), "RSTEST3-saml.cer");
+                SoapConfigurationManager.UpdatePassword("RSTEST3", echo.BaseUrl, cert, "mrossi", "segreta", "Nuova2!", null, null, null, null, null);
+                Assert.Equal("Nuova2!", saml.NewPasswords["mrossi"]);
+                var ex = Assert.Throws<Exception>(() => SoapConfigurationManager.UpdatePassword("RSTEST3", saml.BaseUrl, cert, "mrossi", "segreta", "", null, null, null, null, null));
+                Assert.Contains("Nuova Password Vuota", ex.Message);
+            }
+        }
+
         [Theory]
         [InlineData(SoapVersion.SOAP11, "http://schemas.xmlsoap.org/soap/envelope/")]
         [InlineData(SoapVersion.SOAP12, "http://www.w3.org/2003/05/soap-envelope")]

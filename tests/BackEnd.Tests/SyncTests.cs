@@ -251,5 +251,162 @@ INSERT INTO cart_accert (codice, rowid, ac_des, data_upd, time_last) VALUES ('{P
             }
             finally { clean(); }
         }
+
+        [Fact]
+        public void PatientCopiedUnderNewCodeForAdmin()
+        {
+            const string Paz2 = "SYNCTESTPAZ00000000002";
+            string[] tables = { "cart_accert", "cart_press", "nos_002", "pazienti" };
+            Clean(Db.Name, tables); Clean(Db.Name2, tables);
+            InsertPatient(Db.Name, Paz);
+            try
+            {
+                var engine = new SyncEngine(Db.Params());
+                string stream = engine.PatientDo(SyncMethod.GET, Paz, Zero, Zero, null, false), nuovo = null;
+                Assert.Equal("-1", engine.PatientDoNewPatient(Paz2, "SYNCADM", Zero, Zero, "non base64", true, ref nuovo));
+                Assert.Null(nuovo);
+                Assert.Equal("0", engine.PatientDoNewPatient(Paz2, "SYNCADM", Zero, Zero, stream, true, ref nuovo));
+                var to = new SyncEngine(Db.Params(Db.Name2));
+                Assert.Equal("5", to.PatientDo(SyncMethod.PUT, Paz2, Zero, DateTime.Now, nuovo, true));
+                Assert.Equal("SYNCADM", to.PatientInfoGetFromId(Paz2).pa_medi);
+                Assert.Null(to.PatientInfoGetFromCodice(Paz));
+            }
+            finally { Clean(Db.Name, tables); Clean(Db.Name2, tables); }
+        }
+
+        /// <summary>nos_002 con una famiglia che non c'è: 23503 su nos_cod_fam_3, PatientDo ritenta senza cod_fam.</summary>
+        [Fact]
+        public void MissingFamilyRetriedWithoutCodFam()
+        {
+            string[] tables = { "nos_002", "pazienti" };
+            Clean(Db.Name2, tables);
+            var adesso = DateTime.Now;
+            var obj = new JObject
+            {
+                ["pazienti"] = JsonConvert.SerializeObject(new[] { new pazienti { codice = Paz, cognome = "ROSSI", data_upd = adesso, time_last = adesso } }),
+                ["nos_002"] = JsonConvert.SerializeObject(new[] { new nos_002 { codice = Paz, pa_medi = Med, cod_fam = "SYNCTESTFAM", data_upd = adesso, time_last = adesso } }),
+            };
+            try
+            {
+                var to = new SyncEngine(Db.Params(Db.Name2));
+                Assert.Equal("2", to.PatientDo(SyncMethod.PUT, Paz, Zero, adesso, obj.ToString().CompressedBase64String(), true));
+                Assert.Equal(23503, to.DbStorege.LastErrorCode);
+                Assert.Equal(Med, to.DbStorege.ScalarExecute($"SELECT pa_medi FROM nos_002 WHERE codice = '{Paz}' AND cod_fam IS NULL"));
+            }
+            finally { Clean(Db.Name2, tables); }
+        }
+
+        [Fact]
+        public void FullUserGetThenPutAsGuest()
+        {
+            const string Cf = "BNCNNA70A41H501X";
+            Action clean = () => { foreach (var db in new[] { Db.Name, Db.Name2 }) Db.Exec($"DELETE FROM users WHERE userid = '{Med}'; DELETE FROM user_opzioni WHERE userid = '{Med}'", db); };
+            clean();
+            Db.Exec($@"INSERT INTO users (userid, cognomeuser, ut_cf, nomepass, data_upd, time_last) VALUES ('{Med}', 'BIANCHI', '{Cf}', 'x', now(), now());
+INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES ('{Med}', 'SYNC_OPT', 'S', now(), now()), ('{Med}', 'PRF_X', 'N', now(), now());");
+            try
+            {
+                var from = new SyncEngine(Db.Params());
+                var to = new SyncEngine(Db.Params(Db.Name2));
+                Assert.Equal("0", to.FullUserDo(SyncMethod.PUT, "XXX", from.FullUserDo(SyncMethod.GET, "XXX", null)));   // CF sconosciuto: liste vuote
+                Assert.Equal("2", to.FullUserDo(SyncMethod.PUT, Cf, from.FullUserDo(SyncMethod.GET, Cf, null), true));
+                Assert.Equal(Cf + "_ospite", to.UserInfoGetFromCF(Cf).nomepass);
+            }
+            finally { clean(); }
+        }
+
+        [Fact]
+        public void AgendaGetThenPut()
+        {
+            Action clean = () => { foreach (var db in new[] { Db.Name, Db.Name2 }) Db.Exec("DELETE FROM agenda WHERE agenda_id = 'SYNCTESTAGE'; DELETE FROM crossage WHERE agenda_id = 'SYNCTESTAGE'; DELETE FROM agendae WHERE rowid = 'SYNCTESTAGE'", db); };
+            clean();
+            Db.Exec($@"INSERT INTO agendae (rowid, nome, data_upd, time_last) VALUES ('SYNCTESTAGE', 'AMBULATORIO', now(), now());
+INSERT INTO crossage (agenda_id, userid, rowid, data_upd, time_last) VALUES ('SYNCTESTAGE', '{Med}', 'SYNCTESTCR1', now(), now());
+INSERT INTO agenda (agenda_id, rowid, giorno, ora, nota, data_upd, time_last) VALUES ('SYNCTESTAGE', 'SYNCTESTAG1', now(), '09:00', 'VISITA', now(), now());");
+            try
+            {
+                string stream = new SyncEngine(Db.Params()).AgendaeDo(SyncMethod.GET, Med, Zero, Zero, null, false);
+                var to = new SyncEngine(Db.Params(Db.Name2));
+                Assert.Equal("0", to.AgendaeDo(SyncMethod.PUT, "", DateTime.Now, Zero, stream, true));   // senza utente non salva
+                Assert.Equal("3", to.AgendaeDo(SyncMethod.PUT, Med, DateTime.Now, Zero, stream, true));
+                Assert.Equal("VISITA", to.DbStorege.ScalarExecute("SELECT nota FROM agenda WHERE rowid = 'SYNCTESTAG1'"));
+            }
+            finally { clean(); }
+        }
+
+        /// <summary>DelStoryTable GET delle cancellazioni dell'utente (agenda), DelStoryDo PUT le applica dall'altra parte.</summary>
+        [Fact]
+        public void DeletedAppointmentRemovedOnTheOther()
+        {
+            Action clean = () => { foreach (var db in new[] { Db.Name, Db.Name2 }) Db.Exec("DELETE FROM agenda WHERE rowid = 'SYNCTESTAG1'; DELETE FROM delstory WHERE codice = 'SYNCTESTAG1'", db); };
+            clean();
+            Db.Exec($"INSERT INTO delstory (ds_id, riga_id, tabella, codice, userid, data_upd, time_last) VALUES ('SYNCTESTDS2', '{Med}', 'agenda', 'SYNCTESTAG1', '{Med}', now(), now())");
+            Db.Exec("INSERT INTO agenda (agenda_id, rowid, data_upd, time_last) VALUES ('SYNCTESTAGE', 'SYNCTESTAG1', now(), now())", Db.Name2);
+            try
+            {
+                var from = new SyncEngine(Db.Params());
+                var to = new SyncEngine(Db.Params(Db.Name2));
+                Assert.Equal("", to.DelStoryDo(SyncMethod.PUT, Med, Zero, from.DelStoryTable(SyncMethod.GET, Med, new List<string> { "phone" }, Zero)));
+                Assert.Equal("1", to.DelStoryDo(SyncMethod.PUT, Med, Zero, from.DelStoryTable(SyncMethod.GET, Med, new List<string> { "agenda", "phone" }, Zero)));
+                Assert.Null(to.DbStorege.ScalarExecute("SELECT nota FROM agenda WHERE rowid = 'SYNCTESTAG1'"));
+            }
+            finally { clean(); }
+        }
+
+        [Fact]
+        public void PrescriptionsGetThenPut()
+        {
+            Action clean = () => { foreach (var db in new[] { Db.Name, Db.Name2 }) Db.Exec($"DELETE FROM app_queue WHERE receiver_id = '{Med}'", db); };
+            clean();
+            Db.Exec($"INSERT INTO app_queue (id, receiver_id, patient_id, status, printed, date_upd, time_last) VALUES ('5ac0e7a0-0000-4000-8000-000000000001', '{Med}', '{Paz}', 1, false, now(), now())");
+            try
+            {
+                string stream = new SyncEngine(Db.Params()).PrescriptionDo(SyncMethod.GET, Med, Zero, Zero, null, 10, null, false, out DateTime rilascio);
+                Assert.True(rilascio > Zero);
+                var to = new SyncEngine(Db.Params(Db.Name2));
+                Assert.Equal("-1", to.PrescriptionDo(SyncMethod.PUT, Med, Zero, Zero, null, 0, "non base64", true, out _));
+                Assert.Equal("1", to.PrescriptionDo(SyncMethod.PUT, Med, Zero, Zero, null, 0, stream, false, out DateTime ricevuto));
+                Assert.Equal(rilascio, ricevuto);
+                Assert.Equal(Paz, to.DbStorege.ScalarExecute($"SELECT patient_id FROM app_queue WHERE receiver_id = '{Med}'"));
+            }
+            finally { clean(); }
+        }
+
+        [Fact]
+        public void RegionNameFromStoredCode()
+        {
+            Action clean = () => Db.Exec("DELETE FROM elenco_tabelle WHERE tabella = 'opzioni_regione'");
+            clean();
+            var engine = new SyncEngine(Db.Params());
+            try
+            {
+                Assert.Equal("", engine.GetRecuperaNomeRegione());   // nessuna regione salvata
+                Db.Exec("INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni_regione', '090')");
+                Assert.Equal("Toscana", engine.GetRecuperaNomeRegione());
+            }
+            finally { clean(); }
+        }
+
+        /// <summary>Il master non c'è più: lo slave accorpato prende un codice nuovo.</summary>
+        [Fact]
+        public void SlaveGetsNewCodeWhenMasterIsGone()
+        {
+            const string Paz2 = "SYNCTESTPAZ00000000002";
+            Action clean = () => { Clean(Db.Name, "nos_002", "pazienti"); Db.Exec("DELETE FROM pazienti WHERE cognome = 'SYNCSLAVE'"); };
+            clean();
+            Db.Exec($@"INSERT INTO pazienti (codice, cognome, data_upd, time_last) VALUES ('{Paz2}', 'SYNCSLAVE', now(), now());
+INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{Med}', now(), now());");
+            var engine = new SyncEngine(Db.Params());
+            var slave = new List<delstory> { new delstory { codice = Paz2, accorpato_su = Paz, userid = Med } };
+            try
+            {
+                Assert.True(engine.ChenkOnMaster(slave, Paz2, false));   // il master c'è: nulla cambia
+                Assert.NotNull(engine.PatientInfoGetFromCodice(Paz2));
+                Assert.True(engine.ChenkOnMaster(slave, Paz, false));
+                Assert.Null(engine.PatientInfoGetFromCodice(Paz2));
+                Assert.Equal("1", engine.DbStorege.ScalarExecute("SELECT count(*) FROM pazienti WHERE cognome = 'SYNCSLAVE'").ToString());
+            }
+            finally { clean(); }
+        }
     }
 }

@@ -780,7 +780,7 @@ namespace MilleBridge.Adapter
 
                     if (impegnativa.TipoRicetta.HasValue)
                     {
-                        ci.tipo_operaz = impegnativa.TipoRicetta.Value.ToString();
+                        ci.tipo_operaz = Utils.ConvertTipoImpegnativa(impegnativa.TipoRicetta.Value);
                     }
 
                     if (impegnativa.IdMedicoTitolare != null)

@@ -46,7 +46,7 @@ namespace MilleBridge.Adapter
                     // The form is matched on both patient code and rowid, so an id that belongs to
                     // another patient returns nothing.
                     ICriterion restriction = Restrictions.And(
-                        Restrictions.Eq("codice", DbType.String, patientId),
+                        Restrictions.Eq("codice", DbType.String, patientId.IdStr),
                         Restrictions.Eq("rowid", DbType.String, idScheda)
                     );
                     List<cart_gero_camp> tabs = Storage.LoadData<cart_gero_camp>(restriction, null);
