@@ -121,7 +121,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-check-master MASTER SLAVE [DB]: ChenkOnMaster; se il master non c'è più lo slave accorpato prende un codice nuovo.</summary>
+        /// <summary>sync-check-master MASTER SLAVE [DB]: ChenkOnMaster (se il master non c'è più lo slave accorpato prende un codice nuovo), poi ChenkOnSlave (falso se lo slave è in sincronizzazione: i suoi gettoni sono tolti).</summary>
         [Job("sync-check-master")]
         static int CheckMaster(string[] args)
         {
@@ -129,6 +129,7 @@ namespace BackEnd.Example
             var slave = new List<delstory> { new delstory { codice = args[1], accorpato_su = args[0] } };
             Console.WriteLine("ChenkOnMaster: " + engine.ChenkOnMaster(slave, args[0], false));
             Console.WriteLine("slave " + args[1] + (engine.PatientInfoGetFromCodice(args[1]) == null ? " ha cambiato codice" : " invariato"));
+            Console.WriteLine("ChenkOnSlave: " + engine.ChenkOnSlave(slave));
             return 0;
         }
 
