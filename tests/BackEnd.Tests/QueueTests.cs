@@ -238,6 +238,34 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void InailDataFallsBackToTheSqliteFileWithoutPostgres()
+        {
+            var sqlite = System.Data.Common.DbProviderFactories.GetFactory("System.Data.SQLite");
+            string cwd = Environment.CurrentDirectory, dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "inail-" + Guid.NewGuid().ToString("N"))).FullName;
+            Environment.CurrentDirectory = dir;   // INAIL.db3 si cerca nella cartella di lavoro
+            try
+            {
+                using (var c = sqlite.CreateConnection())
+                {
+                    c.ConnectionString = "Data Source=INAIL.db3";
+                    c.Open();
+                    var cmd = c.CreateCommand();
+                    cmd.CommandText = "CREATE TABLE nazionicittadinanze (sigla, denominazione, cittadinanza, codicebelfiore); INSERT INTO nazionicittadinanze VALUES ('QL', 'QTLITE', 'QTLITESE', 'Z998')";
+                    cmd.ExecuteNonQuery();
+                }
+                var m = new InailDataManager(Db.Params("nessun_database"));
+                Assert.Equal("QTLITESE", m.GetNazioneFromBelfiore("Z998").Single().Cittadinanza);
+                Assert.Empty(m.GetAslFromIstat("QT"));   // tabella istatasl assente: errore registrato, lista vuota
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                System.Data.SQLite.SQLiteConnection.ClearAllPools();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void BackEndIsLookedUpInMilleNet()
         {
             Db.Exec("INSERT INTO millenet_utenti VALUES ('QTMED01', 'qtrmra60a01h501u', '127.0.0.1', 'qt_db', 5433, 'u', 'p', '120')");
