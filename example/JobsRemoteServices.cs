@@ -37,7 +37,7 @@ namespace BackEnd.Example
         static int ServeSmtp(string[] args)
         {
             var smtp = new SmtpReceiver(int.Parse(args[0]), args[2]);
-            File.WriteAllBytes(Path.Combine(args[2], "smtp-cert.cer"), smtp.Certificate.Export(X509ContentType.Cert));
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(args[2]).FullName, "smtp-cert.cer"), smtp.Certificate.Export(X509ContentType.Cert));
             Settings.setResourceForNation("", "smtpMailServerPort", smtp.Port.ToString());
             Console.WriteLine("SMTP su 127.0.0.1:" + smtp.Port);
             return Serve(smtp, args[1], () => "messaggi ricevuti: " + smtp.Messages.Count);

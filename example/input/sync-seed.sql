@@ -1,4 +1,4 @@
-INSERT INTO users (userid, cognomeuser, ut_cf, data_upd, time_last) VALUES ('EXMEDIC', 'BIANCHI', 'BNCNNA70A41H501X', now(), now()) ON CONFLICT DO NOTHING;
+INSERT INTO users (userid, cognomeuser, ut_cf, data_upd, time_last) VALUES ('EXMEDIC', 'BIANCHI', 'VRDLCU75C03H501Z', now(), now()) ON CONFLICT DO NOTHING;
 INSERT INTO agendae (rowid, nome, data_upd, time_last) VALUES ('EXAGENDA', 'AMBULATORIO', now(), now());
 INSERT INTO crossage (agenda_id, userid, rowid, data_upd, time_last) VALUES ('EXAGENDA', 'EXMEDIC', 'EXCROSS1', now(), now());
 INSERT INTO agenda (agenda_id, rowid, giorno, ora, nota, data_upd, time_last) VALUES ('EXAGENDA', 'EXAPP1', now(), '09:00', 'VISITA', now(), now()), ('EXAGENDA', 'EXAPP2', now(), '10:00', 'CONTROLLO', now(), now());
