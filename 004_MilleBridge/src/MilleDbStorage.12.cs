@@ -562,8 +562,8 @@ namespace MilleBridge
         {
             string query = "select p.codice, p.codice_fiscale, p.cognome, p.nome from pazienti as p where codice" +
                                       " in ( select n.codice as codice from " +
-                                      " nos_002 n left outer join gettoni g on n.codice = g.info_id where g.tipo = '2' and " +
-                                      " g.origine = 'R' and n.pa_medi = @userId group by n.codice having max(coalesce (g.time_rilascio, now()))" +
+                                      " nos_002 n " + (findOnlyChange ? "inner" : "left outer") + " join gettoni g on n.codice = g.info_id and g.tipo = '2' and " +
+                                      " g.origine = 'R' where n.pa_medi = @userId group by n.codice having max(coalesce (g.time_rilascio, now()))" +
                                       " >= @timeRilascio )";
             JArray vRet = new JArray();
 

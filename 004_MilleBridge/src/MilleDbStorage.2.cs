@@ -690,7 +690,7 @@ END as privacy,
 
                 if (onlyMine)
                 {
-                    query = query + @"and nos_002.pa_medi = @ID";
+                    query = query + @"and nos_002.pa_medi = @ID ";
                 }
                 else
                 {

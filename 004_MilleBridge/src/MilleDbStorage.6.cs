@@ -969,7 +969,7 @@ namespace MilleBridge
 			// nel caso di data vuota, invio null
 			if (sqlParameter.DbType == DbType.DateTime)
 			{
-				value = (Convert.ToDateTime(value) == Jan1st0001) ? null : value;
+				value = (Convert.ToDateTime(value) == Jan1st0001) ? DBNull.Value : value;
 				sqlParameter.Value = value;
 			}
 			sqlParameter.Direction = ParameterDirection.Input;

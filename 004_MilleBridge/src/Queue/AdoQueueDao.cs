@@ -2231,7 +2231,7 @@ namespace MilleBridge.Queue
                     using (DbCommand command = cnn.CreateCommand())
                     {
                         const string DELETE_QUEUEROWS = "DELETE FROM app_queue " +
-                                                        "WHERE ((date(ifnull(date_upd,'1999-01-01')) <= @date) AND (project_name == 'DEMAT') AND (status >= 2))";
+                                                        "WHERE ((date(ifnull(date_upd,'1999-01-01')) <= @date) AND (project_name = 'DEMAT') AND (status >= 2))";
 
 
                         DateTime dateToCompare = DateTime.Now;
