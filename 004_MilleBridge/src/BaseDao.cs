@@ -248,7 +248,33 @@ namespace MilleBridge
         /// </summary>
         private DBConnectionParams GetParamsFromMillePs_dsn(string dns_name, string cfg_file)
         {
-            return GenericUtils.GetParamsFromMillePs_dsn(dns_name, cfg_file);
+            DBConnectionParams ret = null;
+            if (File.Exists(cfg_file))
+            {
+                ret = new DBConnectionParams();
+                IniFileLight ini_file = new IniFileLight(cfg_file);
+                try
+                {
+                    ret.HostName = ini_file.Sections[dns_name]["HostName"].ToLower() == "localhost" ? "127.0.0.1" : ini_file.Sections[dns_name]["HostName"];
+                    ret.DataBaseName = ini_file.Sections[dns_name]["DataBaseName"];
+                    ret.UserName = ini_file.Sections[dns_name]["UserName"];
+                    ret.UserPassword = ini_file.Sections[dns_name]["UserPassword"];
+                    int port = 5432;
+                    // TryParse sets port to 0 when PortNumber is not a number, so the 5432 set
+                    // above survives only when the key itself is missing and the lookup throws.
+                    int.TryParse(ini_file.Sections[dns_name]["PortNumber"], out port);
+                    ret.PortNumber = port;
+                }
+                catch
+                {
+                    ret.HostName = "127.0.0.1";
+                    ret.DataBaseName = "milleps";
+                    ret.UserName = "dba";
+                    ret.UserPassword = "DB_PASSWORD_PLACEHOLDER";
+                    ret.PortNumber = 5432;
+                }
+            }
+            return ret;
         }
         /// <summary>
         /// Inizializzazione reader per select Sql-Like, si assume un database unico di struttura uniforme e sincronizzata tra sede ed rrs

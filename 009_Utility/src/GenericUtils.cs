@@ -83,19 +83,12 @@ namespace Utility
 
         /// <summary>
         /// Parametri di connessione della sezione dns_name di freenetsrv.ini accanto all'assembly.
+        /// Returns null when the file does not exist. A missing dns_name section or key falls into
+        /// the catch, which fills in fixed defaults for every field.
         /// </summary>
         public static DBConnectionParams GetParamsFromMillePs_dsn(string dns_name)
         {
             string cfg_file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), CFG_FILE_NAME);
-            return GetParamsFromMillePs_dsn(dns_name, cfg_file);
-        }
-
-        /// <summary>
-        /// Returns null when cfg_file does not exist. A missing dns_name section or key falls into
-        /// the catch, which fills in fixed defaults for every field.
-        /// </summary>
-        public static DBConnectionParams GetParamsFromMillePs_dsn(string dns_name, string cfg_file)
-        {
             DBConnectionParams ret = null;
             if (File.Exists(cfg_file))
             {
