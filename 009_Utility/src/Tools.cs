@@ -882,7 +882,14 @@ namespace Utility
     /// <returns></returns>
     public static object GetParameter(Dictionary<string, object> parameters, string key)
     {
-      return parameters.GetParameter<object>(key);
+      if (parameters.ContainsKey(key))
+      {
+        return parameters[key];
+      }
+      else
+      {
+        return null;
+      }
     }
 
     public static void SetParameter(Dictionary<string, object> parameters, string key, object value)
