@@ -132,13 +132,5 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
             }
             return result;
         }
-
-        /// <summary>
-        /// Verifica un recapito del tipo dato (vedi Utility.Tools.IsValid).
-        /// </summary>
-        public static bool IsValid(this global::Utility.Tools.ContactAddressType contactAddressType, string contactAddress, out string errMsg, out string infoMsg)
-        {
-            return global::Utility.Tools.IsValid(contactAddress, contactAddressType, out errMsg, out infoMsg);
-        }
     }
 }
