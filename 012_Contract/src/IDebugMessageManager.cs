@@ -16,16 +16,6 @@ namespace Elvetia.Millewin.Contract
         /// </summary>
         void MsgDbg(string message, LogLevel logLevel, [CallerMemberName] string functionName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0);
 
-        bool ShowWarningAndAskConfirmationToExit(string messageHeader, string messageBody, string title, bool isDebugMessage);
-
-        string GetForcedExchangeFile(string projectId, string servizio, bool getResponseType = true, int filterIndex = 2);
-
-        bool IsMwDebugging();
-
         bool IsGateDebugging();
-
-        bool IsGateDeveloping();
-
-        bool IsGateLogging();
     }
 }

@@ -10,32 +10,16 @@ namespace Elvetia.Millewin.Contract
     {
         Dictionary<string, object> getResource(string subKey, string region, string asl);
 
-        Dictionary<string, object> getResource(string subKey, string region, string asl, string prefix);
-
         object getResourceForASL(string subKey, string key, string region, string asl);
-
-        object getResourceForASL(string subKey, string key, string region, string asl, string prefix);
 
         object getResourceForRegion(string subKey, string key, string region);
 
-        object getResourceForRegion(string subKey, string key, string region, string prefix);
-
-        object getResourceForNation(string subKey, string key, string prefix);
-
         object getResourceForNation(string subKey, string key);
 
-        bool setResourceForNation(string subKey, string key, object value, string prefix);
-
         bool setResourceForNation(string subKey, string key, object value);
-
-        bool setResourceForRegion(string subKey, string key, string region, object value, string prefix);
 
         bool setResourceForRegion(string subKey, string key, string region, object value);
 
         bool setResourceForASL(string subKey, string key, string region, string asl, object value);
-
-        bool setResourceForASL(string subKey, string key, string region, string asl, object value, string prefix);
-
-        bool delResourceForRegion(string subKey, string key, string region, object value);
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 
 namespace Utility.SoapClient
 {
@@ -41,12 +40,15 @@ namespace Utility.SoapClient
         }
 
         /// <summary>
-        /// Invia la richiesta (versione 3, modo client) e legge la risposta; con updateSystemTime
-        /// imposta anche l'orologio di sistema (serve il privilegio di Windows). Solleva eccezione se
-        /// il server non risponde entro 3 secondi o la risposta non è valida.
+        /// Invia la richiesta (versione 3, modo client) e legge la risposta. Solleva eccezione se
+        /// il server non risponde entro 3 secondi o la risposta non è valida. L'orologio di sistema
+        /// non si imposta da qui: updateSystemTime vero solleva NotSupportedException.
         /// </summary>
         public void Connect(bool updateSystemTime)
         {
+            if (updateSystemTime)
+                throw new NotSupportedException("NTPClient non imposta l'orologio di sistema");
+
             byte[] request = new byte[PACKET_SIZE];
             request[0] = 0x1B; // LI = 0, VN = 3, Mode = 3 (client)
 
@@ -74,9 +76,6 @@ namespace Utility.SoapClient
                 throw new Exception("Risposta NTP non valida (modo " + mode + ")");
 
             TransmitTimestamp = ReadTimestamp(response, 40).ToLocalTime();
-
-            if (updateSystemTime)
-                SetSystemTime(TransmitTimestamp.ToUniversalTime());
         }
 
         /// <summary>
@@ -88,39 +87,6 @@ namespace Utility.SoapClient
             ulong fraction = ((ulong)data[offset + 4] << 24) | ((ulong)data[offset + 5] << 16) | ((ulong)data[offset + 6] << 8) | data[offset + 7];
             double milliseconds = seconds * 1000.0 + fraction * 1000.0 / 0x100000000L;
             return NtpEpoch.AddMilliseconds(milliseconds);
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct SYSTEMTIME
-        {
-            public short wYear;
-            public short wMonth;
-            public short wDayOfWeek;
-            public short wDay;
-            public short wHour;
-            public short wMinute;
-            public short wSecond;
-            public short wMilliseconds;
-        }
-
-        [DllImport("kernel32.dll", EntryPoint = "SetSystemTime", SetLastError = true)]
-        private static extern bool SetSystemTimeNative(ref SYSTEMTIME st);
-
-        private static void SetSystemTime(DateTime utc)
-        {
-            SYSTEMTIME st = new SYSTEMTIME
-            {
-                wYear = (short)utc.Year,
-                wMonth = (short)utc.Month,
-                wDayOfWeek = (short)utc.DayOfWeek,
-                wDay = (short)utc.Day,
-                wHour = (short)utc.Hour,
-                wMinute = (short)utc.Minute,
-                wSecond = (short)utc.Second,
-                wMilliseconds = (short)utc.Millisecond
-            };
-            if (!SetSystemTimeNative(ref st))
-                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         }
     }
 }

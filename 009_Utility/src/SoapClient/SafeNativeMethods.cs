@@ -15,11 +15,6 @@ namespace Utility.SoapClient
         [Flags]
         internal enum CryptContextFlags : uint
         {
-            None = 0x00000000,
-            VerifyContext = 0xF0000000,   // CRYPT_VERIFYCONTEXT
-            NewKeyset = 0x00000008,       // CRYPT_NEWKEYSET
-            DeleteKeyset = 0x00000010,    // CRYPT_DELETEKEYSET
-            MachineKeyset = 0x00000020,   // CRYPT_MACHINE_KEYSET
             Silent = 0x00000040           // CRYPT_SILENT
         }
 
@@ -28,8 +23,7 @@ namespace Utility.SoapClient
         /// </summary>
         internal enum CryptParameter : uint
         {
-            KeyExchangePin = 32,          // PP_KEYEXCHANGE_PIN
-            SignaturePin = 33             // PP_SIGNATURE_PIN
+            KeyExchangePin = 32           // PP_KEYEXCHANGE_PIN
         }
 
         /// <summary>
@@ -37,8 +31,7 @@ namespace Utility.SoapClient
         /// </summary>
         internal enum CertificateProperty : uint
         {
-            CryptoProviderHandle = 1,     // CERT_KEY_PROV_HANDLE_PROP_ID
-            KeyProviderInfo = 2           // CERT_KEY_PROV_INFO_PROP_ID
+            CryptoProviderHandle = 1      // CERT_KEY_PROV_HANDLE_PROP_ID
         }
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CryptAcquireContextW")]

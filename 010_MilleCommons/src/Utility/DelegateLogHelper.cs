@@ -12,12 +12,12 @@ namespace Eu.Teltaza.MilleCommons.Utility
     public class DelegateLogHelper
     {
         public LogExFunction DelegateLogFunction { get; private set; }
-        public LogFileFunction DelegateLogFileFunction { get; private set; }
+        private readonly LogFileFunction delegateLogFile;
 
         public DelegateLogHelper(LogExFunction delegateLog, LogFileFunction delegateLogFile)
         {
             DelegateLogFunction = delegateLog;
-            DelegateLogFileFunction = delegateLogFile;
+            this.delegateLogFile = delegateLogFile;
         }
 
         public void LogDebug(string message, Exception ex = null)
@@ -30,11 +30,6 @@ namespace Eu.Teltaza.MilleCommons.Utility
             Log(message, LogLevel.INFO, ex);
         }
 
-        public void LogWarn(string message, Exception ex = null)
-        {
-            Log(message, LogLevel.WARN, ex);
-        }
-
         public void LogError(string message, Exception ex = null)
         {
             Log(message, LogLevel.ERROR, ex);
@@ -45,7 +40,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         /// </summary>
         public void LogRequest(string logString, string service, string fileExt = ".xml", bool bOverwriteMode = false)
         {
-            DelegateLogFileFunction?.Invoke(logString, LogCommon.GetRequestFilename(service, fileExt), bOverwriteMode);
+            delegateLogFile?.Invoke(logString, LogCommon.GetRequestFilename(service, fileExt), bOverwriteMode);
         }
 
         /// <summary>
@@ -53,7 +48,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         /// </summary>
         public void LogResponse(string logString, string service, string fileExt = ".xml", bool bOverwriteMode = false)
         {
-            DelegateLogFileFunction?.Invoke(logString, LogCommon.GetResponseFilename(service, fileExt), bOverwriteMode);
+            delegateLogFile?.Invoke(logString, LogCommon.GetResponseFilename(service, fileExt), bOverwriteMode);
         }
 
         /// <summary>
