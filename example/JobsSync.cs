@@ -17,7 +17,7 @@ namespace BackEnd.Example
     /// La parte del servizio di sincronizzazione: chiama SyncEngine su due database (Program.Connection(db))
     /// e passa da uno all'altro i flussi JSON compressi in Base64 che SyncEngine legge e scrive.
     /// </summary>
-    static class JobsSync
+    public static class JobsSync
     {
         static readonly DateTime Inizio = new DateTime(1900, 1, 1);
 

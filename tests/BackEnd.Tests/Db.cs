@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Beans.Interface;
 using Npgsql;
 using Utility;
 using Xunit;
@@ -44,6 +47,21 @@ namespace BackEnd.Tests
             using (var c = Open(database))
             using (var cmd = new NpgsqlCommand(sql, c))
                 cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// Saves the items, reads them back for the patient and deletes them as the doctor (rows deleted:
+        /// cancellate, one per item unless given), as the example's jobs do; returns what was read.
+        /// </summary>
+        public static List<T> Ciclo<T>(List<T> voci, Func<List<T>, bool> store, Func<IEnumerable<T>> leggi, Func<List<T>, IIdMw, bool, int> cancella, IIdMw medico, int? cancellate = null)
+        {
+            Assert.True(store(voci));
+            var letti = leggi().ToList();
+            Assert.Equal(voci.Count, letti.Count);
+            Assert.Equal(cancellate ?? voci.Count, cancella(voci, medico, true));
+            Assert.Empty(leggi());
+            Assert.Equal(0, cancella(voci, medico, false));
+            return letti;
         }
     }
 }

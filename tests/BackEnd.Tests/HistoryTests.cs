@@ -28,17 +28,8 @@ namespace BackEnd.Tests
             Db.Exec("DELETE FROM famiglie WHERE cod_fam LIKE 'FHIST%'");
         }
 
-        /// <summary>Salva due voci, le rilegge per paziente e le cancella (righe cancellate: righe), come il job dell'esempio.</summary>
-        static List<T> Ciclo<T>(List<T> voci, Func<List<T>, bool> store, Func<IEnumerable<T>> leggi, Func<List<T>, IIdMw, bool, int> cancella, int righe = 2)
-        {
-            Assert.True(store(voci));
-            var letti = leggi().ToList();
-            Assert.Equal(voci.Count, letti.Count);
-            Assert.Equal(righe, cancella(voci, Med, true));
-            Assert.Empty(leggi());
-            Assert.Equal(0, cancella(voci, Med, false));
-            return letti;
-        }
+        static List<T> Ciclo<T>(List<T> voci, Func<List<T>, bool> store, Func<IEnumerable<T>> leggi, Func<List<T>, IIdMw, bool, int> cancella, int righe = 2) =>
+            Db.Ciclo(voci, store, leggi, cancella, Med, righe);
 
         [Fact]
         public void Descriptions()

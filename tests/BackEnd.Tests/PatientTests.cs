@@ -74,17 +74,8 @@ namespace BackEnd.Tests
         static Terapia Terapia(string id) => new Terapia { Id = id, IdPazienteMw = PazId, IdMedico = Med, CodiceMinsan = "012345678", Nome = "TACHIPIRINA", Quantita = 1, Fascia = "C" };
         static MisurePressione Pressione(string id) => new MisurePressione { Id = id, IdPazienteMw = PazId, IdMedico = Med, DataEsecuzione = new DateTime(2024, 3, 1), Massima = "130", Minima = "85" };
 
-        /// <summary>Salva due voci, le rilegge per paziente e le cancella, come il job dell'esempio.</summary>
-        static List<T> Ciclo<T>(List<T> voci, Func<List<T>, bool> store, Func<string, IEnumerable<T>> leggi, Func<List<T>, IIdMw, bool, int> cancella)
-        {
-            Assert.True(store(voci));
-            var letti = leggi(Paz).ToList();
-            Assert.Equal(voci.Count, letti.Count);
-            Assert.Equal(voci.Count, cancella(voci, Med, true));
-            Assert.Empty(leggi(Paz));
-            Assert.Equal(0, cancella(voci, Med, false));
-            return letti;
-        }
+        static List<T> Ciclo<T>(List<T> voci, Func<List<T>, bool> store, Func<string, IEnumerable<T>> leggi, Func<List<T>, IIdMw, bool, int> cancella) =>
+            Db.Ciclo(voci, store, () => leggi(Paz), cancella, Med);
 
         [Fact]
         public void Therapies()

@@ -25,17 +25,8 @@ namespace BackEnd.Tests
             Db.Exec("DELETE FROM mille_testi WHERE rowid = 'CGTEST1'");
         }
 
-        /// <summary>Salva due voci, le rilegge per paziente e le cancella, come il job dell'esempio.</summary>
-        static List<T> Ciclo<T>(List<T> voci, Func<List<T>, bool> store, Func<string, IEnumerable<T>> leggi, Func<List<T>, IIdMw, bool, int> cancella, int cancellate = 2)
-        {
-            Assert.True(store(voci));
-            var letti = leggi(Paz).ToList();
-            Assert.Equal(voci.Count, letti.Count);
-            Assert.Equal(cancellate, cancella(voci, Med, true));
-            Assert.Empty(leggi(Paz));
-            Assert.Equal(0, cancella(voci, Med, false));
-            return letti;
-        }
+        static List<T> Ciclo<T>(List<T> voci, Func<List<T>, bool> store, Func<string, IEnumerable<T>> leggi, Func<List<T>, IIdMw, bool, int> cancella, int cancellate = 2) =>
+            Db.Ciclo(voci, store, () => leggi(Paz), cancella, Med, cancellate);
 
         static Impegnativa Imp(string id, bool registra) => new Impegnativa(registra)
         {

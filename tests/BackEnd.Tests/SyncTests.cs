@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using MilleBridge;
 using MilleBridge.DBModel;
@@ -73,19 +72,6 @@ INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES (
             finally { clean(); }
         }
     
-        /// <summary>Come l'esempio (sync-schema-update): gli zip salvati più nuovi della versione attuale, applicati in ordine di versione.</summary>
-        static Version ApplicaAggiornamenti(MilleDbStorage db)
-        {
-            var attuale = new Version(db.GetSchemaVersionLight());
-            var aggiornamenti = new List<AggiornamentoSchema>();
-            foreach (var upd in db.readDataBaseSchema(attuale.Major, attuale.Minor, false, "major, minor"))
-                using (var zip = new ZipArchive(new MemoryStream(upd.blob_schema)))
-                    foreach (var entry in zip.Entries)
-                        using (var r = new StreamReader(entry.Open()))
-                            aggiornamenti.AddRange(JsonConvert.DeserializeObject<List<AggiornamentoSchema>>(r.ReadToEnd()));
-            return db.UpdateSchema(aggiornamenti.OrderBy(a => a.DaRilascio).ToList(), attuale);
-        }
-
         static void CleanSchema() => Db.Exec("DROP TABLE IF EXISTS sync_schema_prova; DELETE FROM versione WHERE chiave = 'schema'; DELETE FROM database_schema_upd");
 
         [Fact]
@@ -96,7 +82,7 @@ INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES (
             try
             {
                 Assert.True(db.InsertSchemaUpdate("data/sync/schema-13.2.zip", 13, 2));
-                Assert.Equal(new Version(13, 2), ApplicaAggiornamenti(db));
+                Assert.Equal(new Version(13, 2), BackEnd.Example.JobsSync.ApplicaAggiornamenti(db));
                 Assert.Equal("13.2", db.GetSchemaVersionLight());
                 Assert.Equal("13.2", new SyncEngine(Db.Params()).GetSchemaVersion());
                 Db.Exec("INSERT INTO sync_schema_prova (id, nota) VALUES (1, 'x')");
@@ -114,7 +100,7 @@ INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES (
             try
             {
                 Assert.True(db.InsertSchemaUpdate("data/sync/schema-errato.zip", 13, 1));
-                Assert.ThrowsAny<Npgsql.PostgresException>(() => ApplicaAggiornamenti(db));
+                Assert.ThrowsAny<Npgsql.PostgresException>(() => BackEnd.Example.JobsSync.ApplicaAggiornamenti(db));
                 Assert.Equal("13.00", db.GetSchemaVersionLight());
                 Assert.False(db.tableExists("sync_schema_prova"));
             }
