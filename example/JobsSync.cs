@@ -121,12 +121,17 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-check-master MASTER SLAVE [DB]: ChenkOnMaster (se il master non c'è più lo slave accorpato prende un codice nuovo), poi ChenkOnSlave (falso se lo slave è in sincronizzazione: i suoi gettoni sono tolti).</summary>
+        /// <summary>
+        /// sync-check-master MASTER SLAVE [DB [USERID]]: ChenkOnMaster (se il master non c'è più lo slave accorpato prende un codice nuovo),
+        /// poi ChenkOnSlave (falso se lo slave è in sincronizzazione: i suoi gettoni sono tolti; falso anche quando riaccorpa lo slave
+        /// e rimette in coda il master per USERID, di norma il pa_medi dello slave, come nelle righe delstory dell'accorpamento).
+        /// </summary>
         [Job("sync-check-master")]
         static int CheckMaster(string[] args)
         {
             var engine = new SyncEngine(Program.Connection(args.ElementAtOrDefault(2)));
-            var slave = new List<delstory> { new delstory { codice = args[1], accorpato_su = args[0] } };
+            string userid = args.ElementAtOrDefault(3) ?? engine.PatientInfoGetFromId(args[1])?.pa_medi;
+            var slave = new List<delstory> { new delstory { codice = args[1], accorpato_su = args[0], userid = userid } };
             Console.WriteLine("ChenkOnMaster: " + engine.ChenkOnMaster(slave, args[0], false));
             Console.WriteLine("slave " + args[1] + (engine.PatientInfoGetFromCodice(args[1]) == null ? " ha cambiato codice" : " invariato"));
             Console.WriteLine("ChenkOnSlave: " + engine.ChenkOnSlave(slave));

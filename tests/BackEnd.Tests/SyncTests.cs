@@ -387,12 +387,18 @@ INSERT INTO agenda (agenda_id, rowid, giorno, ora, nota, data_upd, time_last) VA
             finally { clean(); }
         }
 
-        /// <summary>Il master non c'è più: lo slave accorpato prende un codice nuovo.</summary>
+        /// <summary>
+        /// Il master non c'è più: lo slave accorpato prende un codice nuovo. Il master c'è e lo slave ha dati più nuovi del
+        /// suo gettone: ChenkOnSlave lo riaccorpa e rimette in coda il master per il pa_medi dello slave (userid della riga, come
+        /// la costruisce sync-check-master), e rende falso.
+        /// </summary>
         [Fact]
         public void SlaveGetsNewCodeWhenMasterIsGone()
         {
             const string Paz2 = "SYNCTESTPAZ00000000002";
-            Action clean = () => { Clean(Db.Name, "nos_002", "pazienti"); Db.Exec("DELETE FROM pazienti WHERE cognome = 'SYNCSLAVE'"); };
+            using (var c = new MilleBridge.Queue.QueueConsumerDao(Db.Params())) c.CheckDb();   // sync_queue
+            Action clean = () => { Clean(Db.Name, "nos_002", "pazienti", "cart_accert", "cart_press", "delstory"); Db.Exec("DELETE FROM pazienti WHERE cognome = 'SYNCSLAVE'; " +
+                $"DELETE FROM gettoni WHERE info_id LIKE 'SYNCTEST%'; DELETE FROM sync_queue WHERE user_id = '{new Beans.IdMwUser(Med).IdEsa}'"); };
             clean();
             Db.Exec($@"INSERT INTO pazienti (codice, cognome, data_upd, time_last) VALUES ('{Paz2}', 'SYNCSLAVE', now(), now());
 INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{Med}', now(), now());");
@@ -405,6 +411,16 @@ INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{M
                 Assert.True(engine.ChenkOnMaster(slave, Paz, false));
                 Assert.Null(engine.PatientInfoGetFromCodice(Paz2));
                 Assert.Equal("1", engine.DbStorege.ScalarExecute("SELECT count(*) FROM pazienti WHERE cognome = 'SYNCSLAVE'").ToString());
+
+                clean();
+                InsertPatient(Db.Name, Paz);
+                Db.Exec($@"INSERT INTO pazienti (codice, cognome, data_upd, time_last) VALUES ('{Paz2}', 'SYNCSLAVE', now(), now());
+INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{Med}', now(), now());
+INSERT INTO gettoni (gettone_id, origine, tipo, info_id, time_rilascio) VALUES ('G2', 'E', '2', '{Paz2}', '2000-01-01');");
+                slave = new List<delstory> { new delstory { codice = Paz2, accorpato_su = Paz, userid = engine.PatientInfoGetFromId(Paz2).pa_medi } };
+                Assert.False(engine.ChenkOnSlave(slave));
+                Assert.Null(engine.PatientInfoGetFromCodice(Paz2));
+                Assert.Equal(new Beans.IdMwPatient(Paz).IdEsa, engine.DbStorege.ScalarExecute($"SELECT patient_id FROM sync_queue WHERE user_id = '{new Beans.IdMwUser(Med).IdEsa}'"));
             }
             finally { clean(); }
         }
