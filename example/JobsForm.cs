@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -52,10 +53,12 @@ namespace BackEnd.Example
         /// <summary>
         /// form-wizard VALORI.json: la procedura guidata nuovo utente, pagina per pagina, con i valori
         /// del file (pagina -> nome del campo -> valore); stampa azioni e riepilogo dell'ultima pagina.
+        /// La verifica della città legge il database da freenetsrv.ini accanto a BackEnd.dll, come nel programma ospite.
         /// </summary>
         [Job("form-wizard")]
         static int Wizard(string[] args)
         {
+            JobsRemoteUpdate.Dsn();
             var valori = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(args[0]));
             return Walk("WIZARD_NEW_USER___", valori, new string[0]);
         }
@@ -98,36 +101,62 @@ namespace BackEnd.Example
             return f.IsDisposed ? null : f;
         }
 
+        /// <summary>
+        /// Il valore del file nel campo: voce della tendina, spunta (true/false), data (yyyy-MM-dd o dd-MM-yyyy:
+        /// il selettore viene spuntato), il pulsante d'opzione il cui testo o valore (Tag) è quello dato, altrimenti il testo.
+        /// </summary>
         static void Set(Control c, string valore)
         {
             if (c is ComboBox cb) cb.SelectedItem = valore;
             else if (c is CheckBox chk) chk.Checked = bool.Parse(valore);
+            else if (c is DateTimePicker dtp)
+            {
+                dtp.Checked = true;
+                dtp.Value = DateTime.ParseExact(valore, new[] { "yyyy-MM-dd", "dd-MM-yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None);
+            }
+            else if (Opzioni(c).Any())
+                (Opzioni(c).FirstOrDefault(rb => string.Equals(rb.Text, valore, StringComparison.OrdinalIgnoreCase) || string.Equals(rb.Tag?.ToString(), valore, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new ArgumentException(c.Name + ": nessuna opzione '" + valore + "' fra " + string.Join(" | ", Opzioni(c).Select(rb => rb.Tag + " = " + rb.Text)))).Checked = true;
             else c.Text = valore;
         }
+
+        /// <summary>I pulsanti d'opzione di un gruppo (pannello), vuoto per gli altri campi.</summary>
+        static IEnumerable<RadioButton> Opzioni(Control c) => c is Panel ? c.Controls.OfType<RadioButton>() : Enumerable.Empty<RadioButton>();
 
         static void Print(MM f)
         {
             Console.WriteLine("== " + f.Text);
             foreach (Control c in Find<Panel>(f, "pnlBody").Controls)
-                if (c.Visible && !string.IsNullOrWhiteSpace(c.Text))
+                if (c.Visible && c is DateTimePicker dtp)
+                    Console.WriteLine("  [" + c.Name + "] " + (dtp.Checked ? dtp.Value.ToString("dd-MM-yyyy") : "(nessuna data)"));
+                else if (c.Visible && Opzioni(c).Any())
+                    foreach (var rb in Opzioni(c)) Console.WriteLine("  [" + c.Name + "] (" + (rb.Checked ? "x" : " ") + ") " + rb.Tag + " = " + rb.Text);
+                else if (c.Visible && !string.IsNullOrWhiteSpace(c.Text))
                     Console.WriteLine((c is TextBox || c is ComboBox || c is CheckBox ? "  [" + c.Name + "] " : "  ") + c.Text.Replace("\n", "\n  "));
-            var tasti = new[] { "btnOk", "btnPrevious", "btnNext" }.Select(n => Find<Button>(f, n)).Where(b => b.Visible && b.Parent.Visible).Select(b => b.Text);
+            var tasti = new[] { "btnOk", "btnPrevious", "btnNext" }.Select(n => Find<Button>(f, n)).Where(b => b.Visible && b.Parent.Visible)
+                .Concat(Find<Panel>(f, "pnlCustomButtons") is Panel p && p.Visible ? p.Controls.OfType<Button>().OrderBy(b => b.TabIndex) : Enumerable.Empty<Button>()).Select(b => b.Text);
             Console.WriteLine("  tasti: " + string.Join(", ", tasti));
+            if (!string.IsNullOrEmpty(f.GetEventualPostAction())) Console.WriteLine("  azione successiva: " + f.GetEventualPostAction());
         }
 
         /// <summary>
-        /// Preme "Avanti": null se la pagina si chiude, altrimenti il testo dell'avviso (il message
-        /// box modale che la maschera apre viene letto e chiuso da un timer).
+        /// Preme "Avanti": null se la pagina si chiude, altrimenti il testo dell'avviso. Ogni message
+        /// box modale che la maschera apre viene letto e chiuso da un timer (chiuso senza scelta: la
+        /// domanda "Proseguire comunque?" va avanti); i testi letti sono stampati, l'ultimo è l'avviso
+        /// se la pagina resta aperta.
         /// </summary>
         static string Next(MM f)
         {
-            string avviso = null;
+            var letti = new List<string>();
             var t = new Timer { Interval = 50 };
             t.Tick += (s, e) =>
             {
                 foreach (var box in Application.OpenForms.Cast<Form>().Where(o => !(o is MM)).ToList())
                 {
-                    avviso = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string ?? box.Text;
+                    // solo i message box di Mono (MessageBoxForm); la finestra "proprietaria" di TopMostMessageBox si chiude da sé
+                    var testo = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string;
+                    if (testo == null) continue;
+                    letti.Add(testo);
                     box.Close();
                 }
             };
@@ -135,7 +164,10 @@ namespace BackEnd.Example
             Find<Button>(f, "btnNext").PerformClick();
             t.Dispose();
             Application.DoEvents();
-            return f.IsDisposed ? null : avviso ?? "(nessun avviso)";
+            string avviso = f.IsDisposed ? null : letti.LastOrDefault() ?? "(nessun avviso)";
+            if (avviso != null && letti.Count > 0) letti.RemoveAt(letti.Count - 1);
+            foreach (var m in letti) Console.WriteLine("  messaggio: " + m.Replace("\n", "\n  "));
+            return avviso;
         }
     }
 }

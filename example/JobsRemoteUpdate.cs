@@ -18,9 +18,9 @@ namespace BackEnd.Example
 
         /// <summary>
         /// Il programma ospite tiene il DSN milleps in freenetsrv.ini accanto alla libreria: qui lo
-        /// scrive dai parametri di connessione dell'esempio.
+        /// scrive dai parametri di connessione dell'esempio (anche per la maschera: JobsForm).
         /// </summary>
-        static void Dsn()
+        internal static void Dsn()
         {
             var p = Program.Connection();
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(InstallWebMultiton).Assembly.Location), "freenetsrv.ini"),

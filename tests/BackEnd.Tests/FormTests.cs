@@ -18,7 +18,7 @@ namespace BackEnd.Tests
     public class FormTests : IDisposable
     {
         const string Cleanup = "DELETE FROM users WHERE userid = 'FORMT01'; DELETE FROM user_opzioni WHERE userid = 'FORMT01'; " +
-                               "DELETE FROM log_accessi WHERE userid = 'FORMT01'; DELETE FROM elenco_tabelle WHERE tabella = 'opzioni\\regione';";
+                               "DELETE FROM log_accessi WHERE userid = 'FORMT01'; DELETE FROM elenco_tabelle WHERE tabella = 'opzioni\\regione'; DELETE FROM comu_diz WHERE code1 = '058091';";
         readonly HostMillewin host = new HostMillewin(Db.Params(), "FORMT01");
 
         public FormTests()
@@ -28,9 +28,11 @@ namespace BackEnd.Tests
             foreach (var kv in new[] { "ASSO_auth_req_per_servizio_ANAGRAFICA=no", "WIZARD_NEW_USER_filtra_titolari_associati_non_loggati_negli_ultimi_N_mesi=36",
                                        "WIZARD_NEW_USER_filtra_sostituti_associati_non_loggati_negli_ultimi_N_mesi=36", "WIZARD_NEW_USER_filtra_collaboratori_associati_non_loggati_negli_ultimi_N_mesi=12" })
                 Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Elvetia-Dedalus\mw_gate", kv.Split('=')[0], kv.Split('=')[1]);
+            RemoteUpdateTests.WriteDsn();   // the city check reads the database from freenetsrv.ini, as in the host program
             Db.Exec(Cleanup + "INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni\\regione', '120'); " +
                     "INSERT INTO users (userid, nomepass, nomeuser, cognomeuser, tipo_utente, ut_cf, ut_usl) VALUES ('FORMT01', 'mrossi', 'MARIO', 'Rossi', 'T', 'RSSMRA80A01H501U', '120201'); " +
-                    "INSERT INTO log_accessi (userid, data_upd) VALUES ('FORMT01', now());");
+                    "INSERT INTO log_accessi (userid, data_upd) VALUES ('FORMT01', now()); " +
+                    "INSERT INTO comu_diz (code1, tipo, code2, code4, code6, code7, dbvdescr) VALUES ('058091', '10', 'RM', '120', '00100', 'H501', 'ROMA');");
         }
 
         public void Dispose()
@@ -51,7 +53,10 @@ namespace BackEnd.Tests
         /// <summary>The texts on the page, blanks collapsed (labels are justified with extra spaces).</summary>
         static string Body(MM f) => Regex.Replace(string.Join(" ", Find<Panel>(f, "pnlBody").Controls.Cast<Control>().Select(c => c.Text)), @"\s+", " ");
 
-        /// <summary>Clicks Next; returns the text of the warning box the form opens (closed by a timer), null if none.</summary>
+        /// <summary>
+        /// Clicks Next; returns the text of the last message box the form opens (closed by a timer without an answer),
+        /// null if none. TopMostMessageBox's owner window is no message box: it closes by itself.
+        /// </summary>
         static string Next(MM f)
         {
             string warning = null;
@@ -61,7 +66,9 @@ namespace BackEnd.Tests
                 {
                     foreach (var box in Application.OpenForms.Cast<Form>().Where(o => !(o is MM)).ToList())
                     {
-                        warning = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                        var text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box);
+                        if (text == null) continue;
+                        warning = text;
                         box.Close();
                     }
                 };
@@ -97,6 +104,21 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>The two update notices hand back their own buttons (pnlCustomButtons) and the post action the clicked one sets.</summary>
+        [Theory]
+        [InlineData(MilleMessageType.DRARIDOR_FORCED_UPD_WITH_CHOICE, "Aggiorna")]
+        [InlineData(MilleMessageType.DRARIDOR_FORCED_UPD_WITHOUT_CHOICE, "Aggiorna adesso")]
+        public void UpdateNotices_CustomButtonsAndPostAction(MilleMessageType type, string update)
+        {
+            var f = Open(new MM(type, host, @"{\rtf1 novita}", "5", "no"));
+            var buttons = Find<Panel>(f, "pnlCustomButtons").Controls.OfType<Button>().OrderBy(b => b.TabIndex).ToList();
+            Assert.Equal(new[] { "Chiudi", update }, buttons.Select(b => b.Text));
+            Assert.Equal("SET_POST_ACTION=nothing", f.GetEventualPostAction());
+            buttons[1].PerformClick();
+            Assert.True(f.IsDisposed);
+            Assert.Equal("doUpdate", f.GetEventualPostAction());
+        }
+
         [Theory]
         [InlineData("MULTI_INFO_DEMO___", "", "DEMO info a pagine multiple", "Clicca sul tasto ''Avanti'' (2)")]
         [InlineData("MULTI_INFO_CERTIFICATE_SELECTION___", "SARDEGNA_FIRMA", "SARDEGNA: scelta del certificato di firma", "NOME e")]
@@ -126,9 +148,17 @@ namespace BackEnd.Tests
             }
         }
 
-        [Fact]
-        public void NewUserWizard_PagesRequirementsActionsAndReport()
+        /// <summary>
+        /// The wizard page by page; a short tax code asks "Proseguire comunque?" (closed unanswered: the page goes on),
+        /// the city is looked up in comu_diz, the date of birth is a ticked picker. In LOMBARDIA a substitute must
+        /// answer the smartcard question, a radio group.
+        /// </summary>
+        [Theory]
+        [InlineData("120", "LAZIO")]
+        [InlineData("030", "LOMBARDIA")]
+        public void NewUserWizard_PagesRequirementsActionsAndReport(string region, string regionName)
         {
+            Db.Exec($"UPDATE elenco_tabelle SET chiave1 = '{region}' WHERE tabella = 'opzioni\\regione'");
             var values = new Dictionary<string, string[]>
             {
                 ["TIPO_UTENTE"] = new[] { "SET_ATTRIBUTO_UTENTE -> tipo_utente", "Sostituto" },
@@ -146,16 +176,39 @@ namespace BackEnd.Tests
                 var page = pages[i].ToString().Substring("WIZARD_NEW_USER___".Length);
                 var f = Open(new MM(pages[i], host, i + 1, pages.Count, ref actions, ref reports));
                 Assert.Equal($"MILLEWIN PROCEDURA GUIDATA - Configurazione nuovo utente ({i + 1} di 9)", f.Text);
+                if (page == "DATI_IDENTIFICATIVI")
+                {
+                    Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> ut_cf").Text = "BNCLRA85B41F205";
+                    Assert.EndsWith("Proseguire comunque?", Next(f));
+                    Assert.True(f.IsDisposed);
+                    f = Open(new MM(pages[i], host, i + 1, pages.Count, ref actions, ref reports));
+                }
                 if (page == "DATI_ANAGRAFICI")
                 {
                     Assert.Equal("Valorizzare tutti i campi obbligatori:" + Environment.NewLine + Environment.NewLine + " - Nome" + Environment.NewLine + " - Cognome", Next(f));
                     Assert.False(f.IsDisposed);
+                    var birth = Find<DateTimePicker>(f, "SET_ATTRIBUTO_UTENTE -> nascita");
+                    birth.Checked = true;
+                    birth.Value = new DateTime(1985, 2, 1);
                 }
                 if (page == "RECAPITI")
                 {
+                    Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> citta").Text = "Romma";
                     Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> email").Text = "l.bianchi@";
+                    Assert.Equal("Correggere i seguenti errori:" + Environment.NewLine + Environment.NewLine + " - 'Romma' non è un comune conosciuto", Next(f));
+                    Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> citta").Text = "Roma";
                     Assert.Equal("Correggere i seguenti errori:" + Environment.NewLine + Environment.NewLine + " - indirizzo email non valido", Next(f));
                     Assert.False(f.IsDisposed);
+                }
+                if (page == "ADDON_ATTIVI")
+                {
+                    var smartcard = f.Controls.Find("SET_OPZIONE_DI_UTENTE -> no_credenziali", true);
+                    Assert.Equal(region == "030", smartcard.Any());
+                    if (smartcard.Any())
+                    {
+                        Assert.Equal("Valorizzare tutti i campi obbligatori:" + Environment.NewLine + Environment.NewLine + " - smartcard personale", Next(f));
+                        smartcard.Single().Controls.OfType<RadioButton>().Single(rb => "1".Equals(rb.Tag)).Checked = true;
+                    }
                 }
                 if (page == "DATI_PERSONALI") Assert.Equal("201", Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> ut_usl").Text);
                 if (page == "ASSOCIATI") Assert.Contains("Mario ROSSI (Titolare)", Body(f));
@@ -175,7 +228,10 @@ namespace BackEnd.Tests
             }
             Assert.Equal("S", actions["SET_ATTRIBUTO_UTENTE -> tipo_utente"]);
             Assert.Equal("bianchi", actions["SET_ATTRIBUTO_UTENTE -> cognomeuser"]);
-            Assert.Equal("LAZIO", actions["REMEMBER_CHOICE -> regione"]);
+            Assert.Equal(regionName, actions["REMEMBER_CHOICE -> regione"]);
+            Assert.Equal("1985-02-01", actions["SET_ATTRIBUTO_UTENTE -> nascita"]);
+            Assert.Equal("Roma", actions["SET_ATTRIBUTO_UTENTE -> citta"]);
+            Assert.Equal(region == "030" ? "1" : null, actions.TryGetValue("SET_OPZIONE_DI_UTENTE -> no_credenziali", out var noCred) ? noCred : null);
             Assert.Equal("lbianchi", actions["CREA_UTENTE_MILLEWIN -> Millewin"]);
             Assert.Equal("0", actions["SET_OPZIONE_DI_UTENTE -> con_ricettario"]);
             Assert.False(actions.ContainsKey("SET_ATTRIBUTO_UTENTE -> ut_pi"));
