@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Beans;
 using MilleBridge;
@@ -47,12 +48,14 @@ namespace BackEnd.Example
             using (var db = Storage()) return Print(db.GetMyNetwork(args[0]).ConvertAll(u => u.userid));
         }
 
-        /// <summary>user-update USERID CAMPO VALORE: aggiorna un campo di users (UpdateUser), stampa le righe toccate.</summary>
+        /// <summary>user-update USERID CAMPO VALORE: aggiorna un campo di users (UpdateUser; il valore nel tipo della colonna, numeri e date yyyy-MM-dd), stampa le righe toccate.</summary>
         [Job("user-update")]
         static int UserUpdate(string[] args)
         {
             var u = new users { userid = args[0] };
-            typeof(users).GetProperty(args[1])?.SetValue(u, args[2]);
+            var campo = typeof(users).GetProperty(args[1]);
+            if (campo == null) { Console.WriteLine("users non ha il campo " + args[1]); return 1; }
+            campo.SetValue(u, Convert.ChangeType(args[2], Nullable.GetUnderlyingType(campo.PropertyType) ?? campo.PropertyType, CultureInfo.InvariantCulture));
             using (var db = Storage()) return Print(db.UpdateUser(u, false, args[1]));
         }
 
@@ -222,6 +225,7 @@ namespace BackEnd.Example
             using (var dao = new QueueConsumerDao(Program.Connection()))
             {
                 var e = dao.Get(args[0]);
+                if (e == null) { Console.WriteLine("nessun messaggio in uscita con id " + args[0]); return 1; }
                 e.Status = args[1]; e.Response = args[2]; e.DateUpd = e.DateSend = DateTime.Now;
                 dao.Update(e);
                 dao.UpdateHistory(e);

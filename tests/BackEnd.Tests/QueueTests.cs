@@ -41,6 +41,8 @@ namespace BackEnd.Tests
                 Assert.Equal(Inf, db.LoadUserInfoByCF("QTBNNA70A41H501X").userid);
                 Assert.Equal(1, db.UpdateUser(new users { userid = Med, email = "m@r.it" }, false, "email"));
                 Assert.Equal("m@r.it", db.LoadUserInfo(Med).email);
+                Assert.Equal(1, db.UpdateUser(new users { userid = Med, durata_pwd = 90 }, false, "durata_pwd"));   // a number column takes a number
+                Assert.Equal(90, db.LoadUserInfo(Med).durata_pwd);
                 Assert.Null(db.LoadUserInfo("QTNONE1"));
             }
         }
