@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Beans;
 using DAO.Millewin;
 using DAO_BASE;
@@ -47,13 +48,27 @@ namespace BackEnd.Example
             return Show(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log", a[0]));
         }
 
-        /// <summary>dao-log-request PROGETTO SERVIZIO TESTO: file di richiesta tramite DematLogManager (se mw_gate\debug è "yes").</summary>
+        /// <summary>
+        /// dao-log-request PROGETTO SERVIZIO TESTO: file di richiesta tramite DematLogManager (se mw_gate\debug è "yes"),
+        /// stampa il file scritto; nulla scritto (debug spento): uscita 1.
+        /// </summary>
         [Job("dao-log-request")]
         static int LogRequest(string[] a)
         {
+            // il nome del servizio come lo pulisce DebugLogManager.LogRequest (pulizia in linea lì, non richiamabile):
+            // i caratteri non validi nei nomi di file, '/' compreso, diventano '_'
+            string servizio = string.Join("_", a[1].Split(Path.GetInvalidFileNameChars()));
+            string cartella = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log");
+            Func<string[]> richieste = () => Directory.Exists(cartella) ? Directory.GetFiles(cartella, a[0] + "_*" + servizio + "_REQUEST.xml") : new string[0];
+            var prima = richieste();
             DematLogManager.LogRequest(a[2], a[0], a[1], true);
-            foreach (var f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log"), a[0] + "_*" + a[1] + "_REQUEST.xml"))
-                Console.WriteLine(f);
+            var scritti = richieste().Except(prima).ToList();
+            if (scritti.Count == 0)
+            {
+                Console.WriteLine("nulla scritto" + (Proxy.DebugMessageManager.IsGateDebugging() ? "" : ": mw_gate\\debug non è \"yes\""));
+                return 1;
+            }
+            foreach (var f in scritti) Console.WriteLine(f);
             return 0;
         }
 

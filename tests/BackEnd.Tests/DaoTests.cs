@@ -67,14 +67,18 @@ namespace BackEnd.Tests
                 Proxy.DebugLogManager.LogFile("Rossi Mario", file, true);
                 Assert.Equal("Rossi Mario", Crypto.Decrypt(LogText(file), OID_Organization.ROOT.GetOid()));
                 string service = "DAOTEST" + Guid.NewGuid().ToString("N");
-                DematLogManager.LogRequest("<r/>", "DAO", service, true);
-                string req = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log"), "DAO_*" + service + "_REQUEST.xml")[0];
+                DematLogManager.LogRequest("<r/>", "DAO", "ricetta/" + service, true);   // '/' in the service name becomes '_'
+                string req = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log"), "DAO_*ricetta_" + service + "_REQUEST.xml")[0];
                 Assert.Equal("<r/>", Crypto.Decrypt(LogText(Path.GetFileName(req)), OID_Organization.ROOT.GetOid()));
             }
             using (new RegValue("mw_gate", "log", "no"))
+            using (new RegValue("mw_gate", "debug", "no"))
             {
                 Proxy.DebugLogManager.LogFile("Rossi Mario", "off_" + file, true);
                 Assert.False(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log", "off_" + file)));
+                string service = "DAOTEST" + Guid.NewGuid().ToString("N");
+                DematLogManager.LogRequest("<r/>", "DAO", service, true);
+                Assert.Empty(Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log"), "DAO_*" + service + "_REQUEST.xml"));
             }
         }
 
