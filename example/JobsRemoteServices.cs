@@ -115,11 +115,15 @@ namespace BackEnd.Example
                 new Credentials { Username = utente, Password = password }, null, null);
         }
 
+        /// <summary>GetSamlAssertion dà null, come vuole il codice, quando il progetto non usa SAML (use_saml_auth diverso da 1).</summary>
+        static string NessunaAsserzione(string progetto) => "nessuna asserzione: SAML non attivo per " + progetto + " (mw_gate\\" + progetto + "\\use_saml_auth non è 1)";
+
         /// <summary>saml-assertion PROGETTO CF UTENTE PASSWORD: asserzione SAML (SoapConfigurationManager.GetSamlAssertion).</summary>
         [Job("saml-assertion")]
         static int SamlAssertion(string[] args)
         {
             SoapSecurityToken t = Assertion(args[0], args[1], args[2], args[3]);
+            if (t == null) { Console.WriteLine(NessunaAsserzione(args[0])); return 1; }
             Console.WriteLine("utente = {0}\nvalida = {1:o} .. {2:o}\ncontesto = {3}\n{4}", t.Username, t.Created, t.Expires, t.RequestContext, t.Assertion);
             return 0;
         }
@@ -141,6 +145,7 @@ namespace BackEnd.Example
         static int SoapCall(string[] args)
         {
             SoapSecurityToken t = Assertion(args[0], args[4], args[5], args[6]);
+            if (t == null) Console.WriteLine(NessunaAsserzione(args[0]) + ": chiamata senza asserzione");
             string url = SoapConfigurationManager.LoadConfigurationForGetSamlAssertion(args[0], null, null).Url;
             List<byte[]> allegati = args.Length > 7 ? new List<byte[]> { File.ReadAllBytes(args[7]) } : null;
             string risposta = new SoapBaseClient().SendSoapMessageAndEmbedReferencedResponseAttachment(File.ReadAllText(args[3]), args[2], url,

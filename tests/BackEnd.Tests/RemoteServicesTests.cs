@@ -93,6 +93,9 @@ namespace BackEnd.Tests
                 Assert.Equal("$Mmg$", t.RequestContext);
                 Assert.StartsWith("<saml:Assertion", t.Assertion);
                 Assert.True(t.Expires > t.Created);
+                Set(@"mw_gate\RSTEST1", "use_saml_auth", "0");   // SAML off for the project: no assertion, by design
+                Assert.Null(SoapConfigurationManager.GetSamlAssertion("RSTEST1", "$Mmg$", null, "RSSMRA80A01H501U", null, "RSSMRA80A01H501U",
+                    new Credentials { Username = "mrossi", Password = "segreta" }, null, null));
             }
         }
 
