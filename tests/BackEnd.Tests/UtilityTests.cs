@@ -48,6 +48,8 @@ namespace BackEnd.Tests
             // a rooted name is taken as it is, instead of inside the program's XSLT folder
             string xml = Tools.XsltTransformCore(File.ReadAllText(Data("paziente.xml")), Data("paziente.xsl"));
             Assert.Equal("<anagrafica cf=\"RSSMRA80A01H501U\"><recapito tipo=\"EMAIL\">m@x.it</recapito></anagrafica>", Tools.RemoveXmlDeclaration(xml));
+            // a bare name is looked up in <program dir>/XSLT (upper case: Linux tells it from the DAO's xslt/)
+            Assert.Equal(xml, Tools.XsltTransformCore(File.ReadAllText(Data("paziente.xml")), "paziente.xsl"));
             Assert.ThrowsAny<IOException>(() => Tools.XsltTransformCore("<a/>", "nessuno.xsl"));
         }
 
