@@ -149,15 +149,12 @@ namespace BackEnd.Example
             Console.WriteLine(risposta);
             return 0;
         }
-        /// <summary>serve-accounts PORTA SECONDI UTENTE_SERVIZIO PASSWORD_SERVIZIO [LICENZE.json]: servizi account e cloud; imposta
-        /// mw_gate\MailVerifyServices, ASSO_url_anagrafica, ASSO_url_lista_licenze e MessagesDispatcher_USER/PWD.</summary>
+        /// <summary>serve-accounts PORTA SECONDI UTENTE_SERVIZIO PASSWORD_SERVIZIO: servizi account e cloud (anagrafica clienti e
+        /// licenze rifiutano sempre); imposta mw_gate\MailVerifyServices, ASSO_url_anagrafica, ASSO_url_lista_licenze e MessagesDispatcher_USER/PWD.</summary>
         [Job("serve-accounts")]
         static int ServeAccounts(string[] args)
         {
             var svc = new AccountService(args[2], args[3], int.Parse(args[0])) { OnMail = (a, c) => Console.WriteLine("codice per {0}: {1}", a, c) };
-            if (args.Length > 4)
-                foreach (JObject l in JArray.Parse(File.ReadAllText(args[4])))
-                    svc.AddAddon((string)l["cf"], (string)l["addon"], (string)l["descrizione"], (string)l["integrazione"], (DateTime)l["scadenza"]);
             Settings.setResourceForNation("mw_gate", "MailVerifyServices", svc.BaseUrl);
             Settings.setResourceForNation("mw_gate", "ASSO_url_anagrafica", svc.BaseUrl + "anagrafica.json");
             Settings.setResourceForNation("mw_gate", "ASSO_url_lista_licenze", svc.BaseUrl + "listalicenze.json");
@@ -193,19 +190,27 @@ namespace BackEnd.Example
         [Job("account-change-pwd")]
         static int AccountChangePwd(string[] args) { Accounts(args[0]).ChangePwd(args[0], args[1], args[2], null); Console.WriteLine("password cambiata"); return 0; }
 
-        /// <summary>cloud-user CF CODICE_MEDICO: anagrafica dal cloud (url da mw_gate\ASSO_url_anagrafica).</summary>
+        /// <summary>cloud-user CF CODICE_MEDICO: anagrafica dal cloud (url da mw_gate\ASSO_url_anagrafica); una risposta senza
+        /// ut_cf è un rifiuto (come la legge la procedura guidata), uscita 1.</summary>
         [Job("cloud-user")]
         static int CloudUser(string[] args)
         {
-            foreach (var kv in global::MilleMessage.MilleMessage.ASSO_GetUserDataFromCloud(args[0], args[1], null)) Console.WriteLine("{0} = {1}", kv.Key, kv.Value);
-            return 0;
+            var utente = global::MilleMessage.MilleMessage.ASSO_GetUserDataFromCloud(args[0], args[1], null);
+            foreach (var kv in utente) Console.WriteLine("{0} = {1}", kv.Key, kv.Value);
+            utente.TryGetValue("ut_cf", out string cf);
+            utente.TryGetValue("errore", out string errore);
+            if (!string.IsNullOrWhiteSpace(cf)) return 0;
+            Console.WriteLine(utente.Count == 0 ? "nessuna risposta dall'anagrafica clienti" : "rifiutato dall'anagrafica clienti: " + errore);
+            return 1;
         }
 
         /// <summary>cloud-addons CF: licenze dal cloud (url da mw_gate\ASSO_url_lista_licenze).</summary>
         [Job("cloud-addons")]
         static int CloudAddons(string[] args)
         {
-            foreach (var a in global::MilleMessage.MilleMessage.ASSO_GetAddonListFromCloud(args[0], null)) Console.WriteLine(a);
+            var licenze = global::MilleMessage.MilleMessage.ASSO_GetAddonListFromCloud(args[0], null);
+            foreach (var a in licenze) Console.WriteLine(a);
+            Console.WriteLine("licenze: " + licenze.Count);
             return 0;
         }
 

@@ -5,6 +5,8 @@
 // (anagrafica.json, anagrafica2.json, listalicenze.json) and the JWT exchange of SyncTokenJWT
 // (POST token: a JWT signed HS256 with a key it makes, for a known tax code). Control codes it
 // "mails" are kept in Outbox. Sign-in itself is not rebuilt: any non-empty SSO token is taken.
+// The customer registry and the licence list are licence checks: here they always refuse (the
+// registry answers an error with no tax code for every tax code, the licence list is empty).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +24,6 @@ namespace BackEnd.Stubs
         private readonly string _basic;
         private readonly byte[] _jwtKey = Guid.NewGuid().ToByteArray();
         private readonly Dictionary<string, UserAccount> _accounts = new Dictionary<string, UserAccount>(StringComparer.OrdinalIgnoreCase); // per codice fiscale
-        private readonly Dictionary<string, List<JObject>> _addons = new Dictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);
         private readonly Random _random = new Random();
 
         /// <summary>Codici di controllo "spediti" per indirizzo e-mail (l'ultimo vale).</summary>
@@ -34,17 +35,6 @@ namespace BackEnd.Stubs
         public AccountService(string serviceUser, string servicePassword, int port = 0) : base(port)
         {
             _basic = "Basic " + Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(serviceUser + ":" + servicePassword));
-        }
-
-        /// <summary>Aggiunge una licenza (addon) al codice fiscale, con un codice di attivazione nuovo.</summary>
-        public void AddAddon(string fiscalCode, string addon, string description, string integration, DateTime expiry)
-        {
-            lock (_addons)
-            {
-                if (!_addons.ContainsKey(fiscalCode)) _addons[fiscalCode] = new List<JObject>();
-                _addons[fiscalCode].Add(new JObject { ["addon"] = addon, ["descrizione"] = description, ["integrazione"] = integration,
-                    ["codiceAttivazione"] = Guid.NewGuid().ToString("N").Substring(0, 12).ToUpperInvariant(), ["datascadenza"] = expiry.ToString("yyyy-MM-ddTHH:mm:ss") });
-            }
         }
 
         protected override void Handle(HttpListenerContext context)
@@ -61,9 +51,9 @@ namespace BackEnd.Stubs
                     Reply(context, User(req.HttpMethod, path, q, body));
                 }
                 else if (path.EndsWith("anagrafica.json") || path.EndsWith("anagrafica2.json"))
-                    Reply(context, (200, Anagrafica(q["codicefiscale"], q["codmg"]).ToString(Formatting.None)));
+                    Reply(context, (200, new JObject { ["errore"] = "codice fiscale non presente nell'anagrafica clienti" }.ToString(Formatting.None)));
                 else if (path.EndsWith("listalicenze.json"))
-                    lock (_addons) Reply(context, (200, new JArray(_addons.TryGetValue(q["codicefiscale"] ?? "", out var l) ? l : new List<JObject>()).ToString(Formatting.None)));
+                    Reply(context, (200, "[]"));
                 else if (path.EndsWith("token") && req.HttpMethod == "POST")
                     Reply(context, (200, Token(req.Headers["Authorization"], body).ToString(Formatting.None)));
                 else
@@ -108,27 +98,6 @@ namespace BackEnd.Stubs
                 default:
                     return (404, "risorsa sconosciuta: " + method + " " + path);
             }
-        }
-
-        /// <summary>Anagrafica del medico dall'account: la data di nascita si legge dal codice fiscale.</summary>
-        private JObject Anagrafica(string cf, string codMg)
-        {
-            if (!_accounts.TryGetValue(cf ?? "", out UserAccount a))
-                return new JObject { ["codiceFiscale"] = cf, ["errore"] = "codice fiscale sconosciuto" };
-            return new JObject
-            {
-                ["codiceFiscale"] = a.FiscalCode, ["codMG"] = codMg, ["nome"] = a.FirstName, ["cognome"] = a.LastName,
-                ["dataNascita"] = BirthDate(a.FiscalCode), ["errore"] = "",
-            };
-        }
-
-        private static string BirthDate(string cf)
-        {
-            const string mesi = "ABCDEHLMPRST";
-            if (cf == null || cf.Length < 11 || !int.TryParse(cf.Substring(6, 2), out int aa) || mesi.IndexOf(char.ToUpperInvariant(cf[8])) < 0 || !int.TryParse(cf.Substring(9, 2), out int gg))
-                return "";
-            int anno = aa + (aa > DateTime.Now.Year % 100 ? 1900 : 2000);
-            return new DateTime(anno, mesi.IndexOf(char.ToUpperInvariant(cf[8])) + 1, gg > 40 ? gg - 40 : gg).ToString("yyyy-MM-dd");
         }
 
         /// <summary>Scambio token SSO -> JWT: il Bearer deve coincidere con la credenziale dell'intestazione; il codice fiscale deve avere un account.</summary>

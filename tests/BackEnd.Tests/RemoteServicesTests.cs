@@ -207,17 +207,15 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void CloudGivesUserDataAddonsAndToken()
+        public void CloudRegistryAndLicencesRefuse_TokenIsExchanged()
         {
             using (var svc = StartAccounts())
             {
                 new SSOAccountManager("luigi@example.org", "MW").CreateUserAccount("Luigi", "VRDLGU70B02F205X", "Verdi", "pwd", "luigi@example.org", null);
-                svc.AddAddon("VRDLGU70B02F205X", "RIFERMIP", "Rete", "ASL", new DateTime(2030, 12, 31));
                 var user = MilleMessage.MilleMessage.ASSO_GetUserDataFromCloud("VRDLGU70B02F205X", "123456", null);
-                Assert.Equal("Verdi", user["cognomeuser"]);
-                Assert.Equal("1970-02-02", user["nascita"]);
-                var addon = MilleMessage.MilleMessage.ASSO_GetAddonListFromCloud("VRDLGU70B02F205X", null).Single();
-                Assert.Equal(("RIFERMIP", "2030-12-31"), (addon.CF, addon.NumTEAMSTAR)); // (addon, descrizione, integrazione, codice, scadenza, ...) nei nomi del chiamante
+                Assert.Null(user["ut_cf"]); // senza codice fiscale: la procedura guidata lo legge come rifiuto
+                Assert.Equal("codice fiscale non presente nell'anagrafica clienti", user["errore"]);
+                Assert.Empty(MilleMessage.MilleMessage.ASSO_GetAddonListFromCloud("VRDLGU70B02F205X", null));
                 string jwt = SyncTokenJWT.GetTokenJWTBySSOToken("VRDLGU70B02F205X", "luigi", "sso-abc", svc.BaseUrl + "token", 10000, null);
                 Assert.Contains("\"sub\":\"VRDLGU70B02F205X\"", Encoding.UTF8.GetString(Convert.FromBase64String(jwt.Split('.')[1].PadRight(jwt.Split('.')[1].Length + 3 & ~3, '=').Replace('-', '+').Replace('_', '/'))));
                 var ex = Assert.Throws<Exception>(() => SyncTokenJWT.GetTokenJWTBySSOToken("XXXXXX00X00X000X", "nessuno", "sso-abc", svc.BaseUrl + "token", 10000, null));
