@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Elvetia.Millewin.Host;
 using MilleMessage;
@@ -39,38 +40,130 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// form-pages demo|cert [PARAMETRO]: le tre pagine di MULTI_INFO_DEMO o di
-        /// MULTI_INFO_CERTIFICATE_SELECTION (parametro es. SARDEGNA_FIRMA), con "Avanti" su ciascuna.
+        /// form-link TIPO COLLEGAMENTO [PARAMETRO...]: clicca un collegamento del messaggio (es. MILLE_REPORTER_BTN_INFO,
+        /// il cui testo è il parametro); un'azione OPEN_MW_FORM arriva all'ospite (AddMessaggioAzioneVisualModal), che la registra.
+        /// </summary>
+        [Job("form-link")]
+        static int Link(string[] args)
+        {
+            var host = Host();
+            var f = Open(new MM(Tipo(args[0]), host, args.Skip(2).ToArray()));
+            if (f == null) { Console.WriteLine("non mostrato: l'utente ha scelto di non mostrarlo più"); return 0; }
+            Print(f);
+            string Testo(LinkLabel l, LinkLabel.Link k) => Regex.Replace(l.Text.Substring(k.Start, k.Length), @"\s+", " ");
+            var collegamenti = Find<Panel>(f, "pnlBody").Controls.OfType<LinkLabel>()
+                .SelectMany(l => l.Links.Cast<LinkLabel.Link>().Where(k => k.LinkData != null).Select(k => (l, k))).ToList();
+            foreach (var (l, k) in collegamenti) Console.WriteLine("  collegamento '" + Testo(l, k) + "' -> " + k.LinkData);
+            var scelto = collegamenti.FirstOrDefault(c => Testo(c.l, c.k) == args[1]);
+            if (scelto.l == null)
+            {
+                Console.WriteLine("nessun collegamento '" + args[1] + "' nel testo");
+                f.Close();
+                return 1;
+            }
+            // il clic dell'utente: LinkLabel.OnLinkClicked alza LinkClicked, che esegue l'azione del collegamento
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(scelto.l, new object[] { new LinkLabelLinkClickedEventArgs(scelto.k) });
+            // la maschera passa la richiesta all'ospite su un task del pool
+            for (int n = 0; n < 100 && host.Richieste.Count == 0; n++) System.Threading.Thread.Sleep(20);
+            foreach (var r in host.Richieste) Console.WriteLine("all'ospite: " + r);
+            Console.WriteLine("maschera " + (f.IsDisposed ? "chiusa" : "aperta, " + f.WindowState));
+            if (!f.IsDisposed) f.Close();
+            return 0;
+        }
+
+        /// <summary>
+        /// form-until-disposed TIPO TASTO [PARAMETRO...]: mostra il messaggio con ShowUntilDisposed(TASTO), che attende il
+        /// primo clic sul tasto (qui premuto da un timer) e poi lo disabilita; la maschera resta aperta.
+        /// </summary>
+        [Job("form-until-disposed")]
+        static int UntilDisposed(string[] args)
+        {
+            var f = new MM(Tipo(args[0]), Host(), args.Skip(2).ToArray());
+            var t = new Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                t.Stop();
+                if (f.IsDisposed) return;
+                Print(f);
+                Find<Button>(f, "btnOk").PerformClick();
+            };
+            t.Start();
+            f.ShowUntilDisposed(args[1]);
+            t.Dispose();
+            if (f.IsDisposed) { Console.WriteLine("non mostrato: l'utente ha scelto di non mostrarlo più"); return 0; }
+            var ok = Find<Button>(f, "btnOk");
+            Console.WriteLine("ShowUntilDisposed è tornato al primo clic su '" + ok.Text + "': tasto abilitato = " + ok.Enabled + ", maschera aperta = " + f.Visible);
+            f.Close();
+            return 0;
+        }
+
+        /// <summary>
+        /// form-pages demo|cert [PARAMETRO] [--indietro N]: le tre pagine di MULTI_INFO_DEMO o di
+        /// MULTI_INFO_CERTIFICATE_SELECTION (parametro es. SARDEGNA_FIRMA), con "Avanti" su ciascuna;
+        /// con --indietro N preme "Indietro" sulla pagina N e riapre la precedente.
         /// </summary>
         [Job("form-pages")]
         static int Pages(string[] args)
         {
+            int indietro = Indietro(ref args);
             string prefisso = args[0] == "demo" ? "MULTI_INFO_DEMO___" : args[0] == "cert" ? "MULTI_INFO_CERTIFICATE_SELECTION___" : throw new ArgumentException("demo o cert: " + args[0]);
-            return Walk(prefisso, null, args.Skip(1).ToArray());
+            return Walk(prefisso, null, args.Skip(1).ToArray(), indietro);
         }
 
         /// <summary>
-        /// form-wizard VALORI.json: la procedura guidata nuovo utente, pagina per pagina, con i valori
+        /// form-wizard VALORI.json [--indietro N]: la procedura guidata nuovo utente, pagina per pagina, con i valori
         /// del file (pagina -> nome del campo -> valore); stampa azioni e riepilogo dell'ultima pagina.
         /// </summary>
         [Job("form-wizard")]
         static int Wizard(string[] args)
         {
+            int indietro = Indietro(ref args);
             var valori = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(args[0]));
-            return Walk("WIZARD_NEW_USER___", valori, new string[0]);
+            return Walk("WIZARD_NEW_USER___", valori, new string[0], indietro);
         }
 
-        static int Walk(string prefisso, Dictionary<string, Dictionary<string, string>> valori, string[] p)
+        /// <summary>Toglie "--indietro N" dagli argomenti e rende N (0 se non c'è).</summary>
+        static int Indietro(ref string[] args)
+        {
+            int k = Array.IndexOf(args, "--indietro");
+            if (k < 0) return 0;
+            int n = int.Parse(args[k + 1]);
+            args = args.Take(k).Concat(args.Skip(k + 2)).ToArray();
+            return n;
+        }
+
+        /// <summary>
+        /// Le pagine in ordine, come le apre l'ospite; sulla pagina "indietro" preme "Indietro" e, come
+        /// l'ospite alla risposta No, riapre la pagina precedente: i valori vengono dalle azioni già
+        /// raccolte (il file riempie una pagina solo la prima volta).
+        /// </summary>
+        static int Walk(string prefisso, Dictionary<string, Dictionary<string, string>> valori, string[] p, int indietro = 0)
         {
             var pagine = Enum.GetValues(typeof(MilleMessageType)).Cast<MilleMessageType>().Where(t => t.ToString().StartsWith(prefisso)).ToList();
             var azioni = new Dictionary<string, string>();
             var riepilogo = new Dictionary<string, KeyValuePair<string, string>>();
+            var riempite = new HashSet<int>();
             for (int i = 0; i < pagine.Count; i++)
             {
                 var f = Open(new MM(pagine[i], Host(), i + 1, pagine.Count, ref azioni, ref riepilogo, p));
-                if (valori != null && valori.TryGetValue(pagine[i].ToString().Substring(prefisso.Length), out var campi))
+                if (riempite.Add(i) && valori != null && valori.TryGetValue(pagine[i].ToString().Substring(prefisso.Length), out var campi))
                     foreach (var c in campi) Set(f.Controls.Find(c.Key, true).Single(), c.Value);
                 Print(f);
+                if (i + 1 == indietro)
+                {
+                    indietro = 0;
+                    var b = Find<Button>(f, "btnPrevious");
+                    if (!b.Visible)
+                    {
+                        Console.WriteLine("la pagina " + (i + 1) + " non ha il tasto Indietro");
+                        f.Close();
+                        return 1;
+                    }
+                    b.PerformClick();
+                    Console.WriteLine("Indietro: la pagina risponde " + f.DialogResult + ", si riapre la pagina " + i);
+                    i -= 2;
+                    continue;
+                }
                 string avviso = Next(f);
                 if (avviso != null)
                 {

@@ -182,5 +182,76 @@ namespace BackEnd.Tests
             Assert.Equal(new KeyValuePair<string, string>("E-mail", "l.bianchi@example.org"), reports["SET_ATTRIBUTO_UTENTE -> email"]);
             Assert.Equal("WZD_DONTEXEC_EMPTY_CRED", reports["SALVA_CREDENZIALI -> BNCLRA85B41F205X#sogei"].Value);
         }
+
+        static readonly List<MilleMessageType> WizardPages = Enum.GetValues(typeof(MilleMessageType)).Cast<MilleMessageType>().Where(t => t.ToString().StartsWith("WIZARD_NEW_USER___")).ToList();
+        Dictionary<string, string> wizardActions = new Dictionary<string, string>();
+        Dictionary<string, KeyValuePair<string, string>> wizardReports = new Dictionary<string, KeyValuePair<string, string>>();
+
+        /// <summary>Opens wizard page i (0-based) on this test's actions and fills the fields (name, value pairs).</summary>
+        MM WizardPage(int i, params string[] fields)
+        {
+            var f = Open(new MM(WizardPages[i], host, i + 1, WizardPages.Count, ref wizardActions, ref wizardReports));
+            for (int j = 0; j < fields.Length; j += 2)
+            {
+                var c = f.Controls.Find(fields[j], true).Single();
+                if (c is ComboBox cb) cb.SelectedItem = fields[j + 1]; else c.Text = fields[j + 1];
+            }
+            return f;
+        }
+
+        [Fact]
+        public void HolderWizard_StopsAtTheActivationCode()
+        {
+            using (var registry = new BackEnd.Stubs.AccountService("svc-test", "svc-pwd"))
+            {
+                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Elvetia-Dedalus\mw_gate", "ASSO_url_anagrafica", registry.BaseUrl + "anagrafica.json");
+                Assert.Null(Next(WizardPage(0, "SET_ATTRIBUTO_UTENTE -> tipo_utente", "Titolare")));
+                Assert.Null(Next(WizardPage(1, "SET_ATTRIBUTO_UTENTE -> ut_cf", "VRDLGU70B02F205X")));
+                Assert.Null(Next(WizardPage(2, "SET_ATTRIBUTO_UTENTE -> nomeuser", "luigi", "SET_ATTRIBUTO_UTENTE -> cognomeuser", "verdi")));
+                var f = WizardPage(3, "SET_ATTRIBUTO_UTENTE -> mw_attivazione", "MW24-7310-X5K2");
+                Assert.Equal("Codice attivazione Millewin non valido." + Environment.NewLine + Environment.NewLine + "Il codice di attivazione inserito non è valido." + Environment.NewLine, Next(f));
+                Assert.False(f.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void WizardBack_ShowsThePageLeftWithItsValues()
+        {
+            Assert.Null(Next(WizardPage(0, "SET_ATTRIBUTO_UTENTE -> tipo_utente", "Sostituto")));
+            Assert.Null(Next(WizardPage(1, "SET_ATTRIBUTO_UTENTE -> ut_cf", "BNCLRA85B41F205X")));
+            var f = WizardPage(2, "SET_ATTRIBUTO_UTENTE -> nomeuser", "laura");
+            Find<Button>(f, "btnPrevious").PerformClick();
+            Assert.Equal(DialogResult.No, f.DialogResult); // the host then opens the previous page
+            f = WizardPage(1);
+            Assert.Equal("BNCLRA85B41F205X", Find<TextBox>(f, "SET_ATTRIBUTO_UTENTE -> ut_cf").Text);
+            Assert.Null(Next(f));
+            Assert.Equal("laura", Find<TextBox>(WizardPage(2), "SET_ATTRIBUTO_UTENTE -> nomeuser").Text);
+        }
+
+        [Fact]
+        public void ReporterInfoLink_ReachesTheHost()
+        {
+            var f = Open(new MM(MilleMessageType.MILLE_REPORTER_BTN_INFO, host, "Vedi i Report archiviati e le Opzioni."));
+            var label = Find<Panel>(f, "pnlBody").Controls.OfType<LinkLabel>().Single(l => l.Links.Count == 2);
+            var link = label.Links.Cast<LinkLabel.Link>().Single(l => (string)l.LinkData == "OPEN_MW_FORM=opzioni");
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(label, new object[] { new LinkLabelLinkClickedEventArgs(link) });
+            for (int n = 0; n < 100 && host.Richieste.Count == 0; n++) System.Threading.Thread.Sleep(20); // sent on a pool task
+            Assert.Equal("messaggio_o_azione=azione|id_per_mittente=apri_finestra|sub_id_per_mittente=opzioni", host.Richieste.Single());
+            Assert.True(f.IsDisposed);
+        }
+
+        [Fact]
+        public void ShowUntilDisposed_ReturnsAtTheFirstClick()
+        {
+            var f = new MM(MilleMessageType.AOSTA_NUOVI_SERVIZI_ANAGRAFICI, host);
+            using (var t = new Timer { Interval = 100 })
+            {
+                t.Tick += (s, e) => { t.Stop(); Find<Button>(f, "btnOk").PerformClick(); };
+                t.Start();
+                f.ShowUntilDisposed("Ho letto");
+            }
+            var ok = Find<Button>(f, "btnOk");
+            Assert.Equal(("Ho letto", false, false), (ok.Text, ok.Enabled, f.IsDisposed));
+        }
     }
 }
