@@ -18,6 +18,6 @@ namespace Beans
         public string CodiceAtc { get; set; }
         public string CodicePa { get; set; }
         public string Reazione { get; set; }
-        public bool Rilevante { get; set; }
+        public bool Rilevante { get; set; } = true;
     }
 }

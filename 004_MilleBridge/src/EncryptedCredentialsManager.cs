@@ -101,7 +101,7 @@ namespace MilleBridge
                             string pwdDateToNotDecrypt = listaOpzioni?.SingleOrDefault(o => pwdLastUpdKey.Equals(o.opzione))?.valore;
                             // Passes the old plain renewal date as the forced date, so converting
                             // to encrypted form does not count as a renewal.
-                            SetPassword(credentialsId, codiceFiscaleIntestatarioCredenziali, user, isEncryptionEnabled, pwdToNotDecrypt, pwdDateToNotDecrypt);
+                            InternalSetCredenziali(credentialsId, codiceFiscaleIntestatarioCredenziali, user, true, false, true, isEncryptionEnabled, new Beans.Credenziali { Password = pwdToNotDecrypt }, currentBackEnd, "_uid", pwdDateToNotDecrypt);
                         }     
                         // Clears the plain value and its date only after the encrypted copy
                         // exists, whether just written or already there, so the secret is never
@@ -123,7 +123,7 @@ namespace MilleBridge
                         if (string.IsNullOrWhiteSpace(pinToDecrypt))
                         {
                             string pinDateToNotDecrypt = listaOpzioni?.SingleOrDefault(o => pinLastUpdKey.Equals(o.opzione))?.valore;
-                            SetPin(credentialsId, codiceFiscaleIntestatarioCredenziali, user, isEncryptionEnabled, pinToNotDecrypt, pinDateToNotDecrypt);
+                            InternalSetCredenziali(credentialsId, codiceFiscaleIntestatarioCredenziali, user, true, true, false, isEncryptionEnabled, new Beans.Credenziali { Pincode = pinToNotDecrypt }, currentBackEnd, "_uid", null, pinDateToNotDecrypt);
                         }
                         db.SetUserOpzioni(user.IdMw.IdStr, string.Empty, pinKey);
                         db.SetUserOpzioni(user.IdMw.IdStr, string.Empty, pinLastUpdKey);
@@ -137,7 +137,7 @@ namespace MilleBridge
             {
                 // Looks for "<key>_last_upd" among the options already loaded, so no extra query
                 // is needed when the date was saved.
-                string lastUpd = opzioni?.SingleOrDefault(o => (key + SUFFIX_FOR_LAST_UPD).Equals(o.opzione))?.valore;
+                string lastUpd = opzioni?.SingleOrDefault(o => MilleDbStorage.GetKeyForUserOpzioni(key + SUFFIX_FOR_LAST_UPD).Equals(o.opzione))?.valore;
                 if (string.IsNullOrWhiteSpace(lastUpd))
                 {
                     // With no saved date, asks the storage for the row's update time, always using

@@ -70,6 +70,7 @@ namespace BackEnd.Tests
             var o = new MilleDbStorage(Db.Params(Db.Name2)).LoadPharmaBookFull(Restrictions.And(Restrictions.Eq("nome_tabella", DbType.String, "transcod"), Regione));
             var a = new CatalogoAdapter(Db.Params());
             a.PopulateCatalogo(o.nome_tabella, o.stream_base_64, o.codice_regione, o.versione_setup, o.data_upd);
+            a.PopulateCatalogo(o.nome_tabella, o.stream_base_64, o.codice_regione, o.versione_setup, o.data_upd);   // replaces the first
             a.PopulateCatalogo("transcod", "", "ZT", "9.9.9");
             var r = new MilleDbStorage(Db.Params()).LoadPharmaBookFullList(Regione).Single();
             Assert.Equal("3.1.0", r.versione_setup);

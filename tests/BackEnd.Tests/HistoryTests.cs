@@ -58,6 +58,7 @@ namespace BackEnd.Tests
             Func<string, Intolleranza> i = id => new Intolleranza(TipoCodice.PROBLEMA) { Id = id, IdPazienteMw = PazId, IdMedico = Med, Codice = "LATT", Descrizione = "LATTOSIO", Reazione = "gonfiore", DataRegistrazione = Giorno };
             var l = Ciclo(new List<Intolleranza> { i("I1"), i("I2") }, x => a.Store(x, true), () => a.GetIntolleranzeByPatient(Paz, null, false, false), a.Delete);
             Assert.Equal("gonfiore", l[0].Reazione);
+            Assert.True(l[0].Rilevante);
             Assert.Null(a.GetIntolleranzaByID("NOID", Paz));
         }
 

@@ -34,6 +34,7 @@ namespace BackEnd.Tests
         {
             foreach (var t in new[] { "pazienti", "nos_002", "cart_profilo", "cart_virtual", "cart_terap", "cart_accert", "cart_mlocal", "cart_press", "cart_pazpbl", "cart_problemi", "cart_paz_ese", "cart_vaccini", "cart_visite", "autorizzazioni", "delstory" })
                 Db.Exec($"DELETE FROM {t} WHERE codice LIKE 'PZTEST%'");
+            Db.Exec("DELETE FROM famiglie WHERE cod_fam = 'FTEST1'");
         }
 
         static Paziente NuovoPaziente() => new Paziente
@@ -45,8 +46,11 @@ namespace BackEnd.Tests
         [Fact]
         public void PatientIsStoredFoundAndDeleted()
         {
+            Db.Exec("INSERT INTO famiglie (cod_fam, notafam) VALUES ('FTEST1', 'nucleo')");
             var a = new PazienteAdapter(Db.Params());
-            Assert.True(a.StorePatient(NuovoPaziente(), false, true) > 0);
+            var nuovo = NuovoPaziente();
+            nuovo.FamigliaPaziente = new Famiglia { Id = "FTEST1" };
+            Assert.True(a.StorePatient(nuovo, false, true) > 0);
             var p = a.GetPatientFromCF("ZZTMRA80A01H501Z");
             Assert.Equal(Paz, p.IdMw.IdStr);
             Assert.Equal("H501", p.CodiceCatastaleComuneNascita);
@@ -55,6 +59,9 @@ namespace BackEnd.Tests
             Assert.True(a.DeletePatient(Paz, true));
             Assert.Null(a.GetPatientFromId(Paz));
             Assert.False(a.DeletePatient(Paz, true));
+            // nos_002 goes with the patient: the family is deleted and the patient can be stored again
+            Assert.Null(new FamigliaAdapter(Db.Params()).GetFamigliaByID("FTEST1"));
+            Assert.True(a.StorePatient(NuovoPaziente(), false, true) > 0);
         }
 
         [Fact]
@@ -102,6 +109,10 @@ namespace BackEnd.Tests
             Func<string, Accertamento> acc = id => new Accertamento { Id = id, IdPazienteMw = PazId, IdMedico = Med, CodiceAccertamento = "ACT002", Nome = "COLESTEROLO", DataRichiesta = new DateTime(2024, 3, 1), Risultato = "180" };
             var l = Ciclo(new List<Accertamento> { acc("A1"), acc("A2") }, x => a.Store(x, true), p => a.GetAccertamenti(p, null, null, null, false, false, false), a.Delete);
             Assert.Equal("180", l[0].Risultato);
+            var conQuantita = new List<Accertamento> { acc("A3") };
+            conQuantita[0].Quantita = 2;
+            Assert.True(a.Store(conQuantita, true));
+            Assert.Equal(2, a.Delete(conQuantita, Med, false));   // the test and its cart_mlocal row
         }
 
         [Fact]

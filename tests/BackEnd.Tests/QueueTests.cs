@@ -31,6 +31,7 @@ namespace BackEnd.Tests
             Db.Exec("DELETE FROM users WHERE userid LIKE 'QT%'; DELETE FROM figure WHERE fi_medi LIKE 'QT%'; DELETE FROM user_opzioni WHERE userid LIKE 'QT%';" +
                     "DELETE FROM users_accessi_pubblici WHERE userid LIKE 'QT%'; DELETE FROM app_queue WHERE receiver_id LIKE 'QT%';" +
                     "DELETE FROM inail_nazionicittadinanze WHERE sigla = 'QT'; DELETE FROM inail_istatasl WHERE istat = 'QT'; DELETE FROM millenet_utenti WHERE userid LIKE 'QT%'");
+            Db.Exec("DELETE FROM user_opzioni WHERE userid LIKE 'QT%'", Db.Name2);
         }
 
         [Fact]
@@ -119,6 +120,17 @@ namespace BackEnd.Tests
                 Assert.NotEqual("pw123", db.GetGenericUserOpzioni(Med, " opzione = 'SAR_pwd_c'").Single().valore);
             var c = EncryptedCredentialsManager.GetCredenziali("SAR", true, null, user, true, Db.Params());
             Assert.Equal(("rossi", "pw123", "9876"), (c.Username, c.Password, c.Pincode));
+            // an id whose keys are over 30 characters (shortened) reads back its renewal date
+            const string Lungo = "REGIONE_LOMBARDIA_SISS_PORTALE_X";
+            EncryptedCredentialsManager.SetCredenziali(Lungo, true, null, user, true, new Credenziali { Username = "rossi", Password = "pw123", Pincode = "9876" }, Db.Params());
+            Assert.Equal(DateTime.Today, EncryptedCredentialsManager.GetCredenziali(Lungo, true, null, user, true, Db.Params()).DataUltimoRinnovoPassword);
+            // values stored in clear are encrypted on reading when asked, in the database given (here the second one)
+            var altro = Db.Params(Db.Name2);
+            EncryptedCredentialsManager.SetCredenziali("SISS", true, null, user, false, new Credenziali { Username = "rossi", Password = "pw456", Pincode = "1111" }, altro);
+            c = EncryptedCredentialsManager.GetCredenziali("SISS", true, null, user, true, altro, true);
+            Assert.Equal(("pw456", "1111"), (c.Password, c.Pincode));
+            using (var db = new MilleDbStorage(altro))
+                Assert.Equal(2, db.GetGenericUserOpzioni(Med, " opzione IN ('SISS_pwd_c', 'SISS_pin_c')").Count(o => !string.IsNullOrEmpty(o.valore)));
         }
 
         [Fact]

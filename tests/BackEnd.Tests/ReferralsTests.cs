@@ -110,6 +110,11 @@ namespace BackEnd.Tests
             Assert.Equal("RG1", a.GetRegistroByCodiceRegistro("0042", Paz, null).Single().Id);
             Assert.Null(a.GetRegistroByCodiceRegistro(null, Paz, null));
             Ciclo(voci, x => true, p => a.GetRegistriByPatient(p, null), a.Delete);
+            // saved through GetDbModel, as PazienteMwAdapter does
+            var diz = new Dictionary<Type, System.Collections.IList>();
+            a.GetDbModel(rg("RG3", "0099"), diz);
+            Assert.Equal(1, new MilleBridge.MilleDbStorage(Db.Params()).SaveMillewinBeans(diz.Values.Cast<object>().ToList(), DateTime.Now, DateTime.Now, false, true, true));
+            Assert.Equal("0099", a.GetRegistriByPatient(Paz, null).Single().NumeroRegistro);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace BackEnd.Tests
 
         static void Clean(string db, params string[] tables)
         {
-            foreach (var t in tables) Db.Exec($"DELETE FROM {t} WHERE codice LIKE 'SYNCTEST%'", db);
+            foreach (var t in tables) Db.Exec(t == "famiglie" ? "DELETE FROM famiglie WHERE cod_fam LIKE 'SYNCTEST%'" : $"DELETE FROM {t} WHERE codice LIKE 'SYNCTEST%'", db);
         }
 
         static void InsertPatient(string db, string codice)
@@ -36,15 +36,17 @@ INSERT INTO cart_press (codice, rowid, p_min, p_max, data_upd, time_last) VALUES
         [Fact]
         public void PatientGetThenPutIntoSecondDatabase()
         {
-            string[] tables = { "cart_accert", "cart_press", "nos_002", "pazienti" };
+            string[] tables = { "cart_accert", "cart_press", "nos_002", "pazienti", "famiglie" };
             Clean(Db.Name, tables); Clean(Db.Name2, tables);
             InsertPatient(Db.Name, Paz);
+            Db.Exec($"INSERT INTO famiglie (cod_fam, code_capo, data_upd, time_last) VALUES ('SYNCTESTCAPO', '{Paz}', now(), now()); UPDATE nos_002 SET cod_fam = 'SYNCTESTCAPO' WHERE codice = '{Paz}'");
             try
             {
                 string stream = new SyncEngine(Db.Params()).PatientDo(SyncMethod.GET, Paz, Zero, Zero, null, false);
                 Assert.Contains("GLICEMIA", stream.UncompressedString());
                 var to = new SyncEngine(Db.Params(Db.Name2));
-                Assert.Equal("5", to.PatientDo(SyncMethod.PUT, Paz, Zero, DateTime.Now, stream, true));
+                Assert.Equal("6", to.PatientDo(SyncMethod.PUT, Paz, Zero, DateTime.Now, stream, true));
+                Assert.Equal(Paz, to.DbStorege.ScalarExecute("SELECT code_capo FROM famiglie WHERE cod_fam = 'SYNCTESTCAPO'"));
                 var back = JObject.Parse(to.DbStorege.PatientLoad(Paz, Zero));
                 Assert.Equal(2, JArray.Parse((string)back["cart_accert"]).Count);
                 Assert.Equal("130", JArray.Parse((string)back["cart_press"])[0]["p_max"]);
@@ -164,6 +166,7 @@ INSERT INTO cart_accert (codice, rowid, ac_des, data_upd, time_last) VALUES ('{P
                 var accert = JArray.Parse((string)db.load_cart_patient(Paz)["cart_accert"]);
                 Assert.Equal(new[] { "COLESTEROLO", "EMOCROMO", "GLICEMIA" }, accert.Select(a => (string)a["ac_des"]).OrderBy(x => x));
                 Assert.Null(new SyncEngine(Db.Params()).PatientInfoGetFromCodice(Paz2));
+                Assert.Equal("0", db.ScalarExecute($"SELECT count(*) FROM nos_002 WHERE codice = '{Paz2}'").ToString());   // the slave's rows go with it
                 Assert.False(db.cerca_paziente_duplicati(hex1, null, new Beans.IdMwUser(Med), out esistente));
             }
             finally { Clean(Db.Name, tables); }
@@ -392,10 +395,11 @@ INSERT INTO agenda (agenda_id, rowid, giorno, ora, nota, data_upd, time_last) VA
         public void SlaveGetsNewCodeWhenMasterIsGone()
         {
             const string Paz2 = "SYNCTESTPAZ00000000002";
-            Action clean = () => { Clean(Db.Name, "nos_002", "pazienti"); Db.Exec("DELETE FROM pazienti WHERE cognome = 'SYNCSLAVE'"); };
+            Action clean = () => { Clean(Db.Name, "nos_002", "cart_accert", "pazienti"); Db.Exec("DELETE FROM pazienti WHERE cognome = 'SYNCSLAVE'"); };
             clean();
             Db.Exec($@"INSERT INTO pazienti (codice, cognome, data_upd, time_last) VALUES ('{Paz2}', 'SYNCSLAVE', now(), now());
-INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{Med}', now(), now());");
+INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{Med}', now(), now());
+INSERT INTO cart_accert (codice, rowid, ac_des, data_upd, time_last) VALUES ('{Paz2}', 'A1', 'GLICEMIA', now(), now());");
             var engine = new SyncEngine(Db.Params());
             var slave = new List<delstory> { new delstory { codice = Paz2, accorpato_su = Paz, userid = Med } };
             try
@@ -404,7 +408,8 @@ INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{M
                 Assert.NotNull(engine.PatientInfoGetFromCodice(Paz2));
                 Assert.True(engine.ChenkOnMaster(slave, Paz, false));
                 Assert.Null(engine.PatientInfoGetFromCodice(Paz2));
-                Assert.Equal("1", engine.DbStorege.ScalarExecute("SELECT count(*) FROM pazienti WHERE cognome = 'SYNCSLAVE'").ToString());
+                // the whole slave under its new code: nos_002 and the clinical rows go with it
+                Assert.Equal("1", engine.DbStorege.ScalarExecute("SELECT count(*) FROM pazienti JOIN nos_002 USING (codice) JOIN cart_accert USING (codice) WHERE cognome = 'SYNCSLAVE'").ToString());
             }
             finally { clean(); }
         }

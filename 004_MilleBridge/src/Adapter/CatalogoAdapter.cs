@@ -44,6 +44,14 @@ namespace MilleBridge.Adapter
                         {
                             #region 1, Delete
                             logger.Debug("delete old stream if exist for table " + table);
+                            using (DbCommand cmd = conn.CreateCommand())
+                            {
+                                cmd.Transaction = transazione;
+                                cmd.CommandText = "delete from pharmabook_full_upd where nome_tabella = @TableName and codice_regione = @CodiceRegione";
+                                MilleBridgeUtility.AddParametertOnCommand(cmd, "@TableName", table);
+                                MilleBridgeUtility.AddParametertOnCommand(cmd, "@CodiceRegione", codiceRegione);
+                                cmd.ExecuteNonQuery();
+                            }
                             #endregion
                             #region 2, Insert
                             logger.Debug("Insert new stream for table " + table);

@@ -200,7 +200,7 @@ namespace MilleBridge.Adapter
         }
         public void GetDbModel(Registro objRegistro, Dictionary<Type, IList> dizDbModel)
         {
-            var resMap = Mappa(objRegistro);
+            var resMap = ConvertToCartConcessioniPip(objRegistro);
             if(resMap != null)
             {
                 resMap = LenghtChecker.GetInsertableObject<cart_concessioni_pip>(resMap, true);

@@ -14,6 +14,7 @@ namespace MilleBridge.DBModel
 		/// </summary>
 		public string cod_fam{get; set;}
 		public string notafam{get; set;}
+		public string code_capo{get; set;}
 		public System.DateTime data_upd{get; set;}
 		public System.DateTime time_last{get; set;}
 		public string userid{get; set;}

@@ -836,9 +836,9 @@ namespace MilleBridge.Adapter.Abstract
                     {
                         list.Add(Restrictions.Eq("codice", DbType.String, t.codice));
                     }
-                    if (!String.IsNullOrEmpty(t.rowid))
+                    if (!String.IsNullOrEmpty(t.ref_rowid))
                     {
-                        list.Add(Restrictions.Eq("rowid", DbType.String, t.rowid));
+                        list.Add(Restrictions.Eq("ref_rowid", DbType.String, t.ref_rowid));
                     }
 
                     if (list.Count > 1)
