@@ -20,7 +20,7 @@ namespace BackEnd.Example
         /// Il programma ospite tiene il DSN milleps in freenetsrv.ini accanto alla libreria: qui lo
         /// scrive dai parametri di connessione dell'esempio.
         /// </summary>
-        static void Dsn()
+        internal static void Dsn()
         {
             var p = Program.Connection();
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(InstallWebMultiton).Assembly.Location), "freenetsrv.ini"),

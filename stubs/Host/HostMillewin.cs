@@ -1,8 +1,8 @@
 // STAND-IN for the host program (Millewin), which is not part of this project. The host hands the
 // back end an IMillewin (Globals.Millewin, the dataManager of the MilleMessage form); this plain
 // stand-in answers from the local PostgreSQL database: the logged-in user and the user list from
-// users, options from user_opzioni, selects run as given. It does only what the form calls; the
-// other members of the contract say so and throw.
+// users, options from user_opzioni, selects run as given. It does only what the form and the DAO
+// helpers (DaoTools) call; the other members of the contract say so and throw.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,8 +47,7 @@ namespace Elvetia.Millewin.Host
 
         public string GetOpzione(TipoOpzione tipo, string nome)
         {
-            return Righe("select valore from user_opzioni where userid = @u and opzione = @n", r => r.IsDBNull(0) ? null : r.GetString(0),
-                ("u", _userid), ("n", nome)).FirstOrDefault();
+            return Opzione(_userid, nome);
         }
 
         public void SetOpzione(TipoOpzione tipo, string nome, string valore)
@@ -87,9 +86,16 @@ namespace Elvetia.Millewin.Host
             lock (Richieste) Richieste.Add(messaggioOAzione + "|" + idPerMittente + "|" + subIdPerMittente);
         }
 
-        public string GetOpzionePerAssociante(string codiceFiscale, string nome) => throw Assente();
+        /// <summary>
+        /// L'opzione dell'utente con quel codice fiscale (users.ut_cf); null se non c'è.
+        /// </summary>
+        public string GetOpzionePerAssociante(string codiceFiscale, string nome) =>
+            Opzione(Righe("select userid from users where ut_cf = @c", r => r.GetString(0), ("c", codiceFiscale)).FirstOrDefault(), nome);
 
-        public User GetProfessionista(IdMwUser idMw) => throw Assente();
+        /// <summary>
+        /// Il professionista da users; null se lo userid non c'è.
+        /// </summary>
+        public User GetProfessionista(IdMwUser idMw) => Utenti("where userid = @p", idMw?.IdStr).FirstOrDefault();
 
         public string LeggiAttributo(string nomeAttributo) => throw Assente();
 
@@ -97,7 +103,7 @@ namespace Elvetia.Millewin.Host
 
         public string GeneraPublImpegnativaString(string idAssistitoMw, string idImpegnativaMw) => throw Assente();
 
-        private static Exception Assente() => new NotSupportedException("HostMillewin (stand-in dell'ospite) fa solo ciò che chiama la maschera MilleMessage");
+        private static Exception Assente() => new NotSupportedException("HostMillewin (stand-in dell'ospite) fa solo ciò che chiamano la maschera MilleMessage e DaoTools");
 
         /// <summary>
         /// Utenti da users con la codifica dell'ospite per tipo_utente (T titolare, S sostituto,
@@ -120,6 +126,14 @@ namespace Elvetia.Millewin.Host
                     Tipo = Testo(r, 7) == "T" ? TipoUtente.Titolare : Testo(r, 7) == "S" ? TipoUtente.Sostituto : Testo(r, 7) == "C" ? TipoUtente.Collaboratore : TipoUtente.Undefined,
                 }, ("p", p));
         }
+
+        /// <summary>
+        /// Il nome dell'opzione senza distinzione di maiuscole: l'archivio lo tiene in minuscolo
+        /// ("opzioni\proxydisabled"), i chiamanti lo scrivono come capita ("OPZIONI\proxydisabled").
+        /// </summary>
+        private string Opzione(string userid, string nome) =>
+            Righe("select valore from user_opzioni where userid = @u and lower(opzione) = lower(@n)", r => r.IsDBNull(0) ? null : r.GetString(0),
+                ("u", userid), ("n", nome)).FirstOrDefault();
 
         private static string Testo(NpgsqlDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
 

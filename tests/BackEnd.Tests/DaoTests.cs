@@ -19,7 +19,7 @@ namespace BackEnd.Tests
         static ManagerProxy Proxy => ManagerProxy.getInstance();
 
         /// <summary>Sets a registry value for the test, then restores the value (or the subkey's absence) on Dispose.</summary>
-        sealed class RegValue : IDisposable
+        internal sealed class RegValue : IDisposable
         {
             readonly string sub, key; readonly object old; readonly bool hadKey;
             public RegValue(string subKey, string key, string value)

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Npgsql;
 using Utility;
 using Xunit;
@@ -36,6 +37,17 @@ namespace BackEnd.Tests
             var c = new NpgsqlConnection(Params(database).ConnectionString());
             c.Open();
             return c;
+        }
+
+        /// <summary>
+        /// freenetsrv.ini next to BackEnd.dll, where the code reads the milleps database (the host
+        /// program keeps it there): pointed at the test database.
+        /// </summary>
+        public static void WriteDsn()
+        {
+            var p = Params();
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(MilleBridge.MilleDbStorage).Assembly.Location), "freenetsrv.ini"),
+                $"[milleps]\r\nHostName={p.HostName}\r\nDataBaseName={p.DataBaseName}\r\nUserName={p.UserName}\r\nUserPassword={p.UserPassword}\r\nPortNumber={p.PortNumber}\r\n");
         }
 
         /// <summary>Runs SQL (setup or cleanup) on the test database.</summary>

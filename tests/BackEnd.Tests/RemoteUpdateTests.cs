@@ -31,9 +31,7 @@ namespace BackEnd.Tests
                 using (var k = Registry.LocalMachine.CreateSubKey(RegKey)) k.SetValue("url_pharma_book", url);
                 server = new UpdateServer(Path.Combine(Data, "updates"), url, TimeSpan.FromMinutes(10));
             }
-            var p = Db.Params();
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(MilleDbStorage).Assembly.Location), "freenetsrv.ini"),
-                $"[milleps]\r\nHostName={p.HostName}\r\nDataBaseName={p.DataBaseName}\r\nUserName={p.UserName}\r\nUserPassword={p.UserPassword}\r\nPortNumber={p.PortNumber}\r\n");
+            Db.WriteDsn();
             Cleanup();
             Db.Exec("INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni_regione', '120')");
         }
