@@ -110,7 +110,9 @@ namespace BackEnd.Tests
             var intestatario = new User { CodiceFiscale = "VRDLCU70A01L736T", CodiceRegione = "050", CodiceAsl = "501", CodiceRegionale = "123456" };
 
             var d = new XmlDocument();
-            d.LoadXml(DaoTools.GetMetadatiIHE(Paziente, paziente, intestatario, "MILLEBRIDGE", "SATPE", cda, DaoTools.DocumentTypes.CDA, new Dictionary<string, string> { ["nome_software"] = "BackEnd.Tests" }));
+            // the machine id is read (a missing value would go to rgregole.dll)
+            using (new RegValue("OPZIONI", "mcchn_idntfctr", "POSTAZIONE-DTT"))
+                d.LoadXml(DaoTools.GetMetadatiIHE(Paziente, paziente, intestatario, "MILLEBRIDGE", "SATPE", cda, DaoTools.DocumentTypes.CDA, new Dictionary<string, string> { ["nome_software"] = "BackEnd.Tests" }));
             var ns = new XmlNamespaceManager(d.NameTable);
             ns.AddNamespace("rim", "urn:oasis:names:tc:ebxml-regrep:xsd:rim:3.0");
             string Id(string nome) => d.SelectSingleNode("//rim:ExternalIdentifier[rim:Name/rim:LocalizedString/@value='" + nome + "']/@value", ns).Value;
@@ -126,8 +128,11 @@ namespace BackEnd.Tests
             Assert.Equal("PRS", DaoTools.GetClassCodeKey("Prescrizione"));
             Assert.Null(DaoTools.GetTypeCodeValue("x1v1_cc_2001"));
 
-            var e = Assert.Throws<Exception>(() => DaoTools.GetMetadatiIHE(Paziente, paziente, intestatario, "LAZIO", "SATPE", cda, DaoTools.DocumentTypes.CDA, null));
-            Assert.Equal("progetto (LAZIO) non implementato", e.Message);
+            using (new RegValue("OPZIONI", "mcchn_idntfctr", "POSTAZIONE-DTT"))
+            {
+                var e = Assert.Throws<Exception>(() => DaoTools.GetMetadatiIHE(Paziente, paziente, intestatario, "LAZIO", "SATPE", cda, DaoTools.DocumentTypes.CDA, null));
+                Assert.Equal("progetto (LAZIO) non implementato", e.Message);
+            }
         }
 
         [Fact]
