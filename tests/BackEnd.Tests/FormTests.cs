@@ -28,7 +28,7 @@ namespace BackEnd.Tests
             foreach (var kv in new[] { "ASSO_auth_req_per_servizio_ANAGRAFICA=no", "WIZARD_NEW_USER_filtra_titolari_associati_non_loggati_negli_ultimi_N_mesi=36",
                                        "WIZARD_NEW_USER_filtra_sostituti_associati_non_loggati_negli_ultimi_N_mesi=36", "WIZARD_NEW_USER_filtra_collaboratori_associati_non_loggati_negli_ultimi_N_mesi=12" })
                 Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Elvetia-Dedalus\mw_gate", kv.Split('=')[0], kv.Split('=')[1]);
-            RemoteUpdateTests.WriteDsn();   // the city check reads the database from freenetsrv.ini, as in the host program
+            Db.WriteDsn();   // the city check reads the database from freenetsrv.ini, as in the host program
             Db.Exec(Cleanup + "INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni\\regione', '120'); " +
                     "INSERT INTO users (userid, nomepass, nomeuser, cognomeuser, tipo_utente, ut_cf, ut_usl) VALUES ('FORMT01', 'mrossi', 'MARIO', 'Rossi', 'T', 'RSSMRA80A01H501U', '120201'); " +
                     "INSERT INTO log_accessi (userid, data_upd) VALUES ('FORMT01', now()); " +
