@@ -77,3 +77,22 @@ namespace BackEnd.Tests
         }
     }
 }
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace BackEnd.Tests
+{
+    internal static class Init
+    {
+        /// <summary>
+        /// Reads the providers of App.config before anything else reads configuration: under Mono, when System.Net's
+        /// configuration is read first (ServicePointManager in SSOAccountManager), DbProviderFactories no longer finds Npgsql.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Providers() => System.Data.Common.DbProviderFactories.GetFactoryClasses();
+    }
+}
