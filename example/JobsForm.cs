@@ -210,6 +210,7 @@ namespace BackEnd.Example
             else if (Opzioni(c).Any())
                 (Opzioni(c).FirstOrDefault(rb => string.Equals(rb.Text, valore, StringComparison.OrdinalIgnoreCase) || string.Equals(rb.Tag?.ToString(), valore, StringComparison.OrdinalIgnoreCase))
                     ?? throw new ArgumentException(c.Name + ": nessuna opzione '" + valore + "' fra " + string.Join(" | ", Opzioni(c).Select(rb => rb.Tag + " = " + rb.Text)))).Checked = true;
+            else if (c is TextBoxBase tb && tb.ReadOnly) Console.WriteLine("  [" + c.Name + "] non modificabile: '" + valore + "' non scritto");
             else c.Text = valore;
         }
 

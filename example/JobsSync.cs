@@ -132,8 +132,10 @@ namespace BackEnd.Example
             var engine = new SyncEngine(Program.Connection(args.ElementAtOrDefault(2)));
             string userid = args.ElementAtOrDefault(3) ?? engine.PatientInfoGetFromId(args[1])?.pa_medi;
             var slave = new List<delstory> { new delstory { codice = args[1], accorpato_su = args[0], userid = userid } };
+            Func<string[]> codici = () => engine.DbStorege.ScalarExecute("SELECT string_agg(codice, ',') FROM pazienti").ToString().Split(',');
+            var prima = codici();
             Console.WriteLine("ChenkOnMaster: " + engine.ChenkOnMaster(slave, args[0], false));
-            Console.WriteLine("slave " + args[1] + (engine.PatientInfoGetFromCodice(args[1]) == null ? " ha cambiato codice" : " invariato"));
+            Console.WriteLine("slave " + args[1] + (engine.PatientInfoGetFromCodice(args[1]) == null ? " ha cambiato codice in " + string.Join(",", codici().Except(prima)) : " invariato"));
             Console.WriteLine("ChenkOnSlave: " + engine.ChenkOnSlave(slave));
             return 0;
         }

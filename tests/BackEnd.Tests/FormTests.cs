@@ -258,11 +258,11 @@ namespace BackEnd.Tests
         [Fact]
         public void HolderWizard_StopsAtTheActivationCode()
         {
-            using (var registry = new BackEnd.Stubs.AccountService("svc-test", "svc-pwd"))
+            // the customer registry can't be reached (nothing listens): the code field is editable, the code typed is refused
             {
-                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Elvetia-Dedalus\mw_gate", "ASSO_url_anagrafica", registry.BaseUrl + "anagrafica.json");
+                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Elvetia-Dedalus\mw_gate", "ASSO_url_anagrafica", "http://127.0.0.1:" + BackEnd.Stubs.UpdateServer.FreePort() + "/anagrafica.json");
                 Assert.Null(Next(WizardPage(0, "SET_ATTRIBUTO_UTENTE -> tipo_utente", "Titolare")));
-                Assert.Null(Next(WizardPage(1, "SET_ATTRIBUTO_UTENTE -> ut_cf", "VRDLGU70B02F205X")));
+                Assert.Null(Next(WizardPage(1, "SET_ATTRIBUTO_UTENTE -> ut_cf", "VRDGNN70B02F205X")));
                 Assert.Null(Next(WizardPage(2, "SET_ATTRIBUTO_UTENTE -> nomeuser", "luigi", "SET_ATTRIBUTO_UTENTE -> cognomeuser", "verdi")));
                 var f = WizardPage(3, "SET_ATTRIBUTO_UTENTE -> mw_attivazione", "MW24-7310-X5K2");
                 Assert.Equal("Codice attivazione Millewin non valido." + Environment.NewLine + Environment.NewLine + "Il codice di attivazione inserito non è valido." + Environment.NewLine, Next(f));
