@@ -24,16 +24,27 @@ namespace BackEnd.Example
         const string UTENTE = "FORMT01";
 
         /// <summary>
-        /// form-message TIPO [PARAMETRO] [--hide]: un messaggio (es. MILLE_IMPORTER_NEW_ICON TO_VIEW,
+        /// form-message TIPO [PARAMETRO] [--hide] [--premi TASTO]: un messaggio (es. MILLE_IMPORTER_NEW_ICON TO_VIEW,
         /// AOSTA_NUOVI_SERVIZI_ANAGRAFICI, PROMO_WIZARD_NEW_USER C); con --hide spunta "Non mostrare più".
+        /// With --premi the user presses the custom button of that text (e.g. Aggiorna on a DRARIDOR_FORCED_UPD_*
+        /// notice) and the post action it sets is printed.
         /// </summary>
         [Job("form-message")]
         static int Message(string[] args)
         {
+            string tasto = Opzione(ref args, "--premi");
             var p = args.Skip(1).Where(a => a != "--hide").ToArray();
             var f = Open(new MM(Tipo(args[0]), Host(), p));
             if (f == null) { Console.WriteLine("non mostrato: l'utente ha scelto di non mostrarlo più"); return 0; }
             Print(f);
+            if (tasto != null)
+            {
+                var b = Find<Panel>(f, "pnlCustomButtons").Controls.OfType<Button>().FirstOrDefault(x => x.Text == tasto);
+                if (b == null) { Console.WriteLine("nessun tasto '" + tasto + "'"); f.Close(); return 1; }
+                b.PerformClick();
+                Console.WriteLine("premuto '" + tasto + "': azione successiva = " + f.GetEventualPostAction());
+                return 0;
+            }
             if (args.Contains("--hide")) Find<CheckBox>(f, "chkHideThisMessage").Checked = true;
             Console.WriteLine("non mostrare più = " + f.IsRequestedToHideThisMessage());
             f.Close();
@@ -126,13 +137,16 @@ namespace BackEnd.Example
         }
 
         /// <summary>Toglie "--indietro N" dagli argomenti e rende N (0 se non c'è).</summary>
-        static int Indietro(ref string[] args)
+        static int Indietro(ref string[] args) => int.Parse(Opzione(ref args, "--indietro") ?? "0");
+
+        /// <summary>Removes "NOME VALUE" from the arguments and returns VALUE (null when absent).</summary>
+        static string Opzione(ref string[] args, string nome)
         {
-            int k = Array.IndexOf(args, "--indietro");
-            if (k < 0) return 0;
-            int n = int.Parse(args[k + 1]);
+            int k = Array.IndexOf(args, nome);
+            if (k < 0) return null;
+            string valore = args[k + 1];
             args = args.Take(k).Concat(args.Skip(k + 2)).ToArray();
-            return n;
+            return valore;
         }
 
         /// <summary>

@@ -61,6 +61,14 @@ namespace BackEnd.Tests
                 cmd.ExecuteNonQuery();
         }
 
+        /// <summary>Reads one value (as text, or null) from the test database.</summary>
+        public static string Scalar(string sql)
+        {
+            using (var c = Open())
+            using (var cmd = new NpgsqlCommand(sql, c))
+                return cmd.ExecuteScalar()?.ToString();
+        }
+
         /// <summary>
         /// Saves the items, reads them back for the patient and deletes them as the doctor (rows deleted:
         /// cancellate, one per item unless given), as the example's jobs do; returns what was read.

@@ -103,7 +103,10 @@ namespace BackEnd.Tests
             var conQuantita = new List<Accertamento> { acc("A3") };
             conQuantita[0].Quantita = 2;
             Assert.True(a.Store(conQuantita, true));
-            Assert.Equal(2, a.Delete(conQuantita, Med, false));   // the test and its cart_mlocal row
+            string riga = Db.Scalar($"SELECT rowid FROM cart_mlocal WHERE codice = '{Paz}' AND ref_rowid = 'A3'");
+            Assert.Equal(2, a.Delete(conQuantita, Med, true));   // the test and its cart_mlocal row
+            // the history names the cart_mlocal row deleted, so sync removes it on the other side
+            Assert.Equal(riga, Db.Scalar($"SELECT riga_id FROM delstory WHERE codice = '{Paz}' AND tabella = 'cart_mlocal'"));
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using Beans.Enums;
 using DrariDor;
 using MilleBridge;
 using Microsoft.Win32;
-using Npgsql;
 using BackEnd.Stubs;
 using SyncMLLibCommon.updater;
 using Xunit;
@@ -46,13 +45,6 @@ namespace BackEnd.Tests
                     "DELETE FROM mn_v_prodotti WHERE codice_prodotto = 'RU0001'");
         }
 
-        static string Scalar(string sql)
-        {
-            using (var c = Db.Open())
-            using (var cmd = new NpgsqlCommand(sql, c))
-                return cmd.ExecuteScalar()?.ToString();
-        }
-
         [Fact]
         public void SystemTablesInstallTheServersSqlAndKeepItsVersion()
         {
@@ -60,10 +52,10 @@ namespace BackEnd.Tests
             Assert.IsType<InstallWebSystems>(web);
             Assert.True(web.VerifyUpdate().ExistUpdate);
             web.Execute();
-            Assert.Equal("RU1", Scalar("SELECT cod_ese FROM mot_ese WHERE rowid = 'RU0001'"));
-            Assert.Equal("1.0", Scalar("SELECT chiave1 FROM elenco_tabelle WHERE tabella = 'mot_ese_versione'"));
+            Assert.Equal("RU1", Db.Scalar("SELECT cod_ese FROM mot_ese WHERE rowid = 'RU0001'"));
+            Assert.Equal("1.0", Db.Scalar("SELECT chiave1 FROM elenco_tabelle WHERE tabella = 'mot_ese_versione'"));
             Assert.False(web.IsUpdateInProgress());
-            Assert.NotNull(Scalar("SELECT chiave1 FROM tables WHERE tabella = 'sys_table_lock_sync'"));
+            Assert.NotNull(Db.Scalar("SELECT chiave1 FROM tables WHERE tabella = 'sys_table_lock_sync'"));
             Assert.False(web.VerifyUpdate().ExistUpdate);
             Assert.Null(InstallWebFactory.CreateWebInstaller((DataType)99, "http://127.0.0.1/", null));
         }
@@ -76,10 +68,10 @@ namespace BackEnd.Tests
             Assert.Contains("(2.0)", web.VerifyUpdate().Message);
             // not silent: the user has to look at the update first
             Assert.Contains("prendere visione", Assert.ThrowsAny<Exception>(() => web.Execute()).Message);
-            Assert.Null(Scalar("SELECT co_tab_acc FROM tab_acc WHERE rowid = 'RU0001'"));
+            Assert.Null(Db.Scalar("SELECT co_tab_acc FROM tab_acc WHERE rowid = 'RU0001'"));
             web.UnlockUpdate();
             web.Execute();
-            Assert.Equal("Prestazione di prova", Scalar("SELECT acc_descr FROM tab_acc WHERE rowid = 'RU0001'"));
+            Assert.Equal("Prestazione di prova", Db.Scalar("SELECT acc_descr FROM tab_acc WHERE rowid = 'RU0001'"));
             Assert.False(web.VerifyUpdate().ExistUpdate);
         }
 
@@ -95,8 +87,8 @@ namespace BackEnd.Tests
             Assert.True(web.VerifyUpdate().ExistUpdate);
             web.UnlockUpdate();
             web.Execute();
-            Assert.Equal("FARMACO DI PROVA 10 CPR", Scalar("SELECT descrizione FROM mn_v_prodotti WHERE codice_prodotto = 'RU0001'"));
-            Assert.Equal("3.0", Scalar("SELECT chiave1 FROM elenco_tabelle WHERE tabella = 'prontuario_versione'"));
+            Assert.Equal("FARMACO DI PROVA 10 CPR", Db.Scalar("SELECT descrizione FROM mn_v_prodotti WHERE codice_prodotto = 'RU0001'"));
+            Assert.Equal("3.0", Db.Scalar("SELECT chiave1 FROM elenco_tabelle WHERE tabella = 'prontuario_versione'"));
         }
 
         [Fact]

@@ -853,6 +853,8 @@ namespace MilleBridge.Adapter.Abstract
                             ds.data_upd = DateTime.Now;
                             ds.ds_id = GetDelStoryUniqueId();
                             ds.riga_id = t.rowid;
+                            // The mapped row's rowid is a new one: name the stored row deleted.
+                            foreach (cart_mlocal riga in this.Storage.LoadData<cart_mlocal>(icr)) ds.riga_id = riga.rowid;
                             ds.tabella = typeof(cart_mlocal).Name;
                             ds.time_last = ds.data_upd;
                             ds.userid = userId.IdStr;
