@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Crea (di nuovo) il ruolo e i database dei test e vi carica lo schema spedito con il codice.
+# (Re)creates the test role and databases and loads into them the schema shipped with the code.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 psql_pg() { su postgres -c "psql -q -v ON_ERROR_STOP=1 $*"; }
@@ -11,7 +11,7 @@ for db in backend_test backend_test2; do
     PGPASSWORD=backend psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U backend -d "$db" -f "$f" >/dev/null
   done
 done
-# il database a sé delle prove di carico (SyncTuningDao): solo lo schema di 004_MilleBridge/sql/tuning/
+# the separate load-test database (SyncTuningDao): only the schema of 004_MilleBridge/sql/tuning/
 psql_pg "-c 'DROP DATABASE IF EXISTS backend_tuning'"
 psql_pg "-c 'CREATE DATABASE backend_tuning OWNER backend'"
 for f in $(ls 004_MilleBridge/sql/tuning/*.sql | sort); do

@@ -7,7 +7,7 @@ namespace BackEnd.Example
 {
     static class JobsBeans
     {
-        /// <summary>scheda-diabetologica FILE.xml [USCITA.xml]: legge la scheda, ne stampa i campi e la riscrive.</summary>
+        /// <summary>scheda-diabetologica FILE.xml [USCITA.xml]: reads the sheet, prints its fields, writes it back.</summary>
         [Job("scheda-diabetologica")]
         static int SchedaDiabetologica(string[] args)
         {

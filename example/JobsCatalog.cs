@@ -8,12 +8,12 @@ using SyncMLContract;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Prestazioni incentivanti (tab_inc) e carico di prontuario e catalogo da un database d'origine
-    /// (stesso schema) nella tabella pharmabook_full_upd del database dell'esempio (004, adapter).
+    /// Incentive services (tab_inc) and loading of the drug list and catalogue from a source database
+    /// (same schema) into the pharmabook_full_upd table of the example database (004, adapter).
     /// </summary>
     static class JobsCatalog
     {
-        /// <summary>incentivi ID|NOME: la prestazione incentivante per rowid, altrimenti quelle il cui nome contiene il testo (PrestIncentAdapter).</summary>
+        /// <summary>incentivi ID|NOME: the incentive service by rowid, otherwise those whose name contains the text (PrestIncentAdapter).</summary>
         [Job("incentivi")]
         static int Incentivi(string[] args)
         {
@@ -22,8 +22,8 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// prontuario DB_ORIGINE TABELLA REGIONE VERSIONE [svuota]: legge la tabella nel database d'origine e la carica
-        /// (ProntuarioAdapter.PopulateProntuario: righe nella TABELLA_upd se incrementale, flusso compresso in pharmabook_full_upd).
+        /// prontuario DB_ORIGINE TABELLA REGIONE VERSIONE [svuota]: reads the table from the source database and loads it
+        /// (ProntuarioAdapter.PopulateProntuario: rows into TABELLA_upd if incremental, compressed stream into pharmabook_full_upd).
         /// </summary>
         [Job("prontuario")]
         static int Prontuario(string[] args)
@@ -39,7 +39,7 @@ namespace BackEnd.Example
             return Flussi(args[1]);
         }
 
-        /// <summary>catalogo DB_ORIGINE TABELLA REGIONE: copia il flusso del catalogo della regione dal database d'origine (CatalogoAdapter.PopulateCatalogo).</summary>
+        /// <summary>catalogo DB_ORIGINE TABELLA REGIONE: copies the region's catalogue stream from the source database (CatalogoAdapter.PopulateCatalogo).</summary>
         [Job("catalogo")]
         static int Catalogo(string[] args)
         {
@@ -50,7 +50,7 @@ namespace BackEnd.Example
             return Flussi(args[1]);
         }
 
-        /// <summary>Stampa i flussi della tabella in pharmabook_full_upd, decompressi (una riga JSON per record).</summary>
+        /// <summary>Prints the table's streams in pharmabook_full_upd, decompressed (one JSON row per record).</summary>
         static int Flussi(string tabella) =>
             JobsPatient.Stampa(new MilleDbStorage(Program.Connection()).LoadPharmaBookFullList(Restrictions.Eq("nome_tabella", DbType.String, tabella))
                 .Select(r => new { r.nome_tabella, r.codice_regione, r.versione_setup, r.data_upd, righe = r.stream_base_64.UncompressedString().Split(new[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries) }).ToList());

@@ -10,15 +10,15 @@ using MilleBridge.Queue;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// I job di 002_DAOBASE: i manager come li crea ManagerProxy (impostazioni nel registro, log su file,
-    /// XSLT e certificati dalla cartella dell'esempio, token in memoria), i log su database di DaoTools e
-    /// le credenziali cifrate in user_opzioni.
+    /// The 002_DAOBASE jobs: managers as ManagerProxy creates them (registry settings, file logs,
+    /// XSLT and certificates from the example folder, in-memory tokens), the DaoTools database logs and
+    /// the encrypted credentials in user_opzioni.
     /// </summary>
     static class JobsDao
     {
         static ManagerProxy Proxy => ManagerProxy.getInstance();
 
-        /// <summary>dao-setting-put SOTTOCHIAVE CHIAVE VALORE [REGIONE [ASL]]: scrive l'impostazione (nazione, regione o ASL).</summary>
+        /// <summary>dao-setting-put SOTTOCHIAVE CHIAVE VALORE [REGIONE [ASL]]: writes the setting (nation, region or ASL).</summary>
         [Job("dao-setting-put")]
         static int SettingPut(string[] a)
         {
@@ -29,7 +29,7 @@ namespace BackEnd.Example
             return ok ? 0 : 1;
         }
 
-        /// <summary>dao-setting-get SOTTOCHIAVE CHIAVE [REGIONE [ASL]]: legge l'impostazione ("(null)" se la sottochiave manca).</summary>
+        /// <summary>dao-setting-get SOTTOCHIAVE CHIAVE [REGIONE [ASL]]: reads the setting ("(null)" if the subkey is missing).</summary>
         [Job("dao-setting-get")]
         static int SettingGet(string[] a)
         {
@@ -40,7 +40,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-log FILE TESTO: scrive TESTO (cifrato) in Temp/Log/FILE se mw_gate\log è "yes"; stampa il file.</summary>
+        /// <summary>dao-log FILE TESTO: writes TESTO (encrypted) to Temp/Log/FILE if mw_gate\log is "yes"; prints the file.</summary>
         [Job("dao-log")]
         static int Log(string[] a)
         {
@@ -49,14 +49,14 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// dao-log-request PROGETTO SERVIZIO TESTO: file di richiesta tramite DematLogManager (se mw_gate\debug è "yes"),
-        /// stampa il file scritto; nulla scritto (debug spento): uscita 1.
+        /// dao-log-request PROGETTO SERVIZIO TESTO: request file through DematLogManager (if mw_gate\debug is "yes"),
+        /// prints the file written; nothing written (debug off): exit code 1.
         /// </summary>
         [Job("dao-log-request")]
         static int LogRequest(string[] a)
         {
-            // il nome del servizio come lo pulisce DebugLogManager.LogRequest (pulizia in linea lì, non richiamabile):
-            // i caratteri non validi nei nomi di file, '/' compreso, diventano '_'
+            // The service name as DebugLogManager.LogRequest cleans it (inline there, not callable):
+            // characters invalid in file names, '/' included, become '_'
             string servizio = string.Join("_", a[1].Split(Path.GetInvalidFileNameChars()));
             string cartella = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "Log");
             Func<string[]> richieste = () => Directory.Exists(cartella) ? Directory.GetFiles(cartella, a[0] + "_*" + servizio + "_REQUEST.xml") : new string[0];
@@ -78,7 +78,7 @@ namespace BackEnd.Example
             return File.Exists(path) ? 0 : 1;
         }
 
-        /// <summary>dao-xslt FOGLIO FILE.xml: legge xslt/FOGLIO tramite XsltManager e lo applica al file.</summary>
+        /// <summary>dao-xslt FOGLIO FILE.xml: reads xslt/FOGLIO via XsltManager and applies it to the file.</summary>
         [Job("dao-xslt")]
         static int Xslt(string[] a)
         {
@@ -86,7 +86,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-cert FILE: carica il certificato (.cer, anche in testo base64) tramite CertManager; "(null)" se il file manca.</summary>
+        /// <summary>dao-cert FILE: loads the certificate (.cer, or base64 text) via CertManager; "(null)" if the file is missing.</summary>
         [Job("dao-cert")]
         static int Cert(string[] a)
         {
@@ -95,7 +95,7 @@ namespace BackEnd.Example
             return c == null ? 1 : 0;
         }
 
-        /// <summary>dao-token NOME CF VALORE: mette il token nella cache, lo rilegge, lo toglie e lo rilegge.</summary>
+        /// <summary>dao-token NOME CF VALORE: caches the token, reads it, removes it and reads it again.</summary>
         [Job("dao-token")]
         static int Token(string[] a)
         {
@@ -106,7 +106,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-log-accessi USERID COGNOME NOME CF OPERAZIONE ESITO DESCRIZIONE: una riga in log_accessi.</summary>
+        /// <summary>dao-log-accessi USERID COGNOME NOME CF OPERAZIONE ESITO DESCRIZIONE: one row in log_accessi.</summary>
         [Job("dao-log-accessi")]
         static int LogAccessi(string[] a)
         {
@@ -117,7 +117,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-log-operazioni USERID OPERAZIONE DESCRIZIONE [CODICE [CF_PAZIENTE]]: una riga in log_operazioni.</summary>
+        /// <summary>dao-log-operazioni USERID OPERAZIONE DESCRIZIONE [CODICE [CF_PAZIENTE]]: one row in log_operazioni.</summary>
         [Job("dao-log-operazioni")]
         static int LogOperazioni(string[] a)
         {
@@ -127,7 +127,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-credenziali-put ID USERID REGIONE UTENTE PASSWORD PIN: salva le credenziali (cifrate se mw_gate\CREDENZIALI_ID_attiva_criptazione è "yes").</summary>
+        /// <summary>dao-credenziali-put ID USERID REGIONE UTENTE PASSWORD PIN: saves the credentials (encrypted if mw_gate\CREDENZIALI_ID_attiva_criptazione is "yes").</summary>
         [Job("dao-credenziali-put")]
         static int CredenzialiPut(string[] a)
         {
@@ -136,7 +136,7 @@ namespace BackEnd.Example
             return CredenzialiGet(new[] { a[0], a[1] });
         }
 
-        /// <summary>dao-credenziali-get ID USERID: rilegge le credenziali (vuote se mai salvate).</summary>
+        /// <summary>dao-credenziali-get ID USERID: rereads the credentials (empty if never saved).</summary>
         [Job("dao-credenziali-get")]
         static int CredenzialiGet(string[] a)
         {

@@ -15,15 +15,15 @@ using static BackEnd.Example.JobsPatient;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Gli aiuti di DaoTools (002) che i plug-in DAO dell'ospite chiamano: cancellazione di un'impegnativa
-    /// nell'archivio, CDA del Veneto, metadati IHE per il FSE con i dizionari FSE 2.0, credenziali di un
-    /// servizio con il proxy, recapito a cui mandare la ricetta. L'ospite è lo stand-in HostMillewin; il
-    /// database di DaoTools è quello di freenetsrv.ini, che i job scrivono dai parametri dell'esempio.
+    /// The DaoTools (002) helpers that the host's DAO plug-ins call: deletion of a referral
+    /// from the database, Veneto CDA, IHE metadata for the FSE with the FSE 2.0 dictionaries, service
+    /// credentials with the proxy, contact to send the prescription to. The host is the HostMillewin stand-in;
+    /// the DaoTools database is the one in freenetsrv.ini, which the jobs write from the example's parameters.
     /// </summary>
     static class JobsDaoTools
     {
-        /// <summary>dao-cancella-impegnativa FILE.json USERID [ID]: salva l'impegnativa del file con i suoi accertamenti,
-        /// cancella l'impegnativa ID (di default quella del file) con CancellaImpegnativaInMillewin e rilegge cosa è rimasto.</summary>
+        /// <summary>dao-cancella-impegnativa FILE.json USERID [ID]: saves the file's referral with its tests,
+        /// deletes referral ID (by default the file's one) with CancellaImpegnativaInMillewin and reads back what is left.</summary>
         [Job("dao-cancella-impegnativa")]
         static int CancellaImpegnativa(string[] a)
         {
@@ -48,9 +48,9 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-cda-veneto PUBL_IMPEGNATIVA.xml PARAMETRI.json [OUT.xml]: i parametri di coda del file più la ricetta
-        /// (PublImpegnativa, base64 in ISO-8859-1, come la mette in coda l'ospite) a GetCdaVeneto, che la completa, la
-        /// trasforma nel CDA2 e lo regionalizza (RegionalizzaCdaVeneto); stampa il CDA.</summary>
+        /// <summary>dao-cda-veneto PUBL_IMPEGNATIVA.xml PARAMETRI.json [OUT.xml]: the file's queue parameters plus the prescription
+        /// (PublImpegnativa, base64 in ISO-8859-1, as the host queues it) to GetCdaVeneto, which completes it,
+        /// turns it into the CDA2 and regionalizes it (RegionalizzaCdaVeneto); prints the CDA.</summary>
         [Job("dao-cda-veneto")]
         static int CdaVeneto(string[] a)
         {
@@ -63,8 +63,8 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-metadati-ihe PROGETTO SERVIZIO USERID PUBL_PAZIENTE.xml CDA.xml [OUT.xml]: i metadati IHE dell'invio
-        /// del documento (GetMetadatiIHE, intestatario USERID) e i loro codici nei dizionari FSE 2.0 (GetFseDictionary).</summary>
+        /// <summary>dao-metadati-ihe PROGETTO SERVIZIO USERID PUBL_PAZIENTE.xml CDA.xml [OUT.xml]: the IHE metadata for sending
+        /// the document (GetMetadatiIHE, owner USERID) and their codes in the FSE 2.0 dictionaries (GetFseDictionary).</summary>
         [Job("dao-metadati-ihe")]
         static int MetadatiIhe(string[] a)
         {
@@ -92,9 +92,9 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-credenziali-servizio PROGETTO FASCIA_C USERID [TITOLARE]: quali credenziali usa il servizio (Demat, NRx), quelle
-        /// dell'intestatario effettivo (GetCredenziali, IsCredenzialiComplete con il pin), quelle per Demat con il proxy
-        /// dell'utente (GetCredenzialiPerDemat, GetCredenzialsWithProxyByMillewin) e il proxy della postazione (GetProxy).</summary>
+        /// <summary>dao-credenziali-servizio PROGETTO FASCIA_C USERID [TITOLARE]: which credentials the service uses (Demat, NRx), those
+        /// of the actual owner (GetCredenziali, IsCredenzialiComplete with the pin), those for Demat with the user's
+        /// proxy (GetCredenzialiPerDemat, GetCredenzialsWithProxyByMillewin) and the workstation's proxy (GetProxy).</summary>
         [Job("dao-credenziali-servizio")]
         static int CredenzialiServizio(string[] a)
         {
@@ -117,9 +117,9 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>dao-contatti PUBL_IMPEGNATIVA.xml: i contatti della ricetta (ExtractContactsFromPublImpegnativa), quelli con
-        /// e-mail o telefono valido, e l'e-mail e il cellulare a cui mandarla scelti senza finestra (GetEmailAddress,
-        /// GetSmsNumber con Silent.Always).</summary>
+        /// <summary>dao-contatti PUBL_IMPEGNATIVA.xml: the prescription's contacts (ExtractContactsFromPublImpegnativa), those with
+        /// a valid e-mail or phone, and the e-mail and mobile to send it to, chosen without a window (GetEmailAddress,
+        /// GetSmsNumber with Silent.Always).</summary>
         [Job("dao-contatti")]
         static int Contatti(string[] a)
         {
@@ -137,7 +137,7 @@ namespace BackEnd.Example
             return email || sms ? 0 : 1;
         }
 
-        /// <summary>Lo stand-in dell'ospite collegato con l'utente dato (o nessuno).</summary>
+        /// <summary>The host stand-in logged in with the given user (or none).</summary>
         static HostMillewin Host(string userid) => new HostMillewin(Program.Connection(), userid);
     }
 }

@@ -14,18 +14,18 @@ using MM = MilleMessage.MilleMessage;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// La maschera MilleMessage (005) aperta come la apre l'ospite, con lo stand-in dell'ospite
-    /// (stubs/Host) sul database; va eseguita sotto xvfb-run. Ogni job apre la maschera non modale,
-    /// ne stampa il contenuto, preme i tasti come farebbe l'utente e la chiude.
+    /// The MilleMessage form (005) opened as the host opens it, with the host stand-in
+    /// (stubs/Host) on the database; run it under xvfb-run. Each job opens the form modeless,
+    /// prints its content, presses the buttons as the user would and closes it.
     /// </summary>
     static class JobsForm
     {
-        /// <summary>L'utente collegato allo stand-in (example/input/form-archivio.sql).</summary>
+        /// <summary>The stand-in's logged-in user (example/input/form-archivio.sql).</summary>
         const string UTENTE = "FORMT01";
 
         /// <summary>
-        /// form-message TIPO [PARAMETRO] [--hide] [--premi TASTO]: un messaggio (es. MILLE_IMPORTER_NEW_ICON TO_VIEW,
-        /// AOSTA_NUOVI_SERVIZI_ANAGRAFICI, PROMO_WIZARD_NEW_USER C); con --hide spunta "Non mostrare più".
+        /// form-message TIPO [PARAMETRO] [--hide] [--premi TASTO]: a message (e.g. MILLE_IMPORTER_NEW_ICON TO_VIEW,
+        /// AOSTA_NUOVI_SERVIZI_ANAGRAFICI, PROMO_WIZARD_NEW_USER C); with --hide ticks "Non mostrare più".
         /// With --premi the user presses the custom button of that text (e.g. Aggiorna on a DRARIDOR_FORCED_UPD_*
         /// notice) and the post action it sets is printed.
         /// </summary>
@@ -52,8 +52,8 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// form-link TIPO COLLEGAMENTO [PARAMETRO...]: clicca un collegamento del messaggio (es. MILLE_REPORTER_BTN_INFO,
-        /// il cui testo è il parametro); un'azione OPEN_MW_FORM arriva all'ospite (AddMessaggioAzioneVisualModal), che la registra.
+        /// form-link TIPO COLLEGAMENTO [PARAMETRO...]: clicks a link of the message (e.g. MILLE_REPORTER_BTN_INFO,
+        /// whose text is the parameter); an OPEN_MW_FORM action reaches the host (AddMessaggioAzioneVisualModal), which records it.
         /// </summary>
         [Job("form-link")]
         static int Link(string[] args)
@@ -73,9 +73,9 @@ namespace BackEnd.Example
                 f.Close();
                 return 1;
             }
-            // il clic dell'utente: LinkLabel.OnLinkClicked alza LinkClicked, che esegue l'azione del collegamento
+            // the user's click: LinkLabel.OnLinkClicked raises LinkClicked, which runs the link's action
             typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(scelto.l, new object[] { new LinkLabelLinkClickedEventArgs(scelto.k) });
-            // la maschera passa la richiesta all'ospite su un task del pool
+            // the form passes the request to the host on a pool task
             for (int n = 0; n < 100 && host.Richieste.Count == 0; n++) System.Threading.Thread.Sleep(20);
             foreach (var r in host.Richieste) Console.WriteLine("all'ospite: " + r);
             Console.WriteLine("maschera " + (f.IsDisposed ? "chiusa" : "aperta, " + f.WindowState));
@@ -84,8 +84,8 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// form-until-disposed TIPO TASTO [PARAMETRO...]: mostra il messaggio con ShowUntilDisposed(TASTO), che attende il
-        /// primo clic sul tasto (qui premuto da un timer) e poi lo disabilita; la maschera resta aperta.
+        /// form-until-disposed TIPO TASTO [PARAMETRO...]: shows the message via ShowUntilDisposed(TASTO), which awaits the
+        /// first click on the button (pressed here by a timer), then disables it; the form stays open.
         /// </summary>
         [Job("form-until-disposed")]
         static int UntilDisposed(string[] args)
@@ -110,9 +110,9 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// form-pages demo|cert [PARAMETRO] [--indietro N]: le tre pagine di MULTI_INFO_DEMO o di
-        /// MULTI_INFO_CERTIFICATE_SELECTION (parametro es. SARDEGNA_FIRMA), con "Avanti" su ciascuna;
-        /// con --indietro N preme "Indietro" sulla pagina N e riapre la precedente.
+        /// form-pages demo|cert [PARAMETRO] [--indietro N]: the three pages of MULTI_INFO_DEMO or
+        /// MULTI_INFO_CERTIFICATE_SELECTION (parameter e.g. SARDEGNA_FIRMA), with "Avanti" on each;
+        /// --indietro N presses "Indietro" on page N and reopens the one before.
         /// </summary>
         [Job("form-pages")]
         static int Pages(string[] args)
@@ -123,9 +123,9 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// form-wizard VALORI.json [--indietro N]: la procedura guidata nuovo utente, pagina per pagina, con i valori
-        /// del file (pagina -> nome del campo -> valore); stampa azioni e riepilogo dell'ultima pagina.
-        /// La verifica della città legge il database da freenetsrv.ini accanto a BackEnd.dll, come nel programma ospite.
+        /// form-wizard VALORI.json [--indietro N]: the new-user wizard, page by page, with the values
+        /// from the file (page -> field name -> value); prints actions and the last page's summary.
+        /// The city check reads the database from freenetsrv.ini next to BackEnd.dll, as in the host program.
         /// </summary>
         [Job("form-wizard")]
         static int Wizard(string[] args)
@@ -136,7 +136,7 @@ namespace BackEnd.Example
             return Walk("WIZARD_NEW_USER___", valori, new string[0], indietro);
         }
 
-        /// <summary>Toglie "--indietro N" dagli argomenti e rende N (0 se non c'è).</summary>
+        /// <summary>Removes "--indietro N" from args and returns N (0 if absent).</summary>
         static int Indietro(ref string[] args) => int.Parse(Opzione(ref args, "--indietro") ?? "0");
 
         /// <summary>Removes "NOME VALUE" from the arguments and returns VALUE (null when absent).</summary>
@@ -150,9 +150,9 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// Le pagine in ordine, come le apre l'ospite; sulla pagina "indietro" preme "Indietro" e, come
-        /// l'ospite alla risposta No, riapre la pagina precedente: i valori vengono dalle azioni già
-        /// raccolte (il file riempie una pagina solo la prima volta).
+        /// The pages in order, as the host opens them; on page "indietro" presses "Indietro" and, like
+        /// the host on a No answer, reopens the previous page: values come from the actions already
+        /// collected (the file fills a page only the first time).
         /// </summary>
         static int Walk(string prefisso, Dictionary<string, Dictionary<string, string>> valori, string[] p, int indietro = 0)
         {
@@ -200,7 +200,7 @@ namespace BackEnd.Example
 
         static T Find<T>(Control f, string nome) where T : Control => (T)f.Controls.Find(nome, true).Single();
 
-        /// <summary>Mostra la maschera non modale; null se si è chiusa da sola al caricamento.</summary>
+        /// <summary>Shows the form modeless; null if it closed by itself on load.</summary>
         static MM Open(MM f)
         {
             f.Show();
@@ -209,8 +209,8 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// Il valore del file nel campo: voce della tendina, spunta (true/false), data (yyyy-MM-dd o dd-MM-yyyy:
-        /// il selettore viene spuntato), il pulsante d'opzione il cui testo o valore (Tag) è quello dato, altrimenti il testo.
+        /// The file's value in the field: drop-down item, tick (true/false), date (yyyy-MM-dd or dd-MM-yyyy:
+        /// the picker gets ticked), the option button whose text or value (Tag) is the given one, otherwise the text.
         /// </summary>
         static void Set(Control c, string valore)
         {
@@ -228,7 +228,7 @@ namespace BackEnd.Example
             else c.Text = valore;
         }
 
-        /// <summary>I pulsanti d'opzione di un gruppo (pannello), vuoto per gli altri campi.</summary>
+        /// <summary>The option buttons of a group (panel), empty for the other fields.</summary>
         static IEnumerable<RadioButton> Opzioni(Control c) => c is Panel ? c.Controls.OfType<RadioButton>() : Enumerable.Empty<RadioButton>();
 
         static void Print(MM f)
@@ -248,10 +248,10 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// Preme "Avanti": null se la pagina si chiude, altrimenti il testo dell'avviso. Ogni message
-        /// box modale che la maschera apre viene letto e chiuso da un timer (chiuso senza scelta: la
-        /// domanda "Proseguire comunque?" va avanti); i testi letti sono stampati, l'ultimo è l'avviso
-        /// se la pagina resta aperta.
+        /// Presses "Avanti": null if the page closes, otherwise the warning text. Every modal message
+        /// box the form opens is read and closed by a timer (closed without a choice: the
+        /// question "Proseguire comunque?" goes on); texts read are printed, the last is the warning
+        /// if the page stays open.
         /// </summary>
         static string Next(MM f)
         {
@@ -261,7 +261,7 @@ namespace BackEnd.Example
             {
                 foreach (var box in Application.OpenForms.Cast<Form>().Where(o => !(o is MM)).ToList())
                 {
-                    // solo i message box di Mono (MessageBoxForm); la finestra "proprietaria" di TopMostMessageBox si chiude da sé
+                    // only Mono's message boxes (MessageBoxForm); the "owner" window of TopMostMessageBox closes by itself
                     var testo = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string;
                     if (testo == null) continue;
                     letti.Add(testo);

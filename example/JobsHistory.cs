@@ -10,12 +10,12 @@ using MilleBridge.Adapter;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Storia clinica (004, adapter): ogni job salva le voci del file JSON, le rilegge per paziente, le stampa
-    /// e le cancella, come i job della cartella clinica in JobsPatient.
+    /// Clinical history (004, adapter): each job saves the JSON file's entries, reads them back by patient, prints them
+    /// and deletes them, like the clinical record jobs in JobsPatient.
     /// </summary>
     static class JobsHistory
     {
-        /// <summary>descrizioni FILE.json: descrizioni SOVP del diario clinico (DescrizioniAdpater).</summary>
+        /// <summary>descrizioni FILE.json: SOVP descriptions of the clinical diary (DescrizioniAdpater).</summary>
         [Job("descrizioni")]
         static int Descrizioni(string[] args)
         {
@@ -23,7 +23,7 @@ namespace BackEnd.Example
             return JobsPatient.Voci(JobsPatient.Leggi<List<SOVP>>(args[0]), l => a.Store(l, true), p => a.GetDescrizioniByPatient(p, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>intolleranze FILE.json: intolleranze (IntolleranzeAdapter, CodiceTipo PROBLEMA: tabella cart_intoll).</summary>
+        /// <summary>intolleranze FILE.json: intolerances (IntolleranzeAdapter, CodiceTipo PROBLEMA: table cart_intoll).</summary>
         [Job("intolleranze")]
         static int Intolleranze(string[] args)
         {
@@ -31,7 +31,7 @@ namespace BackEnd.Example
             return JobsPatient.Voci(JobsPatient.Leggi<List<Intolleranza>>(args[0]), l => a.Store(l, true), p => a.GetIntolleranzeByPatient(p, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>allergie FILE.json: allergie, problemi con codice ICD9 995.3*, 955.9*, V14* (AllergiaAdapter).</summary>
+        /// <summary>allergie FILE.json: allergies, problems with ICD9 code 995.3*, 955.9*, V14* (AllergiaAdapter).</summary>
         [Job("allergie")]
         static int Allergie(string[] args)
         {
@@ -39,7 +39,7 @@ namespace BackEnd.Example
             return JobsPatient.Voci(JobsPatient.Leggi<List<Allergia>>(args[0]), l => a.Store(l, true), p => a.GetAllergieByPatient(p, null, false, true), (l, u) => a.Delete(l, u, false), t => new IdMwPatient(t.IdPaziente));
         }
 
-        /// <summary>ppip FILE.json: prestazioni di particolare impegno professionale, con stato ed esecutore (PpipPrescrAdapter).</summary>
+        /// <summary>ppip FILE.json: services of particular professional commitment, with status and performer (PpipPrescrAdapter).</summary>
         [Job("ppip")]
         static int Ppip(string[] args)
         {
@@ -47,7 +47,7 @@ namespace BackEnd.Example
             return JobsPatient.Voci(JobsPatient.Leggi<List<PPIP>>(args[0]), l => a.Insert(l, true), p => a.GetPpipByPatient(p, null, null, null, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPaziente);
         }
 
-        /// <summary>riabilitazione FILE.json: richieste di riabilitazione (RiabilitazioneAdapter).</summary>
+        /// <summary>riabilitazione FILE.json: rehabilitation requests (RiabilitazioneAdapter).</summary>
         [Job("riabilitazione")]
         static int Riabilitazione(string[] args)
         {
@@ -55,7 +55,7 @@ namespace BackEnd.Example
             return JobsPatient.Voci(JobsPatient.Leggi<List<Richiesta>>(args[0]), l => a.Store(l, true), p => a.GetRiabilitazioniByPatient(p, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>scheda-geriatrica FILE.json: schede gerontologiche (SchedaGerontologicaAdapter).</summary>
+        /// <summary>scheda-geriatrica FILE.json: gerontological sheets (SchedaGerontologicaAdapter).</summary>
         [Job("scheda-geriatrica")]
         static int SchedaGeriatrica(string[] args)
         {
@@ -63,8 +63,8 @@ namespace BackEnd.Example
             return JobsPatient.Voci(JobsPatient.Leggi<List<SchedaGerontologica>>(args[0]), l => a.Store(l, true), p => a.GetSchedaGerontologicaByPatient(new IdMwPatient(p), null, null), (l, u) => a.Delete(l, u, false), t => t.CodicePaziente);
         }
 
-        /// <summary>famiglia FILE.json MEDICO: salva le famiglie del file (FamigliaAdapter.GetDbModel, MilleDbStorage.SaveMillewinBeans),
-        /// le rilegge per codice famiglia e le cancella (MilleDbStorage.DeleteFamiglia).</summary>
+        /// <summary>famiglia FILE.json MEDICO: saves the file's families (FamigliaAdapter.GetDbModel, MilleDbStorage.SaveMillewinBeans),
+        /// reads them back by family code and deletes them (MilleDbStorage.DeleteFamiglia).</summary>
         [Job("famiglia")]
         static int Famiglia(string[] args)
         {

@@ -13,9 +13,9 @@ using Newtonsoft.Json.Linq;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Paziente, cartella clinica e tabelle di riferimento (004, adapter). I bean si leggono da JSON:
-    /// gli id (IIdMw) sono stringhe (7 caratteri utente, 22 paziente, altrimenti generico),
-    /// indirizzi e comuni sono le classi Indirizzo e Comune.
+    /// Patient, clinical record and reference tables (004, adapter). Beans are read from JSON:
+    /// ids (IIdMw) are strings (7 characters user, 22 patient, otherwise generic),
+    /// addresses and municipalities are Indirizzo and Comune.
     /// </summary>
     static class JobsPatient
     {
@@ -53,14 +53,14 @@ namespace BackEnd.Example
             return o == null ? 1 : 0;
         }
 
-        // ---- Paziente ----
+        // ---- Patient ----
 
-        /// <summary>patient-put FILE.json: salva un nuovo paziente (PazienteAdapter.StorePatient), stampa il risultato.</summary>
+        /// <summary>patient-put FILE.json: stores a new patient (PazienteAdapter.StorePatient), prints the result.</summary>
         [Job("patient-put")]
         static int PatientPut(string[] args) =>
             Stampa(new PazienteAdapter(Program.Connection()).StorePatient(Leggi<Paziente>(args[0]), false, true));
 
-        /// <summary>patient-get CODICE_FISCALE|ID: il paziente per codice fiscale (16 caratteri) o per id.</summary>
+        /// <summary>patient-get CODICE_FISCALE|ID: the patient by tax code (16 characters) or by id.</summary>
         [Job("patient-get")]
         static int PatientGet(string[] args)
         {
@@ -68,27 +68,27 @@ namespace BackEnd.Example
             return Stampa(args[0].Length == 16 ? a.GetPatientFromCF(args[0]) : a.GetPatientFromId(args[0]));
         }
 
-        /// <summary>patient-search COGNOME [NOME]: i pazienti il cui cognome (e nome) comincia così.</summary>
+        /// <summary>patient-search COGNOME [NOME]: the patients with that surname (and name) prefix.</summary>
         [Job("patient-search")]
         static int PatientSearch(string[] args) =>
             Stampa(new PazienteBaseAdapter(Program.Connection()).SearchPatient(args.Length > 1 ? args[1] : null, args[0]));
 
-        /// <summary>patient-del ID: cancella il paziente (e la famiglia).</summary>
+        /// <summary>patient-del ID: deletes the patient (and the family).</summary>
         [Job("patient-del")]
         static int PatientDel(string[] args) =>
             Stampa(new PazienteAdapter(Program.Connection()).DeletePatient(args[0], true) ? "cancellato" : null);
 
-        /// <summary>patient-full-put FILE.json: salva il paziente completo coi dati clinici (PazienteMwAdapter).</summary>
+        /// <summary>patient-full-put FILE.json: stores the full patient with the clinical data (PazienteMwAdapter).</summary>
         [Job("patient-full-put")]
         static int PatientFullPut(string[] args) =>
             Stampa(new PazienteMwAdapter(Program.Connection()).StorePatient(Leggi<PazienteMW>(args[0]), false, true));
 
-        /// <summary>patient-full ID: il paziente completo con tutti i dati clinici (PazienteMwAdapter).</summary>
+        /// <summary>patient-full ID: the full patient with all the clinical data (PazienteMwAdapter).</summary>
         [Job("patient-full")]
         static int PatientFull(string[] args) =>
             Stampa(new PazienteMwAdapter(Program.Connection()).GetPatientFromId(args[0]));
 
-        // ---- Cartella clinica: ogni job salva le voci del file, le rilegge per paziente e le cancella ----
+        // ---- Clinical record: each job stores the file's entries, rereads them by patient, deletes them ----
 
         internal static int Voci<T>(List<T> voci, Func<List<T>, bool> store, Func<string, object> leggi, Func<List<T>, IIdMw, int> cancella, Func<T, IIdMw> paziente)
         {
@@ -98,7 +98,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>terapie FILE.json: terapie (TerapiaAdapter).</summary>
+        /// <summary>terapie FILE.json: therapies (TerapiaAdapter).</summary>
         [Job("terapie")]
         static int Terapie(string[] args)
         {
@@ -106,7 +106,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Terapia>>(args[0]), l => a.Store(l, true), p => a.GetTerapieByPatient(p, null, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>accertamenti FILE.json: accertamenti (AccertamentoPrescrAdapter).</summary>
+        /// <summary>accertamenti FILE.json: tests (AccertamentoPrescrAdapter).</summary>
         [Job("accertamenti")]
         static int Accertamenti(string[] args)
         {
@@ -114,7 +114,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Accertamento>>(args[0]), l => a.Store(l, true), p => a.GetAccertamenti(p, null, null, null, false, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>misure FILE.json: altezza, peso, BMI e glicemia (MisureAdapter); il file ha le liste Altezza, Peso, BMI, Glicemia.</summary>
+        /// <summary>misure FILE.json: height, weight, BMI, glucose (MisureAdapter); the file has lists Altezza, Peso, BMI, Glicemia.</summary>
         [Job("misure")]
         static int Misure(string[] args)
         {
@@ -126,7 +126,7 @@ namespace BackEnd.Example
             return Voci(j["Glicemia"].ToObject<List<Glicemia>>(JsonSerializer.Create(Json)), l => a.Store(l, true), p => a.GetGlicemieByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>pressione FILE.json: misure della pressione (PressioneAdapter).</summary>
+        /// <summary>pressione FILE.json: blood pressure readings (PressioneAdapter).</summary>
         [Job("pressione")]
         static int Pressione(string[] args)
         {
@@ -134,7 +134,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<MisurePressione>>(args[0]), l => a.Store(l, true), p => a.GetPressioneByPatient(p, null, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>problemi FILE.json: problemi (ProblemaPrescrAdapter).</summary>
+        /// <summary>problemi FILE.json: problems (ProblemaPrescrAdapter).</summary>
         [Job("problemi")]
         static int Problemi(string[] args)
         {
@@ -142,7 +142,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Problema>>(args[0]), l => a.Store(l, true), p => a.GetProblemiByPatient(false, new List<IIdMw> { new IdMwPatient(p) }, null, false, false, false, false, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>esenzioni FILE.json: esenzioni del paziente (EsenzioniPrescrAdapter).</summary>
+        /// <summary>esenzioni FILE.json: the patient's exemptions (EsenzioniPrescrAdapter).</summary>
         [Job("esenzioni")]
         static int Esenzioni(string[] args)
         {
@@ -150,7 +150,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Esenzione>>(args[0]), l => a.Store(l, true), p => a.GetEsenzioniByPatient(p, null, false, false), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>vaccini FILE.json: vaccinazioni (VaccinoAdapter).</summary>
+        /// <summary>vaccini FILE.json: vaccinations (VaccinoAdapter).</summary>
         [Job("vaccini")]
         static int Vaccini(string[] args)
         {
@@ -158,7 +158,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Vaccino>>(args[0]), l => a.Insert(l, true), p => a.GetVaccinoByPatient(p, null, TipoEstrazioneVaccino.Tutti), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>visite FILE.json: visite (VisitaAdapter); il paziente dev'essere in archivio.</summary>
+        /// <summary>visite FILE.json: visits (VisitaAdapter); the patient must be in the database.</summary>
         [Job("visite")]
         static int Visite(string[] args)
         {
@@ -166,9 +166,9 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Visita>>(args[0]), l => a.Store(l, true), p => a.GetVisiteByPatient(null, p, null, null, null), (l, u) => a.Delete(l, u, false), t => t.IdPaziente);
         }
 
-        // ---- Tabelle di riferimento (dati di prova: example/input/patient-riferimenti.sql) ----
+        // ---- Reference tables (test data: example/input/patient-riferimenti.sql) ----
 
-        /// <summary>comuni ISTAT|CATASTALE|PROVINCIA|NOME: comuni per codice ISTAT (6 cifre), catastale (4), sigla della provincia (2) o nome (ComuniAdapter).</summary>
+        /// <summary>comuni ISTAT|CATASTALE|PROVINCIA|NOME: municipalities by ISTAT code (6 digits), cadastral (4), province code (2) or name (ComuniAdapter).</summary>
         [Job("comuni")]
         static int Comuni(string[] args)
         {
@@ -178,7 +178,7 @@ namespace BackEnd.Example
                 : x.Length == 2 ? (object)a.GetComuniFromProvincia(x) : a.GetComuniFromDescrizione(x, false));
         }
 
-        /// <summary>comune-istat ISTAT [PROVINCIA]: comune con codici catastale e regione, e regione della provincia (AddressUtils).</summary>
+        /// <summary>comune-istat ISTAT [PROVINCIA]: municipality with cadastral and region code, and province region (AddressUtils).</summary>
         [Job("comune-istat")]
         static int ComuneIstat(string[] args)
         {
@@ -188,7 +188,7 @@ namespace BackEnd.Example
             return args.Length > 1 ? Stampa("regione: " + AddressUtils.GetCodiceRegione(args[1], storage)) : 0;
         }
 
-        /// <summary>farmaci MINSAN|NOME: farmaco per codice ministeriale o nome, base (FarmacoBaseAdapter) ed esteso (FarmacoAdapter).</summary>
+        /// <summary>farmaci MINSAN|NOME: drug by ministerial code or name, basic (FarmacoBaseAdapter) and extended (FarmacoAdapter).</summary>
         [Job("farmaci")]
         static int Farmaci(string[] args)
         {
@@ -199,7 +199,7 @@ namespace BackEnd.Example
             return Stampa(minsan ? a.GetFarmacoByMinsan(args[0]) : (object)a.GetFarmacoByName(args[0], false));
         }
 
-        /// <summary>problemi-base ICD9|NOME: problemi della tabella cprobl per codice ICD9 o parte del nome (ProblemaBaseAdapter).</summary>
+        /// <summary>problemi-base ICD9|NOME: problems of table cprobl by ICD9 code or part of the name (ProblemaBaseAdapter).</summary>
         [Job("problemi-base")]
         static int ProblemiBase(string[] args)
         {
@@ -207,12 +207,12 @@ namespace BackEnd.Example
             return Stampa(char.IsDigit(args[0][0]) ? a.GetProblemByICD9(args[0]) : a.GetProblemByName(args[0], false, false));
         }
 
-        /// <summary>accertamenti-base NOME: accertamenti della tabella tab_acc per parte del nome (AccertamentoAdapter).</summary>
+        /// <summary>accertamenti-base NOME: tests of table tab_acc by part of the name (AccertamentoAdapter).</summary>
         [Job("accertamenti-base")]
         static int AccertamentiBase(string[] args) =>
             Stampa(new AccertamentoAdapter(Program.Connection()).GetAccertamentoByName(args[0], false, false));
 
-        /// <summary>esenzioni-base CODICE|DESCRIZIONE: esenzioni della tabella mot_ese per codice o parte della descrizione (EsenzioniAdapter).</summary>
+        /// <summary>esenzioni-base CODICE|DESCRIZIONE: exemptions of table mot_ese by code or part of the description (EsenzioniAdapter).</summary>
         [Job("esenzioni-base")]
         static int EsenzioniBase(string[] args)
         {
@@ -220,7 +220,7 @@ namespace BackEnd.Example
             return Stampa(char.IsDigit(args[0][0]) ? a.GetEsenzioneFromCodice(args[0]) : a.GetEsenzioneFromDescrizione(args[0], false));
         }
 
-        /// <summary>cap COMUNE [CAP]: i CAP del comune e, se dato, se il CAP vale per il comune (CapManager).</summary>
+        /// <summary>cap COMUNE [CAP]: the CAPs of COMUNE and, if given, whether CAP is valid there (CapManager).</summary>
         [Job("cap")]
         static int CapJob(string[] args)
         {
@@ -229,7 +229,7 @@ namespace BackEnd.Example
             return args.Length > 1 ? Stampa("valido: " + m.CapIsValid(args[0], args[1])) : 0;
         }
 
-        /// <summary>cap-put FILE.json: carica una lista di CAP (Id, Comune, Provincia, IdCap) nella tabella tab_cap (CapManager.Create).</summary>
+        /// <summary>cap-put FILE.json: loads a list of CAPs (Id, Comune, Provincia, IdCap) into table tab_cap (CapManager.Create).</summary>
         [Job("cap-put")]
         static int CapPut(string[] args) =>
             Stampa("inseriti: " + new MilleBridge.CapManager(Program.Connection()).Create(Leggi<List<Cap>>(args[0])));

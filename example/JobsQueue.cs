@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 
 namespace BackEnd.Example
 {
-    /// <summary>Utenti, figure, opzioni, credenziali, code e dati INAIL (issue 10).</summary>
+    /// <summary>Users, figures, options, credentials, queues and INAIL data.</summary>
     static class JobsQueue
     {
         static int Print(object o)
@@ -25,30 +25,30 @@ namespace BackEnd.Example
 
         static MilleDbStorage Storage() => new MilleDbStorage(Program.Connection());
 
-        // ---- utenti e figure ----
+        // ---- users and figures ----
 
-        /// <summary>user-put FILE.json: salva le righe users del file (SaveMillewinBeans).</summary>
+        /// <summary>user-put FILE.json: stores the file's users rows (SaveMillewinBeans).</summary>
         [Job("user-put")]
         static int UserPut(string[] args)
         {
             using (var db = Storage()) return Print(db.SaveMillewinBeans(new List<object> { Read<List<users>>(args[0]) }, DateTime.Now, DateTime.Now, false, false, true));
         }
 
-        /// <summary>user-get USERID | user-get --cf CODICEFISCALE: la riga users (LoadUserInfo / LoadUserInfoByCF).</summary>
+        /// <summary>user-get USERID | user-get --cf CODICEFISCALE: the users row (LoadUserInfo / LoadUserInfoByCF).</summary>
         [Job("user-get")]
         static int UserGet(string[] args)
         {
             using (var db = Storage()) return Print(args[0] == "--cf" ? db.LoadUserInfoByCF(args[1]) : db.LoadUserInfo(args[0]));
         }
 
-        /// <summary>user-network USERID: gli utenti della stessa rete (GetMyNetwork).</summary>
+        /// <summary>user-network USERID: the users of the same network (GetMyNetwork).</summary>
         [Job("user-network")]
         static int UserNetwork(string[] args)
         {
             using (var db = Storage()) return Print(db.GetMyNetwork(args[0]).ConvertAll(u => u.userid));
         }
 
-        /// <summary>user-update USERID CAMPO VALORE: aggiorna un campo di users (UpdateUser; il valore nel tipo della colonna, numeri e date yyyy-MM-dd), stampa le righe toccate.</summary>
+        /// <summary>user-update USERID CAMPO VALORE: updates a field of users (UpdateUser; the value in the column's type, numbers and dates yyyy-MM-dd), prints the rows affected.</summary>
         [Job("user-update")]
         static int UserUpdate(string[] args)
         {
@@ -59,14 +59,14 @@ namespace BackEnd.Example
             using (var db = Storage()) return Print(db.UpdateUser(u, false, args[1]));
         }
 
-        /// <summary>figura-put FILE.json: inserisce la riga figure del file (SetFigura).</summary>
+        /// <summary>figura-put FILE.json: inserts the file's figure row (SetFigura).</summary>
         [Job("figura-put")]
         static int FiguraPut(string[] args)
         {
             using (var db = Storage()) return Print(db.SetFigura(Read<figure>(args[0])));
         }
 
-        /// <summary>figure USERID: le figure del medico, da MilleDbStorage.GetFigureFromMedico e da AdoFiguraDao.</summary>
+        /// <summary>figure USERID: the doctor's figures, from MilleDbStorage.GetFigureFromMedico and AdoFiguraDao.</summary>
         [Job("figure")]
         static int Figure(string[] args)
         {
@@ -74,14 +74,14 @@ namespace BackEnd.Example
             using (var dao = new AdoFiguraDao(Program.Connection())) return Print(dao.getFigureFromMedico(new IdMwUser(args[0])));
         }
 
-        /// <summary>figura-get MEDICO UTENTE: la figura della coppia (AdoFiguraDao.FindById).</summary>
+        /// <summary>figura-get MEDICO UTENTE: the figure of the pair (AdoFiguraDao.FindById).</summary>
         [Job("figura-get")]
         static int FiguraGet(string[] args)
         {
             using (var dao = new AdoFiguraDao(Program.Connection())) return Print(dao.FindById(new IdMwUser(args[1]), new IdMwUser(args[0])));
         }
 
-        /// <summary>user-adapter USERID: l'utente, i suoi associati e i titolari (UserAdapter).</summary>
+        /// <summary>user-adapter USERID: the user, their associates and the holders (UserAdapter).</summary>
         [Job("user-adapter")]
         static int UserAdapterJob(string[] args)
         {
@@ -90,11 +90,11 @@ namespace BackEnd.Example
             return Print(new { utente = a.GetUserFromId(args[0]), associati = a.GetAssociati(id), titolari = a.GetTitolariACuiSonoAssociato(id) });
         }
 
-        /// <summary>utenza-mw USERID: l'utenza Millewin dell'utente (UtenzaMwAdapter).</summary>
+        /// <summary>utenza-mw USERID: the user's Millewin account (UtenzaMwAdapter).</summary>
         [Job("utenza-mw")]
         static int UtenzaMw(string[] args) => Print(new UtenzaMwAdapter(Program.Connection()).GetUtenzeMillewin(args[0]));
 
-        /// <summary>user-dao USERID [STAMPANTE]: l'utente da AdoUserDao; con STAMPANTE la salva in ut_ini (SaveOrUpdateFromMW).</summary>
+        /// <summary>user-dao USERID [STAMPANTE]: the user from AdoUserDao; with STAMPANTE stores it in ut_ini (SaveOrUpdateFromMW).</summary>
         [Job("user-dao")]
         static int UserDao(string[] args)
         {
@@ -106,30 +106,30 @@ namespace BackEnd.Example
             }
         }
 
-        // ---- opzioni e credenziali ----
+        // ---- options and credentials ----
 
-        /// <summary>opzione-set USERID NOME VALORE: salva un'opzione utente (SetUserOpzioni_WithRes).</summary>
+        /// <summary>opzione-set USERID NOME VALORE: stores a user option (SetUserOpzioni_WithRes).</summary>
         [Job("opzione-set")]
         static int OpzioneSet(string[] args)
         {
             using (var db = Storage()) return Print(db.SetUserOpzioni_WithRes(args[0], args[2], args[1]));
         }
 
-        /// <summary>opzioni USERID: le opzioni dell'utente (GetGenericUserOpzioni).</summary>
+        /// <summary>opzioni USERID: the user's options (GetGenericUserOpzioni).</summary>
         [Job("opzioni")]
         static int Opzioni(string[] args)
         {
             using (var db = Storage()) return Print(db.GetGenericUserOpzioni(args[0], null));
         }
 
-        /// <summary>sync-enabled USERID: l'opzione syncenabled (IsSyncEnabled; se manca la salva a False).</summary>
+        /// <summary>sync-enabled USERID: the syncenabled option (IsSyncEnabled; if missing, saved as False).</summary>
         [Job("sync-enabled")]
         static int SyncEnabled(string[] args)
         {
             using (var db = Storage()) return Print(db.IsSyncEnabled(args[0]).ToString());
         }
 
-        /// <summary>rrs-cred USERID [NOME PASSWORD]: salva (se dati) e rilegge le credenziali RRSNet.</summary>
+        /// <summary>rrs-cred USERID [NOME PASSWORD]: saves (if given) and rereads the RRSNet credentials.</summary>
         [Job("rrs-cred")]
         static int RrsCred(string[] args)
         {
@@ -141,7 +141,7 @@ namespace BackEnd.Example
             }
         }
 
-        /// <summary>credenziali USERID ID [NOME PASSWORD PIN]: salva (se date) cifrate e rilegge le credenziali (EncryptedCredentialsManager).</summary>
+        /// <summary>credenziali USERID ID [NOME PASSWORD PIN]: saves (if given) encrypted and rereads credentials (EncryptedCredentialsManager).</summary>
         [Job("credenziali")]
         static int CredenzialiJob(string[] args)
         {
@@ -151,16 +151,16 @@ namespace BackEnd.Example
             return Print(EncryptedCredentialsManager.GetCredenziali(args[1], true, null, user, true, Program.Connection()));
         }
 
-        // ---- coda delle prescrizioni (app_queue) ----
+        // ---- prescription queue (app_queue) ----
 
-        /// <summary>queue-push FILE.json: inserisce (o aggiorna) la riga di app_queue del file (AdoQueueDao.Push).</summary>
+        /// <summary>queue-push FILE.json: inserts (or updates) the file's app_queue row (AdoQueueDao.Push).</summary>
         [Job("queue-push")]
         static int QueuePush(string[] args)
         {
             using (var dao = new AdoQueueDao(Program.Connection())) return Print(dao.Push(Read<QueueRow>(args[0])).Id);
         }
 
-        /// <summary>queue-list STATO DESTINATARIO: le righe con lo stato (Waiting, Accepted, Processed, Deleted) per il destinatario.</summary>
+        /// <summary>queue-list STATO DESTINATARIO: the rows with the status (Waiting, Accepted, Processed, Deleted) for the receiver.</summary>
         [Job("queue-list")]
         static int QueueList(string[] args)
         {
@@ -168,7 +168,7 @@ namespace BackEnd.Example
                 return Print(dao.GetList((PrescriptionStatus)Enum.Parse(typeof(PrescriptionStatus), args[0]), new IdMwUser(args[1])));
         }
 
-        /// <summary>queue-status ID STATO: cambia lo stato della riga (Update di "Status") e stampa lo stato letto.</summary>
+        /// <summary>queue-status ID STATO: changes the row's status (Update of "Status") and prints the status read.</summary>
         [Job("queue-status")]
         static int QueueStatus(string[] args)
         {
@@ -179,7 +179,7 @@ namespace BackEnd.Example
             }
         }
 
-        /// <summary>queue-printed ID: segna la riga come stampata (Update di "Printed") e stampa il flag letto.</summary>
+        /// <summary>queue-printed ID: marks the row as printed (Update of "Printed") and prints the flag read.</summary>
         [Job("queue-printed")]
         static int QueuePrinted(string[] args)
         {
@@ -190,9 +190,9 @@ namespace BackEnd.Example
             }
         }
 
-        // ---- coda in uscita (app_queue_c, response_history) ----
+        // ---- outgoing queue (app_queue_c, response_history) ----
 
-        /// <summary>queue-checkdb: crea le tabelle delle code che mancano (QueueConsumerDao.CheckDb) e i messaggi (MwMessagesManager.CreateIfNotExists).</summary>
+        /// <summary>queue-checkdb: creates the missing queue tables (QueueConsumerDao.CheckDb) and the messages (MwMessagesManager.CreateIfNotExists).</summary>
         [Job("queue-checkdb")]
         static int QueueCheckDb(string[] args)
         {
@@ -201,7 +201,7 @@ namespace BackEnd.Example
             return Print("ok");
         }
 
-        /// <summary>outqueue-put FILE.json USERID: accoda un messaggio in uscita (QueueConsumerDao.Create), stampa l'id.</summary>
+        /// <summary>outqueue-put FILE.json USERID: queues an outgoing message (QueueConsumerDao.Create), prints the id.</summary>
         [Job("outqueue-put")]
         static int OutQueuePut(string[] args)
         {
@@ -210,7 +210,7 @@ namespace BackEnd.Example
             using (var dao = new QueueConsumerDao(Program.Connection())) return Print(dao.Create(e).Id);
         }
 
-        /// <summary>outqueue-next USERID [STATO]: i messaggi dell'utente nello stato (N di default) da inviare, in ordine di inserimento.</summary>
+        /// <summary>outqueue-next USERID [STATO]: the user's messages to send in the status (N by default), in insertion order.</summary>
         [Job("outqueue-next")]
         static int OutQueueNext(string[] args)
         {
@@ -218,7 +218,7 @@ namespace BackEnd.Example
                 return Print(dao.Get(null, new List<string> { args.Length > 1 ? args[1] : "N" }, null, new List<IdMwUser> { new IdMwUser(args[0]) }, null, new List<string> { "date_ins" }, null, null));
         }
 
-        /// <summary>outqueue-response ID STATO RISPOSTA: registra la risposta (Update e UpdateHistory), stampa lo storico.</summary>
+        /// <summary>outqueue-response ID STATO RISPOSTA: records the response (Update and UpdateHistory), prints the history.</summary>
         [Job("outqueue-response")]
         static int OutQueueResponse(string[] args)
         {
@@ -233,35 +233,35 @@ namespace BackEnd.Example
             }
         }
 
-        // ---- coda di sincronizzazione (sync_queue) ----
+        // ---- sync queue (sync_queue) ----
 
-        /// <summary>sync-put FILE.json: inserisce o aggiorna la riga di sync_queue (SyncQueueDao.Put).</summary>
+        /// <summary>sync-put FILE.json: inserts or updates the sync_queue row (SyncQueueDao.Put).</summary>
         [Job("sync-put")]
         static int SyncPut(string[] args)
         {
             using (var dao = new SyncQueueDao(Program.Connection())) return Print(dao.Put(Read<SyncQueue>(args[0])).Id);
         }
 
-        /// <summary>sync-pop USERID: prende (e blocca, stato P) la prossima riga libera del paziente per l'utente (SyncQueueDao.Pop).</summary>
+        /// <summary>sync-pop USERID: takes (and locks, status P) the user's next free patient row (SyncQueueDao.Pop).</summary>
         [Job("sync-pop")]
         static int SyncPop(string[] args)
         {
             using (var dao = new SyncQueueDao(Program.Connection())) return Print(dao.Pop(new IdMwUser(args[0])));
         }
 
-        /// <summary>sync-list USERID: le righe di sync_queue dell'utente.</summary>
+        /// <summary>sync-list USERID: the user's sync_queue rows.</summary>
         [Job("sync-list")]
         static int SyncList(string[] args)
         {
             using (var dao = new SyncQueueDao(Program.Connection())) return Print(dao.GetList(new IdMwUser(args[0])));
         }
 
-        // ---- prove di carico della sincronizzazione (SyncTuningDao, database di tuning a sé) ----
+        // ---- sync load tests (SyncTuningDao, separate tuning database) ----
 
-        /// <summary>Il database delle prove di carico: BACKEND_DB_TUNING (o l'impostazione "tuning"), altrimenti backend_tuning.</summary>
+        /// <summary>The load-test database: BACKEND_DB_TUNING (or the "tuning" setting), otherwise backend_tuning.</summary>
         static SyncTuningDao Tuning() => new SyncTuningDao(Program.Connection(Program.Setting("tuning") ?? "backend_tuning"));
 
-        /// <summary>sync-tuning-start UTENTI THREAD IP: nuova sessione di prova (SyncTuningDao.Insert), stampa il test_id.</summary>
+        /// <summary>sync-tuning-start UTENTI THREAD IP: new test session (SyncTuningDao.Insert), prints the test_id.</summary>
         [Job("sync-tuning-start")]
         static int SyncTuningStart(string[] args)
         {
@@ -269,7 +269,7 @@ namespace BackEnd.Example
                 return Print(dao.Insert(new SyncTuningTest { DateStart = DateTime.Now, TotalUsers = int.Parse(args[0]), ConcurrentThreads = int.Parse(args[1]), IpPostazioneTest = args[2] }).ToString());
         }
 
-        /// <summary>sync-tuning-user TEST_ID UTENTE.json PAZIENTI.json: l'utente della sessione e i tempi dei suoi pazienti (Insert), stampa i pazienti salvati.</summary>
+        /// <summary>sync-tuning-user TEST_ID UTENTE.json PAZIENTI.json: the session's user and its patients' times (Insert), prints the patients stored.</summary>
         [Job("sync-tuning-user")]
         static int SyncTuningUserJob(string[] args)
         {
@@ -285,7 +285,7 @@ namespace BackEnd.Example
             }
         }
 
-        /// <summary>sync-tuning-end TEST_ID [USERID]: chiude la prova dell'utente (UpdateUser_Date_end; utente sconosciuto = errore) o la sessione (UpdateTest DateEnd).</summary>
+        /// <summary>sync-tuning-end TEST_ID [USERID]: ends the user's test (UpdateUser_Date_end; unknown user = error) or the session (UpdateTest DateEnd).</summary>
         [Job("sync-tuning-end")]
         static int SyncTuningEnd(string[] args)
         {
@@ -297,7 +297,7 @@ namespace BackEnd.Example
             }
         }
 
-        /// <summary>sync-tuning-report [TEST_ID]: le sessioni (GetTestList) o, per ogni utente della sessione, tempi min/max/medi, scarti servizio-db, durata, somma ed errori.</summary>
+        /// <summary>sync-tuning-report [TEST_ID]: the sessions (GetTestList) or, per user of the session, min/max/mean times, service-db gaps, duration, sum and errors.</summary>
         [Job("sync-tuning-report")]
         static int SyncTuningReport(string[] args)
         {
@@ -325,13 +325,13 @@ namespace BackEnd.Example
             }
         }
 
-        // ---- MilleBook e messaggi ----
+        // ---- MilleBook and messages ----
 
-        /// <summary>millebook USERID PAZIENTE TIPO [DATI]: salva (se dati) e rilegge i dati del paziente e il loro MD5 (MilleBookDao).</summary>
+        /// <summary>millebook USERID PAZIENTE TIPO [DATI]: saves (if given) and rereads the patient's data and its MD5 (MilleBookDao).</summary>
         [Job("millebook")]
         static int MilleBook(string[] args)
         {
-            // Il programma ospite registra il repository di log "MilleHealthBook" che MilleBookDao usa.
+            // The host program registers the "MilleHealthBook" log repository that MilleBookDao uses.
             Elvetia.Log.LoggerManager.AddToLogger("MilleHealthBook", new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
             using (var dao = new MilleBookDao(Program.Connection()))
             {
@@ -340,7 +340,7 @@ namespace BackEnd.Example
             }
         }
 
-        /// <summary>mw-messages TIPO [REGIONE]: i messaggi attivi del tipo per la regione (MwMessagesManager; crea la tabella se manca).</summary>
+        /// <summary>mw-messages TIPO [REGIONE]: the type's active messages for the region (MwMessagesManager; creates the table if missing).</summary>
         [Job("mw-messages")]
         static int MwMessages(string[] args)
         {
@@ -351,9 +351,9 @@ namespace BackEnd.Example
             }
         }
 
-        // ---- INAIL e MilleNet ----
+        // ---- INAIL and MilleNet ----
 
-        /// <summary>inail [BELFIORE | --asl ISTAT | --nazione NOME]: le nazioni INAIL, o quella del codice, o le ASL del comune (InailDataManager).</summary>
+        /// <summary>inail [BELFIORE | --asl ISTAT | --nazione NOME]: the INAIL countries, or the code's, or the municipality's ASLs (InailDataManager).</summary>
         [Job("inail")]
         static int Inail(string[] args)
         {
@@ -364,7 +364,7 @@ namespace BackEnd.Example
             return Print(m.GetNazioneFromBelfiore(args[0]));
         }
 
-        /// <summary>backend UTENTE [--userid]: il back end dell'utente (codice fiscale o userid) dal registro MilleNet del database configurato.</summary>
+        /// <summary>backend UTENTE [--userid]: the user's back end (tax code or userid) from the MilleNet register of the configured database.</summary>
         [Job("backend")]
         static int BackEnd(string[] args)
         {

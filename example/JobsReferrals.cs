@@ -6,14 +6,14 @@ using static BackEnd.Example.JobsPatient;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Impegnative, allegati, certificati, concessioni, piani terapeutici, registri e consigli (004, adapter):
-    /// ogni job salva le voci del file JSON, le rilegge per paziente, le stampa e le cancella (JobsPatient.Voci).
+    /// Referrals, attachments, certificates, grants, therapy plans, registers and advice (004, adapter):
+    /// each job saves the JSON file's entries, reads them back by patient, prints and deletes them (JobsPatient.Voci).
     /// </summary>
     static class JobsReferrals
     {
-        /// <summary>impegnative FILE.json: impegnative con le loro righe (ImpegnativaAdapter); nel file "registra": true
-        /// (argomento del costruttore) fa contare i campi come modifiche, così vengono salvati. Delete cancella solo le
-        /// testate, le righe restano: si salva inserendo o aggiornando (forceInsert false), così il job si può ripetere.</summary>
+        /// <summary>impegnative FILE.json: referrals with their rows (ImpegnativaAdapter); in the file "registra": true
+        /// (constructor argument) makes the fields count as changes, so they are saved. Delete deletes only the
+        /// headers, the rows stay: saving inserts or updates (forceInsert false), so the job can be repeated.</summary>
         [Job("impegnative")]
         static int Impegnative(string[] args)
         {
@@ -21,7 +21,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Impegnativa>>(args[0]), l => a.Store(l, false), p => a.GetImpegnativeByPatient(p, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>allegati FILE.json: allegati, lettere e documenti (AllegatiAdapter).</summary>
+        /// <summary>allegati FILE.json: attachments, letters and documents (AllegatiAdapter).</summary>
         [Job("allegati")]
         static int Allegati(string[] args)
         {
@@ -29,7 +29,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Allegato>>(args[0]), l => a.Store(l, true), p => a.GetAllegatiByPatient(p, null, null), (l, u) => a.Delete(l, null, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>certificati FILE.json: certificati (CertificatoAdapter).</summary>
+        /// <summary>certificati FILE.json: certificates (CertificatoAdapter).</summary>
         [Job("certificati")]
         static int Certificati(string[] args)
         {
@@ -37,7 +37,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Certificato>>(args[0]), l => a.Store(l, true), p => a.GetCertificatiByPatient(p, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>concessioni FILE.json: concessioni di prestazioni incentivanti (ConcessioniAdapter).</summary>
+        /// <summary>concessioni FILE.json: grants of incentive services (ConcessioniAdapter).</summary>
         [Job("concessioni")]
         static int Concessioni(string[] args)
         {
@@ -45,7 +45,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Concessione>>(args[0]), l => a.Store(l, true), p => a.GetConcessioniByPatient(p, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>piani-terapeutici FILE.json: piani terapeutici e le loro scadenze (PianiTerapeuticiAdapter).</summary>
+        /// <summary>piani-terapeutici FILE.json: therapy plans and their expiry dates (PianiTerapeuticiAdapter).</summary>
         [Job("piani-terapeutici")]
         static int PianiTerapeutici(string[] args)
         {
@@ -53,7 +53,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<PianoTerapeutico>>(args[0]), l => a.Store(l, true), p => a.GetPianiByPatient(p, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>registri FILE.json: registri ASL (RegistriAdapter).</summary>
+        /// <summary>registri FILE.json: ASL registers (RegistriAdapter).</summary>
         [Job("registri")]
         static int Registri(string[] args)
         {
@@ -61,7 +61,7 @@ namespace BackEnd.Example
             return Voci(Leggi<List<Registro>>(args[0]), l => a.Store(l, true), p => a.GetRegistriByPatient(p, null), (l, u) => a.Delete(l, u, false), t => t.IdPazienteMw);
         }
 
-        /// <summary>consigli FILE.json: consigli al paziente (ConsigliPrescrAdapter).</summary>
+        /// <summary>consigli FILE.json: advice to the patient (ConsigliPrescrAdapter).</summary>
         [Job("consigli")]
         static int Consigli(string[] args)
         {

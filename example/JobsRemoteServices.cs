@@ -17,9 +17,9 @@ using Utility.SoapClient;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Servizi remoti (posta, SOAP con SAML, ora NTP, servizi account e cloud) contro le sostituzioni locali di
-    /// stubs/: i job serve-* avviano una sostituzione per SECONDI secondi e puntano su di essa l'impostazione
-    /// (registro) che il codice legge.
+    /// Remote services (mail, SOAP with SAML, NTP time, account and cloud services) against the local stand-ins in
+    /// stubs/: the serve-* jobs start a stand-in for SECONDI seconds and point the
+    /// (registry) setting the code reads at it.
     /// </summary>
     static class JobsRemoteServices
     {
@@ -32,7 +32,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>serve-smtp PORTA SECONDI CARTELLA: ricevitore SMTP (messaggi in CARTELLA/*.eml, certificato STARTTLS in CARTELLA/smtp-cert.cer); imposta smtpMailServerPort.</summary>
+        /// <summary>serve-smtp PORTA SECONDI CARTELLA: SMTP receiver (messages in CARTELLA/*.eml, STARTTLS certificate in CARTELLA/smtp-cert.cer); sets smtpMailServerPort.</summary>
         [Job("serve-smtp")]
         static int ServeSmtp(string[] args)
         {
@@ -43,7 +43,7 @@ namespace BackEnd.Example
             return Serve(smtp, args[1], () => "messaggi ricevuti: " + smtp.Messages.Count);
         }
 
-        /// <summary>mail-send DA A OGGETTO TESTO [ALLEGATO]: MailManager.sendEmail al server SMTP 127.0.0.1 (porta dal registro).</summary>
+        /// <summary>mail-send DA A OGGETTO TESTO [ALLEGATO]: MailManager.sendEmail to SMTP server 127.0.0.1 (port from the registry).</summary>
         [Job("mail-send")]
         static int MailSend(string[] args)
         {
@@ -54,7 +54,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>mail-send-ssl CERT.cer DA A OGGETTO TESTO [ALLEGATO]: MailManager.SendEmailSSL (STARTTLS), fidandosi del certificato dato.</summary>
+        /// <summary>mail-send-ssl CERT.cer DA A OGGETTO TESTO [ALLEGATO]: MailManager.SendEmailSSL (STARTTLS), trusting the given certificate.</summary>
         [Job("mail-send-ssl")]
         static int MailSendSsl(string[] args)
         {
@@ -66,7 +66,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>serve-ntp PORTA SECONDI [SCARTO_SECONDI]: risponditore SNTP su UDP 127.0.0.1.</summary>
+        /// <summary>serve-ntp PORTA SECONDI [SCARTO_SECONDI]: SNTP responder on UDP 127.0.0.1.</summary>
         [Job("serve-ntp")]
         static int ServeNtp(string[] args)
         {
@@ -75,7 +75,7 @@ namespace BackEnd.Example
             return Serve(ntp, args[1], () => "risposte date: " + ntp.Answered);
         }
 
-        /// <summary>ntp-time HOST:PORTA: ora del server NTP (NTPClient).</summary>
+        /// <summary>ntp-time HOST:PORTA: NTP server time (NTPClient).</summary>
         [Job("ntp-time")]
         static int NtpTime(string[] args)
         {
@@ -85,7 +85,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>serve-soap PROGETTO PORTA SECONDI CARTELLA: eco SOAP su PORTA, accesso SAML su PORTA+1, NTP su PORTA+2; imposta mw_gate\PROGETTO.</summary>
+        /// <summary>serve-soap PROGETTO PORTA SECONDI CARTELLA: SOAP echo on PORTA, SAML sign-in on PORTA+1, NTP on PORTA+2; sets mw_gate\PROGETTO.</summary>
         [Job("serve-soap")]
         static int ServeSoap(string[] args)
         {
@@ -109,16 +109,16 @@ namespace BackEnd.Example
 
         static SoapSecurityToken Assertion(string progetto, string cf, string utente, string password)
         {
-            // l'archivio certificati personale dell'utente esiste, come su Windows (qui vuoto: nessun certificato client)
+            // The user's personal certificate store exists, as on Windows (empty here: no client certificate)
             using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser)) my.Open(OpenFlags.ReadWrite);
             return SoapConfigurationManager.GetSamlAssertion(progetto, "$Mmg$", null, cf, null, cf,
                 new Credentials { Username = utente, Password = password }, null, null);
         }
 
-        /// <summary>GetSamlAssertion dà null, come vuole il codice, quando il progetto non usa SAML (use_saml_auth diverso da 1).</summary>
+        /// <summary>GetSamlAssertion returns null, as intended, when the project does not use SAML (use_saml_auth other than 1).</summary>
         static string NessunaAsserzione(string progetto) => "nessuna asserzione: SAML non attivo per " + progetto + " (mw_gate\\" + progetto + "\\use_saml_auth non è 1)";
 
-        /// <summary>saml-assertion PROGETTO CF UTENTE PASSWORD: asserzione SAML (SoapConfigurationManager.GetSamlAssertion).</summary>
+        /// <summary>saml-assertion PROGETTO CF UTENTE PASSWORD: SAML assertion (SoapConfigurationManager.GetSamlAssertion).</summary>
         [Job("saml-assertion")]
         static int SamlAssertion(string[] args)
         {
@@ -128,8 +128,8 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>saml-update-password PROGETTO UTENTE VECCHIA NUOVA: cambio password sul servizio di accesso (SoapConfigurationManager.UpdatePassword,
-        /// url security_url e certificato cert_file del progetto; password_renew_url, se impostato, ha la precedenza).</summary>
+        /// <summary>saml-update-password PROGETTO UTENTE VECCHIA NUOVA: password change on the sign-in service (SoapConfigurationManager.UpdatePassword,
+        /// the project's security_url url and cert_file certificate; password_renew_url, if set, takes precedence).</summary>
         [Job("saml-update-password")]
         static int SamlUpdatePassword(string[] args)
         {
@@ -140,7 +140,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>soap-call PROGETTO 1.1|1.2 AZIONE MESSAGGIO.xml CF UTENTE PASSWORD [ALLEGATO]: chiamata SOAP all'url del progetto con l'asserzione al posto del segnaposto.</summary>
+        /// <summary>soap-call PROGETTO 1.1|1.2 AZIONE MESSAGGIO.xml CF UTENTE PASSWORD [ALLEGATO]: SOAP call to the project's url with the assertion in place of the placeholder.</summary>
         [Job("soap-call")]
         static int SoapCall(string[] args)
         {
@@ -154,8 +154,8 @@ namespace BackEnd.Example
             Console.WriteLine(risposta);
             return 0;
         }
-        /// <summary>serve-accounts PORTA SECONDI UTENTE_SERVIZIO PASSWORD_SERVIZIO: servizi account e cloud (anagrafica clienti e
-        /// licenze rifiutano sempre); imposta mw_gate\MailVerifyServices, ASSO_url_anagrafica, ASSO_url_lista_licenze e MessagesDispatcher_USER/PWD.</summary>
+        /// <summary>serve-accounts PORTA SECONDI UTENTE_SERVIZIO PASSWORD_SERVIZIO: account and cloud services (customer registry and
+        /// licences always refuse); sets mw_gate\MailVerifyServices, ASSO_url_anagrafica, ASSO_url_lista_licenze and MessagesDispatcher_USER/PWD.</summary>
         [Job("serve-accounts")]
         static int ServeAccounts(string[] args)
         {
@@ -171,32 +171,32 @@ namespace BackEnd.Example
 
         static SSOAccountManager Accounts(string utente = null) => new SSOAccountManager(utente, "MW");
 
-        /// <summary>account-verify-mail EMAIL: chiede l'invio del codice di controllo.</summary>
+        /// <summary>account-verify-mail EMAIL: requests the verification code to be sent.</summary>
         [Job("account-verify-mail")]
         static int AccountVerifyMail(string[] args) { Accounts().SendVerifyMail(args[0], null); Console.WriteLine("codice inviato"); return 0; }
 
-        /// <summary>account-check-code EMAIL CODICE: verifica il codice di controllo.</summary>
+        /// <summary>account-check-code EMAIL CODICE: checks the verification code.</summary>
         [Job("account-check-code")]
         static int AccountCheckCode(string[] args) { Accounts().CheckControlCode(args[0], args[1], null); Console.WriteLine("codice valido"); return 0; }
 
-        /// <summary>account-create NOME CF COGNOME PASSWORD UTENTE: crea l'account.</summary>
+        /// <summary>account-create NOME CF COGNOME PASSWORD UTENTE: creates the account.</summary>
         [Job("account-create")]
         static int AccountCreate(string[] args) { Accounts().CreateUserAccount(args[0], args[1], args[2], args[3], args[4], null); Console.WriteLine("account creato"); return 0; }
 
-        /// <summary>account-get CF: l'account del codice fiscale (null se non c'è).</summary>
+        /// <summary>account-get CF: the tax code's account (null if none).</summary>
         [Job("account-get")]
         static int AccountGet(string[] args) { Console.WriteLine(JsonConvert.SerializeObject(Accounts().GetUserAccount(args[0], null))); return 0; }
 
-        /// <summary>account-exists CF: se esiste già un account per il codice fiscale.</summary>
+        /// <summary>account-exists CF: whether the tax code already has an account.</summary>
         [Job("account-exists")]
         static int AccountExists(string[] args) { Console.WriteLine(Accounts().ExistAccountForCF(args[0], null)); return 0; }
 
-        /// <summary>account-change-pwd UTENTE PASSWORD CODICE: cambia la password col codice di controllo ricevuto.</summary>
+        /// <summary>account-change-pwd UTENTE PASSWORD CODICE: changes the password with the received verification code.</summary>
         [Job("account-change-pwd")]
         static int AccountChangePwd(string[] args) { Accounts(args[0]).ChangePwd(args[0], args[1], args[2], null); Console.WriteLine("password cambiata"); return 0; }
 
-        /// <summary>cloud-user CF CODICE_MEDICO: anagrafica dal cloud (url da mw_gate\ASSO_url_anagrafica); una risposta senza
-        /// ut_cf è un rifiuto (come la legge la procedura guidata), uscita 1.</summary>
+        /// <summary>cloud-user CF CODICE_MEDICO: registry data from the cloud (url from mw_gate\ASSO_url_anagrafica); a reply without
+        /// ut_cf is a refusal (as the wizard reads it), exit code 1.</summary>
         [Job("cloud-user")]
         static int CloudUser(string[] args)
         {
@@ -209,7 +209,7 @@ namespace BackEnd.Example
             return 1;
         }
 
-        /// <summary>cloud-addons CF: licenze dal cloud (url da mw_gate\ASSO_url_lista_licenze).</summary>
+        /// <summary>cloud-addons CF: licences from the cloud (url from mw_gate\ASSO_url_lista_licenze).</summary>
         [Job("cloud-addons")]
         static int CloudAddons(string[] args)
         {
@@ -219,7 +219,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>cloud-token URL CF UTENTE TOKEN_SSO: token JWT dei servizi cloud in cambio del token SSO.</summary>
+        /// <summary>cloud-token URL CF UTENTE TOKEN_SSO: JWT token of the cloud services for the SSO token.</summary>
         [Job("cloud-token")]
         static int CloudToken(string[] args) { Console.WriteLine(SyncTokenJWT.GetTokenJWTBySSOToken(args[1], args[2], args[3], args[0], 10000, null)); return 0; }
     }

@@ -9,16 +9,16 @@ using SyncMLLibCommon.updater;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Aggiornamento web (008) contro il server di aggiornamento locale (stubs/UpdateServer) e
-    /// client DrariDor (007) contro il servizio locale (stubs/DrariDorService).
+    /// Web update (008) against the local update server (stubs/UpdateServer) and
+    /// DrariDor client (007) against the local service (stubs/DrariDorService).
     /// </summary>
     static class JobsRemoteUpdate
     {
         const string RegKey = "SOFTWARE\\Elvetia-Dedalus\\DrariDor";
 
         /// <summary>
-        /// Il programma ospite tiene il DSN milleps in freenetsrv.ini accanto alla libreria: qui lo
-        /// scrive dai parametri di connessione dell'esempio (anche per la maschera: JobsForm).
+        /// The host program keeps the milleps DSN in freenetsrv.ini next to the library: here it is
+        /// written from the example's connection parameters (also for the form: JobsForm).
         /// </summary>
         internal static void Dsn()
         {
@@ -27,7 +27,7 @@ namespace BackEnd.Example
                 $"[milleps]\r\nHostName={p.HostName}\r\nDataBaseName={p.DataBaseName}\r\nUserName={p.UserName}\r\nUserPassword={p.UserPassword}\r\nPortNumber={p.PortNumber}\r\n");
         }
 
-        /// <summary>update-server CARTELLA URL [SECONDI]: imposta url_pharma_book e serve lì i file di aggiornamento.</summary>
+        /// <summary>update-server CARTELLA URL [SECONDI]: sets url_pharma_book and serves the update files there.</summary>
         [Job("update-server")]
         static int UpdateServer(string[] args)
         {
@@ -41,7 +41,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>web-update-verify Catalogo|Mille|PharmaBook: c'è un aggiornamento?</summary>
+        /// <summary>web-update-verify Catalogo|Mille|PharmaBook: is there an update?</summary>
         [Job("web-update-verify")]
         static int WebUpdateVerify(string[] args)
         {
@@ -51,7 +51,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>web-update-install Catalogo|Mille|PharmaBook: verifica, sblocca e installa nel database.</summary>
+        /// <summary>web-update-install Catalogo|Mille|PharmaBook: checks, unlocks and installs in the database.</summary>
         [Job("web-update-install")]
         static int WebUpdateInstall(string[] args)
         {
@@ -65,7 +65,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>web-update-status Catalogo|Mille|PharmaBook: un aggiornamento è in corso?</summary>
+        /// <summary>web-update-status Catalogo|Mille|PharmaBook: is an update in progress?</summary>
         [Job("web-update-status")]
         static int WebUpdateStatus(string[] args)
         {
@@ -74,7 +74,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>draridor-service CARTELLA PORTA [SECONDI]: il servizio DrariDor locale sui dati della cartella.</summary>
+        /// <summary>draridor-service CARTELLA PORTA [SECONDI]: the local DrariDor service on the folder's data.</summary>
         [Job("draridor-service")]
         static int DrariDorService(string[] args)
         {
@@ -89,7 +89,7 @@ namespace BackEnd.Example
 
         /// <summary>
         /// draridor PORTA components|catalogue|setup-version|transcode-version|transcode-get|configuration,
-        /// oppure draridor PORTA transcode-put FILE: una chiamata al servizio su 127.0.0.1.
+        /// or draridor PORTA transcode-put FILE: one call to the service on 127.0.0.1.
         /// </summary>
         [Job("draridor")]
         static int DrariDor(string[] args)

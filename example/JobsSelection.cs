@@ -16,9 +16,9 @@ using SyncMLLibCommon;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// Scelte su insiemi (issue 19): i pazienti da sincronizzare e i conflitti prima di un PUT (MilleDbStorage),
-    /// la ricerca dei pazienti nella rete AFT (PazienteNetworkAdapter), la coda delle prescrizioni per NRE/IUP,
-    /// le cancellazioni e i conteggi (AdoQueueDao).
+    /// Selections over sets: the patients to synchronize and the conflicts before a PUT (MilleDbStorage),
+    /// the search for patients in the AFT network (PazienteNetworkAdapter), the prescription queue by NRE/IUP,
+    /// its deletions and counts (AdoQueueDao).
     /// </summary>
     static class JobsSelection
     {
@@ -33,12 +33,12 @@ namespace BackEnd.Example
             foreach (var x in r) Console.WriteLine("  " + x);
         }
 
-        // ---- sincronizzazione: chi è cambiato dal rilascio, conflitti ----
+        // ---- synchronization: who changed since the release, conflicts ----
 
         /// <summary>
-        /// sync-selection MEDICO RILASCIO [DB]: i pazienti del medico da sincronizzare dal rilascio (solo i cambiati
-        /// e tutti), dal lato client (time_last delle tabelle di MilleBridgeUtility.SyncOrderTables) e dal lato server
-        /// (gettoni R di tipo 2), e GetPatientsCodeToSync.
+        /// sync-selection MEDICO RILASCIO [DB]: the doctor's patients to synchronize since the release (changed only
+        /// and all), client side (time_last of the MilleBridgeUtility.SyncOrderTables tables) and server side
+        /// (R tokens of type 2), and GetPatientsCodeToSync.
         /// </summary>
         [Job("sync-selection")]
         static int SyncSelection(string[] args)
@@ -63,9 +63,9 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// sync-conflicts FILE.json RILASCIO [DB]: le righe del file (JSON come lo dà PatientLoad) lette come fa
-        /// PatientDo PUT (SyncEngine.DeserializeDataToSync), confrontate con il database prima di salvarle:
-        /// FindPatientBeansConflicts e, sulle DataRow di PrepareBeans, FindPatientDataRowsConflicts.
+        /// sync-conflicts FILE.json RILASCIO [DB]: the file's rows (JSON as PatientLoad gives it) read as
+        /// PatientDo PUT does (SyncEngine.DeserializeDataToSync), compared with the database before saving them:
+        /// FindPatientBeansConflicts and, on the DataRows of PrepareBeans, FindPatientDataRowsConflicts.
         /// </summary>
         [Job("sync-conflicts")]
         static int SyncConflicts(string[] args)
@@ -89,12 +89,12 @@ namespace BackEnd.Example
             return 0;
         }
 
-        // ---- ricerca dei pazienti nella rete (AFT) ----
+        // ---- search for patients in the network (AFT) ----
 
         /// <summary>
         /// net-search MEDICO COGNOME [NOME] | net-search MEDICO --cf CODICEFISCALE: PazienteNetworkAdapter.SearchNetPatient
-        /// per nome e cognome (inizio, senza distinzione di maiuscole) o per codice fiscale (uguale), fra i pazienti del
-        /// medico (onlyMine true) e fra quelli degli altri medici dei suoi gruppi users_accessi_pubblici (onlyMine false).
+        /// by first name and surname (prefix, case-insensitive) or by tax code (exact), among the patients of the
+        /// doctor (onlyMine true) and among those of the other doctors of their users_accessi_pubblici groups (onlyMine false).
         /// </summary>
         [Job("net-search")]
         static int NetSearch(string[] args)
@@ -115,12 +115,12 @@ namespace BackEnd.Example
             return trovati > 0 ? 0 : 1;
         }
 
-        // ---- coda delle prescrizioni (app_queue) ----
+        // ---- prescription queue (app_queue) ----
 
         static string Riga(QueueRow r) => r.Id + " stato " + r.Status + " nre " + (r.Nre ?? "-") + " iup " + (r.Iup ?? "-") + " " + r.ProjectName +
             " da " + r.SenderId + " a " + r.ReceiverId + " versione " + r.DataSetVersion + " date_upd " + Data(r.DateUpd) + (r.Printed ? " stampata" : "");
 
-        /// <summary>queue-find nre|iup VALORE: la riga di app_queue con quel NRE (FindByNre) o IUP (FindByIup); nessuna: uscita 1.</summary>
+        /// <summary>queue-find nre|iup VALORE: the app_queue row with that NRE (FindByNre) or IUP (FindByIup); none: exit code 1.</summary>
         [Job("queue-find")]
         static int QueueFind(string[] args)
         {
@@ -134,9 +134,9 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// queue-discard ID | queue-discard --giorni N [demat|nodemat]: cancella la riga (Discard(id), stampa True/False)
-        /// o le righe con date_upd fino a N giorni fa (Discard(N); demat: DiscardDematPrescriptions, solo DEMAT con stato
-        /// 2 o più; nodemat: DiscardNoDematPrescriptions, solo non DEMAT); stampa le righe tolte e quante restano.
+        /// queue-discard ID | queue-discard --giorni N [demat|nodemat]: deletes the row (Discard(id), prints True/False)
+        /// or the rows with date_upd up to N days ago (Discard(N); demat: DiscardDematPrescriptions, only DEMAT with status
+        /// 2 or more; nodemat: DiscardNoDematPrescriptions, only non-DEMAT); prints the removed rows and how many remain.
         /// </summary>
         [Job("queue-discard")]
         static int QueueDiscard(string[] args)
@@ -165,10 +165,10 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// queue-counts UTENTE: i conteggi della coda per l'utente: in attesa (GetWaitingPrescription, stato Waiting),
-        /// in attesa mandate da altri (GetWaitingPrescriptionFromSecretary), da stampare mandate da altri
-        /// (GetWaitingPrescriptionFromReceiver), rimandate a sé (GetWaitingPrescriptionsSelfSubmitted) e mandate
-        /// dall'utente ancora in attesa (GetPendingPrescription).
+        /// queue-counts UTENTE: the user's queue counts: waiting (GetWaitingPrescription, status Waiting),
+        /// waiting, sent by others (GetWaitingPrescriptionFromSecretary), to print, sent by others
+        /// (GetWaitingPrescriptionFromReceiver), sent back to self (GetWaitingPrescriptionsSelfSubmitted) and sent
+        /// by the user, still waiting (GetPendingPrescription).
         /// </summary>
         [Job("queue-counts")]
         static int QueueCounts(string[] args)

@@ -14,14 +14,14 @@ using SyncMLLibCommon;
 namespace BackEnd.Example
 {
     /// <summary>
-    /// La parte del servizio di sincronizzazione: chiama SyncEngine su due database (Program.Connection(db))
-    /// e passa da uno all'altro i flussi JSON compressi in Base64 che SyncEngine legge e scrive.
+    /// The sync service's part: calls SyncEngine on two databases (Program.Connection(db))
+    /// and hands between them the compressed, Base64 JSON streams SyncEngine reads and writes.
     /// </summary>
     public static class JobsSync
     {
         static readonly DateTime Inizio = new DateTime(1900, 1, 1);
 
-        /// <summary>sync-patient-put CODICE FILE.json [DB]: PatientDo PUT del paziente (JSON come lo dà PatientLoad) nel database.</summary>
+        /// <summary>sync-patient-put CODICE FILE.json [DB]: PatientDo PUT of the patient (PatientLoad's JSON) into the database.</summary>
         [Job("sync-patient-put")]
         static int PatientPut(string[] args)
         {
@@ -31,7 +31,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-patient-new CODICE NUOVO ADMIN DB1 DB2: PatientDo GET dal primo database, PatientDoNewPatient (codice nuovo, medico ADMIN), PUT nel secondo.</summary>
+        /// <summary>sync-patient-new CODICE NUOVO ADMIN DB1 DB2: PatientDo GET from DB1, PatientDoNewPatient (new code, doctor ADMIN), PUT into DB2.</summary>
         [Job("sync-patient-new")]
         static int PatientNew(string[] args)
         {
@@ -43,7 +43,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-patient CODICE DB1 DB2: PatientDo GET dal primo database, PUT nel secondo, e i dati riletti dal secondo.</summary>
+        /// <summary>sync-patient CODICE DB1 DB2: PatientDo GET from DB1, PUT into DB2, and the data read back from DB2.</summary>
         [Job("sync-patient")]
         static int Patient(string[] args)
         {
@@ -54,7 +54,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-user USERID DB1 DB2: UserDo GET dal primo database e PUT nel secondo.</summary>
+        /// <summary>sync-user USERID DB1 DB2: UserDo GET from DB1 and PUT into DB2.</summary>
         [Job("sync-user")]
         static int User(string[] args)
         {
@@ -65,7 +65,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-user-put USERID FILE.json [DB]: UserDo PUT dell'utente (JSON come lo dà UserLoad) nel database.</summary>
+        /// <summary>sync-user-put USERID FILE.json [DB]: UserDo PUT of the user (UserLoad's JSON) into the database.</summary>
         [Job("sync-user-put")]
         static int UserPut(string[] args)
         {
@@ -74,7 +74,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-fulluser CF DB1 DB2 [ospite]: FullUserDo GET dal primo database (utente e opzioni dal codice fiscale) e PUT nel secondo.</summary>
+        /// <summary>sync-fulluser CF DB1 DB2 [ospite]: FullUserDo GET from DB1 (user and options by tax code) and PUT into DB2.</summary>
         [Job("sync-fulluser")]
         static int FullUser(string[] args)
         {
@@ -85,7 +85,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-agendae USERID DB1 DB2: AgendaeDo GET (agende, crossage, appuntamenti dell'utente) dal primo database e PUT nel secondo.</summary>
+        /// <summary>sync-agendae USERID DB1 DB2: AgendaeDo GET (the user's agendas, crossage, appointments) from DB1 and PUT into DB2.</summary>
         [Job("sync-agendae")]
         static int Agendae(string[] args)
         {
@@ -94,7 +94,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-prescriptions USERID DB1 DB2 [LIMITE]: PrescriptionDo GET (app_queue del destinatario) dal primo database e PUT nel secondo.</summary>
+        /// <summary>sync-prescriptions USERID DB1 DB2 [LIMITE]: PrescriptionDo GET (the receiver's app_queue) from DB1 and PUT into DB2.</summary>
         [Job("sync-prescriptions")]
         static int Prescriptions(string[] args)
         {
@@ -104,7 +104,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-delstory-table USERID DB1 DB2 TABELLA...: DelStoryTable GET delle cancellazioni dell'utente nelle tabelle date (agenda, phone) e DelStoryDo PUT nel secondo.</summary>
+        /// <summary>sync-delstory-table USERID DB1 DB2 TABELLA...: DelStoryTable GET of the user's deletions in the given tables (agenda, phone) and DelStoryDo PUT into DB2.</summary>
         [Job("sync-delstory-table")]
         static int DelStoryTable(string[] args)
         {
@@ -113,7 +113,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-regione [DB]: GetRecuperaNomeRegione (dal codice in elenco_tabelle, opzioni_regione).</summary>
+        /// <summary>sync-regione [DB]: GetRecuperaNomeRegione (from the code in elenco_tabelle, opzioni_regione).</summary>
         [Job("sync-regione")]
         static int Regione(string[] args)
         {
@@ -122,9 +122,9 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// sync-check-master MASTER SLAVE [DB [USERID]]: ChenkOnMaster (se il master non c'è più lo slave accorpato prende un codice nuovo),
-        /// poi ChenkOnSlave (falso se lo slave è in sincronizzazione: i suoi gettoni sono tolti; falso anche quando riaccorpa lo slave
-        /// e rimette in coda il master per USERID, di norma il pa_medi dello slave, come nelle righe delstory dell'accorpamento).
+        /// sync-check-master MASTER SLAVE [DB [USERID]]: ChenkOnMaster (if the master is gone the merged slave gets a new code),
+        /// then ChenkOnSlave (false if the slave is being synced: its tokens are dropped; false also when it merges the slave again
+        /// and queues the master again for USERID, by default the slave's pa_medi, as in the merge's delstory rows).
         /// </summary>
         [Job("sync-check-master")]
         static int CheckMaster(string[] args)
@@ -140,7 +140,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-lock P|U CHIAVE MINUTI: prende il lock di sincronizzazione, rifiutato se un altro è ancora valido.</summary>
+        /// <summary>sync-lock P|U CHIAVE MINUTI: takes the sync lock, refused if another one is still valid.</summary>
         [Job("sync-lock")]
         static int Lock(string[] args)
         {
@@ -152,7 +152,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-unlock P|U CHIAVE: rilascia il lock.</summary>
+        /// <summary>sync-unlock P|U CHIAVE: releases the lock.</summary>
         [Job("sync-unlock")]
         static int Unlock(string[] args)
         {
@@ -160,7 +160,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-merge CODICE USERID: cerca un doppione del paziente fra quelli del medico e, se c'è, lo accorpa (il doppione trovato resta).</summary>
+        /// <summary>sync-merge CODICE USERID: finds a duplicate of the patient among the doctor's and, if any, merges it (the duplicate found stays).</summary>
         [Job("sync-merge")]
         static int Merge(string[] args)
         {
@@ -172,7 +172,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-delstory CODICE TABELLA RIGA USERID DB1 DB2: cancella la riga nel primo database (delstory), poi DelStoryDo GET/PUT la toglie dal secondo.</summary>
+        /// <summary>sync-delstory CODICE TABELLA RIGA USERID DB1 DB2: deletes the row in DB1 (delstory), then DelStoryDo GET/PUT removes it from DB2.</summary>
         [Job("sync-delstory")]
         static int DelStory(string[] args)
         {
@@ -183,7 +183,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-system-sql TABELLA FILE.sql [DB]: SystemTableDo PUT nella forma "sql: " (script in Base64).</summary>
+        /// <summary>sync-system-sql TABELLA FILE.sql [DB]: SystemTableDo PUT in the "sql: " form (script in Base64).</summary>
         [Job("sync-system-sql")]
         static int SystemSql(string[] args)
         {
@@ -192,7 +192,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-system-table TABELLA DB1 DB2 [WHERE]: SystemTableDo GET dal primo database (un record JSON per riga) e PUT nel secondo.</summary>
+        /// <summary>sync-system-table TABELLA DB1 DB2 [WHERE]: SystemTableDo GET from DB1 (one JSON record per row) and PUT into DB2.</summary>
         [Job("sync-system-table")]
         static int SystemTable(string[] args)
         {
@@ -202,7 +202,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-tokens CODICE: tokens_set di un gettone nuovo (origine R, entrante), poi tokens_get e DetectLastSync.</summary>
+        /// <summary>sync-tokens CODICE: tokens_set of a new token (origin R, incoming), then tokens_get and DetectLastSync.</summary>
         [Job("sync-tokens")]
         static int Tokens(string[] args)
         {
@@ -215,7 +215,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>sync-info CODICE USERID [COLLABORATORE FUNZ]: PatientInfoGetFromId, UserInfoGetFromId, AddFigure (se data), GetFigureFromMedico, GetSchemaVersion.</summary>
+        /// <summary>sync-info CODICE USERID [COLLABORATORE FUNZ]: PatientInfoGetFromId, UserInfoGetFromId, AddFigure (if given), GetFigureFromMedico, GetSchemaVersion.</summary>
         [Job("sync-info")]
         static int Info(string[] args)
         {
@@ -230,8 +230,8 @@ namespace BackEnd.Example
         }
 
         /// <summary>
-        /// sync-schema-update FILE.zip MAJOR MINOR [DB]: InsertSchemaUpdate dello zip, poi UpdateSchema con gli aggiornamenti
-        /// (file JSON di AggiornamentoSchema negli zip più nuovi della versione attuale) in ordine di versione.
+        /// sync-schema-update FILE.zip MAJOR MINOR [DB]: InsertSchemaUpdate of the zip, then UpdateSchema with the updates
+        /// (AggiornamentoSchema JSON files in the zips newer than the current version) in version order.
         /// </summary>
         [Job("sync-schema-update")]
         static int SchemaUpdate(string[] args)
@@ -242,7 +242,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>Quello che il chiamante di UpdateSchema fa: legge gli zip salvati più nuovi della versione attuale e li applica.</summary>
+        /// <summary>What UpdateSchema's caller does: reads the stored zips newer than the current version and applies them.</summary>
         public static Version ApplicaAggiornamenti(MilleDbStorage db)
         {
             var attuale = new Version(db.GetSchemaVersionLight());

@@ -7,7 +7,7 @@ namespace BackEnd.Example
 {
     static class JobsUtility
     {
-        /// <summary>cf-cipher CF_PAZIENTE CF_MEDICO: cifra il codice fiscale con quello del medico e lo decifra.</summary>
+        /// <summary>cf-cipher CF_PAZIENTE CF_MEDICO: encrypts the tax code with the doctor's one and decrypts it.</summary>
         [Job("cf-cipher")]
         static int CfCipher(string[] args)
         {
@@ -17,7 +17,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>cf-decode CODICE CF_MEDICO: il codice fiscale del paziente dal codice cifrato (prima cifra = settimo carattere).</summary>
+        /// <summary>cf-decode CODICE CF_MEDICO: the patient's tax code from the encrypted code (first digit = seventh character).</summary>
         [Job("cf-decode")]
         static int CfDecode(string[] args)
         {
@@ -25,7 +25,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>contact TIPO VALORE: verifica un contatto (EMAIL, PEC, TELEFONO_CELLULARE, TELEFONO).</summary>
+        /// <summary>contact TIPO VALORE: checks a contact (EMAIL, PEC, TELEFONO_CELLULARE, TELEFONO).</summary>
         [Job("contact")]
         static int Contact(string[] args)
         {
@@ -35,7 +35,7 @@ namespace BackEnd.Example
             return valido ? 0 : 1;
         }
 
-        /// <summary>xslt FILE.xml FOGLIO.xsl: trasforma l'XML col foglio (nome nella cartella XSLT del programma, o percorso di un file).</summary>
+        /// <summary>xslt FILE.xml FOGLIO.xsl: transforms the XML with the sheet (name in the program's XSLT folder, or path of a file).</summary>
         [Job("xslt")]
         static int Xslt(string[] args)
         {
@@ -44,7 +44,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>xml-nodes FILE.xml: i nodi dell'XML come li mostra un albero (VisualNode), con gli attributi.</summary>
+        /// <summary>xml-nodes FILE.xml: the XML nodes as a tree shows them (VisualNode), with their attributes.</summary>
         [Job("xml-nodes")]
         static int XmlNodes(string[] args)
         {
@@ -53,7 +53,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>registry-images [IMGDIR [IMGSCR1]]: scrive (se dati) e rilegge dal registro ImgDir e imgscr1 delle opzioni.</summary>
+        /// <summary>registry-images [IMGDIR [IMGSCR1]]: writes (if given) and reads back the ImgDir and imgscr1 options in the registry.</summary>
         [Job("registry-images")]
         static int RegistryImages(string[] args)
         {
@@ -65,7 +65,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>region [CODICE]: scrive (se dato) e rilegge dal registro l'opzione REGIONE, col nome della regione.</summary>
+        /// <summary>region [CODICE]: writes (if given) and reads back the REGIONE registry option, with the region name.</summary>
         [Job("region")]
         static int Region(string[] args)
         {
@@ -75,7 +75,7 @@ namespace BackEnd.Example
             return 0;
         }
 
-        /// <summary>deflate FILE: comprime il file (deflate), lo decomprime e confronta col contenuto di partenza.</summary>
+        /// <summary>deflate FILE: compresses the file (deflate), decompresses it and compares with the original.</summary>
         [Job("deflate")]
         static int Deflate(string[] args)
         {

@@ -6,7 +6,7 @@ using Utility;
 
 namespace BackEnd.Example
 {
-    /// <summary>Marca un metodo statico int M(string[] args) come job dell'esempio, col nome dato.</summary>
+    /// <summary>Marks a static method int M(string[] args) as an example job, with the given name.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class JobAttribute : Attribute
     {
@@ -15,16 +15,16 @@ namespace BackEnd.Example
     }
 
     /// <summary>
-    /// L'esempio fa la parte del programma ospite: legge i parametri di connessione, crea le classi
-    /// del progetto ed esegue il job indicato sulla riga di comando, stampando il risultato.
-    /// I job stanno nei file Jobs*.cs, uno per parte.
+    /// The example plays the host: reads the connection parameters, creates the project's classes
+    /// and runs the job named on the command line, printing the result.
+    /// Jobs are in the Jobs*.cs files, one per area.
     /// </summary>
     public static class Program
     {
         public static string Setting(string key) =>
             Environment.GetEnvironmentVariable("BACKEND_DB_" + key.ToUpperInvariant()) ?? ConfigurationManager.AppSettings[key];
 
-        /// <summary>I parametri di connessione dal config (o dall'ambiente); database diverso se dato.</summary>
+        /// <summary>Connection parameters from the config (or environment); another database if given.</summary>
         public static DBConnectionParams Connection(string database = null) => new DBConnectionParams
         {
             HostName = Setting("host"),

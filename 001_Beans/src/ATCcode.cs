@@ -1,6 +1,6 @@
 namespace Beans
 {
-    /// <summary>Codice ATC con la sua descrizione.</summary>
+    /// <summary>ATC code with its description.</summary>
     public class ATCcode
     {
         public string CodiceAtc { get; set; }

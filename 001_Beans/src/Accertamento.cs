@@ -4,8 +4,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Accertamento di cartella o voce del catalogo accertamenti. Le date restano null finché non
-    /// assegnate; EsenzioneApplicata è null quando non c'è esenzione.
+    /// Clinical record test or entry of the test catalogue. The dates stay null until
+    /// assigned; EsenzioneApplicata is null when there is no exemption.
     /// </summary>
     public class Accertamento : IAccertamento
     {

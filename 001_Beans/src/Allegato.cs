@@ -4,9 +4,9 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Allegato di cartella (cart_immagini): documento, immagine o testo legato al paziente e,
-    /// tramite Riferimento (nome della tabella) e Annotazione, all'elemento clinico a cui
-    /// appartiene. Un file lungo è spezzato in più pagine con lo stesso Id.
+    /// Clinical record attachment (cart_immagini): document, image or text linked to the patient and,
+    /// through Riferimento (table name) and Annotazione, to the clinical item it
+    /// belongs to. A long file is split into several pages with the same Id.
     /// </summary>
     public class Allegato
     {
@@ -19,11 +19,11 @@ namespace Beans
         public string NomeFile { get; set; }
         public string Riferimento { get; set; }
         public string Annotazione { get; set; }
-        /// <summary>Numero della pagina (colonna numero), da 0.</summary>
+        /// <summary>Page number (column numero), from 0.</summary>
         public int Pagina { get; set; }
-        /// <summary>Contenuto, come testo codificato.</summary>
+        /// <summary>Content, as encoded text.</summary>
         public string Testo { get; set; }
-        /// <summary>Data significativa del documento.</summary>
+        /// <summary>Relevant date of the document.</summary>
         public DateTime? Data { get; set; }
         public DateTime? DataInserimento { get; set; }
         public DateTime? DataAggiornamento { get; set; }

@@ -1,6 +1,6 @@
 namespace Beans
 {
-    /// <summary>Allergia: un'intolleranza letta dai problemi del paziente.</summary>
+    /// <summary>Allergy: an intolerance read from the patient's problems.</summary>
     public class Allergia : Intolleranza
     {
         public Allergia(TipoCodice tipoCodice) : base(tipoCodice)

@@ -1,7 +1,7 @@
 namespace Beans
 {
     /// <summary>
-    /// Rilevazione dell'altezza (vedi Rilevazione).
+    /// Height measurement (see Rilevazione).
     /// </summary>
     public class Altezza : Rilevazione
     {

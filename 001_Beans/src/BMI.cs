@@ -1,7 +1,7 @@
 namespace Beans
 {
     /// <summary>
-    /// Indice di massa corporea (vedi Rilevazione).
+    /// Body mass index (see Rilevazione).
     /// </summary>
     public class BMI : Rilevazione
     {

@@ -1,8 +1,8 @@
 namespace Beans
 {
     /// <summary>
-    /// Categoria di rischio di una vaccinazione: codice Millewin, codice per l'esportazione verso
-    /// l'anagrafe vaccinale, descrizione e tipo (primaria, secondaria, sicurezza, singola).
+    /// Risk category of a vaccination: Millewin code, code for export to the
+    /// vaccination registry, description and type (primary, secondary, safety, single).
     /// </summary>
     public class CATEGORIA_RISCHIO
     {

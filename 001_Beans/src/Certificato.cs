@@ -3,7 +3,7 @@ using Beans.Interface;
 
 namespace Beans
 {
-    /// <summary>Certificato rilasciato al paziente (cart_certif).</summary>
+    /// <summary>Certificate issued to the patient (cart_certif).</summary>
     public class Certificato
     {
         public string Id { get; set; }

@@ -2,7 +2,7 @@ using Beans.Abstract;
 
 namespace Beans
 {
-    /// <summary>Concessione di una prestazione incentivante (PPIP) al paziente.</summary>
+    /// <summary>Concession of an incentive service (PPIP) to the patient.</summary>
     public class Concessione : AbstractAutorizzazione
     {
         public PrestIncentBase Ppip { get; set; }

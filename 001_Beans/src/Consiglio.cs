@@ -3,7 +3,7 @@ using Beans.Interface;
 
 namespace Beans
 {
-    /// <summary>Consiglio dato al paziente (cart_consig): codice, descrizione e testo.</summary>
+    /// <summary>Advice given to the patient (cart_consig): code, description and text.</summary>
     public class Consiglio
     {
         public string Id { get; set; }

@@ -4,8 +4,8 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans
 {
     /// <summary>
-    /// Credenziali di un servizio esterno lette (e decifrate) dalle opzioni utente, con le date
-    /// dell'ultimo rinnovo di password e pin e il proxy da usare.
+    /// Credentials of an external service read (and decrypted) from the user options, with the dates
+    /// of the last password and pin renewal and the proxy to use.
     /// </summary>
     public class Credenziali : ICredentials
     {
@@ -20,9 +20,9 @@ namespace Beans
         public string ProxyPassword { get; set; }
 
         /// <summary>
-        /// Le credenziali da passare ai servizi della ricetta dematerializzata per l'intestatario
-        /// dell'invio. Quando la fonte non ha un nome utente si usa il codice fiscale
-        /// dell'intestatario, con cui i servizi regionali identificano il medico.
+        /// The credentials to pass to the electronic prescription services for the owner of the
+        /// submission. When the source has no user name, the owner's tax code is used,
+        /// by which the regional services identify the doctor.
         /// </summary>
         public Credentials GetCredenzialiDemat(string codiceFonteCredenziali, string codiceFiscaleIntestatario)
         {

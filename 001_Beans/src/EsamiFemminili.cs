@@ -1,8 +1,8 @@
 namespace Beans
 {
     /// <summary>
-    /// Dati ginecologici del profilo (cart_profilo). Le età sono testo, come le legge il profilo;
-    /// chi scrive le converte in numero e salta quelle non numeriche.
+    /// Gynaecological profile data (cart_profilo). Ages are text, as the profile reads them;
+    /// the writer converts them to numbers and skips non-numeric ones.
     /// </summary>
     public class EsamiFemminili
     {

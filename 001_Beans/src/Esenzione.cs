@@ -4,8 +4,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Esenzione registrata per un paziente (cart_paz_ese). Disattivata parte false: un'esenzione
-    /// è attiva finché non viene segnata.
+    /// Exemption recorded for a patient (cart_paz_ese). Disattivata starts false: an exemption
+    /// is active until it is flagged.
     /// </summary>
     public class Esenzione : EsenzioneBase
     {

@@ -1,8 +1,8 @@
 namespace Beans
 {
     /// <summary>
-    /// Esenzione come voce di anagrafica o come esenzione applicata a una prescrizione: codice
-    /// (cod_ese), descrizione (motese), numero/decreto e sigla.
+    /// Exemption as a registry entry or as one applied to a prescription: code
+    /// (cod_ese), description (motese), number/decree and abbreviation.
     /// </summary>
     public class EsenzioneBase : IEsenzioneBase
     {

@@ -2,7 +2,7 @@ using System;
 
 namespace Beans
 {
-    /// <summary>Nucleo familiare (tabella famiglie): codice famiglia e nota.</summary>
+    /// <summary>Household (famiglie table): family code and note.</summary>
     public class Famiglia
     {
         public string Id { get; set; }

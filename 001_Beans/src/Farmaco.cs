@@ -3,9 +3,9 @@ using System;
 namespace Beans
 {
     /// <summary>
-    /// Scheda completa di un farmaco del prontuario: ai dati essenziali aggiunge ditta, forma,
-    /// classe, commercio, nota SSN, prescrivibilità, regime SSN e monografia. I codici sono
-    /// affiancati dalla loro descrizione letta dalle tabelle generiche.
+    /// Full sheet of a drug of the drug list: adds manufacturer, form,
+    /// class, marketing, SSN note, prescribability, SSN regime and monograph to the essential data.
+    /// The codes come with their description read from the generic tables.
     /// </summary>
     public class Farmaco : FarmacoBase
     {
@@ -34,13 +34,13 @@ namespace Beans
         public string Contenitore { get; set; }
         public string Temperatura { get; set; }
 
-        /// <summary>Codice di commercio; la sua prima cifra dice se il farmaco è in commercio.</summary>
+        /// <summary>Marketing code; its first digit tells whether the drug is on the market.</summary>
         public string Commercio { get; set; }
         public DateTime? DataInizioCommercio { get; set; }
         public DateTime? DataFineCommercio { get; set; }
         public DateTime? DataPrimaRegistrazione { get; set; }
 
-        /// <summary>Prezzo di riferimento del generico, come testo con due decimali.</summary>
+        /// <summary>Reference price of the generic, as text with two decimals.</summary>
         public string EuroFarmacoGenerico { get; set; }
 
         public NotaSSN NotaSsn { get; set; }

@@ -3,9 +3,9 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Farmaco del prontuario con i soli dati essenziali. Principio_Attivo è creato dal
-    /// costruttore perché chi legge il prontuario ne riempie i campi direttamente; ATC resta null
-    /// finché non assegnato.
+    /// Drug of the drug list with the essential data only. Principio_Attivo is created by the
+    /// constructor because the drug list reader fills its fields directly; ATC stays null
+    /// until assigned.
     /// </summary>
     public class FarmacoBase : IFarmacoBase
     {

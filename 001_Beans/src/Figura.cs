@@ -4,8 +4,8 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans
 {
     /// <summary>
-    /// Riga della tabella figure: il ruolo (fi_funz) di un utente (ut_code) presso un medico
-    /// (fi_medi), con le stampanti per i tre tipi di ricetta. TipoUtente parte da Undefined.
+    /// Row of the figure table: the role (fi_funz) of a user (ut_code) for a doctor
+    /// (fi_medi), with the printers for the three prescription types. TipoUtente starts as Undefined.
     /// </summary>
     public class Figura
     {

@@ -1,8 +1,8 @@
 namespace Beans
 {
     /// <summary>
-    /// Rilevazione di glicemia: un accertamento di cartella in cui Codificato porta la fascia
-    /// oraria della misura ("1".."6", vedi MisureAdapter).
+    /// Blood glucose measurement: a clinical record test where Codificato holds the time slot
+    /// of the measurement ("1".."6", see MisureAdapter).
     /// </summary>
     public class Glicemia : Accertamento
     {

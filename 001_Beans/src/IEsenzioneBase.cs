@@ -1,6 +1,6 @@
 namespace Beans
 {
-    /// <summary>Voce dell'anagrafica delle esenzioni (mot_ese).</summary>
+    /// <summary>Entry of the exemption registry (mot_ese).</summary>
     public interface IEsenzioneBase
     {
         string Codice { get; set; }

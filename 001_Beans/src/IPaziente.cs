@@ -5,12 +5,12 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Paziente completo di anagrafica: ai dati di base aggiunge medico titolare, profilo
-    /// (cart_profilo), privacy, tessera sanitaria e identificativi esterni (cart_virtual).
+    /// Patient with full personal data: adds the holder doctor, profile (cart_profilo),
+    /// privacy, health card and external identifiers (cart_virtual) to the basic data.
     /// </summary>
     public interface IPaziente : IPazienteBase
     {
-        /// <summary>Medico titolare (pa_medi); CFTitolare e CodiceRegionaleTitolare vengono da users.</summary>
+        /// <summary>Holder doctor (pa_medi); CFTitolare and CodiceRegionaleTitolare come from users.</summary>
         IIdMw IDTitolare { get; set; }
         string CFTitolare { get; set; }
         string CodiceRegionaleTitolare { get; set; }
@@ -37,7 +37,7 @@ namespace Beans
         EsamiFemminili EsamiDonna { get; set; }
         CauseMenopausa? CauseMenopausa { get; set; }
 
-        /// <summary>Impianti per posizione (1, 2, 3), come le colonne nl_impianto1..3.</summary>
+        /// <summary>Implants by position (1, 2, 3), like the columns nl_impianto1..3.</summary>
         Dictionary<int, string> Impianti { get; set; }
 
         string CodiceTesseraSanitaria { get; set; }
@@ -46,7 +46,7 @@ namespace Beans
         string CodiceNazioneTessera { get; set; }
         DateTime? ScadenzaTesseraSantiaria { get; set; }
 
-        /// <summary>Identificativi esterni per chiave (virtual_sub_id di cart_virtual).</summary>
+        /// <summary>External identifiers by key (virtual_sub_id of cart_virtual).</summary>
         Dictionary<string, string> IdentificativoEsterno { get; set; }
     }
 }

@@ -6,9 +6,9 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans
 {
     /// <summary>
-    /// Ricetta (impegnativa) del paziente, testata di cart_impegnative con le righe in ListaIdDettagli.
-    /// Tiene traccia delle modifiche: solo un'impegnativa Modified viene riscritta. NRE, NRBE, PIN,
-    /// protocollo, progetto e tipo di dematerializzazione viaggiano codificati dentro Commento.
+    /// Patient's prescription (referral), header of cart_impegnative with its rows in ListaIdDettagli.
+    /// Tracks changes: only a Modified referral is written back. NRE, NRBE, PIN,
+    /// protocol, project and dematerialization type travel encoded inside Commento.
     /// </summary>
     public class Impegnativa : Modificabile
     {

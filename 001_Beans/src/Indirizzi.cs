@@ -3,7 +3,7 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans
 {
     /// <summary>
-    /// Indirizzo di residenza o domicilio (vedi IAddress).
+    /// Residence or domicile address (see IAddress).
     /// </summary>
     public class Indirizzo : IAddress
     {
@@ -15,8 +15,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Un CAP della tabella tab_cap: IdCap è la chiave numerica (id_cap), Id il CAP stesso
-    /// (capi_cap), con il comune e la provincia a cui appartiene.
+    /// A postcode of the tab_cap table: IdCap is the numeric key (id_cap), Id the CAP itself
+    /// (capi_cap), with the municipality and province it belongs to.
     /// </summary>
     public class Cap
     {
@@ -34,8 +34,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Una nazione della tabella di conversione INAIL: sigla, codice Belfiore (catastale),
-    /// denominazione e cittadinanza.
+    /// A country of the INAIL conversion table: abbreviation, Belfiore (cadastral) code,
+    /// name and citizenship.
     /// </summary>
     public class NazioneCittadinanza
     {

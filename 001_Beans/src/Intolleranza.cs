@@ -1,8 +1,8 @@
 namespace Beans
 {
     /// <summary>
-    /// Intolleranza del paziente (cart_intoll), tenuta anche come problema. CodiceTipo dice da
-    /// dove viene il codice (prescrizione, problema...) ed è fissato alla creazione.
+    /// Patient's intolerance (cart_intoll), also kept as a problem. CodiceTipo tells where
+    /// the code comes from (prescription, problem...) and is set at creation.
     /// </summary>
     public class Intolleranza : Problema
     {
@@ -13,7 +13,7 @@ namespace Beans
 
         public TipoCodice CodiceTipo { get; set; }
 
-        /// <summary>Codice dell'intolleranza (in_codifa), ATC e principio attivo (in_attivo).</summary>
+        /// <summary>Intolerance code (in_codifa), ATC and active ingredient (in_attivo).</summary>
         public string Codice { get; set; }
         public string CodiceAtc { get; set; }
         public string CodicePa { get; set; }

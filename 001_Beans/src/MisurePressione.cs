@@ -4,8 +4,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Misura della pressione arteriosa (cart_press): massima, minima e frequenza cardiaca sono
-    /// testo come nella tabella; la nota è p_terap.
+    /// Blood pressure measurement (cart_press): systolic, diastolic and heart rate are
+    /// text as in the table; the note is p_terap.
     /// </summary>
     public class MisurePressione
     {

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 namespace Beans
 {
     /// <summary>
-    /// Bean che tiene traccia delle modifiche (Impegnativa, RigaImpegnativa): solo un oggetto
-    /// Modified viene riscritto. Le proprietà assegnano il loro campo con Imposta.
+    /// Bean that tracks changes (Impegnativa, RigaImpegnativa): only a Modified object
+    /// is written back. The properties set their field with Imposta.
     /// </summary>
     public abstract class Modificabile
     {
-        /// <summary>Quando è vero ogni modifica a un campo segna l'oggetto come Modified.</summary>
+        /// <summary>When true, every change to a field marks the object as Modified.</summary>
         private bool registra;
 
         protected Modificabile(bool registra)
@@ -17,15 +17,15 @@ namespace Beans
         }
 
         /// <summary>
-        /// Avvia la registrazione delle modifiche: chi carica i dati dal database la chiama dopo
-        /// averli assegnati, così i valori letti non contano come modifiche.
+        /// Starts tracking changes: the code loading data from the database calls it after
+        /// assigning them, so the values read don't count as changes.
         /// </summary>
         public void EnableRegister()
         {
             registra = true;
         }
 
-        /// <summary>Vero se un campo è cambiato mentre la registrazione era attiva.</summary>
+        /// <summary>True if a field changed while tracking was active.</summary>
         public bool Modified { get; private set; }
 
         protected void Imposta<T>(ref T campo, T valore)

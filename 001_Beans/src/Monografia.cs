@@ -2,7 +2,7 @@ using System;
 
 namespace Beans
 {
-    /// <summary>Monografia di un farmaco: il testo è l'unione delle sue righe.</summary>
+    /// <summary>Monograph of a drug: the text is its rows joined.</summary>
     public class Monografia
     {
         public string Id { get; set; }

@@ -2,7 +2,7 @@ using System;
 
 namespace Beans
 {
-    /// <summary>Decesso del paziente: data (con l'ora), codice e descrizione della causa.</summary>
+    /// <summary>Patient's death: date (with time), code and description of the cause.</summary>
     public class Morte
     {
         public DateTime Data { get; set; }

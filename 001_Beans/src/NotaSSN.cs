@@ -2,14 +2,14 @@ using System;
 
 namespace Beans
 {
-    /// <summary>Nota AIFA/SSN che regola la prescrivibilità di un farmaco.</summary>
+    /// <summary>AIFA/SSN note governing the prescribability of a drug.</summary>
     public class NotaSSN
     {
         public string Id { get; set; }
         public string Nota { get; set; }
         public string Descrizione { get; set; }
         public string Legge { get; set; }
-        /// <summary>La prescrizione chiede conferma; DettaglioConferma è il testo da mostrare.</summary>
+        /// <summary>The prescription asks for confirmation; DettaglioConferma is the text to show.</summary>
         public bool Conferma { get; set; }
         public string DettaglioConferma { get; set; }
         public bool Attivo { get; set; }

@@ -4,9 +4,9 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Prestazione di particolare impegno professionale eseguita su un paziente (cart_incent).
-    /// Esecutore e Stato vengono da cart_virtual; IdConcessione lega la prestazione
-    /// all'autorizzazione che la concede.
+    /// Service of particular professional commitment performed on a patient (cart_incent).
+    /// Esecutore and Stato come from cart_virtual; IdConcessione links the service
+    /// to the authorization that grants it.
     /// </summary>
     public class PPIP
     {
@@ -18,11 +18,11 @@ namespace Beans
         public string Descrizione { get; set; }
         public string TipoContatto { get; set; }
         public string Nota { get; set; }
-        /// <summary>Prezzo come testo; la virgola decimale è accettata.</summary>
+        /// <summary>Price as text; a decimal comma is accepted.</summary>
         public string Prezzo { get; set; }
         public string Esecutore { get; set; }
         public string Stato { get; set; }
-        /// <summary>Data e ora di esecuzione; DateTime.MinValue finché non assegnata.</summary>
+        /// <summary>Date and time of execution; DateTime.MinValue until assigned.</summary>
         public DateTime DataEffettuazione { get; set; }
         public DateTime? DataAutorizzazione { get; set; }
         public DateTime DataAggiornamento { get; set; }

@@ -6,8 +6,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Paziente con anagrafica completa (pazienti, nos_002, cart_profilo, cart_virtual).
-    /// Le collezioni (Impianti, IdentificativoEsterno) restano null finché non c'è un valore.
+    /// Patient with full personal data (pazienti, nos_002, cart_profilo, cart_virtual).
+    /// The collections (Impianti, IdentificativoEsterno) stay null until there is a value.
     /// </summary>
     public class Paziente : PazienteBase, IPaziente
     {

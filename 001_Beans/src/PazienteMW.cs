@@ -4,16 +4,16 @@ using Beans.Schede;
 namespace Beans
 {
     /// <summary>
-    /// Il paziente intero come lo scambia Millewin: anagrafica più tutte le sezioni cliniche, una
-    /// lista per tabella di cartella. PazienteMwAdapter riempie ogni lista; una lista null è una
-    /// sezione non caricata e in salvataggio viene saltata.
+    /// The whole patient as Millewin exchanges it: personal data plus all the clinical sections, one
+    /// list per clinical record table. PazienteMwAdapter fills each list; a null list is a
+    /// section not loaded and is skipped on save.
     /// </summary>
     public class PazienteMW : Paziente
     {
-        /// <summary>Medico a cui il paziente è in carico; usato quando IDTitolare manca.</summary>
+        /// <summary>Doctor in charge of the patient; used when IDTitolare is missing.</summary>
         public User Medico { get; set; }
 
-        /// <summary>Codice esterno del paziente (pazienti.external_code).</summary>
+        /// <summary>External code of the patient (pazienti.external_code).</summary>
         public string IdEsterno { get; set; }
 
         public List<Problema> Problemi { get; set; }

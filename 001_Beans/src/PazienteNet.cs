@@ -3,9 +3,9 @@ using System;
 namespace Beans
 {
     /// <summary>
-    /// Riga della ricerca dei pazienti in rete (medicina di gruppo/AFT). Le proprietà prendono il
-    /// nome delle colonne della query (MilleBridgeUtility.DataReaderMapToList le assegna per nome,
-    /// senza conversioni), quindi i tipi sono quelli che il database restituisce.
+    /// Row of the network patient search (group practice/AFT). The properties take the
+    /// names of the query columns (MilleBridgeUtility.DataReaderMapToList assigns them by name,
+    /// without conversions), so the types are those the database returns.
     /// </summary>
     public class PazienteNet
     {
@@ -15,14 +15,14 @@ namespace Beans
         public string Codice_fiscale { get; set; }
         public DateTime? Nascita { get; set; }
 
-        /// <summary>Medico titolare del paziente.</summary>
+        /// <summary>The patient's holder doctor.</summary>
         public string Userid { get; set; }
         public string Nomeuser { get; set; }
         public string Cognomeuser { get; set; }
         public string CfMedico { get; set; }
 
         /// <summary>
-        /// Livello di privacy più alto attivo: 0 nessuno, 1 titolare, 2 collaboratori, 3 esterni.
+        /// Highest active privacy level: 0 none, 1 holder, 2 associates, 3 external.
         /// </summary>
         public int Privacy { get; set; }
         public string IdMedicoRichiedente { get; set; }

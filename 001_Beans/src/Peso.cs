@@ -1,7 +1,7 @@
 namespace Beans
 {
     /// <summary>
-    /// Rilevazione del peso (vedi Rilevazione).
+    /// Weight measurement (see Rilevazione).
     /// </summary>
     public class Peso : Rilevazione
     {

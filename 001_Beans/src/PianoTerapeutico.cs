@@ -3,7 +3,7 @@ using Beans.Interface;
 
 namespace Beans
 {
-    /// <summary>Piano terapeutico: autorizzazione alla prescrizione di un farmaco.</summary>
+    /// <summary>Therapeutic plan: authorization to prescribe a drug.</summary>
     public class PianoTerapeutico : AbstractAutorizzazione, IFarmacoBase
     {
         public string CodiceMinsan { get; set; }

@@ -2,7 +2,7 @@ using System;
 
 namespace Beans
 {
-    /// <summary>Regola di prescrivibilità di un farmaco.</summary>
+    /// <summary>Prescribability rule of a drug.</summary>
     public class Prescrivibilita
     {
         public string Id { get; set; }
@@ -10,7 +10,7 @@ namespace Beans
         public string Dettaglio { get; set; }
         public bool Attivo { get; set; }
         public string Fotocopie { get; set; }
-        /// <summary>Massimo di pezzi per ricetta; 0 quando non indicato.</summary>
+        /// <summary>Maximum pieces per prescription; 0 when not given.</summary>
         public int MaxPezzi { get; set; }
         public bool Multiprescrivibile { get; set; }
         public DateTime? DataAggiornamento { get; set; }

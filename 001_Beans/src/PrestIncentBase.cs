@@ -1,6 +1,6 @@
 namespace Beans
 {
-    /// <summary>Voce del catalogo delle prestazioni incentivanti (tab_inc).</summary>
+    /// <summary>Entry of the incentive services catalogue (tab_inc).</summary>
     public class PrestIncentBase
     {
         public string Id { get; set; }

@@ -1,6 +1,6 @@
 namespace Beans
 {
-    /// <summary>Principio attivo: codice e descrizione.</summary>
+    /// <summary>Active ingredient: code, description.</summary>
     public class PrincipioAttivo
     {
         public string CodicePrincipioAttivo { get; set; }

@@ -5,8 +5,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Problema di un paziente. Oltre ai dati di cart_pazpbl porta codifica e livello presi dalla
-    /// storia clinica quando è letto da lì. ProblemiAggregati parte vuota: il salvataggio la scorre senza controlli.
+    /// A patient's problem. Besides the cart_pazpbl data it carries coding and level taken from the
+    /// clinical history when read from there. ProblemiAggregati starts empty: saving iterates it unchecked.
     /// </summary>
     public class Problema : IProblemaPrescritto
     {

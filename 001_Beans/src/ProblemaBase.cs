@@ -1,6 +1,6 @@
 namespace Beans
 {
-    /// <summary>Voce del catalogo dei problemi (cprobl): codice ICD-9, sottocodice, descrizione, livello.</summary>
+    /// <summary>Entry of the problem catalogue (cprobl): ICD-9 code, subcode, description, level.</summary>
     public class ProblemaBase
     {
         public string Id { get; set; }

@@ -1,7 +1,7 @@
 namespace Beans
 {
     /// <summary>
-    /// Problema che registra un trapianto, una protesi o un impianto (codici ICD-9 V42, V43,
+    /// Problem recording a transplant, a prosthesis or an implant (ICD-9 codes V42, V43,
     /// V45.0, V45.2-4, V45.8).
     /// </summary>
     public class Protesi : Problema

@@ -4,9 +4,9 @@ using Beans.Abstract;
 namespace Beans
 {
     /// <summary>
-    /// Riga di app_queue: una prescrizione passata da un utente (SenderId) a un altro
-    /// (ReceiverId). Gli id utente sono quelli della colonna, in chiaro; PatientId può essere in
-    /// chiaro (22 caratteri) o esadecimale.
+    /// Row of app_queue: a prescription passed from one user (SenderId) to another
+    /// (ReceiverId). The user ids are those of the column, in clear; PatientId can be in
+    /// clear (22 characters) or hexadecimal.
     /// </summary>
     public class QueueRow : AbstractPropertyBean
     {
@@ -37,8 +37,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Riga di app_queue_c, la coda dei messaggi in uscita (mail, SMS, invii ai servizi). Blob è
-    /// salvato in Base64; UserIdMw è salvato nella forma esadecimale.
+    /// Row of app_queue_c, the outgoing message queue (mail, SMS, submissions to services). Blob is
+    /// stored in Base64; UserIdMw is stored in hexadecimal form.
     /// </summary>
     public class QueueEntry
     {
@@ -63,7 +63,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Riga di response_history: una risposta ricevuta per la voce di coda Parent.
+    /// Row of response_history: a response received for the queue entry Parent.
     /// </summary>
     public class ResponseHistoryEntry
     {
@@ -75,9 +75,9 @@ namespace Beans
     }
 
     /// <summary>
-    /// Riga di sync_queue. Status, Direction, Type e SubType sono le lettere delle colonne
-    /// (per esempio Status "N" nuova, "P" in lavorazione); UserId e PatientId sono nella forma
-    /// esadecimale. TimeLast e DateUpd fanno da data di invisibilità della riga.
+    /// Row of sync_queue. Status, Direction, Type and SubType are the column letters
+    /// (e.g. Status "N" new, "P" in progress); UserId and PatientId are in hexadecimal
+    /// form. TimeLast and DateUpd serve as the row's invisibility date.
     /// </summary>
     public class SyncQueue : AbstractPropertyBean
     {
@@ -94,7 +94,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Chiave di un paziente da sincronizzare (pazienti.codice; userid resta vuoto).
+    /// Key of a patient to synchronize (pazienti.codice; userid stays empty).
     /// </summary>
     public class PatientKey
     {
@@ -103,9 +103,9 @@ namespace Beans
     }
 
     /// <summary>
-    /// Conflitto di sincronizzazione: una riga della tabella è stata modificata nel database
-    /// (DbTimeLast) dopo il rilascio del gettone (TimeRilascio) e insieme dall'applicazione
-    /// (AppTimeLast, più recente).
+    /// Synchronization conflict: a row of the table was changed in the database
+    /// (DbTimeLast) after the token was released (TimeRilascio) and also by the application
+    /// (AppTimeLast, more recent).
     /// </summary>
     public class Conflict
     {
@@ -124,8 +124,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Una colonna dello schema di una tabella (information_schema.columns): nome, tipo,
-    /// lunghezza massima (0 se la colonna non ne ha) e se ammette NULL.
+    /// A column of a table schema (information_schema.columns): name, type,
+    /// maximum length (0 if the column has none) and whether it allows NULL.
     /// </summary>
     public class SchemaField
     {

@@ -2,7 +2,7 @@ using System;
 
 namespace Beans
 {
-    /// <summary>Reazione avversa a una vaccinazione: il tipo è fissato alla creazione.</summary>
+    /// <summary>Adverse reaction to a vaccination: the type is set at creation.</summary>
     public class ReazioneAvversaVaccino
     {
         public ReazioneAvversaVaccino(TipoReazioneAvversa tipoReazione)

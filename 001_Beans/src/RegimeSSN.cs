@@ -2,7 +2,7 @@ using System;
 
 namespace Beans
 {
-    /// <summary>Regime SSN (tabella SSN) di un farmaco: concedibilità e ticket.</summary>
+    /// <summary>SSN regime (SSN table) of a drug: reimbursability and co-payment.</summary>
     public class RegimeSSN
     {
         public string Id { get; set; }
@@ -10,7 +10,7 @@ namespace Beans
         public string SiglaRegime { get; set; }
         public bool Attivo { get; set; }
         public bool Concedibile { get; set; }
-        /// <summary>Percentuale di ticket; 0 quando non indicata.</summary>
+        /// <summary>Co-payment percentage; 0 when not given.</summary>
         public int PercentualeTicket { get; set; }
         public DateTime? DataAggiornamento { get; set; }
     }

@@ -2,7 +2,7 @@ using Beans.Abstract;
 
 namespace Beans
 {
-    /// <summary>Iscrizione del paziente a un registro (codice "REG" + NumeroRegistro).</summary>
+    /// <summary>Patient's enrolment in a register (code "REG" + NumeroRegistro).</summary>
     public class Registro : AbstractAutorizzazione
     {
         public string NumeroRegistro { get; set; }

@@ -3,7 +3,7 @@ using Beans.Interface;
 
 namespace Beans
 {
-    /// <summary>Richiesta di prestazione riabilitativa o di altro tipo (cart_riabil).</summary>
+    /// <summary>Request for a rehabilitation or other service (cart_riabil).</summary>
     public class Richiesta
     {
         public string Id { get; set; }

@@ -3,8 +3,8 @@ using System;
 namespace Beans
 {
     /// <summary>
-    /// Riga di un'impegnativa (cart_righe_impegnative): rimanda alla prescrizione (terapia,
-    /// accertamento o riabilitazione) con IdPrescrizione. Come l'impegnativa registra le modifiche.
+    /// Row of a referral (cart_righe_impegnative): points to the prescription (therapy,
+    /// test or rehabilitation) through IdPrescrizione. Tracks changes like the referral.
     /// </summary>
     public class RigaImpegnativa : Modificabile
     {

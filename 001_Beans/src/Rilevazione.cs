@@ -4,8 +4,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Rilevazione tenuta come riga di cart_accert (Altezza, Peso, BMI): valore e unità di misura sono testo
-    /// come nella tabella (ac_val, ac_um), la nota è ac_mem.
+    /// Measurement kept as a row of cart_accert (Altezza, Peso, BMI): value and unit of measure are text
+    /// as in the table (ac_val, ac_um), the note is ac_mem.
     /// </summary>
     public abstract class Rilevazione
     {

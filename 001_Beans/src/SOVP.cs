@@ -4,8 +4,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Descrizione di cartella (cart_descriz): diario clinico di tipo soggettivo, obiettivo,
-    /// valutazione o piano, secondo Tipo.
+    /// Clinical record description (cart_descriz): a subjective, objective, assessment
+    /// or plan diary entry, by Tipo.
     /// </summary>
     public class SOVP
     {

@@ -3,7 +3,7 @@ using Beans.Interface;
 
 namespace Beans
 {
-    /// <summary>Voce di storia clinica (riga di cart_problemi) aggregata a un problema.</summary>
+    /// <summary>Clinical history entry (row of cart_problemi) aggregated to a problem.</summary>
     public class StoriaClinica
     {
         public string Id { get; set; }

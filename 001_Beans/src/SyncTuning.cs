@@ -4,8 +4,8 @@ using Beans.Abstract;
 namespace Beans
 {
     /// <summary>
-    /// Una prova di carico della sincronizzazione: quanti utenti, quanti thread e da quale
-    /// postazione.
+    /// A synchronization load test: how many users, how many threads and from which
+    /// workstation.
     /// </summary>
     public class SyncTuningTest : AbstractPropertyBean
     {
@@ -18,7 +18,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Un utente coinvolto in una prova, con il backend su cui sincronizza.
+    /// A user involved in a test, with the backend it synchronizes on.
     /// </summary>
     public class SyncTuningUser : AbstractPropertyBean
     {
@@ -37,7 +37,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// I tempi misurati per un paziente in una prova (millisecondi).
+    /// The times measured for a patient in a test (milliseconds).
     /// </summary>
     public class SyncTuningPatient
     {

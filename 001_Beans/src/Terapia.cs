@@ -4,8 +4,8 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Terapia prescritta (cart_terap): farmaco, posologia, fascia, durata, esenzione e flag di
-    /// prescrizione. Le date restano null finché non assegnate.
+    /// Prescribed therapy (cart_terap): drug, dosage, class, duration, exemption and prescription
+    /// flags. The dates stay null until assigned.
     /// </summary>
     public class Terapia
     {
@@ -41,12 +41,12 @@ namespace Beans
         public int? SomministrazioneGiornaliera { get; set; }
         public string UnitaPerSomministrazione { get; set; }
 
-        /// <summary>Fascia attuale (te_fascia) e originale (te_fascia_o): "A", "C", "H", "X"...</summary>
+        /// <summary>Current (te_fascia) and original (te_fascia_o) class: "A", "C", "H", "X"...</summary>
         public string Fascia { get; set; }
         public string FasciaOriginale { get; set; }
         public string TipoIniziale { get; set; }
         public string TipoFinale { get; set; }
-        /// <summary>"C" per le terapie continuative.</summary>
+        /// <summary>"C" for ongoing therapies.</summary>
         public string CodiceMwContinuativo { get; set; }
         public string CodiceMwIndotto { get; set; }
         public string Raggruppa { get; set; }

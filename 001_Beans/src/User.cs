@@ -3,9 +3,9 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans
 {
     /// <summary>
-    /// Utente Millewin. Nome è quello che scrivono gli adapter, cognome e nome separati da uno
-    /// spazio; le stampanti, StampaDiretta e il sostituto vengono dal JSON di users.ut_ini.
-    /// Tipo parte da TipoUtente.Undefined.
+    /// Millewin user. Nome is what the adapters write, surname and first name separated by a
+    /// space; the printers, StampaDiretta and the substitute come from the JSON of users.ut_ini.
+    /// Tipo starts as TipoUtente.Undefined.
     /// </summary>
     public class User : IUser
     {
@@ -21,7 +21,7 @@ namespace Beans
         public TipoUtente Tipo { get; set; }
 
         /// <summary>
-        /// Utente ospite (users.sono_ospite), letto solo per gli utenti tecnici.
+        /// Guest user (users.sono_ospite), read only for technical users.
         /// </summary>
         public bool SonoOspite { get; set; }
 
@@ -31,18 +31,18 @@ namespace Beans
         public string DefaultPrinterDematColl { get; set; }
 
         /// <summary>
-        /// 1 stampa diretta al salvataggio, ogni altro valore no.
+        /// 1 prints directly on save, any other value does not.
         /// </summary>
         public int StampaDiretta { get; set; }
 
         /// <summary>
-        /// Il medico che l'utente sta sostituendo; null quando non sostituisce nessuno.
+        /// The doctor the user is substituting for; null when substituting no one.
         /// </summary>
         public IdMwUser SostitutoAttualeIdMw { get; set; }
 
         /// <summary>
-        /// Un sostituto è censito dalla ASL quando ha un proprio codice regionale: allora può
-        /// essere lui l'intestatario dei lotti NRE.
+        /// A substitute is registered with the ASL when it has its own regional code: then it can
+        /// be the owner of the NRE batches.
         /// </summary>
         public bool IsSostitutoCensitoAsl
         {
@@ -50,7 +50,7 @@ namespace Beans
         }
 
         /// <summary>
-        /// I dati del medico che la trasformazione della ricetta dematerializzata legge.
+        /// The doctor data read by the electronic prescription transformation.
         /// </summary>
         public IPractitioner GetUserDemat()
         {

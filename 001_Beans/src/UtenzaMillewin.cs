@@ -4,10 +4,10 @@ using Utility;
 namespace Beans
 {
     /// <summary>
-    /// Dati di accesso di un utente (tabella users): abilitazione, attivazioni, medicina di
-    /// gruppo, ultimo accesso e scadenza della password, e le impostazioni di users.ut_ini.
-    /// Le date e la durata restano null quando non lette: chi le scrive lascia allora il valore
-    /// già presente nella riga.
+    /// Access data of a user (users table): enabling, activations, group
+    /// practice, last login and password expiry, and the settings of users.ut_ini.
+    /// The dates and the duration stay null when not read: the writer then keeps the value
+    /// already in the row.
     /// </summary>
     public class UtenzaMillewin
     {

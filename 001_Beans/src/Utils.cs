@@ -5,11 +5,11 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans
 {
     /// <summary>
-    /// Conversioni tra gli enum dei bean e i codici di testo delle colonne Millewin. Ogni coppia
-    /// è simmetrica: il codice scritto da una conversione è riletto dall'altra nello stesso
-    /// valore. Un codice sconosciuto, vuoto o null dà null (o string.Empty per le conversioni
-    /// verso il testo di un valore nullo), così l'adapter non aggiunge filtri e non scrive valori
-    /// inventati.
+    /// Conversions between the bean enums and the text codes of the Millewin columns. Each pair
+    /// is symmetric: the code written by one conversion is read back by the other as the same
+    /// value. An unknown, empty or null code gives null (or string.Empty for conversions
+    /// of a null value to text), so the adapter adds no filters and writes no made-up
+    /// values.
     /// </summary>
     public static class Utils
     {
@@ -70,7 +70,7 @@ namespace Beans
         #region Paziente
 
         /// <summary>
-        /// pazienti.pa_convenzione. Null dà string.Empty: il filtro per convenzione non si applica.
+        /// pazienti.pa_convenzione. Null gives string.Empty: the agreement filter is not applied.
         /// </summary>
         public static string ConvertConvenzione(Convenzione? convenzione)
         {
@@ -99,7 +99,7 @@ namespace Beans
         }
 
         /// <summary>
-        /// nos_002.motivo_revoca. Null (nessuna revoca) e Altro danno string.Empty.
+        /// nos_002.motivo_revoca. Null (no revocation) and Altro give string.Empty.
         /// </summary>
         public static string ConvertStatoRevoca(StatoRevoca? stato)
         {
@@ -133,7 +133,7 @@ namespace Beans
         }
 
         /// <summary>
-        /// autorizzazioni.attivata della riga SOLE_mmg_1.
+        /// autorizzazioni.attivata of the SOLE_mmg_1 row.
         /// </summary>
         public static string ConvertPrivacySole(PrivacySole privacy)
         {
@@ -151,7 +151,7 @@ namespace Beans
         }
 
         /// <summary>
-        /// La lettera del tipo di assistito, senza il "_" che l'adapter mette davanti in cod_ese.
+        /// The letter of the patient type, without the "_" the adapter puts before it in cod_ese.
         /// </summary>
         public static string TipoAssistitoToString(TipoAssistito? tipo)
         {
@@ -202,7 +202,7 @@ namespace Beans
         #region Cartella clinica
 
         /// <summary>
-        /// cart_accert.ac_prn. Null dà string.Empty, che le ricerche dei soli stampabili escludono.
+        /// cart_accert.ac_prn. Null gives string.Empty, which searches for printable items exclude.
         /// </summary>
         public static string ConvertAssociabilita(Associabilita? associabilita)
         {
@@ -276,8 +276,8 @@ namespace Beans
         }
 
         /// <summary>
-        /// cart_vaccini.fatto_io: S eseguito in studio, A eseguito in studio con vaccino fornito
-        /// dall'ASL, X eseguito altrove. Senza luogo il flag resta vuoto.
+        /// cart_vaccini.fatto_io: S given at the practice, A given at the practice with a vaccine supplied
+        /// by the ASL, X given elsewhere. Without a place the flag stays empty.
         /// </summary>
         public static string LuogoEsecuzioneVaccinoToString(LuogoEsecuzioneVaccino? luogo, bool? fornitoDaAsl)
         {
@@ -293,8 +293,8 @@ namespace Beans
         }
 
         /// <summary>
-        /// Il contrario di LuogoEsecuzioneVaccinoToString: la chiave è il luogo, il valore dice se
-        /// il vaccino è fornito dall'ASL (null quando il luogo è altrove o non c'è).
+        /// The reverse of LuogoEsecuzioneVaccinoToString: the key is the place, the value tells whether
+        /// the vaccine is supplied by the ASL (null when the place is elsewhere or missing).
         /// </summary>
         public static KeyValuePair<LuogoEsecuzioneVaccino?, bool?> StringToLuogoEsecuzioneVaccino(string fattoIo)
         {
@@ -312,8 +312,8 @@ namespace Beans
         #region Utenti (figure.fi_funz)
 
         /// <summary>
-        /// La lettera di figure.fi_funz: T medico, S guardia/specialista, C collaboratore/
-        /// infermiere, A undefined/utente. Gli altri ruoli non hanno una lettera in figure e danno
+        /// The letter of figure.fi_funz: T doctor, S on-call/specialist, C associate/
+        /// nurse, A undefined/user. The other roles have no letter in figure and give
         /// string.Empty.
         /// </summary>
         public static string TipoUtenteToString(TipoUtente tipo)
@@ -331,8 +331,8 @@ namespace Beans
         #endregion
 
         /// <summary>
-        /// Il codice come sta nella colonna, senza spazi di riempimento (le colonne char li
-        /// aggiungono) e maiuscolo; null diventa stringa vuota.
+        /// The code as stored in the column, without padding spaces (char columns add
+        /// them) and upper-cased; null becomes an empty string.
         /// </summary>
         private static string Codice(string valore)
         {

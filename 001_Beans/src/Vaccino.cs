@@ -5,9 +5,9 @@ using Beans.Interface;
 namespace Beans
 {
     /// <summary>
-    /// Vaccinazione del paziente (cart_vaccini) con le informazioni aggiuntive tenute in
-    /// cart_virtual: sito e via di somministrazione, campagna, luogo, categorie di rischio,
-    /// reazioni avverse, dati dell'anagrafe vaccinale.
+    /// Patient's vaccination (cart_vaccini) with the extra information kept in
+    /// cart_virtual: administration site and route, campaign, place, risk categories,
+    /// adverse reactions, vaccination registry data.
     /// </summary>
     public class Vaccino
     {

@@ -1,7 +1,7 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- La ricetta completata per l'invio come CDA2 (HL7 v3): NRE in id (2.16.840.1.113883.2.9.4.3.9),
-     tipo in code (LOINC 57833-6 farmaceutica, 57832-8 specialistica), assistito, medico firmatario
-     (author), intestatario dei lotti NRE (participant RESP) e le prestazioni o i farmaci in una sezione di testo. -->
+<!-- The completed prescription for sending as CDA2 (HL7 v3): NRE in id (2.16.840.1.113883.2.9.4.3.9),
+     type in code (LOINC 57833-6 pharmaceutical, 57832-8 specialist), patient, signing doctor
+     (author), holder of the NRE batches (participant RESP) and the services or drugs in a text section. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns="urn:hl7-org:v3">
   <xsl:output method="xml" encoding="utf-8" indent="yes"/>
   <xsl:variable name="imp" select="/*/Elenco_impegnative/IMPEGNATIVA"/>

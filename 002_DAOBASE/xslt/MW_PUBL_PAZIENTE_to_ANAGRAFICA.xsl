@@ -1,6 +1,6 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- L'anagrafica dell'assistito (Publ_Paziente di Millewin) in forma piatta, con l'Intestazione
-     dove il chiamante aggiunge il software inviante e il progetto. -->
+<!-- The patient's personal data (Millewin's Publ_Paziente) in flat form, with the Intestazione
+     where the caller adds the sending software and the project. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
   <xsl:output method="xml" encoding="utf-8"/>
   <xsl:template match="/">

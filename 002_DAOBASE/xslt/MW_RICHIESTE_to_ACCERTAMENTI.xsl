@@ -1,7 +1,7 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- Le richieste di Millewin (Elenco_richieste/RICHIESTA) diventano l'elenco delle prestazioni da
-     prescrivere (Elenco_prescrizioni_accertamenti/ACCERTAMENTO); il resto del documento resta com'è.
-     Una ricetta senza richieste (a testo libero) esce senza elenco. -->
+<!-- Millewin's requests (Elenco_richieste/RICHIESTA) become the list of services to
+     prescribe (Elenco_prescrizioni_accertamenti/ACCERTAMENTO); the rest of the document is kept as is.
+     A prescription without requests (free text) comes out without a list. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
   <xsl:output method="xml" encoding="utf-8"/>
   <xsl:template match="@*|node()">

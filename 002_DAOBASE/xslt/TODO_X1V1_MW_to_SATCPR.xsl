@@ -1,8 +1,8 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- Lo scheletro dei metadati IHE XDS.b (ebRIM 3.0) di un invio: SubmissionSet (RegistryPackage con
-     contentTypeCode, uniqueId e patientId), la sua classificazione, il documento (ExtrinsicObject con
-     classCode, typeCode, formatCode, confidentialityCode, stato, uniqueId e patientId) e l'associazione.
-     Gli id, i codici e i nomi li scrive GetMetadatiIHE; qui solo il paziente, dall'anagrafica. -->
+<!-- The IHE XDS.b (ebRIM 3.0) metadata skeleton of a submission: SubmissionSet (RegistryPackage with
+     contentTypeCode, uniqueId and patientId), its classification, the document (ExtrinsicObject with
+     classCode, typeCode, formatCode, confidentialityCode, status, uniqueId and patientId) and the association.
+     GetMetadatiIHE writes the ids, codes and names; here only the patient, from the personal data. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform"
     xmlns:lcm="urn:oasis:names:tc:ebxml-regrep:xsd:lcm:3.0" xmlns:rim="urn:oasis:names:tc:ebxml-regrep:xsd:rim:3.0">
   <xsl:output method="xml" encoding="utf-8"/>

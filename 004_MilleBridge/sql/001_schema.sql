@@ -1,13 +1,13 @@
--- Funzioni SQL che le query del codice chiamano.
--- now_ts(): l'istante corrente senza fuso orario (DEFAULT delle colonne data_upd/time_last).
+-- SQL functions called by the code's queries.
+-- now_ts(): the current instant without time zone (DEFAULT of the data_upd/time_last columns).
 CREATE OR REPLACE FUNCTION now_ts() RETURNS timestamp without time zone
     LANGUAGE sql STABLE AS $$ SELECT localtimestamp $$;
--- ymd(anno, mese, giorno): la data di quel giorno.
+-- ymd(year, month, day): the date of that day.
 CREATE OR REPLACE FUNCTION ymd(integer, integer, integer) RETURNS date
     LANGUAGE sql IMMUTABLE AS $$ SELECT make_date($1, $2, $3) $$;
 
--- Schema del database (PostgreSQL), scritto dalle classi di MilleBridge.DBModel: tabella = classe, colonna = proprietà.
--- Chiavi primarie come le elenca MilleBridgeUtility._condition.
+-- Database schema (PostgreSQL), written from the MilleBridge.DBModel classes: table = class, column = property.
+-- Primary keys as MilleBridgeUtility._condition lists them.
 
 CREATE TABLE comu_diz_upd (
   code1 text,

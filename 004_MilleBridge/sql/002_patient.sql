@@ -1,21 +1,21 @@
--- Funzioni e viste che le query degli adapter di paziente e cartella (004) chiamano, oltre a 001_schema.sql.
+-- Functions and views called by the queries of the patient and clinical record adapters (004), besides 001_schema.sql.
 
--- patindex(modello, testo): posizione (da 1) della prima occorrenza del modello LIKE nel testo, 0 se non c'è (null se il testo è null),
--- come la usa VaccinoAdapter: patindex('%/%', substr(valore, 51, 10)).
+-- patindex(pattern, text): position (from 1) of the first match of the LIKE pattern in the text, 0 if none (null if the text is null),
+-- as VaccinoAdapter uses it: patindex('%/%', substr(valore, 51, 10)).
 CREATE OR REPLACE FUNCTION patindex(text, text) RETURNS integer
     LANGUAGE sql IMMUTABLE AS $$
     SELECT CASE WHEN $2 IS NULL THEN NULL WHEN left($1, 1) <> '%' THEN CASE WHEN $2 LIKE $1 THEN 1 ELSE 0 END
                 ELSE coalesce((SELECT i FROM generate_series(1, length($2)) i WHERE substr($2, i) LIKE substr($1, 2) ORDER BY i LIMIT 1), 0) END
 $$;
 
--- string(a, b, ...): concatena gli argomenti, null come stringa vuota, come la usa FarmacoAdapter:
--- string(coalesce(classe, ''), '', '') e left(string(coalesce(forma, ''), '00', ''), 2) (forma di due caratteri).
+-- string(a, b, ...): concatenates the arguments, null as an empty string, as FarmacoAdapter uses it:
+-- string(coalesce(classe, ''), '', '') and left(string(coalesce(forma, ''), '00', ''), 2) (a two-character forma).
 CREATE OR REPLACE FUNCTION string(VARIADIC text[]) RETURNS text
     LANGUAGE sql IMMUTABLE AS $$ SELECT array_to_string($1, '') $$;
 
--- data_open è la data (giorno) della voce e ora la sua ora "HH:mm": gli adapter scrivono data_open e ora dallo stesso istante
--- e in lettura sommano ora a data_open (AbstractAccertamentoAdapter, VisitaAdapter, ...), e cercano per data_open = mezzanotte
--- del giorno (MisureAdapter): nelle tabelle che hanno ora, data_open è di tipo date.
+-- data_open is the date (day) of the entry and ora its time "HH:mm": the adapters write data_open and ora from the same instant
+-- and on reading add ora to data_open (AbstractAccertamentoAdapter, VisitaAdapter, ...), and search by data_open = midnight
+-- of the day (MisureAdapter): in the tables that have ora, data_open is of type date.
 ALTER TABLE cart_accert ALTER COLUMN data_open TYPE date;
 ALTER TABLE cart_certif ALTER COLUMN data_open TYPE date;
 ALTER TABLE cart_consig ALTER COLUMN data_open TYPE date;

@@ -1,7 +1,7 @@
--- Il codice del paziente segue pazienti: cancellazione (AbstractPatientAdapter.deletePatient, DeletePatient e la
--- cancellazione dell'accorpamento) e cambio di codice (PazienteAdapter.ChangePatientCode) toccano solo pazienti, e
--- si aspettano che il database porti con sé nos_002 e la cartella. Chiavi esterne dove nessun job e nessun test
--- scrive righe di un paziente che non è in pazienti (il codice scrive pazienti per primo: non serve DEFERRABLE).
+-- The patient code follows pazienti: deletion (AbstractPatientAdapter.deletePatient, DeletePatient and the
+-- merge deletion) and code change (PazienteAdapter.ChangePatientCode) touch only pazienti, and
+-- expect the database to carry nos_002 and the clinical record along. Foreign keys where no job and no test
+-- writes rows of a patient that is not in pazienti (the code writes pazienti first: no DEFERRABLE needed).
 ALTER TABLE nos_002 ADD CONSTRAINT nos_002_codice_paz FOREIGN KEY (codice) REFERENCES pazienti (codice) ON UPDATE CASCADE ON DELETE CASCADE;
 ALTER TABLE autorizzazioni ADD CONSTRAINT autorizzazioni_codice_paz FOREIGN KEY (codice) REFERENCES pazienti (codice) ON UPDATE CASCADE ON DELETE CASCADE;
 ALTER TABLE cart_profilo ADD CONSTRAINT cart_profilo_codice_paz FOREIGN KEY (codice) REFERENCES pazienti (codice) ON UPDATE CASCADE ON DELETE CASCADE;
@@ -10,9 +10,9 @@ ALTER TABLE cart_visite ADD CONSTRAINT cart_visite_codice_paz FOREIGN KEY (codic
 ALTER TABLE cart_origine_accert ADD CONSTRAINT cart_origine_accert_codice_paz FOREIGN KEY (codice) REFERENCES pazienti (codice) ON UPDATE CASCADE ON DELETE CASCADE;
 ALTER TABLE cart_registri ADD CONSTRAINT cart_registri_codice_paz FOREIGN KEY (codice) REFERENCES pazienti (codice) ON UPDATE CASCADE ON DELETE CASCADE;
 
--- Le altre tabelle della cartella non possono avere la chiave: i job della cartella dell'esempio (dopo patient-del) e i
--- loro test vi salvano righe di pazienti che non sono in pazienti. Le stesse azioni (ON UPDATE/ON DELETE CASCADE) le fa
--- questo trigger, che non chiede che il paziente ci sia.
+-- The other clinical record tables cannot have the key: the example's clinical record jobs (after patient-del) and
+-- their tests save rows there for patients that are not in pazienti. This trigger does the same actions
+-- (ON UPDATE/ON DELETE CASCADE) without requiring the patient to exist.
 CREATE OR REPLACE FUNCTION pazienti_codice_segue() RETURNS trigger
     LANGUAGE plpgsql AS $$
 DECLARE t text;

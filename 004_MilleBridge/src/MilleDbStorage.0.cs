@@ -7,26 +7,26 @@ using log4net;
 namespace MilleBridge
 {
     /// <summary>
-    /// Membri privati comuni alle altre parti di MilleDbStorage: logger, costanti e tabelle di
-    /// default usate dall'inserimento condizionale e dall'accorpamento dei pazienti.
+    /// Private members shared by the other parts of MilleDbStorage: logger, constants and default
+    /// tables used by the conditional insert and by patient merging.
     /// </summary>
     public partial class MilleDbStorage : BaseDao, IDisposable
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(MilleDbStorage));
 
         /// <summary>
-        /// Data "vuota" (01/01/0001, DateTime.MinValue): un campo data con questo valore viene
-        /// scritto sul DB come NULL.
+        /// "Empty" date (01/01/0001, DateTime.MinValue): a date field with this value is
+        /// written to the DB as NULL.
         /// </summary>
         private static readonly DateTime Jan1st0001 = new DateTime(1, 1, 1);
 
         /// <summary>
-        /// Segnaposto del template di inserimento condizionale del provider (ConditionalSqlInsert)
-        /// e suffisso dei parametri della chiave nella relativa WHERE: la chiave compare due volte
-        /// (controllo di esistenza interno e lettura finale di data_upd), ognuna con parametri
-        /// propri (es. @codice_inner, @codice_outer). setParameterOncommand toglie il suffisso per
-        /// ritrovare la colonna della riga, quindi nessun suffisso deve chiudere il nome di una
-        /// colonna.
+        /// Placeholders of the provider's conditional insert template (ConditionalSqlInsert)
+        /// and suffixes of the key parameters in the matching WHERE: the key appears twice
+        /// (inner existence check and final read of data_upd), each time with its own
+        /// parameters (e.g. @codice_inner, @codice_outer). setParameterOncommand strips the suffix
+        /// to find the row's column, so no suffix may end the name of a
+        /// column.
         /// </summary>
         private readonly Dictionary<string, string> suffixMap = new Dictionary<string, string>()
         {
@@ -35,8 +35,8 @@ namespace MilleBridge
         };
 
         /// <summary>
-        /// Tabelle del paziente accorpate da AccorpaPazienti quando il chiamante non passa una
-        /// lista: anagrafica, nosologica e problemi per primi, poi i dati della cartella.
+        /// Patient tables merged by AccorpaPazienti when the caller passes no
+        /// list: personal data, nosological data and problems first, then the clinical record data.
         /// </summary>
         private readonly List<string> listaTabelleMergeDefault = new List<string>()
         {
@@ -70,9 +70,9 @@ namespace MilleBridge
         };
 
         /// <summary>
-        /// True se nel catalogo di PostgreSQL esiste una tabella (o vista) con questo nome, in uno
-        /// schema visibile dalla sessione (search_path). Il nome viene confrontato in minuscolo,
-        /// come PostgreSQL salva i nomi non quotati.
+        /// True if the PostgreSQL catalogue has a table (or view) with this name, in a
+        /// schema visible to the session (search_path). The name is compared in lower case,
+        /// as PostgreSQL stores unquoted names.
         /// </summary>
         public bool tableExists(string tableName)
         {

@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 namespace MilleMessage
 {
     /// <summary>
-    /// Interfaccia COM del modulo messaggi utente: i metodi che il programma ospite chiama sulla
-    /// maschera MilleMessage (che la espone con ClassInterfaceType.None).
+    /// COM interface of the user message module: the methods the host program calls on the
+    /// MilleMessage form (which exposes it with ClassInterfaceType.None).
     /// </summary>
     [ComVisible(true)]
     [Guid("D9C051BC-6F88-47B2-A168-D4F0DEBE5788")]
@@ -12,23 +12,23 @@ namespace MilleMessage
     public interface iInterface
     {
         /// <summary>
-        /// Mostra la maschera non modale (non in primo piano).
+        /// Shows the form as modeless (not topmost).
         /// </summary>
         void Show();
 
         /// <summary>
-        /// Mostra la maschera e attende la chiusura (o il primo click) elaborando i messaggi.
+        /// Shows the form and waits for it to close (or for the first click), processing messages.
         /// </summary>
-        /// <param name="btnText">Testo del tasto OK</param>
+        /// <param name="btnText">Text of the OK button</param>
         void ShowUntilDisposed(string btnText);
 
         /// <summary>
-        /// True se l'utente ha spuntato "Non mostrare più".
+        /// True if the user ticked "Non mostrare più".
         /// </summary>
         bool IsRequestedToHideThisMessage();
 
         /// <summary>
-        /// Azione da eseguire dopo la chiusura della maschera (es. "doUpdate").
+        /// Action to run after the form closes (e.g. "doUpdate").
         /// </summary>
         string GetEventualPostAction();
     }

@@ -1,13 +1,13 @@
 namespace Utility
 {
     /// <summary>
-    /// Configurazioni salvate in JSON nel database.
+    /// Configurations saved as JSON in the database.
     /// </summary>
     public static class ConfigManager
     {
         /// <summary>
-        /// Impostazioni personali di un utente, salvate come JSON nel campo ut_ini: stampanti
-        /// predefinite per tipo di ricetta, stampa diretta al salvataggio e sostituto attuale.
+        /// A user's personal settings, saved as JSON in the ut_ini field: default printers
+        /// per prescription type, direct printing on save and the current substitute.
         /// </summary>
         public class UserExtraInfo
         {

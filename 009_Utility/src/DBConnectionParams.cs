@@ -3,9 +3,9 @@ using System.Data.Common;
 namespace Utility
 {
     /// <summary>
-    /// Parametri di connessione a un database: server, porta, database, credenziali, nome del
-    /// provider ADO.NET (quello che DbProviderFactories e ProviderFactory riconoscono: "Npgsql",
-    /// "System.Data.SqlClient", altrimenti Firebird) e timeout in secondi dei comandi.
+    /// Connection parameters of a database: server, port, database, credentials, name of the
+    /// ADO.NET provider (as DbProviderFactories and ProviderFactory know it: "Npgsql",
+    /// "System.Data.SqlClient", otherwise Firebird) and command timeout in seconds.
     /// </summary>
     public class DBConnectionParams
     {
@@ -22,8 +22,8 @@ namespace Utility
         public string Region { get; set; }
 
         /// <summary>
-        /// Il database dei dati clinici è PostgreSQL: il provider predefinito è Npgsql sulla porta
-        /// 5432, con il timeout predefinito di ADO.NET (30 secondi).
+        /// The clinical data database is PostgreSQL: the default provider is Npgsql on port
+        /// 5432, with the ADO.NET default timeout (30 seconds).
         /// </summary>
         public DBConnectionParams()
         {
@@ -33,7 +33,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// La stringa di connessione nella forma del provider, es. per Npgsql
+        /// The connection string in the provider's format, e.g. for Npgsql
         /// "Host=127.0.0.1;Port=5432;Database=milleps;Username=dba;Password=...;Command Timeout=30".
         /// </summary>
         public string ConnectionString()

@@ -10,29 +10,29 @@ using Utility.IniFiles.Light;
 namespace Utility
 {
     /// <summary>
-    /// Funzioni di utilità generali: controlli sui testi, parametri del database dal file
-    /// freenetsrv.ini, codici ministeriali dei farmaci, hash e buffer di stampa.
+    /// General utility functions: text checks, database parameters from the
+    /// freenetsrv.ini file, ministerial drug codes, hashes and print buffers.
     /// </summary>
     public static class GenericUtils
     {
         /// <summary>
-        /// Nome della sezione (DSN) del database dei dati clinici dello studio in freenetsrv.ini.
+        /// Name of the section (DSN) of the practice's clinical data database in freenetsrv.ini.
         /// </summary>
         public const string MILLE_DSN = "milleps";
 
         /// <summary>
-        /// File di configurazione con una sezione per DSN (HostName, DataBaseName, UserName,
-        /// UserPassword, PortNumber), cercato accanto all'assembly in esecuzione.
+        /// Configuration file with one section per DSN (HostName, DataBaseName, UserName,
+        /// UserPassword, PortNumber), looked up next to the executing assembly.
         /// </summary>
         public const string CFG_FILE_NAME = "freenetsrv.ini";
 
         /// <summary>
-        /// Alfabeto in base 32 del codice farmaceutico (Code 32): le cifre e le consonanti.
+        /// Base 32 alphabet of the pharmaceutical code (Code 32): the digits and the consonants.
         /// </summary>
         private const string MINSAN_BASE32 = "0123456789BCDFGHJKLMNPQRSTUVWXYZ";
 
         /// <summary>
-        /// Vero se il testo non è vuoto ed è fatto solo di cifre 0-9.
+        /// True if the text is not empty and is made only of the digits 0-9.
         /// </summary>
         public static bool IsNumeric(string text)
         {
@@ -48,8 +48,8 @@ namespace Utility
         }
 
         /// <summary>
-        /// Valore logico di un flag testuale: "1", "S", "SI", "Y", "YES", "T", "TRUE", "V", "VERO"
-        /// (senza distinzione di maiuscole e spazi) sono veri, tutto il resto, null compreso, falso.
+        /// Boolean value of a text flag: "1", "S", "SI", "Y", "YES", "T", "TRUE", "V", "VERO"
+        /// (ignoring case and spaces) are true, everything else, null included, is false.
         /// </summary>
         public static bool string2logic(string value)
         {
@@ -74,7 +74,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// Il DSN del database dei dati clinici dello studio.
+        /// The DSN of the practice's clinical data database.
         /// </summary>
         public static string MilleDbCnnString()
         {
@@ -82,7 +82,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// Parametri di connessione della sezione dns_name di freenetsrv.ini accanto all'assembly.
+        /// Connection parameters from the dns_name section of freenetsrv.ini next to the assembly.
         /// Returns null when the file does not exist. A missing dns_name section or key falls into
         /// the catch, which fills in fixed defaults for every field.
         /// </summary>
@@ -119,8 +119,8 @@ namespace Utility
         }
 
         /// <summary>
-        /// Codice ministeriale (AIC, 9 cifre) nella forma in base 32 del Code 32: 6 caratteri,
-        /// es. "000279900" dà "008KBW".
+        /// Ministerial code (AIC, 9 digits) in the base 32 form of Code 32: 6 characters,
+        /// e.g. "000279900" gives "008KBW".
         /// </summary>
         public static string MinsanToBase32(string minsan)
         {
@@ -137,7 +137,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// Inverso di MinsanToBase32: il codice ministeriale su 9 cifre con gli zeri iniziali.
+        /// Inverse of MinsanToBase32: the 9-digit ministerial code with leading zeros.
         /// </summary>
         public static string Base32ToMinsan(string base32)
         {
@@ -153,9 +153,9 @@ namespace Utility
         }
 
         /// <summary>
-        /// Vero per un numero civico: un numero, eventualmente seguito da una barra o un trattino e
-        /// da un esponente di lettere o cifre ("12", "12A", "12/B", "12 bis", "3-5"), oppure "SNC"
-        /// (senza numero civico).
+        /// True for a house number: a number, optionally followed by a slash or a dash and
+        /// by a suffix of letters or digits ("12", "12A", "12/B", "12 bis", "3-5"), or "SNC"
+        /// (no house number).
         /// </summary>
         public static bool IsCivicNumber(string civic)
         {
@@ -170,7 +170,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// MD5 dei byte UTF-8 del testo, in esadecimale minuscolo (32 caratteri).
+        /// MD5 of the text's UTF-8 bytes, in lowercase hexadecimal (32 characters).
         /// </summary>
         public static string GetMD5HashFromString(string text)
         {
@@ -187,10 +187,10 @@ namespace Utility
         }
 
         /// <summary>
-        /// Legge un buffer di stampa delle code: un messaggio MIME (come lo scrive Tools.MimeEncode)
-        /// con una parte in base64. Restituisce il Content-Type della parte come chiave e il suo
-        /// contenuto base64 come valore. Un buffer senza intestazioni MIME è preso come solo
-        /// contenuto base64, con tipo vuoto.
+        /// Reads a queue print buffer: a MIME message (as Tools.MimeEncode writes it)
+        /// with a base64 part. Returns the part's Content-Type as the key and its
+        /// base64 content as the value. A buffer with no MIME headers is taken as plain
+        /// base64 content, with an empty type.
         /// </summary>
         public static KeyValuePair<string, string> GetPrintStream(string printBuffer)
         {
@@ -202,7 +202,7 @@ namespace Utility
 
             string delimiter = "--" + boundaryMatch.Groups[1].Value.Trim();
             string[] parts = text.Split(new string[] { delimiter }, StringSplitOptions.None);
-            // parts[0] è l'intestazione del messaggio, l'ultima parte inizia con "--" (chiusura)
+            // parts[0] is the message header, the last part starts with "--" (closing)
             for (int i = 1; i < parts.Length; i++)
             {
                 string part = parts[i];

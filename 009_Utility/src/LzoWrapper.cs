@@ -6,9 +6,9 @@ using System.Text;
 namespace Utility
 {
     /// <summary>
-    /// Compressione LZO1X degli allegati salvati come testo (stile millepat). Il flusso segue il
-    /// formato LZO1X: sequenze di letterali alternate a match M3 (distanza fino a 16384 byte), e
-    /// la chiusura 0x11 0x00 0x00; qualunque decompressore LZO1X lo legge.
+    /// LZO1X compression of attachments saved as text (millepat style). The stream follows the
+    /// LZO1X format: literal runs alternating with M3 matches (distance up to 16384 bytes), and
+    /// the 0x11 0x00 0x00 terminator; any LZO1X decompressor reads it.
     /// </summary>
     public class LzoWrapper
     {
@@ -17,8 +17,8 @@ namespace Utility
         private const int HASH_BITS = 14;
 
         /// <summary>
-        /// Comprime i byte in LZO1X e li restituisce come testo: in base64 se useBase64, altrimenti
-        /// in esadecimale maiuscolo (due cifre per byte).
+        /// Compresses the bytes with LZO1X and returns them as text: base64 if useBase64, otherwise
+        /// uppercase hexadecimal (two digits per byte).
         /// </summary>
         public string EncryptToLzoString(byte[] data, bool useBase64)
         {
@@ -41,8 +41,8 @@ namespace Utility
 
             int pos = 0;
             int literalStart = 0;
-            // posizione nell'output del primo byte di distanza dell'ultimo match: i suoi 2 bit
-            // bassi dicono quanti letterali (1-3) seguono il match
+            // output position of the first distance byte of the last match: its 2 low
+            // bits tell how many literals (1-3) follow the match
             long lastMatchStateByte = -1;
 
             while (pos + MIN_MATCH <= input.Length)
@@ -67,7 +67,7 @@ namespace Utility
                 WriteLiterals(output, input, literalStart, pos - literalStart, ref lastMatchStateByte);
                 lastMatchStateByte = WriteMatch(output, length, pos - candidate);
 
-                // aggiorna la tabella anche dentro il match, così i match successivi lo trovano
+                // update the table inside the match too, so later matches can find it
                 int end = pos + length;
                 for (pos = pos + 1; pos < end && pos + MIN_MATCH <= input.Length; pos++)
                     head[Hash(input, pos)] = pos;
@@ -77,7 +77,7 @@ namespace Utility
 
             WriteLiterals(output, input, literalStart, input.Length - literalStart, ref lastMatchStateByte);
 
-            // fine flusso: M4 con distanza 0
+            // end of stream: M4 with distance 0
             output.WriteByte(0x11);
             output.WriteByte(0x00);
             output.WriteByte(0x00);
@@ -97,7 +97,7 @@ namespace Utility
 
             if (lastMatchStateByte < 0 && output.Length == 0)
             {
-                // prima sequenza del flusso
+                // first run of the stream
                 if (count <= 238)
                     output.WriteByte((byte)(17 + count));
                 else
@@ -105,7 +105,7 @@ namespace Utility
             }
             else if (count <= 3)
             {
-                // da 1 a 3 letterali dopo un match: nei 2 bit bassi del match
+                // 1 to 3 literals after a match: in the match's 2 low bits
                 byte[] buffer = output.GetBuffer();
                 buffer[lastMatchStateByte] = (byte)(buffer[lastMatchStateByte] | count);
             }
@@ -136,7 +136,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// Lunghezza estesa: il byte marcatore, tanti zeri quante volte 255 e il resto (da 1 a 255).
+        /// Extended length: the marker byte, one zero per 255 and the remainder (1 to 255).
         /// </summary>
         private static void WriteLongLength(MemoryStream output, byte marker, int remainder)
         {

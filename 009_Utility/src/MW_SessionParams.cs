@@ -3,8 +3,8 @@ using Microsoft.Win32;
 namespace Utility
 {
     /// <summary>
-    /// Parametri della sessione di lavoro che il programma ospite (Millewin) pubblica per le
-    /// librerie, es. il token JWT di sincronizzazione o il PIN della carta: valori stringa sotto
+    /// Work session parameters that the host program (Millewin) publishes for the
+    /// libraries, e.g. the sync JWT token or the card PIN: string values under
     /// HKEY_CURRENT_USER\SOFTWARE\Elvetia-Dedalus\MW_SESSION.
     /// </summary>
     public static class MW_SessionParams
@@ -12,7 +12,7 @@ namespace Utility
         public const string SESSION_KEY = @"SOFTWARE\Elvetia-Dedalus\MW_SESSION";
 
         /// <summary>
-        /// Il valore del parametro, null se non c'è.
+        /// The parameter's value, null if it is missing.
         /// </summary>
         public static string Get(string name)
         {

@@ -1,12 +1,12 @@
 namespace Utility
 {
     /// <summary>
-    /// Codice di attivazione di Millewin: qui non si può verificare, quindi ogni codice è rifiutato.
+    /// Millewin activation code: it cannot be verified here, so every code is rejected.
     /// </summary>
     public static class MilleAbilitazione
     {
         /// <summary>
-        /// Sempre stringa vuota: il codice è rifiutato.
+        /// Always an empty string: the code is rejected.
         /// </summary>
         public static string GetCodiceAbilitazione(string codice)
         {

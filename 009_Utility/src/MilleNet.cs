@@ -5,10 +5,10 @@ using System.Data.Common;
 namespace Utility
 {
     /// <summary>
-    /// Anagrafica centrale MilleNet: per ogni utente (userid o codice fiscale) il back end che ne
-    /// ospita i dati. Legge la tabella millenet_utenti (userid, codice_fiscale,
+    /// MilleNet central registry: for each user (userid or tax code) the back end that
+    /// hosts their data. Reads the millenet_utenti table (userid, codice_fiscale,
     /// backend_ip_address, backend_db_name, backend_port_number, backend_user_name,
-    /// backend_user_password, regione) del database indicato dai parametri di connessione.
+    /// backend_user_password, regione) of the database given by the connection parameters.
     /// </summary>
     public class MilleNet : IDisposable
     {
@@ -28,8 +28,8 @@ namespace Utility
         }
 
         /// <summary>
-        /// Cerca l'utente per codice fiscale (isCodiceFiscale) o per userid e ne carica il back end.
-        /// Se non c'è, le proprietà restano vuote.
+        /// Looks up the user by tax code (isCodiceFiscale) or by userid and loads their back end.
+        /// If the user is not found, the properties stay empty.
         /// </summary>
         public void Retrieve(string username, bool isCodiceFiscale)
         {

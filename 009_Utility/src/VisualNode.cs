@@ -3,9 +3,9 @@ using System.Collections;
 namespace Utility
 {
     /// <summary>
-    /// Un nodo di un documento XML come lo mostra un albero: nome, livello di rientro e attributi.
-    /// NodeName nasce dal nome del nodo; per un nodo di testo XmlParser lo sostituisce con il
-    /// testo.
+    /// A node of an XML document as shown in a tree: name, indent level and attributes.
+    /// NodeName starts as the node name; for a text node XmlParser replaces it with the
+    /// text.
     /// </summary>
     public class VisualNode
     {

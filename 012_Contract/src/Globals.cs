@@ -1,12 +1,12 @@
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Riferimenti condivisi impostati dal programma ospite all'avvio.
+    /// Shared references set by the host program at startup.
     /// </summary>
     public static class Globals
     {
         /// <summary>
-        /// Istanza dell'ospite; null finché l'ospite non la imposta.
+        /// Host instance; null until the host sets it.
         /// </summary>
         public static IMillewin Millewin { get; set; }
     }

@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Certificati per nome, a livello di nazione o di ASL, e dallo store per numero di serie.
+    /// Certificates by name, at country or ASL level, and from the store by serial number.
     /// </summary>
     public interface ICertificateManager
     {

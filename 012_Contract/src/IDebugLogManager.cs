@@ -4,8 +4,8 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Scrittura dei log: file di richiesta/risposta e file generici (in sovrascrittura o in
-    /// accodamento) e log per livello su un repository log4net indicato per nome.
+    /// Log writing: request/response files and generic files (overwritten or
+    /// appended) and per-level logs to a log4net repository given by name.
     /// </summary>
     public interface IDebugLogManager
     {

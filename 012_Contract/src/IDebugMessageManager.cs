@@ -4,15 +4,15 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Messaggi di debug per lo sviluppatore e interruttori mw_gate che governano il debug.
+    /// Debug messages for the developer and the mw_gate switches that control debugging.
     /// </summary>
     public interface IDebugMessageManager
     {
         void MsgDbg(string functionName, string message, LogLevel logLevel);
 
         /// <summary>
-        /// Funzione, file sorgente e riga del chiamante sono riempiti dal compilatore quando non
-        /// vengono passati.
+        /// The caller's function, source file and line are filled in by the compiler when not
+        /// passed.
         /// </summary>
         void MsgDbg(string message, LogLevel logLevel, [CallerMemberName] string functionName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0);
 

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Il programma ospite (Millewin) visto dal back end: utente corrente, opzioni, professionisti,
-    /// paziente selezionato e accesso diretto al database. L'istanza è consegnata dall'ospite.
+    /// The host program (Millewin) as the back end sees it: current user, options, practitioners,
+    /// selected patient and direct database access. The host hands over the instance.
     /// </summary>
     public interface IMillewin
     {
         /// <summary>
-        /// Utente collegato.
+        /// Logged-in user.
         /// </summary>
         Beans.IUser User { get; }
 
@@ -18,24 +18,24 @@ namespace Elvetia.Millewin.Contract
         void SetOpzione(Beans.TipoOpzione tipo, string nome, string valore);
 
         /// <summary>
-        /// Opzione dell'associante indicato per codice fiscale.
+        /// Option of the associating doctor with the given tax code.
         /// </summary>
         string GetOpzionePerAssociante(string codiceFiscale, string nome);
 
         Beans.User GetProfessionista(Beans.IdMwUser idMw);
 
         /// <summary>
-        /// Attributo del paziente selezionato.
+        /// Attribute of the selected patient.
         /// </summary>
         string LeggiAttributo(string nomeAttributo);
 
         /// <summary>
-        /// Seleziona il paziente (caricamento ridotto).
+        /// Selects the patient (light loading).
         /// </summary>
         void SelectSingleLight(Beans.IdMwPatient idMw);
 
         /// <summary>
-        /// Esegue una select e restituisce una stringa per riga.
+        /// Runs a select and returns one string per row.
         /// </summary>
         List<string> ExecuteSelect(string sql);
 
@@ -46,7 +46,7 @@ namespace Elvetia.Millewin.Contract
         void AddMessaggioAzioneVisualModal(string messaggioOAzione, string idPerMittente, string subIdPerMittente);
 
         /// <summary>
-        /// Documento publ_impegnativa (XML) della prescrizione del paziente.
+        /// publ_impegnativa (XML) document of the patient's prescription.
         /// </summary>
         string GeneraPublImpegnativaString(string idAssistitoMw, string idImpegnativaMw);
     }

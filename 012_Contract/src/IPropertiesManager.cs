@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Impostazioni lette e scritte per sottochiave e chiave, a livello di nazione, regione o ASL.
-    /// I valori sono restituiti come object: chi legge una stringa la converte.
+    /// Settings read and written by subkey and key, at country, region or ASL level.
+    /// Values are returned as object: a caller reading a string converts it.
     /// </summary>
     public interface IPropertiesManager
     {

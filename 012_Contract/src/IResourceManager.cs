@@ -1,7 +1,7 @@
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Risorse testuali (es. fogli XSLT) lette per chiave.
+    /// Text resources (e.g. XSLT stylesheets) read by key.
     /// </summary>
     public interface IResourceManager
     {

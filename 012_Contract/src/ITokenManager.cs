@@ -3,7 +3,7 @@ using System;
 namespace Elvetia.Millewin.Contract
 {
     /// <summary>
-    /// Cache dei token per nome del token e codice fiscale.
+    /// Token cache by token name and tax code.
     /// </summary>
     public interface ITokenManager
     {

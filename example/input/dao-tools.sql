@@ -1,6 +1,6 @@
--- Dati di prova per i job di DaoTools (psql -f): la regione dell'archivio (Veneto, 050; form-archivio.sql
--- la rimette a 120), un titolare (DTMED01) e un suo sostituto (DTSOST1), e le opzioni del titolare: la
--- postazione POSTAZIONE-1 (registro OPZIONI\mcchn_idntfctr) e il proxy.
+-- Test data for the DaoTools jobs (psql -f): the database's region (Veneto, 050; form-archivio.sql
+-- sets it back to 120), a holder (DTMED01) and their substitute (DTSOST1), and the holder's options: the
+-- workstation POSTAZIONE-1 (registry OPZIONI\mcchn_idntfctr) and the proxy.
 DELETE FROM elenco_tabelle WHERE tabella = 'opzioni\regione';
 INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni\regione', '050');
 DELETE FROM users WHERE userid IN ('DTMED01', 'DTSOST1');

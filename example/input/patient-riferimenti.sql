@@ -1,4 +1,4 @@
--- Poche voci di riferimento per provare i job di consultazione (comuni, farmaci, problemi, accertamenti, esenzioni, CAP).
+-- A few reference entries to try the lookup jobs (municipalities, drugs, problems, tests, exemptions, CAP).
 DELETE FROM comu_diz WHERE code1 IN ('058091', '015146', '063049');
 DELETE FROM mn_v_prodotti WHERE codice_prodotto IN ('012345678', '023456789');
 DELETE FROM mn_prodotti_fast WHERE codice_prodotto IN ('012345678', '023456789');

@@ -1,12 +1,12 @@
--- Pazienti di prova per net-search (psql -f, ripetibile), sulla rete AFT1 di queue-setup.sql (QUMED01 e QUINF01,
--- utenti salvati con user-put example/input/queue-users.json). AFT1 è una rete di tipo 2: chi non ha il consenso
--- AFT (autorizzazioni tipo 'consenso_aft') ha privacy -1.
---   ...01 ROSSI MARIO di QUINF01, SSN, consenso AFT dato (privacy 4)
---   ...02 ROSSI LAURA di QUINF01, non SSN (fuori dalla ricerca nella rete)
---   ...03 ROSSINI PAOLO di QUINF01, deceduto (fuori dalla ricerca nella rete)
---   ...04 ROSSI MARCO di QUMED01, non SSN (i miei: c'è)
---   ...05 ROSSI GINO di QUEXT01, medico fuori dalla rete (mai)
---   ...06 ROSSETTI ANNA di QUINF01, SSN, senza consenso AFT (privacy -1)
+-- Test patients for net-search (psql -f, repeatable), on the AFT1 network of queue-setup.sql (QUMED01 and QUINF01,
+-- users saved with user-put example/input/queue-users.json). AFT1 is a type 2 network: whoever lacks the AFT
+-- consent (autorizzazioni type 'consenso_aft') has privacy -1.
+--   ...01 ROSSI MARIO of QUINF01, SSN, AFT consent given (privacy 4)
+--   ...02 ROSSI LAURA of QUINF01, not SSN (left out of the network search)
+--   ...03 ROSSINI PAOLO of QUINF01, deceased (left out of the network search)
+--   ...04 ROSSI MARCO of QUMED01, not SSN (mine: found)
+--   ...05 ROSSI GINO of QUEXT01, doctor outside the network (never)
+--   ...06 ROSSETTI ANNA of QUINF01, SSN, no AFT consent (privacy -1)
 DELETE FROM autorizzazioni WHERE codice LIKE 'NETPAZ%';
 DELETE FROM nos_002 WHERE codice LIKE 'NETPAZ%';
 DELETE FROM pazienti WHERE codice LIKE 'NETPAZ%';

@@ -1,11 +1,11 @@
--- Righe di prova di app_queue per queue-find, queue-discard e queue-counts (psql -f, ripetibile), fra gli utenti di
--- queue-users.json (QUINF01 manda a QUMED01). date_upd relative a oggi: le righe "vecchie" hanno 40 giorni.
---   ...01 DEMAT, in attesa, NRE 080A00000000001 / IUP IUP-SEL-0001, versione 2.1, di ieri       (da stampare per QUMED01)
---   ...02 SAR (non DEMAT), in attesa, versione 2.0, vecchia                                      (tolta da nodemat e da Discard(30))
---   ...03 DEMAT, elaborata (stato 2), vecchia                                                    (tolta da demat e da Discard(30))
---   ...04 DEMAT, accettata (stato 1), vecchia                                                    (demat la tiene: stato < 2)
---   ...05 QUMED01 a sé stesso, accettata, "Delayed", versione 2.1, di un'ora fa                  (rimandata a sé)
---   ...06 DEMAT, in attesa, versione 1.0, di ieri                                                (in attesa, ma non "2.x" da stampare)
+-- Test app_queue rows for queue-find, queue-discard and queue-counts (psql -f, repeatable), among the users of
+-- queue-users.json (QUINF01 sends to QUMED01). date_upd relative to today: the "old" rows are 40 days old.
+--   ...01 DEMAT, waiting, NRE 080A00000000001 / IUP IUP-SEL-0001, version 2.1, from yesterday   (to print for QUMED01)
+--   ...02 SAR (not DEMAT), waiting, version 2.0, old                                            (removed by nodemat and by Discard(30))
+--   ...03 DEMAT, processed (status 2), old                                                      (removed by demat and by Discard(30))
+--   ...04 DEMAT, accepted (status 1), old                                                       (demat keeps it: status < 2)
+--   ...05 QUMED01 to itself, accepted, "Delayed", version 2.1, from an hour ago                 (sent back to self)
+--   ...06 DEMAT, waiting, version 1.0, from yesterday                                           (waiting, but not "2.x" to print)
 DELETE FROM app_queue WHERE id::text LIKE '5e1ec700-%';
 INSERT INTO app_queue (id, sender_id, receiver_id, patient_id, prescription_id, status, nre, iup, project_name, dataset_version,
                        data_ext, data_int, printed, date_upd, time_last) VALUES

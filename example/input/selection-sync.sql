@@ -1,9 +1,9 @@
--- Dati di prova per sync-selection e sync-conflicts (psql -f, ripetibile): il medico SELMED1 e tre suoi pazienti,
--- più uno di un altro medico; il rilascio di riferimento è 2024-06-01 00:00.
---   ...001 cambiato dopo il rilascio (accertamento A1 del 2024-06-10), gettone R rilasciato il 2024-06-05
---   ...002 fermo da prima del rilascio, gettone R del 2024-05-02
---   ...003 fermo da prima del rilascio, nessun gettone
---   ...004 del medico SELMED2 (mai nelle liste di SELMED1)
+-- Test data for sync-selection and sync-conflicts (psql -f, repeatable): doctor SELMED1 and three of their patients,
+-- plus one of another doctor; the reference release is 2024-06-01 00:00.
+--   ...001 changed after the release (test A1 of 2024-06-10), R token released on 2024-06-05
+--   ...002 unchanged since before the release, R token of 2024-05-02
+--   ...003 unchanged since before the release, no token
+--   ...004 of doctor SELMED2 (never in SELMED1's lists)
 DELETE FROM cart_accert WHERE codice LIKE 'SELPAZ%';
 DELETE FROM nos_002 WHERE codice LIKE 'SELPAZ%';
 DELETE FROM pazienti WHERE codice LIKE 'SELPAZ%';

@@ -1,5 +1,5 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- dal paziente all'anagrafica: nominativo e contatti -->
+<!-- from paziente to anagrafica: name and contacts -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
   <xsl:output method="xml" indent="no"/>
   <xsl:template match="/paziente">

@@ -23,15 +23,15 @@ namespace BackEnd.Stubs
     {
         private readonly string _basic;
         private readonly byte[] _jwtKey = Guid.NewGuid().ToByteArray();
-        private readonly Dictionary<string, UserAccount> _accounts = new Dictionary<string, UserAccount>(StringComparer.OrdinalIgnoreCase); // per codice fiscale
+        private readonly Dictionary<string, UserAccount> _accounts = new Dictionary<string, UserAccount>(StringComparer.OrdinalIgnoreCase); // by tax code
         private readonly Random _random = new Random();
 
-        /// <summary>Codici di controllo "spediti" per indirizzo e-mail (l'ultimo vale).</summary>
+        /// <summary>Control codes "sent", by e-mail address (the last one counts).</summary>
         public Dictionary<string, string> Outbox { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        /// <summary>Chiamata a ogni codice "spedito" (indirizzo, codice).</summary>
+        /// <summary>Called for each code "sent" (address, code).</summary>
         public Action<string, string> OnMail { get; set; }
 
-        /// <summary>serviceUser/servicePassword: le credenziali di servizio (Basic) che le chiamate user/* devono portare.</summary>
+        /// <summary>serviceUser/servicePassword: the (Basic) service credentials that the user/* calls must carry.</summary>
         public AccountService(string serviceUser, string servicePassword, int port = 0) : base(port)
         {
             _basic = "Basic " + Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(serviceUser + ":" + servicePassword));
@@ -100,7 +100,7 @@ namespace BackEnd.Stubs
             }
         }
 
-        /// <summary>Scambio token SSO -> JWT: il Bearer deve coincidere con la credenziale dell'intestazione; il codice fiscale deve avere un account.</summary>
+        /// <summary>SSO token -> JWT exchange: the Bearer must match the Header's credential; the tax code must have an account.</summary>
         private JObject Token(string authorization, string body)
         {
             JObject request = JObject.Parse(body);

@@ -23,7 +23,7 @@ using Newtonsoft.Json;
 namespace BackEnd.Stubs
 {
     /// <summary>
-    /// Servizio DrariDor locale: risponde dai file della sua cartella dati e vi salva ciò che riceve.
+    /// Local DrariDor service: answers from the files of its data folder and stores there what it receives.
     /// </summary>
     public class DrariDorService : LocalHttpServer
     {
@@ -77,7 +77,7 @@ namespace BackEnd.Stubs
             return File.Exists(f) ? File.ReadAllText(f) : string.Empty;
         }
 
-        /// <summary>Le impostazioni del servizio dal registro; i timeout non numerici valgono 0.</summary>
+        /// <summary>The service's settings from the registry; non-numeric timeouts count as 0.</summary>
         private static Dictionary<string, object> Configuration()
         {
             var conf = new Dictionary<string, object>();

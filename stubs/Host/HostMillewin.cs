@@ -15,8 +15,8 @@ using Utility;
 namespace Elvetia.Millewin.Host
 {
     /// <summary>
-    /// Stand-in dell'ospite: l'utente collegato è quello con lo userid dato; ogni tipo di opzione è
-    /// un'opzione dell'utente collegato (user_opzioni.userid, opzione, valore).
+    /// Host stand-in: the logged-in user is the one with the given userid; every option type is
+    /// an option of the logged-in user (user_opzioni.userid, opzione, valore).
     /// </summary>
     public class HostMillewin : IMillewin
     {
@@ -24,13 +24,13 @@ namespace Elvetia.Millewin.Host
         private readonly string _userid;
 
         /// <summary>
-        /// Richieste di apertura di una finestra dell'ospite (AddMessaggioAzioneVisualModal): lo
-        /// stand-in non ha finestre e le registra qui.
+        /// Requests to open a host window (AddMessaggioAzioneVisualModal): the
+        /// stand-in has no windows and records them here.
         /// </summary>
         public List<string> Richieste { get; } = new List<string>();
 
         /// <summary>
-        /// Vero dopo Disconnetti.
+        /// True after Disconnetti.
         /// </summary>
         public bool Disconnesso { get; private set; }
 
@@ -41,7 +41,7 @@ namespace Elvetia.Millewin.Host
         }
 
         /// <summary>
-        /// L'utente collegato, riletto da users; null se lo userid non c'è.
+        /// The logged-in user, read again from users; null if the userid is not there.
         /// </summary>
         public IUser User => Utenti("where userid = @p", _userid).FirstOrDefault();
 
@@ -64,7 +64,7 @@ namespace Elvetia.Millewin.Host
         }
 
         /// <summary>
-        /// Una stringa per riga: i campi tra virgolette, separati da ';'.
+        /// One string per row: the fields in quotes, separated by ';'.
         /// </summary>
         public List<string> ExecuteSelect(string sql)
         {
@@ -87,13 +87,13 @@ namespace Elvetia.Millewin.Host
         }
 
         /// <summary>
-        /// L'opzione dell'utente con quel codice fiscale (users.ut_cf); null se non c'è.
+        /// The option of the user with that tax code (users.ut_cf); null if there is none.
         /// </summary>
         public string GetOpzionePerAssociante(string codiceFiscale, string nome) =>
             Opzione(Righe("select userid from users where ut_cf = @c", r => r.GetString(0), ("c", codiceFiscale)).FirstOrDefault(), nome);
 
         /// <summary>
-        /// Il professionista da users; null se lo userid non c'è.
+        /// The professional from users; null if the userid is not there.
         /// </summary>
         public User GetProfessionista(IdMwUser idMw) => Utenti("where userid = @p", idMw?.IdStr).FirstOrDefault();
 
@@ -106,8 +106,8 @@ namespace Elvetia.Millewin.Host
         private static Exception Assente() => new NotSupportedException("HostMillewin (stand-in dell'ospite) fa solo ciò che chiamano la maschera MilleMessage e DaoTools");
 
         /// <summary>
-        /// Utenti da users con la codifica dell'ospite per tipo_utente (T titolare, S sostituto,
-        /// C collaboratore); la regione è quella dell'archivio (elenco_tabelle 'opzioni\regione').
+        /// Users from users with the host's tipo_utente coding (T holder, S substitute,
+        /// C associate); the region is the database's (elenco_tabelle 'opzioni\regione').
         /// </summary>
         private List<User> Utenti(string where, string p)
         {
@@ -128,8 +128,8 @@ namespace Elvetia.Millewin.Host
         }
 
         /// <summary>
-        /// Il nome dell'opzione senza distinzione di maiuscole: l'archivio lo tiene in minuscolo
-        /// ("opzioni\proxydisabled"), i chiamanti lo scrivono come capita ("OPZIONI\proxydisabled").
+        /// The option name, case-insensitive: the database keeps it in lower case
+        /// ("opzioni\proxydisabled"), callers write it either way ("OPZIONI\proxydisabled").
         /// </summary>
         private string Opzione(string userid, string nome) =>
             Righe("select valore from user_opzioni where userid = @u and lower(opzione) = lower(@n)", r => r.IsDBNull(0) ? null : r.GetString(0),

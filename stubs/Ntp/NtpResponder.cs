@@ -16,7 +16,7 @@ namespace BackEnd.Stubs
         private volatile bool _stopped;
 
         public int Port { get; }
-        /// <summary>Scarto aggiunto all'ora di questa macchina nelle risposte.</summary>
+        /// <summary>Offset added to this machine's time in the replies.</summary>
         public TimeSpan Offset { get; }
         public int Answered { get; private set; }
 
@@ -37,17 +37,17 @@ namespace BackEnd.Stubs
                 try { request = _udp.Receive(ref remote); }
                 catch (Exception) { return; }
                 int mode = request.Length >= 48 ? request[0] & 0x07 : -1;
-                if (mode != 3) continue; // solo richieste client (modo 3) di 48 byte o più
+                if (mode != 3) continue; // client requests only (mode 3), of 48 bytes or more
 
                 DateTime now = DateTime.UtcNow + Offset;
                 byte[] reply = new byte[48];
-                reply[0] = (byte)((request[0] & 0x38) | 4); // LI = 0, stessa versione, modo 4 (server)
+                reply[0] = (byte)((request[0] & 0x38) | 4); // LI = 0, same version, mode 4 (server)
                 reply[1] = 1;                               // stratum 1
                 reply[2] = request[2];                      // poll
-                reply[3] = 0xEC;                            // precisione ~ 2^-20 s
+                reply[3] = 0xEC;                            // precision ~ 2^-20 s
                 reply[12] = (byte)'L'; reply[13] = (byte)'O'; reply[14] = (byte)'C'; reply[15] = (byte)'L';
                 Write(reply, 16, now);                      // reference
-                Array.Copy(request, 40, reply, 24, 8);      // originate = transmit del client
+                Array.Copy(request, 40, reply, 24, 8);      // originate = the client's transmit
                 Write(reply, 32, now);                      // receive
                 Write(reply, 40, DateTime.UtcNow + Offset); // transmit
                 _udp.Send(reply, reply.Length, remote);

@@ -6,13 +6,13 @@ using System.Security.Cryptography.X509Certificates;
 namespace Elvetia.Security.SmartcardLibrary
 {
     /// <summary>
-    /// Stand-in della CNS: senza carta inserita non c'è alcun certificato da impostare.
+    /// CNS stand-in: with no card inserted there is no certificate to set.
     /// </summary>
     public static class CNS
     {
         /// <summary>
-        /// Con la carta, imposterebbe il certificato di autenticazione della CNS del codice fiscale
-        /// indicato; qui nessuna carta è inserita, quindi restituisce null e il PIN non cambia.
+        /// With a card, it would set the CNS authentication certificate of the given tax
+        /// code; here no card is inserted, so it returns null and the PIN does not change.
         /// </summary>
         public static X509Certificate2 ImpostaCertificatoSogei(string codiceFiscale, ref string disambiguationPin)
         {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace Elvetia.Security.SmartcardLibrary
 {
     /// <summary>
-    /// Stand-in del gestore dei lettori di smart card: su questa macchina non ci sono lettori.
+    /// Stand-in of the smart card reader manager: this machine has no readers.
     /// </summary>
     public class SmartcardManager
     {
@@ -22,7 +22,7 @@ namespace Elvetia.Security.SmartcardLibrary
         }
 
         /// <summary>
-        /// Nomi dei lettori collegati: nessuno.
+        /// Names of the connected readers: none.
         /// </summary>
         public List<string> ListReaders()
         {
@@ -30,7 +30,7 @@ namespace Elvetia.Security.SmartcardLibrary
         }
 
         /// <summary>
-        /// Senza lettori nessuna carta può essere inserita.
+        /// With no readers no card can be inserted.
         /// </summary>
         public bool isAnySmartCardInserted()
         {

@@ -12,13 +12,13 @@ using System.Text;
 namespace BackEnd.Stubs
 {
     /// <summary>
-    /// Certificato X.509 v3 autofirmato (RSA 2048, SHA-256) con chiave privata, valido da ieri a domani.
+    /// Self-signed X.509 v3 certificate (RSA 2048, SHA-256) with private key, valid from yesterday to tomorrow.
     /// </summary>
     public static class SelfSignedCertificate
     {
         public static X509Certificate2 Create(string commonName) => Create(commonName, out RSA key);
 
-        /// <summary>Come Create, e restituisce anche la chiave privata.</summary>
+        /// <summary>Like Create, and also returns the private key.</summary>
         public static X509Certificate2 Create(string commonName, out RSA key)
         {
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);

@@ -14,7 +14,7 @@ using System.Threading;
 
 namespace BackEnd.Stubs
 {
-    /// <summary>Un messaggio ricevuto: mittente e destinatari della busta, testo grezzo (RFC 5322) e se è passato su TLS.</summary>
+    /// <summary>A received message: envelope sender and recipients, raw text (RFC 5322) and whether it came over TLS.</summary>
     public class SmtpReceivedMessage
     {
         public string From { get; set; }
@@ -31,10 +31,10 @@ namespace BackEnd.Stubs
         private volatile bool _stopped;
 
         public int Port { get; }
-        /// <summary>Il certificato presentato su STARTTLS (chi invia deve fidarsene).</summary>
+        /// <summary>The certificate presented on STARTTLS (the sender must trust it).</summary>
         public X509Certificate2 Certificate { get; }
 
-        /// <summary>Ascolta su 127.0.0.1:port (0 = porta libera); folder (facoltativo) riceve un .eml per messaggio.</summary>
+        /// <summary>Listens on 127.0.0.1:port (0 = a free port); folder (optional) gets one .eml per message.</summary>
         public SmtpReceiver(int port = 0, string folder = null)
         {
             _folder = folder;
@@ -139,7 +139,7 @@ namespace BackEnd.Stubs
             }
         }
 
-        /// <summary>L'indirizzo tra &lt;&gt; di "FROM:&lt;a@b&gt; ..." / "TO:&lt;a@b&gt;".</summary>
+        /// <summary>The address between &lt;&gt; in "FROM:&lt;a@b&gt; ..." / "TO:&lt;a@b&gt;".</summary>
         private static string Address(string arg)
         {
             int s = arg.IndexOf('<'), e = arg.IndexOf('>');
@@ -153,7 +153,7 @@ namespace BackEnd.Stubs
             stream.Flush();
         }
 
-        /// <summary>Legge una riga fino a CRLF byte per byte (nulla resta in un buffer prima di STARTTLS).</summary>
+        /// <summary>Reads a line up to CRLF byte by byte (nothing is left in a buffer before STARTTLS).</summary>
         private static string ReadLine(Stream stream)
         {
             MemoryStream line = new MemoryStream();

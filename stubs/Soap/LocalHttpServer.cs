@@ -32,7 +32,7 @@ namespace BackEnd.Stubs
             new Thread(Loop) { IsBackground = true }.Start();
         }
 
-        /// <summary>Risponde alla richiesta (chiamato su un thread per richiesta).</summary>
+        /// <summary>Answers the request (called on one thread per request).</summary>
         protected abstract void Handle(HttpListenerContext context);
 
         private void Loop()

@@ -25,11 +25,11 @@ namespace BackEnd.Stubs
         private const string Wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
         private const string Utp = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
 
-        /// <summary>Il certificato con cui il client cifra le password (la chiave privata resta qui).</summary>
+        /// <summary>The certificate the client encrypts passwords with (the private key stays here).</summary>
         public X509Certificate2 EncryptionCertificate { get; }
         private readonly RSA _key;
         public int Assertions { get; private set; }
-        /// <summary>Le nuove password ricevute con UpdatePassword, per utente (l'ultima vale).</summary>
+        /// <summary>The new passwords received with UpdatePassword, by user (the last one counts).</summary>
         public ConcurrentDictionary<string, string> NewPasswords { get; } = new ConcurrentDictionary<string, string>();
 
         public SamlSignInStandIn(int port = 0) : base(port)
@@ -119,7 +119,7 @@ namespace BackEnd.Stubs
 
         private static string Esc(string s) => System.Security.SecurityElement.Escape(s ?? string.Empty);
 
-        /// <summary>Decifra (RSA PKCS#1 v1.5) un blocco Base64; null se non è cifrato con questo certificato.</summary>
+        /// <summary>Decrypts (RSA PKCS#1 v1.5) a Base64 block; null if it is not encrypted with this certificate.</summary>
         private string Decrypt(string base64)
         {
             try

@@ -29,7 +29,7 @@ namespace BackEnd.Stubs
             bool soap12 = contentType.Contains("application/soap+xml") || contentType.Contains("start-info=\"application/soap+xml\"");
             string action = soap12 ? Parameter(contentType, "action") : (context.Request.Headers["SOAPAction"] ?? string.Empty).Trim('"');
 
-            // MTOM: la prima parte (o quella di start=) è la busta, le altre sono allegati per Content-ID
+            // MTOM: the first part (or the start= one) is the envelope, the others are attachments by Content-ID
             string envelopeText;
             Dictionary<string, byte[]> parts = new Dictionary<string, byte[]>();
             if (contentType.StartsWith("multipart/related", StringComparison.OrdinalIgnoreCase))
@@ -102,7 +102,7 @@ namespace BackEnd.Stubs
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"" + ns + "\"><soap:Body>" + fault + "</soap:Body></soap:Envelope>");
         }
 
-        /// <summary>Valore del parametro name=... (anche tra virgolette) di un Content-Type.</summary>
+        /// <summary>Value of the name=... parameter (quoted or not) of a Content-Type.</summary>
         private static string Parameter(string contentType, string name)
         {
             foreach (string piece in contentType.Split(';'))
@@ -114,7 +114,7 @@ namespace BackEnd.Stubs
             return string.Empty;
         }
 
-        /// <summary>Parti di un corpo multipart: (Content-ID senza &lt;&gt;, contenuto senza il CRLF che precede il delimitatore).</summary>
+        /// <summary>Parts of a multipart body: (Content-ID without &lt;&gt;, content without the CRLF before the delimiter).</summary>
         private static List<KeyValuePair<string, byte[]>> SplitMultipart(byte[] body, string boundary)
         {
             List<KeyValuePair<string, byte[]>> parts = new List<KeyValuePair<string, byte[]>>();
@@ -124,7 +124,7 @@ namespace BackEnd.Stubs
                 if ((i == 0 || body[i - 1] == '\n') && delimiter.Select((b, k) => body[i + k] == b).All(x => x)) marks.Add(i);
             for (int m = 0; m + 1 < marks.Count; m++)
             {
-                int from = marks[m] + delimiter.Length + 2, to = marks[m + 1] - 2; // dopo "--boundary\r\n", prima di "\r\n--boundary"
+                int from = marks[m] + delimiter.Length + 2, to = marks[m + 1] - 2; // after "--boundary\r\n", before "\r\n--boundary"
                 string text = Encoding.ASCII.GetString(body, from, Math.Max(0, to - from));
                 int headerEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 if (headerEnd < 0) continue;

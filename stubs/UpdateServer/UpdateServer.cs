@@ -24,7 +24,7 @@ using SyncMLContract;
 namespace BackEnd.Stubs
 {
     /// <summary>
-    /// Server di aggiornamento locale: risponde dai file di aggiornamento che tiene in una cartella.
+    /// Local update server: answers from the update files it keeps in a folder.
     /// </summary>
     public class UpdateServer : LocalHttpServer
     {
@@ -34,8 +34,8 @@ namespace BackEnd.Stubs
         private readonly Timer _lifetime;
 
         /// <summary>
-        /// Serve la cartella root all'indirizzo baseUrl (http://127.0.0.1:porta/...) per al massimo
-        /// lifetime, poi si ferma da solo.
+        /// Serves the root folder at baseUrl (http://127.0.0.1:port/...) for at most
+        /// lifetime, then stops by itself.
         /// </summary>
         public UpdateServer(string root, string baseUrl, TimeSpan lifetime) : base(PortOf(baseUrl))
         {
@@ -44,7 +44,7 @@ namespace BackEnd.Stubs
             _lifetime = new Timer(_ => Dispose(), null, lifetime, Timeout.InfiniteTimeSpan);
         }
 
-        /// <summary>La porta di baseUrl, che deve essere su 127.0.0.1.</summary>
+        /// <summary>The port of baseUrl, which must be on 127.0.0.1.</summary>
         private static int PortOf(string baseUrl)
         {
             Uri uri = new Uri(baseUrl);
@@ -53,7 +53,7 @@ namespace BackEnd.Stubs
             return uri.Port;
         }
 
-        /// <summary>Una porta TCP libera su 127.0.0.1.</summary>
+        /// <summary>A free TCP port on 127.0.0.1.</summary>
         public static int FreePort()
         {
             var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
@@ -91,7 +91,7 @@ namespace BackEnd.Stubs
         private string Answer(string path, string body, out int status)
         {
             status = 200;
-            // files/<Resource>/<file>: il contenuto di un file PharmaBook, già codificato
+            // files/<Resource>/<file>: the content of a PharmaBook file, already encoded
             if (path.StartsWith("files/"))
             {
                 string file = Path.GetFullPath(Path.Combine(_root, path.Substring(6)));
@@ -119,7 +119,7 @@ namespace BackEnd.Stubs
                 return "risorsa sconosciuta: " + resource;
             }
             List<UpdateFile> files = UpdateFile.In(folder);
-            // List.do del catalogo arriva senza regione: le tabelle di tutte le regioni
+            // The catalogue's List.do comes without a region: the tables of every region
             if (resource == "Catalogo" && string.IsNullOrEmpty(req.CodiceRegione) && Directory.Exists(folder))
                 foreach (string region in Directory.GetDirectories(folder))
                     files.AddRange(UpdateFile.In(region));
@@ -128,7 +128,7 @@ namespace BackEnd.Stubs
             switch (action)
             {
                 case "List":
-                    // tabella -> condizione (vuota) con cui il chiamante cerca la sua data più recente
+                    // table -> (empty) condition with which the caller looks up its latest date
                     return JsonConvert.SerializeObject(files.Select(f => f.Table).Distinct().ToDictionary(t => t, t => string.Empty));
                 case "VerifyVersion":
                     {
@@ -154,7 +154,7 @@ namespace BackEnd.Stubs
             }
         }
 
-        /// <summary>Il nome della tabella senza i prefissi "sql: " (System) e "url_" (PharmaBook).</summary>
+        /// <summary>The table name without the prefixes "sql: " (System) and "url_" (PharmaBook).</summary>
         private static string Strip(string tableName)
         {
             if (tableName == null) return null;
@@ -176,7 +176,7 @@ namespace BackEnd.Stubs
             return JsonConvert.SerializeObject(r);
         }
 
-        /// <summary>Un file .sql diventa "sql: " + base64 del testo; un .jsonl base64 del deflate.</summary>
+        /// <summary>A .sql file becomes "sql: " + base64 of the text; a .jsonl, base64 of its deflate.</summary>
         private static string Encode(string file)
         {
             byte[] content = File.ReadAllBytes(file);
@@ -190,7 +190,7 @@ namespace BackEnd.Stubs
             }
         }
 
-        /// <summary>Un file di aggiornamento: tabella@versione.(sql|jsonl).</summary>
+        /// <summary>An update file: table@version.(sql|jsonl).</summary>
         private class UpdateFile
         {
             public string Path, Table, Version;
@@ -216,7 +216,7 @@ namespace BackEnd.Stubs
                 return best;
             }
 
-            /// <summary>Confronta due versioni a numeri puntati ("1.2.10" > "1.2.9"); vuota = nessuna.</summary>
+            /// <summary>Compares two dotted-number versions ("1.2.10" > "1.2.9"); empty = none.</summary>
             public static int Compare(string a, string b)
             {
                 if (string.IsNullOrEmpty(a)) return string.IsNullOrEmpty(b) ? 0 : -1;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>Prestazioni incentivanti e carico di prontuario e catalogo dal database d'origine (Db.Name2), come li usa l'esempio.</summary>
+    /// <summary>Incentive services and loading of the drug list and catalogue from the source database (Db.Name2), as the example uses them.</summary>
     public class CatalogTests : IDisposable
     {
         public CatalogTests()
@@ -42,7 +42,7 @@ namespace BackEnd.Tests
             Assert.Null(a.GetPrestazioneIncentivanteByID("ZT99"));
         }
 
-        /// <summary>Legge le note dal database d'origine e le carica, come il job prontuario (tabella intera: solo il flusso compresso).</summary>
+        /// <summary>Reads the notes from the source database and loads them, as the prontuario job does (whole table: compressed stream only).</summary>
         static void Carica(string where)
         {
             using (var c = Db.Open(Db.Name2))

@@ -23,8 +23,8 @@ namespace BackEnd.Tests
 
         public FormTests()
         {
-            new MilleBridge.Queue.QueueConsumerDao(Db.Params()).CheckDb(); // crea log_accessi
-            // un valore assente sotto una chiave mw_gate esistente passerebbe da rgregole.dll (solo Windows)
+            new MilleBridge.Queue.QueueConsumerDao(Db.Params()).CheckDb(); // creates log_accessi
+            // a value missing under an existing mw_gate key would go through rgregole.dll (Windows only)
             foreach (var kv in new[] { "ASSO_auth_req_per_servizio_ANAGRAFICA=no", "WIZARD_NEW_USER_filtra_titolari_associati_non_loggati_negli_ultimi_N_mesi=36",
                                        "WIZARD_NEW_USER_filtra_sostituti_associati_non_loggati_negli_ultimi_N_mesi=36", "WIZARD_NEW_USER_filtra_collaboratori_associati_non_loggati_negli_ultimi_N_mesi=12" })
                 Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Elvetia-Dedalus\mw_gate", kv.Split('=')[0], kv.Split('=')[1]);

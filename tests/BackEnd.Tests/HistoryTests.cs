@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>Descrizioni, intolleranze, allergie, PPIP, riabilitazione, scheda geriatrica e famiglia (adapter di 004), come li usa l'esempio.</summary>
+    /// <summary>Descriptions, intolerances, allergies, PPIP, rehabilitation, geriatric sheet and family (004 adapters), as the example uses them.</summary>
     public class HistoryTests : IDisposable
     {
         const string Paz = "PZHIST0000000000000001";
@@ -60,7 +60,7 @@ namespace BackEnd.Tests
             Func<string, string, Allergia> al = (id, icd9) => new Allergia(TipoCodice.Interno) { Id = id, IdPaziente = Paz, IdProblemaMw = id, IdMedico = Med, Icd9 = icd9, Descrizione = "ALLERGIA", ProblemiAggregati = new List<StoriaClinica>() };
             var l = Ciclo(new List<Allergia> { al("L1", "995.3"), al("L2", "V14.0") }, x => a.Store(x, true), () => a.GetAllergieByPatient(Paz, null, false, true), a.Delete);
             Assert.Equal("995.3", l[0].Icd9);
-            // un problema che non ha un codice di allergia non si legge come allergia
+            // a problem without an allergy code is not read as an allergy
             var ipertensione = new List<Allergia> { al("L3", "401.9") };
             Assert.True(a.Store(ipertensione, true));
             Assert.Empty(a.GetAllergieByPatient(Paz, null, false, true));

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>Paziente, cartella clinica e tabelle di riferimento attraverso gli adapter di 004, come li usa l'esempio.</summary>
+    /// <summary>Patient, clinical record and reference tables through the 004 adapters, as the example uses them.</summary>
     public class PatientTests : IDisposable
     {
         const string Paz = "PZTEST0000000000000001";

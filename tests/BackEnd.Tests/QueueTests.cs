@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>Users, figures, options, credentials, the queues, INAIL data and MilleNet (issue 10).</summary>
+    /// <summary>Users, figures, options, credentials, the queues, INAIL data and MilleNet.</summary>
     public class QueueTests : IDisposable
     {
         const string Med = "QTMED01", Inf = "QTINF01", Row = "0c9e1b2a-3d4f-4a5b-8c6d-7e8f9a0b1c2d";
@@ -256,7 +256,7 @@ namespace BackEnd.Tests
         {
             var sqlite = System.Data.Common.DbProviderFactories.GetFactory("System.Data.SQLite");
             string cwd = Environment.CurrentDirectory, dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "inail-" + Guid.NewGuid().ToString("N"))).FullName;
-            Environment.CurrentDirectory = dir;   // INAIL.db3 si cerca nella cartella di lavoro
+            Environment.CurrentDirectory = dir;   // INAIL.db3 is looked up in the working folder
             try
             {
                 using (var c = sqlite.CreateConnection())
@@ -269,7 +269,7 @@ namespace BackEnd.Tests
                 }
                 var m = new InailDataManager(Db.Params("nessun_database"));
                 Assert.Equal("QTLITESE", m.GetNazioneFromBelfiore("Z998").Single().Cittadinanza);
-                Assert.Empty(m.GetAslFromIstat("QT"));   // tabella istatasl assente: errore registrato, lista vuota
+                Assert.Empty(m.GetAslFromIstat("QT"));   // istatasl table missing: error logged, empty list
             }
             finally
             {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>Impegnative, allegati, certificati, concessioni, piani, registri e consigli attraverso gli adapter di 004, come li usa l'esempio.</summary>
+    /// <summary>Referrals, attachments, certificates, concessions, plans, registers and advice through the 004 adapters, as the example uses them.</summary>
     public class ReferralsTests : IDisposable
     {
         const string Paz = "PZTESTREF0000000000001";

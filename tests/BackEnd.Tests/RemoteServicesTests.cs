@@ -17,7 +17,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    /// <summary>Servizi remoti contro le sostituzioni locali di stubs/ (posta, SOAP/SAML, NTP, account e cloud).</summary>
+    /// <summary>Remote services against the local replacements in stubs/ (mail, SOAP/SAML, NTP, accounts and cloud).</summary>
     public class RemoteServicesTests
     {
         static void Set(string subKey, string key, string value) => ManagerProxy.getInstance().PropertiesManager.setResourceForNation(subKey, key, value);
@@ -65,10 +65,10 @@ namespace BackEnd.Tests
             }
         }
 
-        /// <summary>Avvia eco SOAP, accesso SAML e NTP e li imposta sotto mw_gate\PROGETTO come li legge SoapConfigurationManager.</summary>
+        /// <summary>Starts the SOAP echo, SAML sign-in and NTP and sets them under mw_gate\PROGETTO as SoapConfigurationManager reads them.</summary>
         static (SoapEchoServer, SamlSignInStandIn, NtpResponder) StartSoap(string project)
         {
-            // l'archivio certificati personale dell'utente esiste (come su Windows), vuoto: nessun certificato client
+            // the user's personal certificate store exists (as on Windows), empty: no client certificate
             using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser)) my.Open(OpenFlags.ReadWrite);
             var echo = new SoapEchoServer();
             var saml = new SamlSignInStandIn();
@@ -216,7 +216,7 @@ namespace BackEnd.Tests
             {
                 new SSOAccountManager("luigi@example.org", "MW").CreateUserAccount("Luigi", "VRDLGU70B02F205X", "Verdi", "pwd", "luigi@example.org", null);
                 var user = MilleMessage.MilleMessage.ASSO_GetUserDataFromCloud("VRDLGU70B02F205X", "123456", null);
-                Assert.Null(user["ut_cf"]); // senza codice fiscale: la procedura guidata lo legge come rifiuto
+                Assert.Null(user["ut_cf"]); // no tax code: the wizard reads it as a refusal
                 Assert.Equal("codice fiscale non presente nell'anagrafica clienti", user["errore"]);
                 Assert.Empty(MilleMessage.MilleMessage.ASSO_GetAddonListFromCloud("VRDLGU70B02F205X", null));
                 string jwt = SyncTokenJWT.GetTokenJWTBySSOToken("VRDLGU70B02F205X", "luigi", "sso-abc", svc.BaseUrl + "token", 10000, null);

@@ -14,13 +14,13 @@ using Xunit;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// Selections over sets (issue 19): patients to sync since a release and conflicts before a put (MilleDbStorage),
+    /// Selections over sets: patients to sync since a release and conflicts before a put (MilleDbStorage),
     /// the AFT network patient search (PazienteNetworkAdapter), the prescription queue's look-ups, discards and counts (AdoQueueDao).
     /// </summary>
     public class SelectionTests
     {
         const string Med = "SLTMED1", Inf = "SLTINF1";
-        static string P(int n) => "SLTPAZ" + n.ToString().PadLeft(16, '0');   // 22 caratteri
+        static string P(int n) => "SLTPAZ" + n.ToString().PadLeft(16, '0');   // 22 characters
         static readonly DateTime Rilascio = new DateTime(2024, 6, 1);
 
         static void CleanPatients() => Db.Exec(

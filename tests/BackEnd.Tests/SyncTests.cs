@@ -15,8 +15,8 @@ namespace BackEnd.Tests
     /// <summary>SyncEngine as the sync service calls it, on two databases (Db.Name and Db.Name2).</summary>
     public class SyncTests
     {
-        const string Paz = "SYNCTESTPAZ00000000001";   // 22 caratteri
-        const string Med = "SYNCMED";                  // 7 caratteri
+        const string Paz = "SYNCTESTPAZ00000000001";   // 22 characters
+        const string Med = "SYNCMED";                  // 7 characters
         static readonly DateTime Zero = new DateTime(1900, 1, 1);
 
         static void Clean(string db, params string[] tables)
@@ -65,7 +65,7 @@ INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES (
             try
             {
                 string stream = new SyncEngine(Db.Params()).UserDo(SyncMethod.GET, Med, Zero, Zero, null, false);
-                Assert.DoesNotContain("PRF_X", stream.UncompressedString());   // le opzioni PRF_ non viaggiano
+                Assert.DoesNotContain("PRF_X", stream.UncompressedString());   // PRF_ options are not transferred
                 var to = new SyncEngine(Db.Params(Db.Name2));
                 Assert.Equal("2", to.UserDo(SyncMethod.PUT, Med, DateTime.Now, Zero, stream, true));
                 Assert.Equal("BIANCHI", to.UserInfoGetFromId(Med).cognomeuser);
@@ -118,15 +118,15 @@ INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES (
             try
             {
                 db.SyncMLInProgressSet(SyncLockType.Patient, Paz, 10);
-                Assert.True(db.SyncMLInProgressCheck(SyncLockType.Paziente, Paz));   // chi arriva dopo trova il lock e rinuncia
-                Assert.False(db.SyncMLInProgressCheck(SyncLockType.User, Paz));      // chiavi U_ a parte
+                Assert.True(db.SyncMLInProgressCheck(SyncLockType.Paziente, Paz));   // whoever comes later finds the lock and gives up
+                Assert.False(db.SyncMLInProgressCheck(SyncLockType.User, Paz));      // U_ keys are separate
                 Db.Exec($"INSERT INTO gettoni (gettone_id, origine, tipo, info_id) VALUES ('G1', 'E', '2', '{Paz}')");
                 var pz = new delstory { codice = Paz, accorpato_su = Paz, userid = Med };
                 Assert.False(new SyncEngine(Db.Params()).ChenkOnSlave(new List<delstory> { pz }));
                 Assert.Empty(db.GettoniGet(Paz, "E", Beans.TipoGettone.Entrante));
                 db.SyncMLInProgressReset(SyncLockType.Patient, Paz);
                 Assert.False(db.SyncMLInProgressCheck(SyncLockType.Patient, Paz));
-                db.SyncMLInProgressSet(SyncLockType.User, Med, -1);                 // scadenza passata: libero
+                db.SyncMLInProgressSet(SyncLockType.User, Med, -1);                 // expiry passed: free
                 Assert.False(db.SyncMLInProgressCheck(SyncLockType.User, Med));
             }
             finally { clean(); }
@@ -171,7 +171,7 @@ INSERT INTO cart_accert (codice, rowid, ac_des, data_upd, time_last) VALUES ('{P
                 Assert.Equal(1, from.DbStorege.ProcessDelStoryBeans(new List<delstory> { del }));
                 string stream = from.DelStoryDo(SyncMethod.GET, Paz, Zero, null);
                 var to = new SyncEngine(Db.Params(Db.Name2));
-                Assert.Equal("", to.DelStoryDo(SyncMethod.PUT, "", Zero, stream));     // senza paziente non applica nulla
+                Assert.Equal("", to.DelStoryDo(SyncMethod.PUT, "", Zero, stream));     // with no patient nothing is applied
                 Assert.Equal("1", to.DelStoryDo(SyncMethod.PUT, Paz, Zero, stream));
                 var accert = JArray.Parse((string)to.DbStorege.load_cart_patient(Paz)["cart_accert"]);
                 Assert.Equal("A2", (string)accert.Single()["rowid"]);
@@ -263,7 +263,7 @@ INSERT INTO cart_accert (codice, rowid, ac_des, data_upd, time_last) VALUES ('{P
             finally { Clean(Db.Name, tables); Clean(Db.Name2, tables); }
         }
 
-        /// <summary>nos_002 con una famiglia che non c'è: 23503 su nos_cod_fam_3, PatientDo ritenta senza cod_fam.</summary>
+        /// <summary>nos_002 with a family that does not exist: 23503 on nos_cod_fam_3, PatientDo retries without cod_fam.</summary>
         [Fact]
         public void MissingFamilyRetriedWithoutCodFam()
         {
@@ -297,7 +297,7 @@ INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES (
             {
                 var from = new SyncEngine(Db.Params());
                 var to = new SyncEngine(Db.Params(Db.Name2));
-                Assert.Equal("0", to.FullUserDo(SyncMethod.PUT, "XXX", from.FullUserDo(SyncMethod.GET, "XXX", null)));   // CF sconosciuto: liste vuote
+                Assert.Equal("0", to.FullUserDo(SyncMethod.PUT, "XXX", from.FullUserDo(SyncMethod.GET, "XXX", null)));   // unknown tax code: empty lists
                 Assert.Equal("2", to.FullUserDo(SyncMethod.PUT, Cf, from.FullUserDo(SyncMethod.GET, Cf, null), true));
                 Assert.Equal(Cf + "_ospite", to.UserInfoGetFromCF(Cf).nomepass);
             }
@@ -316,14 +316,14 @@ INSERT INTO agenda (agenda_id, rowid, giorno, ora, nota, data_upd, time_last) VA
             {
                 string stream = new SyncEngine(Db.Params()).AgendaeDo(SyncMethod.GET, Med, Zero, Zero, null, false);
                 var to = new SyncEngine(Db.Params(Db.Name2));
-                Assert.Equal("0", to.AgendaeDo(SyncMethod.PUT, "", DateTime.Now, Zero, stream, true));   // senza utente non salva
+                Assert.Equal("0", to.AgendaeDo(SyncMethod.PUT, "", DateTime.Now, Zero, stream, true));   // with no user nothing is saved
                 Assert.Equal("3", to.AgendaeDo(SyncMethod.PUT, Med, DateTime.Now, Zero, stream, true));
                 Assert.Equal("VISITA", to.DbStorege.ScalarExecute("SELECT nota FROM agenda WHERE rowid = 'SYNCTESTAG1'"));
             }
             finally { clean(); }
         }
 
-        /// <summary>DelStoryTable GET delle cancellazioni dell'utente (agenda), DelStoryDo PUT le applica dall'altra parte.</summary>
+        /// <summary>DelStoryTable GETs the user's deletions (agenda), DelStoryDo PUT applies them on the other side.</summary>
         [Fact]
         public void DeletedAppointmentRemovedOnTheOther()
         {
@@ -369,7 +369,7 @@ INSERT INTO agenda (agenda_id, rowid, giorno, ora, nota, data_upd, time_last) VA
             var engine = new SyncEngine(Db.Params());
             try
             {
-                Assert.Equal("", engine.GetRecuperaNomeRegione());   // nessuna regione salvata
+                Assert.Equal("", engine.GetRecuperaNomeRegione());   // no region saved
                 Db.Exec("INSERT INTO elenco_tabelle (tabella, chiave1) VALUES ('opzioni_regione', '090')");
                 Assert.Equal("Toscana", engine.GetRecuperaNomeRegione());
             }
@@ -377,9 +377,9 @@ INSERT INTO agenda (agenda_id, rowid, giorno, ora, nota, data_upd, time_last) VA
         }
 
         /// <summary>
-        /// Il master non c'è più: lo slave accorpato prende un codice nuovo. Il master c'è e lo slave ha dati più nuovi del
-        /// suo gettone: ChenkOnSlave lo riaccorpa e rimette in coda il master per il pa_medi dello slave (userid della riga, come
-        /// la costruisce sync-check-master), e rende falso.
+        /// The master is gone: the merged slave takes a new code. The master is there and the slave has data newer than its
+        /// token: ChenkOnSlave merges it again and queues the master again for the slave's pa_medi (the row's userid, as
+        /// sync-check-master builds it), and returns false.
         /// </summary>
         [Fact]
         public void SlaveGetsNewCodeWhenMasterIsGone()
@@ -396,7 +396,7 @@ INSERT INTO cart_accert (codice, rowid, ac_des, data_upd, time_last) VALUES ('{P
             var slave = new List<delstory> { new delstory { codice = Paz2, accorpato_su = Paz, userid = Med } };
             try
             {
-                Assert.True(engine.ChenkOnMaster(slave, Paz2, false));   // il master c'è: nulla cambia
+                Assert.True(engine.ChenkOnMaster(slave, Paz2, false));   // the master is there: nothing changes
                 Assert.NotNull(engine.PatientInfoGetFromCodice(Paz2));
                 Assert.True(engine.ChenkOnMaster(slave, Paz, false));
                 Assert.Null(engine.PatientInfoGetFromCodice(Paz2));

@@ -4,9 +4,9 @@ using Beans.Interface;
 namespace Beans.Abstract
 {
     /// <summary>
-    /// Autorizzazione registrata per un paziente (cart_concessioni_pip / cart_scadenze): numero,
-    /// date di autorizzazione e di scadenza, quantità massima e note. Concessioni, piani
-    /// terapeutici e registri ne sono i tipi.
+    /// Authorization recorded for a patient (cart_concessioni_pip / cart_scadenze): number,
+    /// authorization and expiry dates, maximum quantity and notes. Concessions, therapeutic
+    /// plans and registers are its kinds.
     /// </summary>
     public abstract class AbstractAutorizzazione
     {

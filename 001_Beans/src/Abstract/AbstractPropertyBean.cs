@@ -4,9 +4,9 @@ using System.Reflection;
 namespace Beans.Abstract
 {
     /// <summary>
-    /// Accesso per nome alle proprietà pubbliche di un bean di coda, usato dai DAO per
-    /// aggiornare una sola colonna: si legge la riga salvata, si copia la proprietà nominata e
-    /// si riscrive tutto.
+    /// Access by name to the public properties of a queue bean, used by the DAOs to
+    /// update a single column: the stored row is read, the named property copied and
+    /// the whole row written back.
     /// </summary>
     public abstract class AbstractPropertyBean
     {
@@ -16,9 +16,9 @@ namespace Beans.Abstract
         }
 
         /// <summary>
-        /// Un valore del tipo della proprietà è assegnato com'è; un valore di altro tipo è
-        /// convertito (per esempio un testo "5" in un int, o un int in un enum). null è
-        /// assegnato solo a proprietà che lo ammettono.
+        /// A value of the property's type is assigned as is; a value of another type is
+        /// converted (e.g. a text "5" to an int, or an int to an enum). null is
+        /// assigned only to properties that accept it.
         /// </summary>
         public void SetPropertyValue(string propertyName, object value)
         {

@@ -5,8 +5,8 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans.Beans
 {
     /// <summary>
-    /// Anagrafica di base di un paziente. Appartenenza e Assistenza sono create dal costruttore,
-    /// perché chi legge i pazienti le riempie senza controllarle.
+    /// Basic personal data of a patient. The constructor creates Appartenenza and Assistenza,
+    /// since the code reading patients fills them unchecked.
     /// </summary>
     public class PazienteBase : IPazienteBase
     {

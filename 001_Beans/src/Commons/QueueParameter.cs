@@ -1,8 +1,8 @@
 namespace Beans.Commons
 {
     /// <summary>
-    /// Un parametro di una richiesta in coda: il valore testuale, letto con GetParameter e
-    /// scritto in XML da EncodeParameters.
+    /// A parameter of a queued request: the text value, read with GetParameter and
+    /// written to XML by EncodeParameters.
     /// </summary>
     public class QueueParameter
     {

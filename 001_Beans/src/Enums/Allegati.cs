@@ -1,9 +1,9 @@
 namespace Beans
 {
     /// <summary>
-    /// Tipo di un allegato di cart_immagini.tipo: T testo, I immagine, A documento allegato,
-    /// X pagina di un allegato multiplo (la pagina 0 porta il rowid del record, le successive lo
-    /// portano in note). Le lettere sono convertite da Utils.ConvertTipoAllegato.
+    /// Type of an attachment, cart_immagini.tipo: T text, I image, A attached document,
+    /// X page of a multi-page attachment (page 0 carries the record's rowid, the following pages
+    /// carry it in note). The letters are converted by Utils.ConvertTipoAllegato.
     /// </summary>
     public enum TipoAllegato
     {

@@ -1,9 +1,9 @@
 namespace Beans
 {
     /// <summary>
-    /// Se un accertamento si può associare a una prescrizione (e quindi stampare):
-    /// cart_accert.ac_prn "N" non associabile, "S" associabile. Le ricerche dei soli stampabili
-    /// escludono "N", vuoto e NULL.
+    /// Whether a test can be linked to a prescription (and so printed):
+    /// cart_accert.ac_prn "N" not linkable, "S" linkable. Searches for printable tests only
+    /// exclude "N", empty and NULL.
     /// </summary>
     public enum Associabilita
     {
@@ -12,8 +12,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Sezione di una descrizione clinica SOVP (cart_descriz.de_flag): S soggettivo,
-    /// O oggettivo, V valutazione, P piano.
+    /// Section of a SOVP clinical description (cart_descriz.de_flag): S subjective,
+    /// O objective, V assessment, P plan.
     /// </summary>
     public enum SOVPType
     {
@@ -24,7 +24,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Unità della durata di una terapia (cart_terap.tipo_durata): G giorni, S settimane, M mesi.
+    /// Unit of a therapy's duration (cart_terap.tipo_durata): G days, S weeks, M months.
     /// </summary>
     public enum TipoDurataTerapia
     {

@@ -1,8 +1,8 @@
 namespace Beans
 {
     /// <summary>
-    /// Origine del codice di una intolleranza/allergia: un problema, una prescrizione o un
-    /// codice interno.
+    /// Origin of the code of an intolerance/allergy: a problem, a prescription or an
+    /// internal code.
     /// </summary>
     public enum TipoCodice
     {
@@ -12,7 +12,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Sezione delle opzioni del programma ospite in cui leggere o scrivere un valore.
+    /// Section of the host program's options where a value is read or written.
     /// </summary>
     public enum TipoOpzione
     {
@@ -22,8 +22,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Tipo di un gettone di sincronizzazione: il valore numerico è scritto come testo in
-    /// gettoni.tipo ("2" per i gettoni paziente).
+    /// Type of a synchronization token: the numeric value is written as text in
+    /// gettoni.tipo ("2" for patient tokens).
     /// </summary>
     public enum TipoGettone : short
     {
@@ -31,9 +31,9 @@ namespace Beans
     }
 
     /// <summary>
-    /// Stato di una riga di app_queue, salvato come intero nella colonna status: 0 in attesa,
-    /// 1 accettata dal destinatario, 2 elaborata, 3 cancellata. Error non è mai scritto: è il
-    /// valore restituito quando lo stato non si può leggere.
+    /// State of an app_queue row, saved as an integer in the status column: 0 waiting,
+    /// 1 accepted by the recipient, 2 processed, 3 cancelled. Error is never written: it is the
+    /// value returned when the state cannot be read.
     /// </summary>
     public enum PrescriptionStatus
     {
@@ -45,8 +45,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Tipologia di una visita/prestazione. Nessun chiamante ne assegna o legge i valori: resta
-    /// NonDefinita, il valore di default.
+    /// Type of a visit/service. No caller assigns or reads its values: it stays
+    /// NonDefinita, the default value.
     /// </summary>
     public enum Tipologia
     {
@@ -54,7 +54,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Tipo di diagnosi di una visita. Come Tipologia, nessun chiamante ne assegna i valori.
+    /// Diagnosis type of a visit. As with Tipologia, no caller assigns its values.
     /// </summary>
     public enum TipoDiagnosi
     {

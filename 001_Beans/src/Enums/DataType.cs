@@ -1,8 +1,8 @@
 namespace Beans.Enums
 {
     /// <summary>
-    /// Tipo di dati scaricati dall'aggiornamento via web: il catalogo, le tabelle di sistema di
-    /// Millewin o il PharmaBook.
+    /// Type of data downloaded by the web update: the catalogue, the Millewin system
+    /// tables or the PharmaBook.
     /// </summary>
     public enum DataType
     {

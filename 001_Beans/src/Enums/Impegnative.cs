@@ -1,8 +1,8 @@
 namespace Beans
 {
     /// <summary>
-    /// Campi aggiuntivi di una impegnativa impaccati in un solo testo tra marcatori
-    /// (vedi ImpegnativaUtils).
+    /// Extra fields of a referral packed into a single text between markers
+    /// (see ImpegnativaUtils).
     /// </summary>
     public enum ExtendedImpegnativaType
     {
@@ -16,8 +16,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Tipo di impegnativa: cart_impegnative.tipo_operaz TER, ACC o RIA, da cui dipende la
-    /// tabella delle righe (cart_terap, cart_accert, cart_riabil).
+    /// Referral type: cart_impegnative.tipo_operaz TER, ACC or RIA, which determines the
+    /// table of its rows (cart_terap, cart_accert, cart_riabil).
     /// </summary>
     public enum TipoImpegnativa
     {

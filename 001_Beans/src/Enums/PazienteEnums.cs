@@ -1,9 +1,9 @@
 namespace Beans
 {
     /// <summary>
-    /// Convenzione del paziente, pazienti.pa_convenzione: S servizio sanitario nazionale,
-    /// E assistito europeo/estero a carico del SSN (i due valori che la lista "solo SSN" tiene),
-    /// P paziente privato.
+    /// Patient's coverage, pazienti.pa_convenzione: S national health service,
+    /// E European/foreign patient covered by the SSN (the two values the "SSN only" list keeps),
+    /// P private patient.
     /// </summary>
     public enum Convenzione
     {
@@ -13,8 +13,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Sesso del paziente (pazienti.sesso "M"/"F"). M e F sono gli stessi valori di Maschio e
-    /// Femmina con il nome breve che usa la coda delle prescrizioni.
+    /// Patient's sex (pazienti.sesso "M"/"F"). M and F are the same values as Maschio and
+    /// Femmina, with the short name used by the prescription queue.
     /// </summary>
     public enum Sesso
     {
@@ -25,7 +25,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Lingua del paziente, pazienti.pa_cod_lingua: "IT" o "DE".
+    /// Patient's language, pazienti.pa_cod_lingua: "IT" or "DE".
     /// </summary>
     public enum Lingua
     {
@@ -34,9 +34,9 @@ namespace Beans
     }
 
     /// <summary>
-    /// Livello di privacy: il numero è quello della query sulle autorizzazioni (0 nessuna,
-    /// 1 titolare, 2 collaboratori, 3 esterni), che l'adapter converte con un cast, e la cifra
-    /// scritta in pazienti.prv_autorizz.
+    /// Privacy level: the number is the one of the authorizations query (0 none,
+    /// 1 holder, 2 associates, 3 external), which the adapter converts with a cast, and the digit
+    /// written in pazienti.prv_autorizz.
     /// </summary>
     public enum LivelloPrivacy
     {
@@ -50,8 +50,8 @@ namespace Beans
 namespace Beans
 {
     /// <summary>
-    /// Motivo della revoca del medico, nos_002.motivo_revoca: D decesso, T trasferimento,
-    /// R revoca su richiesta. Un codice diverso è Altro (e si riscrive vuoto); nessun codice è
+    /// Reason for the doctor's revocation, nos_002.motivo_revoca: D death, T transfer,
+    /// R revocation on request. Any other code is Altro (and is written back empty); no code is
     /// null.
     /// </summary>
     public enum StatoRevoca
@@ -63,7 +63,7 @@ namespace Beans
     }
 
     /// <summary>
-    /// Consenso SOLE del paziente: autorizzazioni.attivata della riga SOLE_mmg_1, "1" o "0".
+    /// Patient's SOLE consent: autorizzazioni.attivata of the SOLE_mmg_1 row, "1" or "0".
     /// </summary>
     public enum PrivacySole
     {
@@ -72,8 +72,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Dettaglio della convenzione, scritto in cart_paz_ese come codice "_" seguito dalla lettera
-    /// del tipo di assistito: R residente, D domiciliato non residente, T temporaneo (STP/ENI).
+    /// Coverage detail, written in cart_paz_ese as the code "_" followed by the letter
+    /// of the patient type: R resident, D domiciled non-resident, T temporary (STP/ENI).
     /// </summary>
     public enum TipoAssistito
     {
@@ -83,8 +83,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Causa della menopausa, cart_profilo.menopchir (menopausa chirurgica): "1" chirurgica,
-    /// "0" naturale.
+    /// Cause of menopause, cart_profilo.menopchir (surgical menopause): "1" surgical,
+    /// "0" natural.
     /// </summary>
     public enum CauseMenopausa
     {

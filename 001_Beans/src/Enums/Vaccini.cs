@@ -1,9 +1,9 @@
 namespace Beans
 {
     /// <summary>
-    /// Quali vaccinazioni estrarre: tutte, le sole prenotate (senza data di esecuzione e con
-    /// scadenza), quelle con data di esecuzione, o quelle con data di esecuzione non fatte altrove.
-    /// Le ultime due filtrano il periodo su va_data invece che su data_open.
+    /// Which vaccinations to extract: all, only booked ones (no execution date, with a
+    /// due date), those with an execution date, or those with an execution date not done elsewhere.
+    /// The last two filter the period on va_data instead of data_open.
     /// </summary>
     public enum TipoEstrazioneVaccino
     {
@@ -14,8 +14,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Campi impaccati a lunghezza fissa nel valore vaccino_ext di cart_virtual, nell'ordine in
-    /// cui vi compaiono: l'adapter li legge scorrendo Enum.GetValues.
+    /// Fixed-length fields packed in the vaccino_ext value of cart_virtual, in the order in
+    /// which they appear: the adapter reads them by iterating Enum.GetValues.
     /// </summary>
     public enum VaccinoExtEnum
     {
@@ -33,8 +33,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Ruolo di una categoria di rischio su una vaccinazione: la categoria singola della colonna
-    /// ora, oppure primaria, secondaria e di sicurezza lette da vaccino_ext.
+    /// Role of a risk category on a vaccination: the single category of the ora column,
+    /// or primary, secondary and safety categories read from vaccino_ext.
     /// </summary>
     public enum TipoCategoriaRischio
     {
@@ -45,8 +45,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Reazioni avverse registrate su una vaccinazione, nell'ordine delle posizioni in cui sono
-    /// scritte (0..4).
+    /// Adverse reactions recorded on a vaccination, in the order of the positions where they
+    /// are written (0..4).
     /// </summary>
     public enum TipoReazioneAvversa
     {
@@ -58,9 +58,9 @@ namespace Beans
     }
 
     /// <summary>
-    /// Dove è stata eseguita la vaccinazione, dal flag cart_vaccini.fatto_io: in studio dal
-    /// medico (S, oppure A quando il vaccino è fornito dall'ASL) o altrove (X, la lettera che
-    /// l'estrazione EseguitiOPrenotati esclude). Vedi Utils.StringToLuogoEsecuzioneVaccino.
+    /// Where the vaccination was given, from the cart_vaccini.fatto_io flag: in the surgery by the
+    /// doctor (S, or A when the vaccine is supplied by the ASL) or elsewhere (X, the letter that
+    /// the EseguitiOPrenotati extraction excludes). See Utils.StringToLuogoEsecuzioneVaccino.
     /// </summary>
     public enum LuogoEsecuzioneVaccino
     {

@@ -5,12 +5,12 @@ using Eu.Teltaza.MilleCommons.Beans.Beans;
 namespace Beans.Abstract
 {
     /// <summary>
-    /// Base comune degli identificativi Millewin. Il valore è tenuto nella forma testuale del
-    /// database (IdStr); IdEsa è la sua codifica esadecimale, due cifre per carattere, fatta con
-    /// GenericExtensionMethods.StringToHex, la stessa conversione che le code usano per
-    /// confrontare i patient_id (ConvertToHexIfNeeded).
-    /// L'uguaglianza è per IdStr, così IdMwPatient e IdMwGeneric costruiti sullo stesso codice
-    /// cadono sulla stessa chiave nei dizionari degli adapter.
+    /// Common base of Millewin identifiers. The value is kept in the database's text form
+    /// (IdStr); IdEsa is its hexadecimal encoding, two digits per character, made with
+    /// GenericExtensionMethods.StringToHex, the same conversion the queues use to
+    /// compare patient_id values (ConvertToHexIfNeeded).
+    /// Equality is by IdStr, so IdMwPatient and IdMwGeneric built on the same code
+    /// map to the same key in the adapters' dictionaries.
     /// </summary>
     public abstract class AbstractIdMw : IIdMw
     {
@@ -32,9 +32,9 @@ namespace Beans.Abstract
         }
 
         /// <summary>
-        /// Riporta alla forma testuale un id che può arrivare in chiaro (lunghezza idLength) o in
-        /// esadecimale (lunghezza doppia, solo cifre esadecimali). Ogni altro valore, null
-        /// compreso, è rifiutato con ArgumentException: i chiamanti ripiegano su IdMwGeneric.
+        /// Brings back to text form an id that may arrive in plain text (length idLength) or in
+        /// hexadecimal (double length, hex digits only). Any other value, null
+        /// included, is rejected with ArgumentException: callers fall back on IdMwGeneric.
         /// </summary>
         protected static string Normalize(string id, int idLength, string nomeTipo)
         {
@@ -88,8 +88,8 @@ namespace Beans.Abstract
 namespace Beans
 {
     /// <summary>
-    /// Id di un utente Millewin (users.userid, figure.fi_medi/ut_code): 7 caratteri, oppure 14
-    /// cifre esadecimali. Un valore di altra lunghezza fa fallire il costruttore.
+    /// Id of a Millewin user (users.userid, figure.fi_medi/ut_code): 7 characters, or 14
+    /// hexadecimal digits. A value of any other length makes the constructor fail.
     /// </summary>
     public class IdMwUser : Abstract.AbstractIdMw
     {
@@ -101,7 +101,7 @@ namespace Beans
         }
 
         /// <summary>
-        /// Come il costruttore, ma null o stringa vuota danno null invece di un'eccezione.
+        /// Like the constructor, but null or an empty string give null instead of an exception.
         /// </summary>
         public static IdMwUser GetIdMw(string id)
         {
@@ -114,8 +114,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Id di un paziente (pazienti.codice): 22 caratteri, oppure 44 cifre esadecimali. Un valore
-    /// di altra lunghezza fa fallire il costruttore.
+    /// Id of a patient (pazienti.codice): 22 characters, or 44 hexadecimal digits. A value
+    /// of any other length makes the constructor fail.
     /// </summary>
     public class IdMwPatient : Abstract.AbstractIdMw
     {
@@ -128,8 +128,8 @@ namespace Beans
     }
 
     /// <summary>
-    /// Id di lunghezza qualunque, tenuto così com'è: serve dove un codice non ha la forma di un
-    /// utente o di un paziente. Solo null è rifiutato.
+    /// Id of any length, kept as it is: used where a code does not have the form of a
+    /// user or patient. Only null is rejected.
     /// </summary>
     public class IdMwGeneric : Abstract.AbstractIdMw
     {

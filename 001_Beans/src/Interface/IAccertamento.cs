@@ -3,9 +3,9 @@ using System;
 namespace Beans.Interface
 {
     /// <summary>
-    /// Accertamento (esame) di cartella, riga di cart_accert con le estensioni di cart_mlocal.
-    /// Gli accertamenti prescritti, le glicemie e gli esami letti da AbstractAccertamentoAdapter
-    /// condividono questa forma. Id e RigaId portano entrambi il rowid della riga.
+    /// Clinical record test (exam), a cart_accert row with the cart_mlocal extensions.
+    /// Prescribed tests, blood glucose readings and exams read by AbstractAccertamentoAdapter
+    /// share this shape. Id and RigaId both carry the row's rowid.
     /// </summary>
     public interface IAccertamento
     {
@@ -29,7 +29,7 @@ namespace Beans.Interface
         DateTime? DataRichiesta { get; set; }
         DateTime? DataEsecuzione { get; set; }
 
-        /// <summary>Valore breve (ac_val), risultato esteso (ac_mem), unità e valori normali.</summary>
+        /// <summary>Short value (ac_val), extended result (ac_mem), unit and normal values.</summary>
         string ValoreBreve { get; set; }
         string Risultato { get; set; }
         string AcUm { get; set; }
@@ -46,7 +46,7 @@ namespace Beans.Interface
         bool? InEvidenza { get; set; }
         bool? Stampato { get; set; }
 
-        /// <summary>Dati del percorso (PNGLA) tenuti in cart_mlocal.</summary>
+        /// <summary>Pathway data (PNGLA) kept in cart_mlocal.</summary>
         bool IsPngla { get; set; }
         int Quantita { get; set; }
         int MaxCiclo { get; set; }
@@ -55,7 +55,7 @@ namespace Beans.Interface
         string CodiceAggiuntivo { get; set; }
         string Nota { get; set; }
 
-        /// <summary>Protocollo e procedura PAI, ricavati dai riferimenti della riga.</summary>
+        /// <summary>PAI protocol and procedure, taken from the row's references.</summary>
         string pai_protocollo { get; set; }
         string pai_procedura { get; set; }
     }

@@ -1,11 +1,11 @@
 namespace Beans.Interface
 {
-    /// <summary>Dati essenziali di un farmaco: codice ministeriale, nome, prezzo, ATC e principio attivo.</summary>
+    /// <summary>Essential data of a drug: ministerial code, name, price, ATC and active ingredient.</summary>
     public interface IFarmacoBase
     {
         string CodiceMinsan { get; set; }
         string Nome { get; set; }
-        /// <summary>Prezzo al pubblico come testo.</summary>
+        /// <summary>Retail price as text.</summary>
         string Prezzo { get; set; }
         ATCcode ATC { get; set; }
         PrincipioAttivo Principio_Attivo { get; set; }

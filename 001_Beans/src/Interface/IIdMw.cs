@@ -3,9 +3,9 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans.Interface
 {
     /// <summary>
-    /// Identificativo di un oggetto Millewin (utente, paziente o generico). Due identificativi
-    /// sono uguali quando hanno lo stesso IdStr, qualunque sia la classe che li ha costruiti:
-    /// gli adapter raggruppano per IIdMw nei dizionari.
+    /// Identifier of a Millewin object (user, patient or generic). Two identifiers
+    /// are equal when they have the same IdStr, whatever class built them:
+    /// the adapters group by IIdMw in dictionaries.
     /// </summary>
     public interface IIdMw : IId
     {

@@ -4,15 +4,15 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans.Interface
 {
     /// <summary>
-    /// Dati anagrafici di base di un paziente, quelli delle tabelle pazienti e nos_002. È quanto
-    /// AbstractPatientAdapter.ProcessPatientList riempie su ogni tipo di paziente: chi lo implementa
-    /// deve avere un costruttore senza parametri che crei già Appartenenza e Assistenza.
+    /// Basic personal data of a patient, from the pazienti and nos_002 tables. It is what
+    /// AbstractPatientAdapter.ProcessPatientList fills on every patient type: implementers
+    /// must have a parameterless constructor that already creates Appartenenza and Assistenza.
     /// </summary>
     public interface IPazienteBase
     {
         /// <summary>
-        /// Resta null quando il codice letto non è un identificativo valido; in quel caso
-        /// ErrorMessage spiega il motivo.
+        /// Stays null when the code read is not a valid identifier; in that case
+        /// ErrorMessage explains why.
         /// </summary>
         IIdMw IdMw { get; set; }
         string ErrorMessage { get; set; }
@@ -30,7 +30,7 @@ namespace Beans.Interface
         IAddress Residenza { get; set; }
         IAddress Domicilio { get; set; }
 
-        /// <summary>ASL di appartenenza (app_usl...) e di assistenza (pa_usl...).</summary>
+        /// <summary>ASL of membership (app_usl...) and of care (pa_usl...).</summary>
         Asl Appartenenza { get; set; }
         Asl Assistenza { get; set; }
 
@@ -49,7 +49,7 @@ namespace Beans.Interface
         string Istruzione { get; set; }
         string StatoCivile { get; set; }
 
-        /// <summary>Null per i pazienti in vita.</summary>
+        /// <summary>Null for living patients.</summary>
         Morte Decesso { get; set; }
     }
 }

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Beans.Interface
 {
     /// <summary>
-    /// Problema aperto su un paziente (riga di cart_pazpbl) con le voci di storia clinica
-    /// aggregate (righe di cart_problemi). IdPaziente è il codice testuale del paziente.
+    /// Problem open on a patient (cart_pazpbl row) with the aggregated clinical history
+    /// entries (cart_problemi rows). IdPaziente is the patient's text code.
     /// </summary>
     public interface IProblemaPrescritto
     {
@@ -25,13 +25,13 @@ namespace Beans.Interface
         DateTime? DataRegistrazione { get; set; }
         DateTime? DataAggiornamento { get; set; }
 
-        /// <summary>Stato del problema (pb_status): "A" aperto, "I" inattivo, "R" risolto.</summary>
+        /// <summary>Problem state (pb_status): "A" open, "I" inactive, "R" resolved.</summary>
         string Stato { get; set; }
         string Certezza { get; set; }
         string Classe { get; set; }
         string Modalita { get; set; }
         string CodiceEsenzione { get; set; }
-        /// <summary>Testo grezzo della colonna ora, conservato e riscritto così com'è.</summary>
+        /// <summary>Raw text of the ora column, kept and written back as it is.</summary>
         string Cluster { get; set; }
 
         bool Evidenza { get; set; }

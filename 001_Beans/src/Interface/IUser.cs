@@ -3,7 +3,7 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Beans
 {
     /// <summary>
-    /// Un utente Millewin (tabella users) come lo vedono gli adapter e il programma ospite.
+    /// A Millewin user (users table) as seen by the adapters and the host program.
     /// </summary>
     public interface IUser : IPractitioner
     {

@@ -1,10 +1,10 @@
 namespace Beans.Schede
 {
-    // Codici della scheda diabetologica. Nel file XML ogni campo è il numero del codice; 0 vuol
-    // dire "non registrato" e non viene scritto. SchedaDiabetologica accetta i codici da 1 fino
-    // al limite di ciascun campo (fumo < 3, tipo di diabete < 4, gestione < 7, terapia farmaco 1
-    // < 10, terapia farmaco 2 < 9) e li conserva come numero: qui hanno nome solo i valori che il
-    // codice legge.
+    // Codes of the diabetes sheet. In the XML file each field is the code number; 0 means
+    // "not recorded" and is not written. SchedaDiabetologica accepts codes from 1 up to
+    // each field's limit (smoking < 3, diabetes type < 4, management < 7, drug therapy 1
+    // < 10, drug therapy 2 < 9) and keeps them as numbers: only the values the
+    // code reads have a name here.
 
     public enum SchedaDiabetologica_Fumo
     {

@@ -4,10 +4,10 @@ using Beans.Interface;
 namespace Beans.Schede
 {
     /// <summary>
-    /// Scheda di valutazione gerontologica della Regione Campania (tabella cart_gero_camp):
-    /// condizione fisica, ADL, IADL, depressione, stato mentale, situazione sociale e programma
-    /// assistenziale. Le risposte sì/no sono bool nullable: null vuol dire non compilata. I campi
-    /// a scelta sono enum, convertiti da e verso i codici della tabella con i metodi Convert*.
+    /// Geriatric assessment sheet of the Campania Region (cart_gero_camp table):
+    /// physical condition, ADL, IADL, depression, mental state, social situation and care
+    /// plan. Yes/no answers are nullable bools: null means not filled in. Choice
+    /// fields are enums, converted to and from the table codes by the Convert* methods.
     /// </summary>
     public class SchedaGerontologica
     {
@@ -121,19 +121,19 @@ namespace Beans.Schede
         #endregion
 
         #region Scelte e conversioni
-        // Ogni scelta è salvata nella tabella come codice numerico "1", "2"... nell'ordine
-        // dell'enum. Un codice vuoto o sconosciuto diventa null.
+        // Each choice is saved in the table as a numeric code "1", "2"... in the order
+        // of the enum. An empty or unknown code becomes null.
 
-        /// <summary>Mobilità del paziente.</summary>
+        /// <summary>Patient mobility.</summary>
         public enum TipiMobilita
         {
-            /// <summary>Si sposta da solo.</summary>
+            /// <summary>Moves independently.</summary>
             Autonomo = 1,
-            /// <summary>Con bastone, deambulatore o altri ausili.</summary>
+            /// <summary>With cane, walker or other aids.</summary>
             ConAusili = 2,
-            /// <summary>In carrozzina.</summary>
+            /// <summary>In a wheelchair.</summary>
             Carrozzina = 3,
-            /// <summary>Allettato.</summary>
+            /// <summary>Bedridden.</summary>
             Allettato = 4
         }
 
@@ -147,13 +147,13 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Incontinenza.</summary>
+        /// <summary>Incontinence.</summary>
         public enum TipoIncontinenza
         {
             Assente = 1,
             Urinaria = 2,
             Fecale = 3,
-            /// <summary>Urinaria e fecale.</summary>
+            /// <summary>Urinary and fecal.</summary>
             Doppia = 4
         }
 
@@ -167,7 +167,7 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Stato mentale osservato.</summary>
+        /// <summary>Observed mental state.</summary>
         public enum TipoStatoMentale
         {
             Lucido = 1,
@@ -185,14 +185,14 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Livello di aiuto ADL per bagno e vestirsi (indice di Katz).</summary>
+        /// <summary>ADL level of help for bathing and dressing (Katz index).</summary>
         public enum TipiAssistenza
         {
-            /// <summary>Nessun aiuto.</summary>
+            /// <summary>No help.</summary>
             Autonomo = 1,
-            /// <summary>Aiuto per una sola parte.</summary>
+            /// <summary>Help with one part only.</summary>
             AiutoParziale = 2,
-            /// <summary>Aiuto per più parti o totale.</summary>
+            /// <summary>Help with several parts or total.</summary>
             AiutoTotale = 3
         }
 
@@ -206,14 +206,14 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Livello di aiuto ADL per servizi igienici, spostamenti e continenza (indice di Katz).</summary>
+        /// <summary>ADL level of help for toileting, transferring and continence (Katz index).</summary>
         public enum TipiAssistenzaServizi
         {
-            /// <summary>Nessun aiuto.</summary>
+            /// <summary>No help.</summary>
             Autonomo = 1,
-            /// <summary>Con aiuto o ausili.</summary>
+            /// <summary>With help or aids.</summary>
             ConAiuto = 2,
-            /// <summary>Non lo fa: allettato, cateterizzato....</summary>
+            /// <summary>Does not do it: bedridden, catheterized....</summary>
             NonEseguito = 3
         }
 
@@ -227,14 +227,14 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Livello di aiuto ADL per l'alimentazione (indice di Katz).</summary>
+        /// <summary>ADL level of help for feeding (Katz index).</summary>
         public enum TipiAssistenzaAlimentazione
         {
-            /// <summary>Mangia da solo.</summary>
+            /// <summary>Feeds self.</summary>
             Autonomo = 1,
-            /// <summary>Aiuto per tagliare o preparare.</summary>
+            /// <summary>Help with cutting or preparing.</summary>
             AiutoParziale = 2,
-            /// <summary>Alimentato da altri, per sonda o per via parenterale.</summary>
+            /// <summary>Fed by others, by tube or parenterally.</summary>
             Artificiale = 3
         }
 
@@ -248,16 +248,16 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Uso del telefono (IADL di Lawton).</summary>
+        /// <summary>Telephone use (Lawton IADL).</summary>
         public enum TipiTelefono
         {
-            /// <summary>Cerca e compone i numeri.</summary>
+            /// <summary>Looks up and dials numbers.</summary>
             Autonomo = 1,
-            /// <summary>Compone solo pochi numeri noti.</summary>
+            /// <summary>Dials only a few known numbers.</summary>
             SoloNumeriNoti = 2,
-            /// <summary>Risponde ma non chiama.</summary>
+            /// <summary>Answers but does not call.</summary>
             SoloRisponde = 3,
-            /// <summary>Non usa il telefono.</summary>
+            /// <summary>Does not use the telephone.</summary>
             NonUsa = 4
         }
 
@@ -271,12 +271,12 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Capacità di fare acquisti (IADL di Lawton).</summary>
+        /// <summary>Ability to shop (Lawton IADL).</summary>
         public enum TipiAcquisti
         {
             Autonomo = 1,
             SoloPiccoliAcquisti = 2,
-            /// <summary>Deve essere accompagnato.</summary>
+            /// <summary>Must be accompanied.</summary>
             Accompagnato = 3,
             Incapace = 4
         }
@@ -291,14 +291,14 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Uso dei mezzi di trasporto (IADL di Lawton).</summary>
+        /// <summary>Use of transport (Lawton IADL).</summary>
         public enum TipiTrasporto
         {
-            /// <summary>Usa i mezzi pubblici o guida.</summary>
+            /// <summary>Uses public transport or drives.</summary>
             Autonomo = 1,
             SoloTaxi = 2,
             MezziPubbliciAccompagnato = 3,
-            /// <summary>In auto solo con altri.</summary>
+            /// <summary>By car only with others.</summary>
             SoloAutoAccompagnato = 4,
             NonViaggia = 5
         }
@@ -313,12 +313,12 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Gestione dei farmaci (IADL di Lawton).</summary>
+        /// <summary>Medication management (Lawton IADL).</summary>
         public enum TipiFarmaci
         {
-            /// <summary>Dosi e orari giusti.</summary>
+            /// <summary>Correct doses and times.</summary>
             Autonomo = 1,
-            /// <summary>Se preparati da altri.</summary>
+            /// <summary>If prepared by others.</summary>
             PreparatiDaAltri = 2,
             Incapace = 3
         }
@@ -333,11 +333,11 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Gestione del denaro (IADL di Lawton).</summary>
+        /// <summary>Money management (Lawton IADL).</summary>
         public enum TipiDenaro
         {
             Autonomo = 1,
-            /// <summary>Serve aiuto per banca e spese importanti.</summary>
+            /// <summary>Needs help with banking and major expenses.</summary>
             SoloSpeseQuotidiane = 2,
             Incapace = 3
         }
@@ -352,14 +352,14 @@ namespace Beans.Schede
             return ACodice(valore);
         }
 
-        /// <summary>Grado di istruzione, che corregge il numero di errori ammessi nello SPMSQ di Pfeiffer.</summary>
+        /// <summary>Education level, which adjusts the number of errors allowed in Pfeiffer's SPMSQ.</summary>
         public enum TipoIstruzione
         {
-            /// <summary>Fino alla licenza elementare.</summary>
+            /// <summary>Up to primary school.</summary>
             Elementare = 1,
-            /// <summary>Scuola media o superiore.</summary>
+            /// <summary>Middle or high school.</summary>
             Media = 2,
-            /// <summary>Oltre le superiori.</summary>
+            /// <summary>Beyond high school.</summary>
             Superiore = 3
         }
 
@@ -374,7 +374,7 @@ namespace Beans.Schede
         }
 
         /// <summary>
-        /// Codice della tabella per un valore: il numero del valore nell'enum, come testo.
+        /// Table code for a value: the value's number in the enum, as text.
         /// </summary>
         private static string ACodice<T>(T valore) where T : struct
         {
@@ -382,8 +382,8 @@ namespace Beans.Schede
         }
 
         /// <summary>
-        /// Valore per un codice della tabella; null per un codice vuoto, non numerico o che non
-        /// corrisponde a nessun valore dell'enum.
+        /// Value for a table code; null for an empty or non-numeric code, or one that
+        /// matches no enum value.
         /// </summary>
         private static T? DaCodice<T>(string codice) where T : struct
         {

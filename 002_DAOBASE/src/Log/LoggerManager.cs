@@ -6,16 +6,16 @@ using log4net.Repository;
 namespace Elvetia.Log
 {
     /// <summary>
-    /// Registra i repository log4net per nome, ciascuno configurato dal proprio file XML.
+    /// Registers log4net repositories by name, each configured from its own XML file.
     /// </summary>
     public static class LoggerManager
     {
         private static readonly object _lock = new object();
 
         /// <summary>
-        /// Crea il repository repoName se non esiste ancora (altrimenti riusa quello registrato) e
-        /// lo configura dal file indicato, rileggendolo quando il file cambia. Dopo la chiamata i
-        /// logger si ottengono con LogManager.GetLogger(repoName, nomeLogger).
+        /// Creates the repoName repository if it does not exist yet (otherwise reuses the registered one)
+        /// and configures it from the given file, reloading it when the file changes. After the call the
+        /// loggers are obtained with LogManager.GetLogger(repoName, nomeLogger).
         /// </summary>
         public static ILoggerRepository AddToLogger(string repoName, FileInfo configFile)
         {

@@ -1,7 +1,7 @@
 namespace Elvetia.Log
 {
     /// <summary>
-    /// Voce di log passata a log4net come oggetto; nel file è scritta con ToString.
+    /// Log entry passed to log4net as an object; it is written to the file with ToString.
     /// </summary>
     public class LoggerObject
     {

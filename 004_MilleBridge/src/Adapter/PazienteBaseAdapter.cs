@@ -311,7 +311,7 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Salva i soli dati anagrafici, attraverso PazienteAdapter: il paziente deve essere un IPaziente.
+        /// Saves only the personal data, through PazienteAdapter: the patient must be an IPaziente.
         /// </summary>
         public int StorePatient(Beans.Interface.IPazienteBase paz, bool checkTitolare, bool forceInsert)
         {

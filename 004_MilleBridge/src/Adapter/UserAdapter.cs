@@ -13,9 +13,9 @@ using Utility;
 namespace MilleBridge.Adapter
 {
     /// <summary>
-    /// Legge gli utenti (tabella users) e li restituisce come bean User. Il legame titolare /
-    /// associato è la riga di figure con fi_funz = 'S': fi_medi è il titolare che ha scelto
-    /// l'associato, ut_code l'associato.
+    /// Reads the users (users table) and returns them as User beans. The holder /
+    /// associate link is the figure row with fi_funz = 'S': fi_medi is the holder who chose
+    /// the associate, ut_code the associate.
     /// </summary>
     public class UserAdapter : AbstractAdapter, IUserAdapter<IUser>
     {
@@ -27,7 +27,7 @@ namespace MilleBridge.Adapter
         public UserAdapter(DBConnectionParams BackEnd) : base(BackEnd) { }
 
         /// <summary>
-        /// Gli utenti che il titolare idMW ha scelto come associati.
+        /// The users that the holder idMW chose as associates.
         /// </summary>
         public List<IUser> GetAssociati(IIdMw idMW)
         {
@@ -37,8 +37,8 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// I titolari che hanno scelto idMW come associato; la lista comprende anche l'utente
-        /// stesso (titolare del proprio archivio), così il chiamante ne ritrova i dati.
+        /// The holders who chose idMW as associate; the list also includes the user
+        /// itself (holder of its own database), so the caller finds its data too.
         /// </summary>
         public List<IUser> GetTitolariACuiSonoAssociato(IIdMw idMW)
         {
@@ -55,7 +55,7 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Null quando nessun utente ha questo userid.
+        /// Null when no user has this userid.
         /// </summary>
         public IUser GetUserFromId(string idMW)
         {
@@ -63,8 +63,8 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Null quando nessun utente ha questo codice fiscale; con più utenze sullo stesso codice
-        /// fiscale restituisce la prima per userid.
+        /// Null when no user has this tax code; with several accounts on the same tax
+        /// code, returns the first by userid.
         /// </summary>
         public IUser GetUserFromCF(string cf)
         {
@@ -94,7 +94,7 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Gli utenti ospiti (sono_ospite = 'S').
+        /// The guest users (sono_ospite = 'S').
         /// </summary>
         public List<IUser> GetOspiti()
         {
@@ -102,7 +102,7 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Gli utenti della stessa medicina di rete (stesso accesso_pubblico) dell'utente userid.
+        /// The users of the same network practice (same accesso_pubblico) as the user userid.
         /// </summary>
         public List<IUser> GetUtentiMedicinaDiRete(string userid)
         {
@@ -115,7 +115,7 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Cancella l'utente con i suoi gettoni e le sue opzioni.
+        /// Deletes the user with its tokens and options.
         /// </summary>
         public bool DeleteUser(string userId)
         {
@@ -158,8 +158,8 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Stessa codifica di tipo_utente di AdoUserDao: X amministratore, C utente, T tecnico,
-        /// S segreteria; per gli altri ruoli la stringa vuota.
+        /// Same tipo_utente coding as AdoUserDao: X administrator, C user, T technician,
+        /// S secretary; the empty string for the other roles.
         /// </summary>
         private static string TipoUtenteToString(TipoUtente role)
         {
@@ -179,8 +179,8 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>
-        /// Riga users -> User, con le stesse regole di AdoUserDao (nome = cognome + " " + nome,
-        /// "C" e "I" sono entrambi utenti, ospite letto per i tecnici).
+        /// users row -> User, with the same rules as AdoUserDao (nome = cognome + " " + nome,
+        /// "C" and "I" are both users, guest flag read for technicians).
         /// </summary>
         private User ConvertToUser(users u)
         {

@@ -1,7 +1,7 @@
 namespace MilleBridge.Queue
 {
     /// <summary>
-    /// Contratto dell'accesso alle figure (tabella figure), implementato da AdoFiguraDao.
+    /// Contract of the access to figures (figure table), implemented by AdoFiguraDao.
     /// </summary>
     public interface IFiguraDao
     {

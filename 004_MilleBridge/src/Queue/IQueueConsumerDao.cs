@@ -1,7 +1,7 @@
 namespace MilleBridge.Queue
 {
     /// <summary>
-    /// Contratto della coda dei consumer (app_queue_c), implementato da QueueConsumerDao.
+    /// Contract of the consumer queue (app_queue_c), implemented by QueueConsumerDao.
     /// </summary>
     public interface IQueueConsumerDao
     {

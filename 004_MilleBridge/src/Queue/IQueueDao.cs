@@ -5,12 +5,12 @@ using Beans;
 namespace MilleBridge.Queue
 {
     /// <summary>
-    /// Contratto della coda delle prescrizioni (app_queue), implementato da AdoQueueDao.
+    /// Contract of the prescription queue (app_queue), implemented by AdoQueueDao.
     /// </summary>
     public interface IQueueDao
     {
         /// <summary>
-        /// Aggiorna della riga queueRow solo le colonne indicate, con il loro DbType.
+        /// Updates only the given columns of the queueRow row, with their DbType.
         /// </summary>
         QueueRow Update(QueueRow queueRow, Dictionary<string, DbType> columns);
     }

@@ -1,7 +1,7 @@
 namespace MilleBridge.Queue
 {
     /// <summary>
-    /// Contratto dell'accesso agli utenti (tabella users), implementato da AdoUserDao.
+    /// Contract of the access to users (users table), implemented by AdoUserDao.
     /// </summary>
     public interface IUserDao
     {

@@ -8,14 +8,14 @@ using System.Text;
 namespace Utility.SMTPEmail
 {
     /// <summary>
-    /// Invio di e-mail tramite SMTP (System.Net.Mail). La porta arriva come testo dalla
-    /// configurazione: vuota o non numerica lascia quella predefinita di SmtpClient. Il proxy web
-    /// non si applica al protocollo SMTP, che System.Net.Mail apre sempre in connessione diretta.
+    /// Sends e-mail through SMTP (System.Net.Mail). The port comes as text from the
+    /// configuration: empty or non-numeric keeps the SmtpClient default. The web proxy
+    /// does not apply to SMTP, which System.Net.Mail always opens as a direct connection.
     /// </summary>
     public class Email
     {
         /// <summary>
-        /// Invia un messaggio HTML con un eventuale allegato in memoria.
+        /// Sends an HTML message with an optional in-memory attachment.
         /// </summary>
         public void sendEmail(string strFrom, string strTo, string strSubject, MemoryStream stream_to_attach, string stream_attach_name,
             string strBody, string port, MailProperties mailProp, WebProxy proxy)
@@ -27,7 +27,7 @@ namespace Utility.SMTPEmail
         }
 
         /// <summary>
-        /// Invia un messaggio HTML con gli allegati in memoria della lista (può essere null).
+        /// Sends an HTML message with the in-memory attachments of the list (may be null).
         /// </summary>
         public void sendEmail(string strFrom, string strTo, string strSubject, List<PDFMemoryItem> stream_list_to_attach,
             string strBody, string port, MailProperties mailProp, WebProxy proxy)
@@ -49,8 +49,8 @@ namespace Utility.SMTPEmail
         }
 
         /// <summary>
-        /// Invia su connessione cifrata (STARTTLS) un messaggio HTML con nome visualizzato del
-        /// mittente e un eventuale file allegato (percorso; vuoto = nessun allegato).
+        /// Sends over an encrypted connection (STARTTLS) an HTML message with the sender's
+        /// display name and an optional attached file (path; empty = no attachment).
         /// </summary>
         public void SendEmailSSL(string from, string to, string subject, string file_to_attach, string body, string port,
             string displayname, MailProperties mailProp, WebProxy proxy)
@@ -64,7 +64,7 @@ namespace Utility.SMTPEmail
         }
 
         /// <summary>
-        /// Destinatari multipli separati da ';' o ','.
+        /// Multiple recipients separated by ';' or ','.
         /// </summary>
         private static MailMessage CreateMessage(string from, string displayName, string to, string subject, string body)
         {

@@ -5,8 +5,8 @@ using System.Text.RegularExpressions;
 namespace Utility.SMTPEmail
 {
     /// <summary>
-    /// Un indirizzo e-mail e la sua validità: forma locale@dominio, con un dominio che ha almeno
-    /// un punto e un suffisso di due o più lettere, senza spazi e senza nome visualizzato.
+    /// An e-mail address and its validity: local@domain form, with a domain that has at least
+    /// one dot and a suffix of two or more letters, no spaces and no display name.
     /// </summary>
     public class EmailAddress
     {

@@ -1,9 +1,9 @@
 namespace Utility.SMTPEmail
 {
     /// <summary>
-    /// Server SMTP e credenziali con cui inviare. Un server vuoto lascia a SmtpClient la
-    /// configurazione dell'applicazione (system.net/mailSettings); credenziali vuote inviano senza
-    /// autenticazione.
+    /// SMTP server and credentials to send with. An empty server leaves SmtpClient to the
+    /// application configuration (system.net/mailSettings); empty credentials send without
+    /// authentication.
     /// </summary>
     public class MailProperties
     {

@@ -3,7 +3,7 @@ using System.IO;
 namespace Utility.SMTPEmail
 {
     /// <summary>
-    /// Un allegato in memoria (tipicamente un PDF) con il nome del file con cui allegarlo.
+    /// An in-memory attachment (usually a PDF) with the file name to attach it under.
     /// </summary>
     public class PDFMemoryItem
     {

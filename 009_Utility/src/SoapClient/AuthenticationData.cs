@@ -1,8 +1,8 @@
 namespace Utility.SoapClient
 {
     /// <summary>
-    /// Dati della richiesta di asserzione SAML (AuthnRequest): emittente, soggetto, paziente,
-    /// contesto, applicazione, destinatario del token, OTP e durata di validità in minuti.
+    /// Data of the SAML assertion request (AuthnRequest): issuer, subject, patient,
+    /// context, application, token audience, OTP and validity in minutes.
     /// </summary>
     public class AuthenticationData
     {

@@ -5,8 +5,8 @@ using System.Net.Sockets;
 namespace Utility.SoapClient
 {
     /// <summary>
-    /// Client SNTP (RFC 4330): interroga un server NTP via UDP e ne legge l'ora di trasmissione.
-    /// Il server può indicare la porta ("host:porta"); senza porta si usa la 123.
+    /// SNTP client (RFC 4330): queries an NTP server over UDP and reads its transmit time.
+    /// The server may include the port ("host:porta"); without a port 123 is used.
     /// </summary>
     public class NTPClient
     {
@@ -19,7 +19,7 @@ namespace Utility.SoapClient
         private readonly int port;
 
         /// <summary>
-        /// Ora (locale) a cui il server ha spedito la risposta.
+        /// (Local) time at which the server sent the reply.
         /// </summary>
         public DateTime TransmitTimestamp { get; private set; }
 
@@ -40,9 +40,9 @@ namespace Utility.SoapClient
         }
 
         /// <summary>
-        /// Invia la richiesta (versione 3, modo client) e legge la risposta. Solleva eccezione se
-        /// il server non risponde entro 3 secondi o la risposta non è valida. L'orologio di sistema
-        /// non si imposta da qui: updateSystemTime vero solleva NotSupportedException.
+        /// Sends the request (version 3, client mode) and reads the reply. Throws if
+        /// the server does not reply within 3 seconds or the reply is invalid. The system clock
+        /// is not set from here: updateSystemTime true throws NotSupportedException.
         /// </summary>
         public void Connect(bool updateSystemTime)
         {
@@ -79,7 +79,7 @@ namespace Utility.SoapClient
         }
 
         /// <summary>
-        /// Timestamp NTP a 64 bit (secondi e frazione dal 1900, big-endian) in ora UTC.
+        /// 64-bit NTP timestamp (seconds and fraction since 1900, big-endian) as UTC time.
         /// </summary>
         private static DateTime ReadTimestamp(byte[] data, int offset)
         {

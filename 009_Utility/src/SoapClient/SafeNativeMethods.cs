@@ -4,13 +4,13 @@ using System.Runtime.InteropServices;
 namespace Utility.SoapClient
 {
     /// <summary>
-    /// Funzioni CryptoAPI (advapi32, crypt32) per impostare il PIN di una chiave privata su carta
-    /// e legare il provider al certificato. Solo Windows.
+    /// CryptoAPI functions (advapi32, crypt32) to set the PIN of a private key on a card
+    /// and bind the provider to the certificate. Windows only.
     /// </summary>
     internal static class SafeNativeMethods
     {
         /// <summary>
-        /// dwFlags di CryptAcquireContext.
+        /// dwFlags of CryptAcquireContext.
         /// </summary>
         [Flags]
         internal enum CryptContextFlags : uint
@@ -19,7 +19,7 @@ namespace Utility.SoapClient
         }
 
         /// <summary>
-        /// dwParam di CryptSetProvParam.
+        /// dwParam of CryptSetProvParam.
         /// </summary>
         internal enum CryptParameter : uint
         {
@@ -27,7 +27,7 @@ namespace Utility.SoapClient
         }
 
         /// <summary>
-        /// dwPropId di CertSetCertificateContextProperty.
+        /// dwPropId of CertSetCertificateContextProperty.
         /// </summary>
         internal enum CertificateProperty : uint
         {

@@ -3,7 +3,7 @@ using System;
 namespace Utility.SoapClient
 {
     /// <summary>
-    /// Errore restituito dal servizio con il suo codice (es. ERR_00054, password scaduta).
+    /// Error returned by the service with its code (e.g. ERR_00054, password expired).
     /// </summary>
     [Serializable]
     public class SoapClientException : Exception
@@ -18,7 +18,7 @@ namespace Utility.SoapClient
     }
 
     /// <summary>
-    /// PIN della carta rifiutato o non impostabile sul provider della chiave privata.
+    /// Card PIN rejected or not settable on the private key provider.
     /// </summary>
     [Serializable]
     public class PinException : Exception

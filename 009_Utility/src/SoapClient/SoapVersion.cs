@@ -1,8 +1,8 @@
 namespace Utility.SoapClient
 {
     /// <summary>
-    /// Versione SOAP della chiamata: 1.1 (text/xml con intestazione SOAPAction) o 1.2
-    /// (application/soap+xml con action nel Content-Type).
+    /// SOAP version of the call: 1.1 (text/xml with the SOAPAction header) or 1.2
+    /// (application/soap+xml with the action in the Content-Type).
     /// </summary>
     public enum SoapVersion
     {
@@ -11,7 +11,7 @@ namespace Utility.SoapClient
     }
 
     /// <summary>
-    /// Versione SAML dell'asserzione richiesta.
+    /// SAML version of the requested assertion.
     /// </summary>
     public enum SAMLVersion
     {

@@ -1,9 +1,9 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Azienda sanitaria locale: codice (tre cifre per l'ASL di assistenza e di appartenenza del
-    /// paziente, la sigla cart_impegnative.sigla_pr_asl per le impegnative), provincia, regione
-    /// e distretto.
+    /// Local health authority: code (three digits for the patient's assisting and home ASL,
+    /// the cart_impegnative.sigla_pr_asl abbreviation for referrals), province, region
+    /// and district.
     /// </summary>
     public class Asl
     {

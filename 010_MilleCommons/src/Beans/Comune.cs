@@ -1,7 +1,7 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Comune della tabella comu_diz (vedi ICity).
+    /// Municipality from the comu_diz table (see ICity).
     /// </summary>
     public class Comune : ICity
     {

@@ -1,8 +1,8 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Indirizzo (residenza o domicilio) di un paziente: via e numero civico sono separati da
-    /// AddressUtils.setCivicAndAddress; Comune è null quando il codice ISTAT non è noto.
+    /// Address (residence or domicile) of a patient: street and house number are split by
+    /// AddressUtils.setCivicAndAddress; Comune is null when the ISTAT code is unknown.
     /// </summary>
     public interface IAddress
     {

@@ -1,9 +1,9 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Comune come lo leggono gli adapter dalla tabella comu_diz: nome (dbvdescr), codice ISTAT
-    /// (code1), sigla della provincia (code2), codice della regione (code4), CAP (code6) e codice
-    /// catastale (code7). Tutti i valori sono testo e restano null finché non assegnati.
+    /// Municipality as the adapters read it from the comu_diz table: name (dbvdescr), ISTAT code
+    /// (code1), province abbreviation (code2), region code (code4), postcode (code6) and cadastral
+    /// code (code7). All values are text and stay null until assigned.
     /// </summary>
     public interface ICity
     {

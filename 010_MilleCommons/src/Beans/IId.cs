@@ -1,9 +1,9 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Identificativo Millewin nelle sue due forme: IdStr è il testo come sta nelle colonne del
-    /// database (codice, userid, fi_medi...), IdEsa lo stesso testo in esadecimale, la forma
-    /// usata nelle code e nei messaggi di sincronizzazione.
+    /// Millewin identifier in its two forms: IdStr is the text as stored in the database
+    /// columns (codice, userid, fi_medi...), IdEsa the same text in hexadecimal, the form
+    /// used in queues and in sync messages.
     /// </summary>
     public interface IId
     {

@@ -1,8 +1,8 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// I dati con cui un medico compare nei documenti e nelle ricette dematerializzate: codice
-    /// fiscale, codice regionale, ASL e regione di convenzione.
+    /// The data a doctor appears with in documents and electronic prescriptions: tax
+    /// code, regional code, and the ASL and region of contract.
     /// </summary>
     public interface IPractitioner
     {

@@ -1,14 +1,14 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Ruolo di un utente Millewin. I chiamanti usano due gruppi di valori:
-    /// - il ruolo di una figura (figure.fi_funz): T Medico, S Guardia, C/I Collaboratore,
-    ///   A Undefined. Specialista, Infermiere e Utente sono gli stessi valori con i nomi che usa
-    ///   AdoFiguraDao per le stesse lettere della stessa colonna;
-    /// - il ruolo nel gruppo di lavoro (Titolare, Sostituto, Collaboratore, Intestatario,
-    ///   Associante), impostato dal programma ospite;
-    /// - il tipo di utenza (users.tipo_utente): X Admin, C/I User, T Technical, S Secretary.
-    /// Undefined è il valore di default.
+    /// Role of a Millewin user. Callers use three groups of values:
+    /// - the role of a figure (figure.fi_funz): T Medico, S Guardia, C/I Collaboratore,
+    ///   A Undefined. Specialista, Infermiere and Utente are the same values under the names
+    ///   AdoFiguraDao uses for the same letters of the same column;
+    /// - the role in the work group (Titolare, Sostituto, Collaboratore, Intestatario,
+    ///   Associante), set by the host program;
+    /// - the account type (users.tipo_utente): X Admin, C/I User, T Technical, S Secretary.
+    /// Undefined is the default value.
     /// </summary>
     public enum TipoUtente
     {

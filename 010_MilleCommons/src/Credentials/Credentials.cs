@@ -1,7 +1,7 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Credenziali (utente, password, pin) di un servizio, con il proxy da usare.
+    /// Credentials (user, password, pin) of a service, with the proxy to use.
     /// </summary>
     public class Credentials : ICredentials
     {

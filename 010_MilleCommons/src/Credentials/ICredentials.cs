@@ -1,7 +1,7 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Credenziali di un servizio con l'eventuale proxy da attraversare per raggiungerlo.
+    /// Credentials of a service, with the proxy, if any, to go through to reach it.
     /// </summary>
     public interface ICredentials
     {

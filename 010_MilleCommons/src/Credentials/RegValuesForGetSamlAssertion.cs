@@ -3,8 +3,8 @@ using System.Security.Cryptography.X509Certificates;
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Valori di configurazione (mw_gate\&lt;progetto&gt; a livello nazione, regione, ASL) letti per
-    /// richiedere un'asserzione SAML.
+    /// Configuration values (mw_gate\&lt;progetto&gt; at country, region, ASL level) read to
+    /// request a SAML assertion.
     /// </summary>
     public class RegValuesForGetSamlAssertion
     {

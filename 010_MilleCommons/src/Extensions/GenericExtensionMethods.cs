@@ -7,10 +7,10 @@ using System.Xml.Linq;
 namespace Eu.Teltaza.MilleCommons.Beans.Beans
 {
     /// <summary>
-    /// Estensioni di uso generale su stringhe e dizionari di parametri.
-    /// La codifica esadecimale è di due cifre maiuscole per carattere, sui byte ISO-8859-1 del
-    /// testo: "AB1" dà "414231" e viceversa. È la forma esadecimale degli id Millewin (IdEsa) e dei
-    /// patient_id nelle code.
+    /// General-purpose extensions on strings and parameter dictionaries.
+    /// The hexadecimal encoding is two upper-case digits per character, on the ISO-8859-1 bytes of
+    /// the text: "AB1" gives "414231" and back. It is the hexadecimal form of Millewin ids (IdEsa) and
+    /// of patient_id in queues.
     /// </summary>
     public static class GenericExtensionMethods
     {
@@ -30,8 +30,8 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// Inverso di StringToHex. Un testo di lunghezza dispari o con caratteri non esadecimali
-        /// solleva FormatException.
+        /// The reverse of StringToHex. A text of odd length or with non-hexadecimal characters
+        /// throws FormatException.
         /// </summary>
         public static string HexToString(this string hex)
         {
@@ -50,7 +50,7 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// In esadecimale solo se la stringa ha la lunghezza dell'id in chiaro (vedi
+        /// In hexadecimal only if the string has the length of the plain id (see
         /// Utility.Tools.ConvertToHexIfNeeded).
         /// </summary>
         public static string ConvertToHexIfNeeded(this string inputString, int lengthPreHex)
@@ -59,8 +59,8 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// Letterale SQL tra apici con gli apici interni raddoppiati: O'Neil dà 'O''Neil'. Null dà
-        /// il letterale null.
+        /// SQL literal in single quotes, inner quotes doubled: O'Neil gives 'O''Neil'. Null gives
+        /// the literal null.
         /// </summary>
         public static string ToQuote(this string value)
         {
@@ -68,7 +68,7 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// Valore logico di un flag testuale (vedi Utility.GenericUtils.string2logic).
+        /// Boolean value of a text flag (see Utility.GenericUtils.string2logic).
         /// </summary>
         public static bool StringToLogic(this string value)
         {
@@ -76,8 +76,8 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// Il valore della chiave, o il default del tipo (null per stringhe e oggetti) se la chiave
-        /// non c'è.
+        /// The value of the key, or the type's default (null for strings and objects) if the key
+        /// is missing.
         /// </summary>
         public static TValue GetParameter<TValue>(this Dictionary<string, TValue> parameters, string key)
         {
@@ -90,7 +90,7 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// Il valore testuale del parametro di coda, null se il parametro non c'è.
+        /// The text value of the queue parameter, null if the parameter is missing.
         /// </summary>
         public static string GetParameter(this Dictionary<string, global::Beans.Commons.QueueParameter> parameters, string key)
         {
@@ -99,7 +99,7 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// I parametri di coda come XML: &lt;params&gt;&lt;param name="..."&gt;valore&lt;/param&gt;...&lt;/params&gt;.
+        /// The queue parameters as XML: &lt;params&gt;&lt;param name="..."&gt;valore&lt;/param&gt;...&lt;/params&gt;.
         /// </summary>
         public static string EncodeParameters(this Dictionary<string, global::Beans.Commons.QueueParameter> parameters)
         {
@@ -115,8 +115,8 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
         }
 
         /// <summary>
-        /// Inverso di EncodeParameters: da XML &lt;params&gt; a dizionario nome/valore. Un testo vuoto
-        /// dà un dizionario vuoto.
+        /// The reverse of EncodeParameters: from &lt;params&gt; XML to a name/value dictionary. An empty
+        /// text gives an empty dictionary.
         /// </summary>
         public static Dictionary<string, string> DecodeFromParamsXml(this string paramsXml)
         {

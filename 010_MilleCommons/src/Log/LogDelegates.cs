@@ -3,19 +3,19 @@ using System;
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Funzione di log applicativo: testo, livello, nome della funzione chiamante (il logger) ed
-    /// eventuale eccezione, di cui il destinatario aggiunge messaggio e stack trace.
+    /// Application log function: text, level, name of the calling function (the logger) and
+    /// an optional exception, whose message and stack trace the receiver appends.
     /// </summary>
     public delegate void LogExFunction(string logString, LogLevel logLevel, string loggerName, Exception ex = null);
 
     /// <summary>
-    /// Funzione di log applicativo senza eccezione.
+    /// Application log function without an exception.
     /// </summary>
     public delegate void LogFunction(string logString, LogLevel logLevel, string loggerName);
 
     /// <summary>
-    /// Funzione che scrive un testo in un file di log a sé (richieste e risposte dei servizi):
-    /// nome relativo del file e modalità sovrascrittura o accodamento.
+    /// Function that writes a text to a separate log file (service requests and responses):
+    /// relative file name and overwrite or append mode.
     /// </summary>
     public delegate void LogFileFunction(string logString, string relFileName, bool bOverwriteMode);
 }

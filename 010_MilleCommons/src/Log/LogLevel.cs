@@ -1,10 +1,10 @@
 namespace Eu.Teltaza.MilleCommons.Beans
 {
     /// <summary>
-    /// Livello di un messaggio di log, in ordine crescente di gravità (i confronti tipo
-    /// "logLevel &lt; LogLevel.ERROR" si basano su quest'ordine). I chiamanti usano sia la grafia
-    /// log4net (DEBUG, INFO, WARN, ERROR, FATAL) sia Warning ed Error: sono lo stesso valore, un
-    /// solo enum. Enum.Parse accetta tutti i nomi, come li scrive l'opzione debug_level.
+    /// Level of a log message, in increasing order of severity (comparisons such as
+    /// "logLevel &lt; LogLevel.ERROR" rely on this order). Callers use both the log4net
+    /// spelling (DEBUG, INFO, WARN, ERROR, FATAL) and Warning and Error: they are the same value,
+    /// one enum. Enum.Parse accepts all the names, as the debug_level option writes them.
     /// </summary>
     public enum LogLevel
     {

@@ -6,14 +6,14 @@ using System.Text;
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// Chiamate HTTP POST a servizi REST: corpo testuale UTF-8, risposta letta come testo.
+    /// HTTP POST calls to REST services: UTF-8 text body, response read as text.
     /// </summary>
     public class BReq
     {
         /// <summary>
-        /// Invia body in POST all'URL e restituisce il testo della risposta. authorization vuoto non
-        /// aggiunge l'intestazione Authorization; cookie, proxy e timeout (millisecondi, 0 o meno =
-        /// predefinito) sono facoltativi. Una risposta di errore HTTP solleva WebException.
+        /// Posts body to the URL and returns the response text. An empty authorization does not
+        /// add the Authorization header; cookie, proxy and timeout (milliseconds, 0 or less =
+        /// default) are optional. An HTTP error response throws WebException.
         /// </summary>
         public string HttpPost(string url, string body, string contentType, string authorization, Cookie cookie, int timeout, WebProxy proxy)
         {
@@ -53,8 +53,8 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Chiamata a un'API web: url è schema e host ("http://127.0.0.1"), a cui si aggiungono porta
-        /// e percorso del metodo; param è il corpo inviato.
+        /// Call to a web API: url is scheme and host ("http://127.0.0.1"), to which the port and
+        /// method path are appended; param is the body sent.
         /// </summary>
         protected string WebApiCall(string url, int port, string method, string param, string contentType, string authorization, Cookie cookie)
         {

@@ -6,10 +6,10 @@ using System.Text;
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// Cifratura simmetrica di testi con AES-256 (CBC, PKCS7). La chiave è ricavata dalla frase
-    /// segreta con PBKDF2 (Rfc2898, 10000 iterazioni) su un sale casuale; il risultato, in base64,
-    /// contiene nell'ordine sale (16 byte), IV (16 byte) e testo cifrato, così ogni cifratura dello
-    /// stesso testo è diversa e la decifratura ha bisogno solo della frase segreta.
+    /// Symmetric encryption of texts with AES-256 (CBC, PKCS7). The key is derived from the
+    /// passphrase with PBKDF2 (Rfc2898, 10000 iterations) over a random salt; the result, in base64,
+    /// holds salt (16 bytes), IV (16 bytes) and ciphertext in that order, so each encryption of the
+    /// same text differs and decryption needs only the passphrase.
     /// </summary>
     public static class Crypto
     {
@@ -51,8 +51,8 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Inverso di Encrypt. Se il testo non è un cifrato valido per quella frase segreta, solleva
-        /// l'eccezione con throwOnError, altrimenti restituisce null.
+        /// The reverse of Encrypt. If the text is not a valid ciphertext for that passphrase, throws
+        /// the exception with throwOnError, otherwise returns null.
         /// </summary>
         public static string Decrypt(string cipherText, string passPhrase, bool throwOnError = true)
         {
@@ -93,7 +93,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Cifra un testo (es. una riga di log con dati personali) con la chiave dell'organizzazione.
+        /// Encrypts a text (e.g. a log line with personal data) with the organization's key.
         /// </summary>
         public static string EncryptText(string plainText)
         {

@@ -5,9 +5,9 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// Raccoglie le due funzioni di log passate dal chiamante (log applicativo e file di
-    /// richiesta/risposta) e le espone con un metodo per livello. Una funzione nulla rende
-    /// silenziose le chiamate che la userebbero.
+    /// Holds the two log functions passed by the caller (application log and request/response
+    /// file) and exposes them with one method per level. A null function makes the calls
+    /// that would use it silent.
     /// </summary>
     public class DelegateLogHelper
     {
@@ -36,7 +36,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Scrive il testo di una richiesta nel file "..._&lt;servizio&gt;_REQUEST&lt;ext&gt;".
+        /// Writes the text of a request to the file "..._&lt;servizio&gt;_REQUEST&lt;ext&gt;".
         /// </summary>
         public void LogRequest(string logString, string service, string fileExt = ".xml", bool bOverwriteMode = false)
         {
@@ -44,7 +44,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Scrive il testo di una risposta nel file "..._&lt;servizio&gt;_RESPONSE&lt;ext&gt;".
+        /// Writes the text of a response to the file "..._&lt;servizio&gt;_RESPONSE&lt;ext&gt;".
         /// </summary>
         public void LogResponse(string logString, string service, string fileExt = ".xml", bool bOverwriteMode = false)
         {
@@ -52,7 +52,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Il nome del logger è quello del metodo che ha chiamato LogDebug/LogInfo/....
+        /// The logger name is that of the method that called LogDebug/LogInfo/....
         /// </summary>
         private void Log(string message, LogLevel level, Exception ex)
         {

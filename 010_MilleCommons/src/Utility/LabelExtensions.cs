@@ -6,15 +6,15 @@ using System.Windows.Forms;
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// Estensioni per le etichette dei form (valgono anche per LinkLabel).
+    /// Extensions for form labels (they also work for LinkLabel).
     /// </summary>
     public static class LabelExtensions
     {
         /// <summary>
-        /// Giustifica il testo sulla larghezza dell'etichetta: va a capo tra le parole e allarga
-        /// gli spazi delle righe piene finché la riga arriva alla larghezza entro tolerance pixel;
-        /// l'ultima riga di ogni paragrafo resta allineata a sinistra. Imposta il testo
-        /// dell'etichetta e lo restituisce.
+        /// Justifies the text to the label's width: wraps between words and widens the
+        /// spaces of full lines until the line reaches the width within tolerance pixels;
+        /// the last line of each paragraph stays left-aligned. Sets the text of the
+        /// label and returns it.
         /// </summary>
         public static string Justify(this Label label, int tolerance)
         {
@@ -54,7 +54,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
             for (int i = 0; i < gaps.Length; i++)
                 gaps[i] = " ";
 
-            // aggiunge uno spazio alla volta, a turno tra le parole, finché la riga non si riempie
+            // adds one space at a time, in turn between the words, until the line is full
             int gap = 0;
             while (true)
             {

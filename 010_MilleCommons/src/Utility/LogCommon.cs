@@ -4,9 +4,9 @@ using System.IO;
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// Nomi dei file di log scritti a parte: richieste e risposte dei servizi e file di progetto.
-    /// Richiesta e risposta di una stessa chiamata hanno lo stesso istante nel nome, così si
-    /// ritrovano vicine nella cartella.
+    /// Names of the separate log files: service requests and responses, and project files.
+    /// Request and response of the same call have the same timestamp in the name, so they
+    /// sit next to each other in the folder.
     /// </summary>
     public static class LogCommon
     {
@@ -16,7 +16,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         private const string TIMESTAMP_FORMAT = "yyyyMMdd_HHmmss_fff";
 
         /// <summary>
-        /// Es. ("DEMAT_INVIA", ".xml") dà "20240131_101500_123_DEMAT_INVIA_REQUEST.xml".
+        /// E.g. ("DEMAT_INVIA", ".xml") gives "20240131_101500_123_DEMAT_INVIA_REQUEST.xml".
         /// </summary>
         public static string GetRequestFilename(string service, string fileExt)
         {
@@ -29,7 +29,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Vero se il nome (senza estensione) termina con il suffisso di richiesta o di risposta.
+        /// True if the name (without extension) ends with the request or response suffix.
         /// </summary>
         public static bool IsRequestOrResponseFilename(string relFileName)
         {
@@ -42,8 +42,8 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Il nome del file preceduto dall'identificativo del progetto ("MILLESSO" e "a.xml" danno
-        /// "MILLESSO_a.xml"); senza progetto il nome resta quello dato.
+        /// The file name prefixed with the project identifier ("MILLESSO" and "a.xml" give
+        /// "MILLESSO_a.xml"); without a project the name stays as given.
         /// </summary>
         public static string GetProjectFilename(string projectId, string relFileName)
         {

@@ -10,13 +10,13 @@ using Eu.Teltaza.MilleCommons.Beans;
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// Lettura e scrittura di valori negli XML di Millewin per XPath, trasformazioni XSLT e
-    /// composizione dell'XML della ricetta da inviare.
+    /// Reads and writes values in Millewin XML by XPath, applies XSLT transforms and
+    /// builds the prescription XML to send.
     /// </summary>
     public static class MilleUtils
     {
         /// <summary>
-        /// Il testo del primo nodo (elemento o attributo) trovato, stringa vuota se non c'è.
+        /// The text of the first node (element or attribute) found, empty string if none.
         /// </summary>
         public static string GetValue(XmlDocument xd, string xPath)
         {
@@ -24,7 +24,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Come sopra, sul testo XML.
+        /// As above, on the XML text.
         /// </summary>
         public static string GetValue(string xml, string xPath)
         {
@@ -40,10 +40,10 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Scrive il valore nel nodo indicato, creando gli elementi mancanti lungo il percorso (e
-        /// l'attributo, se l'ultimo passo è "@nome"). Il percorso è fatto di nomi semplici, con
-        /// prefisso se c'è un namespace manager ed eventuale indice o condizione tra quadre sui passi
-        /// già esistenti.
+        /// Writes the value to the given node, creating the missing elements along the path (and
+        /// the attribute, if the last step is "@nome"). The path is made of simple names, with a
+        /// prefix if there is a namespace manager, and an optional index or condition in brackets on
+        /// steps that already exist.
         /// </summary>
         public static void SetValue(XmlDocument xd, string xPath, string value)
         {
@@ -64,7 +64,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Numero dei nodi trovati dall'XPath.
+        /// Number of nodes found by the XPath.
         /// </summary>
         public static int GetOccurrences(XmlDocument xd, string xPath)
         {
@@ -78,7 +78,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Nome dell'elemento radice, da cui partono i percorsi.
+        /// Name of the root element, where the paths start.
         /// </summary>
         public static string DocumentElement(XmlDocument xd)
         {
@@ -86,8 +86,8 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Applica il foglio XSLT (il suo testo, come lo dà XsltManager) al testo XML; il resolver
-        /// serve per document() e xsl:include del foglio.
+        /// Applies the XSLT stylesheet (its text, as XsltManager gives it) to the XML text; the resolver
+        /// serves document() and xsl:include in the stylesheet.
         /// </summary>
         public static string TransformXml(string xml, string xsltText, XmlResolver resolver)
         {
@@ -111,8 +111,8 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Aggiunge (o aggiorna) Intestazione/SOFTWARE_INVIANTE con un elemento per ogni parametro
-        /// (nome = chiave). Non solleva eccezioni: in caso di errore restituisce il documento com'era.
+        /// Adds (or updates) Intestazione/SOFTWARE_INVIANTE with one element per parameter
+        /// (name = key). Throws no exceptions: on error it returns the document as it was.
         /// </summary>
         public static XmlDocument AddSoftwareInvianteToMwPrescriptionXd_SAFE(XmlDocument xd, Dictionary<string, string> regParams)
         {
@@ -135,11 +135,11 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// L'XML della ricetta come esce da Millewin (publ_impegnativa) completato per l'invio:
-        /// progetto in Intestazione/SOFTWARE_INVIANTE/id_progetto, i parametri della richiesta in
-        /// Intestazione/PARAMETRI (un PARAMETRO con attributo nome per ciascuno) e i medici titolare,
-        /// firmatario (MEDICO_INVIANTE) e intestatario con codice regionale, codice fiscale, ASL e
-        /// regione di convenzione.
+        /// The prescription XML as Millewin produces it (publ_impegnativa), completed for sending:
+        /// project in Intestazione/SOFTWARE_INVIANTE/id_progetto, the request parameters in
+        /// Intestazione/PARAMETRI (one PARAMETRO with a nome attribute each) and the holder,
+        /// signing (MEDICO_INVIANTE) and named (intestatario) doctors with regional code, tax code,
+        /// ASL and region of contract.
         /// </summary>
         public static XmlDocument GetMwPrescriptionPost(string progetto, string publImpegnativa, Dictionary<string, string> parametri,
             IPractitioner titolare, IPractitioner firmatario, IPractitioner intestatario)
@@ -169,8 +169,8 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Ogni parola con l'iniziale maiuscola ("mario DE rossi" dà "Mario De Rossi"); con
-        /// keepOtherCapitals le altre lettere restano come sono ("Mario DE Rossi").
+        /// Every word with an upper-case initial ("mario DE rossi" gives "Mario De Rossi"); with
+        /// keepOtherCapitals the other letters stay as they are ("Mario DE Rossi").
         /// </summary>
         public static string CapitalizeWords(string text, bool keepOtherCapitals)
         {
@@ -214,7 +214,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Crea i passi mancanti del percorso a partire dal più lungo prefisso esistente.
+        /// Creates the missing steps of the path, starting from the longest existing prefix.
         /// </summary>
         private static XmlNode CreatePath(XmlDocument xd, XmlNamespaceManager nsmgr, string xPath)
         {
@@ -266,7 +266,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
                 string ns = nsmgr.LookupNamespace(qualifiedName.Substring(0, colon));
                 return xd.CreateElement(qualifiedName, ns);
             }
-            // senza prefisso l'elemento prende il namespace predefinito del genitore
+            // without a prefix the element takes the parent's default namespace
             return xd.CreateElement(qualifiedName, parent is XmlElement ? ((XmlElement)parent).NamespaceURI : string.Empty);
         }
 

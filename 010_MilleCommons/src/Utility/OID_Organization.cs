@@ -1,9 +1,9 @@
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// OID (identificativi di oggetto HL7) dell'organizzazione. ROOT è la radice italiana HL7
-    /// 2.16.840.1.113883.2.9, sotto la quale stanno gli OID dei documenti che il programma compone;
-    /// serve anche come identità del server per ricavare le chiavi delle credenziali cifrate.
+    /// OIDs (HL7 object identifiers) of the organization. ROOT is the Italian HL7 root
+    /// 2.16.840.1.113883.2.9, under which sit the OIDs of the documents the program builds;
+    /// it is also the server identity from which the keys of encrypted credentials are derived.
     /// </summary>
     public sealed class OID_Organization
     {

@@ -6,8 +6,8 @@ using System.Windows.Forms;
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>
-    /// Message box che resta sopra tutte le finestre (anche quelle del programma ospite), più una
-    /// variante con una lista di scelte, ognuna con un eventuale campo di testo.
+    /// Message box that stays above all windows (those of the host program too), plus a
+    /// variant with a list of choices, each with an optional text field.
     /// </summary>
     public static class TopMostMessageBox
     {
@@ -30,12 +30,12 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Mostra il messaggio con una scelta per ogni elemento di selectElements (pulsanti di
-        /// opzione). Se textBoxLengths[i] è maggiore di zero, la scelta i ha accanto un campo di testo
-        /// di quella lunghezza massima. buttonTexts dà il testo dei pulsanti (nell'ordine di buttons,
-        /// es. OK e Annulla). La scelta defaultIndex parte selezionata, con defaultText nel suo campo.
-        /// In uscita selectedIndex è la scelta selezionata (-1 se nessuna) e typedText il testo del
-        /// suo campo (vuoto se non ne ha).
+        /// Shows the message with one choice for each element of selectElements (radio
+        /// buttons). If textBoxLengths[i] is greater than zero, choice i has a text field beside it
+        /// with that maximum length. buttonTexts gives the button captions (in the order of buttons,
+        /// e.g. OK and Annulla). Choice defaultIndex starts selected, with defaultText in its field.
+        /// On return selectedIndex is the selected choice (-1 if none) and typedText the text of
+        /// its field (empty if it has none).
         /// </summary>
         public static DialogResult Show(string message, string title, string[] selectElements, int[] textBoxLengths,
             out int selectedIndex, out string typedText, MessageBoxButtons buttons, string[] buttonTexts,
@@ -140,7 +140,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
         }
 
         /// <summary>
-        /// Finestra invisibile in primo piano usata come proprietaria del message box.
+        /// Invisible topmost window used as the owner of the message box.
         /// </summary>
         private static Form CreateTopMostOwner()
         {

@@ -4,25 +4,25 @@ using System.Security.Cryptography.X509Certificates;
 namespace DAO.Millewin
 {
     /// <summary>
-    /// Uso del certificato richiesto all'utente.
+    /// Use of the certificate requested from the user.
     /// </summary>
     public enum enTipoCertificato
     {
         /// <summary>
-        /// Certificato di autenticazione (CNS) per i servizi della spesa sanitaria.
+        /// Authentication certificate (CNS) for the health expenditure services.
         /// </summary>
         PerAutenticazioneSpesaSanitaria
     }
 
     /// <summary>
-    /// Scelta di un certificato personale dallo store dell'utente tramite la finestra di Windows.
+    /// Picks a personal certificate from the user's store through the Windows dialog.
     /// </summary>
     public static class CertificateManager
     {
         /// <summary>
-        /// Mostra la finestra "Certificati" con i certificati dell'utente (CurrentUser\My) validi
-        /// oggi, con chiave privata e adatti all'uso richiesto, e restituisce quello scelto; null se
-        /// nessun certificato è adatto o se l'utente annulla.
+        /// Shows the "Certificati" dialog with the user's certificates (CurrentUser\My) that are valid
+        /// today, have a private key and suit the requested use, and returns the chosen one; null if
+        /// no certificate fits or the user cancels.
         /// </summary>
         public static X509Certificate2 GetCertificateWithGui(enTipoCertificato tipoCertificato)
         {

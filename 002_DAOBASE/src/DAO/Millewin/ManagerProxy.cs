@@ -6,9 +6,9 @@ using Elvetia.Millewin.Contract;
 namespace DAO.Millewin
 {
     /// <summary>
-    /// Punto unico di accesso ai manager del back end: crea una volta per processo le classi
-    /// reali di DAO_BASE (impostazioni da registro, certificati da file, token in memoria, log,
-    /// messaggi di debug, risorse XSLT da file) e le espone tramite le interfacce del contratto.
+    /// Single access point to the back end managers: creates once per process the real
+    /// DAO_BASE classes (settings from the registry, certificates from files, tokens in memory, log,
+    /// debug messages, XSLT resources from files) and exposes them through the contract interfaces.
     /// </summary>
     public class ManagerProxy
     {
@@ -27,7 +27,7 @@ namespace DAO.Millewin
         }
 
         /// <summary>
-        /// Restituisce l'istanza unica, creandola alla prima richiesta.
+        /// Returns the single instance, creating it on the first request.
         /// </summary>
         public static ManagerProxy getInstance()
         {
@@ -55,13 +55,13 @@ namespace DAO.Millewin
         public IDebugMessageManager DebugMessageManager { get; private set; }
 
         /// <summary>
-        /// Fogli XSLT (e dizionari accanto) letti dalla cartella xslt dell'applicazione.
+        /// XSLT sheets (and the dictionaries next to them) read from the application's xslt folder.
         /// </summary>
         public IResourceManager XsltManager { get; private set; }
 
         /// <summary>
-        /// Risolve gli include/import dei fogli XSLT: un riferimento relativo senza documento base
-        /// (il foglio è caricato da testo) è cercato nella cartella xslt.
+        /// Resolves the include/import of XSLT sheets: a relative reference with no base document
+        /// (the sheet is loaded from text) is looked up in the xslt folder.
         /// </summary>
         public XmlResolver XmlResolver { get; private set; }
 

@@ -3,8 +3,8 @@ using System;
 namespace Utility.IO.FastDBF
 {
     /// <summary>
-    /// Una colonna di un file DBF (dBASE III): nome (al più 10 caratteri), tipo, larghezza in byte
-    /// e cifre decimali.
+    /// A column of a DBF file (dBASE III): name (at most 10 characters), type, width in bytes
+    /// and decimal digits.
     /// </summary>
     public class DbfColumn
     {
@@ -39,7 +39,7 @@ namespace Utility.IO.FastDBF
         }
 
         /// <summary>
-        /// Il carattere del tipo nel descrittore del campo.
+        /// The type character in the field descriptor.
         /// </summary>
         public char TypeChar
         {

@@ -5,9 +5,9 @@ using System.Text;
 namespace Utility.IO.FastDBF
 {
     /// <summary>
-    /// Scrittura di un file DBF (dBASE III): si apre il file, si definiscono le colonne in Header,
-    /// si scrivono i record; Close aggiorna il numero dei record nell'intestazione e chiude il file
-    /// con il marcatore di fine (0x1A). I testi sono scritti nella codifica data (es. 1252).
+    /// Writes a DBF file (dBASE III): open the file, define the columns in Header,
+    /// write the records; Close updates the record count in the header and ends the file
+    /// with the end marker (0x1A). Texts are written in the given encoding (e.g. 1252).
     /// </summary>
     public class DbfFile
     {
@@ -30,7 +30,7 @@ namespace Utility.IO.FastDBF
         }
 
         /// <summary>
-        /// Accoda il record; con clearRecordAfterWrite ne svuota i valori per riusarlo.
+        /// Appends the record; with clearRecordAfterWrite clears its values for reuse.
         /// </summary>
         public void Write(DbfRecord record, bool clearRecordAfterWrite)
         {
@@ -47,7 +47,7 @@ namespace Utility.IO.FastDBF
                 string value = record.GetValue(i) ?? string.Empty;
                 byte[] bytes = encoding.GetBytes(value);
                 int count = Math.Min(bytes.Length, column.Length);
-                // numeri allineati a destra, il resto a sinistra; i testi troppo lunghi sono troncati
+                // numbers right-aligned, the rest left-aligned; texts that are too long are truncated
                 int start = column.ColumnType == DbfColumn.DbfColumnType.Number ? offset + column.Length - count : offset;
                 Array.Copy(bytes, 0, data, start, count);
                 offset += column.Length;
@@ -71,7 +71,7 @@ namespace Utility.IO.FastDBF
                 EnsureHeader();
                 stream.Seek(0, SeekOrigin.End);
                 stream.WriteByte(0x1A);
-                // riscrive l'intestazione con il numero definitivo dei record
+                // rewrites the header with the final record count
                 stream.Seek(0, SeekOrigin.Begin);
                 Header.Write(stream, encoding);
                 stream.Flush();

@@ -6,8 +6,8 @@ using System.Text;
 namespace Utility.IO.FastDBF
 {
     /// <summary>
-    /// Intestazione di un file DBF: le colonne e il numero dei record. Le colonne si aggiungono
-    /// solo prima di scrivere il primo record.
+    /// Header of a DBF file: the columns and the record count. Columns can be added
+    /// only before the first record is written.
     /// </summary>
     public class DbfHeader
     {
@@ -25,7 +25,7 @@ namespace Utility.IO.FastDBF
         }
 
         /// <summary>
-        /// Lunghezza di un record: il flag di cancellazione più le larghezze delle colonne.
+        /// Length of a record: the deletion flag plus the column widths.
         /// </summary>
         public int RecordLength
         {
@@ -44,7 +44,7 @@ namespace Utility.IO.FastDBF
         }
 
         /// <summary>
-        /// Scrive intestazione e descrittori dei campi (dBASE III, codepage Windows ANSI).
+        /// Writes the header and the field descriptors (dBASE III, Windows ANSI codepage).
         /// </summary>
         internal void Write(Stream stream, Encoding encoding)
         {

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace Utility.IO.FastDBF
 {
     /// <summary>
-    /// Un record di un file DBF: i valori delle colonne come testo, per indice.
+    /// A record of a DBF file: the column values as text, by index.
     /// </summary>
     public class DbfRecord
     {
@@ -12,8 +12,8 @@ namespace Utility.IO.FastDBF
         private string[] values;
 
         /// <summary>
-        /// Con AllowDecimalTruncate un numero con più decimali di quelli della colonna viene
-        /// arrotondato; altrimenti è un errore.
+        /// With AllowDecimalTruncate a number with more decimals than the column allows is
+        /// rounded; otherwise it is an error.
         /// </summary>
         public bool AllowDecimalTruncate { get; set; }
 

@@ -5,10 +5,10 @@ using System.IO;
 namespace Utility.IniFiles.Light
 {
     /// <summary>
-    /// Lettura di un file INI: Sections[sezione][chiave] dà il valore. Sezioni e chiavi non
-    /// distinguono maiuscole e minuscole, come in Windows; una sezione o una chiave assente solleva
-    /// KeyNotFoundException. Le righe che iniziano con ';' o '#' sono commenti, le chiavi prima di
-    /// ogni sezione sono ignorate e una chiave ripetuta tiene l'ultimo valore.
+    /// Reads an INI file: Sections[sezione][chiave] gives the value. Sections and keys are
+    /// case-insensitive, as in Windows; a missing section or key throws
+    /// KeyNotFoundException. Lines starting with ';' or '#' are comments, keys before
+    /// any section are ignored and a repeated key keeps the last value.
     /// </summary>
     public class IniFileLight
     {

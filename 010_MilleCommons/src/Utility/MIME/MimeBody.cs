@@ -5,8 +5,8 @@ using System.Text;
 namespace Eu.Teltaza.MilleCommons.Utility.MIME
 {
     /// <summary>
-    /// Una parte MIME: intestazioni (Content-Type con nome, Content-Transfer-Encoding,
-    /// Content-Disposition), contenuto testuale ed eventuali sottoparti se è multipart.
+    /// A MIME part: headers (Content-Type with name, Content-Transfer-Encoding,
+    /// Content-Disposition), text content and any subparts if it is multipart.
     /// </summary>
     public class MimeBody
     {
@@ -31,7 +31,7 @@ namespace Eu.Teltaza.MilleCommons.Utility.MIME
         }
 
         /// <summary>
-        /// Nome del file della parte (parametro name del Content-Type e filename dell'allegato).
+        /// File name of the part (name parameter of Content-Type and filename of the attachment).
         /// </summary>
         public void SetName(string value)
         {
@@ -39,7 +39,7 @@ namespace Eu.Teltaza.MilleCommons.Utility.MIME
         }
 
         /// <summary>
-        /// Contenuto della parte, già nella codifica dichiarata (es. testo base64).
+        /// Content of the part, already in the declared encoding (e.g. base64 text).
         /// </summary>
         public void SetText(string value)
         {
@@ -47,7 +47,7 @@ namespace Eu.Teltaza.MilleCommons.Utility.MIME
         }
 
         /// <summary>
-        /// Il separatore delle parti; null ne genera uno nuovo.
+        /// The boundary between parts; null generates a new one.
         /// </summary>
         public void SetBoundary(string value)
         {
@@ -55,7 +55,7 @@ namespace Eu.Teltaza.MilleCommons.Utility.MIME
         }
 
         /// <summary>
-        /// Aggiunge una sottoparte vuota e la restituisce.
+        /// Adds an empty subpart and returns it.
         /// </summary>
         public MimeBody CreatePart()
         {
@@ -67,7 +67,7 @@ namespace Eu.Teltaza.MilleCommons.Utility.MIME
         }
 
         /// <summary>
-        /// Scrive la parte (intestazioni, riga vuota, contenuto o sottoparti) nel buffer.
+        /// Writes the part (headers, blank line, content or subparts) to the buffer.
         /// </summary>
         public void StoreBody(StringBuilder sb)
         {
@@ -108,8 +108,8 @@ namespace Eu.Teltaza.MilleCommons.Utility.MIME
         }
 
         /// <summary>
-        /// Il contenuto base64 va a capo ogni 76 caratteri, come vuole MIME; gli altri contenuti
-        /// sono scritti come sono.
+        /// Base64 content is wrapped every 76 characters, as MIME requires; other contents
+        /// are written as they are.
         /// </summary>
         private void AppendText(StringBuilder sb)
         {

@@ -3,7 +3,7 @@ using System.Text;
 namespace Eu.Teltaza.MilleCommons.Utility.MIME
 {
     /// <summary>
-    /// Messaggio MIME: la parte principale con in più l'intestazione MIME-Version.
+    /// MIME message: the main part plus the MIME-Version header.
     /// </summary>
     public class MimeMessage : MimeBody
     {
