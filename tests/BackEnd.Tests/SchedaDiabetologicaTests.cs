@@ -24,7 +24,7 @@ namespace BackEnd.Tests
         public void RoundTripKeepsValuesAndMapsOutOfRangeToNonRegistrato()
         {
             var s = Read("<dati><scheda><numero>12</numero></scheda><fumo>2</fumo><tipo_di_diabete>7</tipo_di_diabete>" +
-                "<terapia_farmaco_2>9</terapia_farmaco_2><ipertensione>1</ipertensione><hb_glicata_data>05032024</hb_glicata_data>" +
+                "<terapia_farmaco_2>10</terapia_farmaco_2><ipertensione>1</ipertensione><hb_glicata_data>05032024</hb_glicata_data>" +
                 "<bmi_data>5/3/2024</bmi_data></dati>");
             Assert.Equal(2, (int)s.Fumo);
             Assert.Equal(SchedaDiabetologica_TipoDiabete.NON_REGISTRATO, s.TipoDiDiabete);

@@ -219,8 +219,8 @@ namespace Beans.Schede
             }
             set
             {
-                // The bound here is below 9. A read of 9 or more becomes NESSUNO.
-                if (value.HasValue && value.Value < 9)
+                // The bound here is below 10. A read of 10 or more becomes NESSUNO.
+                if (value.HasValue && value.Value < 10)
                     TerapiaFarmaco2 = (SchedaDiabetologica_Terapia)value.Value;
                 else
                     TerapiaFarmaco2 = SchedaDiabetologica_Terapia.NESSUNO;
