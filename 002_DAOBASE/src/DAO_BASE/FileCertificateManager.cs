@@ -94,10 +94,10 @@ namespace DAO_BASE
                 return null;
             }
 
-            // The key goes into the machine store and persists after the certificate is disposed,
+            // The key goes into the current user's store and is removed when the certificate is disposed,
             // and it can be exported.
             X509Certificate2 cert = new X509Certificate2(path, password,
-                X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable);
 
             return cert;
         }
