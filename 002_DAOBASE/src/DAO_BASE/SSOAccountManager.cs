@@ -256,7 +256,8 @@ namespace DAO_BASE
                 if (cacheRefreshToken != null)
                     _cacheRefreshToken = Encoding.UTF8.GetBytes(cacheRefreshToken);
                 scopes = new[] { "openid", "offline_access", cacheRefreshToken?.Contains(ROPCScopeUrl) ?? false ? ROPCScopeUrl : ScopeUrl };
-                app = App(cacheRefreshToken?.Contains(ROPCScopeUrl) ?? false ? ROPCAuth_ClientId : ClientId, AuthoritySignIn, null);
+                app = App(cacheRefreshToken?.Contains(ROPCScopeUrl) ?? false ? ROPCAuth_ClientId : ClientId,
+                    (cacheRefreshToken?.Contains(ROPCScopeUrl) ?? false) && !string.IsNullOrEmpty(ROPCAuthoritySignIn) ? ROPCAuthoritySignIn : AuthoritySignIn, null);
             }
             else
             {
@@ -284,7 +285,7 @@ namespace DAO_BASE
 
                 try
                 {
-                    result = app.AcquireTokenSilent(scopes, accounts.FirstOrDefault()).ExecuteAsync().Result;
+                    result = app.AcquireTokenSilent(scopes, accounts.FirstOrDefault()).ExecuteAsync().GetAwaiter().GetResult();
                 }
                 catch (MsalUiRequiredException msalEx)
                 {
@@ -388,7 +389,7 @@ namespace DAO_BASE
                 }
             }
 
-            if (cachingMode == CachingMode.byMemoryVariable)
+            if (cachingMode == CachingMode.byMemoryVariable && _cacheRefreshToken != null)
                 cacheRefreshToken = Encoding.UTF8.GetString(_cacheRefreshToken, 0, _cacheRefreshToken.Length);
             else
                 cacheRefreshToken = string.Empty;
@@ -499,8 +500,8 @@ namespace DAO_BASE
                 result = app.AcquireTokenInteractive(scopes)
                     .WithParentActivityOrWindow(hWnd)
                     .WithPrompt(Prompt.SelectAccount)
-                    .WithB2CAuthority(AuthorityResetPassword)
-                    .ExecuteAsync().Result;            
+                    .WithB2CAuthority(AuthoritySignIn)
+                    .ExecuteAsync().GetAwaiter().GetResult();            
             }
             catch (MsalException e)
             {
