@@ -1011,7 +1011,7 @@ namespace MilleBridge.Adapter.Abstract
 				// The date is stored as yyyy/MM/dd with the invariant-style slashes that
 				// IntegraVirtual parses. An existing row with no date is blanked rather than
 				// deleted.
-				cart_virtual value12 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMSCDNZ", "team_data_scadenza", paz.ScadenzaTesseraSantiaria.Value.ToString("yyyy/MM/dd"));
+				cart_virtual value12 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMSCDNZ", "team_data_scadenza", paz.ScadenzaTesseraSantiaria.Value.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture));
 				dictionary.Add("TMSCDNZ", value12);
 			}
 			else if (existingCartVirtualRowid.Contains("TMSCDNZ"))
@@ -1218,8 +1218,8 @@ namespace MilleBridge.Adapter.Abstract
 							list2[0].NoteEmergenza = profilo.nl_emergenza_short;
 							list2[0].EsamiDonna = new EsamiFemminili();
 							list2[0].EsamiDonna.EtaMenarca = profilo.pa_menarca.ToString();
-							// Nullable numeric values become "" via ToString, and the casts to int
-							// below throw when a value is null.
+							// A NULL column is not loaded into these numeric properties, so it reads
+							// as 0 here.
 							list2[0].EsamiDonna.EtaMenopausa = profilo.pa_menop.ToString();
 							list2[0].EsamiDonna.NumeroAborti = (int)profilo.pa_abspo;
 							list2[0].EsamiDonna.NumeroGravidanze = (int)profilo.pa_gravid;
