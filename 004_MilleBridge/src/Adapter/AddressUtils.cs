@@ -131,6 +131,7 @@ namespace MilleBridge.Adapter
 
                 if (whereClause != null)
                 {
+                    whereClause = Restrictions.And(whereClause, Restrictions.Eq("tipo", DbType.String, "10"));
                     var comuni = storage.LoadData<MilleBridge.DBModel.comu_diz>(whereClause);
                     if (comuni != null && comuni.Count == 1)
                     {
@@ -279,9 +280,9 @@ namespace MilleBridge.Adapter
                     civres = split[split.Length - 1];
                     if (Utility.GenericUtils.IsCivicNumber(civres))
                     {
-                        // Replace removes every occurrence of the number, including any that
-                        // appear inside the street name.
-                        address.Via = addressStr.Replace(civres, string.Empty).TrimEnd();
+                        // Only the trailing number is removed; digits inside the street name
+                        // are kept.
+                        address.Via = addressStr.Substring(0, addressStr.Length - civres.Length).TrimEnd();
                         if (address.Via.EndsWith(","))
                         {
                             address.Via = address.Via.TrimEnd().Remove(address.Via.Length - 1);
