@@ -601,8 +601,8 @@ namespace MilleBridge.Adapter
 
                 cart.time_last = cart.data_upd;
 
-                // A null IdMedico throws here. The catch below turns that into a null return, and
-                // Delete and GetDbModel are then given that null.
+                // A null IdMedico throws here. The catch below turns that into a null return: Store
+                // skips the item, Delete maps it again with its userId, GetDbModel leaves it out.
                 cart.userid = allegato.IdMedico.IdStr;              
 
                 return cart;
@@ -848,6 +848,10 @@ namespace MilleBridge.Adapter
                     if (allegato != null)
                     {                        
                         cart_immagini allegatoCast = this.MappaAllegato(allegato);
+                        if (allegatoCast == null)
+                        {
+                            continue;
+                        }
                         cart_immagini allegatoCastPostLC = LenghtChecker.GetInsertableObject<cart_immagini>(allegatoCast, false);
 
                         if (checkIfMustTruncate)
@@ -936,6 +940,12 @@ namespace MilleBridge.Adapter
                     if (all != null)
                     {
                         cart_immagini cart = MappaAllegato(all);
+                        if (cart == null && all.IdMedico == null && userId != null)
+                        {
+                            all.IdMedico = userId;
+                            cart = MappaAllegato(all);
+                            all.IdMedico = null;
+                        }
                         daCancellare.Add(cart);
                     }
                 }
