@@ -238,7 +238,7 @@ namespace MilleBridge.Adapter
                     }
 
                     // A user id that cannot be built leaves IdMedico null; the reverse mapping
-                    // reads IdMedico.IdStr without a check.
+                    // then leaves userid unset.
                     try { consiglio.IdMedico = new IdMwUser(cc.userid); } catch { /*Non siamo riusciti a recuperare IdMedico*/ }
 					consiglio.IdProblema = cc.pb_code;
 					consiglio.Descrizione = cc.cg_des;
@@ -286,8 +286,9 @@ namespace MilleBridge.Adapter
 
 			//Inizializza la ORA con la DataInizio
 			cart_consig.ora = cart_consig.data_open.ToString("HH:mm");
-            // This throws when IdMedico is null, and Store and GetDbModel do not catch it.
-            cart_consig.userid = consiglio.IdMedico.IdStr;
+            // When IdMedico is null, userid stays unset.
+            if (consiglio.IdMedico != null)
+                cart_consig.userid = consiglio.IdMedico.IdStr;
             cart_consig.pb_code = consiglio.IdProblema;
             cart_consig.cg_des = consiglio.Descrizione;
             // When Stampato is not true, stampato stays unset instead of being written as a
