@@ -260,7 +260,7 @@ namespace MilleBridge.Adapter
         /// <summary>
         /// data_open uses the first non-null of DataApertura, DataRilascio and
         /// DataAggiornamentoCertificato, otherwise the current time. Any exception, for example a
-        /// null IdMedico or a null Sigla when Disattivata is set, is logged and null is returned.
+        /// null Sigla when Disattivata is set, is logged and null is returned.
         /// </summary>
         private cart_paz_ese Mappa(Esenzione esenzione)
         {
@@ -308,7 +308,7 @@ namespace MilleBridge.Adapter
                 cart_paz_ese.pb_code = esenzione.IdProblema;
                 cart_paz_ese.rowid = esenzione.Id;
                 cart_paz_ese.sigla_si = esenzione.Sigla;
-                cart_paz_ese.userid = esenzione.IdMedico.IdStr;
+                cart_paz_ese.userid = esenzione.IdMedico != null ? esenzione.IdMedico.IdStr : null;
 
                 if (esenzione.Disattivata)
                 {
