@@ -93,6 +93,10 @@ namespace MilleBridge.Adapter
                 }
 
                 List<Beans.Farmaco> listaFarmaci = new List<Beans.Farmaco>();
+                if (codiceMinsan.Count == 0)
+                {
+                    return listaFarmaci;
+                }
 
                 using (var dbConnection = Storage.CreateConnection())
                 {
