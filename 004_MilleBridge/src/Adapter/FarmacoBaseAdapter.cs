@@ -49,7 +49,7 @@ namespace MilleBridge.Adapter
 		}
 
 		/// <summary>
-		/// A null list gives null, while an empty list still goes to the In restriction. Codes are
+		/// A null list gives null and an empty list an empty one. Codes are
 		/// copied into an object list because In takes List&lt;object&gt;.
 		/// </summary>
 		public List<IFarmacoBase> GetFarmacoByMinsan(List<string> codiceMinsan)
@@ -61,6 +61,10 @@ namespace MilleBridge.Adapter
 					return null;
 				}
 				List<IFarmacoBase> farmachi = new List<IFarmacoBase>();
+				if (codiceMinsan.Count == 0)
+				{
+					return farmachi;
+				}
 
 				List<object> lista = new List<object>();
 				foreach (var item in codiceMinsan)
@@ -535,8 +539,8 @@ namespace MilleBridge.Adapter
 				}
 				else
 				{
-					// With lista_id set and no pipe, the list stays empty, unlike the
-					// GetNoteAifaTranscode plain branch, which adds the whole value.
+					// With lista_id set and no pipe, the whole value is added, as in the
+					// GetNoteAifaTranscode plain branch.
 					if (lista[0].numeri_richiamo_legge.Contains("|"))
 					{
 						string[] codNote = lista[0].numeri_richiamo_legge.Split('|');
@@ -550,6 +554,10 @@ namespace MilleBridge.Adapter
 								}
 							}
 						}
+					}
+					else
+					{
+						idCodNota.Add(lista[0].numeri_richiamo_legge);
 					}
 				}
 
