@@ -828,7 +828,7 @@ namespace MilleBridge.Adapter
             catch (Exception e)
             {
                 logger.Error(this, e);
-                // On any failure both parts are null, so Store, Delete and GetDbModel leave this
+                // On any failure both parts are null, so Store and GetDbModel leave this
                 // prescription out without raising an error.
                 return new KeyValuePair<cart_impegnative, List<cart_righe_impegnative>>(null, null);
             }
@@ -944,6 +944,13 @@ namespace MilleBridge.Adapter
                         if (kvp.Key != null)
                         {
                             listaImpegnative.Add(kvp.Key);
+                        }
+                        else if (impegnativa.IdPazienteMw != null)
+                        {
+                            cart_impegnative testata = new cart_impegnative();
+                            testata.codice = impegnativa.IdPazienteMw.IdStr;
+                            testata.rowid = impegnativa.Id;
+                            listaImpegnative.Add(testata);
                         }
                         if (kvp.Value != null)
                         {
