@@ -353,10 +353,9 @@ namespace MilleBridge.Adapter
                         ci.time_last = ci.data_upd;
                     }
 
-                    // IdMedico is dereferenced without a check; a null medico throws here, the
-                    // catch logs it and the method returns null, so the record is skipped by
-                    // callers.
-                    ci.userid = intolleranza.IdMedico.IdStr;
+                    // A null medico leaves userid unset.
+                    if (intolleranza.IdMedico != null)
+                        ci.userid = intolleranza.IdMedico.IdStr;
 
                     return ci;
                 }
