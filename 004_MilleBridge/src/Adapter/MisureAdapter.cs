@@ -188,8 +188,7 @@ namespace MilleBridge.Adapter
                     if (item != null)
                     {
                         var carEHM = Mappa(item);
-                        // Mappa returns null when mapping fails, and that null is passed on to the
-                        // length checker and added to the save list without a check.
+                        if (carEHM == null) continue;
                         cart_accert retCheck = LenghtChecker.GetInsertableObject<cart_accert>(carEHM, false);
                         aggiornaList.Add(retCheck);
                     }
@@ -418,6 +417,7 @@ namespace MilleBridge.Adapter
                     if (item != null)
                     {
                         var carEHM = Mappa(item);
+                        if (carEHM == null) continue;
                         cart_accert retCheck = LenghtChecker.GetInsertableObject<cart_accert>(carEHM, false);
                         aggiornaList.Add(retCheck);
                     }
@@ -644,6 +644,7 @@ namespace MilleBridge.Adapter
                     if (item != null)
                     {
                         var carEHM = Mappa(item);
+                        if (carEHM == null) continue;
                         cart_accert retCheck = LenghtChecker.GetInsertableObject<cart_accert>(carEHM, false);
                         aggiornaList.Add(retCheck);
                     }
@@ -798,10 +799,9 @@ namespace MilleBridge.Adapter
                         if (res != null)
                         {
                             // DataEsecuzione is set from data_open unless ac_mem is null and
-                            // ac_val is only blanks. Because string.IsNullOrEmpty on ac_val also
-                            // passes, a row with a null or empty ac_val still gets a date; only a
-                            // non-empty all-space value leaves it unset.
-                            if (item.ac_mem != null || string.IsNullOrEmpty(item.ac_val) || !string.IsNullOrEmpty(item.ac_val.Trim()))
+                            // ac_val is null, empty or only blanks; such a row is left without a
+                            // date.
+                            if (item.ac_mem != null || (!string.IsNullOrEmpty(item.ac_val) && !string.IsNullOrEmpty(item.ac_val.Trim())))
                                 res.DataEsecuzione = item.data_open; // solo se diverso da vuoto per poter rioffrire la prenotazione in radsi nei percorsi green corridor
                             listGlicemie.Add(res);
                         }
@@ -1149,9 +1149,8 @@ namespace MilleBridge.Adapter
                     retVal.data_upd = DateTime.Now;
                     retVal.time_last = retVal.data_upd;
                 }
-                // IdMedico must be set; a null here throws, is logged, and the method returns null
-                // instead of a row.
-                retVal.userid = alt.IdMedico.IdStr;
+                // A null IdMedico leaves userid null.
+                retVal.userid = alt.IdMedico != null ? alt.IdMedico.IdStr : null;
                 retVal.pb_code = alt.IdProblema;
                 retVal.ac_mem = alt.Nota;
                 retVal.ac_um = alt.UnitaMisura;
@@ -1196,7 +1195,7 @@ namespace MilleBridge.Adapter
                     retVal.data_upd = DateTime.Now;
                     retVal.time_last = retVal.data_upd;
                 }
-                retVal.userid = alt.IdMedico.IdStr;
+                retVal.userid = alt.IdMedico != null ? alt.IdMedico.IdStr : null;
                 retVal.pb_code = alt.IdProblema;
                 retVal.ac_mem = alt.Nota;
                 retVal.ac_um = alt.UnitaMisura;
@@ -1238,7 +1237,7 @@ namespace MilleBridge.Adapter
                     retVal.data_upd = DateTime.Now;
                     retVal.time_last = retVal.data_upd;
                 }
-                retVal.userid = p.IdMedico.IdStr;
+                retVal.userid = p.IdMedico != null ? p.IdMedico.IdStr : null;
                 retVal.pb_code = p.IdProblema;
                 retVal.ac_mem = p.Nota;
                 retVal.ac_um = p.UnitaMisura;
