@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
+using System.Globalization;
 using Elvetia.SqlFilter.Criterion;
 using Beans.Interface;
 using Beans;
@@ -439,7 +440,7 @@ namespace MilleBridge.Adapter
                 // The price is tried in the current culture first, then with commas turned into
                 // dots. Unparseable text leaves euro at its default, and a null Prezzo throws on
                 // Replace, which makes the whole mapping return null and null.
-                if(decimal.TryParse(visita.Prezzo, out dec))
+                if(decimal.TryParse(visita.Prezzo, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out dec))
                 {
                     ci.euro = dec;
                 }
@@ -447,7 +448,7 @@ namespace MilleBridge.Adapter
                 {
                     // This also rewrites the caller's Prezzo.
                     visita.Prezzo = visita.Prezzo.Replace(",", ".");
-                    if (decimal.TryParse(visita.Prezzo, out dec))
+                    if (decimal.TryParse(visita.Prezzo, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dec))
                     {
                         ci.euro = dec;
                     }
