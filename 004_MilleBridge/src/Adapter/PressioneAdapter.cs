@@ -109,10 +109,11 @@ namespace MilleBridge.Adapter
 
                 List<ICriterion> lCriteri = new List<ICriterion>();
 
-                // An empty but non-null list still adds an IN criterion with no values. That
-                // differs from passing null, which means "all patients".
+                // An empty but non-null list gives an empty result. That differs from passing
+                // null, which means "all patients".
                 if (codiciPaziente != null)
                 {
+                    if (codiciPaziente.Count == 0) return lDatiClinici;
                     List<object> lParamCodiciPaziente = new List<object>();
                     foreach (IIdMw id in codiciPaziente)
                     {
@@ -386,8 +387,8 @@ namespace MilleBridge.Adapter
                 cPressione.p_terap = pressione.Nota;
                 cPressione.pb_code = pressione.IdProblema;
                 cPressione.rowid = pressione.Id;
-                // A null IdMedico throws here. That makes the whole mapping return null.
-                cPressione.userid = pressione.IdMedico.IdStr;
+                // A null IdMedico leaves userid null.
+                cPressione.userid = pressione.IdMedico != null ? pressione.IdMedico.IdStr : null;
                 return cPressione;
             }
             catch (Exception ex)
@@ -414,6 +415,7 @@ namespace MilleBridge.Adapter
                     if (mis != null)
                     {
                         cart_press cartPressione = Mappa(mis);
+                        if (cartPressione == null) continue;
                         // The record is passed through LenghtChecker first, so that its field
                         // values fit the column limits before saving.
                         cart_press cartPressioneI = LenghtChecker.GetInsertableObject(cartPressione);
