@@ -623,8 +623,7 @@ namespace MilleBridge.Adapter
                             // This decoder reads both the 47- and 91-character layouts. Each
                             // branch checks the length before the next field is read, and the last
                             // field present takes whatever remains unpadded. Example: a
-                            // 47-character value stops at CodiceInvio = Substring(17), which holds
-                            // 30 characters.
+                            // 47-character value stops at CodiceInvio, the trimmed Substring(17).
                             try
                             {
                                 if (!string.IsNullOrEmpty(virt.valore))
@@ -660,7 +659,7 @@ namespace MilleBridge.Adapter
                                                     v.PercorsoVaccinale = string.IsNullOrWhiteSpace(virt.valore.Substring(16, 1)) ? (bool?)null : virt.valore.Substring(16, 1) == "0" ? false : true;
                                                     if (virt.valore.Length <= 50)
                                                     {
-                                                        v.CodiceInvio = virt.valore.Substring(17);
+                                                        v.CodiceInvio = virt.valore.Substring(17).Trim();
                                                     }
                                                     else
                                                     {
@@ -956,6 +955,8 @@ namespace MilleBridge.Adapter
                 string import_timestamp = null;
                 string id_vaccino_esterno = null;
                 string reazioni_avverse_id = null;
+                string codice_inoculazione_valore = null;
+                string vaccino_ext_valore = null;
 
                 // This reads the current side rows so their rowids can be reused. Without it,
                 // every save would add duplicate cart_virtual rows for the same vaccination.
@@ -971,10 +972,12 @@ namespace MilleBridge.Adapter
                         else if (virt.item_id == "codice_inoculazione")
                         {
                             codice_inoculazione_id = virt.rowid;
+                            codice_inoculazione_valore = virt.valore;
                         }
                         else if (virt.item_id == "vaccino_ext")
                         {
                             vaccino_externo_id = virt.rowid;
+                            vaccino_ext_valore = virt.valore;
                         }
                         else if (virt.item_id == "codice_no_vax")
                         {
@@ -1059,6 +1062,15 @@ namespace MilleBridge.Adapter
                         v.userid = cv.userid;
                         v.valore = 
                                 CreaInfoAggiuntive(vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CampagnaVaccinale, vaccino.PercorsoVaccinale, vaccino.CodiceInvio);
+                        if (codice_inoculazione_valore != null && codice_inoculazione_valore.Length > 50)
+                        {
+                            v.valore = v.valore.PadRight(50, ' ')
+                                + createSubstringFixedLength(vaccino.CodiceProblema, 10)
+                                + createSubstringFixedLength(vaccino.CodicePip, 10)
+                                + createSubstringFixedLength(vaccino.CodiceIstatLuogoVaccinazione, 10)
+                                + createSubstringFixedLength(vaccino.CodiceDistrettoLuogoVaccinazione, 10)
+                                + (vaccino.Oscurato == true ? "1" : "0");
+                        }
                         v.virtual_id = "vaccino";
                         v.virtual_sub_id = cv.rowid;
                         if (lvirt == null)
@@ -1114,6 +1126,11 @@ namespace MilleBridge.Adapter
                 try
                 {
                     string vaccinoExtString = this.createVaccinoExtString(vaccino);
+                    if (vaccino_ext_valore != null && vaccino_ext_valore.Length > vaccinoExtString.Length)
+                    {
+                        vaccinoExtString += createSubstringFixedLength(vaccino_ext_valore.Substring(vaccinoExtString.Length), vExtLength[VaccinoExtEnum.AccompagnatoreTipoVerificaDocumento])
+                            + createSubstringFixedLength(vaccino.AccompagnatoreCodiceFiscale, vExtLength[VaccinoExtEnum.AccompagnatoreCodiceFiscale]);
+                    }
                     // An existing vaccino_ext row is rebuilt even when empty, but because of the
                     // check below only a non-blank value gets saved.
                     if (!string.IsNullOrWhiteSpace(vaccinoExtString) || !string.IsNullOrWhiteSpace(vaccino_externo_id))
@@ -2091,8 +2108,8 @@ namespace MilleBridge.Adapter
         /// <summary>
         /// Writes vaccino_ext in the order set by vExtStart: Gravidanza(1), three risk
         /// categories(3+3+3), LuogoCodice(3), Pregresso(1), Tampone(10), email(60), mobile(30). The
-        /// total length is 114. The two accompanying-person fields are never written here, even
-        /// though the decoder reads them from position 115 on.
+        /// total length is 114. The two accompanying-person fields from position 115 on are not
+        /// written here; the save appends them when the stored row already holds them.
         /// </summary>
         private string createVaccinoExtString(Vaccino vac)
         {
