@@ -37,8 +37,7 @@ namespace MilleBridge
             this._connectionString = cnn_parameters.ConnectionString();
             this.provider = MilleBridge.Provider.ProviderFactory.GetProvider(cnn_parameters.Provider, cnn_parameters.TimeOut);
             // The quadro check is turned on only when the provider's type name contains
-            // "postgres", compared in lower case. The two string constructors never set this flag,
-            // so connections made through them skip CheckQuadro.
+            // "postgres", compared in lower case.
             bCheckQuadro = provider.GetType().FullName.ToLower().Contains("postgres");
         }
 
@@ -54,6 +53,7 @@ namespace MilleBridge
             this._providerFactory = DbProviderFactories.GetFactory(cnn_parameters.Provider);
             this._connectionString = cnn_parameters.ConnectionString();
             this.provider = MilleBridge.Provider.ProviderFactory.GetProvider(cnn_parameters.Provider, cnn_parameters.TimeOut);
+            bCheckQuadro = provider.GetType().FullName.ToLower().Contains("postgres");
 
         }
         /// <summary>
@@ -73,6 +73,7 @@ namespace MilleBridge
             this._providerFactory = DbProviderFactories.GetFactory(cnn_parameters.Provider);
             this._connectionString = cnn_parameters.ConnectionString();
             this.provider = MilleBridge.Provider.ProviderFactory.GetProvider(cnn_parameters.Provider, cnn_parameters.TimeOut);
+            bCheckQuadro = provider.GetType().FullName.ToLower().Contains("postgres");
         }
 
         protected DbParameter CreateParameter(DbCommand Command, string Name, DbType Type)
@@ -483,10 +484,9 @@ namespace MilleBridge
                 DateTime dt = DateTime.Now;
                 using (DbCommand command = connection.CreateCommand())
                 {
-                    // Releases every Paziente lock by setting its expiry to now. In LIKE the
-                    // underscore matches any single character, so every tabella that starts with P
-                    // followed by at least one character is affected.
-                    sql = "UPDATE tables SET chiave1=@chiave1, data_upd=current_timestamp, time_last=current_timestamp where tabella like 'P_%'";
+                    // Releases every Paziente lock by setting its expiry to now. The underscore
+                    // is escaped, so only tabella values starting with the P_ prefix are affected.
+                    sql = "UPDATE tables SET chiave1=@chiave1, data_upd=current_timestamp, time_last=current_timestamp where tabella like 'P!_%' ESCAPE '!'";
                     BaseDao.AddParameter(command, "@chiave1", DbType.String, dt.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
                     command.CommandText = sql;
                     command.CommandType = CommandType.Text;
