@@ -174,8 +174,8 @@ namespace MilleBridge
         }
 
         /// <summary>
-        /// Deletes the rows for every type of this user and patient. It throws unless exactly one
-        /// row was removed, but that check happens after the delete has already run.
+        /// Deletes the rows for every type of this user and patient. It throws when no row was
+        /// removed, but that check happens after the delete has already run.
         /// </summary>
         public void Delete(string userId, string patientId)
         {
@@ -190,7 +190,7 @@ namespace MilleBridge
                     command.CommandType = CommandType.Text;
                     command.Prepare();
                     int n = command.ExecuteNonQuery();
-                    if (n != 1)
+                    if (n < 1)
                     {
                         throw new Exception("Errore nella cancella della riga da app_millebook_patients");
                     }
