@@ -359,7 +359,7 @@ namespace MilleBridge
                                         {
                                             var prevPbCode = MilleBridgeUtility.getUid6();
                                             adjust_rowid_in_slavePatient_pazpbl(connection, trans, pazienteHexSlave, pbl_slave.pb_code, prevPbCode);
-                                            pbl_slave.rowid = prevPbCode;
+                                            pbl_slave.pb_code = prevPbCode;
                                         }
 
                                         db_cambia_pbcode(connection, trans, pazienteHexMaster, pazienteHexSlave, currentPbl, pbl_slave, timeStartMerge);
@@ -718,8 +718,8 @@ namespace MilleBridge
             foreach (DataRow drAss in ds.Tables[0].Rows)
             {
                 var rowIdAss = (string)drAss["rowid"];
-                // Each associated rowid is checked and adjusted against the master patient.
-                CheckIfExistsAndAdjustRowid(connection, trans, patientMasterHex, patientMasterHex, tabAssociata, rowIdAss);
+                // Each associated rowid is checked against the master patient and adjusted on the slave.
+                CheckIfExistsAndAdjustRowid(connection, trans, patientMasterHex, patientSlaveHex, tabAssociata, rowIdAss);
             }
         }
 
