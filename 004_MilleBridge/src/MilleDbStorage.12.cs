@@ -56,9 +56,9 @@ namespace MilleBridge
                         comm.ExecuteNonQuery();
                     }
 
-                    // The image's rowid is checked and adjusted for the slave patient before the
-                    // image rows are swapped, so the swap below does not meet a rowid that is
-                    // already taken.
+                    // The master's images that use the slave rowid are checked against the slave
+                    // patient and get a new rowid where it is taken there, so the swap below does
+                    // not meet a rowid that is already taken.
                     CheckIfExistsAndAdjustRowid_associated_tables(conn, trans, pazienteHexSlave, pazienteHexMaster, tabella, rowidslave, nameof(cart_immagini), "rowid");
 
                     //Aggiornamento del codice delle immagini associate al paziente/evento/accertamento
@@ -313,8 +313,8 @@ namespace MilleBridge
                         // same problem code.
                         sql = "UPDATE " + tabella + " AS tupd " +
                           " SET codice = @codice_master, pb_code = @pb_code_master, ur_pb_id = @pb_code_master, data_upd=@time_last_merge, time_last = @time_last_merge " +
-                          " FROM " + tabella + " AS slave LEFT OUTER JOIN " + tabella + " AS master using(pb_code) " +
-                          " WHERE slave.pb_code = @pb_code_slave AND slave.codice = @codice_slave AND master.codice = @codice_master AND (master.rowid is null OR master.rowid <> slave.rowid) " +
+                          " FROM " + tabella + " AS slave LEFT OUTER JOIN " + tabella + " AS master ON master.pb_code = slave.pb_code AND master.codice = @codice_master " +
+                          " WHERE slave.pb_code = @pb_code_slave AND slave.codice = @codice_slave AND (master.rowid is null OR master.rowid <> slave.rowid) " +
                           " AND tupd.rowid = slave.rowid AND slave.codice = tupd.codice";
                     }
                     else
@@ -322,8 +322,8 @@ namespace MilleBridge
                         // The same move as above for tables that have no ur_pb_id column.
                         sql = "UPDATE " + tabella + " AS tupd " +
                           " SET codice = @codice_master, pb_code = @pb_code_master, data_upd=@time_last_merge, time_last = @time_last_merge " +
-                          " FROM " + tabella + " AS slave LEFT OUTER JOIN " + tabella + " AS master using(pb_code) " +
-                          " WHERE slave.pb_code = @pb_code_slave AND slave.codice = @codice_slave AND master.codice = @codice_master AND (master.rowid is null OR master.rowid <> slave.rowid) " +
+                          " FROM " + tabella + " AS slave LEFT OUTER JOIN " + tabella + " AS master ON master.pb_code = slave.pb_code AND master.codice = @codice_master " +
+                          " WHERE slave.pb_code = @pb_code_slave AND slave.codice = @codice_slave AND (master.rowid is null OR master.rowid <> slave.rowid) " +
                           " AND tupd.rowid = slave.rowid AND slave.codice = tupd.codice";
                     }
 
@@ -628,7 +628,7 @@ namespace MilleBridge
 
 		                    case 
 			                    when i.tabella = 'cart_accert'
-                                then 'ACCERTAMENTO:  ' || coalesce((select  ac_des   from cart_accert x where x.codice = i.codice and x.rowid = i.rowid) , '' ) ||
+                                then
 				                case
 					                    when(select count(*) from cart_immagini i1 where i1.tabella = i.tabella and i1.codice = i.codice and i1.note = i.note) > 1
                                         then '1'
