@@ -23,19 +23,19 @@ namespace MilleBridge
             string where = "";
             using (DbCommand command = connection.CreateCommand())
             {
+                where = where + "WHERE u1.userid = @ID and u.userid " + (onlyMine ? " = " : " <> ") + " u1.userid ";
+
+                // When searching other doctors' patients, rows whose authorization is
+                // 'titolare' are dropped. The coalesce keeps rows that have no authorization
+                // at all.
+                if (!onlyMine)
+                {
+                    where += "and coalesce(au.tipo, 'non reg') != 'titolare' ";
+                }
+
                 if (mapFilter != null && mapFilter.Count > 0)
                 {
                     #region Query parametrica
-
-                    where = where + "WHERE u1.userid = @ID and u.userid " + (onlyMine ? " = " : " <> ") + " u1.userid ";
-
-                    // When searching other doctors' patients, rows whose authorization is
-                    // 'titolare' are dropped. The coalesce keeps rows that have no authorization
-                    // at all.
-                    if (!onlyMine)
-                    {
-                        where += "and coalesce(au.tipo, 'non reg') != 'titolare' ";
-                    }
 
                     foreach (KeyValuePair<string, string> kvp in mapFilter)
                     {
@@ -364,7 +364,7 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
                                                 value = reader.GetInt32(idx).ToString();
                                                 break;
                                             default:
-                                                value = aDoppieVirgolette + x.ToUpper() + aDoppieVirgolette;
+                                                value = aDoppieVirgolette + Convert.ToString(reader.GetValue(idx), System.Globalization.CultureInfo.InvariantCulture).Replace("\"", "'") + aDoppieVirgolette;
                                                 break;
                                         }
                                     }
@@ -445,7 +445,7 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
                                             value = reader.GetInt32(idx).ToString();
                                             break;
                                         default:
-                                            value = aDoppieVirgolette + x.ToUpper() + aDoppieVirgolette;
+                                            value = aDoppieVirgolette + Convert.ToString(reader.GetValue(idx), System.Globalization.CultureInfo.InvariantCulture).Replace("\"", "'") + aDoppieVirgolette;
                                             break;
                                     }
                                 }
@@ -834,13 +834,15 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
 
         public pazienti_nos02 LoadPatientInfo(string codice_fiscale)
         {
+            if (string.IsNullOrEmpty(codice_fiscale) || codice_fiscale.Length < 3)
+                return null;
             using (DbConnection connection = CreateConnection())
             {
-                // A fiscal code shorter than 3 characters drops every condition, and the result is
-                // then the first living patient.
+                // The query matches a fiscal code as a prefix, so only a patient with exactly
+                // this code is taken.
                 using (DbDataReader reader = readerFindPatients(connection, string.Empty, string.Empty, codice_fiscale))
                 {
-                    List<pazienti_nos02> list = MilleBridgeUtility.DataReaderMapToList<pazienti_nos02>(reader);
+                    List<pazienti_nos02> list = MilleBridgeUtility.DataReaderMapToList<pazienti_nos02>(reader).FindAll(p => codice_fiscale.Equals(p.codice_fiscale));
                     if (list.Count > 0)
                     {
                         return list[0];
