@@ -431,6 +431,7 @@ namespace MilleBridge
         public void ClearCache()
         {
             _app_queue.Clear();
+            _app_queue_light.Clear();
             _cart_impegnative.Clear();
             _cart_righe_impegnative.Clear();
             _cart_terap.Clear();
@@ -740,32 +741,6 @@ namespace MilleBridge
                 {
                     _app_queue = MilleBridgeUtility.DataReaderMapToList<app_queue>(dr0);
                 }
-                if (_app_queue.Count > 0) 
-                {
-                    where = " id in (";
-                    foreach (app_queue temp1 in _app_queue)
-                    {
-                        where = where + "'" + temp1.id.ToString() + "',";
-                    }
-                    where = where.Substring(0, where.Length - 1);
-                    where += ")";
-                    if (newStatus != "" && newStatus != status)
-                    {
-                        string qry3 = "update app_queue " +
-                                    "set status =  " + StatusValue(newStatus) +
-                                    " where " + where;
-                        ExecSqlCmd(cnn, qry3);
-                    }
-
-                    if (bReset)
-                    {
-                        string qry3 = "update app_queue " +
-                                    "set printed = true " +
-                                    " where " + where + " and printed = false";
-                        ExecSqlCmd(cnn, qry3);
-                    }
-                }
-
                 foreach (app_queue oapp_q in _app_queue)
                 {
                     string pazienti_id = oapp_q.patient_id.Length > 22 ?
@@ -852,6 +827,32 @@ namespace MilleBridge
                                 }
                             }
                         }
+                }
+
+                if (_app_queue.Count > 0)
+                {
+                    where = " id in (";
+                    foreach (app_queue temp1 in _app_queue)
+                    {
+                        where = where + "'" + temp1.id.ToString() + "',";
+                    }
+                    where = where.Substring(0, where.Length - 1);
+                    where += ")";
+                    if (newStatus != "" && newStatus != status)
+                    {
+                        string qry3 = "update app_queue " +
+                                    "set status =  " + StatusValue(newStatus) +
+                                    " where " + where;
+                        ExecSqlCmd(cnn, qry3);
+                    }
+
+                    if (bReset)
+                    {
+                        string qry3 = "update app_queue " +
+                                    "set printed = true " +
+                                    " where " + where + " and printed = false";
+                        ExecSqlCmd(cnn, qry3);
+                    }
                 }
 
             }
