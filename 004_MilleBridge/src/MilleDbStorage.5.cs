@@ -186,7 +186,7 @@ namespace MilleBridge
                         }
 
                         // Get cart_mlocal
-                        if (cart_mlocal.Find(delegate (DBModel.cart_mlocal cart_xxx) { return cart_xxx.codice.Equals(cart_righe_impegnative_item.codice) && cart_xxx.rowid.Equals(cart_righe_impegnative_item.rowid_tar); }) == null)
+                        if (cart_mlocal.Find(delegate (DBModel.cart_mlocal cart_xxx) { return cart_xxx.codice.Equals(cart_righe_impegnative_item.codice) && cart_xxx.ref_rowid.Equals(cart_righe_impegnative_item.rowid_tar); }) == null)
                         {
                             where = " codice = " + Quote(cart_righe_impegnative_item.codice) + " and ref_rowid = " + Quote(cart_righe_impegnative_item.rowid_tar);
                             using (DbDataReader reader_cart_mlocal = readerFromWhere(cnn, "cart_mlocal", where, string.Empty))
