@@ -330,8 +330,10 @@ namespace MilleBridge
                     tmpRows.Add(dt.Rows[0]);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                logger.Error("Failed to prepare beans ", ex);
+                throw;
             }
 
             return tmpRows;
@@ -385,9 +387,10 @@ namespace MilleBridge
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    logger.Error("Failed to find patient conflicts ", ex);
+                    throw;
                 }
             }
             return listConflitto;
