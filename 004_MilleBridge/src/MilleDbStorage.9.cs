@@ -343,7 +343,7 @@ namespace MilleBridge {
                 conflicts = FindPatientDataRowsConflicts( listRows, time_rilascio );
             }
             catch {
-                //Non faccio nulla
+                throw;
             }
             return conflicts;
         }
@@ -535,13 +535,14 @@ namespace MilleBridge {
                 logger.Debug( "MilleBridge.MilleDbStorage.DeletePatient" );
             }
             bool cancellato = false;
+            DbConnection ownedConnection = null;
             try {
                 if ( string.IsNullOrEmpty( pazId ) ) {
                     return false;
                 }
                 int rowUpdated = -1;
                 string sql = "DELETE FROM pazienti WHERE codice = @codice";
-                connection = connection ?? CreateConnection();
+                connection = connection ?? ( ownedConnection = CreateConnection() );
                 using ( DbCommand command = connection.CreateCommand() ) {
                     command.CommandText = sql;
                     AddParameter( command, "@codice", DbType.String, pazId );
@@ -561,6 +562,11 @@ namespace MilleBridge {
             }
             catch ( Exception ex ) {
                 logger.Error( this, ex );
+            }
+            finally {
+                if ( ownedConnection != null ) {
+                    ownedConnection.Dispose();
+                }
             }
 
             return cancellato;
@@ -600,8 +606,9 @@ namespace MilleBridge {
         public int DeleteFamiglia( string codiceFamiglia, bool checkCapoNull, DbConnection connection = null ) {
             int numeroDeletedRow = -1;
             bool delete = true;
+            DbConnection ownedConnection = null;
             try {
-                connection = connection ?? CreateConnection();
+                connection = connection ?? ( ownedConnection = CreateConnection() );
                 if ( checkCapoNull ) {
                     DeleteCapoFamigliaOrfano( connection, codiceFamiglia );
                     using ( DbCommand command = connection.CreateCommand() ) {
@@ -631,6 +638,11 @@ namespace MilleBridge {
             catch ( Exception ex ) {
                 logger.Error( "Delete family " + ex.Message );
                 numeroDeletedRow = -1;
+            }
+            finally {
+                if ( ownedConnection != null ) {
+                    ownedConnection.Dispose();
+                }
             }
             return numeroDeletedRow;
         }
@@ -768,7 +780,7 @@ namespace MilleBridge {
                     p.Value = userid;
                     command.Parameters.Add( p );
                     command.CommandText = sqlUpdate;
-                    retVal = (string)command.ExecuteScalar();
+                    retVal = command.ExecuteScalar() as string;
                 }
             }
             return retVal;
