@@ -228,9 +228,9 @@ namespace PrinoMex.Converter
 				// them, so two runs over the same data do not create duplicates here. Both checks
 				// must run after all imported problems have been collected.
 				if (!ContainsProblemaVarie(pazProblemi_model))
-					pazProblemi_model.Add(AddProblemaVarie(pazienti.codice, titolare.IdMw.IdStr));
+					pazProblemi_model.Add(AddProblemaVarie(pazienti.codice, titolare != null ? titolare.IdMw.IdStr : pazienti.userid));
 				if (!ContainsProblemaProcedurePrevenzione(pazProblemi_model))
-					pazProblemi_model.Add(AddProblemaProcedurePrevenzione(pazienti.codice, titolare.IdMw.IdStr));
+					pazProblemi_model.Add(AddProblemaProcedurePrevenzione(pazienti.codice, titolare != null ? titolare.IdMw.IdStr : pazienti.userid));
 				if (paziente.Esenzioni != null)
 				{
 					foreach (Esenzione esenzioneOk in paziente.Esenzioni)
@@ -976,7 +976,8 @@ namespace PrinoMex.Converter
 				cCon.data_upd = cCon.data_open;
 			cCon.rowid = consiglio.Id;
 			cCon.ora = cCon.data_open.ToString("HH:mm");
-			cCon.userid = consiglio.IdMedico.IdStr;
+			if (consiglio.IdMedico != null)
+				cCon.userid = consiglio.IdMedico.IdStr;
 			cCon.pb_code = consiglio.IdProblema;
 			cCon.cg_des = consiglio.Descrizione;
 			if (consiglio.Stampato == true)
@@ -1203,12 +1204,12 @@ namespace PrinoMex.Converter
 				// with dots and the parse is tried again, so "12,50" still gives 12.50 when the
 				// current culture rejects it. The replacement also changes the source object.
 				decimal prezzo;
-				if (decimal.TryParse(visita.Prezzo, out prezzo))
+				if (decimal.TryParse(visita.Prezzo, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out prezzo))
 					cInc.euro = prezzo;
 				else if (!string.IsNullOrEmpty(visita.Prezzo))
 				{
 					visita.Prezzo = visita.Prezzo.Replace(",", ".");
-					if (decimal.TryParse(visita.Prezzo, out prezzo))
+					if (decimal.TryParse(visita.Prezzo, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out prezzo))
 						cInc.euro = prezzo;
 				}
 				// A failure while building the virtual rows drops all of them, but the service row
@@ -1413,7 +1414,7 @@ namespace PrinoMex.Converter
 				cPazEs.pb_code = esenzione.IdProblema;
 				cPazEs.rowid = esenzione.Id;
 				cPazEs.sigla_si = esenzione.Sigla;
-				cPazEs.userid = esenzione.IdMedico.IdStr;
+				cPazEs.userid = esenzione.IdMedico != null ? esenzione.IdMedico.IdStr : null;
 				// A disabled exemption is stored with a lowercase sigla. A null sigla here throws,
 				// and the outer catch turns that into a null result.
 				if (esenzione.Disattivata)
@@ -2373,13 +2374,19 @@ namespace PrinoMex.Converter
 		{
 			Dictionary<string, cart_virtual> retVal = new Dictionary<string, cart_virtual>();
 			MilleModelLenght mModelLengh = new MilleModelLenght(_paramDbMillewin);
+			string idTitolare = null;
+			PazienteMW pazMw = paz as PazienteMW;
+			if (paz.IDTitolare != null)
+				idTitolare = paz.IDTitolare.IdStr;
+			else if (pazMw != null && pazMw.Medico != null && pazMw.Medico.IdMw != null)
+				idTitolare = pazMw.Medico.IdMw.IdStr;
 			if (!string.IsNullOrEmpty(paz.Nome))
 			{
 				// Length limits are read from the database through a new length reader, so the
 				// overflow check uses the same limits as the shortening.
 				if (paz.Nome.Length > mModelLengh.GetLenght<pazienti>("nome"))
 				{
-					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209N", "171209N", paz.Nome);
+					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "171209N", "171209N", paz.Nome);
 					retVal.Add("171209N", virtTMP);
 				}
 			}
@@ -2387,7 +2394,7 @@ namespace PrinoMex.Converter
 			{
 				if (paz.Cognome.Length > mModelLengh.GetLenght<pazienti>("cognome"))
 				{
-					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209C", "171209C", paz.Cognome);
+					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "171209C", "171209C", paz.Cognome);
 					retVal.Add("171209C", virtTMP);
 				}
 			}
@@ -2397,7 +2404,7 @@ namespace PrinoMex.Converter
 				{
 					if (paz.Residenza.Via.Length > mModelLengh.GetLenght<nos_002>("resid_indi"))	
 					{
-						cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209D", "171209D", paz.Residenza.Via);
+						cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "171209D", "171209D", paz.Residenza.Via);
 						retVal.Add("171209D", virtTMP);
 					}
 				}
@@ -2408,7 +2415,7 @@ namespace PrinoMex.Converter
 				{
 					if (paz.Domicilio.Via.Length > mModelLengh.GetLenght<nos_002>("pa_ind"))
 					{
-						cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209R", "171209R", paz.Domicilio.Via);
+						cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "171209R", "171209R", paz.Domicilio.Via);
 						retVal.Add("171209R", virtTMP);
 					}
 				}
@@ -2417,7 +2424,7 @@ namespace PrinoMex.Converter
 			{
 				if (paz.Email.Length > mModelLengh.GetLenght<nos_002>("email"))
 				{
-					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209E", "171209E", paz.Email);
+					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "171209E", "171209E", paz.Email);
 					retVal.Add("171209E", virtTMP);
 				}
 			}
@@ -2425,33 +2432,33 @@ namespace PrinoMex.Converter
 			// Card fields are always written when present, whatever their length.
 			if (!string.IsNullOrEmpty(paz.CodiceTesseraSanitaria))
 			{
-				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMRTSSR", "team_numero_tessera", paz.CodiceTesseraSanitaria);
+				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "TMRTSSR", "team_numero_tessera", paz.CodiceTesseraSanitaria);
 				retVal.Add("TMRTSSR", virtTMP);
 			}
 			if (!string.IsNullOrEmpty(paz.IdentificativoPersonaleTessera))
 			{
-				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMTVPRS", "team_codice_identificativo_perso", paz.IdentificativoPersonaleTessera);
+				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "TMTVPRS", "team_codice_identificativo_perso", paz.IdentificativoPersonaleTessera);
 				retVal.Add("TMTVPRS", virtTMP);
 			}
 			if (!string.IsNullOrEmpty(paz.CodiceNazioneTessera))
 			{
-				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMDCNZN", "team_codice_nazione", paz.CodiceNazioneTessera);
+				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "TMDCNZN", "team_codice_nazione", paz.CodiceNazioneTessera);
 				retVal.Add("TMDCNZN", virtTMP);
 			}
 			if (!string.IsNullOrEmpty(paz.IdentificativoIstituzioneTessera))
 			{
-				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMTVSTT", "team_codice_identificativo_istit", paz.IdentificativoIstituzioneTessera);
+				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "TMTVSTT", "team_codice_identificativo_istit", paz.IdentificativoIstituzioneTessera);
 				retVal.Add("TMTVSTT", virtTMP);
 			}
 			if (paz.ScadenzaTesseraSantiaria.HasValue)
 			{
 				// The card expiry date is stored as "yyyy/MM/dd" text.
-				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMSCDNZ", "team_data_scadenza", paz.ScadenzaTesseraSantiaria.Value.ToString("yyyy/MM/dd"));
+				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "TMSCDNZ", "team_data_scadenza", paz.ScadenzaTesseraSantiaria.Value.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture));
 				retVal.Add("TMSCDNZ", virtTMP);
 			}
 			if (!string.IsNullOrEmpty(paz.Flash))
 			{
-				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "AVFLSH", "avflsh", "1");
+				cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, "AVFLSH", "avflsh", "1");
 				retVal.Add("AVFLSH", virtTMP);
 			}
 			if (paz.IdentificativoEsterno != null)
@@ -2461,7 +2468,7 @@ namespace PrinoMex.Converter
 					// External identifiers each get a generated rowid. Their provider key goes
 					// into virtual_sub_id and is also part of the dictionary key, so two
 					// identifiers with the same provider key cannot both be added.
-					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, PrinoMexUtility.getUid6(), "identificativo", item.Value, "identificativo_privato", item.Key);
+					cart_virtual virtTMP = CreateRowCartVirtual(paz.IdMw.IdStr, idTitolare, PrinoMexUtility.getUid6(), "identificativo", item.Value, "identificativo_privato", item.Key);
 					retVal.Add("identificativo " + item.Key, virtTMP);
 				}
 			}
