@@ -12,18 +12,18 @@ namespace MilleBridge.Provider
     {
         /// <summary>
         /// Maps Firebird's numeric field-type codes from the system tables to type names that can
-        /// be used in a CAST; any code not listed becomes 'UNKNOWN', and only VARCHAR carries its
+        /// be used in a CAST; any code not listed becomes 'UNKNOWN', and VARCHAR and CHAR carry their
         /// length.
         /// </summary>
         const string SELECT_SCHEMA_TABLE = "SELECT lower(r.RDB$FIELD_NAME) AS column_name, " +
                                            "CASE f.RDB$FIELD_TYPE " +
                                                " WHEN 261 THEN 'CLOB' " +
-                                               "WHEN 14 THEN 'CHAR' " +
+                                               "WHEN 14 THEN 'CHAR('||f.RDB$FIELD_LENGTH||')' " +
                                                " WHEN 40 THEN 'CSTRING' " +
                                                "WHEN 11 THEN 'D_FLOAT' " +
                                                " WHEN 27 THEN 'DOUBLE' " +
                                                "WHEN 10 THEN 'FLOAT' " +
-                                               " WHEN 16 THEN 'INT64' " +
+                                               " WHEN 16 THEN CASE WHEN f.RDB$FIELD_SCALE < 0 THEN 'NUMERIC(18,'||(-f.RDB$FIELD_SCALE)||')' ELSE 'BIGINT' END " +
                                                "WHEN 8 THEN 'INTEGER' " +
                                                " WHEN 9 THEN 'QUAD' " +
                                                "WHEN 7 THEN 'SMALLINT' " +
