@@ -122,9 +122,15 @@ namespace MilleBridge.Provider
         {
 
             // Maps the CLR type name to DbType with a case-insensitive parse, e.g. Int32 ->
-            // DbType.Int32 and String -> DbType.String. Enum.Parse throws for names with no DbType
-            // member of the same name.
-            param.DbType = (DbType)Enum.Parse(typeof(DbType), DataType.Name, true);
+            // DbType.Int32 and String -> DbType.String. A nullable type maps as its underlying
+            // type; byte[] and char, which have no DbType member of the same name, are mapped here.
+            Type baseType = Nullable.GetUnderlyingType(DataType) ?? DataType;
+            if (baseType == typeof(byte[]))
+                param.DbType = DbType.Binary;
+            else if (baseType == typeof(char))
+                param.DbType = DbType.StringFixedLength;
+            else
+                param.DbType = (DbType)Enum.Parse(typeof(DbType), baseType.Name, true);
 
         }
     }
