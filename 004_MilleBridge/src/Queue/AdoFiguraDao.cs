@@ -164,9 +164,8 @@ namespace MilleBridge.Queue
                     {
                         string strSQL = @"SELECT * FROM figure WHERE fi_funz != @fi_funz AND fi_medi = @fi_medi";
 
-                        // The excluded value is the enum name of TipoUtente.Utente, passed as
-                        // text, so rows are filtered by that string.
-                        AddParameter(cmd, "@fi_funz", DbType.String, TipoUtente.Utente.ToString());
+                        // The excluded value is the stored letter of TipoUtente.Utente ("A").
+                        AddParameter(cmd, "@fi_funz", DbType.String, Utils.TipoUtenteToString(TipoUtente.Utente));
                         AddParameter(cmd, "@fi_medi", DbType.String, codiceMedico.IdStr);
 
                         cmd.CommandType = CommandType.Text;
