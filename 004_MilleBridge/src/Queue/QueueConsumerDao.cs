@@ -545,7 +545,8 @@ namespace MilleBridge.Queue
                     tmpfilter.Add(symbol + IntervalDates[0].ToString("yyyy-MM-dd"));
                 }
 
-                filters.Add(CreateSQLFilter(tmpfilter, "date_send"));
+                if (tmpfilter.Count > 0)
+                    filters.Add(CreateSQLFilter(tmpfilter, "date_send"));
             }
 
             if (SubTypes != null && SubTypes.Count != 0)
@@ -947,6 +948,9 @@ namespace MilleBridge.Queue
 
             if (Projects != null && Projects.Count != 0)
                 filters.Add(CreateSQLFilter(Projects, "q_project_name"));
+
+            if (SubTypes != null && SubTypes.Count != 0)
+                filters.Add(CreateSQLFilter(SubTypes, "q_subtype"));
 
 
             string SQL_SELECT = "select count(*) from app_queue_c";
