@@ -369,7 +369,7 @@ namespace MilleBridge.QueueAdapter
                         using (DbCommand dbCommand = dbConnection.CreateCommand())
                         {
                             #region testo sql
-                            string sqlText = @"UPDATE sync_queue SET direction = @direction, buffer = @buffer, type = @type, sub_type = @sub_type, patient_id = @patient_id, status = @status, date_upd = @date_upd, time_last = @time_last, user_id = @user_id WHERE id = @id";
+                            string sqlText = @"UPDATE sync_queue SET direction = @direction, buffer = @buffer, type = @type, sub_type = @sub_type, patient_id = @patient_id, status = @status, date_upd = @date_upd, time_last = @time_last, user_id = @user_id WHERE id = @id AND status <> 'P'";
                             #endregion
                             AddParameters(dbCommand, rowOnDB, false);
 
@@ -867,6 +867,7 @@ namespace MilleBridge.QueueAdapter
                 // Patients whose reference doctor is this user. A popped row is deleted only if
                 // its decoded patient code appears here.
                 List<DBModel.pazienti_nos02> medi_patients = _dbStorage.LoadPatientsFromPaMedi(new List<string> { UserIdMw.IdStr });
+                List<SyncQueue> skipped = new List<SyncQueue>();
                 while (true)
                 {
                     SyncQueue queue_element = Pop(UserIdMw);
@@ -876,6 +877,15 @@ namespace MilleBridge.QueueAdapter
                     {
                         Delete(queue_element.Id);
                     }
+                    else
+                    {
+                        skipped.Add(queue_element);
+                    }
+                }
+                // Popped rows that are kept are written back as they were read, still free.
+                foreach (SyncQueue element in skipped)
+                {
+                    Update(element);
                 }
             }
         }
