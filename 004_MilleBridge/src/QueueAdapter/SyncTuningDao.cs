@@ -593,7 +593,7 @@ namespace MilleBridge.QueueAdapter
                     using (DbCommand command = cnn.CreateCommand())
                     {
 
-                        string sql = "UPDATE sync_queue SET direction = @direction, buffer = @buffer, type = @type, sub_type = @sub_type, patient_id = @patient_id, status = @status, date_upd = @date_upd, time_last = @time_last, user_id = @user_id, date_start = @date_start, date_end = @date_end WHERE id = @id";
+                        string sql = "UPDATE users SET test_id = @test_id, userid = @userid, nome = @nome, cognome = @cognome, cf = @cf,  backend_ip_address = @backend_ip_address, backend_db_name = @backend_db_name, backend_port_number = @backend_port_number, tot_pazienti = @tot_pazienti,  date_start = @date_start, date_end = @date_end WHERE id = @id";
 
                         AddParameters(command, tuningUserRow, false);
 
@@ -1098,7 +1098,7 @@ namespace MilleBridge.QueueAdapter
                         // matched, so this branch is always taken once the query succeeds.
                         if (reader.HasRows)
                         {
-                            reader.Read();
+                            if (!reader.Read() || reader["min_token_service_time"] is DBNull) { return; }
                             min_tk_srv_time = (int)reader["min_token_service_time"];
                             max_tk_srv_time = (int)reader["max_token_service_time"];
                             min_tk_db_time = (int)reader["min_token_db_time"];
@@ -1160,7 +1160,7 @@ namespace MilleBridge.QueueAdapter
                         // matches, so HasRows alone does not tell whether any timings were found.
                         if (reader.HasRows)
                         {
-                            reader.Read();
+                            if (!reader.Read() || reader["avg_token_srv_time"] is DBNull) { return; }
                             // avg over integer columns comes back as a decimal. The cast to int
                             // drops the fraction without rounding, so an average of 12.7 ms is
                             // reported as 12.
@@ -1267,7 +1267,7 @@ namespace MilleBridge.QueueAdapter
 
                         if (reader.HasRows)
                         {
-                            reader.Read();
+                            if (!reader.Read() || reader["tot"] is DBNull) { return; }
                             // sum over integer columns is returned as a 64-bit integer, which is
                             // why the out value is Int64. This unboxing matches that type exactly.
                             totalTime = (Int64)reader["tot"];
@@ -1322,7 +1322,7 @@ namespace MilleBridge.QueueAdapter
 
                         if (reader.HasRows)
                         {
-                            reader.Read();
+                            if (!reader.Read() || reader["min_diff_token_time"] is DBNull) { return; }
                             min_diff_tk_time = (int)reader["min_diff_token_time"];
                             max_diff_tk_time = (int)reader["max_diff_token_time"];
                             min_diff_pt_time = (int)reader["min_diff_patient_time"];
