@@ -78,7 +78,7 @@ namespace MilleMessage
                                 }
                                 if (selectedItem.Equals("Collaboratore"))
                                 {
-                                    RemoveWizardAction(WizardAction.SET_ATTRIBUTO_UTENTE, "contratto");
+                                    RemoveWizardAction(WizardAction.SET_OPZIONE_DI_UTENTE, "contratto");
                                 }
                             }, 320);
                         AddLabel("Scegli il tipo di contratto:", false, false, true, false, false);
@@ -521,11 +521,14 @@ namespace MilleMessage
                         {
                             AddLabel("", false, false, true, false, false);
                             AddLabel("CONFIGURAZIONE SOSTITUTO", false, false, true, true, true);
-                            // The region name recorded on the personal data page is mapped back to
-                            // its code. The dictionary indexer throws if no region was recorded.
+                            // A region name recorded on the personal data page is mapped back to
+                            // its code; a code picked from the combo box is used as is. The lookup
+                            // throws if no region was recorded.
                             // Regions without an entry in WIZARD_NEW_USER_AUTH_MODE skip the
                             // smartcard question entirely.
-                            if (WIZARD_NEW_USER_AUTH_MODE.TryGetValue(WIZARD_NEW_USER_REGIONS[GetEnqueuedValue(WizardAction.REMEMBER_CHOICE, "regione")], out WizardNewUserAuthMode authMode))
+                            string regionChoice = GetEnqueuedValue(WizardAction.REMEMBER_CHOICE, "regione");
+                            string regionCode = WIZARD_NEW_USER_REGIONS.TryGetValue(regionChoice, out string regionMapped) ? regionMapped : regionChoice;
+                            if (WIZARD_NEW_USER_AUTH_MODE.TryGetValue(regionCode, out WizardNewUserAuthMode authMode))
                             {
                                 string smartcardUrl = "https://faq.gestionale.example/docs/wizard-sostituto#sostituto-con-propria-smartcard";
                                 AddLabel("L'invio demat e l'utilizzo dei servizi regionali è consentito SOLO a sostituti in possesso di PROPRIA smartcard." + Environment.NewLine + "Metti la spunta per indicare se " + fullName + " è in possesso di smartcard personale:", new List<(string, string)> { ("sostituti in possesso di PROPRIA smartcard", "OPEN_URL=" + smartcardUrl) }, false, false, true, false, false, false);
