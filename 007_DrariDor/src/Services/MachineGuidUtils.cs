@@ -27,14 +27,14 @@ namespace DrariDor.Services
         public static int KEY_WOW64_32KEY = 0x0200; 
 
         [DllImport("advapi32.dll", EntryPoint = "RegOpenKeyEx", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern uint RegOpenKeyEx(UIntPtr hKey, string subKey, uint options, int sam, out int phkResult);
+        private static extern uint RegOpenKeyEx(UIntPtr hKey, string subKey, uint options, int sam, out IntPtr phkResult);
 
         [DllImport("Advapi32.dll", EntryPoint = "RegCloseKey")]
-        static extern uint RegCloseKey(int hKey);
+        static extern uint RegCloseKey(IntPtr hKey);
 
         [DllImport("advapi32.dll", EntryPoint = "RegQueryValueEx")]
         private static extern int RegQueryValueEx(
-            int hKey,
+            IntPtr hKey,
             string lpValueName,
             int lpReserved,
             ref uint lpType,
@@ -46,7 +46,7 @@ namespace DrariDor.Services
         /// </summary>
         public static string GetMachineGuid64()
         {
-            int regKeyPtr = 0;
+            IntPtr regKeyPtr = IntPtr.Zero;
             try
             {
                 // The 64-bit view keeps a 32-bit process from being redirected into the
@@ -74,7 +74,7 @@ namespace DrariDor.Services
             {
                 // regKeyPtr stays 0 when the open fails, so the key is closed only if a handle was
                 // actually obtained.
-                if (regKeyPtr != 0)
+                if (regKeyPtr != IntPtr.Zero)
                 {
                     RegCloseKey(regKeyPtr);
                 }
@@ -86,7 +86,7 @@ namespace DrariDor.Services
         /// </summary>
         public static string GetMachineGuid32()
         {
-            int regKeyPtr = 0;
+            IntPtr regKeyPtr = IntPtr.Zero;
             try
             {
                 // Same lookup as GetMachineGuid64, but in the 32-bit registry view.
@@ -105,7 +105,7 @@ namespace DrariDor.Services
             }
             finally
             {
-                if (regKeyPtr != 0)
+                if (regKeyPtr != IntPtr.Zero)
                 {
                     RegCloseKey(regKeyPtr);
                 }
