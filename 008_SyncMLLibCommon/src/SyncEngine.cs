@@ -367,6 +367,9 @@ namespace SyncMLLibCommon
 
             try
             {
+                if (string.IsNullOrEmpty(stream))
+                    return ret;
+
                 List<object> beansToStore = new List<object>();
                 string unZipped = stream.UncompressedString();
 
@@ -381,8 +384,10 @@ namespace SyncMLLibCommon
                     ret = _dbStorage.ProcessDelStoryBeans(beans).ToString();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                logger.Error("Failed to process delstory for " + patientId, e);
+                ret = "-1";
             }
             return ret;
         }
@@ -704,8 +709,10 @@ namespace SyncMLLibCommon
                     ret = _dbStorage.SaveMillewinBeans(beansToStore, time_rilascio, time_rilascio, update_time_last, false, false).ToString();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                logger.Error("Failed to process user " + userId, e);
+                ret = "-1";
             }
 
             return ret;

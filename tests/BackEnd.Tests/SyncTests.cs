@@ -69,7 +69,7 @@ INSERT INTO user_opzioni (userid, opzione, valore, data_upd, time_last) VALUES (
                 var to = new SyncEngine(Db.Params(Db.Name2));
                 Assert.Equal("2", to.UserDo(SyncMethod.PUT, Med, DateTime.Now, Zero, stream, true));
                 Assert.Equal("BIANCHI", to.UserInfoGetFromId(Med).cognomeuser);
-                Assert.Equal("0", to.UserDo(SyncMethod.PUT, Med, DateTime.Now, Zero, "non base64", true));
+                Assert.Equal("-1", to.UserDo(SyncMethod.PUT, Med, DateTime.Now, Zero, "non base64", true));
             }
             finally { clean(); }
         }
