@@ -83,7 +83,8 @@ namespace BackEnd.Tests
             using (var s = new MilleDbStorage(Db.Params())) s.LockKeyProgress("pharma_book_lock_sync", 5);
             Assert.True(web.IsUpdateInProgress());
             Assert.Equal("Update in progress", Assert.ThrowsAny<Exception>(() => web.Execute()).Message);
-            Assert.False(web.IsUpdateInProgress());
+            Assert.True(web.IsUpdateInProgress());   // a refused run leaves the holder's lock alone
+            using (var s = new MilleDbStorage(Db.Params())) s.LockKeyProgress("pharma_book_lock_sync", 0);   // the holder's run ends
             Assert.True(web.VerifyUpdate().ExistUpdate);
             web.UnlockUpdate();
             web.Execute();

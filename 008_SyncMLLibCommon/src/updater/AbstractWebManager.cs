@@ -95,6 +95,7 @@ namespace SyncMLLibCommon.updater
         public sealed override void Execute()
         {
             Timer tmr = null;
+            bool ownsLock = false;
             try
             {
                 double minutes = 5;
@@ -103,6 +104,7 @@ namespace SyncMLLibCommon.updater
                     logger.Warn("Update in progress");
                     throw new Exception("Update in progress");
                 }
+                ownsLock = true;
 
 
                 // Fires at once and then every minute. Each tick passes 5 minutes to
@@ -122,10 +124,13 @@ namespace SyncMLLibCommon.updater
             }
             finally
             {
-                this.Reset();
-                if (tmr != null)
-                    tmr.Dispose();
-                LockUpdate(0);
+                if (ownsLock)
+                {
+                    this.Reset();
+                    if (tmr != null)
+                        tmr.Dispose();
+                    LockUpdate(0);
+                }
             }
         }
 
