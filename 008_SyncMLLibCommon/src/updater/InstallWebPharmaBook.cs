@@ -113,8 +113,10 @@ namespace SyncMLLibCommon.updater
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.Error("Error downloading pharma book data from " + sUrlToReadFileFrom, ex);
+                throw;
             }
             return fileContents;
         }
