@@ -13,9 +13,8 @@ namespace Utility
             try
             {
                 RegistryKey rk = Registry.LocalMachine;
-                // The key is opened writable, so the caller needs write access to the machine
-                // registry even though it is only read.
-                RegistryKey sd = rk.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\MILLEWIN.EXE", true);
+                // The key is opened read-only, since it is only read.
+                RegistryKey sd = rk.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\MILLEWIN.EXE", false);
                 if (sd != null)
                 {
                     var v = sd.GetValue("Path");
@@ -56,13 +55,12 @@ namespace Utility
             try
             {
                 RegistryKey rk = Registry.LocalMachine;
-                var md = rk.OpenSubKey(@"SOFTWARE\Elvetia-Teltaza", true);
                 RegistryKey sd = rk.OpenSubKey(@"SOFTWARE\Elvetia-Teltaza\OPZIONI", true);
                 // Creates OPZIONI when it is missing, then reopens it by path so a writable handle
                 // is returned in both cases.
                 if (sd == null)
                 {
-                    md.CreateSubKey("OPZIONI");
+                    rk.CreateSubKey(@"SOFTWARE\Elvetia-Teltaza\OPZIONI");
                     sd = rk.OpenSubKey(@"SOFTWARE\Elvetia-Teltaza\OPZIONI", true);
                 }
                 return sd;
