@@ -406,7 +406,7 @@ namespace Utility.SoapClient
                     else
                     {
                         // IMPOSTO IL TIPO DI CERTIFICATO DA ACCETTARE COME SERVER
-                        System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate remoteServerCertificate,
+                        webrequest.ServerCertificateValidationCallback = delegate (object sender, X509Certificate remoteServerCertificate,
                             X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors) {
                             bool verify = remoteServerCertificate.Equals(serverCertificate);
                             LogHelper?.LogInfo($"Verificato certificato server \"{serverCertificate.GetNameInfo(X509NameType.SimpleName, true)}\" per connessione SSL: " +
@@ -728,7 +728,8 @@ namespace Utility.SoapClient
                 if (startIndex > 0)
                 {
                     startIndex += "boundary=".Length;
-                    var boundary = "--" + resp.ContentType.Substring(startIndex, resp.ContentType.IndexOf(";", startIndex) - startIndex);
+                    int endIndex = resp.ContentType.IndexOf(";", startIndex) > -1 ? resp.ContentType.IndexOf(";", startIndex) : resp.ContentType.Length;
+                    var boundary = "--" + resp.ContentType.Substring(startIndex, endIndex - startIndex);
                     boundary = boundary.Replace("\"", string.Empty);
                     List<string> mimeHeadAndSoap = new List<string>();
 
@@ -1084,7 +1085,8 @@ namespace Utility.SoapClient
             }
             catch (Exception ex)
             {
-                results = ex.Message;
+                LogHelper?.LogError(ex.Message, ex);
+                throw;
             }
             finally
             {
@@ -1183,7 +1185,8 @@ namespace Utility.SoapClient
             }
             catch (Exception ex)
             {
-                results = ex.Message;
+                LogHelper?.LogError(ex.Message, ex);
+                throw;
             }
             finally
             {
@@ -1471,7 +1474,7 @@ namespace Utility.SoapClient
             try
             {
                 HttpWebRequest webrequest = GetWebRequest_ForSendSoapMessage(message, action, uri, vers, timeout, mtomMode,
-                     new List<byte[]>() { soapAttachment }, secToken, clientCertificate,
+                     soapAttachment != null ? new List<byte[]>() { soapAttachment } : null, secToken, clientCertificate,
                      out requestMessage);
 
                 LogHelper?.LogRequest(requestMessage, idServiceForLog, soapAttachment != null && mtomMode ? ".txt" : ".xml");
@@ -1494,13 +1497,12 @@ namespace Utility.SoapClient
             string requestMessage = string.Empty;
             try
             {
-                HttpWebRequest webrequest = GetWebRequest_ForSendSoapMessage(message, action, uri, vers, timeout, mtomMode,
-                     new List<byte[]>() { soapAttachment }, null, null,
-                     out requestMessage);
-
                 // aggiunto auth
                 string auth = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(username + ":" + password));
-                webrequest.Headers.Add("Authorization", "Basic " + auth);
+
+                HttpWebRequest webrequest = GetWebRequest_ForSendSoapMessage(message, action, uri, vers, timeout, mtomMode,
+                     soapAttachment != null ? new List<byte[]>() { soapAttachment } : null, null, null, "Basic " + auth,
+                     out requestMessage);
 
                 LogHelper?.LogRequest(requestMessage, idServiceForLog, soapAttachment != null && mtomMode ? ".txt" : ".xml");
 
@@ -1530,6 +1532,14 @@ namespace Utility.SoapClient
             SoapSecurityToken secToken, X509Certificate2 clientCertificate,
             out string requestMessageForLog)
         {
+            return GetWebRequest_ForSendSoapMessage(message, action, uri, vers, timeout, mtomMode, attachmentBinaryList, secToken, clientCertificate, null, out requestMessageForLog);
+        }
+
+        private HttpWebRequest GetWebRequest_ForSendSoapMessage(string message, string action, string uri, SoapVersion vers, int timeout, bool mtomMode,
+             List<byte[]> attachmentBinaryList,
+            SoapSecurityToken secToken, X509Certificate2 clientCertificate, string authorizationHeader,
+            out string requestMessageForLog)
+        {
             string SoapToSend = string.Empty;
 
             try
@@ -1550,6 +1560,9 @@ namespace Utility.SoapClient
                 // setto certificato client se non nullo
                 if (clientCertificate != null)
                     webrequest.ClientCertificates.Add(clientCertificate);
+
+                if (!string.IsNullOrEmpty(authorizationHeader))
+                    webrequest.Headers.Add("Authorization", authorizationHeader);
 
                 webrequest.Timeout = timeout;
                 webrequest.ReadWriteTimeout = timeout;
@@ -1987,6 +2000,9 @@ namespace Utility.SoapClient
                 {
                     startIndex += Encoding.UTF8.GetBytes("boundary=").Length;
                     endIndex = Tools.IndexOfSequence(binaryResponse, Encoding.UTF8.GetBytes(";"), startIndex);
+                    int lineEndIndex = Tools.IndexOfSequence(binaryResponse, Encoding.UTF8.GetBytes(CRLF), startIndex);
+                    if (lineEndIndex > -1 && (endIndex < 0 || lineEndIndex < endIndex))
+                        endIndex = lineEndIndex;
                     endIndex = endIndex > 0 ? endIndex : binaryResponse.Length;
                     if (endIndex > 0)
                     {
