@@ -172,7 +172,7 @@ namespace Utility
     [Obsolete("NON USARE! (l'accesso diretto al registro è deprecato -> usare metodi della classe ''ManagerProxy.getInstance().PropertiesManager'')", false)]
     public static string RegistryGet(RegistryKey root, string key, string stringValueName)
     {
-      RegistryKey rk = root.OpenSubKey(key, true);
+      RegistryKey rk = root.OpenSubKey(key, false);
       if (rk != null)
       {
         return rk.GetValue(stringValueName, string.Empty).ToString();
@@ -965,7 +965,7 @@ namespace Utility
         XmlDocument bodyXdom = GetSoapBody(xdom);
 
         //in caso di xml di soap con <ns0:Body><doc/></ns0:Body> mi viene restituito còa parte <doc/>
-        resultString = !bodyXdom.OuterXml.Equals(string.Empty) ? bodyXdom.OuterXml : bodyXdom.InnerXml;
+        resultString = bodyXdom == null ? string.Empty : !bodyXdom.OuterXml.Equals(string.Empty) ? bodyXdom.OuterXml : bodyXdom.InnerXml;
       }
       catch (Exception ex)
       {
