@@ -522,9 +522,9 @@ namespace MilleBridge
 
             using (DbCommand command = connection.CreateCommand())
             {
+                condition += "WHERE u.userid = @ID ";
                 if (mapFilter != null && mapFilter.Count > 0)
                 {
-                    condition += "WHERE u.userid = @ID ";
                     foreach (var property in mapFilter)
                     {
                         if (!string.IsNullOrEmpty(property.Value))

@@ -935,8 +935,10 @@ namespace MilleBridge
                 dtconv = null;
 
             }
-            catch
+            catch (Exception ex)
             {
+                logger.Error("Failed to prepare beans ", ex);
+                throw;
             }
             return rows;
         }

@@ -745,8 +745,8 @@ namespace MilleBridge.Adapter
                 }
 
                 ct.te_tipo = terap.TipoFinale;
-                // IdMedico must not be null here, otherwise this throws and the row is not built.
-                ct.userid = terap.IdMedico.IdStr;
+                // A null IdMedico leaves userid null.
+                ct.userid = terap.IdMedico != null ? terap.IdMedico.IdStr : null;
 
                 ct.te_npezzi = terap.Quantita.ToString();
 

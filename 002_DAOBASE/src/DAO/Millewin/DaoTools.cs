@@ -395,7 +395,7 @@ namespace DAO.Millewin
             }
 
             RegistryKey rootKey = Registry.LocalMachine;
-            RegistryKey regKeyImpostazioni = rootKey.OpenSubKey(@"SOFTWARE\Elvetia-Dedalus\mw_gate", true);
+            RegistryKey regKeyImpostazioni = rootKey.OpenSubKey(@"SOFTWARE\Elvetia-Dedalus\mw_gate", false);
             try
             {
                 // The value name is project + "_xsl_path_" + gate + suffix, for example

@@ -321,7 +321,7 @@ namespace MilleBridge.Adapter.Abstract
             // Every call gets a new rowid, so the row is found again through ref_rowid, not
             // through its own rowid.
             mlocal.rowid = MilleBridgeUtility.getUid6();
-            mlocal.userid = accertamento.IdMedico.IdStr;
+            mlocal.userid = accertamento.IdMedico != null ? accertamento.IdMedico.IdStr : null;
             mlocal.padrone = "A1";
             // The layout is the cycle count padded to 3 characters followed by a "1"/"0" flag. For
             // example, MaxCiclo 5 with IsPngla gives "  51". MappaQuantita reads the flag at index
