@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Beans;
 using Beans.Interface;
@@ -112,6 +113,24 @@ namespace BackEnd.Tests
             Assert.False(a.UpdateCapoFamiglia("FHISTX", Paz));
             Assert.Equal(1, storage.DeleteFamiglia("FHIST1", false));
             Assert.Null(a.GetFamigliaByID("FHIST1"));
+        }
+
+        [Fact]
+        public void PpipPriceWithDotInItalianCulture()
+        {
+            // PpipPrescrAdapter.cs: in it-IT "11.50" was read with "." as thousands separator and stored as 1150
+            var a = new PpipPrescrAdapter(Db.Params());
+            var cultura = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("it-IT");
+                Assert.True(a.Insert(new List<PPIP> { new PPIP { Id = "P3", IdPaziente = PazId, IdMedico = Med, IdPrestazioneOvisita = "ECG", Descrizione = "ELETTROCARDIOGRAMMA", Prezzo = "11.50", DataEffettuazione = Giorno, DataAggiornamento = Giorno } }, true));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
+            Assert.Equal(11.5m, decimal.Parse(Db.Scalar($"SELECT euro FROM cart_incent WHERE codice = '{Paz}' AND rowid = 'P3'"), CultureInfo.InvariantCulture));
         }
     }
 }

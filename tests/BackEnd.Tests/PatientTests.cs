@@ -211,5 +211,129 @@ namespace BackEnd.Tests
             Assert.False(m.CapIsValid("roma", "20121"));
             Db.Exec("DELETE FROM tab_cap WHERE id_cap = 90011");
         }
+
+        // AddressUtils.setCivicAndAddress: only the trailing civic number leaves the street
+        // (old code: Replace removed the "20" inside the street name too).
+        [Fact]
+        public void StreetKeepsDigitsEqualToItsCivicNumber()
+        {
+            var indirizzo = new Indirizzo();
+            AddressUtils.setCivicAndAddress(indirizzo, "", "VIA 20 SETTEMBRE, 20");
+            Assert.Equal("VIA 20 SETTEMBRE", indirizzo.Via);
+            Assert.Equal("20", indirizzo.Numero);
+        }
+
+        // AddressUtils.FillMissingData: a name lookup matches only municipalities (tipo "10"),
+        // not a province row of the same name (old code: two rows, nothing filled in).
+        [Fact]
+        public void MunicipalityFilledByNameIgnoresProvinceRows()
+        {
+            Db.Exec("INSERT INTO comu_diz (code1, tipo, code2, code4, dbvdescr) VALUES ('ZZT058', '03', 'RM', '120', 'ROMA')");
+            try
+            {
+                var comune = new Eu.Teltaza.MilleCommons.Beans.Comune { Nome = "Roma" };
+                AddressUtils.FillMissingData(comune, new MilleDbStorage(Db.Params()));
+                Assert.Equal("058091", comune.CodiceIstat);
+                Assert.Equal("H501", comune.CodiceCatastale);
+            }
+            finally { Db.Exec("DELETE FROM comu_diz WHERE code1 = 'ZZT058'"); }
+        }
+
+        // AbstractPatientAdapter.SetCartVirtual: the card expiry is written with '/' whatever the
+        // culture's date separator, so IntegraVirtual reads it back (old code: "2030-06-30", lost).
+        [Fact]
+        public void CardExpiryIsKeptUnderAnotherDateSeparator()
+        {
+            var prima = System.Threading.Thread.CurrentThread.CurrentCulture;
+            var cultura = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            cultura.DateTimeFormat.DateSeparator = "-";
+            System.Threading.Thread.CurrentThread.CurrentCulture = cultura;
+            try
+            {
+                var a = new PazienteAdapter(Db.Params());
+                var p = NuovoPaziente();
+                p.ScadenzaTesseraSantiaria = new DateTime(2030, 6, 30);
+                Assert.True(a.StorePatient(p, false, true) > 0);
+                Assert.Equal(new DateTime(2030, 6, 30), a.GetPatientFromId(Paz).ScadenzaTesseraSantiaria);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = prima; }
+        }
+
+        [Fact]
+        public void DrugsByEmptyCodeList()
+        {
+            // FarmacoAdapter.cs / FarmacoBaseAdapter.cs: an empty list gave "IN )" / "IN (  )" and threw
+            Assert.Empty(new FarmacoAdapter(Db.Params()).GetFarmacoByMinsan(new List<string>()));
+            Assert.Empty(new FarmacoBaseAdapter(Db.Params()).GetFarmacoByMinsan(new List<string>()));
+        }
+
+        [Fact]
+        public void BloodPressureWithoutDoctorIsStored()
+        {
+            // PressioneAdapter.cs: a null IdMedico made Mappa return null, and Store crashed in LenghtChecker
+            var a = new PressioneAdapter(Db.Params());
+            var p = Pressione("P3");
+            p.IdMedico = null;
+            Assert.True(a.Store(new List<MisurePressione> { p }, true));
+            Assert.Equal("85", Db.Scalar($"SELECT p_min FROM cart_press WHERE codice = '{Paz}' AND rowid = 'P3'"));
+        }
+
+        static Vaccino Vacc(string id) => new Vaccino { Id = id, IdPazienteMw = PazId, IdMedico = Med, CodiceVaccino = "INFL", Nome = "ANTINFLUENZALE", DataEsecuzione = new DateTime(2023, 11, 10), CodiceInvio = "INV1" };
+
+        /// <summary>VaccinoAdapter 661-664: the 47-character codice_inoculazione gave the send code with 26 trailing spaces, copied into IdEsterno.</summary>
+        [Fact]
+        public void VaccinationSendCodeComesBackTrimmed()
+        {
+            var a = new VaccinoAdapter(Db.Params());
+            Assert.True(a.Insert(new List<Vaccino> { Vacc("V3") }, true));
+            var v = a.GetVaccinoByID("V3", Paz);
+            Assert.Equal("INV1", v.CodiceInvio);
+            Assert.Equal("INV1", v.IdEsterno);
+        }
+
+        /// <summary>VaccinoAdapter 1060-1061: saving a vaccination read with the 91-character layout rewrote it at 47 characters, losing pip, ISTAT, district...</summary>
+        [Fact]
+        public void VaccinationKeepsLongLayoutWhenSavedAgain()
+        {
+            var a = new VaccinoAdapter(Db.Params());
+            Assert.True(a.Insert(new List<Vaccino> { Vacc("V4") }, true));
+            a.SetInformazioniAggiuntiveVaccino(Paz, "V4", "", "", "", "", "INV1", "", "PIP1", "058091", "", false);
+            var v = a.GetVaccinoByID("V4", Paz);
+            Assert.Equal("PIP1", v.CodicePip);
+            v.Lotto = "L2";
+            a.Insert(new List<Vaccino> { v }, false);
+            v = a.GetVaccinoByID("V4", Paz);
+            Assert.Equal("PIP1", v.CodicePip);
+            Assert.Equal("058091", v.CodiceIstatLuogoVaccinazione);
+        }
+
+        /// <summary>VaccinoAdapter 2102-2112: saving rewrote vaccino_ext at 114 characters, erasing the accompanying person's fields.</summary>
+        [Fact]
+        public void VaccinationKeepsAccompanyingPersonWhenSavedAgain()
+        {
+            var a = new VaccinoAdapter(Db.Params());
+            Assert.True(a.Insert(new List<Vaccino> { Vacc("V5") }, true));
+            Db.Exec($"INSERT INTO cart_virtual (codice, rowid, virtual_id, virtual_sub_id, item_id, valore, data_upd, time_last) VALUES ('{Paz}', 'VX0005', 'vaccino', 'V5', 'vaccino_ext', '{new string(' ', 114)}1ZZTMRA80A01H501Z', '2000-01-01', '2000-01-01')");
+            var v = a.GetVaccinoByID("V5", Paz);
+            Assert.Equal("ZZTMRA80A01H501Z", v.AccompagnatoreCodiceFiscale);
+            v.RecapitoEmail = "MARIO@ESEMPIO.IT";
+            a.Insert(new List<Vaccino> { v }, false);
+            string valore = Db.Scalar($"SELECT valore FROM cart_virtual WHERE codice = '{Paz}' AND rowid = 'VX0005'");
+            Assert.Contains("MARIO@ESEMPIO.IT", valore);
+            Assert.EndsWith("1ZZTMRA80A01H501Z", valore);
+        }
+
+        // MilleDbStorage.3.cs 841-846 (LoadPatientInfo): a partial fiscal code must not return a prefix-matching patient;
+        // an 11-digit provisional code that is stored as such is still found (the mend as written refused it).
+        [Fact]
+        public void PatientInfoByFiscalCodeIsExact()
+        {
+            Db.Exec(@"INSERT INTO pazienti (codice, cognome, nome, codice_fiscale, data_upd, time_last) VALUES ('PZTEST0000000000000091', 'ZZTESTUNO', 'MARIO', 'PZTCFA80A01H501U', now(), now()), ('PZTEST0000000000000092', 'ZZTESTDUE', 'LUCA', '98765432109', now(), now());
+        INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('PZTEST0000000000000091', 'MEDTEST', now(), now()), ('PZTEST0000000000000092', 'MEDTEST', now(), now());");
+            var db = new MilleDbStorage(Db.Params());
+            Assert.Equal("PZTEST0000000000000091", db.LoadPatientInfo("PZTCFA80A01H501U").codice);
+            Assert.Null(db.LoadPatientInfo("PZTCFA80"));
+            Assert.Equal("PZTEST0000000000000092", db.LoadPatientInfo("98765432109").codice);
+        }
     }
 }

@@ -290,5 +290,131 @@ namespace BackEnd.Tests
             Assert.Equal("qt_db", MilleBridgeUtility.GetBackEndParametersFromCf(Med, false, cnn).DataBaseName);
             Assert.Null(MilleBridgeUtility.GetBackEndParametersFromCf("QTNONE1", false, cnn).HostName);
         }
+
+        // MilleDbStorage.4.cs 431-441 (ClearCache): a second FRecuperaPrescrizioni on the same storage must not keep the
+        // rows of the first. Old: _app_queue_light was never cleared, so the row came back twice.
+        [Fact]
+        public void PrescriptionFetchTwiceDoesNotRepeatRows()
+        {
+            Db.Exec($"INSERT INTO app_queue (id, receiver_id, patient_id, prescription_id, status, info, data_ext, dataset_version, printed, date_upd, time_last) VALUES ('{Row}', '{Med}', 'QTPAZ', 'QTPRE', 0, '', '{{}}', '2.1', false, now(), now())");
+            using (var db = Storage())
+            {
+                db.FRecuperaPrescrizioni(Med, "0", 0, false);
+                db.FRecuperaPrescrizioni(Med, "0", 0, false);
+                Assert.Single(db.app_queue_light);
+            }
+        }
+
+        /// <summary>MilleBookDao 186-195: deleting a patient stored under two types removed both rows and then threw.</summary>
+        [Fact]
+        public void MilleBookDeleteRemovesEveryType()
+        {
+            Elvetia.Log.LoggerManager.AddToLogger("MilleHealthBook", new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
+            using (var c = new QueueConsumerDao(Db.Params())) c.CheckDb();
+            using (var dao = new MilleBookDao(Db.Params()))
+            {
+                Db.Exec("DELETE FROM app_millebook_patients WHERE userid = 'QTMED01'");
+                dao.StoreData(Med, "QTPAZ00000000000000003", "a", "A");
+                dao.StoreData(Med, "QTPAZ00000000000000003", "b", "B");
+                dao.Delete(Med, "QTPAZ00000000000000003");
+                Assert.Equal("0", Db.Scalar("SELECT count(*) FROM app_millebook_patients WHERE userid = 'QTMED01'"));
+            }
+        }
+
+        // AdoFiguraDao.getFigureFromMedico (fault 167-170): the Utente row is stored as the letter "A";
+        // the old query excluded the enum name, so the "A" row came back too.
+        [Fact]
+        public void FigureFromMedicoLeavesOutTheUtenteRows()
+        {
+            using (var db = Storage())
+            {
+                Assert.Equal(1, db.SetFigura(new figure { fi_medi = Med, ut_code = Inf, fi_funz = "S", data_upd = DateTime.Now, time_last = DateTime.Now }));
+                Assert.Equal(1, db.SetFigura(new figure { fi_medi = Med, ut_code = "QTALT01", fi_funz = "A", data_upd = DateTime.Now, time_last = DateTime.Now }));
+            }
+            using (var dao = new AdoFiguraDao(Db.Params()))
+                Assert.Equal(new[] { Inf }, dao.getFigureFromMedico(new IdMwUser(Med)).Select(f => f.CodiceUtente.IdStr));
+        }
+
+        // QueueConsumerDao (faults 515-548 and 930-970): GetCount ignored SubTypes (counted 2);
+        // Get with an interval of two empty dates threw ArgumentOutOfRangeException.
+        [Fact]
+        public void OutgoingQueueCountsBySubtypeAndTakesAnEmptyInterval()
+        {
+            using (var dao = new QueueConsumerDao(Db.Params()))
+            {
+                dao.CheckDb();
+                var user = new IdMwUser(Med);
+                dao.Create(new QueueEntry { Data = "x", Status = "N", RecordType = "M", Subtype = "A", UserIdMw = user, ProjectName = "QT" });
+                dao.Create(new QueueEntry { Data = "y", Status = "N", RecordType = "M", Subtype = "B", UserIdMw = user, ProjectName = "QT" });
+                try
+                {
+                    Assert.Equal(1, dao.GetCount(null, new List<IdMwUser> { user }, null, new List<string> { "QT" }, new List<string> { "A" }));
+                    Assert.Equal(2, dao.Get(new List<string> { "QT" }, null, null, new List<IdMwUser> { user }, null, null, new List<DateTime> { DateTime.MinValue, DateTime.MinValue }, null).Count);
+                }
+                finally
+                {
+                    dao.DeleteAllPrescriptionByProjectName("QT");
+                }
+            }
+        }
+
+        // SyncQueueDao.DeleteOwnPatientsFromQueue (fault 872-877): the row of a patient of another
+        // doctor was left locked in status P.
+        [Fact]
+        public void DeleteOwnPatientsFromQueueLeavesTheOtherRowsFree()
+        {
+            const string Mine = "QTPAZ00000000000000001", Other = "QTPAZ00000000000000002";
+            using (var c = new QueueConsumerDao(Db.Params())) c.CheckDb();
+            var user = new IdMwUser(Med);
+            string clean = $"DELETE FROM sync_queue WHERE user_id = '{user.IdEsa}'; DELETE FROM nos_002 WHERE codice LIKE 'QTPAZ%'; DELETE FROM pazienti WHERE codice LIKE 'QTPAZ%'";
+            Db.Exec(clean);
+            Db.Exec($@"INSERT INTO pazienti (codice, cognome, nome, data_upd, time_last) VALUES ('{Mine}', 'ROSSI', 'MARIO', now(), now());
+INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Mine}', '{Med}', now(), now());");
+            try
+            {
+                using (var dao = new SyncQueueDao(Db.Params()))
+                {
+                    foreach (var paz in new[] { Mine, Other })
+                        dao.Put(new SyncQueue { Id = Guid.NewGuid().ToString(), UserId = user.IdEsa, PatientId = paz, Direction = "S", Type = "P", Status = "N", DateUpd = DateTime.Now, TimeLast = DateTime.Now });
+                    dao.DeleteOwnPatientsFromQueue(user);
+                    var left = dao.GetList(user).Single();
+                    Assert.Equal((Other, "N"), (left.PatientId, left.Status));
+                }
+            }
+            finally
+            {
+                Db.Exec(clean);
+            }
+        }
+
+        // SyncTuningDao (faults 596-598, 1099-1109, 1161-1170, 1268-1273, 1323-1329): Update(user)
+        // wrote to sync_queue and threw; the statistics threw InvalidCastException for a user with no
+        // patient rows / no successful patient rows instead of leaving zeros.
+        [Fact]
+        public void SyncTuningUpdatesAUserAndReportsZerosWithoutSuccessfulCalls()
+        {
+            using (var dao = new SyncTuningDao(Db.Params(Db.NameTuning)))
+            {
+                int test = dao.Insert(new SyncTuningTest { DateStart = DateTime.Now, TotalUsers = 1, ConcurrentThreads = 1, IpPostazioneTest = "127.0.0.1" });
+                try
+                {
+                    dao.Insert(new SyncTuningUser { Test_id = test, Userid = Med, TotPazienti = 1 });
+                    var u = dao.GetUser(test, Med);
+                    u.TotPazienti = 5;
+                    dao.Update(u);
+                    Assert.Equal(5, dao.GetUser(test, Med).TotPazienti);
+                    dao.GetSumOfTimeForUserInTestSession(test, Med, out long somma);   // no patient rows yet
+                    dao.Insert(new SyncTuningPatient { Test_id = test, Userid = Med, Message = "timeout" });
+                    dao.GetTimeTestSession(test, Med, out int min, out _, out _, out _, out _, out _, out _, out _);
+                    dao.GetAvgTimeTestSession(test, Med, out int avg, out _, out _, out _);
+                    dao.GetDiffTimeTestSession(test, Med, out int minDiff, out _, out _, out _);
+                    Assert.Equal((0L, 0, 0, 0), (somma, min, avg, minDiff));
+                }
+                finally
+                {
+                    Db.Exec($"DELETE FROM patients WHERE test_id = {test}; DELETE FROM users WHERE test_id = {test}; DELETE FROM test_session WHERE test_id = {test}", Db.NameTuning);
+                }
+            }
+        }
     }
 }

@@ -118,5 +118,17 @@ namespace BackEnd.Tests
             Assert.Equal("Poco sale", l[0].Testo);
             Assert.Equal(-1, a.Delete(null, Med, false));
         }
+
+        [Fact]
+        public void ReferralsReadBackAreDeleted()
+        {
+            // ImpegnativaAdapter.cs: an unmodified (freshly read) referral had no header mapped, so Delete removed nothing
+            var a = new ImpegnativaAdapter(Db.Params());
+            Assert.True(a.Store(new List<Impegnativa> { Imp("IMPTES3", true) }, true));
+            var letti = a.GetImpegnativeByPatient(Paz, null);
+            Assert.False(letti.Single().Modified);
+            Assert.Equal(1, a.Delete(letti, Med, false));
+            Assert.Empty(a.GetImpegnativeByPatient(Paz, null));
+        }
     }
 }

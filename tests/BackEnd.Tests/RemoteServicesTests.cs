@@ -225,5 +225,18 @@ namespace BackEnd.Tests
                 Assert.StartsWith("Idati dell'utente non sono validi", ex.Message);
             }
         }
+
+        [Fact]
+        public void SoapCallWithoutAttachmentGetsTheEnvelope()
+        {
+            using (var echo = new SoapEchoServer())
+            {
+                string message = "<s:Envelope xmlns:s=\"" + SoapEchoServer.Soap12 + "\"><s:Body><r:Cerca xmlns:r=\"urn:r\">RSSMRA80A01H501U</r:Cerca></s:Body></s:Envelope>";
+                string response = new SoapBaseClient().SendSoapMessageAndGetReferencedBinaryAttachment(message, "urn:r:Cerca", echo.BaseUrl,
+                    SoapVersion.SOAP12, 30000, true, null, "test", null, null, out byte[] attachment);
+                Assert.Contains("RSSMRA80A01H501U", response);
+                Assert.Null(attachment);
+            }
+        }
     }
 }

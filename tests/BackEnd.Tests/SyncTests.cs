@@ -415,5 +415,78 @@ INSERT INTO gettoni (gettone_id, origine, tipo, info_id, time_rilascio) VALUES (
             }
             finally { clean(); }
         }
+
+        [Fact]
+        public void DeletionStreamThatCannotBeReadIsReportedAsFailure()
+        {
+            var to = new SyncEngine(Db.Params(Db.Name2));
+            Assert.Equal("", to.DelStoryDo(SyncMethod.PUT, Paz, Zero, ""));              // GET found no deletions: nothing to apply
+            Assert.Equal("-1", to.DelStoryDo(SyncMethod.PUT, Paz, Zero, "non base64"));  // failure, told apart from "nothing"
+        }
+
+        /// <summary>BaseDao 489: LIKE 'P_%' also matched tabella values such as "PX..." and overwrote their chiave1.</summary>
+        [Fact]
+        public void ResetAllReleasesOnlyPatientLocks()
+        {
+            Action clean = () => Db.Exec($"DELETE FROM tables WHERE tabella IN ('P_{Paz}', 'PX{Paz}')");
+            clean();
+            try
+            {
+                Db.Exec($"INSERT INTO tables (tabella, tableid, chiave1) VALUES ('PX{Paz}', 'TX0001', 'keep')");
+                var db = new MilleDbStorage(Db.Params());
+                db.SyncMLInProgressSet(SyncLockType.Patient, Paz, 10);
+                db.SyncMLInProgressResetAll();
+                Assert.False(db.SyncMLInProgressCheck(SyncLockType.Patient, Paz));
+                Assert.Equal("keep", Db.Scalar($"SELECT chiave1 FROM tables WHERE tabella = 'PX{Paz}'"));
+            }
+            finally { clean(); }
+        }
+
+        // MilleDbStorage.12.cs 316-317 (db_cambia_pbcode): a slave problem merged into the master's same-named problem
+        // moves the slave's rows onto the master's problem code. Old: the master-side filter in WHERE made the left join
+        // an inner join, nothing moved, and accorpa_tabella later re-coded the row keeping pb_code 'PS'.
+        [Fact]
+        public void MergeMovesSlaveProblemRowsOntoMasterProblemCode()
+        {
+            const string Paz2 = "SYNCTESTPAZ00000000002";
+            string[] tables = { "cart_accert", "cart_press", "cart_pazpbl", "nos_002", "pazienti", "delstory" };
+            Clean(Db.Name, tables);
+            InsertPatient(Db.Name, Paz);
+            Db.Exec($@"INSERT INTO pazienti (codice, cognome, nome, data_upd, time_last) VALUES ('{Paz2}', 'ROSSI', 'MARIO', now(), now());
+        INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{Med}', now(), now());
+        INSERT INTO cart_pazpbl (codice, rowid, pb_code, nome_pbl, data_upd, time_last) VALUES ('{Paz}', 'PM', 'PM', 'DIABETE', '2020-01-01', '2020-01-01'), ('{Paz2}', 'PS', 'PS', 'DIABETE', '2024-01-01', '2024-01-01');
+        INSERT INTO cart_press (codice, rowid, pb_code, p_min, p_max, data_upd, time_last) VALUES ('{Paz2}', 'P9', 'PS', '70', '120', now(), now());");
+            var db = new MilleDbStorage(Db.Params());
+            try
+            {
+                Assert.True(db.AccorpaPazienti(new Beans.IdMwPatient(Paz).IdEsa, new Beans.IdMwPatient(Paz2).IdEsa, DateTime.Now, null));
+                Assert.Equal("PM", db.ScalarExecute($"SELECT pb_code FROM cart_press WHERE codice = '{Paz}' AND rowid = 'P9'"));
+            }
+            finally { Clean(Db.Name, tables); }
+        }
+
+        // MilleDbStorage.11.cs 358-365: the slave's problem code is also used by another master problem, so the slave's
+        // code is renamed first; the in-memory pb_code must follow. Old: pbl_slave.rowid got the new code, pb_code kept
+        // 'PS', db_cambia_pbcode found no slave rows, and the row reached the master with the random renamed code.
+        // (Needs the 12.cs mend as well.)
+        [Fact]
+        public void MergeMovesSlaveProblemRowsWhenSlaveCodeIsTakenOnMaster()
+        {
+            const string Paz2 = "SYNCTESTPAZ00000000002";
+            string[] tables = { "cart_accert", "cart_press", "cart_pazpbl", "nos_002", "pazienti", "delstory" };
+            Clean(Db.Name, tables);
+            InsertPatient(Db.Name, Paz);
+            Db.Exec($@"INSERT INTO pazienti (codice, cognome, nome, data_upd, time_last) VALUES ('{Paz2}', 'ROSSI', 'MARIO', now(), now());
+        INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Paz2}', '{Med}', now(), now());
+        INSERT INTO cart_pazpbl (codice, rowid, pb_code, nome_pbl, data_upd, time_last) VALUES ('{Paz}', 'PM', 'PM', 'DIABETE', '2020-01-01', '2020-01-01'), ('{Paz}', 'PS', 'PS', 'ASMA', '2020-01-01', '2020-01-01'), ('{Paz2}', 'PS', 'PS', 'DIABETE', '2024-01-01', '2024-01-01');
+        INSERT INTO cart_press (codice, rowid, pb_code, p_min, p_max, data_upd, time_last) VALUES ('{Paz2}', 'P9', 'PS', '70', '120', now(), now());");
+            var db = new MilleDbStorage(Db.Params());
+            try
+            {
+                Assert.True(db.AccorpaPazienti(new Beans.IdMwPatient(Paz).IdEsa, new Beans.IdMwPatient(Paz2).IdEsa, DateTime.Now, null));
+                Assert.Equal("PM", db.ScalarExecute($"SELECT pb_code FROM cart_press WHERE codice = '{Paz}' AND rowid = 'P9'"));
+            }
+            finally { Clean(Db.Name, tables); }
+        }
     }
 }

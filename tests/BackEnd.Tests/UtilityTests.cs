@@ -97,5 +97,15 @@ namespace BackEnd.Tests
             // data that is not deflate: IOException under Mono, InvalidDataException under .NET
             Assert.ThrowsAny<SystemException>(() => Tools.DecompressData(Encoding.UTF8.GetBytes("non compresso")));
         }
+
+        // 009_Utility/src/Tools.cs, GetSoapBody(string), old lines 965-968: an envelope with an empty Body
+        // threw NullReferenceException; with the mend it gives "" (and a Body with content still gives it).
+        [Fact]
+        public void SoapBodyOfEnvelopeWithEmptyBodyIsEmpty()
+        {
+            const string env = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>{0}</soap:Body></soap:Envelope>";
+            Assert.Equal("", Tools.GetSoapBody(string.Format(env, "")));
+            Assert.Equal("<doc />", Tools.GetSoapBody(string.Format(env, "<doc/>")));
+        }
     }
 }
