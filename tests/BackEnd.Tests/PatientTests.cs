@@ -280,7 +280,7 @@ namespace BackEnd.Tests
 
         static Vaccino Vacc(string id) => new Vaccino { Id = id, IdPazienteMw = PazId, IdMedico = Med, CodiceVaccino = "INFL", Nome = "ANTINFLUENZALE", DataEsecuzione = new DateTime(2023, 11, 10), CodiceInvio = "INV1" };
 
-        /// <summary>VaccinoAdapter 661-664: the 47-character codice_inoculazione gave the send code with 26 trailing spaces, copied into IdEsterno.</summary>
+        /// <summary>VaccinoAdapter: the 47-character codice_inoculazione gave the send code with 26 trailing spaces, copied into IdEsterno.</summary>
         [Fact]
         public void VaccinationSendCodeComesBackTrimmed()
         {
@@ -291,7 +291,7 @@ namespace BackEnd.Tests
             Assert.Equal("INV1", v.IdEsterno);
         }
 
-        /// <summary>VaccinoAdapter 1060-1061: saving a vaccination read with the 91-character layout rewrote it at 47 characters, losing pip, ISTAT, district...</summary>
+        /// <summary>VaccinoAdapter: saving a vaccination read with the 91-character layout rewrote it at 47 characters, losing pip, ISTAT, district...</summary>
         [Fact]
         public void VaccinationKeepsLongLayoutWhenSavedAgain()
         {
@@ -307,7 +307,7 @@ namespace BackEnd.Tests
             Assert.Equal("058091", v.CodiceIstatLuogoVaccinazione);
         }
 
-        /// <summary>VaccinoAdapter 2102-2112: saving rewrote vaccino_ext at 114 characters, erasing the accompanying person's fields.</summary>
+        /// <summary>VaccinoAdapter: saving rewrote vaccino_ext at 114 characters, erasing the accompanying person's fields.</summary>
         [Fact]
         public void VaccinationKeepsAccompanyingPersonWhenSavedAgain()
         {
@@ -323,8 +323,8 @@ namespace BackEnd.Tests
             Assert.EndsWith("1ZZTMRA80A01H501Z", valore);
         }
 
-        // MilleDbStorage.3.cs 841-846 (LoadPatientInfo): a partial fiscal code must not return a prefix-matching patient;
-        // an 11-digit provisional code that is stored as such is still found (the mend as written refused it).
+        // MilleDbStorage.LoadPatientInfo: a partial fiscal code must not return a prefix-matching patient;
+        // an 11-digit provisional code that is stored as such is still found.
         [Fact]
         public void PatientInfoByFiscalCodeIsExact()
         {

@@ -291,7 +291,7 @@ namespace BackEnd.Tests
             Assert.Null(MilleBridgeUtility.GetBackEndParametersFromCf("QTNONE1", false, cnn).HostName);
         }
 
-        // MilleDbStorage.4.cs 431-441 (ClearCache): a second FRecuperaPrescrizioni on the same storage must not keep the
+        // MilleDbStorage.ClearCache: a second FRecuperaPrescrizioni on the same storage must not keep the
         // rows of the first. Old: _app_queue_light was never cleared, so the row came back twice.
         [Fact]
         public void PrescriptionFetchTwiceDoesNotRepeatRows()
@@ -305,7 +305,7 @@ namespace BackEnd.Tests
             }
         }
 
-        /// <summary>MilleBookDao 186-195: deleting a patient stored under two types removed both rows and then threw.</summary>
+        /// <summary>MilleBookDao.Delete: deleting a patient stored under two types removed both rows and then threw.</summary>
         [Fact]
         public void MilleBookDeleteRemovesEveryType()
         {
@@ -321,7 +321,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // AdoFiguraDao.getFigureFromMedico (fault 167-170): the Utente row is stored as the letter "A";
+        // AdoFiguraDao.getFigureFromMedico: the Utente row is stored as the letter "A";
         // the old query excluded the enum name, so the "A" row came back too.
         [Fact]
         public void FigureFromMedicoLeavesOutTheUtenteRows()
@@ -335,7 +335,7 @@ namespace BackEnd.Tests
                 Assert.Equal(new[] { Inf }, dao.getFigureFromMedico(new IdMwUser(Med)).Select(f => f.CodiceUtente.IdStr));
         }
 
-        // QueueConsumerDao (faults 515-548 and 930-970): GetCount ignored SubTypes (counted 2);
+        // QueueConsumerDao: GetCount ignored SubTypes (counted 2);
         // Get with an interval of two empty dates threw ArgumentOutOfRangeException.
         [Fact]
         public void OutgoingQueueCountsBySubtypeAndTakesAnEmptyInterval()
@@ -358,7 +358,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // SyncQueueDao.DeleteOwnPatientsFromQueue (fault 872-877): the row of a patient of another
+        // SyncQueueDao.DeleteOwnPatientsFromQueue: the row of a patient of another
         // doctor was left locked in status P.
         [Fact]
         public void DeleteOwnPatientsFromQueueLeavesTheOtherRowsFree()
@@ -387,7 +387,7 @@ INSERT INTO nos_002 (codice, pa_medi, data_upd, time_last) VALUES ('{Mine}', '{M
             }
         }
 
-        // SyncTuningDao (faults 596-598, 1099-1109, 1161-1170, 1268-1273, 1323-1329): Update(user)
+        // SyncTuningDao: Update(user)
         // wrote to sync_queue and threw; the statistics threw InvalidCastException for a user with no
         // patient rows / no successful patient rows instead of leaving zeros.
         [Fact]

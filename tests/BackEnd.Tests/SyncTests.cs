@@ -424,7 +424,7 @@ INSERT INTO gettoni (gettone_id, origine, tipo, info_id, time_rilascio) VALUES (
             Assert.Equal("-1", to.DelStoryDo(SyncMethod.PUT, Paz, Zero, "non base64"));  // failure, told apart from "nothing"
         }
 
-        /// <summary>BaseDao 489: LIKE 'P_%' also matched tabella values such as "PX..." and overwrote their chiave1.</summary>
+        /// <summary>BaseDao.SyncMLInProgressResetAll: LIKE 'P_%' also matched tabella values such as "PX..." and overwrote their chiave1.</summary>
         [Fact]
         public void ResetAllReleasesOnlyPatientLocks()
         {
@@ -442,7 +442,7 @@ INSERT INTO gettoni (gettone_id, origine, tipo, info_id, time_rilascio) VALUES (
             finally { clean(); }
         }
 
-        // MilleDbStorage.12.cs 316-317 (db_cambia_pbcode): a slave problem merged into the master's same-named problem
+        // MilleDbStorage.db_cambia_pbcode: a slave problem merged into the master's same-named problem
         // moves the slave's rows onto the master's problem code. Old: the master-side filter in WHERE made the left join
         // an inner join, nothing moved, and accorpa_tabella later re-coded the row keeping pb_code 'PS'.
         [Fact]
@@ -465,10 +465,10 @@ INSERT INTO gettoni (gettone_id, origine, tipo, info_id, time_rilascio) VALUES (
             finally { Clean(Db.Name, tables); }
         }
 
-        // MilleDbStorage.11.cs 358-365: the slave's problem code is also used by another master problem, so the slave's
+        // MilleDbStorage.accorpa_tabella_problemi: the slave's problem code is also used by another master problem, so the slave's
         // code is renamed first; the in-memory pb_code must follow. Old: pbl_slave.rowid got the new code, pb_code kept
         // 'PS', db_cambia_pbcode found no slave rows, and the row reached the master with the random renamed code.
-        // (Needs the 12.cs mend as well.)
+        // (It rests on db_cambia_pbcode as well.)
         [Fact]
         public void MergeMovesSlaveProblemRowsWhenSlaveCodeIsTakenOnMaster()
         {

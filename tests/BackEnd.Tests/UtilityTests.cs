@@ -98,7 +98,7 @@ namespace BackEnd.Tests
             Assert.ThrowsAny<SystemException>(() => Tools.DecompressData(Encoding.UTF8.GetBytes("non compresso")));
         }
 
-        // 009_Utility/src/Tools.cs, GetSoapBody(string), old lines 965-968: an envelope with an empty Body
+        // Tools.GetSoapBody: an envelope with an empty Body
         // threw NullReferenceException; with the mend it gives "" (and a Body with content still gives it).
         [Fact]
         public void SoapBodyOfEnvelopeWithEmptyBodyIsEmpty()
