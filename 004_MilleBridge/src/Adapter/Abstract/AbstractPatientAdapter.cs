@@ -107,12 +107,12 @@ namespace MilleBridge.Adapter.Abstract
 			}
 			// Always calls AddressUtils. The dictionary below is written but never used to skip
 			// this call.
-			ICity result = AddressUtils.GetComune(codiceIstat, nomeComune, storage);
+			ICity comune = AddressUtils.GetComune(codiceIstat, nomeComune, storage);
 			if (!dizComuni.ContainsKey(codiceIstat))
 			{
-				dizComuni.Add(codiceIstat, result);
+				dizComuni.Add(codiceIstat, comune);
 			}
-			return result;
+			return comune;
 		}
 
 		/// <summary>
@@ -122,95 +122,95 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		protected List<IPazienteBase> ProcessPatientList<T>(List<pazienti_nos02> data, MilleDbStorage storage)
 		{
-			List<IPazienteBase> list = new List<IPazienteBase>();
+			List<IPazienteBase> elencoPazienti = new List<IPazienteBase>();
 			dizCatastali = new Dictionary<string, string>();
 			dizProvince = new Dictionary<string, string>();
 			dizComuni = new Dictionary<string, ICity>();
-			foreach (pazienti_nos02 datum in data)
+			foreach (pazienti_nos02 rigaPaziente in data)
 			{
 				// Appartenenza and Assistenza are written below without a null check, so T's
 				// constructor must create them.
-				object obj = Activator.CreateInstance<T>();
-				IPazienteBase pazienteBase = obj as IPazienteBase;
-				pazienteBase.Cognome = datum.cognome;
-				pazienteBase.Nome = datum.nome;
+				object istanza = Activator.CreateInstance<T>();
+				IPazienteBase pazienteBase = istanza as IPazienteBase;
+				pazienteBase.Cognome = rigaPaziente.cognome;
+				pazienteBase.Nome = rigaPaziente.nome;
 				// Runs after Cognome and Nome are set because the error message built for an
 				// invalid code includes the name.
-				ConvetCodeToHex(pazienteBase, datum.codice);
+				ConvetCodeToHex(pazienteBase, rigaPaziente.codice);
 				// Any value other than "M", including null, maps to Femmina.
-				pazienteBase.Sesso = ((datum.sesso == "M") ? Sesso.Maschio : Sesso.Femmina);
-				pazienteBase.CodiceFiscale = datum.codice_fiscale;
-				pazienteBase.DataNascita = datum.nascita;
-				pazienteBase.ComuneNascita = datum.comune_di_nascita;
-				pazienteBase.ProvinciaNascita = datum.provincia_nascita;
-				pazienteBase.CodiceComuneNascita = datum.codice_comune_nasc;
+				pazienteBase.Sesso = ((rigaPaziente.sesso == "M") ? Sesso.Maschio : Sesso.Femmina);
+				pazienteBase.CodiceFiscale = rigaPaziente.codice_fiscale;
+				pazienteBase.DataNascita = rigaPaziente.nascita;
+				pazienteBase.ComuneNascita = rigaPaziente.comune_di_nascita;
+				pazienteBase.ProvinciaNascita = rigaPaziente.provincia_nascita;
+				pazienteBase.CodiceComuneNascita = rigaPaziente.codice_comune_nasc;
 				if (!string.IsNullOrWhiteSpace(pazienteBase.CodiceComuneNascita))
 				{
 					pazienteBase.CodiceCatastaleComuneNascita = GetCodiceCatastale(pazienteBase.CodiceComuneNascita, storage);
 				}
 				// A residence Indirizzo is always attached, even when every residence column is
 				// empty.
-				IAddress address = new Indirizzo();
-				if (!string.IsNullOrWhiteSpace(datum.resid_codice) || !string.IsNullOrWhiteSpace(datum.comu_resid))
+				IAddress indirizzoResidenza = new Indirizzo();
+				if (!string.IsNullOrWhiteSpace(rigaPaziente.resid_codice) || !string.IsNullOrWhiteSpace(rigaPaziente.comu_resid))
 				{
-					address.Comune = (Comune)GetComune(datum.resid_codice, datum.comu_resid, storage);
+					indirizzoResidenza.Comune = (Comune)GetComune(rigaPaziente.resid_codice, rigaPaziente.comu_resid, storage);
 				}
-				address.Provincia = datum.resid_pro;
-				address.Cap = datum.resid_cap;
-				AddressUtils.setCivicAndAddress(address, datum.resid_civico, datum.resid_indi);
-				pazienteBase.Residenza = address;
-				IAddress address2 = new Indirizzo();
-				address2.Cap = datum.pa_cap;
-				if (!string.IsNullOrWhiteSpace(datum.pa_cit_codice) || !string.IsNullOrWhiteSpace(datum.pa_cit))
+				indirizzoResidenza.Provincia = rigaPaziente.resid_pro;
+				indirizzoResidenza.Cap = rigaPaziente.resid_cap;
+				AddressUtils.setCivicAndAddress(indirizzoResidenza, rigaPaziente.resid_civico, rigaPaziente.resid_indi);
+				pazienteBase.Residenza = indirizzoResidenza;
+				IAddress indirizzoDomicilio = new Indirizzo();
+				indirizzoDomicilio.Cap = rigaPaziente.pa_cap;
+				if (!string.IsNullOrWhiteSpace(rigaPaziente.pa_cit_codice) || !string.IsNullOrWhiteSpace(rigaPaziente.pa_cit))
 				{
-					address2.Comune = (Comune)GetComune(datum.pa_cit_codice, datum.pa_cit, storage);
+					indirizzoDomicilio.Comune = (Comune)GetComune(rigaPaziente.pa_cit_codice, rigaPaziente.pa_cit, storage);
 				}
-				AddressUtils.setCivicAndAddress(address2, datum.domi_civico, datum.pa_ind);
-				address2.Provincia = datum.pa_pro;
-				pazienteBase.Domicilio = address2;
+				AddressUtils.setCivicAndAddress(indirizzoDomicilio, rigaPaziente.domi_civico, rigaPaziente.pa_ind);
+				indirizzoDomicilio.Provincia = rigaPaziente.pa_pro;
+				pazienteBase.Domicilio = indirizzoDomicilio;
 				// ASL codes are padded to three digits, e.g. "12" becomes "012"; the region code
 				// is resolved only when the province is non-blank.
-				pazienteBase.Appartenenza.Codice = NormalizeASLCode(datum.app_usl);
-				pazienteBase.Appartenenza.Provincia = datum.app_usl_pro;
+				pazienteBase.Appartenenza.Codice = NormalizeASLCode(rigaPaziente.app_usl);
+				pazienteBase.Appartenenza.Provincia = rigaPaziente.app_usl_pro;
 				if (!string.IsNullOrWhiteSpace(pazienteBase.Appartenenza.Provincia))
 				{
 					pazienteBase.Appartenenza.CodiceRegione = GetCodiceRegione(pazienteBase.Appartenenza.Provincia, storage);
 				}
-				pazienteBase.Appartenenza.Distretto = datum.app_usl_distr;
-				pazienteBase.Assistenza.Codice = NormalizeASLCode(datum.pa_usl);
-				pazienteBase.Assistenza.Provincia = datum.pa_usl_pro;
+				pazienteBase.Appartenenza.Distretto = rigaPaziente.app_usl_distr;
+				pazienteBase.Assistenza.Codice = NormalizeASLCode(rigaPaziente.pa_usl);
+				pazienteBase.Assistenza.Provincia = rigaPaziente.pa_usl_pro;
 				if (!string.IsNullOrWhiteSpace(pazienteBase.Assistenza.Provincia))
 				{
 					pazienteBase.Assistenza.CodiceRegione = GetCodiceRegione(pazienteBase.Assistenza.Provincia, storage);
 				}
-				pazienteBase.Assistenza.Distretto = datum.pa_usl_distr;
-				pazienteBase.Email = datum.email;
-				pazienteBase.Cellulare = datum.tel_cell;
-				pazienteBase.Telefono = datum.pa_tel;
-				pazienteBase.Lingua = ChooseLanguage(datum.pa_cod_lingua);
-				pazienteBase.MmgDataScelta = datum.pa_dscelta;
-				pazienteBase.MmgDataRevoca = datum.pa_drevoca;
-				pazienteBase.CodiceSanitario = datum.pa_uslcode;
-				pazienteBase.TipoConvenzione = Utils.ConvertConvenzione(datum.pa_convenzione);
-				pazienteBase.StatoRevoca = Utils.ConvertStatoRevoca(datum.motivo_revoca);
-				pazienteBase.Titolo = datum.titolo;
-				pazienteBase.Istruzione = datum.pa_istr;
-				pazienteBase.StatoCivile = datum.pa_sciv;
+				pazienteBase.Assistenza.Distretto = rigaPaziente.pa_usl_distr;
+				pazienteBase.Email = rigaPaziente.email;
+				pazienteBase.Cellulare = rigaPaziente.tel_cell;
+				pazienteBase.Telefono = rigaPaziente.pa_tel;
+				pazienteBase.Lingua = ChooseLanguage(rigaPaziente.pa_cod_lingua);
+				pazienteBase.MmgDataScelta = rigaPaziente.pa_dscelta;
+				pazienteBase.MmgDataRevoca = rigaPaziente.pa_drevoca;
+				pazienteBase.CodiceSanitario = rigaPaziente.pa_uslcode;
+				pazienteBase.TipoConvenzione = Utils.ConvertConvenzione(rigaPaziente.pa_convenzione);
+				pazienteBase.StatoRevoca = Utils.ConvertStatoRevoca(rigaPaziente.motivo_revoca);
+				pazienteBase.Titolo = rigaPaziente.titolo;
+				pazienteBase.Istruzione = rigaPaziente.pa_istr;
+				pazienteBase.StatoCivile = rigaPaziente.pa_sciv;
 				// Decesso stays null for living patients. Code that reads it must handle null.
-				if (datum.decesso.HasValue)
+				if (rigaPaziente.decesso.HasValue)
 				{
 					pazienteBase.Decesso = new Morte();
-					pazienteBase.Decesso.CodiceCausa = datum.pa_codmor;
-					pazienteBase.Decesso.Data = datum.decesso.Value;
-					pazienteBase.Decesso.Descrizione = datum.pa_cmorte;
+					pazienteBase.Decesso.CodiceCausa = rigaPaziente.pa_codmor;
+					pazienteBase.Decesso.Data = rigaPaziente.decesso.Value;
+					pazienteBase.Decesso.Descrizione = rigaPaziente.pa_cmorte;
 				}
-				list.Add(pazienteBase);
+				elencoPazienti.Add(pazienteBase);
 			}
 			// Clearing releases the lookups so that the next batch starts with fresh values.
 			dizCatastali.Clear();
 			dizProvince.Clear();
 			dizComuni.Clear();
-			return list;
+			return elencoPazienti;
 		}
 
 		/// <summary>
@@ -277,7 +277,7 @@ namespace MilleBridge.Adapter.Abstract
 			}
 			if (cfLst.Count > 0)
 			{
-				cfLst.RemoveAll(item => string.IsNullOrEmpty(item));
+				cfLst.RemoveAll(cf => string.IsNullOrEmpty(cf));
 			}
 			if (cfLst.Count == 0)
 			{
@@ -293,104 +293,104 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		protected List<pazienti_nos02> getFilter(List<string> cfLst, List<string> userId, List<string> idLst, string name, string surname, DateTime? nonRevocatiAllaData, DateTime? nonDecedutiAllaData, int maxresult = -1, List<string> extCodeLst = null, Convenzione? soloConvenzione = null, DateTime? inseritiDopo = null)
 		{
-			List<ICriterion> list = new List<ICriterion>();
+			List<ICriterion> criteri = new List<ICriterion>();
 			if (cfLst != null)
 			{
-				List<object> list2 = new List<object>();
-				foreach (string item in cfLst)
+				List<object> codiciFiscali = new List<object>();
+				foreach (string codiceFiscale in cfLst)
 				{
-					list2.Add(item);
+					codiciFiscali.Add(codiceFiscale);
 				}
-				if (list2.Count > 0)
+				if (codiciFiscali.Count > 0)
 				{
-					list.Add(Restrictions.In("codice_fiscale", DbType.String, list2));
+					criteri.Add(Restrictions.In("codice_fiscale", DbType.String, codiciFiscali));
 				}
 			}
 			if (userId != null)
 			{
-				List<object> list3 = new List<object>();
-				foreach (string item2 in userId)
+				List<object> idMedici = new List<object>();
+				foreach (string idMedico in userId)
 				{
-					list3.Add(item2);
+					idMedici.Add(idMedico);
 				}
-				if (list3.Count > 0)
+				if (idMedici.Count > 0)
 				{
-					list.Add(Restrictions.In("pa_medi", DbType.String, list3));
+					criteri.Add(Restrictions.In("pa_medi", DbType.String, idMedici));
 				}
 			}
 			if (idLst != null)
 			{
-				List<object> list4 = new List<object>();
-				foreach (string item3 in idLst)
+				List<object> codiciPaziente = new List<object>();
+				foreach (string codicePaziente in idLst)
 				{
-					list4.Add(item3);
+					codiciPaziente.Add(codicePaziente);
 				}
-				if (list4.Count > 0)
+				if (codiciPaziente.Count > 0)
 				{
-					list.Add(Restrictions.In("codice", DbType.String, list4));
+					criteri.Add(Restrictions.In("codice", DbType.String, codiciPaziente));
 				}
 			}
 			if (!string.IsNullOrEmpty(name))
 			{
 				// Prefix match, case-insensitive. A "%" or "_" inside name is not escaped and acts
 				// as a wildcard.
-				list.Add(Restrictions.ILike("nome", name + "%"));
+				criteri.Add(Restrictions.ILike("nome", name + "%"));
 			}
 			if (!string.IsNullOrEmpty(surname))
 			{
-				list.Add(Restrictions.ILike("cognome", surname + "%"));
+				criteri.Add(Restrictions.ILike("cognome", surname + "%"));
 			}
 			if (nonRevocatiAllaData.HasValue)
 			{
 				// Kept when there is no revocation date, or when it falls strictly after the given
 				// date. Revoked on the same day counts as revoked.
-				ICriterion item4 = Restrictions.Or(Restrictions.IsNull("pa_drevoca"), Restrictions.Gt("pa_drevoca", DbType.Date, nonRevocatiAllaData.Value));
-				list.Add(item4);
+				ICriterion criterioNonRevocati = Restrictions.Or(Restrictions.IsNull("pa_drevoca"), Restrictions.Gt("pa_drevoca", DbType.Date, nonRevocatiAllaData.Value));
+				criteri.Add(criterioNonRevocati);
 			}
 			if (nonDecedutiAllaData.HasValue)
 			{
 				// Same rule for the date of death: null or strictly later than the given date.
-				ICriterion item5 = Restrictions.Or(Restrictions.IsNull("decesso"), Restrictions.Gt("decesso", DbType.Date, nonDecedutiAllaData.Value));
-				list.Add(item5);
+				ICriterion criterioNonDeceduti = Restrictions.Or(Restrictions.IsNull("decesso"), Restrictions.Gt("decesso", DbType.Date, nonDecedutiAllaData.Value));
+				criteri.Add(criterioNonDeceduti);
 			}
 			if (extCodeLst != null)
 			{
-				List<object> list5 = new List<object>();
-				foreach (string item6 in extCodeLst)
+				List<object> codiciEsterni = new List<object>();
+				foreach (string codiceEsterno in extCodeLst)
 				{
-					list5.Add(item6);
+					codiciEsterni.Add(codiceEsterno);
 				}
-				if (list5.Count > 0)
+				if (codiciEsterni.Count > 0)
 				{
-					list.Add(Restrictions.In("external_code", DbType.String, list5));
+					criteri.Add(Restrictions.In("external_code", DbType.String, codiciEsterni));
 				}
 			}
 			if (soloConvenzione.HasValue)
 			{
 				// A Convenzione that converts to a blank string adds no filter, so every
 				// convention matches.
-				string text = Utils.ConvertConvenzione(soloConvenzione);
-				if (!string.IsNullOrWhiteSpace(text))
+				string convenzione = Utils.ConvertConvenzione(soloConvenzione);
+				if (!string.IsNullOrWhiteSpace(convenzione))
 				{
-					list.Add(Restrictions.Eq("pa_convenzione", DbType.String, text));
+					criteri.Add(Restrictions.Eq("pa_convenzione", DbType.String, convenzione));
 				}
 			}
 			if (inseritiDopo.HasValue)
 			{
 				// Qualified with the table name because data_open exists in both joined tables and
 				// would otherwise be ambiguous.
-				list.Add(Restrictions.Gt("pazienti.data_open", DbType.DateTime, inseritiDopo.Value));
+				criteri.Add(Restrictions.Gt("pazienti.data_open", DbType.DateTime, inseritiDopo.Value));
 			}
-			ICriterion filterCriterion = null;
-			if (list.Count != 0)
+			ICriterion filtro = null;
+			if (criteri.Count != 0)
 			{
-				if (list.Count > 1)
+				if (criteri.Count > 1)
 				{
-					filterCriterion = Restrictions.And(list.ToArray());
+					filtro = Restrictions.And(criteri.ToArray());
 				}
 				else
 				{
-					filterCriterion = list[0];
+					filtro = criteri[0];
 				}
 			}
 			string coda = null;
@@ -399,8 +399,8 @@ namespace MilleBridge.Adapter.Abstract
 				// maxresult is an int and is concatenated directly into the SQL tail.
 				coda = " LIMIT " + maxresult + " ";
 			}
-			string sQLBase = "select * from pazienti join nos_002 using(codice) ";
-			return Storage.LoadData<pazienti_nos02>(sQLBase, filterCriterion, coda);
+			string sqlBase = "select * from pazienti join nos_002 using(codice) ";
+			return Storage.LoadData<pazienti_nos02>(sqlBase, filtro, coda);
 		}
 
 		/// <summary>
@@ -410,56 +410,56 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		protected bool deletePatient(string pazId, bool deleteFamiglia, bool insertInDelStory, string idMedico)
 		{
-			bool result = false;
+			bool eliminato = false;
 			if (string.IsNullOrEmpty(pazId))
 			{
 				return false;
 			}
-			delstory delstory = null;
+			delstory rigaDelStory = null;
 			if (insertInDelStory)
 			{
-				delstory = new delstory();
-				delstory.codice = pazId;
-				delstory.data_upd = DateTime.Now;
-				delstory.ds_id = GetDelStoryUniqueId();
-				delstory.tabella = "pazienti";
-				delstory.time_last = delstory.data_upd;
-				delstory.userid = idMedico;
+				rigaDelStory = new delstory();
+				rigaDelStory.codice = pazId;
+				rigaDelStory.data_upd = DateTime.Now;
+				rigaDelStory.ds_id = GetDelStoryUniqueId();
+				rigaDelStory.tabella = "pazienti";
+				rigaDelStory.time_last = rigaDelStory.data_upd;
+				rigaDelStory.userid = idMedico;
 			}
 			string famiglia = null;
 			// The family code must be read before the patient row is deleted, because afterwards
 			// the join can no longer find it.
 			if (deleteFamiglia)
 			{
-				List<string> idLst = new List<string>
+				List<string> codiciPaziente = new List<string>
 				{
 					pazId
 				};
-				List<pazienti_nos02> filter = getFilter(null, null, idLst, null, null, null, null, -1, null, null, null);
-				if (filter.Count == 1)
+				List<pazienti_nos02> righePaziente = getFilter(null, null, codiciPaziente, null, null, null, null, -1, null, null, null);
+				if (righePaziente.Count == 1)
 				{
-					famiglia = filter[0].cod_fam;
+					famiglia = righePaziente[0].cod_fam;
 				}
 			}
-			ICriterion filterCriterion = Restrictions.Eq("codice", DbType.String, pazId);
+			ICriterion filtro = Restrictions.Eq("codice", DbType.String, pazId);
 			// The delstory record is handed to DeleteData, which presumably records the deletion;
 			// later in this method, delstory rows with the same codice are deleted.
-			int num = Storage.DeleteData<pazienti>(filterCriterion, delstory);
-			if (num > 0)
+			int cancellati = Storage.DeleteData<pazienti>(filtro, rigaDelStory);
+			if (cancellati > 0)
 			{
-				result = true;
-				filterCriterion = Restrictions.Eq("info_id", DbType.String, pazId);
-				num = Storage.DeleteData<gettoni>(filterCriterion);
-				filterCriterion = Restrictions.Eq("codice", DbType.String, pazId);
-				num = Storage.DeleteData<delstory>(filterCriterion);
+				eliminato = true;
+				filtro = Restrictions.Eq("info_id", DbType.String, pazId);
+				cancellati = Storage.DeleteData<gettoni>(filtro);
+				filtro = Restrictions.Eq("codice", DbType.String, pazId);
+				cancellati = Storage.DeleteData<delstory>(filtro);
 			}
-			// num holds the result of the last delete that ran, so the family is removed whenever
+			// cancellati holds the result of the last delete that ran, so the family is removed whenever
 			// a code was found. This also happens when the patient row itself was not there.
-			if (num >= 0 && !string.IsNullOrEmpty(famiglia))
+			if (cancellati >= 0 && !string.IsNullOrEmpty(famiglia))
 			{
 				Storage.DeleteFamiglia(famiglia, true, null);
 			}
-			return result;
+			return eliminato;
 		}
 
 		/// <summary>
@@ -471,105 +471,105 @@ namespace MilleBridge.Adapter.Abstract
 		{
 			try
 			{
-				nos_002 nos_ = new nos_002();
-				nos_.codice = paziente.IdMw.IdStr;
+				nos_002 rigaNos = new nos_002();
+				rigaNos.codice = paziente.IdMw.IdStr;
 				DateTime now = DateTime.Now;
-				nos_.data_upd = now;
-				nos_.time_last = now;
-				nos_.data_open = now;
-				nos_.rowid = MilleBridgeUtility.getUid6();
-				nos_.ora = nos_.data_open.ToString("HH:mm");
+				rigaNos.data_upd = now;
+				rigaNos.time_last = now;
+				rigaNos.data_open = now;
+				rigaNos.rowid = MilleBridgeUtility.getUid6();
+				rigaNos.ora = rigaNos.data_open.ToString("HH:mm");
 				// The doctor comes from IDTitolare, or else from PazienteMW.Medico. If there is
 				// neither, pa_medi and userid stay null.
 				if (paziente.IDTitolare != null)
 				{
-					nos_.pa_medi = paziente.IDTitolare.IdStr;
-					nos_.userid = paziente.IDTitolare.IdStr;
+					rigaNos.pa_medi = paziente.IDTitolare.IdStr;
+					rigaNos.userid = paziente.IDTitolare.IdStr;
 				}
 				else if (paziente is PazienteMW)
 				{
 					PazienteMW pazienteMW = paziente as PazienteMW;
 					if (pazienteMW.Medico != null)
 					{
-						nos_.pa_medi = pazienteMW.Medico.IdMw.IdStr;
-						nos_.userid = pazienteMW.Medico.IdMw.IdStr;
+						rigaNos.pa_medi = pazienteMW.Medico.IdMw.IdStr;
+						rigaNos.userid = pazienteMW.Medico.IdMw.IdStr;
 					}
 				}
 				if (paziente.FamigliaPaziente != null && paziente.FamigliaPaziente.Id != null)
 				{
-					nos_.cod_fam = paziente.FamigliaPaziente.Id;
+					rigaNos.cod_fam = paziente.FamigliaPaziente.Id;
 				}
 				if (paziente.Residenza != null)
 				{
 					if (paziente.Residenza.Comune != null)
 					{
-						nos_.comu_resid = paziente.Residenza.Comune.Nome;
-						nos_.resid_codice = paziente.Residenza.Comune.CodiceIstat;
+						rigaNos.comu_resid = paziente.Residenza.Comune.Nome;
+						rigaNos.resid_codice = paziente.Residenza.Comune.CodiceIstat;
 					}
-					nos_.resid_cap = paziente.Residenza.Cap;
-					nos_.resid_indi = paziente.Residenza.Via;
-					nos_.resid_pro = paziente.Residenza.Provincia;
+					rigaNos.resid_cap = paziente.Residenza.Cap;
+					rigaNos.resid_indi = paziente.Residenza.Via;
+					rigaNos.resid_pro = paziente.Residenza.Provincia;
 					// When no province is given, the municipality's province is used instead.
-					if (string.IsNullOrEmpty(nos_.resid_pro) && paziente.Residenza.Comune != null)
+					if (string.IsNullOrEmpty(rigaNos.resid_pro) && paziente.Residenza.Comune != null)
 					{
-						nos_.resid_pro = paziente.Residenza.Comune.Provincia;
+						rigaNos.resid_pro = paziente.Residenza.Comune.Provincia;
 					}
-					nos_.resid_civico = paziente.Residenza.Numero;
+					rigaNos.resid_civico = paziente.Residenza.Numero;
 				}
 				if (paziente.Domicilio != null)
 				{
 					if (paziente.Domicilio.Comune != null)
 					{
-						nos_.pa_cit = paziente.Domicilio.Comune.Nome;
-						nos_.pa_cit_codice = paziente.Domicilio.Comune.CodiceIstat;
+						rigaNos.pa_cit = paziente.Domicilio.Comune.Nome;
+						rigaNos.pa_cit_codice = paziente.Domicilio.Comune.CodiceIstat;
 					}
-					nos_.pa_ind = paziente.Domicilio.Via;
-					nos_.pa_cap = paziente.Domicilio.Cap;
-					nos_.pa_pro = paziente.Domicilio.Provincia;
-					if (string.IsNullOrEmpty(nos_.pa_pro) && paziente.Domicilio.Comune != null)
+					rigaNos.pa_ind = paziente.Domicilio.Via;
+					rigaNos.pa_cap = paziente.Domicilio.Cap;
+					rigaNos.pa_pro = paziente.Domicilio.Provincia;
+					if (string.IsNullOrEmpty(rigaNos.pa_pro) && paziente.Domicilio.Comune != null)
 					{
-						nos_.pa_pro = paziente.Domicilio.Comune.Provincia;
+						rigaNos.pa_pro = paziente.Domicilio.Comune.Provincia;
 					}
-					nos_.domi_civico = paziente.Domicilio.Numero;
+					rigaNos.domi_civico = paziente.Domicilio.Numero;
 				}
-				nos_.pa_tel = paziente.Telefono;
-				nos_.pa_istr = paziente.Istruzione;
-				nos_.pa_uslcode = paziente.CodiceSanitario;
-				nos_.pa_sermil = paziente.ServizioMilitare;
-				nos_.pa_ini = paziente.Avvertenza;
-				nos_.pa_flash = paziente.Flash;
-				nos_.pa_sciv = paziente.StatoCivile;
-				nos_.pa_dscelta = paziente.MmgDataScelta;
-				nos_.pa_drevoca = paziente.MmgDataRevoca;
+				rigaNos.pa_tel = paziente.Telefono;
+				rigaNos.pa_istr = paziente.Istruzione;
+				rigaNos.pa_uslcode = paziente.CodiceSanitario;
+				rigaNos.pa_sermil = paziente.ServizioMilitare;
+				rigaNos.pa_ini = paziente.Avvertenza;
+				rigaNos.pa_flash = paziente.Flash;
+				rigaNos.pa_sciv = paziente.StatoCivile;
+				rigaNos.pa_dscelta = paziente.MmgDataScelta;
+				rigaNos.pa_drevoca = paziente.MmgDataRevoca;
 				if (paziente.Referente != null)
 				{
 					// Name and surname are joined in that order with one space. A missing part
 					// leaves a leading or trailing space.
-					nos_.refer_1_nome_cogn = paziente.Referente.Nome + " " + paziente.Referente.Cognome;
+					rigaNos.refer_1_nome_cogn = paziente.Referente.Nome + " " + paziente.Referente.Cognome;
 					if (paziente.Referente.Residenza != null)
 					{
-						nos_.refer_1_indirizzo = paziente.Referente.Residenza.Via;
+						rigaNos.refer_1_indirizzo = paziente.Referente.Residenza.Via;
 					}
-					nos_.refer_1_telefono = paziente.Referente.Telefono;
+					rigaNos.refer_1_telefono = paziente.Referente.Telefono;
 				}
-				nos_.email = paziente.Email;
-				nos_.tel_cell = paziente.Cellulare;
-				nos_.motivo_revoca = Utils.ConvertStatoRevoca(paziente.StatoRevoca);
+				rigaNos.email = paziente.Email;
+				rigaNos.tel_cell = paziente.Cellulare;
+				rigaNos.motivo_revoca = Utils.ConvertStatoRevoca(paziente.StatoRevoca);
 				if (paziente.Assistenza != null)
 				{
 					// ASL codes are written exactly as given. Normalization to three digits
 					// happens only when reading.
-					nos_.pa_usl = paziente.Assistenza.Codice;
-					nos_.pa_usl_pro = paziente.Assistenza.Provincia;
-					nos_.pa_usl_distr = paziente.Assistenza.Distretto;
+					rigaNos.pa_usl = paziente.Assistenza.Codice;
+					rigaNos.pa_usl_pro = paziente.Assistenza.Provincia;
+					rigaNos.pa_usl_distr = paziente.Assistenza.Distretto;
 				}
 				if (paziente.Appartenenza != null)
 				{
-					nos_.app_usl = paziente.Appartenenza.Codice;
-					nos_.app_usl_pro = paziente.Appartenenza.Provincia;
-					nos_.app_usl_distr = paziente.Appartenenza.Distretto;
+					rigaNos.app_usl = paziente.Appartenenza.Codice;
+					rigaNos.app_usl_pro = paziente.Appartenenza.Provincia;
+					rigaNos.app_usl_distr = paziente.Appartenenza.Distretto;
 				}
-				return nos_;
+				return rigaNos;
 			}
 			catch (Exception ex)
 			{
@@ -586,74 +586,74 @@ namespace MilleBridge.Adapter.Abstract
 		{
 			try
 			{
-				pazienti pazienti = new pazienti();
-				pazienti.codice = paziente.IdMw.IdStr;
+				pazienti rigaPazienti = new pazienti();
+				rigaPazienti.codice = paziente.IdMw.IdStr;
 				DateTime now = DateTime.Now;
-				pazienti.data_upd = now;
-				pazienti.time_last = now;
-				pazienti.data_open = now;
+				rigaPazienti.data_upd = now;
+				rigaPazienti.time_last = now;
+				rigaPazienti.data_open = now;
 				if (paziente.IDTitolare != null)
 				{
-					pazienti.userid = paziente.IDTitolare.IdStr;
+					rigaPazienti.userid = paziente.IDTitolare.IdStr;
 				}
 				else if (paziente is PazienteMW)
 				{
 					PazienteMW pazienteMW = paziente as PazienteMW;
 					if (pazienteMW.Medico != null)
 					{
-						pazienti.userid = pazienteMW.Medico.IdMw.IdStr;
+						rigaPazienti.userid = pazienteMW.Medico.IdMw.IdStr;
 					}
 				}
 				if (paziente is PazienteMW)
 				{
-					PazienteMW pazienteMW2 = paziente as PazienteMW;
-					pazienti.external_code = pazienteMW2.IdEsterno;
+					PazienteMW pazienteMWEsterno = paziente as PazienteMW;
+					rigaPazienti.external_code = pazienteMWEsterno.IdEsterno;
 				}
-				pazienti.codice_fiscale = paziente.CodiceFiscale;
-				pazienti.cognome = paziente.Cognome;
-				pazienti.comune_di_nascita = paziente.ComuneNascita;
-				pazienti.codice_comune_nasc = paziente.CodiceComuneNascita;
+				rigaPazienti.codice_fiscale = paziente.CodiceFiscale;
+				rigaPazienti.cognome = paziente.Cognome;
+				rigaPazienti.comune_di_nascita = paziente.ComuneNascita;
+				rigaPazienti.codice_comune_nasc = paziente.CodiceComuneNascita;
 				if (paziente.Decesso != null)
 				{
-					pazienti.decesso = paziente.Decesso.Data;
+					rigaPazienti.decesso = paziente.Decesso.Data;
 				}
-				pazienti.nascita = paziente.DataNascita;
-				pazienti.nome = paziente.Nome;
+				rigaPazienti.nascita = paziente.DataNascita;
+				rigaPazienti.nome = paziente.Nome;
 				if (paziente.Decesso != null)
 				{
-					pazienti.ora_decesso = paziente.Decesso.Data.ToString("HH:mm");
+					rigaPazienti.ora_decesso = paziente.Decesso.Data.ToString("HH:mm");
 				}
-				pazienti.provincia_nascita = paziente.ProvinciaNascita;
+				rigaPazienti.provincia_nascita = paziente.ProvinciaNascita;
 				// Anything that is not Maschio is written as "F".
-				pazienti.sesso = ((paziente.Sesso != Sesso.Maschio) ? "F" : "M");
-				pazienti.titolo = paziente.Titolo;
+				rigaPazienti.sesso = ((paziente.Sesso != Sesso.Maschio) ? "F" : "M");
+				rigaPazienti.titolo = paziente.Titolo;
 				if (paziente.Decesso != null)
 				{
-					pazienti.pa_cmorte = paziente.Decesso.Descrizione;
-					pazienti.pa_codmor = paziente.Decesso.CodiceCausa;
+					rigaPazienti.pa_cmorte = paziente.Decesso.Descrizione;
+					rigaPazienti.pa_codmor = paziente.Decesso.CodiceCausa;
 				}
-				pazienti.pa_convenzione = Utils.ConvertConvenzione(paziente.TipoConvenzione);
+				rigaPazienti.pa_convenzione = Utils.ConvertConvenzione(paziente.TipoConvenzione);
 				// Any language other than Tedesco is written as "IT".
-				pazienti.pa_cod_lingua = ((paziente.Lingua != Lingua.Tedesco) ? "IT" : "DE");
+				rigaPazienti.pa_cod_lingua = ((paziente.Lingua != Lingua.Tedesco) ? "IT" : "DE");
 				// LivelloStd leaves prv_autorizz empty. An unknown level also leaves it null.
 				if (paziente.LivelloPrivacy == LivelloPrivacy.LivelloStd)
 				{
-					pazienti.prv_autorizz = null;
+					rigaPazienti.prv_autorizz = null;
 				}
 				else if (paziente.LivelloPrivacy == LivelloPrivacy.Livello1)
 				{
-					pazienti.prv_autorizz = "1";
+					rigaPazienti.prv_autorizz = "1";
 				}
 				else if (paziente.LivelloPrivacy == LivelloPrivacy.Livello2)
 				{
-					pazienti.prv_autorizz = "2";
+					rigaPazienti.prv_autorizz = "2";
 				}
 				else if (paziente.LivelloPrivacy == LivelloPrivacy.Livello3)
 				{
-					pazienti.prv_autorizz = "3";
+					rigaPazienti.prv_autorizz = "3";
 				}
-				pazienti.prv_nota = paziente.NotaPrivacy;
-				return pazienti;
+				rigaPazienti.prv_nota = paziente.NotaPrivacy;
+				return rigaPazienti;
 			}
 			catch (Exception ex)
 			{
@@ -670,27 +670,27 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		protected List<autorizzazioni> ConvertToAutorizzazioni(IPaziente paziente)
 		{
-			List<autorizzazioni> list = null;
+			List<autorizzazioni> righeAutorizzazioni = null;
 			try
 			{
 				if (paziente.LivelloPrivacy != LivelloPrivacy.LivelloStd)
 				{
-					list = new List<autorizzazioni>();
-					autorizzazioni item = new autorizzazioni
+					righeAutorizzazioni = new List<autorizzazioni>();
+					autorizzazioni rigaTitolare = new autorizzazioni
 					{
 						data_open = DateTime.Now,
 						codice = paziente.IdMw.IdStr,
 						tipo = "titolare"
 					};
-					item.data_upd = item.data_open;
-					item.time_last = item.data_open;
+					rigaTitolare.data_upd = rigaTitolare.data_open;
+					rigaTitolare.time_last = rigaTitolare.data_open;
 					if (paziente.LivelloPrivacy == LivelloPrivacy.Livello1)
 					{
-						item.attivata = "1";
+						rigaTitolare.attivata = "1";
 					}
 					else
 					{
-						item.attivata = "0";
+						rigaTitolare.attivata = "0";
 					}
 					DateTime? dataNascita = paziente.DataNascita;
 					if (dataNascita.HasValue)
@@ -699,114 +699,114 @@ namespace MilleBridge.Adapter.Abstract
 						// Someone born 17 years and 364 days ago gives Year 18, so 17, which makes
 						// them a minor. Leap days can move the boundary by a day. Without a birth
 						// date the person counts as an adult ("0").
-						TimeSpan timeSpan = DateTime.Now - paziente.DataNascita.Value;
-						if ((new DateTime(1, 1, 1) + timeSpan).Year - 1 < 18)
+						TimeSpan eta = DateTime.Now - paziente.DataNascita.Value;
+						if ((new DateTime(1, 1, 1) + eta).Year - 1 < 18)
 						{
-							item.minorenne = "1";
+							rigaTitolare.minorenne = "1";
 						}
 					}
-					if (string.IsNullOrEmpty(item.minorenne))
+					if (string.IsNullOrEmpty(rigaTitolare.minorenne))
 					{
-						item.minorenne = "0";
+						rigaTitolare.minorenne = "0";
 					}
-					list.Add(item);
-					autorizzazioni item2 = new autorizzazioni
+					righeAutorizzazioni.Add(rigaTitolare);
+					autorizzazioni rigaCollaboratori = new autorizzazioni
 					{
 						data_open = DateTime.Now,
 						codice = paziente.IdMw.IdStr,
 						tipo = "collaboratori"
 					};
-					item2.data_upd = item2.data_open;
-					item2.time_last = item2.data_open;
+					rigaCollaboratori.data_upd = rigaCollaboratori.data_open;
+					rigaCollaboratori.time_last = rigaCollaboratori.data_open;
 					if (paziente.LivelloPrivacy == LivelloPrivacy.Livello2)
 					{
-						item2.attivata = "1";
+						rigaCollaboratori.attivata = "1";
 					}
 					else
 					{
-						item2.attivata = "0";
+						rigaCollaboratori.attivata = "0";
 					}
 					dataNascita = paziente.DataNascita;
 					if (dataNascita.HasValue)
 					{
-						TimeSpan timeSpan2 = DateTime.Now - paziente.DataNascita.Value;
-						if ((new DateTime(1, 1, 1) + timeSpan2).Year - 1 < 18)
+						TimeSpan eta = DateTime.Now - paziente.DataNascita.Value;
+						if ((new DateTime(1, 1, 1) + eta).Year - 1 < 18)
 						{
-							item2.minorenne = "1";
+							rigaCollaboratori.minorenne = "1";
 						}
 					}
-					if (string.IsNullOrEmpty(item2.minorenne))
+					if (string.IsNullOrEmpty(rigaCollaboratori.minorenne))
 					{
-						item2.minorenne = "0";
+						rigaCollaboratori.minorenne = "0";
 					}
-					list.Add(item2);
-					autorizzazioni item3 = new autorizzazioni
+					righeAutorizzazioni.Add(rigaCollaboratori);
+					autorizzazioni rigaEsterni = new autorizzazioni
 					{
 						data_open = DateTime.Now,
 						codice = paziente.IdMw.IdStr,
 						tipo = "esterni"
 					};
-					item3.data_upd = item3.data_open;
-					item3.time_last = item3.data_open;
+					rigaEsterni.data_upd = rigaEsterni.data_open;
+					rigaEsterni.time_last = rigaEsterni.data_open;
 					if (paziente.LivelloPrivacy == LivelloPrivacy.Livello3)
 					{
-						item3.attivata = "1";
+						rigaEsterni.attivata = "1";
 					}
 					else
 					{
-						item3.attivata = "0";
+						rigaEsterni.attivata = "0";
 					}
 					dataNascita = paziente.DataNascita;
 					if (dataNascita.HasValue)
 					{
-						TimeSpan timeSpan3 = DateTime.Now - paziente.DataNascita.Value;
-						if ((new DateTime(1, 1, 1) + timeSpan3).Year - 1 < 18)
+						TimeSpan eta = DateTime.Now - paziente.DataNascita.Value;
+						if ((new DateTime(1, 1, 1) + eta).Year - 1 < 18)
 						{
-							item3.minorenne = "1";
+							rigaEsterni.minorenne = "1";
 						}
 					}
-					if (string.IsNullOrEmpty(item3.minorenne))
+					if (string.IsNullOrEmpty(rigaEsterni.minorenne))
 					{
-						item3.minorenne = "0";
+						rigaEsterni.minorenne = "0";
 					}
-					list.Add(item3);
+					righeAutorizzazioni.Add(rigaEsterni);
 				}
 				if (paziente.LivelloPrivacySole.HasValue)
 				{
-					if (list == null)
+					if (righeAutorizzazioni == null)
 					{
-						list = new List<autorizzazioni>();
+						righeAutorizzazioni = new List<autorizzazioni>();
 					}
-					autorizzazioni item4 = new autorizzazioni
+					autorizzazioni rigaSole = new autorizzazioni
 					{
 						data_open = DateTime.Now,
 						codice = paziente.IdMw.IdStr,
 						tipo = "SOLE_mmg_1",
 						attivata = Utils.ConvertPrivacySole(paziente.LivelloPrivacySole.Value)
 					};
-					item4.data_upd = item4.data_open;
-					item4.time_last = item4.data_open;
+					rigaSole.data_upd = rigaSole.data_open;
+					rigaSole.time_last = rigaSole.data_open;
 					DateTime? dataNascita = paziente.DataNascita;
 					if (dataNascita.HasValue)
 					{
-						TimeSpan timeSpan4 = DateTime.Now - paziente.DataNascita.Value;
-						if ((new DateTime(1, 1, 1) + timeSpan4).Year - 1 < 18)
+						TimeSpan eta = DateTime.Now - paziente.DataNascita.Value;
+						if ((new DateTime(1, 1, 1) + eta).Year - 1 < 18)
 						{
-							item4.minorenne = "1";
+							rigaSole.minorenne = "1";
 						}
 					}
-					if (string.IsNullOrEmpty(item4.minorenne))
+					if (string.IsNullOrEmpty(rigaSole.minorenne))
 					{
-						item4.minorenne = "0";
+						rigaSole.minorenne = "0";
 					}
-					list.Add(item4);
+					righeAutorizzazioni.Add(rigaSole);
 				}
 			}
 			catch (Exception ex)
 			{
 				logger.Error(ex);
 			}
-			return list;
+			return righeAutorizzazioni;
 		}
 
 		/// <summary>
@@ -818,81 +818,81 @@ namespace MilleBridge.Adapter.Abstract
 		{
 			try
 			{
-				cart_profilo cart_profilo = new cart_profilo();
-				cart_profilo.codice = paziente.IdMw.IdStr;
-				cart_profilo.data_open = DateTime.Now;
-				cart_profilo.data_upd = cart_profilo.data_open;
-				cart_profilo.time_last = cart_profilo.data_open;
-				cart_profilo.rowid = MilleBridgeUtility.getUid6();
-				cart_profilo.ora = cart_profilo.data_open.ToString("HH:mm");
-				cart_profilo.wnote = paziente.StoriaClinica;
-				cart_profilo.pa_grsang = paziente.GruppoSanguigno;
-				cart_profilo.pa_rh = paziente.Rh;
+				cart_profilo rigaProfilo = new cart_profilo();
+				rigaProfilo.codice = paziente.IdMw.IdStr;
+				rigaProfilo.data_open = DateTime.Now;
+				rigaProfilo.data_upd = rigaProfilo.data_open;
+				rigaProfilo.time_last = rigaProfilo.data_open;
+				rigaProfilo.rowid = MilleBridgeUtility.getUid6();
+				rigaProfilo.ora = rigaProfilo.data_open.ToString("HH:mm");
+				rigaProfilo.wnote = paziente.StoriaClinica;
+				rigaProfilo.pa_grsang = paziente.GruppoSanguigno;
+				rigaProfilo.pa_rh = paziente.Rh;
 				if (paziente.IDTitolare != null)
 				{
-					cart_profilo.userid = paziente.IDTitolare.IdStr;
+					rigaProfilo.userid = paziente.IDTitolare.IdStr;
 				}
 				else if (paziente is PazienteMW)
 				{
 					PazienteMW pazienteMW = paziente as PazienteMW;
 					if (pazienteMW.Medico != null && pazienteMW.Medico.IdMw != null)
 					{
-						cart_profilo.userid = pazienteMW.Medico.IdMw.IdStr;
+						rigaProfilo.userid = pazienteMW.Medico.IdMw.IdStr;
 					}
 				}
 				if (paziente.EsamiDonna != null)
 				{
 					// Non-numeric ages are silently skipped and leave the column unset.
-					if (!string.IsNullOrEmpty(paziente.EsamiDonna.EtaMenarca) && int.TryParse(paziente.EsamiDonna.EtaMenarca, out var result))
+					if (!string.IsNullOrEmpty(paziente.EsamiDonna.EtaMenarca) && int.TryParse(paziente.EsamiDonna.EtaMenarca, out var etaMenarca))
 					{
-						cart_profilo.pa_menarca = result;
+						rigaProfilo.pa_menarca = etaMenarca;
 					}
-					if (!string.IsNullOrEmpty(paziente.EsamiDonna.EtaMenopausa) && int.TryParse(paziente.EsamiDonna.EtaMenopausa, out var result2))
+					if (!string.IsNullOrEmpty(paziente.EsamiDonna.EtaMenopausa) && int.TryParse(paziente.EsamiDonna.EtaMenopausa, out var etaMenopausa))
 					{
-						cart_profilo.pa_menop = result2;
+						rigaProfilo.pa_menop = etaMenopausa;
 					}
-					cart_profilo.pa_abspo = paziente.EsamiDonna.NumeroAborti;
-					cart_profilo.pa_gravid = paziente.EsamiDonna.NumeroGravidanze;
-					cart_profilo.pa_ivg = paziente.EsamiDonna.NumeroInterruzioniVolontarieGravidanza;
+					rigaProfilo.pa_abspo = paziente.EsamiDonna.NumeroAborti;
+					rigaProfilo.pa_gravid = paziente.EsamiDonna.NumeroGravidanze;
+					rigaProfilo.pa_ivg = paziente.EsamiDonna.NumeroInterruzioniVolontarieGravidanza;
 				}
-				cart_profilo.nl_organi_mancanti = paziente.OrganiMancanti;
-				cart_profilo.feno = paziente.Etnicita;
-				cart_profilo.pa_rh = paziente.Rh;
-				cart_profilo.nl_emergenza_short = paziente.NoteEmergenza;
+				rigaProfilo.nl_organi_mancanti = paziente.OrganiMancanti;
+				rigaProfilo.feno = paziente.Etnicita;
+				rigaProfilo.pa_rh = paziente.Rh;
+				rigaProfilo.nl_emergenza_short = paziente.NoteEmergenza;
 				// The donor flags are set only to "1" and never explicitly cleared.
 				if (paziente.IsDonatore)
 				{
-					cart_profilo.nl_donatore_flag = "1";
+					rigaProfilo.nl_donatore_flag = "1";
 				}
 				if (paziente.IsDonatoreOrgani)
 				{
-					cart_profilo.nl_donatore_org = "1";
+					rigaProfilo.nl_donatore_org = "1";
 				}
 				if (paziente.CauseMenopausa.HasValue)
 				{
-					cart_profilo.menopchir = Utils.CauseMenopausaToString(paziente.CauseMenopausa.Value);
+					rigaProfilo.menopchir = Utils.CauseMenopausaToString(paziente.CauseMenopausa.Value);
 				}
 				// Only implant keys 1 to 3 are mapped. Other keys are ignored.
 				if (paziente.Impianti != null)
 				{
 					if (paziente.Impianti.ContainsKey(1))
 					{
-						cart_profilo.nl_impianto1 = paziente.Impianti[1];
+						rigaProfilo.nl_impianto1 = paziente.Impianti[1];
 					}
 					if (paziente.Impianti.ContainsKey(2))
 					{
-						cart_profilo.nl_impianto2 = paziente.Impianti[2];
+						rigaProfilo.nl_impianto2 = paziente.Impianti[2];
 					}
 					if (paziente.Impianti.ContainsKey(3))
 					{
-						cart_profilo.nl_impianto3 = paziente.Impianti[3];
+						rigaProfilo.nl_impianto3 = paziente.Impianti[3];
 					}
 				}
-				cart_virtual cart_virtual = null;
+				cart_virtual rigaFlagProblemi = null;
 				// The non-short-circuit "|" evaluates both sides. The result is the same as "||"
 				// here.
-				cart_virtual = ((string.IsNullOrEmpty(cart_profilo.wnote) | !addWnoteToProblemi) ? CreateRowCartVirtual(cart_profilo.codice, "0000009", "NSTCABS", "nstcabs", "0") : CreateRowCartVirtual(cart_profilo.codice, "0000009", "NSTCABS", "nstcabs", "1"));
-				return new KeyValuePair<cart_profilo, cart_virtual>(cart_profilo, cart_virtual);
+				rigaFlagProblemi = ((string.IsNullOrEmpty(rigaProfilo.wnote) | !addWnoteToProblemi) ? CreateRowCartVirtual(rigaProfilo.codice, "0000009", "NSTCABS", "nstcabs", "0") : CreateRowCartVirtual(rigaProfilo.codice, "0000009", "NSTCABS", "nstcabs", "1"));
+				return new KeyValuePair<cart_profilo, cart_virtual>(rigaProfilo, rigaFlagProblemi);
 			}
 			catch (Exception ex)
 			{
@@ -909,7 +909,7 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		protected List<cart_virtual> SetCartVirtual(IPaziente paz)
 		{
-			Dictionary<string, cart_virtual> dictionary = new Dictionary<string, cart_virtual>();
+			Dictionary<string, cart_virtual> righePerRowid = new Dictionary<string, cart_virtual>();
 			List<string> rowids = new List<string>
 			{
 				"171209N",
@@ -923,25 +923,25 @@ namespace MilleBridge.Adapter.Abstract
 				"TMTVSTT",
 				"TMSCDNZ"
 			};
-			List<string> existingCartVirtualRowid = getExistingCartVirtualRowid(paz.IdMw.IdStr, rowids);
-			if (!string.IsNullOrEmpty(paz.Nome) || existingCartVirtualRowid.Contains("171209N"))
+			List<string> rowidEsistenti = getExistingCartVirtualRowid(paz.IdMw.IdStr, rowids);
+			if (!string.IsNullOrEmpty(paz.Nome) || rowidEsistenti.Contains("171209N"))
 			{
 				// A name longer than the pazienti.nome column is kept in full in a 171209N row.
-				if ((!string.IsNullOrEmpty(paz.Nome) && paz.Nome.Length > LenghtChecker.GetLenght<pazienti>("nome")) || existingCartVirtualRowid.Contains("171209N"))
+				if ((!string.IsNullOrEmpty(paz.Nome) && paz.Nome.Length > LenghtChecker.GetLenght<pazienti>("nome")) || rowidEsistenti.Contains("171209N"))
 				{
-					cart_virtual value = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209N", "171209N", paz.Nome);
-					dictionary.Add("171209N", value);
+					cart_virtual rigaNome = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209N", "171209N", paz.Nome);
+					righePerRowid.Add("171209N", rigaNome);
 				}
 			}
-			if (!string.IsNullOrEmpty(paz.Cognome) || existingCartVirtualRowid.Contains("171209C"))
+			if (!string.IsNullOrEmpty(paz.Cognome) || rowidEsistenti.Contains("171209C"))
 			{
-				if ((!string.IsNullOrEmpty(paz.Cognome) && paz.Cognome.Length > LenghtChecker.GetLenght<pazienti>("cognome")) || existingCartVirtualRowid.Contains("171209C"))
+				if ((!string.IsNullOrEmpty(paz.Cognome) && paz.Cognome.Length > LenghtChecker.GetLenght<pazienti>("cognome")) || rowidEsistenti.Contains("171209C"))
 				{
-					cart_virtual value2 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209C", "171209C", paz.Cognome);
-					dictionary.Add("171209C", value2);
+					cart_virtual rigaCognome = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209C", "171209C", paz.Cognome);
+					righePerRowid.Add("171209C", rigaCognome);
 				}
 			}
-			bool flag = false;
+			bool rigaLungaAggiunta = false;
 			string valore = "";
 			// valore keeps the address so that an existing 171209R row is refreshed with the short
 			// value once it fits the column again. It is "" when the address is missing.
@@ -950,89 +950,89 @@ namespace MilleBridge.Adapter.Abstract
 				valore = paz.Residenza.Via;
 				if (paz.Residenza.Via.Length > LenghtChecker.GetLenght<nos_002>("resid_indi"))
 				{
-					cart_virtual value3 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209R", "171209R", paz.Residenza.Via);
-					dictionary.Add("171209R", value3);
-					flag = true;
+					cart_virtual rigaResidenza = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209R", "171209R", paz.Residenza.Via);
+					righePerRowid.Add("171209R", rigaResidenza);
+					rigaLungaAggiunta = true;
 				}
 			}
-			if (!flag && existingCartVirtualRowid.Contains("171209R"))
+			if (!rigaLungaAggiunta && rowidEsistenti.Contains("171209R"))
 			{
-				cart_virtual value4 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209R", "171209R", valore);
-				dictionary.Add("171209R", value4);
+				cart_virtual rigaResidenzaEsistente = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209R", "171209R", valore);
+				righePerRowid.Add("171209R", rigaResidenzaEsistente);
 			}
-			flag = false;
+			rigaLungaAggiunta = false;
 			valore = "";
 			if (paz.Domicilio != null && !string.IsNullOrEmpty(paz.Domicilio.Via))
 			{
 				valore = paz.Domicilio.Via;
 				if (paz.Domicilio.Via.Length > LenghtChecker.GetLenght<nos_002>("pa_ind"))
 				{
-					cart_virtual value5 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209D", "171209D", paz.Domicilio.Via);
-					dictionary.Add("171209D", value5);
-					flag = true;
+					cart_virtual rigaDomicilio = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209D", "171209D", paz.Domicilio.Via);
+					righePerRowid.Add("171209D", rigaDomicilio);
+					rigaLungaAggiunta = true;
 				}
 			}
-			if (!flag && existingCartVirtualRowid.Contains("171209D"))
+			if (!rigaLungaAggiunta && rowidEsistenti.Contains("171209D"))
 			{
-				cart_virtual value6 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209D", "171209D", valore);
-				dictionary.Add("171209D", value6);
+				cart_virtual rigaDomicilioEsistente = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209D", "171209D", valore);
+				righePerRowid.Add("171209D", rigaDomicilioEsistente);
 			}
-			if (!string.IsNullOrEmpty(paz.Email) || existingCartVirtualRowid.Contains("171209E"))
+			if (!string.IsNullOrEmpty(paz.Email) || rowidEsistenti.Contains("171209E"))
 			{
-				if ((!string.IsNullOrEmpty(paz.Email) && paz.Email.Length > LenghtChecker.GetLenght<nos_002>("email")) || existingCartVirtualRowid.Contains("171209E"))
+				if ((!string.IsNullOrEmpty(paz.Email) && paz.Email.Length > LenghtChecker.GetLenght<nos_002>("email")) || rowidEsistenti.Contains("171209E"))
 				{
-					cart_virtual value7 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209E", "171209E", paz.Email);
-					dictionary.Add("171209E", value7);
+					cart_virtual rigaEmail = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "171209E", "171209E", paz.Email);
+					righePerRowid.Add("171209E", rigaEmail);
 				}
 			}
 			// Health-card fields are always written when present, whatever their length.
-			if (!string.IsNullOrEmpty(paz.CodiceTesseraSanitaria) || existingCartVirtualRowid.Contains("TMRTSSR"))
+			if (!string.IsNullOrEmpty(paz.CodiceTesseraSanitaria) || rowidEsistenti.Contains("TMRTSSR"))
 			{
-				cart_virtual value8 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMRTSSR", "team_numero_tessera", paz.CodiceTesseraSanitaria);
-				dictionary.Add("TMRTSSR", value8);
+				cart_virtual rigaNumeroTessera = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMRTSSR", "team_numero_tessera", paz.CodiceTesseraSanitaria);
+				righePerRowid.Add("TMRTSSR", rigaNumeroTessera);
 			}
-			if (!string.IsNullOrEmpty(paz.IdentificativoPersonaleTessera) || existingCartVirtualRowid.Contains("TMTVPRS"))
+			if (!string.IsNullOrEmpty(paz.IdentificativoPersonaleTessera) || rowidEsistenti.Contains("TMTVPRS"))
 			{
-				cart_virtual value9 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMTVPRS", "team_codice_identificativo_perso", paz.IdentificativoPersonaleTessera);
-				dictionary.Add("TMTVPRS", value9);
+				cart_virtual rigaIdPersonaleTessera = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMTVPRS", "team_codice_identificativo_perso", paz.IdentificativoPersonaleTessera);
+				righePerRowid.Add("TMTVPRS", rigaIdPersonaleTessera);
 			}
-			if (!string.IsNullOrEmpty(paz.CodiceNazioneTessera) || existingCartVirtualRowid.Contains("TMDCNZN"))
+			if (!string.IsNullOrEmpty(paz.CodiceNazioneTessera) || rowidEsistenti.Contains("TMDCNZN"))
 			{
-				cart_virtual value10 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMDCNZN", "team_codice_nazione", paz.CodiceNazioneTessera);
-				dictionary.Add("TMDCNZN", value10);
+				cart_virtual rigaNazioneTessera = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMDCNZN", "team_codice_nazione", paz.CodiceNazioneTessera);
+				righePerRowid.Add("TMDCNZN", rigaNazioneTessera);
 			}
-			if (!string.IsNullOrEmpty(paz.IdentificativoIstituzioneTessera) || existingCartVirtualRowid.Contains("TMTVSTT"))
+			if (!string.IsNullOrEmpty(paz.IdentificativoIstituzioneTessera) || rowidEsistenti.Contains("TMTVSTT"))
 			{
-				cart_virtual value11 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMTVSTT", "team_codice_identificativo_istit", paz.IdentificativoIstituzioneTessera);
-				dictionary.Add("TMTVSTT", value11);
+				cart_virtual rigaIdIstituzioneTessera = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMTVSTT", "team_codice_identificativo_istit", paz.IdentificativoIstituzioneTessera);
+				righePerRowid.Add("TMTVSTT", rigaIdIstituzioneTessera);
 			}
 			if (paz.ScadenzaTesseraSantiaria.HasValue)
 			{
 				// The date is stored as yyyy/MM/dd with the invariant-style slashes that
 				// IntegraVirtual parses. An existing row with no date is blanked rather than
 				// deleted.
-				cart_virtual value12 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMSCDNZ", "team_data_scadenza", paz.ScadenzaTesseraSantiaria.Value.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture));
-				dictionary.Add("TMSCDNZ", value12);
+				cart_virtual rigaScadenzaTessera = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMSCDNZ", "team_data_scadenza", paz.ScadenzaTesseraSantiaria.Value.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture));
+				righePerRowid.Add("TMSCDNZ", rigaScadenzaTessera);
 			}
-			else if (existingCartVirtualRowid.Contains("TMSCDNZ"))
+			else if (rowidEsistenti.Contains("TMSCDNZ"))
 			{
-				cart_virtual value13 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMSCDNZ", "team_data_scadenza", "");
-				dictionary.Add("TMSCDNZ", value13);
+				cart_virtual rigaScadenzaVuota = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "TMSCDNZ", "team_data_scadenza", "");
+				righePerRowid.Add("TMSCDNZ", rigaScadenzaVuota);
 			}
 			if (!string.IsNullOrEmpty(paz.Flash))
 			{
-				cart_virtual value14 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "AVFLSH", "avflsh", "1");
-				dictionary.Add("AVFLSH", value14);
+				cart_virtual rigaFlash = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, "AVFLSH", "avflsh", "1");
+				righePerRowid.Add("AVFLSH", rigaFlash);
 			}
 			if (paz.IdentificativoEsterno != null)
 			{
 				// Existing rows are looked up by sub-id (the identifier key), so that their rowids
 				// are reused and updates overwrite rather than duplicate.
-				Dictionary<string, string> rowidCartVirtual = getRowidCartVirtual(paz.IdMw.IdStr, "identificativo", paz.IdentificativoEsterno.Keys.ToList(), "identificativo_privato");
+				Dictionary<string, string> rowidPerChiave = getRowidCartVirtual(paz.IdMw.IdStr, "identificativo", paz.IdentificativoEsterno.Keys.ToList(), "identificativo_privato");
 				foreach (KeyValuePair<string, string> pair in paz.IdentificativoEsterno)
 				{
 					string nuovoId;
-					if (!rowidCartVirtual.ContainsKey(pair.Key))
+					if (!rowidPerChiave.ContainsKey(pair.Key))
 					{
 						// The new rowid is checked only against rows built in this call, not
 						// against rowids already in the database.
@@ -1040,28 +1040,28 @@ namespace MilleBridge.Adapter.Abstract
 						{
 							nuovoId = MilleBridgeUtility.getUid6();
 						}
-						while (dictionary.ContainsKey(nuovoId));
+						while (righePerRowid.ContainsKey(nuovoId));
 					}
 					else
 					{
-						nuovoId = rowidCartVirtual[pair.Key];
+						nuovoId = rowidPerChiave[pair.Key];
 					}
-					cart_virtual value15 = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, nuovoId, "identificativo", pair.Value, "identificativo_privato", pair.Key);
+					cart_virtual rigaIdentificativo = CreateRowCartVirtual(paz.IdMw.IdStr, paz.IDTitolare.IdStr, nuovoId, "identificativo", pair.Value, "identificativo_privato", pair.Key);
 					// Add throws if a fresh uid equals a reused rowid from another key.
-					dictionary.Add(nuovoId, value15);
+					righePerRowid.Add(nuovoId, rigaIdentificativo);
 				}
 			}
-			if (dictionary.Count > 0)
+			if (righePerRowid.Count > 0)
 			{
-				List<cart_virtual> list = new List<cart_virtual>();
-				foreach (KeyValuePair<string, cart_virtual> item in dictionary)
+				List<cart_virtual> righe = new List<cart_virtual>();
+				foreach (KeyValuePair<string, cart_virtual> voce in righePerRowid)
 				{
-					if (item.Value != null)
+					if (voce.Value != null)
 					{
-						list.Add(item.Value);
+						righe.Add(voce.Value);
 					}
 				}
-				return list;
+				return righe;
 			}
 			return new List<cart_virtual>();
 		}
@@ -1071,38 +1071,38 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		private cart_virtual CreateRowCartVirtual(string idPaz, string idMedico, string nuovoId, string item_id, string valore)
 		{
-			cart_virtual cart_virtual = new cart_virtual();
-			cart_virtual.codice = idPaz;
+			cart_virtual riga = new cart_virtual();
+			riga.codice = idPaz;
 			DateTime now = DateTime.Now;
-			cart_virtual.data_open = now;
-			cart_virtual.data_upd = now;
-			cart_virtual.time_last = now;
-			cart_virtual.rowid = nuovoId;
-			cart_virtual.ora = now.ToString("HH:mm");
-			cart_virtual.userid = idMedico;
-			cart_virtual.virtual_id = "sys_option";
-			cart_virtual.virtual_sub_id = "sys";
-			cart_virtual.item_id = item_id;
-			cart_virtual.valore = valore;
-			return cart_virtual;
+			riga.data_open = now;
+			riga.data_upd = now;
+			riga.time_last = now;
+			riga.rowid = nuovoId;
+			riga.ora = now.ToString("HH:mm");
+			riga.userid = idMedico;
+			riga.virtual_id = "sys_option";
+			riga.virtual_sub_id = "sys";
+			riga.item_id = item_id;
+			riga.valore = valore;
+			return riga;
 		}
 
 		private cart_virtual CreateRowCartVirtual(string idPaz, string idMedico, string nuovoId, string item_id, string valore, string virt_id, string sub_id)
 		{
-			cart_virtual cart_virtual = new cart_virtual();
-			cart_virtual.codice = idPaz;
+			cart_virtual riga = new cart_virtual();
+			riga.codice = idPaz;
 			DateTime now = DateTime.Now;
-			cart_virtual.data_open = now;
-			cart_virtual.data_upd = now;
-			cart_virtual.time_last = now;
-			cart_virtual.rowid = nuovoId;
-			cart_virtual.ora = now.ToString("HH:mm");
-			cart_virtual.userid = idMedico;
-			cart_virtual.virtual_id = virt_id;
-			cart_virtual.virtual_sub_id = sub_id;
-			cart_virtual.item_id = item_id;
-			cart_virtual.valore = valore;
-			return cart_virtual;
+			riga.data_open = now;
+			riga.data_upd = now;
+			riga.time_last = now;
+			riga.rowid = nuovoId;
+			riga.ora = now.ToString("HH:mm");
+			riga.userid = idMedico;
+			riga.virtual_id = virt_id;
+			riga.virtual_sub_id = sub_id;
+			riga.item_id = item_id;
+			riga.valore = valore;
+			return riga;
 		}
 
 		/// <summary>
@@ -1112,51 +1112,51 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		protected Dictionary<Type, System.Collections.IList> GetIPazienteDbModel(IPaziente paziente, Dictionary<Type, System.Collections.IList> dizDbModel, bool soloPazientiNos = false)
 		{
-			pazienti pazienti = ConvertToPazienti(paziente);
-			if (pazienti != null)
+			pazienti rigaPazienti = ConvertToPazienti(paziente);
+			if (rigaPazienti != null)
 			{
-				pazienti = LenghtChecker.GetInsertableObject(pazienti, true);
-				AddToDictionary(dizDbModel, pazienti);
+				rigaPazienti = LenghtChecker.GetInsertableObject(rigaPazienti, true);
+				AddToDictionary(dizDbModel, rigaPazienti);
 			}
 			else
 			{
 				throw new Exception("Impossibile importare il paziente");
 			}
-			nos_002 nos_ = ConvertToNos002(paziente);
-			if (nos_ != null)
+			nos_002 rigaNos = ConvertToNos002(paziente);
+			if (rigaNos != null)
 			{
-				nos_ = LenghtChecker.GetInsertableObject(nos_, true);
-				AddToDictionary(dizDbModel, nos_);
+				rigaNos = LenghtChecker.GetInsertableObject(rigaNos, true);
+				AddToDictionary(dizDbModel, rigaNos);
 			}
 			if (!soloPazientiNos)
 			{
-				List<autorizzazioni> list = ConvertToAutorizzazioni(paziente);
-				if (list != null)
+				List<autorizzazioni> righeAutorizzazioni = ConvertToAutorizzazioni(paziente);
+				if (righeAutorizzazioni != null)
 				{
-					foreach (autorizzazioni item in list)
+					foreach (autorizzazioni autorizzazione in righeAutorizzazioni)
 					{
-						autorizzazioni insertableObject = LenghtChecker.GetInsertableObject(item, true);
-						AddToDictionary(dizDbModel, insertableObject);
+						autorizzazioni autorizzazioneInseribile = LenghtChecker.GetInsertableObject(autorizzazione, true);
+						AddToDictionary(dizDbModel, autorizzazioneInseribile);
 					}
 				}
-				KeyValuePair<cart_profilo, cart_virtual> keyValuePair = ConvertToCartProfilo(paziente, addWnoteToProblemi: true);
-				if (keyValuePair.Key != null)
+				KeyValuePair<cart_profilo, cart_virtual> profiloEFlag = ConvertToCartProfilo(paziente, addWnoteToProblemi: true);
+				if (profiloEFlag.Key != null)
 				{
-					cart_profilo insertableObject2 = LenghtChecker.GetInsertableObject(keyValuePair.Key, true);
-					AddToDictionary(dizDbModel, insertableObject2);
+					cart_profilo profiloInseribile = LenghtChecker.GetInsertableObject(profiloEFlag.Key, true);
+					AddToDictionary(dizDbModel, profiloInseribile);
 				}
-				if (keyValuePair.Value != null)
+				if (profiloEFlag.Value != null)
 				{
-					cart_virtual insertableObject3 = LenghtChecker.GetInsertableObject(keyValuePair.Value, true);
-					AddToDictionary(dizDbModel, insertableObject3);
+					cart_virtual flagInseribile = LenghtChecker.GetInsertableObject(profiloEFlag.Value, true);
+					AddToDictionary(dizDbModel, flagInseribile);
 				}
-				List<cart_virtual> list2 = SetCartVirtual(paziente);
-				if (list2.Count > 0)
+				List<cart_virtual> righeVirtual = SetCartVirtual(paziente);
+				if (righeVirtual.Count > 0)
 				{
-					foreach (cart_virtual item2 in list2)
+					foreach (cart_virtual rigaVirtual in righeVirtual)
 					{
-						cart_virtual insertableObject4 = LenghtChecker.GetInsertableObject(item2, true);
-						AddToDictionary(dizDbModel, insertableObject4);
+						cart_virtual rigaVirtualInseribile = LenghtChecker.GetInsertableObject(rigaVirtual, true);
+						AddToDictionary(dizDbModel, rigaVirtualInseribile);
 					}
 				}
 			}
@@ -1169,21 +1169,21 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		protected List<IPaziente> integraUsers(List<IPaziente> res, List<object> ids, MilleDbStorage storage)
 		{
-			ICriterion iCriterion = Restrictions.In("userid", DbType.String, ids);
-			List<users> list = storage.LoadData<users>(iCriterion, (string)null);
-			if (list != null)
+			ICriterion filtro = Restrictions.In("userid", DbType.String, ids);
+			List<users> utenti = storage.LoadData<users>(filtro, (string)null);
+			if (utenti != null)
 			{
-				foreach (users profilo in list)
+				foreach (users utente in utenti)
 				{
-					List<IPaziente> list2 = (from u in res
-						where u.IDTitolare != null && u.IDTitolare.IdStr == profilo.userid
+					List<IPaziente> pazientiDelTitolare = (from u in res
+						where u.IDTitolare != null && u.IDTitolare.IdStr == utente.userid
 						select u).ToList();
-					if (list2 != null && list2.Count > 0)
+					if (pazientiDelTitolare != null && pazientiDelTitolare.Count > 0)
 					{
-						foreach (IPaziente item in list2)
+						foreach (IPaziente paziente in pazientiDelTitolare)
 						{
-							item.CFTitolare = profilo.ut_cf;
-							item.CodiceRegionaleTitolare = profilo.codice_regionale;
+							paziente.CFTitolare = utente.ut_cf;
+							paziente.CodiceRegionaleTitolare = utente.codice_regionale;
 						}
 					}
 				}
@@ -1200,49 +1200,49 @@ namespace MilleBridge.Adapter.Abstract
 		{
 			try
 			{
-				ICriterion iCriterion = Restrictions.In("codice", DbType.String, ids);
-				List<cart_profilo> list = storage.LoadData<cart_profilo>(iCriterion, (string)null);
-				if (list != null)
+				ICriterion filtro = Restrictions.In("codice", DbType.String, ids);
+				List<cart_profilo> profili = storage.LoadData<cart_profilo>(filtro, (string)null);
+				if (profili != null)
 				{
-					foreach (cart_profilo profilo in list)
+					foreach (cart_profilo profilo in profili)
 					{
-						List<IPaziente> list2 = (from u in res
+						List<IPaziente> pazientiCorrispondenti = (from u in res
 							where u.IdMw != null && u.IdMw.IdStr == profilo.codice
 							select u).ToList();
-						if (list2 != null && list2.Count == 1)
+						if (pazientiCorrispondenti != null && pazientiCorrispondenti.Count == 1)
 						{
-							list2[0].StoriaClinica = profilo.wnote;
-							list2[0].GruppoSanguigno = profilo.pa_grsang;
-							list2[0].Etnicita = profilo.feno;
-							list2[0].Rh = profilo.pa_rh;
-							list2[0].NoteEmergenza = profilo.nl_emergenza_short;
-							list2[0].EsamiDonna = new EsamiFemminili();
-							list2[0].EsamiDonna.EtaMenarca = profilo.pa_menarca.ToString();
+							pazientiCorrispondenti[0].StoriaClinica = profilo.wnote;
+							pazientiCorrispondenti[0].GruppoSanguigno = profilo.pa_grsang;
+							pazientiCorrispondenti[0].Etnicita = profilo.feno;
+							pazientiCorrispondenti[0].Rh = profilo.pa_rh;
+							pazientiCorrispondenti[0].NoteEmergenza = profilo.nl_emergenza_short;
+							pazientiCorrispondenti[0].EsamiDonna = new EsamiFemminili();
+							pazientiCorrispondenti[0].EsamiDonna.EtaMenarca = profilo.pa_menarca.ToString();
 							// A NULL column is not loaded into these numeric properties, so it reads
 							// as 0 here.
-							list2[0].EsamiDonna.EtaMenopausa = profilo.pa_menop.ToString();
-							list2[0].EsamiDonna.NumeroAborti = (int)profilo.pa_abspo;
-							list2[0].EsamiDonna.NumeroGravidanze = (int)profilo.pa_gravid;
-							list2[0].EsamiDonna.NumeroInterruzioniVolontarieGravidanza = (int)profilo.pa_ivg;
-							list2[0].OrganiMancanti = profilo.nl_organi_mancanti;
-							list2[0].CauseMenopausa = Utils.StringToCauseMenopausa(profilo.menopchir);
-							if (list2[0].Impianti == null)
+							pazientiCorrispondenti[0].EsamiDonna.EtaMenopausa = profilo.pa_menop.ToString();
+							pazientiCorrispondenti[0].EsamiDonna.NumeroAborti = (int)profilo.pa_abspo;
+							pazientiCorrispondenti[0].EsamiDonna.NumeroGravidanze = (int)profilo.pa_gravid;
+							pazientiCorrispondenti[0].EsamiDonna.NumeroInterruzioniVolontarieGravidanza = (int)profilo.pa_ivg;
+							pazientiCorrispondenti[0].OrganiMancanti = profilo.nl_organi_mancanti;
+							pazientiCorrispondenti[0].CauseMenopausa = Utils.StringToCauseMenopausa(profilo.menopchir);
+							if (pazientiCorrispondenti[0].Impianti == null)
 							{
-								list2[0].Impianti = new Dictionary<int, string>();
+								pazientiCorrispondenti[0].Impianti = new Dictionary<int, string>();
 							}
 							if (!string.IsNullOrWhiteSpace(profilo.nl_impianto1))
 							{
 								// Dictionary.Add throws if Impianti already holds these keys, and
 								// the catch then abandons the remaining profiles.
-								list2[0].Impianti.Add(1, profilo.nl_impianto1);
+								pazientiCorrispondenti[0].Impianti.Add(1, profilo.nl_impianto1);
 							}
 							if (!string.IsNullOrWhiteSpace(profilo.nl_impianto2))
 							{
-								list2[0].Impianti.Add(2, profilo.nl_impianto2);
+								pazientiCorrispondenti[0].Impianti.Add(2, profilo.nl_impianto2);
 							}
 							if (!string.IsNullOrWhiteSpace(profilo.nl_impianto3))
 							{
-								list2[0].Impianti.Add(3, profilo.nl_impianto3);
+								pazientiCorrispondenti[0].Impianti.Add(3, profilo.nl_impianto3);
 							}
 						}
 						else
@@ -1292,24 +1292,24 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		private Dictionary<string, string> getRowidCartVirtual(string codicePaziente, string item_id, List<string> sub_id, string virtual_id)
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> rowidPerSubId = new Dictionary<string, string>();
 			if (sub_id != null && sub_id.Count != 0)
 			{
 				try
 				{
-					ICriterion filterCriterion = Restrictions.And(Restrictions.Eq("codice", DbType.String, codicePaziente), Restrictions.Eq("virtual_id", DbType.String, virtual_id), Restrictions.Eq("item_id", DbType.String, item_id), Restrictions.In("virtual_sub_id", DbType.String, sub_id.ToList<object>()));
-					List<cart_virtual> list = Storage.LoadData<cart_virtual>(filterCriterion, (string)null);
-					if (list != null)
+					ICriterion filtro = Restrictions.And(Restrictions.Eq("codice", DbType.String, codicePaziente), Restrictions.Eq("virtual_id", DbType.String, virtual_id), Restrictions.Eq("item_id", DbType.String, item_id), Restrictions.In("virtual_sub_id", DbType.String, sub_id.ToList<object>()));
+					List<cart_virtual> righe = Storage.LoadData<cart_virtual>(filtro, (string)null);
+					if (righe != null)
 					{
-						foreach (cart_virtual item in list)
+						foreach (cart_virtual riga in righe)
 						{
-							if (dictionary.ContainsKey(item.virtual_sub_id))
+							if (rowidPerSubId.ContainsKey(riga.virtual_sub_id))
 							{
-								logger.Error("cart_virtual- trovato duplicato per virtual_sub_id '" + item.virtual_sub_id + "' per il paziente " + item.codice);
+								logger.Error("cart_virtual- trovato duplicato per virtual_sub_id '" + riga.virtual_sub_id + "' per il paziente " + riga.codice);
 							}
-							else if (!string.IsNullOrWhiteSpace(item.rowid))
+							else if (!string.IsNullOrWhiteSpace(riga.rowid))
 							{
-								dictionary.Add(item.virtual_sub_id, item.rowid);
+								rowidPerSubId.Add(riga.virtual_sub_id, riga.rowid);
 							}
 						}
 					}
@@ -1319,7 +1319,7 @@ namespace MilleBridge.Adapter.Abstract
 					logger.Error(this, ex);
 				}
 			}
-			return dictionary;
+			return rowidPerSubId;
 		}
 
 		/// <summary>
@@ -1329,31 +1329,31 @@ namespace MilleBridge.Adapter.Abstract
 		/// </summary>
 		private List<string> getExistingCartVirtualRowid(string codicePaziente, List<string> rowids)
 		{
-			List<string> list = new List<string>();
+			List<string> rowidEsistenti = new List<string>();
 			if (string.IsNullOrWhiteSpace(codicePaziente))
 			{
 				logger.Error("Codice paziente vuoto - impossibile estrarre");
-				return list;
+				return rowidEsistenti;
 			}
 			if (rowids == null || rowids.Count == 0)
 			{
-				return list;
+				return rowidEsistenti;
 			}
 			try
 			{
-				ICriterion filterCriterion = Restrictions.And(Restrictions.Eq("codice", DbType.String, codicePaziente), Restrictions.In("rowid", DbType.String, rowids.ToList<object>()));
-				List<cart_virtual> list2 = Storage.LoadData<cart_virtual>(filterCriterion, (string)null);
-				if (list2 != null)
+				ICriterion filtro = Restrictions.And(Restrictions.Eq("codice", DbType.String, codicePaziente), Restrictions.In("rowid", DbType.String, rowids.ToList<object>()));
+				List<cart_virtual> righe = Storage.LoadData<cart_virtual>(filtro, (string)null);
+				if (righe != null)
 				{
-					foreach (cart_virtual item in list2)
+					foreach (cart_virtual riga in righe)
 					{
-						if (list.Contains(item.rowid))
+						if (rowidEsistenti.Contains(riga.rowid))
 						{
-							logger.Error("cart_virtual- trovato duplicato per rowids '" + item.rowid + "' per il paziente " + item.codice);
+							logger.Error("cart_virtual- trovato duplicato per rowids '" + riga.rowid + "' per il paziente " + riga.codice);
 						}
-						else if (!string.IsNullOrWhiteSpace(item.rowid))
+						else if (!string.IsNullOrWhiteSpace(riga.rowid))
 						{
-							list.Add(item.rowid);
+							rowidEsistenti.Add(riga.rowid);
 						}
 					}
 				}
@@ -1362,7 +1362,7 @@ namespace MilleBridge.Adapter.Abstract
 			{
 				logger.Error(this, ex);
 			}
-			return list;
+			return rowidEsistenti;
 		}
 
 		/// <summary>
@@ -1374,8 +1374,8 @@ namespace MilleBridge.Adapter.Abstract
 		{
 			try
 			{
-				ICriterion left = Restrictions.In("codice", DbType.String, ids);
-				List<object> rowids = new List<object>
+				ICriterion filtroPazienti = Restrictions.In("codice", DbType.String, ids);
+				List<object> itemIdTessera = new List<object>
 				{
 					"team_codice_nazione",
 					"team_codice_identificativo_istit",
@@ -1383,82 +1383,82 @@ namespace MilleBridge.Adapter.Abstract
 					"team_data_scadenza",
 					"team_numero_tessera"
 				};
-				ICriterion lhs = Restrictions.Eq("virtual_id", DbType.String, "sys_option").And(Restrictions.Eq("virtual_sub_id", DbType.String, "sys").And(Restrictions.Like("item_id", "171209%").Or(Restrictions.In("item_id", DbType.String, rowids))));
-				ICriterion rhs = Restrictions.Eq("virtual_id", DbType.String, "identificativo_privato");
-				ICriterion rhs2 = Restrictions.Or(lhs, rhs);
-				ICriterion filterCriterion = Restrictions.And(left, rhs2);
-				List<cart_virtual> list = storage.LoadData<cart_virtual>(filterCriterion, (string)null);
-				if (list != null)
+				ICriterion filtroOpzioniSys = Restrictions.Eq("virtual_id", DbType.String, "sys_option").And(Restrictions.Eq("virtual_sub_id", DbType.String, "sys").And(Restrictions.Like("item_id", "171209%").Or(Restrictions.In("item_id", DbType.String, itemIdTessera))));
+				ICriterion filtroIdentificativi = Restrictions.Eq("virtual_id", DbType.String, "identificativo_privato");
+				ICriterion filtroTipoRiga = Restrictions.Or(filtroOpzioniSys, filtroIdentificativi);
+				ICriterion filtro = Restrictions.And(filtroPazienti, filtroTipoRiga);
+				List<cart_virtual> righe = storage.LoadData<cart_virtual>(filtro, (string)null);
+				if (righe != null)
 				{
-					foreach (cart_virtual virtuale in list)
+					foreach (cart_virtual virtuale in righe)
 					{
-						List<IPaziente> list2 = (from u in res
+						List<IPaziente> pazientiCorrispondenti = (from u in res
 							where u.IdMw != null && u.IdMw.IdStr == virtuale.codice
 							select u).ToList();
-						if (list2 == null || list2.Count != 1)
+						if (pazientiCorrispondenti == null || pazientiCorrispondenti.Count != 1)
 						{
 							logger.Warn("cart_virtual " + virtuale.rowid + " non associata");
 							continue;
 						}
 						if (virtuale.item_id == "identificativo")
 						{
-							if (list2[0].IdentificativoEsterno == null)
+							if (pazientiCorrispondenti[0].IdentificativoEsterno == null)
 							{
-								list2[0].IdentificativoEsterno = new Dictionary<string, string>();
+								pazientiCorrispondenti[0].IdentificativoEsterno = new Dictionary<string, string>();
 							}
 							// The first identifier for a key wins and later duplicates are only
 							// logged. A null valore makes ToString throw.
-							if (!list2[0].IdentificativoEsterno.ContainsKey(virtuale.virtual_sub_id.ToString()))
+							if (!pazientiCorrispondenti[0].IdentificativoEsterno.ContainsKey(virtuale.virtual_sub_id.ToString()))
 							{
-								list2[0].IdentificativoEsterno.Add(virtuale.virtual_sub_id.ToString(), virtuale.valore.ToString());
+								pazientiCorrispondenti[0].IdentificativoEsterno.Add(virtuale.virtual_sub_id.ToString(), virtuale.valore.ToString());
 							}
 							else
 							{
-								logger.Error("Trovato identificativo duplicato sul paziente '" + list2[0].IdMw.IdStr + "' con chiave '" + virtuale.virtual_sub_id + "'");
+								logger.Error("Trovato identificativo duplicato sul paziente '" + pazientiCorrispondenti[0].IdMw.IdStr + "' con chiave '" + virtuale.virtual_sub_id + "'");
 							}
 							continue;
 						}
 						if (virtuale.item_id == "171209R")
 						{
-							if (list2[0].Residenza == null)
+							if (pazientiCorrispondenti[0].Residenza == null)
 							{
-								list2[0].Residenza = new Indirizzo();
+								pazientiCorrispondenti[0].Residenza = new Indirizzo();
 							}
-							list2[0].Residenza.Via = chooseValue(list2[0].Residenza.Via, virtuale.valore, 23);
+							pazientiCorrispondenti[0].Residenza.Via = chooseValue(pazientiCorrispondenti[0].Residenza.Via, virtuale.valore, 23);
 							continue;
 						}
 						if (virtuale.item_id == "171209D")
 						{
-							if (list2[0].Domicilio == null)
+							if (pazientiCorrispondenti[0].Domicilio == null)
 							{
-								list2[0].Domicilio = new Indirizzo();
+								pazientiCorrispondenti[0].Domicilio = new Indirizzo();
 							}
-							list2[0].Domicilio.Via = chooseValue(list2[0].Domicilio.Via, virtuale.valore, 23);
+							pazientiCorrispondenti[0].Domicilio.Via = chooseValue(pazientiCorrispondenti[0].Domicilio.Via, virtuale.valore, 23);
 							continue;
 						}
 						if (virtuale.item_id == "171209E")
 						{
 							// Overflow email is applied only when the column email is non-empty,
 							// which chooseValue would require anyway.
-							if (!string.IsNullOrEmpty(list2[0].Email))
+							if (!string.IsNullOrEmpty(pazientiCorrispondenti[0].Email))
 							{
-								list2[0].Email = chooseValue(list2[0].Email, virtuale.valore, 38);
+								pazientiCorrispondenti[0].Email = chooseValue(pazientiCorrispondenti[0].Email, virtuale.valore, 38);
 							}
 							continue;
 						}
 						if (virtuale.item_id == "171209C")
 						{
-							list2[0].Cognome = chooseValue(list2[0].Cognome, virtuale.valore, 28);
+							pazientiCorrispondenti[0].Cognome = chooseValue(pazientiCorrispondenti[0].Cognome, virtuale.valore, 28);
 							continue;
 						}
 						if (virtuale.item_id == "171209N")
 						{
-							list2[0].Nome = chooseValue(list2[0].Nome, virtuale.valore, 18);
+							pazientiCorrispondenti[0].Nome = chooseValue(pazientiCorrispondenti[0].Nome, virtuale.valore, 18);
 							continue;
 						}
 						if (virtuale.item_id == "team_numero_tessera")
 						{
-							list2[0].CodiceTesseraSanitaria = virtuale.valore;
+							pazientiCorrispondenti[0].CodiceTesseraSanitaria = virtuale.valore;
 							continue;
 						}
 						if (virtuale.item_id == "team_data_scadenza")
@@ -1470,7 +1470,7 @@ namespace MilleBridge.Adapter.Abstract
 							// Dates in another format are ignored and leave the expiry unset.
 							try
 							{
-								list2[0].ScadenzaTesseraSantiaria = DateTime.ParseExact(virtuale.valore, "yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
+								pazientiCorrispondenti[0].ScadenzaTesseraSantiaria = DateTime.ParseExact(virtuale.valore, "yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
 							}
 							catch
 							{
@@ -1479,18 +1479,18 @@ namespace MilleBridge.Adapter.Abstract
 						}
 						if (virtuale.item_id == "team_codice_identificativo_perso")
 						{
-							list2[0].IdentificativoPersonaleTessera = virtuale.valore;
+							pazientiCorrispondenti[0].IdentificativoPersonaleTessera = virtuale.valore;
 							continue;
 						}
 						if (virtuale.item_id == "team_codice_identificativo_istit")
 						{
-							list2[0].IdentificativoIstituzioneTessera = virtuale.valore;
+							pazientiCorrispondenti[0].IdentificativoIstituzioneTessera = virtuale.valore;
 							continue;
 						}
 						// Both the camel-case and the underscore item ids are accepted.
 						if (virtuale.item_id == "teamCodiceNazione" || virtuale.item_id == "team_codice_nazione")
 						{
-							list2[0].CodiceNazioneTessera = virtuale.valore;
+							pazientiCorrispondenti[0].CodiceNazioneTessera = virtuale.valore;
 						}
 					}
 				}
@@ -1508,22 +1508,22 @@ namespace MilleBridge.Adapter.Abstract
 			{
 				// The underscore is escaped, so only cod_ese values beginning with a literal "_"
 				// match. Substring(1) then removes that prefix.
-				ICriterion iCriterion = Restrictions.In("codice", DbType.String, ids).And(Restrictions.Like("cod_ese", "\\_%"));
-				List<cart_paz_ese> list = storag.LoadData<cart_paz_ese>(iCriterion, (string)null);
-				if (list != null)
+				ICriterion filtro = Restrictions.In("codice", DbType.String, ids).And(Restrictions.Like("cod_ese", "\\_%"));
+				List<cart_paz_ese> righeEsenzione = storag.LoadData<cart_paz_ese>(filtro, (string)null);
+				if (righeEsenzione != null)
 				{
-					foreach (cart_paz_ese profilo in list)
+					foreach (cart_paz_ese esenzione in righeEsenzione)
 					{
-						List<IPaziente> list2 = (from u in res
-							where u.IdMw != null && u.IdMw.IdStr == profilo.codice
+						List<IPaziente> pazientiCorrispondenti = (from u in res
+							where u.IdMw != null && u.IdMw.IdStr == esenzione.codice
 							select u).ToList();
-						if (list2 != null && list2.Count == 1 && !string.IsNullOrWhiteSpace(profilo.cod_ese))
+						if (pazientiCorrispondenti != null && pazientiCorrispondenti.Count == 1 && !string.IsNullOrWhiteSpace(esenzione.cod_ese))
 						{
-							list2[0].DettaglioConvenzione = Utils.ConvertTipoAssistito(profilo.cod_ese.Substring(1));
+							pazientiCorrispondenti[0].DettaglioConvenzione = Utils.ConvertTipoAssistito(esenzione.cod_ese.Substring(1));
 						}
 						else
 						{
-							logger.Warn("cart_paz_ese " + profilo.rowid + " non associata");
+							logger.Warn("cart_paz_ese " + esenzione.rowid + " non associata");
 						}
 					}
 				}
@@ -1543,22 +1543,22 @@ namespace MilleBridge.Adapter.Abstract
 		{
 			try
 			{
-				ICriterion iCriterion = Restrictions.In("codice", DbType.String, ids).And(Restrictions.Eq("tipo", DbType.String, "SOLE_mmg_1"));
-				List<autorizzazioni> list = storag.LoadData<autorizzazioni>(iCriterion, (string)null);
-				if (list != null)
+				ICriterion filtro = Restrictions.In("codice", DbType.String, ids).And(Restrictions.Eq("tipo", DbType.String, "SOLE_mmg_1"));
+				List<autorizzazioni> consensi = storag.LoadData<autorizzazioni>(filtro, (string)null);
+				if (consensi != null)
 				{
-					foreach (autorizzazioni profilo in list)
+					foreach (autorizzazioni consenso in consensi)
 					{
-						List<IPaziente> list2 = (from u in res
-							where u.IdMw != null && u.IdMw.IdStr == profilo.codice
+						List<IPaziente> pazientiCorrispondenti = (from u in res
+							where u.IdMw != null && u.IdMw.IdStr == consenso.codice
 							select u).ToList();
-						if (list2 != null && list2.Count == 1)
+						if (pazientiCorrispondenti != null && pazientiCorrispondenti.Count == 1)
 						{
-							list2[0].LivelloPrivacySole = Utils.ConvertPrivacySole(profilo.attivata);
+							pazientiCorrispondenti[0].LivelloPrivacySole = Utils.ConvertPrivacySole(consenso.attivata);
 						}
 						else
 						{
-							logger.Warn("autorizzazioni non associata per paziente " + profilo.codice);
+							logger.Warn("autorizzazioni non associata per paziente " + consenso.codice);
 						}
 					}
 				}
