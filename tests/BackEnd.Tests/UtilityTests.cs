@@ -98,8 +98,8 @@ namespace BackEnd.Tests
             Assert.ThrowsAny<SystemException>(() => Tools.DecompressData(Encoding.UTF8.GetBytes("non compresso")));
         }
 
-        // Tools.GetSoapBody: an envelope with an empty Body
-        // threw NullReferenceException; with the mend it gives "" (and a Body with content still gives it).
+        // Tools.GetSoapBody: an envelope with an empty Body gives "" (it threw NullReferenceException),
+        // and a Body with content still gives that content.
         [Fact]
         public void SoapBodyOfEnvelopeWithEmptyBodyIsEmpty()
         {
