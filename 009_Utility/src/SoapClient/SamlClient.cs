@@ -368,8 +368,8 @@ namespace Utility.SoapClient
 
         private RSACryptoServiceProvider GetCryptoProvider(string certificateToEncryptPwd_filename)
         {
-            X509Certificate2 x2 = new X509Certificate2(certificateToEncryptPwd_filename); // constructs new X509Certificate from file
-            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)x2.PublicKey.Key;
+            X509Certificate2 certificate = new X509Certificate2(certificateToEncryptPwd_filename); // constructs new X509Certificate from file
+            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)certificate.PublicKey.Key;
             return rsa;
         }
 
@@ -417,17 +417,17 @@ namespace Utility.SoapClient
             result.AppendLine("<soap:Header xmlns:wsa=\"http://www.w3.org/2005/08/addressing\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.w3.org/2005/08/addressing ws-addr.xsd\">");
             result.AppendLine("<wsa:Action>urn:rve:UpdatePasswordRequest</wsa:Action>");
             result.AppendLine("<wsa:MessageID></wsa:MessageID>");
-            result.AppendLine("<wsse:Security xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecuritysecext-1.0.xsd oasis-200401-wss-wssecurity-secext-1.0.xsd\">");
+            result.AppendLine("<wsse:Security xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd oasis-200401-wss-wssecurity-secext-1.0.xsd\">");
             result.AppendLine("<wsse:UsernameToken xmlns:utp=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\">");
             result.AppendLine("<wsse:Username></wsse:Username>");
             result.AppendLine("<wsse:Password Type=\"rve:PasswordEncrypted\"></wsse:Password>");
             result.AppendLine("<wsse:Nonce></wsse:Nonce>");
             result.AppendLine("<utp:Created></utp:Created>");
-            result.AppendLine("<rve-h:NewPassword xmlns:rve-h=\"urn:rve:2013:rve-header\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"urn:rve:2013:rve-header rve-header.xsd\"></rve-h:NewPassword>");
+            result.AppendLine("<rve-h:NewPassword xmlns:rve-h=\"urn:rve:2013:rve-header\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"urn:rve:2013:rve-header rve-header.xsd\"></rve-h:NewPassword>");
             result.AppendLine("</wsse:UsernameToken>");
             result.AppendLine("</wsse:Security>");
             result.AppendLine("</soap:Header>");
-            result.AppendLine("<soap:Body xmlns:rve-b=\"urn:rve:2013:rve-body\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"urn:rve:2013:rve-body rve-body.xsd\">");
+            result.AppendLine("<soap:Body xmlns:rve-b=\"urn:rve:2013:rve-body\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"urn:rve:2013:rve-body rve-body.xsd\">");
             result.AppendLine("<rve-b:UpdatePasswordRequest/>");
             result.AppendLine("</soap:Body>");
             result.AppendLine("</soap:Envelope>");

@@ -748,7 +748,7 @@ namespace Utility.SoapClient
 
                     for (int i = 0; i < mimeHeadAndSoap.Count; i++)
                     {
-                        string soapOrMime = (string)mimeHeadAndSoap[i];
+                        string soapOrMime = mimeHeadAndSoap[i];
                         int startSoapResponse = soapOrMime.IndexOf("<?xml");
 
                         if (startSoapResponse < 0)
@@ -773,7 +773,7 @@ namespace Utility.SoapClient
                         {
                             if (i == soapResponseIndex)
                                 continue;
-                            string ddd = mimeHeadAndSoap[i];
+                            string part = mimeHeadAndSoap[i];
                             foreach (string item in mimeHeadAndSoap)
                             {
                                 startIndex = item.IndexOf(idContent);
@@ -783,9 +783,9 @@ namespace Utility.SoapClient
                                 if (startIndex < 0)
                                     break;
                                 startIndex += 2;
-                                string m = item.Substring(startIndex);
-                                mimeHeadAndSoap[i] = ddd.Remove(referencedChildOfSoapResponseIndex, ddd.IndexOf(">", referencedChildOfSoapResponseIndex) - referencedChildOfSoapResponseIndex);
-                                mimeHeadAndSoap[i] = ddd.Insert(referencedChildOfSoapResponseIndex, m);
+                                string referencedBody = item.Substring(startIndex);
+                                mimeHeadAndSoap[i] = part.Remove(referencedChildOfSoapResponseIndex, part.IndexOf(">", referencedChildOfSoapResponseIndex) - referencedChildOfSoapResponseIndex);
+                                mimeHeadAndSoap[i] = part.Insert(referencedChildOfSoapResponseIndex, referencedBody);
                             }
                             // toglie intestazione
                             startIndex = mimeHeadAndSoap[i].IndexOf("\r\n\r\n");
@@ -806,7 +806,7 @@ namespace Utility.SoapClient
             {
                 LogHelper?.LogError(webEx.Message, webEx);
 
-                string ssss = webEx.Message;
+                string errorBody = webEx.Message;
                 //SALVO ECCEZIONE COMPLETA
                 if (webEx.Response != null)
                 {
@@ -814,10 +814,10 @@ namespace Utility.SoapClient
                     {
                         using (StreamReader reader = new StreamReader(webEx.Response.GetResponseStream()))
                         {
-                            ssss = reader.ReadToEnd();
+                            errorBody = reader.ReadToEnd();
                             try
                             {
-                                LogHelper?.LogResponse(ssss, idServiceForLog + "_EXCEPTION_STREAM", ".xml");
+                                LogHelper?.LogResponse(errorBody, idServiceForLog + "_EXCEPTION_STREAM", ".xml");
                             }
                             catch
                             { }
@@ -828,7 +828,7 @@ namespace Utility.SoapClient
                     }
                 }
 
-                results = !"undefined".Equals(ssss) ? ssss : webEx.Message;
+                results = !"undefined".Equals(errorBody) ? errorBody : webEx.Message;
 
                 // TEST
                 if (thrownExceptionOnWebException)
@@ -1042,7 +1042,7 @@ namespace Utility.SoapClient
 
                     for (int i = 0; i < mimeHeaderAndSoapAndOtherMimeElement.Count; i++)
                     {
-                        string soapOrMime = (string)mimeHeaderAndSoapAndOtherMimeElement[i];
+                        string soapOrMime = mimeHeaderAndSoapAndOtherMimeElement[i];
                         int startSoapResponse = soapOrMime.IndexOf("<?xml");
 
                         if (startSoapResponse < 0)
@@ -1066,7 +1066,7 @@ namespace Utility.SoapClient
             }
             catch (WebException webEx)
             {
-                String results1 = webEx.Message;
+                String errorBody = webEx.Message;
                 //SALVO ECCEZIONE COMPLETA
                 if (webEx.Response != null)
                 {
@@ -1074,13 +1074,13 @@ namespace Utility.SoapClient
                     {
                         using (StreamReader reader = new StreamReader(webEx.Response.GetResponseStream()))
                         {
-                            results1 = reader.ReadToEnd();
+                            errorBody = reader.ReadToEnd();
                         }
                     }
                     catch
                     { }
                 }
-                results = results1;
+                results = errorBody;
 
             }
             catch (Exception ex)
@@ -1140,7 +1140,7 @@ namespace Utility.SoapClient
 
                     for (int i = 0; i < mimeHeaderAndSoapAndOtherMimeElement.Count; i++)
                     {
-                        string soapOrMime = (string)mimeHeaderAndSoapAndOtherMimeElement[i];
+                        string soapOrMime = mimeHeaderAndSoapAndOtherMimeElement[i];
                         int startSoapResponse = soapOrMime.IndexOf("<?xml");
 
                         if (startSoapResponse < 0)
@@ -1166,7 +1166,7 @@ namespace Utility.SoapClient
             {
                 LogHelper?.LogError(webEx.Message, webEx);
 
-                string results1 = webEx.Message;
+                string errorBody = webEx.Message;
                 //SALVO ECCEZIONE COMPLETA
                 if (webEx.Response != null)
                 {
@@ -1174,13 +1174,13 @@ namespace Utility.SoapClient
                     {
                         using (StreamReader reader = new StreamReader(webEx.Response.GetResponseStream()))
                         {
-                            results1 = reader.ReadToEnd();
+                            errorBody = reader.ReadToEnd();
                         }
                     }
                     catch
                     { }
                 }
-                results = results1;
+                results = errorBody;
 
             }
             catch (Exception ex)
@@ -2238,9 +2238,9 @@ namespace Utility.SoapClient
 
             string s = Encoding.UTF8.GetString(mimePartBinaryHeader);
 
-            string[] array1 = s.Split("\n\r".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] headerLines = s.Split("\n\r".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (string item in array1)
+            foreach (string item in headerLines)
             {
                 headerFieldName = item.Substring(0, item.IndexOf(":"));
                 returnValue.Add(headerFieldName);
@@ -2282,7 +2282,7 @@ namespace Utility.SoapClient
             var fileExtension =
                 string.IsNullOrWhiteSpace(contentType) ? ".xml" :
                     string.Equals(contentType, "application/xml", StringComparison.CurrentCultureIgnoreCase) ? ".xml" :
-                    contentType.Contains("pkcs7") ? ".pxcs7" :
+                    contentType.Contains("pkcs7") ? ".p7m" :
                     string.Equals(contentType.Replace(" ", ""), "application/pdf+text/x-cda-r2+xml", StringComparison.CurrentCultureIgnoreCase) ? ".pdf" :
                         ".xml";
 

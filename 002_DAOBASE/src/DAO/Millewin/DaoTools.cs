@@ -674,7 +674,7 @@ namespace DAO.Millewin
                     documentXdom.LoadXml(document);
                     XmlNamespaceManager nsmgr = new XmlNamespaceManager(documentXdom.NameTable);
                     nsmgr.AddNamespace("dns", "urn:hl7-org:v3");
-                    nsmgr.AddNamespace("xsi", "http://www.w3.org/2001/XMLSchemainstance");
+                    nsmgr.AddNamespace("xsi", "http://www.w3.org/2001/XMLSchema-instance");
                     string docElement = "dns:" + documentXdom.DocumentElement.Name;
                     docCode = MilleCommons.GetValue(documentXdom, nsmgr, docElement + "/dns:code/@code");
                     string id_root = MilleCommons.GetValue(documentXdom, nsmgr, docElement + "/" + "dns:id/@root");
