@@ -109,17 +109,17 @@ namespace MilleBridge
                 c.CommandText = query;
                 if (Convert.ToBoolean(c.ExecuteScalar()))
                 {
-                    using (DbCommand c1 = connection.CreateCommand())
+                    using (DbCommand checkFunctionCmd = connection.CreateCommand())
                     {
                         query = @"SELECT exists(select 1 from pg_proc where proname = 'aggiorna_users')";
-                        c1.CommandText = query;
-                        if (Convert.ToBoolean(c1.ExecuteScalar()))
+                        checkFunctionCmd.CommandText = query;
+                        if (Convert.ToBoolean(checkFunctionCmd.ExecuteScalar()))
                         {
-                            using (DbCommand c2 = connection.CreateCommand())
+                            using (DbCommand refreshCmd = connection.CreateCommand())
                             {
                                 query = @"SELECT aggiorna_users()";
-                                c2.CommandText = query;
-                                int n = c2.ExecuteNonQuery();
+                                refreshCmd.CommandText = query;
+                                refreshCmd.ExecuteNonQuery();
                                 return true;
                             }
                         }
@@ -146,26 +146,26 @@ namespace MilleBridge
                 }
                 else
                 {
-                    using (DbCommand c1 = connection.CreateCommand())
+                    using (DbCommand findTableCmd = connection.CreateCommand())
                     {
                         // With no relnamespace filter this matches a quadro_users table in any
                         // schema, the permanent one included.
                         query = @"SELECT EXISTS (SELECT 1 FROM pg_class WHERE relkind='r' AND relname='quadro_users' )";
-                        c1.CommandText = query;
-                        if (Convert.ToBoolean(c1.ExecuteScalar()))
+                        findTableCmd.CommandText = query;
+                        if (Convert.ToBoolean(findTableCmd.ExecuteScalar()))
                         {
-                            using (DbCommand c2 = connection.CreateCommand())
+                            using (DbCommand readCorniceCmd = connection.CreateCommand())
                             {
                                 string cornice;
                                 // Only the row with the highest versione is used. If the table is
                                 // empty, Convert.ToString(null) gives an empty string and the
                                 // setup stops.
                                 query = @"SELECT cornice FROM quadro_users ORDER BY versione DESC LIMIT 1";
-                                c2.CommandText = query;
-                                cornice = Convert.ToString(c2.ExecuteScalar());
+                                readCorniceCmd.CommandText = query;
+                                cornice = Convert.ToString(readCorniceCmd.ExecuteScalar());
                                 if (cornice.Length > 0)
                                 {
-                                    using (DbCommand c3 = connection.CreateCommand())
+                                    using (DbCommand createTempCmd = connection.CreateCommand())
                                     {
                                         cornice = "CRYPT_PREFIX_PLACEHOLDER" + cornice + "CRYPT_SUFFIX_PLACEHOLDER";
                                         // The temporary table has the same name, so for the rest
@@ -173,32 +173,32 @@ namespace MilleBridge
                                         // rather than to public.quadro_users. For that reason it
                                         // must be created before the INSERT below.
                                         query = "CREATE TEMPORARY TABLE IF NOT EXISTS quadro_users (LIKE public.quadro_users INCLUDING DEFAULTS )";
-                                        c3.CommandText = query;
-                                        c3.ExecuteNonQuery();
-                                        using (DbCommand c4 = connection.CreateCommand())
+                                        createTempCmd.CommandText = query;
+                                        createTempCmd.ExecuteNonQuery();
+                                        using (DbCommand insertCorniceCmd = connection.CreateCommand())
                                         {
-                                            DbParameter p = c4.CreateParameter();
+                                            DbParameter p = insertCorniceCmd.CreateParameter();
                                             // The single row always gets versione 1, whatever
                                             // version it was read from.
                                             query = "INSERT INTO quadro_users(versione,cornice) VALUES(1,@cornice)";
                                             p.ParameterName = "@cornice";
                                             p.Value = cornice;
-                                            c4.Parameters.Add(p);
-                                            c4.CommandText = query;
-                                            c4.ExecuteNonQuery();
-                                            using (DbCommand c5 = connection.CreateCommand())
+                                            insertCorniceCmd.Parameters.Add(p);
+                                            insertCorniceCmd.CommandText = query;
+                                            insertCorniceCmd.ExecuteNonQuery();
+                                            using (DbCommand checkPrepCmd = connection.CreateCommand())
                                             {
                                                 // Preparation is skipped without error if the
                                                 // function does not exist in the database.
                                                 query = @"SELECT exists(select 1 from pg_proc where proname = 'prepara_ambiente_crypt')";
-                                                c5.CommandText = query;
-                                                if (Convert.ToBoolean(c5.ExecuteScalar()))
+                                                checkPrepCmd.CommandText = query;
+                                                if (Convert.ToBoolean(checkPrepCmd.ExecuteScalar()))
                                                 {
-                                                    using (DbCommand c6 = connection.CreateCommand())
+                                                    using (DbCommand prepCmd = connection.CreateCommand())
                                                     {
                                                         query = @"SELECT prepara_ambiente_crypt()";
-                                                        c6.CommandText = query;
-                                                        int n = c6.ExecuteNonQuery();
+                                                        prepCmd.CommandText = query;
+                                                        prepCmd.ExecuteNonQuery();
                                                         return true;
                                                     }
                                                 }

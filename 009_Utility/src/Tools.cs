@@ -1315,7 +1315,7 @@ namespace Utility
         if (Char.IsLetter(input[i]) || Char.IsDigit(input[i]))
         {
           int keyIndex = (i - nonAlphaCount) % key.Length;
-          int k = ((int)key[keyIndex]) - base7;
+          int k = key[keyIndex] - base7;
           k = encipher ? k : -k;
           char ch;
 
@@ -1347,23 +1347,23 @@ namespace Utility
       string encodedCfPaziente;
 
       // Gets the seventh character of cfPaziente
-      string str1 = cfPaziente.Substring(6, 1);
+      string seventhChar = cfPaziente.Substring(6, 1);
 
       // If the string isn't a numeric make it be one so the string won't start with a non-numeric char
-      if (!Utility.GenericUtils.IsNumeric(str1))
-        str1 = "1";
+      if (!Utility.GenericUtils.IsNumeric(seventhChar))
+        seventhChar = "1";
 
       // remove the seventh char
       encodedCfPaziente = cfPaziente.Remove(6, 1);
 
       encodedCfPaziente = Encipher(encodedCfPaziente, cfMedico);
 
-      // merge again str1 and (cfPaziente with removed char)
-      encodedCfPaziente = str1 + encodedCfPaziente;
+      // merge again seventhChar and (cfPaziente with removed char)
+      encodedCfPaziente = seventhChar + encodedCfPaziente;
 
-      string crypted = decodeCfPaziente(encodedCfPaziente, cfMedico);
+      string decodedCfPaziente = decodeCfPaziente(encodedCfPaziente, cfMedico);
 
-      if (!crypted.Equals(cfPaziente))
+      if (!decodedCfPaziente.Equals(cfPaziente))
       {
         throw new Exception("errore decifrando il codice fiscale");
       }
@@ -1376,7 +1376,7 @@ namespace Utility
       string decodedCfPaziente;
 
       // extract the first char
-      string str1 = cfPaziente.Substring(0, 1);
+      string firstChar = cfPaziente.Substring(0, 1);
 
       // get decisive part of CF
       decodedCfPaziente = cfPaziente.Remove(0, 1);
@@ -1384,7 +1384,7 @@ namespace Utility
       decodedCfPaziente = Decipher(decodedCfPaziente, cfMedico);
 
       // merge surely-numeric first char with code fiscale
-      decodedCfPaziente = decodedCfPaziente.Insert(6, str1);
+      decodedCfPaziente = decodedCfPaziente.Insert(6, firstChar);
 
       return decodedCfPaziente;
     }

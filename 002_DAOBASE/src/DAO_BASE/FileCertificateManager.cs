@@ -74,8 +74,7 @@ namespace DAO_BASE
                 return null;
             }
 
-            X509Certificate2 cert = new X509Certificate2(path);
-            return cert;
+            return new X509Certificate2(path);
         }
         /// <summary>
         /// Loads the password-protected certificate file {keyName} from the application directory; region and asl are ignored.

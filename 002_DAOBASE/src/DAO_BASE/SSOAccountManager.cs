@@ -327,8 +327,7 @@ namespace DAO_BASE
 
             string[] scopes = new[] { "openid", "offline_access", ScopeUrl };
             string userName = "";
-            string redirectUri = RedirectUri;
-            IPublicClientApplication app = App(ClientId, AuthoritySignIn, redirectUri);
+            IPublicClientApplication app = App(ClientId, AuthoritySignIn, RedirectUri);
 
             var accounts = app.GetAccountsAsync().Result;
             AuthenticationResult result = null;
@@ -639,7 +638,7 @@ namespace DAO_BASE
 
             try
             {
-                ServicePointManager.ServerCertificateValidationCallback = delegate (object sss, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
@@ -692,7 +691,7 @@ namespace DAO_BASE
 
             try
             {
-                ServicePointManager.ServerCertificateValidationCallback = delegate (object sss, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
@@ -736,7 +735,7 @@ namespace DAO_BASE
                 UserAccount account = new UserAccount(firstName, fiscalCode, lastName, password, username);
                 string json = JsonConvert.SerializeObject(new UserAccount(firstName, fiscalCode, lastName, "***", username));
 
-                ServicePointManager.ServerCertificateValidationCallback = delegate (object sss, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
@@ -784,7 +783,7 @@ namespace DAO_BASE
 
             try
             {
-                ServicePointManager.ServerCertificateValidationCallback = delegate (object sss, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
@@ -828,10 +827,10 @@ namespace DAO_BASE
 
             try
             {
-                var obj = new { password, controlCode, username };
+                var requestBody = new { password, controlCode, username };
                 string json = JsonConvert.SerializeObject(new { password = "***", controlCode = "***", username });
 
-                ServicePointManager.ServerCertificateValidationCallback = delegate (object sss, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
@@ -850,7 +849,7 @@ namespace DAO_BASE
                 request.Method = Method.Put;
                 request.Resource = "user";
                 request.RequestFormat = DataFormat.Json;
-                request.AddBody(obj);
+                request.AddBody(requestBody);
 
                 LogHelper?.LogDebug("CreateUser - Url : " + client.Options.BaseUrl + request.Resource);
                 LogHelper?.LogDebug("CreateUser - Request : " + json);
@@ -883,7 +882,7 @@ namespace DAO_BASE
 
             try
             {       
-                ServicePointManager.ServerCertificateValidationCallback = delegate (object sss, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
@@ -982,8 +981,7 @@ namespace DAO_BASE
             s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
 
             var byteArray = Convert.FromBase64String(s);
-            var decoded = System.Text.Encoding.UTF8.GetString(byteArray, 0, byteArray.Count());
-            return decoded;
+            return System.Text.Encoding.UTF8.GetString(byteArray, 0, byteArray.Count());
         }
         #region Encryption
 
@@ -994,13 +992,13 @@ namespace DAO_BASE
             try
             {
                 var lines = strText.Split(new[] { "\n" }, StringSplitOptions.None);
-                foreach (var l in lines)
+                foreach (var line in lines)
                 {
-                    var s = l.Split(new[] { " ", "\t" }, StringSplitOptions.None);
-                    foreach (var a in s)
+                    var tokens = line.Split(new[] { " ", "\t" }, StringSplitOptions.None);
+                    foreach (var token in tokens)
                     {
-                        strSource = DecryptBlock(a, sDecrKey);
-                        strFinal = strFinal + (!string.IsNullOrEmpty(strSource) ? strSource : a) + " ";
+                        strSource = DecryptBlock(token, sDecrKey);
+                        strFinal = strFinal + (!string.IsNullOrEmpty(strSource) ? strSource : token) + " ";
                     }
                     strFinal += "\n";
                 }
