@@ -18,12 +18,12 @@ namespace MilleMessage
         public bool _isDataManagerToDisconnectOnClose = false;
         public string _eventualPostAction = string.Empty;
         private IconType _iconType = IconType.TIP;
-        private int _nextControlTop = CONTROLS_BOTTOM_PADDING; // left to 10 to avoid top scroll bar overlaps
+        private int _nextControlTop = CONTROL_SPACING; // left to 10 to avoid top scroll bar overlaps
         private int _nextControlTab = 0;
         private string _mwOptionHideThisMessage = string.Empty;
-        private int lblCountDown = 60;
-        private int btnCountDown = 60;
-        private int idBtnCountDown = 60;
+        private int labelSecondsLeft = 60;
+        private int buttonTicksLeft = 60;
+        private int countdownButtonIndex = 60;
         private System.ComponentModel.IContainer components = null;
         private readonly string NON_MANDATORY_FIELDS = "I dati non obbligatori possono eventualmente essere inseriti in un secondo momento dal menu di Millewin ";
         private readonly string MISSING_FIELDS = "I dati mancanti possono eventualmente essere inseriti in un secondo momento dal menu di Millewin ";
@@ -100,7 +100,7 @@ namespace MilleMessage
                 // Adds a blank row after the last control only when the overflow exceeds the
                 // padding. pnlBody.Height was already fixed above, so this enlarges only the
                 // scrollable content, not the panel.
-                if (newHeight > _MaxHeight + CONTROLS_BOTTOM_PADDING) AddLabel("");
+                if (newHeight > _MaxHeight + CONTROL_SPACING) AddLabel("");
                 // Shrinks the panel by exactly the overflow so the whole form fits within
                 // _MaxHeight. For example, a panel of 900 with newHeight 1100 and _MaxHeight 1000
                 // becomes 800, and the rest of the content is reached by scrolling.
@@ -208,7 +208,7 @@ namespace MilleMessage
                 Font = (bold | blueTitle) ? new Font(Font, FontStyle.Bold) : Font,
                 UseCompatibleTextRendering = true,
                 Location = new Point(0, _nextControlTop),
-                Padding = new Padding(0, String.IsNullOrWhiteSpace(text) ? 0 : CONTROLS_BOTTOM_PADDING, AUTO_SCROLL_MARGIN_WIDTH, blueTitle ? CONTROLS_BOTTOM_PADDING : 0),
+                Padding = new Padding(0, String.IsNullOrWhiteSpace(text) ? 0 : CONTROL_SPACING, AUTO_SCROLL_MARGIN_WIDTH, blueTitle ? CONTROL_SPACING : 0),
                 MaximumSize = new Size(pnlBody.Width - AUTO_SCROLL_MARGIN_WIDTH - 5, 0),
                 MinimumSize = new Size(pnlBody.Width - AUTO_SCROLL_MARGIN_WIDTH - 5, 0),
                 AutoSize = true
@@ -224,7 +224,7 @@ namespace MilleMessage
             // The report is keyed by the possibly justified text, so repeating a title overwrites
             // its entry instead of adding a second one.
             if (blueTitle & addBlueTitleToReport) _wizardEnqueuedReports[text] = new KeyValuePair<string, string>($"{text}:", "WZD_TITLE");
-            _nextControlTop += label.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += label.Height + CONTROL_SPACING;
         }
 
         private void AddTimeoutLabel(string text, int countDown, string requestedEndCountDownAction, bool justify = true)
@@ -247,7 +247,7 @@ namespace MilleMessage
             if (justify) text = label.Justify(5);
             try
             {
-                lblCountDown = countDown;
+                labelSecondsLeft = countDown;
                 Timer timer1 = new Timer();
                 timer1.Tick += (sender1, ex) => lblTextCountDown(label, text, requestedEndCountDownAction);
                 timer1.Interval = 1000;
@@ -269,16 +269,16 @@ namespace MilleMessage
         {
             // Every timeout label shares this one counter. A second AddTimeoutLabel resets it, and
             // each running timer decrements it, so keep one countdown per form.
-            lblCountDown--;
+            labelSecondsLeft--;
             // When the count reaches zero, the requested action runs before the form closes. Only
             // an exact match with zero ends the countdown.
-            if (lblCountDown == 0)
+            if (labelSecondsLeft == 0)
             {
                 ExecImmediateAction(requestedEndCountDownAction);
                 Close();
             }
             else
-                control.Text = text + "  " + convertSecondsToTimer(lblCountDown);
+                control.Text = text + "  " + convertSecondsToTimer(labelSecondsLeft);
 
         }
 
@@ -312,7 +312,7 @@ namespace MilleMessage
                 SizeMode = PictureBoxSizeMode.Zoom
             };
             pnlBody.Controls.Add(pb);
-            _nextControlTop += pb.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += pb.Height + CONTROL_SPACING;
         }
 
         private void AddRichTextBox(string text, int indent = 15, RichTextBoxScrollBars scrollBars = RichTextBoxScrollBars.Vertical, int controlHeigth = 0)
@@ -369,7 +369,7 @@ namespace MilleMessage
             // positive controlHeigth overrides the measured height.
             Size size = TextRenderer.MeasureText(date.Text, date.Font, date.Size, TextFormatFlags.WordBreak);
             date.Height = controlHeigth > 0 ? controlHeigth : size.Height + date.Padding.Top + date.Padding.Bottom; 
-            _nextControlTop += date.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += date.Height + CONTROL_SPACING;
         }
 
         private void AddCheckBoxToHideThisMessage(string mwOptionName)
@@ -379,7 +379,7 @@ namespace MilleMessage
             if (!String.IsNullOrWhiteSpace(mwOptionName))
             {
                 pnlHideThisMessage.Visible = true;
-                chkHideThisMessage.Left = (Width - chkHideThisMessage.Width) / 2 + CONTROLS_BOTTOM_PADDING;
+                chkHideThisMessage.Left = (Width - chkHideThisMessage.Width) / 2 + CONTROL_SPACING;
                 _mwOptionHideThisMessage = mwOptionName;
             }
         }
@@ -472,7 +472,7 @@ namespace MilleMessage
                     AutoSize = true
                 };
                 pnlBody.Controls.Add(labelControl);
-                left = labelControl.Left + labelControl.Width + CONTROLS_BOTTOM_PADDING;
+                left = labelControl.Left + labelControl.Width + CONTROL_SPACING;
                 ManageLinks(labelControl, links, false);
             }
             List<string> tagList = new List<string>();
@@ -498,7 +498,7 @@ namespace MilleMessage
                 CheckBox chk = new CheckBox()
                 {
                     TabIndex = _nextControlTab++,
-                    Location = new Point(thisControl.Left + thisControl.Width + CONTROLS_BOTTOM_PADDING, _nextControlTop),
+                    Location = new Point(thisControl.Left + thisControl.Width + CONTROL_SPACING, _nextControlTop),
                     Text = "mostra caratteri",
                     AutoSize = true
                 };
@@ -538,7 +538,7 @@ namespace MilleMessage
                 }
             };
             pnlBody.Controls.Add(thisControl);
-            _nextControlTop += thisControl.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += thisControl.Height + CONTROL_SPACING;
         }
 
         private void AddCheckBox(WizardAction actionType, string optionName, string label, bool defaultValue = false, string optionValueIfChecked = null, string optionValueIfNotChecked = null, bool showLabel = true, bool bold = false, bool indent = false, bool execActionIfUnchecked = true, Action<Control, bool> OnCheckedChanged = null)
@@ -586,7 +586,7 @@ namespace MilleMessage
                 }
             };
             pnlBody.Controls.Add(thisControl);
-            _nextControlTop += thisControl.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += thisControl.Height + CONTROL_SPACING;
         }
 
     }

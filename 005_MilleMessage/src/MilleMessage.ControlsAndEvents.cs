@@ -31,7 +31,7 @@ namespace MilleMessage
                 System.Windows.Forms.Label thisLabel = new System.Windows.Forms.Label { BackColor = pnlBody.BackColor, Text = label + ":", Font = bold ? new Font(this.Font, FontStyle.Bold) : this.Font, TextAlign = System.Drawing.ContentAlignment.MiddleRight, Location = new System.Drawing.Point(0, _nextControlTop), Padding = new Padding(0, 0, 0, 0), MinimumSize = new Size(200, 0), MaximumSize = new Size(200, 0), AutoSize = true };
 
                 pnlBody.Controls.Add(thisLabel);
-                labelWidth = thisLabel.Left + thisLabel.Width + CONTROLS_BOTTOM_PADDING;
+                labelWidth = thisLabel.Left + thisLabel.Width + CONTROL_SPACING;
             }
 
 
@@ -100,7 +100,7 @@ namespace MilleMessage
                 e.DrawFocusRectangle();
             };
 
-            _nextControlTop += thisControl.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += thisControl.Height + CONTROL_SPACING;
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace MilleMessage
             };
             // From here on the variable is the inner padding for the radios; the panel was already
             // sized with the outer 15.
-            panelHorizontalPadding = CONTROLS_BOTTOM_PADDING;
+            panelHorizontalPadding = CONTROL_SPACING;
 
             int locationY = 0;
             foreach (KeyValuePair<string, string> radioOption in optionValues)
@@ -202,7 +202,7 @@ namespace MilleMessage
 
             pnlBody.Controls.Add(thisControl);
 
-            _nextControlTop += thisControl.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += thisControl.Height + CONTROL_SPACING;
         }
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace MilleMessage
             {
                 System.Windows.Forms.Label thisLabel = new System.Windows.Forms.Label { BackColor = pnlBody.BackColor, Text = label + ":", Font = bold ? new Font(this.Font, FontStyle.Bold) : this.Font, TextAlign = System.Drawing.ContentAlignment.MiddleRight, Location = new System.Drawing.Point(0, _nextControlTop), Padding = new Padding(0, 0, 0, 0), MinimumSize = new Size(200, 0), MaximumSize = new Size(200, 0), AutoSize = true };
                 pnlBody.Controls.Add(thisLabel);
-                labelWidth = thisLabel.Left + thisLabel.Width + CONTROLS_BOTTOM_PADDING;
+                labelWidth = thisLabel.Left + thisLabel.Width + CONTROL_SPACING;
             }
 
             List<string> tagList = new List<string>();
@@ -282,7 +282,7 @@ namespace MilleMessage
 
             pnlBody.Controls.Add(thisControl);
 
-            _nextControlTop += thisControl.Height + CONTROLS_BOTTOM_PADDING;
+            _nextControlTop += thisControl.Height + CONTROL_SPACING;
         }
         #endregion basic controls
 
@@ -334,12 +334,12 @@ namespace MilleMessage
                 // The label is held at 200 pixels by its minimum and maximum size, so its width
                 // can be used before it is added. The box name "actionKey#fieldName" is how the
                 // boxes are found again when the value is assembled.
-                var thisControl = new System.Windows.Forms.TextBox() { TabIndex = _nextControlTab++, Name = $"{actionKey}#{fieldName}", Tag = tagList, Location = new System.Drawing.Point(lab.Width + CONTROLS_BOTTOM_PADDING, _nextControlTop), Width = isPassword ? 125 : 250, PasswordChar = isPassword ? '*' : '\0', BackColor = isRequired ? Color.Aquamarine : Color.White };
+                var thisControl = new System.Windows.Forms.TextBox() { TabIndex = _nextControlTab++, Name = $"{actionKey}#{fieldName}", Tag = tagList, Location = new System.Drawing.Point(lab.Width + CONTROL_SPACING, _nextControlTop), Width = isPassword ? 125 : 250, PasswordChar = isPassword ? '*' : '\0', BackColor = isRequired ? Color.Aquamarine : Color.White };
 
                 if (new string[] { "Password", "Pin" }.Contains(fieldName))
                 {
                     // aggiunta pulsante che inverte la visibilità dei caratteri immessi
-                    var chk = new System.Windows.Forms.CheckBox() { TabIndex = _nextControlTab++, Location = new System.Drawing.Point(thisControl.Left + thisControl.Width + CONTROLS_BOTTOM_PADDING, _nextControlTop), Text = "mostra caratteri", AutoSize = true };
+                    var chk = new System.Windows.Forms.CheckBox() { TabIndex = _nextControlTab++, Location = new System.Drawing.Point(thisControl.Left + thisControl.Width + CONTROL_SPACING, _nextControlTop), Text = "mostra caratteri", AutoSize = true };
                     chk.CheckedChanged += (sender, e) => thisControl.PasswordChar = chk.Checked ? '\0' : '*';
                     pnlBody.Controls.Add(chk);
                 }
@@ -379,7 +379,7 @@ namespace MilleMessage
                 pnlBody.Controls.Add(lab);
                 pnlBody.Controls.Add(thisControl);
 
-                _nextControlTop += thisControl.Height + CONTROLS_BOTTOM_PADDING;
+                _nextControlTop += thisControl.Height + CONTROL_SPACING;
             }
             string value = string.Join("§", fieldNames.Select(fn => $"{((pnlBody.Controls.Find($"{actionKey}#{fn}", false)).FirstOrDefault() as System.Windows.Forms.TextBox).Text}"));
             // Collapses an all-empty entry such as "§§" to an empty string so it counts as empty.
@@ -451,7 +451,7 @@ namespace MilleMessage
             btnNext.AutoSize = true;
             // AutoSize may change the width of Next, so Previous is placed again to its left with
             // the standard gap.
-            btnPrevious.Left = btnNext.Left - btnPrevious.Width - CONTROLS_BOTTOM_PADDING;
+            btnPrevious.Left = btnNext.Left - btnPrevious.Width - CONTROL_SPACING;
         }
 
         /// <summary>
@@ -473,7 +473,7 @@ namespace MilleMessage
                     Height = buttonHeight,
                     Width = buttonWidth,
                     Top = btnOk.Top,
-                    Left = (pnlCustomButtons.Width - ((buttonWidth * (d+1)) + (CONTROLS_BOTTOM_PADDING * (d+1)))),
+                    Left = (pnlCustomButtons.Width - ((buttonWidth * (d+1)) + (CONTROL_SPACING * (d+1)))),
                     Name = $"btn{d}",
                     TabIndex = d,
                     Text = btn.btnLabel,
@@ -491,8 +491,8 @@ namespace MilleMessage
                     // The countdown spec has the form "count_down=N|U". Example: "count_down=30|S"
                     // ticks every 1000 ms and labels the button "… tra 30 secondi". Any unit other
                     // than "S" ticks every 60000 ms, and only "M" prints "minuti".
-                    string[] btnCountDown = btn.btnCountDown.Split(new char[] { '=' });
-                    string btnOperation = btnCountDown[0];
+                    string[] countDownSpec = btn.btnCountDown.Split(new char[] { '=' });
+                    string btnOperation = countDownSpec[0];
                     switch (btnOperation)
                     {
                         case "count_down":
@@ -503,11 +503,11 @@ namespace MilleMessage
                                 // Only one countdown is tracked: a later count_down button
                                 // overwrites this index and the count. The index is set before
                                 // parsing, so it stays set even when the spec is malformed.
-                                idBtnCountDown = d;
+                                countdownButtonIndex = d;
 
-                                string[] splittedCountDownOption = btnCountDown[1].Split(new char[] { '|' });
+                                string[] splittedCountDownOption = countDownSpec[1].Split(new char[] { '|' });
 
-                                this.btnCountDown = Int32.Parse(splittedCountDownOption[0]);
+                                this.buttonTicksLeft = Int32.Parse(splittedCountDownOption[0]);
 
                                 Timer timer1 = new Timer();
                                 timer1.Tick += (sender1, e) => UpdateCountDownButton(btn.btnLabel, btn.btnTag, splittedCountDownOption[1]);
@@ -518,7 +518,7 @@ namespace MilleMessage
                                 allButtons[d].Disposed += (sender1, e) => {
                                     timer1.Dispose();
                                 };
-                                allButtons[d].Text = allButtons[d].Text + " tra " + this.btnCountDown.ToString() + (splittedCountDownOption[1].Equals("M") ? " minuti" : " secondi");
+                                allButtons[d].Text = allButtons[d].Text + " tra " + this.buttonTicksLeft.ToString() + (splittedCountDownOption[1].Equals("M") ? " minuti" : " secondi");
                             }
                             catch (Exception)
                             {

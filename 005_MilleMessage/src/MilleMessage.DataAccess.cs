@@ -34,8 +34,7 @@ namespace MilleMessage
         private KeyValuePair<WizardFieldRequirement, string> GetFirstFieldRequirement(Control control, params WizardFieldRequirement[] requirementTypes)
         {
             var tags = GetTagsWithFieldRequirement(control, requirementTypes);
-            var res = GetFieldRequirement(tags?.First());
-            return res;
+            return GetFieldRequirement(tags?.First());
         }
 
         /// <summary>
@@ -80,8 +79,7 @@ namespace MilleMessage
         #region GET CURRENT STATUS METHODS
         internal string REG_GetRegioneFromRegister()
         {
-            string regione = Utility.Tools.GetRegionCodeFromRegistry();
-            return regione;
+            return Utility.Tools.GetRegionCodeFromRegistry();
         }
         #endregion
 
@@ -283,8 +281,7 @@ namespace MilleMessage
 
         private Beans.IUser DB_GetCurrentUser()
         {
-            Beans.IUser res = _dataManager?.User;
-            return res;
+            return _dataManager?.User;
         }
 
         /// <summary>
@@ -337,7 +334,7 @@ namespace MilleMessage
                     Select(r => r.Replace("\"", string.Empty).Replace("\r", string.Empty)).ToList();
 
                     listaUtenti = listaUtenti.Where(
-                                     u => recentlyLoggedUserids.Contains(((Eu.Teltaza.MilleCommons.Beans.IId)u.IdMw).IdStr)
+                                     u => recentlyLoggedUserids.Contains(u.IdMw.IdStr)
                                      ).ToList(); ;
                 }
             }
@@ -347,8 +344,7 @@ namespace MilleMessage
 
         private string DB_GetOpzione(Beans.TipoOpzione type, string name)
         {
-            string res = _dataManager?.GetOpzione(type, name);
-            return res;
+            return _dataManager?.GetOpzione(type, name);
         }
 
         private void DB_SetOpzione(Beans.TipoOpzione type, string name, string value)

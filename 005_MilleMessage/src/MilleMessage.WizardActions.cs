@@ -677,8 +677,7 @@ namespace MilleMessage
         {
             // This assumes the Tag is a List<string>. It is only called on controls returned by
             // the lookups above.
-            var tags = ((List<string>)control.Tag).Where(tl => tl.StartsWith($"{requirementType}")).ToList();
-            return tags;
+            return ((List<string>)control.Tag).Where(tl => tl.StartsWith($"{requirementType}")).ToList();
         }
 
         private List<string> GetTagsWithFieldRequirement(Control control, params WizardFieldRequirement[] requirementTypes)

@@ -212,13 +212,13 @@ namespace MilleMessage
         {
             // The counter drops before the check, so each call uses up one unit. A countdown
             // started at N runs the action on the Nth call.
-            btnCountDown--;
+            buttonTicksLeft--;
 
             // Only an exact zero triggers the action. Otherwise the label of the button named
-            // "btn" plus idBtnCountDown in pnlCustomButtons shows the time left. timerInterval is
+            // "btn" plus countdownButtonIndex in pnlCustomButtons shows the time left. timerInterval is
             // compared case-sensitively with "M", so any other value, including "m", is shown as
             // seconds. The unit changes only the label, not how much the counter drops per call.
-            if (btnCountDown == 0)
+            if (buttonTicksLeft == 0)
             {
                 // The action runs before Close, while the form is still open.
                 ExecImmediateAction(requestedEndCountDownAction);
@@ -226,7 +226,7 @@ namespace MilleMessage
             }
             else
                 // Aggiorno il label del tempo rimanente
-                pnlCustomButtons.Controls[string.Format("btn{0}", idBtnCountDown)].Text = btnText + @" tra " + btnCountDown + (timerInterval.Equals("M") ? @" minuti" : @" secondi");
+                pnlCustomButtons.Controls[string.Format("btn{0}", countdownButtonIndex)].Text = btnText + @" tra " + buttonTicksLeft + (timerInterval.Equals("M") ? @" minuti" : @" secondi");
         }
 
         /// <summary>

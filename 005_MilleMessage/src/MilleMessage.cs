@@ -45,7 +45,7 @@ namespace MilleMessage
 		/// </summary>
 		const int ICON_WIDTH = 80;
 		const int LEFT_PADDING = 40;
-		const int CONTROLS_BOTTOM_PADDING = 10;
+		const int CONTROL_SPACING = 10;
 
 
 		/// <summary>

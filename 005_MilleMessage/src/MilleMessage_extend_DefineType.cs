@@ -85,22 +85,22 @@ namespace MilleMessage
                     break;
 
                 case MilleMessageType.MILLEBOOK_AUTHORIZE_COLLABS_TO_ADD_PATIENTS:
-                    var img1 = Properties.Resources.tip_mb_auth_collabs_to_ad_patients_1;
-                    var img2 = Properties.Resources.tip_mb_auth_collabs_to_ad_patients_2;
+                    var firstImg = Properties.Resources.tip_mb_auth_collabs_to_ad_patients_1;
+                    var secondImg = Properties.Resources.tip_mb_auth_collabs_to_ad_patients_2;
 
                     // Width follows the wider of the two pictures plus the same 120. Pictures 600
                     // and 450 pixels wide give 720.
-                    this.Width = Math.Max(img1.Width, img2.Width) + 120;
+                    this.Width = Math.Max(firstImg.Width, secondImg.Width) + 120;
                     this.AddTitle("NOVITA'", IconType.TIP);
                     AddLabel("Da oggi puoi consentire ai collaboratori associati di arruolare i tuoi pazienti."
                         + Environment.NewLine
                         + Environment.NewLine
                         + "La nuova opzione è presente nella finestra \"Impostazione permessi\""
                         , false, false, true, false, false);
-                    AddPictureBox(img1);
+                    AddPictureBox(firstImg);
 
                     AddLabel("Dopo aver abilitato il permesso, i collaboratori associati potranno vedere il pulsante che consente loro di arruolare i pazienti", false, false, true, false, false);
-                    AddPictureBox(img2);
+                    AddPictureBox(secondImg);
                     AddCheckBoxToHideThisMessage("millemsg_hide_mb_add_patients");
                     break;
 
@@ -113,22 +113,22 @@ namespace MilleMessage
                     string instance = parameters?[0]?.StartsWith("SARDEGNA") == true ? "SARDEGNA" : parameters?[0];
                     string inParentesi = parameters?[0]?.Equals("SARDEGNA_FIRMA") == true ? "di firma" : "di autenticazione";
                     string certificateToSelect = parameters?[0]?.Equals("SARDEGNA_FIRMA") == true ? "con il tuo NOME e COGNOME e la data di scadenza della tua CNS" : "con il tuo CODICE FISCALE e la data di scadenza della tua CNS";
-                    var img3 = Properties.Resources.certificate_selection_1;
+                    firstImg = Properties.Resources.certificate_selection_1;
                     // The same exact "SARDEGNA_FIRMA" test chooses the pictures for steps 2 and 3.
                     // The step 1 picture is the same for both certificate kinds.
-                    var img4 = parameters?[0]?.Equals("SARDEGNA_FIRMA") == true ? Properties.Resources.certificate_selection_3_NOME : Properties.Resources.certificate_selection_3_CF;
-                    var img5 = parameters?[0]?.Equals("SARDEGNA_FIRMA") == true ? Properties.Resources.certificate_selection_4_NOME : Properties.Resources.certificate_selection_4_CF;
+                    secondImg = parameters?[0]?.Equals("SARDEGNA_FIRMA") == true ? Properties.Resources.certificate_selection_3_NOME : Properties.Resources.certificate_selection_3_CF;
+                    var thirdImg = parameters?[0]?.Equals("SARDEGNA_FIRMA") == true ? Properties.Resources.certificate_selection_4_NOME : Properties.Resources.certificate_selection_4_CF;
 
-                    this.Width = img3.Width + 120;
+                    this.Width = firstImg.Width + 120;
                     this.AddTitle($"{instance}: scelta del certificato {inParentesi}", IconType.INFO);
                     AddLabel("Per accedere ai servizi regionali devi selezionare il tuo certificato " + inParentesi.ToUpper() + "." + Environment.NewLine + Environment.NewLine + "Nella finestra ''Certificati'' che si aprirà, segui questi semplici passi:" + Environment.NewLine + Environment.NewLine + "1) clicca su ''Altre opzioni'':", false, false, true, false, false);
-                    AddPictureBox(img3);
+                    AddPictureBox(firstImg);
 
                     AddLabel("2) scorri i certificati che verranno mostrati e clicca sul certificato " + certificateToSelect + ":", false, false, true, false, false);
-                    AddPictureBox(img4);
+                    AddPictureBox(secondImg);
 
                     AddLabel("3) clicca sul tasto ''OK'':", false, false, true, false, false);
-                    AddPictureBox(img5);
+                    AddPictureBox(thirdImg);
 
                     break;
 
@@ -153,9 +153,9 @@ namespace MilleMessage
                     // picture. Any other value, including null, gives "Medico" and the doctor
                     // picture.
                     var utenteMedico = parameters?[0]?.Equals("C") == true ? "Utente" : "Medico";
-                    var img6 = parameters?[0]?.Equals("C") == true ? Properties.Resources.promo_wizard_new_user_per_collaboratore : Properties.Resources.promo_wizard_new_user_per_medico;
+                    img = parameters?[0]?.Equals("C") == true ? Properties.Resources.promo_wizard_new_user_per_collaboratore : Properties.Resources.promo_wizard_new_user_per_medico;
 
-                    this.Width = img6.Width + 120;
+                    this.Width = img.Width + 120;
                     this.AddTitle("Creazione Nuovo utente", IconType.TIP);
                     AddLabel("Da oggi puoi inserire un nuovo utente direttamente da Millewin!"
                         + Environment.NewLine + Environment.NewLine +
@@ -164,14 +164,14 @@ namespace MilleMessage
                         "  - un nuovo sostituto o un collaboratore, scegliendo da subito a quali titolari associarlo" + Environment.NewLine + Environment.NewLine +
                         "La funzionalità è disponibile nel menu " + utenteMedico + " -> Nuovo Utente"
                         , false, false, false, false, false);
-                    AddPictureBox(img6);
+                    AddPictureBox(img);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_wiz_new_usr");
                     break;
 
                 case MilleMessageType.PROMO_CAMPANIA_MASCHERA_INTEGRAZIONE:
-                    var img7 = Properties.Resources.promo_campania_maschera_integrazione;
+                    img = Properties.Resources.promo_campania_maschera_integrazione;
 
-                    this.Width = img7.Width + 120;
+                    this.Width = img.Width + 120;
                     this.AddTitle("CAMPANIA: nuove funzionalità", IconType.TIP);
                     AddLabel("Dal menu Scambio dati => Integrazione CAMPANIA da oggi sono disponibili due nuove funzionalità!"
                         + Environment.NewLine +
@@ -179,15 +179,15 @@ namespace MilleMessage
                         "  - Report vaccinazioni non inviate" + Environment.NewLine +
                         "  - Screening HCV elenco assistiti (dal menu Servizi aggiuntivi)" + Environment.NewLine
                         , false, false, false, false, false);
-                    AddPictureBox(img7);
+                    AddPictureBox(img);
                     AddLabel("Per maggiori informazioni clicca qui.", new List<(string label, string action, int linkIdentifier)>() { new("qui", "OPEN_URL=https://download.vendor.example/files/Integrazione_CAMPANIA/Integrazione_CAMPANIA.pdf", 1) }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_campania_001");
                     break;
 
                 case MilleMessageType.PROMO_CAMPANIA_MASCHERA_INTEGRAZIONE_2:
-                    img7 = Properties.Resources.promo_campania_maschera_integrazione;
+                    img = Properties.Resources.promo_campania_maschera_integrazione;
 
-                    this.Width = img7.Width + 120;
+                    this.Width = img.Width + 120;
                     this.AddTitle("CAMPANIA: nuove funzionalità", IconType.TIP);
                     AddLabel("Dal menu \"Scambio dati => Integrazione CAMPANIA => Servizi aggiuntivi\" da oggi sono disponibili due nuove funzionalità!"
                         + Environment.NewLine +
@@ -195,33 +195,33 @@ namespace MilleMessage
                         "  - Gestione PT Presidi diabetici" + Environment.NewLine +
                         "  - Consultazione PT RANOLAZINA" + Environment.NewLine + Environment.NewLine
                         , false, false, false, false, false);
-                    AddPictureBox(img7);
+                    AddPictureBox(img);
                     AddLabel("Per maggiori informazioni clicca qui.", new List<(string label, string action, int linkIdentifier)>() { new("qui", "OPEN_URL=https://download.vendor.example/files/Integrazione_CAMPANIA/Integrazione_CAMPANIA.pdf", 1) }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_campania_002");
                     break;
 
                 case MilleMessageType.PROMO_VISUALIZZA_IMPEGNATIVA:
-                    var img15 = Properties.Resources.promo_visualizza_impegnativa_mwin;
-                    var img16 = Properties.Resources.promo_visualizza_impegnativa_gstudio;
+                    firstImg = Properties.Resources.promo_visualizza_impegnativa_mwin;
+                    secondImg = Properties.Resources.promo_visualizza_impegnativa_gstudio;
 
-                    this.Width = img15.Width + 120;
+                    this.Width = firstImg.Width + 120;
                     AddTitle("Visualizza impegnativa", IconType.TIP);
                     AddLabel("Da oggi puoi visualizzare nuovamente l'impegnativa per ristamparla o rinviarla per email direttamente dalla cartella dell'assistito!" +
                     Environment.NewLine + Environment.NewLine + "Dalla cartella dell'assistito:"
                     + Environment.NewLine + "  - seleziona le impegnative"
                     + Environment.NewLine + "  - tasto destro del mouse -> Visualizza impegnativa"
                     , false, false, true, false, false);
-                    AddPictureBox(img15);
+                    AddPictureBox(firstImg);
 
                     AddLabel("Verranno visualizzate le impegnative da ristampare o rinviare per email:", false, false, true, false, false);
-                    AddPictureBox(img16);
+                    AddPictureBox(secondImg);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_visual_imp");
                     break;
 
                 case MilleMessageType.PROMO_EROGABILITA_SAC:
-                    var img71 = Properties.Resources.promo_erogabilita;
+                    img = Properties.Resources.promo_erogabilita;
 
-                    this.Width = img71.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Visualizza stato erogabilità impegnativa", IconType.TIP);
                     AddLabel("Da oggi è possibile visualizzare lo stato dell’impegnativa (erogabilità) direttamente dalla cartella dell’assistito selezionando la prescrizione!"
                     + Environment.NewLine + Environment.NewLine + "Dalla cartella dell'assistito:"
@@ -230,15 +230,15 @@ namespace MilleMessage
                     + Environment.NewLine + "Millewin mostrerà lo stato dell’impegnativa, di seguito un esempio:"
                     + Environment.NewLine
                     , false, false, true, false, false);
-                    AddPictureBox(img71);
+                    AddPictureBox(img);
                     AddLabel($"IMPORTANTE: per consentire l'utilizzo della funzionalità ad utenti associati (collaboratori, sostituti, mmg associati) è necessario che il MMG Titolare/Sostituto abbia attivato la nuova opzione{Environment.NewLine}\"Abilita stato erogabilità ad utenti associati\" presente nel menu \"SistemaTS -> Settings -> Proprietà -> Proprietà\"{Environment.NewLine}Per maggiori informazioni > clicca qui.", new List<(string label, string action)> { ("clicca qui", "OPEN_URL=https://faq.vendor.example/docs/come-controllare-lerogabilita-stato-dellimpegnativa-nelle-regioni-sac/") }, false, false, true, false, false, true);
                     AddCheckBoxToHideThisMessage("millemsg_hide_erogabilita_sac");
                     break;
 
                 case MilleMessageType.PROMO_EROGABILITA_SAR:
-                    var img17 = Properties.Resources.promo_erogabilita;
+                    img = Properties.Resources.promo_erogabilita;
 
-                    this.Width = img17.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Visualizza stato erogabilità impegnativa", IconType.TIP);
                     AddLabel("Da oggi è possibile visualizzare lo stato dell’impegnativa (erogabilità) direttamente dalla cartella dell’assistito selezionando la prescrizione!"
                     + Environment.NewLine + Environment.NewLine + "Dalla cartella dell'assistito:"
@@ -247,21 +247,21 @@ namespace MilleMessage
                     + Environment.NewLine + "Millewin mostrerà lo stato dell’impegnativa, di seguito un esempio:"
                     + Environment.NewLine
                     , false, false, true, false, false);
-                    AddPictureBox(img17);
+                    AddPictureBox(img);
                     AddLabel($"Per maggiori informazioni > clicca qui.", new List<(string label, string action)> { ("clicca qui", "OPEN_URL=https://faq.vendor.example/docs/come-controllare-lerogabilita-stato-dellimpegnativa-nelle-regioni-sar/") }, false, false, true, false, false, true);
                     AddCheckBoxToHideThisMessage("millemsg_hide_erogabilita_sac");
                     break;
 
                 case MilleMessageType.PROMO_GESTIONE_STUDIO_NEWRRS:
-                    var img18 = Properties.Resources.promo_gestione_studio_newrrs_1;
-                    var img19 = Properties.Resources.promo_gestione_studio_newrrs_2;
+                    firstImg = Properties.Resources.promo_gestione_studio_newrrs_1;
+                    secondImg = Properties.Resources.promo_gestione_studio_newrrs_2;
 
-                    this.Width = img18.Width + 120;
+                    this.Width = firstImg.Width + 120;
                     AddTitle("Novità: Gestione Studio", IconType.TIP);
                     AddLabel($"A partire dalla versione 20.0.53, l'interfaccia di Gestione Studio cambia: sono stati tolti i pulsanti per l'invio e il recupero delle impegnative al cloud.{Environment.NewLine}", false, false, true, false, false);
-                    AddPictureBox(img18);
+                    AddPictureBox(firstImg);
                     AddLabel($"Tutte le impegnative tra collaboratore e titolare su postazioni remote saranno scambiate automaticamente tramite la sincronizzazione cloud NewRRS:{Environment.NewLine}", false, false, true, false, false);
-                    AddPictureBox(img19);
+                    AddPictureBox(secondImg);
                     AddLabel($"La sincronizzazione avviene:" +
                         $"{Environment.NewLine}  - all'avvio di Millewin" +
                         $"{Environment.NewLine}  - ogni 15 minuti durante l'utilizzo della cartella clinica" +
@@ -270,26 +270,26 @@ namespace MilleMessage
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_gs_newrrs");
                     break;
                 case MilleMessageType.PROMO_INVIO_PIPP_ASTERCLOUD:
-                    var img20 = Properties.Resources.promo_ppip_astercloud;
+                    img = Properties.Resources.promo_ppip_astercloud;
 
-                    this.Width = img20.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Invio Pipp Toscana Centro verso software regionale \"Astercloud\"", IconType.TIP);
                     AddLabel($"Per i medici delle quattro zone della USL Toscana Centro è stata realizzata l'integrazione per l'invio massivo delle prestazioni aggiuntive (PPIP, ADI - ADP) verso il software regionale Astercloud. Per i medici della zona USLTC di Empoli, l'integrazione sostituisce la precedente modalità di invio del file.{Environment.NewLine}", false, false, true, false, false);
                     AddLabel($"La nuova funzionalità \"PPIP Toscana – Astercloud\"  è presente nei seguenti menu di Millewin:" +
                         $"{Environment.NewLine}  - Scambio Dati -> Integrazione Toscana" +
                         $"{Environment.NewLine}  - Scambio Dati ->  Integrazione Usl Toscana Centro{Environment.NewLine}", false, false, true, false, false);
-                    AddPictureBox(img20);
+                    AddPictureBox(img);
                     AddLabel($"Per maggiori informazioni clicca qui.", new List<(string label, string action)> { ("clicca qui", "OPEN_URL=https://faq.vendor.example/docs/estrazione-ppip-toscana-centro/") }, false, false, true, false, false, true);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_ppip_aster");
                     break;
                 case MilleMessageType.PROMO_SISS_NUOVA_AUTENTICAZIONE:
-                    var img21 = Properties.Resources.promo_siss_nuova_autenticazione;
+                    img = Properties.Resources.promo_siss_nuova_autenticazione;
 
-                    this.Width = img21.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Novità della versione", IconType.TIP);
                     AddLabel("NUOVA MODALITÀ DI ACCESSO AI SERVIZI SISS", true, true, true, false, false);
                     AddLabel($"Da oggi l'accesso ai servizi regionali avviene tramite la nuova modalità di autenticazione richiesta dal SISS, che consente l’accesso online da qualsiasi browser.{Environment.NewLine}{Environment.NewLine}Proseguendo Millewin aprirà la pagina del portale Regione Lombardia per consentire l’autenticazione tramite \"Accesso con Carta SISS\" oppure \"Accesso con Firma Remota\".", false, false, true, false, false);
-                    AddPictureBox(img21);
+                    AddPictureBox(img);
                     // Both links carry the label "clicca qui", so they are told apart only by
                     // identifiers 1 and 2. These are listed in the order the phrases occur in the
                     // text.
@@ -297,89 +297,89 @@ namespace MilleMessage
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_siss_nuova_autenticazione");
                     break;
                 case MilleMessageType.PROMO_SISS_REFERTI_2_0:
-                    var img22 = Properties.Resources.promo_siss_referti_2_0;
+                    img = Properties.Resources.promo_siss_referti_2_0;
 
-                    this.Width = img22.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Novità della versione", IconType.TIP);
                     AddLabel("CONSULTAZIONE REFERTI SU FSE", true, true, true, false, false);
                     AddLabel($"Per accedere al servizio:{Environment.NewLine}{Environment.NewLine}   • dalla cartella dell'assistito fare click sul menu \"Scambio dati -> Servizi Integrazione SISS\"{Environment.NewLine}{Environment.NewLine}   • nel riquadro SERVIZI SU ASSISTITO selezionare una delle seguenti modalità:{Environment.NewLine}        ▫ \"FSE - Tutti\" -> tutti i documenti pubblicati su FSE{Environment.NewLine}        ▫ \"FSE - Referti\" -> per referti di tipo SPECIALISTICO LABORATORIO e RADIOLOGIA{Environment.NewLine}{Environment.NewLine}   • fare click su \"Elenca\" per visualizzare la lista dei documenti presenti su FSE", false, false, false, false, false);
-                    AddPictureBox(img22);
+                    AddPictureBox(img);
                     AddLabel($"Per maggiori informazioni sul servizio \"Consultazione REFERTI su FSE\" clicca qui.", new List<(string label, string action, int linkIdentifier)> { ("clicca qui", "OPEN_URL=https://download.vendor.example/files/Integrazione_SISS/SISS_ConsultazioneReferti_FSEv2.0.pdf", 1) }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_siss_referti_2_0");
                     break;
                 case MilleMessageType.PROMO_SISS_ESENZIONI_PRESCRITTORE:
-                    var img23 = Properties.Resources.promo_siss_esenzioni_prescrittore_1;
-                    var img24 = Properties.Resources.promo_siss_esenzioni_prescrittore_2;
+                    firstImg = Properties.Resources.promo_siss_esenzioni_prescrittore_1;
+                    secondImg = Properties.Resources.promo_siss_esenzioni_prescrittore_2;
 
-                    this.Width = img23.Width + 120;
+                    this.Width = firstImg.Width + 120;
                     AddTitle("Novità della versione", IconType.TIP);
                     AddLabel("CONSULTAZIONE ESENZIONI PRESCRITTORE", true, true, true, false, false);
                     AddLabel($"Il servizio Consultazione Esenzioni Prescrittore restituisce, per assistiti non in carico, l’anagrafica del cittadino, il medico scelto e le eventuali esenzioni.{Environment.NewLine}Accedere dalla maschera di integrazione di progetto (Scambio dati -> Servizi Integrazione SISS):{Environment.NewLine}{Environment.NewLine}   • fare click su Ricerca Assistito", false, false, false, false, false);
-                    AddPictureBox(img23);
+                    AddPictureBox(firstImg);
                     AddLabel($"   • inserire le ultime 5 cifre della Tessera Sanitaria ed il Codice Fiscale dell’assistito. Fare click su Ricerca", false, false, false, false, false);
-                    AddPictureBox(img24);
+                    AddPictureBox(secondImg);
                     AddLabel($"Per maggiori informazioni sul nuovo servizio Consultazioni Esenzioni Prescrittore clicca qui.", new List<(string label, string action, int linkIdentifier)> { ("clicca qui", "OPEN_URL=https://download.vendor.example/files/Integrazione_SISS/SISS_ConsultazioneEsenzioniPrescrittore.pdf", 1) }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_siss_esenzioni_prescrittore");
                     break;
                 case MilleMessageType.PROMO_NEW_GESTORE_ALLEGATI:
-                    var img25 = Properties.Resources.promo_new_getore_allegati;
+                    img = Properties.Resources.promo_new_getore_allegati;
 
-                    this.Width = img25.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Novità della versione", IconType.TIP);
                     AddLabel("NUOVA MASCHERA ALLEGATI", true, true, true, false, false);
                     AddLabel($"E' attiva la nuova maschera degli Allegati richiamabile dall'omonimo link nella cartella del paziente", false, false, false, false, false);
-                    AddPictureBox(img25);
+                    AddPictureBox(img);
                     AddLabel($"Al fine di garantire la tutela dei dati degli assistiti, tutti gli allegati saranno cifrati e visualizzabili solo all'interno di Millewin.", false, false, false, false, false);
                     AddLabel($"Per informazioni sulla nuova maschera clicca qui", new List<(string label, string action, int linkIdentifier)> { ("clicca qui", "OPEN_URL=https://faq.vendor.example/docs/allegati-1", 1) }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_new_gestore_allegati");
                     break;
                 case MilleMessageType.PROMO_EXPORT_ANAGRAFICHE_CON_ALLEGATI:
-                    var img26 = Properties.Resources.promo_export_anagrafiche_con_allegati;
+                    img = Properties.Resources.promo_export_anagrafiche_con_allegati;
 
-                    this.Width = img26.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Novità: Export con allegati ed Export Multiplo", IconType.TIP);
                     AddLabel($"Da oggi sono disponibili in Millewin le funzioni di Export ed Export Multiplo, che consentono di:{Environment.NewLine}{Environment.NewLine}   • esportare la cartella di un paziente con i relativi allegati{Environment.NewLine}{Environment.NewLine}   • esportare un gruppo di pazienti con i relativi allegati{Environment.NewLine}", false, false, false, false, false);
 
-                    AddPictureBox(img26);
+                    AddPictureBox(img);
                     AddLabel("Per maggiori informazioni clicca qui.", new List<(string label, string action, int linkIdentifier)>() { new("clicca qui", "OPEN_URL=https://faq.vendor.example/docs/come-esportare-ed-importare-le-cartelle-dei-pazienti-1", 1) }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_export_anagrafiche_con_allegati");
                     break;
                 case MilleMessageType.PROMO_SICILIA_INVIO_VACCINI_ONVAC:
-                    var img27 = Properties.Resources.promo_sicilia_invio_vaccini_onvac_1;
-                    var img28 = Properties.Resources.promo_sicilia_invio_vaccini_onvac_2;
+                    firstImg = Properties.Resources.promo_sicilia_invio_vaccini_onvac_1;
+                    secondImg = Properties.Resources.promo_sicilia_invio_vaccini_onvac_2;
 
-                    this.Width = img28.Width + 120;
+                    this.Width = secondImg.Width + 120;
                     AddTitle("Integrazione con il software regionale OnVAC per l'invio delle vaccinazioni", IconType.TIP);
                     AddLabel($"È ora disponibile una nuova funzionalità che permette di:{Environment.NewLine}{Environment.NewLine}   • Inviare in tempo reale la somministrazione delle vaccinazioni al gestionale OnVAC{Environment.NewLine}{Environment.NewLine}   • Estrarre e inviare le vaccinazioni già registrate{Environment.NewLine}", false, false, false, false, false);
                     AddLabel($"Con questa novità, cambia la finestra di inserimento dei vaccini:", false, false, true, false, false);
-                    AddPictureBox(img27);
+                    AddPictureBox(firstImg);
                     AddLabel($"Inoltre, l'invio delle vaccinazioni pregresse può essere effettuato tramite l'integrazione \"Invio vaccinazioni (OnVAC)\" disponibile nel menu: Servizi aggiuntivi > Scambio dati/integrazione FSE-INI:", false, false, true, false, false);
-                    AddPictureBox(img28);
+                    AddPictureBox(secondImg);
                     AddLabel($"Per maggiori informazioni, visita la guida disponibile qui.", new List<(string label, string action)> { new("qui", "OPEN_URL=https://faq.vendor.example/docs/invio-vaccini-sicilia-onvac") }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_sicilia_invio_vaccini_onvac");
                     break;
 
                 case MilleMessageType.PROMO_ARPA_NUOVA_AUTENTICAZIONE:
-                    var img29 = Properties.Resources.promo_arpa_nuova_autenticazione;
+                    img = Properties.Resources.promo_arpa_nuova_autenticazione;
 
-                    this.Width = img29.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Nuova modalità di accesso ai servizi regionali", IconType.TIP);
                     AddLabel("Da oggi l'accesso ai servizi regionali avviene attraverso la nuova modalità che consente l'autenticazione anche tramite SPID e CIE oltre che con CNS (smartcard).", false, false, false, false, false);
                     AddLabel("Dopo il login in Millewin si aprirà il browser dell'infrastruttura per l'autenticazione: ", false, false, true, false, false);
-                    AddPictureBox(img29);
+                    AddPictureBox(img);
                     AddLabel("Completato il processo di autenticazione, sarà possibile lavorare in Millewin come di consueto.", false, false, true, false, false);
                     AddLabel("Per maggiori informazioni, clicca qui.", new List<(string label, string action)> { new("qui", "OPEN_URL=https://faq.vendor.example/docs/come-autenticarsi-ai-servizi-regionali-arpa") }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_arpa_nuova_autenticazione");
                     break;
 
                 case MilleMessageType.PROMO_SIST_EDOTTO_INTEGRAZIONE_GESTIONE_FLUSSI:
-                    var img30 = Properties.Resources.promo_sist_edotto_integrazione_gestione_flussi;
+                    img = Properties.Resources.promo_sist_edotto_integrazione_gestione_flussi;
 
-                    this.Width = img30.Width + 120;
+                    this.Width = img.Width + 120;
                     AddTitle("Gestione flussi Edotto", IconType.TIP);
                     AddLabel("E’ possibile rendicontare gli accessi domiciliari (ADP, ADI, ADPv) e le prestazioni di particolare impegno (PIPP) direttamente da Millewin, in sostituzione dell'applicativo MillewinEdotto.", false, false, true, false, false);
                     AddLabel($"Dal menu 'Scambio Dati' -> 'Integrazione Puglia':{Environment.NewLine}- selezionare 'Servizi aggiuntivi' -> 'Gestione flussi Edotto'{Environment.NewLine}- si apre la schermata di estrazione dati", false, false, true, false, false);
-                    AddPictureBox(img30);
+                    AddPictureBox(img);
                     AddLabel($"- indicare la tipologia da estrarre (PIPP o Accessi Domiciliari){Environment.NewLine}- indicare il periodo e fare click sul tasto 'Estrai'{Environment.NewLine}- fare click su 'Invia' per completare il processo", false, false, true, false, false);
                     AddLabel($"Per maggiori informazioni > clicca qui.", new List<(string label, string action)> { new("clicca qui", "OPEN_URL=https://faq.vendor.example/docs/come-estrarre-ed-inviare-le-ppip-al-sistema-edotto") }, false, false, true, false, false, false);
                     AddCheckBoxToHideThisMessage("millemsg_hide_promo_sist_edotto_integrazione_gestione_flussi");
