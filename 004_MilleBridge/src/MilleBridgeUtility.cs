@@ -47,17 +47,17 @@ namespace MilleBridge
                 '^', '\u00b6', '=', ':', '.', ',', ';', '?', '!', '|', 
                 '_', '@', '&', '\u00a9', '$', '#'};
             long mask = 0x3F;  //this value is 63
-            int tmp;
+            int cifra;
             string Id = "";
             for (int i = 0; i < nCifre; i++)
             {
-                tmp = (int)(inx & mask);
-                Id = Base64IdChar[tmp].ToString() + Id;
+                cifra = (int)(inx & mask);
+                Id = Base64IdChar[cifra].ToString() + Id;
                 inx >>= 6;
             }
             return Id;
         }
-        private static long oldft = 0;
+        private static long lastUidTick = 0;
         public static string getGUid()
         {
             // Bytes 0..2 are XOR-folded with the bytes 4, 8 and 12 places later. Byte 3 is left as
@@ -88,16 +88,16 @@ namespace MilleBridge
             // >> 20 = 9536.
             long inx = CurrentTimeMillis()*10000 >> 20;
 
-            // oldft is static and holds the last value handed out, so a second call within the
+            // lastUidTick is static and holds the last value handed out, so a second call within the
             // same ~105 ms step, or after the clock moves back, still gets a strictly larger value
             // within this process.
-            if (inx <= oldft)
+            if (inx <= lastUidTick)
             {
-                inx = oldft + 1;
+                inx = lastUidTick + 1;
             }
             // MAX_CIFRE=7 digits hold 42 bits. Only the low 42 bits of inx end up in the result.
             string result = convertiInBase64(inx, maxCifre);
-            oldft = inx;
+            lastUidTick = inx;
             return result;
 
         }
@@ -1724,11 +1724,11 @@ namespace MilleBridge
                 {
                     indx = line.IndexOf(",");
                     // counter is never changed, so the unquoted field is line[0..indx).
-                    var element1 = indx == -1 ? line : line.Substring(0, indx - counter);
-                    if (element1 == "(NULL)")                        
-                        element1 = string.Empty;
-                    element1 = element1.Replace("''", "'");
-                    lstCm.Add(element1);
+                    var field = indx == -1 ? line : line.Substring(0, indx - counter);
+                    if (field == "(NULL)")                        
+                        field = string.Empty;
+                    field = field.Replace("''", "'");
+                    lstCm.Add(field);
                     line = line.Substring(indx + 1);
                     if (indx == -1)
                         break;

@@ -309,9 +309,9 @@ namespace MilleBridge
                 {
                     using (DbCommand cmd = conn.CreateCommand())
                     {
-                        string update_sql = "DELETE FROM " + table_name;
+                        string delete_sql = "DELETE FROM " + table_name;
 
-                        cmd.CommandText = update_sql;
+                        cmd.CommandText = delete_sql;
                         cmd.CommandType = CommandType.Text;
                         cmd.Prepare();
 

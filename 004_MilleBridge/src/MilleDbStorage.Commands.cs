@@ -774,37 +774,37 @@ namespace MilleBridge
                     try
                     {
 
-                        DataTable loaded_tmp = MilleBridgeUtility.ObjectToTableConvert(GetParentByReflection(dataList[0]), dataList[0].GetType().BaseType.Name,true);
+                        DataTable rowTemplate = MilleBridgeUtility.ObjectToTableConvert(GetParentByReflection(dataList[0]), dataList[0].GetType().BaseType.Name,true);
 
 
-                        string mommentotable = loaded_tmp.TableName;
+                        string tableName = rowTemplate.TableName;
 
                         int ln_list = dataList.Count;
 
 
                         if (mustDeleteAll == true)
                         {
-                            DbCommand truncateCmd = connection.CreateCommand();
-                            truncateCmd.Transaction = transaction;
-                            truncateCmd.CommandText = "UPDATE " + mommentotable + " SET " + ((MilleBridge.DBModel.ICatalogue)dataList[0]).delete_marker_cloumn + "  = null"; 
+                            DbCommand clearMarkerCmd = connection.CreateCommand();
+                            clearMarkerCmd.Transaction = transaction;
+                            clearMarkerCmd.CommandText = "UPDATE " + tableName + " SET " + ((MilleBridge.DBModel.ICatalogue)dataList[0]).delete_marker_cloumn + "  = null"; 
                             if (!string.IsNullOrEmpty(whereCondition))
                             {
-                                truncateCmd.CommandText += " WHERE " + whereCondition;
+                                clearMarkerCmd.CommandText += " WHERE " + whereCondition;
                             }
-                            truncateCmd.CommandType = CommandType.Text;
-                            truncateCmd.ExecuteNonQuery();
-                            truncateCmd.Dispose();
-                            truncateCmd = null;
+                            clearMarkerCmd.CommandType = CommandType.Text;
+                            clearMarkerCmd.ExecuteNonQuery();
+                            clearMarkerCmd.Dispose();
+                            clearMarkerCmd = null;
                         }
 
 
 
-                        checkIfCmd = MilleBridgeUtility.BuildIfExistCommand(connection, transaction, loaded_tmp, "1");
+                        checkIfCmd = MilleBridgeUtility.BuildIfExistCommand(connection, transaction, rowTemplate, "1");
 
                         var preserved_condition = ((MilleBridge.DBModel.ICatalogue)dataList[0]).PreserveCustomCondition;
 
-                        updateCmd = MilleBridgeUtility.BuildUpdateCommand(connection, transaction, loaded_tmp, Provider, ((MilleBridge.DBModel.ICatalogue)dataList[0]).custom_cloumns, preserved_condition);
-                        insertCmd = MilleBridgeUtility.BuildInsertCommand(connection, transaction, loaded_tmp, Provider);
+                        updateCmd = MilleBridgeUtility.BuildUpdateCommand(connection, transaction, rowTemplate, Provider, ((MilleBridge.DBModel.ICatalogue)dataList[0]).custom_cloumns, preserved_condition);
+                        insertCmd = MilleBridgeUtility.BuildInsertCommand(connection, transaction, rowTemplate, Provider);
 
                         for (int i = 0; i < ln_list; i++)
                         {
@@ -834,7 +834,7 @@ namespace MilleBridge
 
                                 if (NotifyRecordAffected != null)
                                 {
-                                    NotifyRecordAffected(null, new RecordArgs("Import " + mommentotable, string.Empty, out_value, ln_list));
+                                    NotifyRecordAffected(null, new RecordArgs("Import " + tableName, string.Empty, out_value, ln_list));
                                 }
                             }
 
@@ -846,7 +846,7 @@ namespace MilleBridge
                         {
                             DbCommand deleteCmd = connection.CreateCommand();
                             deleteCmd.Transaction = transaction;
-                            deleteCmd.CommandText = "DELETE FROM " + mommentotable + " WHERE " + ((MilleBridge.DBModel.ICatalogue)dataList[0]).delete_marker_cloumn + " is null";
+                            deleteCmd.CommandText = "DELETE FROM " + tableName + " WHERE " + ((MilleBridge.DBModel.ICatalogue)dataList[0]).delete_marker_cloumn + " is null";
                             deleteCmd.CommandType = CommandType.Text;
                             deleteCmd.ExecuteNonQuery();
                             deleteCmd.Dispose();

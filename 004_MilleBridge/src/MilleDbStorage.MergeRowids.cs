@@ -585,7 +585,7 @@ namespace MilleBridge
                             if (reader.HasRows)
                             {
                                 // With no rows the result stays an empty array, never null.
-                                vRet = (JArray)JArray.FromObject(MilleBridgeUtility.DataReaderMapToList<pazienti>(reader));
+                                vRet = JArray.FromObject(MilleBridgeUtility.DataReaderMapToList<pazienti>(reader));
                             }
                         }
                     }

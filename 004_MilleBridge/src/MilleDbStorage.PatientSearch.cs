@@ -562,8 +562,7 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
                     {
                         com.CommandText = sql;
                         com.CommandType = CommandType.Text;
-                        object o = com.ExecuteScalar();
-                        return o;
+                        return com.ExecuteScalar();
                     }
                 }
             }
@@ -879,8 +878,7 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
 
             string query = @"select pazienti.*, nos_002.* from pazienti join nos_002 using(codice) ";
 
-            List<pazienti_nos02> lista = LoadData<pazienti_nos02>(query, f);
-            return lista;
+            return LoadData<pazienti_nos02>(query, f);
         }
 
         [Obsolete("usare UserAdapter")]
@@ -908,8 +906,7 @@ left outer join autorizzazioni au on nos_002.codice = au.codice and au.attivata 
 
             string query = @"select * from pazienti join nos_002 using(codice) ";
 
-            List<pazienti_nos02> lista = LoadData<pazienti_nos02>(query, filter);
-            return lista;
+            return LoadData<pazienti_nos02>(query, filter);
         }
 
 

@@ -583,19 +583,19 @@ namespace MilleBridge
                     where += " and dataset_version like '2.%'";
                 }
 
-                using (DbDataReader dr0 = readerColsFromWhere(cnn, nameof(app_queue), select, where, order))
+                using (DbDataReader dataReader = readerColsFromWhere(cnn, nameof(app_queue), select, where, order))
                 {
-                    while (dr0.Read())
+                    while (dataReader.Read())
                     {
-                        app_queue_light temp = new app_queue_light();
-                        temp.id = (Guid)dr0["id"];
-                        temp.patient_id = (string)dr0["patient_id"];
-                        temp.prescription_id = (string)dr0["prescription_id"];
-                        temp.status = (int)dr0["status"];
-                        temp.info = (string)dr0["info"];
-                        temp.data_ext = (string)dr0["data_ext"];
-                        temp.dataset_version = (string)dr0["dataset_version"];
-                        _app_queue_light.Add(temp);
+                        app_queue_light row = new app_queue_light();
+                        row.id = (Guid)dataReader["id"];
+                        row.patient_id = (string)dataReader["patient_id"];
+                        row.prescription_id = (string)dataReader["prescription_id"];
+                        row.status = (int)dataReader["status"];
+                        row.info = (string)dataReader["info"];
+                        row.data_ext = (string)dataReader["data_ext"];
+                        row.dataset_version = (string)dataReader["dataset_version"];
+                        _app_queue_light.Add(row);
                     }
                 }
                 foreach (app_queue_light oapp_q in _app_queue_light)
@@ -606,30 +606,30 @@ namespace MilleBridge
                     string prest_id = oapp_q.prescription_id.Length > 7 ?
                         oapp_q.prescription_id.HexToString() : oapp_q.prescription_id;
 
-                    using (DbDataReader dr0 = reader(cnn, nameof(cart_impegnative), pazienti_id, prest_id))
+                    using (DbDataReader dataReader = reader(cnn, nameof(cart_impegnative), pazienti_id, prest_id))
                     {
-                        List<cart_impegnative> lstCartImp = MilleBridgeUtility.DataReaderMapToList<cart_impegnative>(dr0); 
-                        foreach (cart_impegnative tem in lstCartImp)
+                        List<cart_impegnative> lstCartImp = MilleBridgeUtility.DataReaderMapToList<cart_impegnative>(dataReader); 
+                        foreach (cart_impegnative impegnativa in lstCartImp)
                         {
-                            _cart_impegnative.Add(tem);
+                            _cart_impegnative.Add(impegnativa);
                         }                        
                     }                    
                     List<pazienti> lstpazienti = null;
-                    using (DbDataReader dr0 = reader(cnn, nameof(pazienti), pazienti_id))
+                    using (DbDataReader dataReader = reader(cnn, nameof(pazienti), pazienti_id))
                     {
-                        lstpazienti = MilleBridgeUtility.DataReaderMapToList<pazienti>(dr0);
+                        lstpazienti = MilleBridgeUtility.DataReaderMapToList<pazienti>(dataReader);
                     }
                     foreach (pazienti pat in lstpazienti)
                         {
                             if (!PatientExists(_pazienti, pat.codice))
                             {
                                 _pazienti.Add(pat);
-                                using (DbDataReader dr0 = reader(cnn, nameof(nos_002), pazienti_id))
+                                using (DbDataReader dataReader = reader(cnn, nameof(nos_002), pazienti_id))
                                 {
-                                    List<pazienti_nos021> list_pazienti_nos021 = MilleBridgeUtility.DataReaderMapToList<pazienti_nos021>(dr0);
-                                    foreach (pazienti_nos021 tem in list_pazienti_nos021)
+                                    List<pazienti_nos021> list_pazienti_nos021 = MilleBridgeUtility.DataReaderMapToList<pazienti_nos021>(dataReader);
+                                    foreach (pazienti_nos021 nos in list_pazienti_nos021)
                                     {
-                                        _nos021.Add(tem);
+                                        _nos021.Add(nos);
                                     }
                                 }
                             }
@@ -640,43 +640,43 @@ namespace MilleBridge
                 {
                     where = " codice = " + Quote(oimp.codice) + " and rowid_imp = " + Quote(oimp.rowid);
                     List<cart_righe_impegnative> lstRighe = null;
-                    using (DbDataReader dr0 = readerFromWhere(cnn, nameof(cart_righe_impegnative), where, ""))
+                    using (DbDataReader dataReader = readerFromWhere(cnn, nameof(cart_righe_impegnative), where, ""))
                     {
-                        lstRighe = MilleBridgeUtility.DataReaderMapToList<cart_righe_impegnative>(dr0);
+                        lstRighe = MilleBridgeUtility.DataReaderMapToList<cart_righe_impegnative>(dataReader);
                     }
-                        foreach (cart_righe_impegnative tem in lstRighe)
+                        foreach (cart_righe_impegnative riga in lstRighe)
                         {
-                            _cart_righe_impegnative.Add(tem);
+                            _cart_righe_impegnative.Add(riga);
                             if (oimp.tipo_operaz == "ACC")
                             {
-                                    using (DbDataReader dr1 = reader(cnn, nameof(cart_accert), tem.codice, tem.rowid_tar))
+                                    using (DbDataReader childReader = reader(cnn, nameof(cart_accert), riga.codice, riga.rowid_tar))
                                 {
-                                    List<cart_accert> cart_acertList = MilleBridgeUtility.DataReaderMapToList<cart_accert>(dr1);
-                                    foreach (cart_accert tempx in cart_acertList)
+                                    List<cart_accert> cart_acertList = MilleBridgeUtility.DataReaderMapToList<cart_accert>(childReader);
+                                    foreach (cart_accert accert in cart_acertList)
                                     {
-                                        _cart_accert.Add(tempx);
+                                        _cart_accert.Add(accert);
                                     }
                                 }
                             }
                             if (oimp.tipo_operaz == "RIA")
                             {
-                                using (DbDataReader dr1 = reader(cnn, nameof(cart_riabil), tem.codice, tem.rowid_tar))
+                                using (DbDataReader childReader = reader(cnn, nameof(cart_riabil), riga.codice, riga.rowid_tar))
                                 {
-                                    List<cart_riabil> lstResult = MilleBridgeUtility.DataReaderMapToList<cart_riabil>(dr1);
-                                    foreach (cart_riabil tempx in lstResult)
+                                    List<cart_riabil> lstResult = MilleBridgeUtility.DataReaderMapToList<cart_riabil>(childReader);
+                                    foreach (cart_riabil riabil in lstResult)
                                     {
-                                        _cart_riabil.Add(tempx);
+                                        _cart_riabil.Add(riabil);
                                     }
                                 }
                             }
                             if (oimp.tipo_operaz == "TER")
                             {
-                                using (DbDataReader dr1 = reader(cnn, nameof(cart_terap), tem.codice, tem.rowid_tar))
+                                using (DbDataReader childReader = reader(cnn, nameof(cart_terap), riga.codice, riga.rowid_tar))
                                 {
-                                    List<cart_terap> lstcart_terap = MilleBridgeUtility.DataReaderMapToList<cart_terap>(dr1);
-                                    foreach (cart_terap tempx in lstcart_terap)
+                                    List<cart_terap> lstcart_terap = MilleBridgeUtility.DataReaderMapToList<cart_terap>(childReader);
+                                    foreach (cart_terap terap in lstcart_terap)
                                     {
-                                        _cart_terap.Add(tempx);
+                                        _cart_terap.Add(terap);
                                     }
                                 }
                             }
@@ -687,26 +687,26 @@ namespace MilleBridge
                 if (_app_queue_light.Count > 0)
                 {    
                     where = " id in (";
-                    foreach (app_queue_light temp1 in _app_queue_light)
+                    foreach (app_queue_light row in _app_queue_light)
                     {
-                        where = where + "'" + temp1.id.ToString() + "',";
+                        where = where + "'" + row.id.ToString() + "',";
                     }
                     where = where.Substring(0, where.Length - 1);
                     where += ")";
                     if (newStatus != "" && newStatus != status)
                     {
-                        string qry3 = "update app_queue " +
+                        string updateSql = "update app_queue " +
                                     "set status =  " + StatusValue(newStatus) +
                                     " where " + where;
-                        ExecSqlCmd(cnn, qry3);
+                        ExecSqlCmd(cnn, updateSql);
                     }
 
                     if (bReset)
                     {
-                        string qry3 = "update app_queue " +
+                        string updateSql = "update app_queue " +
                                     "set printed = true " +
                                     " where " + where + " and printed = false";
-                        ExecSqlCmd(cnn, qry3);
+                        ExecSqlCmd(cnn, updateSql);
                     }
                 }
             }
@@ -737,9 +737,9 @@ namespace MilleBridge
                 {
                     where += " and dataset_version like '2.%'";
                 }
-                using (DbDataReader dr0 = readerFromWhere(cnn,nameof(app_queue),where, order))
+                using (DbDataReader dataReader = readerFromWhere(cnn,nameof(app_queue),where, order))
                 {
-                    _app_queue = MilleBridgeUtility.DataReaderMapToList<app_queue>(dr0);
+                    _app_queue = MilleBridgeUtility.DataReaderMapToList<app_queue>(dataReader);
                 }
                 foreach (app_queue oapp_q in _app_queue)
                 {
@@ -749,31 +749,31 @@ namespace MilleBridge
                     string prest_id = oapp_q.prescription_id.Length > 7 ?
                         oapp_q.prescription_id.HexToString() : oapp_q.prescription_id;
 
-                    using (DbDataReader dr0 = reader(cnn, nameof(cart_impegnative), pazienti_id, prest_id))
+                    using (DbDataReader dataReader = reader(cnn, nameof(cart_impegnative), pazienti_id, prest_id))
                     {
-                        List<cart_impegnative> lstCartImp = MilleBridgeUtility.DataReaderMapToList<cart_impegnative>(dr0);
-                        foreach(cart_impegnative temp3 in lstCartImp)
+                        List<cart_impegnative> lstCartImp = MilleBridgeUtility.DataReaderMapToList<cart_impegnative>(dataReader);
+                        foreach(cart_impegnative impegnativa in lstCartImp)
                         {
-                            _cart_impegnative.Add(temp3);
+                            _cart_impegnative.Add(impegnativa);
                         }
                     }
 
                     List<pazienti> lstpazienti = null;
-                    using (DbDataReader dr0 = reader(cnn, nameof(pazienti), pazienti_id))
+                    using (DbDataReader dataReader = reader(cnn, nameof(pazienti), pazienti_id))
                     {
-                        lstpazienti = MilleBridgeUtility.DataReaderMapToList<pazienti>(dr0);
+                        lstpazienti = MilleBridgeUtility.DataReaderMapToList<pazienti>(dataReader);
                     }
                     foreach (pazienti pat in lstpazienti)
                     {
                             if (!PatientExists(_pazienti, pat.codice))
                             {
                                 _pazienti.Add(pat);
-                                using (DbDataReader dr0 = reader(cnn, nameof(nos_002), pazienti_id))
+                                using (DbDataReader dataReader = reader(cnn, nameof(nos_002), pazienti_id))
                                 {
-                                    List<pazienti_nos021> list_pazienti_nos021 = MilleBridgeUtility.DataReaderMapToList<pazienti_nos021>(dr0);
-                                    foreach (pazienti_nos021 temp3 in list_pazienti_nos021)
+                                    List<pazienti_nos021> list_pazienti_nos021 = MilleBridgeUtility.DataReaderMapToList<pazienti_nos021>(dataReader);
+                                    foreach (pazienti_nos021 nos in list_pazienti_nos021)
                                     {
-                                        _nos021.Add(temp3);
+                                        _nos021.Add(nos);
                                     }
                                 }
                             }
@@ -786,42 +786,42 @@ namespace MilleBridge
                 {
                     where = " codice = " + Quote(oimp.codice) + " and rowid_imp = " + Quote(oimp.rowid);
                     List<cart_righe_impegnative> lstRighe = null;
-                    using (DbDataReader dr0 = readerFromWhere(cnn, nameof(cart_righe_impegnative), where, ""))
+                    using (DbDataReader dataReader = readerFromWhere(cnn, nameof(cart_righe_impegnative), where, ""))
                     {
-                        lstRighe = MilleBridgeUtility.DataReaderMapToList<cart_righe_impegnative>(dr0);
+                        lstRighe = MilleBridgeUtility.DataReaderMapToList<cart_righe_impegnative>(dataReader);
                     }
-                        foreach (cart_righe_impegnative tem in lstRighe)
+                        foreach (cart_righe_impegnative riga in lstRighe)
                         {
-                            _cart_righe_impegnative.Add(tem);
+                            _cart_righe_impegnative.Add(riga);
                             if (oimp.tipo_operaz == "ACC")
                             {
-                                using (DbDataReader dr1 = reader(cnn, nameof(cart_accert), tem.codice, tem.rowid_tar))
+                                using (DbDataReader childReader = reader(cnn, nameof(cart_accert), riga.codice, riga.rowid_tar))
                                 {
-                                    foreach (cart_accert tempx in MilleBridgeUtility.DataReaderMapToList<cart_accert>(dr1))
+                                    foreach (cart_accert accert in MilleBridgeUtility.DataReaderMapToList<cart_accert>(childReader))
                                     {
-                                        _cart_accert.Add(tempx);
+                                        _cart_accert.Add(accert);
                                     }
                                 }
                             }
                             if (oimp.tipo_operaz == "RIA")
                             {
-                                using (DbDataReader dr1 = reader(cnn, nameof(cart_riabil), tem.codice, tem.rowid_tar))
+                                using (DbDataReader childReader = reader(cnn, nameof(cart_riabil), riga.codice, riga.rowid_tar))
                                 {
-                                    List<cart_riabil> lstcart_riabil = MilleBridgeUtility.DataReaderMapToList<cart_riabil>(dr1);
-                                    foreach (cart_riabil temp2 in lstcart_riabil)
+                                    List<cart_riabil> lstcart_riabil = MilleBridgeUtility.DataReaderMapToList<cart_riabil>(childReader);
+                                    foreach (cart_riabil riabil in lstcart_riabil)
                                     {
-                                        _cart_riabil.Add(temp2);
+                                        _cart_riabil.Add(riabil);
                                     }
                                 }
                             }
                             if (oimp.tipo_operaz == "TER")
                             {
-                                using (DbDataReader dr1 = reader(cnn, nameof(cart_terap), tem.codice, tem.rowid_tar))
+                                using (DbDataReader childReader = reader(cnn, nameof(cart_terap), riga.codice, riga.rowid_tar))
                                 {
-                                    List<cart_terap> lstcart_terap = MilleBridgeUtility.DataReaderMapToList<cart_terap>(dr1);
-                                    foreach (cart_terap temp2 in lstcart_terap)
+                                    List<cart_terap> lstcart_terap = MilleBridgeUtility.DataReaderMapToList<cart_terap>(childReader);
+                                    foreach (cart_terap terap in lstcart_terap)
                                     {
-                                        _cart_terap.Add(temp2);
+                                        _cart_terap.Add(terap);
                                     }
                                     
                                 }
@@ -832,26 +832,26 @@ namespace MilleBridge
                 if (_app_queue.Count > 0)
                 {
                     where = " id in (";
-                    foreach (app_queue temp1 in _app_queue)
+                    foreach (app_queue row in _app_queue)
                     {
-                        where = where + "'" + temp1.id.ToString() + "',";
+                        where = where + "'" + row.id.ToString() + "',";
                     }
                     where = where.Substring(0, where.Length - 1);
                     where += ")";
                     if (newStatus != "" && newStatus != status)
                     {
-                        string qry3 = "update app_queue " +
+                        string updateSql = "update app_queue " +
                                     "set status =  " + StatusValue(newStatus) +
                                     " where " + where;
-                        ExecSqlCmd(cnn, qry3);
+                        ExecSqlCmd(cnn, updateSql);
                     }
 
                     if (bReset)
                     {
-                        string qry3 = "update app_queue " +
+                        string updateSql = "update app_queue " +
                                     "set printed = true " +
                                     " where " + where + " and printed = false";
-                        ExecSqlCmd(cnn, qry3);
+                        ExecSqlCmd(cnn, updateSql);
                     }
                 }
 

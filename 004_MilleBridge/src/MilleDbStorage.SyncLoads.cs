@@ -631,7 +631,7 @@ namespace MilleBridge
                 byte[] inBytes = System.Text.Encoding.UTF8.GetBytes(toBeHashed);
                 byte[] hash = md5.ComputeHash(inBytes);
 
-                // step 2, convert byte array to hex string
+                // convert the hash to a hex string
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 for (int i = 0; i < hash.Length; i++)
                 {

@@ -82,27 +82,23 @@ namespace SyncMLLibCommon
 
         public pazienti PatientInfoGetFromCodice(string codice)
         {
-            pazienti retValue = _dbStorage.LoadPatientInfoFromCodice(codice);
-            return retValue;
+            return _dbStorage.LoadPatientInfoFromCodice(codice);
         }
 
         public users UserInfoGetFromId(string userId)
         {
-            users retValue = _dbStorage.LoadUserInfo(userId);
-            return retValue;
+            return _dbStorage.LoadUserInfo(userId);
         }
 
         public users UserInfoGetFromCF(string codiceFiscale)
         {
-            users retValue = _dbStorage.LoadUserInfoByCF(codiceFiscale);
-            return retValue;
+            return _dbStorage.LoadUserInfoByCF(codiceFiscale);
         }
 
         public List<Figura> GetFigureFromMedico(string userId)
         {
             IdMwUser idMedico = new IdMwUser(userId);
-            List<Figura> retValue = _dbStorage.GetFigureFromMedico(idMedico);
-            return retValue;
+            return _dbStorage.GetFigureFromMedico(idMedico);
         }
 
         public int AddFigure(figure figura)
@@ -112,14 +108,12 @@ namespace SyncMLLibCommon
 
         public string GetSchemaVersion()
         {
-            string retValue = _dbStorage.GetSchemaVersion();
-            return retValue;
+            return _dbStorage.GetSchemaVersion();
         }
 
         public string GetRecuperaNomeRegione()
         {
-            string retValue = _dbStorage.GetRecuperaNomeRegione();
-            return retValue;
+            return _dbStorage.GetRecuperaNomeRegione();
         }
 
         public string FullUserDo(SyncMethod method, string codiceFiscale, string stream)
@@ -183,8 +177,7 @@ namespace SyncMLLibCommon
 
         public string PatientDoNewPatient(string newpatientId, string adminuserid, DateTime time_rilascio, DateTime time_start_syncro, string stream, bool update_time_last, ref string newstream, bool forceInsert = false)
         {
-            string jsonPatient = _patientDoPutNewPatient(newpatientId, adminuserid, time_start_syncro, time_rilascio, stream, update_time_last, forceInsert, ref newstream);
-            return jsonPatient;
+            return _patientDoPutNewPatient(newpatientId, adminuserid, time_start_syncro, time_rilascio, stream, update_time_last, forceInsert, ref newstream);
         }
 
         public string SystemTableDo(SyncMethod method, List<OptionSync> Tables)
@@ -338,8 +331,7 @@ namespace SyncMLLibCommon
 
         private bool _systemTableDoDelete(List<string> system_tables)
         {
-            bool retValue = _dbStorage.SystemTablesTruncate(system_tables);
-            return retValue;
+            return _dbStorage.SystemTablesTruncate(system_tables);
         }
 
         private string _userDoGet(string userId, DateTime myReleaseTime, DateTime oppositeReleaseTime)
@@ -581,17 +573,13 @@ namespace SyncMLLibCommon
                 DeserializeDataToSync<famiglie>(beansToStore, obj);
 
                 int ind = beansToStore.Count;
-                if (ind > 1)
-                {
-                    List<famiglie> beansToStore2 = (List<famiglie>)beansToStore[ind - 1];
-                }
 
 
                 DeserializeDataToSync<nos_002>(beansToStore, obj);
 
                 ind = beansToStore.Count;
-                List<nos_002> beansToStore1 = (List<nos_002>)beansToStore[ind - 1];
-                beansToStore1[0].pa_medi = newpa_medi; // assegno il cittadino di prova
+                List<nos_002> nos002Rows = (List<nos_002>)beansToStore[ind - 1];
+                nos002Rows[0].pa_medi = newpa_medi; // assegno il cittadino di prova
 
                 DeserializeDataToSync<autorizzazioni>(beansToStore, obj);
                 DeserializeDataToSync<cart_accert>(beansToStore, obj);

@@ -1053,33 +1053,32 @@ namespace MilleBridge.Adapter
                     }
                 }
 
-                List<ICriterion> criterioni = new List<ICriterion>();
+                List<ICriterion> assegnazioni = new List<ICriterion>();
 
                 if (!string.IsNullOrEmpty(rowid))
                 {
-                    criterioni.Add(Restrictions.Eq("rowid", DbType.String, rowid));
+                    assegnazioni.Add(Restrictions.Eq("rowid", DbType.String, rowid));
                 }
 
                 if (!string.IsNullOrEmpty(riferimento))
                 {
-                    criterioni.Add(Restrictions.Eq("tabella", DbType.String, riferimento));
+                    assegnazioni.Add(Restrictions.Eq("tabella", DbType.String, riferimento));
                 }
 
                 if (pagina.HasValue)
                 {
-                    criterioni.Add(Restrictions.Eq("numero", DbType.Int32, pagina));
+                    assegnazioni.Add(Restrictions.Eq("numero", DbType.Int32, pagina));
                 }
                 if (!string.IsNullOrEmpty(nota))
                 {
-                    criterioni.Add(Restrictions.Eq("note", DbType.String, nota));
+                    assegnazioni.Add(Restrictions.Eq("note", DbType.String, nota));
                 }
 
                 DateTime timeNow = DateTime.Now;
-                // Despite the name, criterioni is the list of column assignments, and the update
-                // time, time_last and user are always written.
-                criterioni.Add(Restrictions.Eq("data_upd", DbType.DateTime, timeNow));
-                criterioni.Add(Restrictions.Eq("time_last", DbType.DateTime, timeNow));
-                criterioni.Add(Restrictions.Eq("userid", DbType.String, userId.IdStr));
+                // The update time, time_last and user are always written.
+                assegnazioni.Add(Restrictions.Eq("data_upd", DbType.DateTime, timeNow));
+                assegnazioni.Add(Restrictions.Eq("time_last", DbType.DateTime, timeNow));
+                assegnazioni.Add(Restrictions.Eq("userid", DbType.String, userId.IdStr));
 
                 ICriterion criterio = Restrictions.And(new List<ICriterion>()
                     {
@@ -1104,7 +1103,7 @@ namespace MilleBridge.Adapter
                     ds.userid = userId.IdStr;
                 }
 
-                ritorno = Storage.UpdateData<DBModel.cart_immagini>(criterioni, criterio, ds);
+                ritorno = Storage.UpdateData<DBModel.cart_immagini>(assegnazioni, criterio, ds);
 
             }
 

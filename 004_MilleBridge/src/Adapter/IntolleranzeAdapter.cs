@@ -253,14 +253,14 @@ namespace MilleBridge.Adapter
                     // gives 14:30. If data_open already has a time, the two add up.
                     if (intolleranza.DataRegistrazione != null && ci.ora.Contains(":"))
                     {
-                        int or = 0;
+                        int ore = 0;
                         int min = 0;
                         // Both parts must parse as integers, otherwise the time is silently left
                         // as data_open; values such as "25:90" still parse and roll into the next
                         // day or hour.
-                        if(int.TryParse(ci.ora.Substring(0,ci.ora.IndexOf(":")),out or) && int.TryParse(ci.ora.Substring(ci.ora.IndexOf(":")+1), out min))
+                        if(int.TryParse(ci.ora.Substring(0,ci.ora.IndexOf(":")),out ore) && int.TryParse(ci.ora.Substring(ci.ora.IndexOf(":")+1), out min))
                         {
-                            intolleranza.DataRegistrazione = intolleranza.DataRegistrazione.Value.AddHours(or);
+                            intolleranza.DataRegistrazione = intolleranza.DataRegistrazione.Value.AddHours(ore);
                             intolleranza.DataRegistrazione = intolleranza.DataRegistrazione.Value.AddMinutes(min);
                         }
                     }

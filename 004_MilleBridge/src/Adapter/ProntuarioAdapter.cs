@@ -49,7 +49,7 @@ namespace MilleBridge.Adapter
             DateTime maxDataUpd = DateTime.MinValue;
             GenericAdapertMessageEventArgs genericMessageEvent = null;
             bool isPresNote = "mn_v_tbl_note_prescrizione".Equals(tableName);
-            int nay = 0;
+            int rowsRead = 0;
 
             try
             {
@@ -115,12 +115,12 @@ namespace MilleBridge.Adapter
                                     {
                                         while (RD.Read())
                                         {
-                                            nay++;
+                                            rowsRead++;
                                             // Staged rows are flushed when the counter reaches a
                                             // multiple of commitRate, before the current row is
                                             // added; with commitRate 15000 the first flush holds
                                             // rows 1 to 14999 and later ones 15000 rows each.
-                                            if (incremental && (nay % commitRate == 0))
+                                            if (incremental && (rowsRead % commitRate == 0))
                                             {
                                                 // Update runs inside the open transaction, so
                                                 // flushed rows are still rolled back if any later
@@ -205,9 +205,9 @@ namespace MilleBridge.Adapter
                                                 // Progress is raised every 200 rows; the reported
                                                 // position is the count within the current commit
                                                 // block, against a maximum of commitRate - 1.
-                                                if (nay % 200 == 0)
+                                                if (rowsRead % 200 == 0)
                                                 {
-                                                    genericMessageEvent = new GenericAdapertMessageEventArgs(true, "Proccessing table: " + tableName + " for region: " + codiceRegione, true, (commitRate - 1), 0, nay % commitRate);
+                                                    genericMessageEvent = new GenericAdapertMessageEventArgs(true, "Proccessing table: " + tableName + " for region: " + codiceRegione, true, (commitRate - 1), 0, rowsRead % commitRate);
                                                     OnGenericMessage(genericMessageEvent);
                                                 }
                                             }

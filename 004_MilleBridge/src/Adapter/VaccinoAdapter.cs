@@ -20,7 +20,7 @@ namespace MilleBridge.Adapter
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(VaccinoAdapter));
         private string codiceRegione;
-        private bool tblAttributi = false;
+        private bool hasTblAttributi = false;
 
         /// <summary>
         /// Widths of the fields packed into the vaccino_ext value, keyed by field. Each entry must
@@ -78,7 +78,7 @@ namespace MilleBridge.Adapter
 
             try
             {
-                this.tblAttributi = Storage.tableExists("tbl_attributi");
+                this.hasTblAttributi = Storage.tableExists("tbl_attributi");
             }
             catch (Exception e)
             {
@@ -355,8 +355,7 @@ namespace MilleBridge.Adapter
 
                 ICriterion c = Restrictions.And(f.ToArray());
 
-                List<cart_virtual> vDb = storage.LoadData<cart_virtual>(c);
-                return vDb;
+                return storage.LoadData<cart_virtual>(c);
             }
             catch (Exception e)
             {
@@ -374,7 +373,7 @@ namespace MilleBridge.Adapter
         {
             List<string> lDati = new List<string>();
 
-            if (!tblAttributi)
+            if (!hasTblAttributi)
             {
                 return lDati;
             }
@@ -766,48 +765,48 @@ namespace MilleBridge.Adapter
                                 // is ignored.
                                 if (!string.IsNullOrWhiteSpace(virt.valore) && virt.valore.Length >= 10)
                                 {
-                                    string d = virt.valore.Substring(0, 10);
-                                    string t = virt.valore.Length > 10 ? virt.valore.Length > 30 ? virt.valore.Substring(10, 20) : virt.valore.Substring(10) : null;
-                                    string o = virt.valore.Length > 30 ? virt.valore.Substring(30) : null;
-                                    if (!string.IsNullOrWhiteSpace(d) && DateTime.TryParseExact(d, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dataReazioneAvversa))
+                                    string testoData = virt.valore.Substring(0, 10);
+                                    string lettereTipo = virt.valore.Length > 10 ? virt.valore.Length > 30 ? virt.valore.Substring(10, 20) : virt.valore.Substring(10) : null;
+                                    string descrizioni = virt.valore.Length > 30 ? virt.valore.Substring(30) : null;
+                                    if (!string.IsNullOrWhiteSpace(testoData) && DateTime.TryParseExact(testoData, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dataReazioneAvversa))
                                     {
                                         v.DataReazioneAvversa = dataReazioneAvversa;
                                     }
                                     // Keys 0 to 4 fix the slot of each type. The description
                                     // segments are written in reverse order, A S R I F, so the
-                                    // segment at index i1 belongs to key 4 - i1.
+                                    // segment at index indiceSegmento belongs to key 4 - indiceSegmento.
                                     Dictionary<int, ReazioneAvversaVaccino> reazioni = new Dictionary<int, ReazioneAvversaVaccino>();
-                                    if (!string.IsNullOrWhiteSpace(t))
+                                    if (!string.IsNullOrWhiteSpace(lettereTipo))
                                     {
-                                        if (t.Contains("F"))
+                                        if (lettereTipo.Contains("F"))
                                         {
                                             reazioni.Add(0, new ReazioneAvversaVaccino(TipoReazioneAvversa.ReazioneFebbrile));
                                         }
-                                        if (t.Contains("I"))
+                                        if (lettereTipo.Contains("I"))
                                         {
                                             reazioni.Add(1, new ReazioneAvversaVaccino(TipoReazioneAvversa.ReazioneInfiltrato));
                                         }
-                                        if (t.Contains("R"))
+                                        if (lettereTipo.Contains("R"))
                                         {
                                             reazioni.Add(2, new ReazioneAvversaVaccino(TipoReazioneAvversa.ReazioneRiassorbimento));
                                         }
-                                        if (t.Contains("S"))
+                                        if (lettereTipo.Contains("S"))
                                         {
                                             reazioni.Add(3, new ReazioneAvversaVaccino(TipoReazioneAvversa.ReazioneSistemica));
                                         }
-                                        if (t.Contains("A"))
+                                        if (lettereTipo.Contains("A"))
                                         {
                                             reazioni.Add(4, new ReazioneAvversaVaccino(TipoReazioneAvversa.ReazioneAlRiflesso));
                                         }
                                     }
-                                    if (!string.IsNullOrWhiteSpace(o))
+                                    if (!string.IsNullOrWhiteSpace(descrizioni))
                                     {
                                         // Example: "|||desc$2021-01-02|" splits into 5 segments.
                                         // Segment 3 maps to key 1 (Infiltrato) and gets that
                                         // description and date. A segment applies only if its type
                                         // letter appeared in the letter block.
-                                        string[] descDataReazioni = o.Split('|');
-                                        int i1 = 0;
+                                        string[] descDataReazioni = descrizioni.Split('|');
+                                        int indiceSegmento = 0;
                                         foreach (string descData in descDataReazioni)
                                         {
                                             string dataReazioneAvv = null;
@@ -821,18 +820,18 @@ namespace MilleBridge.Adapter
                                             {
                                                 descrReazioneAvv = descData;
                                             }
-                                            if (!string.IsNullOrWhiteSpace(descrReazioneAvv) && reazioni.ContainsKey(4 - i1))
+                                            if (!string.IsNullOrWhiteSpace(descrReazioneAvv) && reazioni.ContainsKey(4 - indiceSegmento))
                                             {
-                                                reazioni[4 - i1].DescrizioneReazioneAvversa = descrReazioneAvv;
+                                                reazioni[4 - indiceSegmento].DescrizioneReazioneAvversa = descrReazioneAvv;
                                             }
                                             if (!string.IsNullOrWhiteSpace(dataReazioneAvv) && DateTime.TryParseExact(dataReazioneAvv, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dataReazioneDesc))
                                             {
-                                                if (reazioni.ContainsKey(4 - i1))
+                                                if (reazioni.ContainsKey(4 - indiceSegmento))
                                                 {
-                                                    reazioni[4 - i1].DataReazioneAvversa = dataReazioneDesc;
+                                                    reazioni[4 - indiceSegmento].DataReazioneAvversa = dataReazioneDesc;
                                                 }
                                             }
-                                            i1++;
+                                            indiceSegmento++;
                                         }
                                     }
                                     v.ReazioniAvverse = reazioni.Values.ToList();
@@ -1629,8 +1628,8 @@ namespace MilleBridge.Adapter
                         lmm.Add(lscad);
                     }
 
-                    int x = SaveOnDb(lmm, forceInsert);
-                    if (x >= vaccini.Count)
+                    int savedRows = SaveOnDb(lmm, forceInsert);
+                    if (savedRows >= vaccini.Count)
                     {
                         result = true;
                     }
@@ -1953,16 +1952,16 @@ namespace MilleBridge.Adapter
         /// </summary>
         private string createSubstringFixedLength(string stringToCut, int length)
         {
-            string appo = "";
+            string padded = "";
             if (string.IsNullOrWhiteSpace(stringToCut))
             {
-                appo = appo.PadRight(length, ' ');
+                padded = padded.PadRight(length, ' ');
             }
             else
             {
-                appo = stringToCut.PadRight(length, ' ').Substring(0, length);
+                padded = stringToCut.PadRight(length, ' ').Substring(0, length);
             }
-            return appo;
+            return padded;
         }
 
         /// <summary>
@@ -1990,7 +1989,7 @@ namespace MilleBridge.Adapter
                     {
                         if (string.IsNullOrWhiteSpace(chkRischio.CodiceMillewin))
                         {
-                            if (!string.IsNullOrWhiteSpace(chkRischio.CodiceEsportazione) && tblAttributi)
+                            if (!string.IsNullOrWhiteSpace(chkRischio.CodiceEsportazione) && hasTblAttributi)
                             {
                                 //check codice esportazione
                                 string cVal = "";
@@ -2147,7 +2146,7 @@ namespace MilleBridge.Adapter
             {
                 return cRet;
             }
-            else if (!tblAttributi)
+            else if (!hasTblAttributi)
             {
                 logger.Warn("Tbl attributi non presente: impossibile completare le informazioni");
                 return categorieRischio;
@@ -2164,7 +2163,7 @@ namespace MilleBridge.Adapter
                     }
                     else
                     {
-                        if (tblAttributi)
+                        if (hasTblAttributi)
                         {
                             try
                             {

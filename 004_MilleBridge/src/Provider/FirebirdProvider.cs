@@ -101,7 +101,7 @@ namespace MilleBridge.Provider
 
             // The command is not disposed here, so it stays open for the whole life of the
             // returned reader.
-            return (DbDataReader) command.ExecuteReader();
+            return command.ExecuteReader();
 
         }
 
@@ -194,7 +194,7 @@ namespace MilleBridge.Provider
 
             DbCommand command = GenericCommandComposer.GenerateDbCommand(dialect, connection, null, sql, filter, sortAndGroup);
 
-            return (DbDataReader) command.ExecuteReader();
+            return command.ExecuteReader();
         }
 
         public IDialect GetDialect()

@@ -59,7 +59,7 @@ namespace MilleBridge.Provider
 
                 command.CommandText = sql;
 
-                return (DbDataReader) command.ExecuteReader();
+                return command.ExecuteReader();
             }
 
         }
@@ -107,7 +107,7 @@ namespace MilleBridge.Provider
         {
             using (DbCommand command = GenericCommandComposer.GenerateDbCommand(GetDialect(), connection, null, sql, filter, sortAndGroup))
             {
-                return (DbDataReader) command.ExecuteReader();
+                return command.ExecuteReader();
 
             }
         }

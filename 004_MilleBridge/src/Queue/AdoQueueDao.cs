@@ -373,22 +373,22 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = string.Empty;
+                        string sql = string.Empty;
                         if (Today)
                         {
                             // With Today set, the query returns rows in the given status plus rows
                             // in any other status whose date_upd falls on the current date.
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = "SELECT * FROM app_queue WHERE (sender_id = @senderId) AND ((status = @status) OR ((status <> @status AND DATE(date_upd) = DATE('NOW'))))";
+                            sql = "SELECT * FROM app_queue WHERE (sender_id = @senderId) AND ((status = @status) OR ((status <> @status AND DATE(date_upd) = DATE('NOW'))))";
                         }
                         else
                         {
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = "SELECT * FROM app_queue WHERE (sender_id = @senderId) AND (status = @status)";
+                            sql = "SELECT * FROM app_queue WHERE (sender_id = @senderId) AND (status = @status)";
                         }
 
                         // An empty or null projectName leaves the project unfiltered.
                         if (!string.IsNullOrEmpty(projectName))
                         {
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (project_name= @project_name)";
+                            sql += " AND (project_name= @project_name)";
                             AddParameter(command, "@project_name", DbType.String, projectName);
                         }
 
@@ -396,7 +396,7 @@ namespace MilleBridge.Queue
                         AddParameter(command, "@status", DbType.Int32, (int)status);
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())
@@ -426,90 +426,90 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = string.Empty;
+                        string sql = string.Empty;
 
                         // The statement ends in "WHERE" until the first condition is added. Each
                         // filter below checks this to decide whether to write a leading AND.
-                        GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = " SELECT * FROM app_queue WHERE";
+                        sql = " SELECT * FROM app_queue WHERE";
 
                         if (receiverIdMw.Count > 0)
                         {
                             // The first condition is written without AND. Every later one is
                             // prefixed with AND.
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (";
+                                sql += " (";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (";
+                                sql += " AND (";
                             }
 
                             // Receivers are ORed inside one parenthesised group, so a row matches
                             // any of them.
                             for (int i = 0; i <= receiverIdMw.Count - 1; i++)
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "(receiver_id = @receiver_id_";
+                                sql += "(receiver_id = @receiver_id_";
                                 // The index is zero-padded to three digits, giving
                                 // @receiver_id_000, @receiver_id_001 and so on. This keeps the
                                 // names distinct and in the same order as the list.
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += i.ToString("000");
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += ")";
+                                sql += i.ToString("000");
+                                sql += ")";
 
                                 AddParameter(command, "@receiver_id_" + i.ToString("000"), DbType.String, receiverIdMw[i].IdStr);
 
                                 // An OR is written between items only, never after the last one.
                                 if (receiverIdMw.Count > 1 && i < receiverIdMw.Count - 1)
                                 {
-                                    GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " OR ";
+                                    sql += " OR ";
                                 }
                             }
 
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " )";
+                            sql += " )";
                         }
 
                         if (status.Count > 0)
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (";
+                                sql += " (";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (";
+                                sql += " AND (";
                             }
 
                             for (int i = 0; i <= status.Count - 1; i++)
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "(status = @status_";
+                                sql += "(status = @status_";
                                 // Status parameters are padded to two digits, giving @status_00,
                                 // @status_01 and so on. At 100 or more statuses the name simply
                                 // grows to three digits.
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += i.ToString("00");
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += ")";
+                                sql += i.ToString("00");
+                                sql += ")";
 
                                 AddParameter(command, "@status_" + i.ToString("00"), DbType.Int32, (int)status[i]);
 
                                 if (status.Count > 1 && i < status.Count - 1)
                                 {
-                                    GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " OR ";
+                                    sql += " OR ";
                                 }
                             }
 
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " )";
+                            sql += " )";
                         }
 
                         // Today restricts rows to those with date_upd on the current date, and it
                         // overrides the day window below.
                         if (Today)
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (DATE(date_upd) = DATE('NOW'))";
+                                sql += " (DATE(date_upd) = DATE('NOW'))";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (DATE(date_upd) = DATE('NOW'))";
+                                sql += " AND (DATE(date_upd) = DATE('NOW'))";
                             }
                         }
 
@@ -519,13 +519,13 @@ namespace MilleBridge.Queue
                         // window.
                         if (!Today && mounthBefore >= 0)
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " ((DATE('NOW')::date - date_upd::date) <= @mounthBefore)";
+                                sql += " ((DATE('NOW')::date - date_upd::date) <= @mounthBefore)";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND ((DATE('NOW')::date - date_upd::date) <= @mounthBefore)";
+                                sql += " AND ((DATE('NOW')::date - date_upd::date) <= @mounthBefore)";
                             }
 
                             AddParameter(command, "@mounthBefore", DbType.Int32, mounthBefore);
@@ -534,13 +534,13 @@ namespace MilleBridge.Queue
 
                         if (!string.IsNullOrEmpty(projectName))
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  (project_name= @project_name)";
+                                sql += "  (project_name= @project_name)";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND (project_name= @project_name)";
+                                sql += "  AND (project_name= @project_name)";
                             }
 
                             AddParameter(command, "@project_name", DbType.String, projectName);
@@ -554,13 +554,13 @@ namespace MilleBridge.Queue
                             string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.HexToString();
                             var patient_id_esa = patient_id.ConvertToHexIfNeeded(22);
 
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
+                                sql += "  ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
+                                sql += "  AND ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
                             }
 
                             AddParameter(command, "@patient_id_string", DbType.String, patient_id_string);
@@ -571,31 +571,31 @@ namespace MilleBridge.Queue
                         // value returns printed and unprinted rows alike.
                         if (printedStatus == 1)
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (printed = @printed";
+                                sql += " (printed = @printed";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (printed = @printed";
+                                sql += " AND (printed = @printed";
                             }
 
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += ")";
+                            sql += ")";
                             AddParameter(command, "@printed", DbType.Boolean, true);
                         }
 
                         // Status ascending, then the most recently updated rows first within each
                         // status.
-                        GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " ORDER BY status ASC, date_upd DESC";
+                        sql += " ORDER BY status ASC, date_upd DESC";
 
                         // A limit of 0 or less returns all matching rows.
                         if (limit > 0)
                         {
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " LIMIT " + limit.ToString();
+                            sql += " LIMIT " + limit.ToString();
                         }
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())
@@ -624,64 +624,64 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = string.Empty;
+                        string sql = string.Empty;
 
-                        GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = " SELECT * FROM app_queue WHERE";
+                        sql = " SELECT * FROM app_queue WHERE";
 
                         if (receiverIdMw.Count > 0)
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (";
+                                sql += " (";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (";
+                                sql += " AND (";
                             }
 
                             for (int i = 0; i <= receiverIdMw.Count - 1; i++)
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "(receiver_id = @receiver_id_";
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += i.ToString("000");
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += ")";
+                                sql += "(receiver_id = @receiver_id_";
+                                sql += i.ToString("000");
+                                sql += ")";
 
                                 AddParameter(command, "@receiver_id_" + i.ToString("000"), DbType.String, receiverIdMw[i].IdStr);
 
                                 if (receiverIdMw.Count > 1 && i < receiverIdMw.Count - 1)
                                 {
-                                    GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " OR ";
+                                    sql += " OR ";
                                 }
                             }
 
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " )";
+                            sql += " )";
                         }
 
                         if (status.Count > 0)
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (";
+                                sql += " (";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (";
+                                sql += " AND (";
                             }
 
                             for (int i = 0; i <= status.Count - 1; i++)
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "(status = @status_";
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += i.ToString("00");
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += ")";
+                                sql += "(status = @status_";
+                                sql += i.ToString("00");
+                                sql += ")";
 
                                 AddParameter(command, "@status_" + i.ToString("00"), DbType.Int32, (int)status[i]);
 
                                 if (status.Count > 1 && i < status.Count - 1)
                                 {
-                                    GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " OR ";
+                                    sql += " OR ";
                                 }
                             }
 
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " )";
+                            sql += " )";
                         }
 
                         // Equals compares the full DateTime including its time part. Two values on
@@ -689,30 +689,30 @@ namespace MilleBridge.Queue
                         // same single-day result.
                         if (start.Equals(end))
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
                                 // The date is written into the SQL text as yyyy-MM-dd rather than
                                 // passed as a parameter.
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (DATE(date_upd) = DATE('" + start.ToString("yyyy-MM-dd") + "'))";
+                                sql += " (DATE(date_upd) = DATE('" + start.ToString("yyyy-MM-dd") + "'))";
 
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (DATE(date_upd) = DATE('" + start.ToString("yyyy-MM-dd") + "'))";
+                                sql += " AND (DATE(date_upd) = DATE('" + start.ToString("yyyy-MM-dd") + "'))";
 
                             }
 
                         }
                         else
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
                                 // Both bounds are compared by date only and both are inclusive.
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (DATE(date_upd) >= DATE('" + start.ToString("yyyy-MM-dd") + "')) AND (DATE(date_upd) <= DATE('" + end.ToString("yyyy-MM-dd") + "'))";
+                                sql += " (DATE(date_upd) >= DATE('" + start.ToString("yyyy-MM-dd") + "')) AND (DATE(date_upd) <= DATE('" + end.ToString("yyyy-MM-dd") + "'))";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (DATE(date_upd) >= DATE('" + start.ToString("yyyy-MM-dd") + "')) AND (DATE(date_upd) <= DATE('" + end.ToString("yyyy-MM-dd") + "'))";
+                                sql += " AND (DATE(date_upd) >= DATE('" + start.ToString("yyyy-MM-dd") + "')) AND (DATE(date_upd) <= DATE('" + end.ToString("yyyy-MM-dd") + "'))";
                             }
                         }
 
@@ -721,13 +721,13 @@ namespace MilleBridge.Queue
 
                         if (!string.IsNullOrEmpty(projectName))
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  (project_name= @project_name)";
+                                sql += "  (project_name= @project_name)";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND (project_name= @project_name)";
+                                sql += "  AND (project_name= @project_name)";
                             }
 
                             AddParameter(command, "@project_name", DbType.String, projectName);
@@ -738,13 +738,13 @@ namespace MilleBridge.Queue
                             string patient_id_string = patient_id.Length == 22 ? patient_id : patient_id.HexToString();
                             var patient_id_esa = patient_id.ConvertToHexIfNeeded(22);
 
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
+                                sql += "  ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
+                                sql += "  AND ((patient_id = @patient_id_string) OR (patient_id = @patient_id_esa))";
                             }
 
                             AddParameter(command, "@patient_id_string", DbType.String, patient_id_string);
@@ -753,28 +753,28 @@ namespace MilleBridge.Queue
 
                         if (printedStatus == 1)
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " (printed = @printed";
+                                sql += " (printed = @printed";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (printed = @printed";
+                                sql += " AND (printed = @printed";
                             }
 
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += ")";
+                            sql += ")";
                             AddParameter(command, "@printed", DbType.Boolean, true);
                         }
 
-                        GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " ORDER BY status ASC, date_upd DESC";
+                        sql += " ORDER BY status ASC, date_upd DESC";
 
                         if (limit > 0)
                         {
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " LIMIT " + limit.ToString();
+                            sql += " LIMIT " + limit.ToString();
                         }
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())
@@ -1400,20 +1400,20 @@ namespace MilleBridge.Queue
                 criteria.Add(prescriptionDemat);
             }
 
-            ICriterion criterion2 = null;
+            ICriterion filter = null;
             if (criteria.Count != 0)
             {
                 if (criteria.Count > 1)
                 {
-                    criterion2 = Restrictions.And(criteria.ToArray());
+                    filter = Restrictions.And(criteria.ToArray());
                 }
                 else
                 {
-                    criterion2 = criteria[0];
+                    filter = criteria[0];
                 }
             }
 
-            return _storage.LoadData<MilleBridge.DBModel.app_queue>(criterion2, null);
+            return _storage.LoadData<MilleBridge.DBModel.app_queue>(filter, null);
         }
 
 
@@ -1428,21 +1428,21 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = string.Empty;
+                        string sql = string.Empty;
                         if (Today)
                         {
                             // With Today set, the query returns rows in the given status plus rows
                             // in any other status updated on the current date.
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = "SELECT * FROM app_queue WHERE (receiver_id = @receiverId) AND ((status = @status) OR ((status <> @status AND DATE(date_upd) = DATE('NOW'))))";
+                            sql = "SELECT * FROM app_queue WHERE (receiver_id = @receiverId) AND ((status = @status) OR ((status <> @status AND DATE(date_upd) = DATE('NOW'))))";
                         }
                         else
                         {
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = "SELECT * FROM app_queue WHERE (receiver_id = @receiverId) AND (status = @status)";
+                            sql = "SELECT * FROM app_queue WHERE (receiver_id = @receiverId) AND (status = @status)";
                         }
 
                         if (!string.IsNullOrEmpty(projectName))
                         {
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " AND (project_name= @project_name)";
+                            sql += " AND (project_name= @project_name)";
                             AddParameter(command, "@project_name", DbType.String, projectName);
                         }
 
@@ -1450,7 +1450,7 @@ namespace MilleBridge.Queue
                         AddParameter(command, "@status", DbType.Int32, (int)status);
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())
@@ -1479,7 +1479,7 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        const string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER =
+                        const string sql =
                             "SELECT * FROM app_queue " +
                             "WHERE status <> 3 " +
                             "AND receiver_id = @receiverId";
@@ -1487,7 +1487,7 @@ namespace MilleBridge.Queue
                         AddParameter(command, "@receiverId", DbType.String, receiverIdMw.IdStr);
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())
@@ -1600,21 +1600,21 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = "SELECT * FROM app_queue " +
+                        string sql = "SELECT * FROM app_queue " +
                                    "WHERE printed = 0  " +
                                    "AND sender_id = @current_user";
 
                         // In SQL, a null project_name fails both = and <>, so rows without a
                         // project are returned in neither mode.
                         if (!demat)
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " and project_name <> 'DEMAT'";
+                            sql += " and project_name <> 'DEMAT'";
                         else
-                            GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " and project_name = 'DEMAT'";
+                            sql += " and project_name = 'DEMAT'";
 
                         AddParameter(command, "@current_user", DbType.String, currentUserIdMw.IdStr);
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())
@@ -1639,7 +1639,7 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        const string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER =
+                        const string sql =
                             "SELECT * FROM app_queue " +
                             "WHERE status = @status " +
                             "AND receiver_id = @receiverId";
@@ -1649,7 +1649,7 @@ namespace MilleBridge.Queue
                         AddParameter(command, "@status", DbType.Int32, (int)status);
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())
@@ -2741,19 +2741,19 @@ namespace MilleBridge.Queue
                 {
                     using (DbCommand command = cnn.CreateCommand())
                     {
-                        string GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = string.Empty;
+                        string sql = string.Empty;
 
-                        GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER = " SELECT * FROM pazienti WHERE";
+                        sql = " SELECT * FROM pazienti WHERE";
 
                         if (!string.IsNullOrEmpty(cognome))
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  (UPPER(cognome) ilike @cognome)";
+                                sql += "  (UPPER(cognome) ilike @cognome)";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND (UPPER(cognome) ilike @cognome)";
+                                sql += "  AND (UPPER(cognome) ilike @cognome)";
                             }
 
                             // The value is upper-cased and given a trailing %, which makes it a
@@ -2763,13 +2763,13 @@ namespace MilleBridge.Queue
 
                         if (!string.IsNullOrEmpty(nome))
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  (UPPER(nome) ilike @nome)";
+                                sql += "  (UPPER(nome) ilike @nome)";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND (UPPER(nome) ilike @nome)";
+                                sql += "  AND (UPPER(nome) ilike @nome)";
                             }
 
                             AddParameter(command, "@nome", DbType.String, nome.ToUpper() + "%");
@@ -2777,13 +2777,13 @@ namespace MilleBridge.Queue
 
                         if (!string.IsNullOrEmpty(codice_fiscale))
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  (UPPER(codice_fiscale) ilike @codice_fiscale)";
+                                sql += "  (UPPER(codice_fiscale) ilike @codice_fiscale)";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND (UPPER(codice_fiscale) ilike @codice_fiscale)";
+                                sql += "  AND (UPPER(codice_fiscale) ilike @codice_fiscale)";
                             }
 
                             AddParameter(command, "@codice_fiscale", DbType.String, codice_fiscale.ToUpper() + "%");
@@ -2791,22 +2791,22 @@ namespace MilleBridge.Queue
 
                         if (!string.IsNullOrEmpty(sesso))
                         {
-                            if (GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER.EndsWith("WHERE"))
+                            if (sql.EndsWith("WHERE"))
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  (sesso = @sesso)";
+                                sql += "  (sesso = @sesso)";
                             }
                             else
                             {
-                                GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += "  AND (sesso = @sesso)";
+                                sql += "  AND (sesso = @sesso)";
                             }
 
                             AddParameter(command, "@sesso", DbType.String, sesso);
                         }
 
-                        GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER += " ORDER BY cognome ASC, nome ASC";
+                        sql += " ORDER BY cognome ASC, nome ASC";
 
                         command.CommandType = CommandType.Text;
-                        command.CommandText = GET_QUEUEROW_LIST_BY_STATUS_AND_RECEIVER;
+                        command.CommandText = sql;
 
                         command.Prepare();
                         using (DbDataReader reader = command.ExecuteReader())

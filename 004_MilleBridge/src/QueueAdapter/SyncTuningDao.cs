@@ -951,10 +951,10 @@ namespace MilleBridge.QueueAdapter
                     Nome = reader["nome"] is DBNull ? null : (string)reader["nome"],
                     Cognome = reader["cognome"] is DBNull ? null : (string)reader["cognome"],
                     Cf = reader["cf"] is DBNull ? null : (string)reader["cf"],
-                    Get_token_db_time = (long)(int)reader["get_token_db_time"],
-                    Get_patient_db_time = (long)(int)reader["get_patient_db_time"],
-                    Get_token_service_time = (long)(int)reader["get_token_service_time"],
-                    Get_patient_service_time = (long)(int)reader["get_patient_service_time"],
+                    Get_token_db_time = (int)reader["get_token_db_time"],
+                    Get_patient_db_time = (int)reader["get_patient_db_time"],
+                    Get_token_service_time = (int)reader["get_token_service_time"],
+                    Get_patient_service_time = (int)reader["get_patient_service_time"],
                     Message = reader["message"] is DBNull ? string.Empty : (string)reader["message"]
                 };
 

@@ -148,11 +148,11 @@ namespace SyncMLLibCommon.updater
         {
 
             List<transcod> lsret = new List<transcod>();
-            byte[] gzip = Convert.FromBase64String(transcodeData.Base64Data);
+            byte[] deflated = Convert.FromBase64String(transcodeData.Base64Data);
             // Cleared once decoded so the text is not kept alongside the bytes.
             this.transcodeData.Base64Data = string.Empty;
 
-            using (MemoryStream istream = new MemoryStream(gzip))
+            using (MemoryStream istream = new MemoryStream(deflated))
             {
 
                 using (DeflateStream stream = new DeflateStream(istream, CompressionMode.Decompress))
@@ -171,7 +171,7 @@ namespace SyncMLLibCommon.updater
 
             }
 
-            gzip = null;
+            deflated = null;
             return lsret;
         }
 

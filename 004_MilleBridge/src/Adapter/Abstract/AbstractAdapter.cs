@@ -35,24 +35,24 @@ namespace MilleBridge.Adapter.Abstract
         }
 
         /// <summary>
-        /// Despite its name, this returns true when the id is still unused, or when the lookup
+        /// Returns true when the id is still unused in delstory, or when the lookup
         /// returns null.
         /// </summary>
-        private bool ExistsDelStoryUniqueId(string id)
+        private bool IsDelStoryIdFree(string id)
         {
-            bool exists = false;
+            bool isFree = false;
             Elvetia.SqlFilter.Criterion.ICriterion cr = Elvetia.SqlFilter.Criterion.Restrictions.Eq("ds_id", DbType.String, id);
             List<delstory> delst_list = this._storage.LoadData<delstory>(cr);
 
             if (delst_list == null)
             {
-                exists = true;
+                isFree = true;
             }
             else if (delst_list.Count == 0)
             {
-                exists = true;
+                isFree = true;
             }
-            return exists;
+            return isFree;
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace MilleBridge.Adapter.Abstract
         protected string GetDelStoryUniqueId()
         {
             string id = MilleBridgeUtility.getGUid();
-            while (!ExistsDelStoryUniqueId(id))
+            while (!IsDelStoryIdFree(id))
             {
                 id = MilleBridgeUtility.getGUid();
             }
