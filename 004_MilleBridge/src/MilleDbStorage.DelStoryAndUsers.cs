@@ -325,26 +325,21 @@ namespace MilleBridge {
             List<Conflict> conflicts = new List<Conflict>();
             List<DataRow> listRows = new List<DataRow>();
             List<object> beansProcessed = new List<object>();
-            try {
-                foreach ( object o in beansToStore ) {
-                    List<object> objToProcess = new List<object>();
-                    if ( o is IEnumerable ) {
-                        IEnumerator e = ( (IEnumerable)o ).GetEnumerator();
-                        while ( e.MoveNext() ) {
-                            objToProcess.Add( e.Current );
-                        }
+            foreach ( object o in beansToStore ) {
+                List<object> objToProcess = new List<object>();
+                if ( o is IEnumerable ) {
+                    IEnumerator e = ( (IEnumerable)o ).GetEnumerator();
+                    while ( e.MoveNext() ) {
+                        objToProcess.Add( e.Current );
                     }
-                    foreach ( object ots in objToProcess ) {
-                        beansProcessed.Add( ots );
-                    }
-                    listRows = PrepareBeans( listRows, beansProcessed );
-                    beansProcessed.Clear();
                 }
-                conflicts = FindPatientDataRowsConflicts( listRows, time_rilascio );
+                foreach ( object ots in objToProcess ) {
+                    beansProcessed.Add( ots );
+                }
+                listRows = PrepareBeans( listRows, beansProcessed );
+                beansProcessed.Clear();
             }
-            catch {
-                throw;
-            }
+            conflicts = FindPatientDataRowsConflicts( listRows, time_rilascio );
             return conflicts;
         }
 
