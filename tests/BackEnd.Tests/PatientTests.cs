@@ -278,6 +278,17 @@ namespace BackEnd.Tests
             Assert.Equal("85", Db.Scalar($"SELECT p_min FROM cart_press WHERE codice = '{Paz}' AND rowid = 'P3'"));
         }
 
+        [Fact]
+        public void HeightWithoutDoctorIsReadBack()
+        {
+            // MisureAdapter.MappaAltezza: a height stored with userid NULL threw when read, and hid the patient's other heights
+            var a = new MisureAdapter(Db.Params());
+            Assert.True(a.Store(new List<Altezza> { new Altezza { Id = "H3", IdPazienteMw = PazId, IdMedico = Med, DataEsecuzione = new DateTime(2024, 3, 1), Valore = "178" },
+                                                    new Altezza { Id = "H4", IdPazienteMw = PazId, DataEsecuzione = new DateTime(2024, 4, 1), Valore = "179" } }, true));
+            var letti = a.GetAltezzeByPatient(Paz, null, true).OrderBy(h => h.Id).ToList();
+            Assert.Equal(new[] { "MEDTEST", null }, letti.Select(h => h.IdMedico?.IdStr));
+        }
+
         static Vaccino Vacc(string id) => new Vaccino { Id = id, IdPazienteMw = PazId, IdMedico = Med, CodiceVaccino = "INFL", Nome = "ANTINFLUENZALE", DataEsecuzione = new DateTime(2023, 11, 10), CodiceInvio = "INV1" };
 
         /// <summary>VaccinoAdapter: the 47-character codice_inoculazione gave the send code with 26 trailing spaces, copied into IdEsterno.</summary>

@@ -1001,13 +1001,14 @@ namespace MilleBridge.Adapter
                     retVal.IdPazienteMw = new IdMwGeneric(ca.codice);
                 }
                 retVal.DataAggiornamento = ca.data_upd;
+                // A null userid (a reading stored without a doctor) leaves IdMedico null.
                 try
                 {
                     retVal.IdMedico = new IdMwUser(ca.userid);
                 }
                 catch
                 {
-                    retVal.IdMedico = new IdMwGeneric(ca.userid);
+                    retVal.IdMedico = ca.userid != null ? new IdMwGeneric(ca.userid) : null;
                 }
                 retVal.IdProblema = ca.pb_code;
                 retVal.Nota = ca.ac_mem;
@@ -1058,7 +1059,7 @@ namespace MilleBridge.Adapter
                 }
                 catch
                 {
-                    retVal.IdMedico = new IdMwGeneric(ca.userid);
+                    retVal.IdMedico = ca.userid != null ? new IdMwGeneric(ca.userid) : null;
                 }
                 retVal.IdProblema = ca.pb_code;
                 retVal.Nota = ca.ac_mem;
@@ -1109,7 +1110,7 @@ namespace MilleBridge.Adapter
                 }
                 catch
                 {
-                    retVal.IdMedico = new IdMwGeneric(ca.userid);
+                    retVal.IdMedico = ca.userid != null ? new IdMwGeneric(ca.userid) : null;
                 }
                 retVal.IdProblema = ca.pb_code;
                 retVal.Nota = ca.ac_mem;
