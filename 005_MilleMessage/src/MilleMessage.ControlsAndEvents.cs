@@ -62,7 +62,6 @@ namespace MilleMessage
             // never touches the list. optionValues must not be empty, because ElementAt(0) would
             // throw.
             AddOrUpdateWizardAction(actionType, optionName, optionValues.ElementAt(thisControl.SelectedIndex).Value, label, optionValues.ElementAt(thisControl.SelectedIndex).Key, execActionEvenIfFieldEmpty);
-            OnSelectedIndexChanged?.Invoke(thisControl, optionValues.ElementAt(thisControl.SelectedIndex).Key);
             
             // Attached after the initial selection, so setting SelectedIndex above does not record
             // the action twice; the initial state is recorded explicitly instead.
@@ -87,6 +86,9 @@ namespace MilleMessage
                     RemoveWizardAction(actionType, optionName);
                 }
             };
+            // Called once both handlers are attached, so a list that its callback disables at once
+            // drops the action just recorded.
+            OnSelectedIndexChanged?.Invoke(thisControl, optionValues.ElementAt(thisControl.SelectedIndex).Key);
 
             pnlBody.Controls.Add(thisControl);
             // Runs only in owner-draw mode, that is, for required fields. e.Index is -1 for the

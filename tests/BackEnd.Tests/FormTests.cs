@@ -284,6 +284,21 @@ namespace BackEnd.Tests
             Assert.Equal("laura", Find<TextBox>(WizardPage(2), "SET_ATTRIBUTO_UTENTE -> nomeuser").Text);
         }
 
+        [Theory]
+        [InlineData("Titolare", "MMG", "0")]
+        [InlineData("Sostituto", "MMG", null)]
+        [InlineData("Collaboratore", null, null)]
+        public void WizardBack_KeepsContractAndRightsOnlyWhereTheTypeHasThem(string type, string contract, string rights)
+        {
+            // page 1 built again: a list its callback disabled kept the action recorded for it
+            Assert.Null(Next(WizardPage(0, "SET_ATTRIBUTO_UTENTE -> tipo_utente", type)));
+            var f = WizardPage(1);
+            Find<Button>(f, "btnPrevious").PerformClick();
+            Assert.Null(Next(WizardPage(0)));
+            string Action(string key) => wizardActions.TryGetValue("SET_OPZIONE_DI_UTENTE -> " + key, out var v) ? v : null;
+            Assert.Equal((contract, rights), (Action("contratto"), Action("opzioni\\segretaria_estesa")));
+        }
+
         [Fact]
         public void ReporterInfoLink_ReachesTheHost()
         {
