@@ -168,6 +168,55 @@ namespace BackEnd.Tests
                 Assert.Contains("Envelope", ex.Message);
             }
         }
+
+        [Theory]
+        [InlineData("<s:Detail><e:Errore xmlns:e=\"urn:e\" xmlns:w=\"http://docs.oasis-open.org/wsrf/bf-2\"><w:ErrorCode>ERR_00052</w:ErrorCode><w:Description>non abilitata</w:Description></e:Errore></s:Detail>", "SoapClientException")]
+        [InlineData("", "SoapException")]
+        public void SoapFaultInA12AnswerIsRaised(string detail, string raised)
+        {
+            // ThrowSoapFaultException looked for SOAP 1.1 faults only and let a SOAP 1.2 one through as an answer
+            using (var echo = new SoapEchoServer())
+            {
+                const string ns = SoapEchoServer.Soap12;
+                string fault = $"<s:Envelope xmlns:s=\"{ns}\"><s:Body><s:Fault><s:Code><s:Value>s:Sender</s:Value></s:Code><s:Reason><s:Text>rifiutata</s:Text></s:Reason>{detail}</s:Fault></s:Body></s:Envelope>";
+                string response = new SoapBaseClient().SendSoapMessageAndEmbedReferencedResponseAttachment($"<s:Envelope xmlns:s=\"{ns}\"><s:Body>{fault}</s:Body></s:Envelope>",
+                    "urn:x", echo.BaseUrl, SoapVersion.SOAP12, 30000, true, null, "test", null, null);
+                var ex = Assert.ThrowsAny<Exception>(() => SoapBaseClient.ThrowSoapFaultException(response, null));
+                Assert.Equal(raised, ex.GetType().Name);
+                if (ex is SoapClientException sce) Assert.Equal(("ERR_00052", "non abilitata"), (sce.Code, sce.Message));
+            }
+        }
+
+        /// <summary>Answers a SOAP 1.2 envelope and, as a second MIME part, the attachment it references by xop:Include.</summary>
+        class MultipartServer : LocalHttpServer
+        {
+            public readonly byte[] Allegato = Enumerable.Range(0, 1613).Select(i => (byte)(i % 97 + 32)).ToArray();
+            public MultipartServer() : base(0) { }
+            protected override void Handle(HttpListenerContext context)
+            {
+                ReadBody(context.Request);
+                byte[] body = Encoding.ASCII.GetBytes("--b1\r\nContent-Type: application/xop+xml\r\nContent-ID: <env>\r\n\r\n" +
+                    $"<s:Envelope xmlns:s=\"{SoapEchoServer.Soap12}\"><s:Body><r:Documento xmlns:r=\"urn:r\"><r:Document><xop:Include xmlns:xop=\"http://www.w3.org/2004/08/xop/include\" href=\"cid:doc1\"/></r:Document></r:Documento></s:Body></s:Envelope>" +
+                    "\r\n--b1\r\nContent-Type: application/pkcs7-mime\r\nContent-ID: <doc1>\r\n\r\n" + Encoding.ASCII.GetString(Allegato) + "\r\n--b1--\r\n");
+                context.Response.ContentType = "multipart/related; boundary=\"b1\"; type=\"application/xop+xml\"";
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        }
+
+        [Fact]
+        public void ReferencedAttachmentComesBackAsSent()
+        {
+            // the multipart split kept in each part the CRLF that opens the next delimiter: 2 bytes more
+            using (var server = new MultipartServer())
+            {
+                string envelope = new SoapBaseClient().SendSoapMessageAndGetReferencedBinaryAttachment($"<s:Envelope xmlns:s=\"{SoapEchoServer.Soap12}\"><s:Body/></s:Envelope>",
+                    "urn:x", server.BaseUrl, SoapVersion.SOAP12, 30000, true, null, "test", null, null, out byte[] part);
+                Assert.Contains("cid:doc1", envelope);
+                string text = Encoding.ASCII.GetString(part);
+                Assert.Equal(Encoding.ASCII.GetString(server.Allegato), text.Substring(text.IndexOf("\r\n\r\n") + 4));
+            }
+        }
         static AccountService StartAccounts()
         {
             var svc = new AccountService("svc-test", "svc-pwd");

@@ -1371,8 +1371,10 @@ namespace Utility.SoapClient
             nsmgr.AddNamespace("soap", "http://schemas.xmlsoap.org/soap/envelope/");
             nsmgr.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
             nsmgr.AddNamespace("wsrf-bf", "http://docs.oasis-open.org/wsrf/bf-2");
+            nsmgr.AddNamespace("soap12", "http://www.w3.org/2003/05/soap-envelope");
 
-            XmlNode nodeFault = doc.SelectSingleNode("//soap:Envelope/soap:Body/soap:Fault", nsmgr);
+            // A SOAP 1.1 or a SOAP 1.2 fault
+            XmlNode nodeFault = doc.SelectSingleNode("//soap:Envelope/soap:Body/soap:Fault | //soap12:Envelope/soap12:Body/soap12:Fault", nsmgr);
             if (nodeFault == null)
                 return;
 
@@ -1408,7 +1410,8 @@ namespace Utility.SoapClient
                 throw new SoapException(stringa, new XmlQualifiedName(codice), attore, dettaglio);
 
             }
-            catch (SoapException ex)
+            // A SOAP 1.2 fault with a Detail goes on to the SOAP 1.2 branch below
+            catch (SoapException ex) when (nodeFault.SelectSingleNode("soap12:Detail", nsmgr) == null)
             {
                 throw ex; // Eccezione gestita con fault
             }
@@ -1418,7 +1421,7 @@ namespace Utility.SoapClient
                 string msg = "";
                 string code = "";
 
-                XmlNode xmlNode = nodeFault.SelectSingleNode("detail", nsmgr).ChildNodes[0];
+                XmlNode xmlNode = nodeFault.SelectSingleNode("detail | soap12:Detail", nsmgr).ChildNodes[0];
                 msg = xmlNode.SelectSingleNode("wsrf-bf:Description", nsmgr).InnerText;
                 code = xmlNode.SelectSingleNode("wsrf-bf:ErrorCode", nsmgr).InnerText;
 
@@ -2034,8 +2037,9 @@ namespace Utility.SoapClient
                                 break;
                             }
 
-                            byte[] mimePartBinary = new byte[nextIndexStart - newBoundaryOccurrence]; //Boundary
-                            Buffer.BlockCopy(binaryResponse, newBoundaryOccurrence, mimePartBinary, 0, nextIndexStart - newBoundaryOccurrence);
+                            // The CRLF before the next "--boundary" belongs to that delimiter, not to the part
+                            byte[] mimePartBinary = new byte[nextIndexStart - CRLF.Length - newBoundaryOccurrence]; //Boundary
+                            Buffer.BlockCopy(binaryResponse, newBoundaryOccurrence, mimePartBinary, 0, mimePartBinary.Length);
 
                             returnValue.Add(mimePartBinary);
                         }
