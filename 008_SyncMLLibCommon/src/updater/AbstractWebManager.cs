@@ -89,8 +89,8 @@ namespace SyncMLLibCommon.updater
 
 
         /// <summary>
-        /// Refuses to start while the lock is held. The lock is renewed throughout the run, and on
-        /// every exit it is written again with 0 minutes.
+        /// Refuses to start while the lock is held, and leaves that lock alone. The lock is renewed
+        /// throughout the run, and when the run ends it is written again with 0 minutes.
         /// </summary>
         public sealed override void Execute()
         {
