@@ -190,17 +190,14 @@ namespace BackEnd.Tests
         /// <summary>Answers a SOAP 1.2 envelope and, as a second MIME part, the attachment it references by xop:Include.</summary>
         class MultipartServer : LocalHttpServer
         {
-            public readonly byte[] Allegato = Enumerable.Range(0, 1613).Select(i => (byte)(i % 97 + 32)).ToArray();
+            public readonly byte[] Allegato = Enumerable.Range(0, 1613).Select(i => (byte)(i % 95 + 32)).ToArray();
             public MultipartServer() : base(0) { }
             protected override void Handle(HttpListenerContext context)
             {
                 ReadBody(context.Request);
-                byte[] body = Encoding.ASCII.GetBytes("--b1\r\nContent-Type: application/xop+xml\r\nContent-ID: <env>\r\n\r\n" +
+                Answer(context, 200, "multipart/related; boundary=\"b1\"; type=\"application/xop+xml\"", "--b1\r\nContent-Type: application/xop+xml\r\nContent-ID: <env>\r\n\r\n" +
                     $"<s:Envelope xmlns:s=\"{SoapEchoServer.Soap12}\"><s:Body><r:Documento xmlns:r=\"urn:r\"><r:Document><xop:Include xmlns:xop=\"http://www.w3.org/2004/08/xop/include\" href=\"cid:doc1\"/></r:Document></r:Documento></s:Body></s:Envelope>" +
                     "\r\n--b1\r\nContent-Type: application/pkcs7-mime\r\nContent-ID: <doc1>\r\n\r\n" + Encoding.ASCII.GetString(Allegato) + "\r\n--b1--\r\n");
-                context.Response.ContentType = "multipart/related; boundary=\"b1\"; type=\"application/xop+xml\"";
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
             }
         }
 
@@ -213,8 +210,8 @@ namespace BackEnd.Tests
                 string envelope = new SoapBaseClient().SendSoapMessageAndGetReferencedBinaryAttachment($"<s:Envelope xmlns:s=\"{SoapEchoServer.Soap12}\"><s:Body/></s:Envelope>",
                     "urn:x", server.BaseUrl, SoapVersion.SOAP12, 30000, true, null, "test", null, null, out byte[] part);
                 Assert.Contains("cid:doc1", envelope);
-                string text = Encoding.ASCII.GetString(part);
-                Assert.Equal(Encoding.ASCII.GetString(server.Allegato), text.Substring(text.IndexOf("\r\n\r\n") + 4));
+                int bodyStart = Encoding.ASCII.GetString(part).IndexOf("\r\n\r\n") + 4;
+                Assert.Equal(server.Allegato, part.Skip(bodyStart).ToArray());
             }
         }
         static AccountService StartAccounts()
