@@ -76,6 +76,14 @@ namespace BackEnd.Tests
             var letto = a.GetPatientFromId(Paz);
             Assert.Equal("T1", letto.Terapie.Single().Id);
             Assert.Equal("130", letto.Pressioni.Single().Massima);
+            // the holder's patients active at a date: one revoked before it is left out
+            Db.Exec($"UPDATE nos_002 SET pa_drevoca = '2020-01-01' WHERE codice = '{Paz}'");
+            Assert.Empty(a.GetPatientFromIdUser("MEDTEST", new DateTime(2024, 1, 1)));
+            // a patient without a profile row, then also without a holder (as sync or the host may leave one)
+            Db.Exec($"DELETE FROM cart_profilo WHERE codice = '{Paz}'");
+            Assert.Equal("T1", a.GetPatientFromId(Paz).Terapie.Single().Id);
+            Db.Exec($"UPDATE nos_002 SET pa_medi = NULL WHERE codice = '{Paz}'");
+            Assert.Equal("T1", a.GetPatientFromId(Paz).Terapie.Single().Id);
         }
 
         static Terapia Terapia(string id) => new Terapia { Id = id, IdPazienteMw = PazId, IdMedico = Med, CodiceMinsan = "012345678", Nome = "TACHIPIRINA", Quantita = 1, Fascia = "C" };
@@ -102,7 +110,9 @@ namespace BackEnd.Tests
             Assert.Equal("180", l[0].Risultato);
             var conQuantita = new List<Accertamento> { acc("A3") };
             conQuantita[0].Quantita = 2;
+            conQuantita[0].MaxCiclo = 100;
             Assert.True(a.Store(conQuantita, true));
+            Assert.Equal(100, a.GetAccertamenti(Paz, null, null, null, false, false, false).Single(x => x.Id == "A3").MaxCiclo);
             string riga = Db.Scalar($"SELECT rowid FROM cart_mlocal WHERE codice = '{Paz}' AND ref_rowid = 'A3'");
             Assert.Equal(2, a.Delete(conQuantita, Med, true));   // the test and its cart_mlocal row
             // the history names the cart_mlocal row deleted, so sync removes it on the other side

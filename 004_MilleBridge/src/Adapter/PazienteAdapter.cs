@@ -368,7 +368,7 @@ namespace MilleBridge.Adapter
                         res = integraPazEse(res, codici, storage);
                     }
 
-                    List<object> users = data.Select(u => u.pa_medi).Distinct().ToList<object>();
+                    List<object> users = data.Select(u => u.pa_medi).Where(u => u != null).Distinct().ToList<object>();
                     
                     if (users != null && users.Count>0)
                     {

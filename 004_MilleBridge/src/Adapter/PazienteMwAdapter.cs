@@ -345,9 +345,6 @@ namespace MilleBridge.Adapter
             return GetPatientFromIdUser(userId, null);
         }
 
-        /// <summary>
-        /// attiviAllaData is not passed on: the call below always passes null for the date.
-        /// </summary>
         public List<PazienteMW> GetPatientFromIdUser(string userId, DateTime? attiviAllaData)
         {
             if (string.IsNullOrEmpty(userId))
@@ -359,7 +356,7 @@ namespace MilleBridge.Adapter
             {
                 userIds = new List<string> { userId };
             }
-            return GetPatientFromIdUser(userIds, null);
+            return GetPatientFromIdUser(userIds, attiviAllaData);
         }
 
         public List<PazienteMW> GetPatientFromIdUser(List<string> userId, DateTime? attiviAllaData)
@@ -506,28 +503,29 @@ namespace MilleBridge.Adapter
                 pm.Avvertenza = p3.pa_ini;
                 //Cart_profilo
                 cart_profilo p4 = GetProfiloPaziente(pm.IdMw.IdStr);
-                pm.NoteEmergenza = p4.nl_emergenza_short;
+                // A patient without a profile row (e.g. one put through sync) has none of these.
+                pm.NoteEmergenza = p4?.nl_emergenza_short;
                 // Any non-empty flag value counts as true; an empty or null value leaves
                 // IsDonatore unchanged rather than setting it to false.
-                if (!string.IsNullOrEmpty(p4.nl_donatore_flag))
+                if (!string.IsNullOrEmpty(p4?.nl_donatore_flag))
                 {
                     pm.IsDonatore = true;
                 }
-                if (!string.IsNullOrEmpty(p4.nl_donatore_org))
+                if (!string.IsNullOrEmpty(p4?.nl_donatore_org))
                 {
                     pm.IsDonatoreOrgani = true;
                 }
-                pm.Etnicita = p4.feno;
-                pm.StoriaClinica = p4.wnote;
+                pm.Etnicita = p4?.feno;
+                pm.StoriaClinica = p4?.wnote;
                 // A Medico is always present after this step, so the visits lookup below can read
-                // pm.Medico.IdMw.
+                // pm.Medico.IdMw (null for a patient without a holder).
                 if (pm.Medico == null)
                 {
                     pm.Medico = new User();
                 }
                 // Failures building the doctor id are swallowed on purpose, for example when
-                // IDTitolare is null. Medico.IdMw then keeps whatever it had, which may be null
-                // and would make the visits call below throw.
+                // IDTitolare is null. Medico.IdMw then keeps whatever it had, which may be null:
+                // the visits are then read by patient alone.
                 try
                 {
                     pm.Medico.IdMw = new IdMwUser(pm.IDTitolare.IdStr);
@@ -552,8 +550,8 @@ namespace MilleBridge.Adapter
                 pm.Terapie = terapAdapter.GetTerapieByPatient(pm.IdMw.IdStr, null, null, false, false);
                 pm.Vaccini = vaccinoAdapter.GetVaccinoByPatient(pm.IdMw.IdStr, null, TipoEstrazioneVaccino.Tutti);
                 // Visits are the only section filtered by both doctor and patient, which is why
-                // Medico.IdMw must be set before this line.
-                pm.Visite = visitaAdapter.GetVisiteByPatient(pm.Medico.IdMw.IdStr, pm.IdMw.IdStr, null, null, null);
+                // Medico.IdMw is set before this line.
+                pm.Visite = visitaAdapter.GetVisiteByPatient(pm.Medico.IdMw?.IdStr, pm.IdMw.IdStr, null, null, null);
                 pm.Descrizioni = descAdapter.GetDescrizioniByPatient(pm.IdMw.IdStr, null, null);
                 pm.Impegnative = impAdapter.GetImpegnativeByPatient(pm.IdMw.IdStr, null);
                 pm.Allegati = allAdapter.GetAllegatiByPatient(pm.IdMw.IdStr, null, null);

@@ -325,7 +325,7 @@ namespace MilleBridge.Adapter.Abstract
             mlocal.padrone = "A1";
             // The layout is the cycle count padded to 3 characters followed by a "1"/"0" flag. For
             // example, MaxCiclo 5 with IsPngla gives "  51". MappaQuantita reads the flag at index
-            // 3 and parses the count from the first 2 characters only.
+            // 3 and parses the count from the first 3 characters.
             mlocal.imp_code = accertamento.MaxCiclo.ToString().PadLeft(3) + (accertamento.IsPngla ? "1" : "0");
             if (!String.IsNullOrEmpty(accertamento.RigaId))
             {
@@ -509,9 +509,9 @@ namespace MilleBridge.Adapter.Abstract
             if (!String.IsNullOrEmpty(mlocal.imp_code))
             {
                 int maxciclo;
-                // Only the first 2 characters are parsed, although the writer pads the count to 3.
-                // For example, "  51" gives " 5", which int.TryParse accepts as 5.
-                if (mlocal.imp_code.Length >= 2 && int.TryParse(mlocal.imp_code.Substring(0, 2), out maxciclo))
+                // The count is the first 3 characters, as the writer pads it. For example, "  51"
+                // gives "  5", which int.TryParse accepts as 5, and " 100" gives 10.
+                if (mlocal.imp_code.Length >= 3 && int.TryParse(mlocal.imp_code.Substring(0, 3), out maxciclo))
                 {
                     accertamento.MaxCiclo = maxciclo;
                 }
