@@ -273,7 +273,9 @@ namespace MilleMessage
             {
                 if (thisControl.Enabled)
                 {
-                    AddOrUpdateWizardAction(actionType, optionName, thisControl.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), label, thisControl.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), execActionEvenIfFieldEmpty);
+                    // Queued again as the other paths store it: yyyy-MM-dd, or empty when unchecked.
+                    string enabledValue = thisControl.Checked ? thisControl.Value.ToString(@"yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
+                    AddOrUpdateWizardAction(actionType, optionName, enabledValue, label, enabledValue, execActionEvenIfFieldEmpty);
                 }
                 else
                 {

@@ -190,6 +190,8 @@ namespace BackEnd.Tests
                     var birth = Find<DateTimePicker>(f, "SET_ATTRIBUTO_UTENTE -> nascita");
                     birth.Checked = true;
                     birth.Value = new DateTime(1985, 2, 1);
+                    birth.Enabled = false;
+                    birth.Enabled = true;   // queued again as yyyy-MM-dd
                 }
                 if (page == "RECAPITI")
                 {

@@ -140,14 +140,21 @@ namespace BackEnd.Tests
         {
             using (var dao = new AdoQueueDao(Db.Params()))
             {
-                dao.Push(new QueueRow { Id = Row, SenderId = Inf, ReceiverId = Med, PatientId = "QTPAZ00000000000000001", PrescriptionId = "RX", DataExt = "{}", DataInt = "{}" });
+                dao.Push(new QueueRow { Id = Row, SenderId = Inf, ReceiverId = Med, PatientId = "QTPAZ00000000000000001", PrescriptionId = "RX", DataExt = "{}", DataInt = "{}", ProjectName = "RICETTA" });
                 Assert.Equal(Row, dao.GetList(PrescriptionStatus.Waiting, new IdMwUser(Med)).Single().Id);
+                Assert.Equal(Row, dao.GetNotPrintedList(new IdMwUser(Inf), false).Single().Id);
                 dao.Update(new QueueRow { Id = Row, Status = PrescriptionStatus.Accepted }, "Status");
                 dao.Update(new QueueRow { Id = Row, Printed = true }, "Printed");
                 Assert.Equal(PrescriptionStatus.Accepted, dao.GetPrescriptionStatus(Row));
                 Assert.True(dao.GetPrescriptionPrintedStatus(Row));
                 Assert.Empty(dao.GetList(PrescriptionStatus.Waiting, new IdMwUser(Med)));
                 Assert.Equal(PrescriptionStatus.Error, dao.GetPrescriptionStatus(Guid.NewGuid().ToString()));
+                // the contract's update of the given columns only, with the row's values
+                ((IQueueDao)dao).Update(new QueueRow { Id = Row, SenderId = Inf, ReceiverId = Med, Status = PrescriptionStatus.Processed, Note = "evasa" },
+                    new Dictionary<string, System.Data.DbType> { { "status", System.Data.DbType.Int32 }, { "note", System.Data.DbType.String } });
+                Assert.Equal(PrescriptionStatus.Processed, dao.GetPrescriptionStatus(Row));
+                Assert.Equal("evasa", Db.Scalar($"SELECT note FROM app_queue WHERE id = '{Row}'"));
+                Assert.Equal("RX", Db.Scalar($"SELECT prescription_id FROM app_queue WHERE id = '{Row}'"));
             }
         }
 

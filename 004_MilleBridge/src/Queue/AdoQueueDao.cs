@@ -47,14 +47,17 @@ namespace MilleBridge.Queue
                 using (DbCommand command = cnn.CreateCommand())
                 {
                     string sql = string.Empty;
+                    // The row's values (and @id) are bound under the column names; each given
+                    // column takes its DbType and joins the SET list.
+                    AddParameters(command, queueRow, false);
                     foreach (KeyValuePair<string, DbType> kv in columns)
                     {
                         if (!IsSqlIdentifier(kv.Key))
                         {
                             throw new ArgumentException("Nome di colonna non valido: " + kv.Key);
                         }
-                        sql += kv.Key + " = @" + kv.Key + " ";
-                        AddParameter(command, "@" + kv.Key, kv.Value, queueRow.Id);
+                        sql += (sql.Length > 0 ? ", " : "") + kv.Key + " = @" + kv.Key + " ";
+                        command.Parameters["@" + kv.Key].DbType = kv.Value;
                     }
                     string queryWithColumns = "UPDATE app_queue SET " + sql + "WHERE id = @id";
 
@@ -1601,7 +1604,7 @@ namespace MilleBridge.Queue
                     using (DbCommand command = cnn.CreateCommand())
                     {
                         string sql = "SELECT * FROM app_queue " +
-                                   "WHERE printed = 0  " +
+                                   "WHERE printed = false  " +
                                    "AND sender_id = @current_user";
 
                         // In SQL, a null project_name fails both = and <>, so rows without a

@@ -276,7 +276,7 @@ namespace PrinoMex.Converter
 					foreach (Accertamento acc in paziente.Accertamenti)
 					{
 						// Lab exams with extra data also append cart_mlocal rows to mlocal_model
-						// through this call. mlocal_model is not added to the returned list.
+						// through this call; mlocal_model follows accert_model in the returned list.
 						cart_accert acc_model = ConvertToCartAccert(acc, mlocal_model);
 						if (acc_model != null)
 							accert_model.Add(milleLunghezze.GetInsertableObject(acc_model, true));
@@ -485,6 +485,7 @@ namespace PrinoMex.Converter
 				retVal.Add(nos002_model);
 				retVal.Add(profilo_model);
 				retVal.Add(accert_model);
+				retVal.Add(mlocal_model);
 				retVal.Add(problemi_model);
 				retVal.Add(pazProblemi_model);
 				retVal.Add(pazEsenzioni_model);
